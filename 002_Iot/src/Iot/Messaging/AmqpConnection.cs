@@ -1,0 +1,2393 @@
+using System;
+
+namespace Iot.Messaging
+{
+/**
+ * The class encapsulating the protocol and AMQP framing.
+ * Parses and handles AMQP packets.
+ */
+    internal sealed class AmqpConnection : ConnectionBase
+{
+	//The AMQP class
+	private IConnectionListener listener = null;
+	
+	private string username = "";
+	private string password = "";
+	private string authorizationIdentity = "";
+	private int logLevel = 1;  //defaults for credentials, LogLevel
+	private long idleDeadline = 0;
+	private long keepAliveDeadline = 0;
+
+	private string containerId = "";
+	private long maxFrameSize = 0xFFFFFFFFL;
+	private long negotiatedFrameSize = -1;
+	private long maxLinkHandles = 0xFFFFFFFFL;
+	private int maxSessionCount = 0xFFFF;
+	private int channelMax = -1;
+	private int saslMode = 1;
+	private int idleTimeout = 15;
+	private long remoteIdleTimeout = -1;
+	private int state = -1;
+	private int nextChannel = 0;
+	private int timeout = 60;
+	private int deliveryMode = 0;
+	private long nextHandle = 0;
+	private bool expectingHeader = false;
+	private bool simplifiedJson = true;
+	private bool autoMessageId = false;
+
+	private string pendingSession = "";
+	private string pendingLink = "";
+	private string pendingAddress = "";
+
+	private MessageSegment sessionDefaults = new MessageSegment();
+	private LinkState linkDefaults = new LinkState();
+	private DeliveryOutcome outcome = new DeliveryOutcome();
+	private ByteStream receiveBuffer = new ByteStream();
+	private ByteStream pendingBytes = new ByteStream();
+	private NativeList outgoingMessages = new NativeList();
+	private NativeList incomingMessages = new NativeList();
+	private NativeList links = new NativeList();
+	private NativeList sessions = new NativeList();
+
+	private DataMessage incomingMessage = null;
+	private DataMessage currentMessage = null;
+	
+	private static byte[] SaslHeader = new byte[]{65,77,81,80,3,1,0,0};
+	private static byte[] AmqpHeader = new byte[]{65,77,81,80,0,1,0,0};
+	
+	private ChannelCommand callbackCommand = null;
+
+	 public AmqpConnection(System.Object knownBase, System.Object managedBase):base(knownBase, managedBase)
+	{
+		if (knownBase is IConnectionListener)
+			listener = (IConnectionListener) knownBase;
+		Reset();
+		callbackCommand = new ChannelCommand(this);
+}
+	/**
+	 * Returns true if the remote endpoint is connected, false otherwise.
+	 */
+	public bool IsOpen()
+	{
+		return state == 9 && Uo();
+	}
+	
+	/**
+	 * If true, connects to the provided AMQPHost and initializes the AMQP connection. If false,
+	 * disconnects from the remote host and terminates the AMQP connection.
+	 */
+	public void CloseConnection(bool connect)
+	{
+		if (connect)
+			Connect(UE(), UX());
+		else if (IsOpen())
+			this.Disconnect();
+	}
+	
+	public string GetContainerId()
+	{
+		return containerId;
+	}
+	
+	public void SetContainerId(string value)
+	{
+		containerId = value;
+	}
+	
+	/**
+	 * The most recently received message.
+	 */
+	public DataMessage GetIncomingMessage()
+	{
+		return incomingMessage;
+	}
+
+	/**
+	 * The message that will be sent next.
+	 */
+	public DataMessage GetCurrentMessage()
+	{
+		return currentMessage;
+	}
+
+	public void SetCurrentMessage(DataMessage value)
+	{
+		currentMessage = value;
+	}
+	
+	/**
+	 * The collection of incoming messages being received.
+	 */
+	public NativeList GetIncomingMessages()
+	{
+		return incomingMessages;
+	}
+	
+	/**
+	 * The collection of links.
+	 */
+	public NativeList GetLinks()
+	{
+		return links;
+	}
+	
+	
+	/**
+	 * The maximum size of an AMQP frame, in bytes.
+	 */
+	public long GetMaxFrameSize()
+	{
+		return maxFrameSize;
+	}
+	
+	public void SetMaxFrameSize(long value)
+	{
+		maxFrameSize = value;
+	}
+	
+	/**
+	 * The maximum number of link handles per session.
+	 */
+	public long GetMaxLinkHandles()
+	{
+		return maxLinkHandles;
+	}
+	
+	public void SetMaxLinkHandles(long value)
+	{
+		maxLinkHandles = value;
+	}
+
+	/**
+	 * The maximum number of sessions that can be active on the connection.
+	 */
+	public int GetMaxSessionCount()
+	{
+		return maxSessionCount;
+	}
+	
+	public void SetMaxSessionCount(int value)
+	{
+		maxSessionCount = value;
+	}
+		
+	/**
+	 * The way that user credentials will be passed to the AMQP peer when
+	 * using the SASL authentication mechanism.
+	 */
+	public int GetSaslMode()
+	{
+		return saslMode;
+	}
+	
+	public void SetSaslMode(int value)
+	{
+		saslMode = value;
+	}
+
+	/**
+	 * The password to be used for authentication.
+	 */
+	public string GetPassword()
+	{
+		return password;
+	}
+
+	public void SetPassword(string value)
+	{
+		password = value;
+	}
+		
+	/**
+	 * The user identity to be used for authentication.
+	 *
+	 * This value is ignored if the SASLAuthScheme is saAnonymous.
+	 */
+	public string GetUsername()
+	{
+		return username;
+	}
+
+	public void SetUsername(string value)
+	{
+		username = value;
+	}
+
+	/**
+	 * A collection of the currently active sessions.
+	 */
+	public NativeList GetSessions()
+	{
+		return sessions;
+	}
+
+	/**
+	 * A collection of outgoing messages being sent over AMQP.
+	 */
+	public NativeList GetOutgoingMessages()
+	{
+		return outgoingMessages;
+	}
+		 
+	/**
+	 * The maximum amount of information logged when calling the Log event.
+	 */
+	public int GetLogLevel()
+	{
+		return logLevel;
+	}
+
+	public void SetLogLevel(int value)
+	{
+		logLevel = value;
+	}
+	
+	/**
+	 * The amount of time in seconds before reporting an idle timeout.
+	 *
+	 * To deactivate idle timeout, set IdleTimeout to zero.
+	 */
+	public int GetIdleTimeout()
+	{
+		return idleTimeout;
+	}
+
+	public void SetIdleTimeout(int value)
+	{
+		idleTimeout = value;
+	}
+
+	public int GetTimeout()
+	{
+		return timeout;
+	}
+	
+	public void SetTimeout(int value)
+	{
+		timeout = value;
+	}
+
+	public int GetDeliveryMode()
+	{
+		return deliveryMode;
+	}
+	
+	public void SetDeliveryMode(int value)
+	{
+		deliveryMode = value;
+	}
+	
+	public void SetSimplifiedJsonFormat(bool value)
+	{
+		simplifiedJson = value;
+	}
+
+	public bool IsSimplifiedJsonFormat()
+	{
+		return simplifiedJson;
+	}
+	
+	/**
+	 * Returns or sets the value of the specified setting.
+	 */
+	protected internal override string ReadProperty(FrameReader setting)
+	{
+		LinkState link;
+		if (setting.B("ProtocolVersion"))
+		{
+			if (setting.Y())
+			{
+				return "1.0";
+			}
+		}
+		else if (setting.B("LogLevel"))
+		{
+			if (setting.Y())
+			{
+				return GetLogLevel() + "";
+			}
+			
+			SetLogLevel(setting.Q());
+		}
+		else if (setting.B("MaxMessageSize"))
+		{
+			if (setting.Y())
+			{
+				return linkDefaults.GetMaxMessageSize() + "";
+			}
+			
+			linkDefaults.SetMaxMessageSize(setting.R());
+		}
+		else if (setting.B("MaxFrameSize"))
+		{
+			if (setting.Y())
+			{
+				return GetMaxFrameSize() + "";
+			}
+			
+			SetMaxFrameSize(setting.R() & 0x7FFFFFFFL);
+		}
+		else if (setting.B("MaxSessionCount"))
+		{
+			if (setting.Y())
+			{
+				return GetMaxSessionCount() + "";
+			}
+
+			SetMaxSessionCount(setting.Q());
+		}
+		else if (setting.B("MaxLinkCountPerSession"))
+		{
+			if (setting.Y())
+			{
+				return GetMaxLinkHandles() + "";
+			}
+			
+			SetMaxLinkHandles(setting.R() & 0x7FFFFFFFL);
+		}
+		else if (setting.B("DefaultSenderSettleMode"))
+		{
+			if (setting.Y())
+			{
+				return linkDefaults.GetSettleMode() + "";
+			}
+			
+			linkDefaults.SetSettleMode(setting.Q());
+		}
+		else if (setting.B("SenderSettleMode") && (setting.Y()))
+		{
+			link = this.FindLink(setting.m());
+			if (link == null)
+				throw new AmqpException(202, "No link named '" + setting.m() + "' exists.");
+			return link.GetSettleMode() + "";
+		}
+		else if (setting.B("DefaultCredit"))
+		{
+			if (setting.Y())
+			{
+				return linkDefaults.GetLinkCredit() + "";
+			}
+			
+			linkDefaults.SetLinkCredit(setting.Q());
+		}
+		else if (setting.B("DefaultIncomingWindow"))
+		{
+			if (setting.Y())
+			{
+				return sessionDefaults.GetCountdown() + "";
+			}
+			
+			sessionDefaults.SetCountdown(setting.Q());
+		}
+		else if (setting.B("DefaultOutgoingWindow"))
+		{
+			if (setting.Y())
+			{
+				return sessionDefaults.GetTicks() + "";
+			}
+
+			sessionDefaults.SetTicks(setting.Q());
+		}
+		else if (setting.B("RejectErrorCondition"))
+		{
+			if (setting.Y())
+			{
+				return outcome.IsList();
+			}
+			
+			outcome.SetRejectErrorCondition(setting.f());
+		}
+		else if (setting.B("RejectErrorDescription"))
+		{
+			if (setting.Y())
+			{
+				return outcome.IsMap();
+			}
+			
+			outcome.SetRejectErrorDescription(setting.f());
+		}
+		else if (setting.B("ModifiedDeliveryFailed"))
+ 		{
+			if (setting.Y())
+			{
+				return outcome.GetItemCount() + "";
+			}
+			
+			outcome.SetModifiedDeliveryFailed(setting.U());
+		}
+		else if (setting.B("ModifiedUndeliverableHere"))
+		{
+			if (setting.Y())
+			{
+				return outcome.GetTypeCode() + "";
+			}
+			
+			outcome.SetModifiedUndeliverableHere(setting.U());
+		}
+		else if (setting.B("ModifiedMessageAnnotations"))
+		{
+			if (setting.Y())
+			{
+				return outcome.GetModifiedMessageAnnotations(simplifiedJson);
+			}
+			
+			outcome.SetModifiedMessageAnnotations(setting.f());
+		}
+		else if (setting.B("DefaultCreditThreshold"))
+		{
+			if (setting.Y())
+			{
+				return linkDefaults.GetOutgoingBufferSize() + "";
+			}
+			
+			linkDefaults.SetOutgoingBufferSize(setting.Q());
+		}
+		else if (setting.B("SimplifiedJSONFormat"))
+		{
+			if (setting.Y())
+			{
+				return IsSimplifiedJsonFormat() + "";
+			}
+			SetSimplifiedJsonFormat(setting.U());
+		}
+		else if (setting.B("GenerateMessageId"))
+		{
+			if (setting.Y())			
+			{
+				return autoMessageId + "";
+			}
+			autoMessageId = setting.U();
+		}
+		else if (setting.B("AuthorizationIdentity"))
+ 		{
+			if (setting.Y())
+			{
+				return authorizationIdentity;
+			}
+			
+			authorizationIdentity = setting.f();
+		}
+		else
+		{
+			return base.ReadProperty(setting);
+		}
+		
+		return "";
+	}
+	
+	/**
+	 * Resets the AMQP state.
+	 */
+	public override void Reset()
+	{
+		base.Reset();
+		
+		receiveBuffer.W();
+		pendingBytes.W();
+		linkDefaults.Reset();
+		sessionDefaults.Reset();
+		links.Clear();
+		sessions.Clear();
+		outgoingMessages.Clear();
+		incomingMessages.Clear();
+		
+		username = "";
+		password = "";
+		authorizationIdentity = "";
+		incomingMessage = null;
+		currentMessage = new DataMessage();	
+		logLevel = 1;
+		idleDeadline = Clock.t();
+		keepAliveDeadline = Clock.t();
+		containerId = "";
+		maxFrameSize = 0x7FFFFFFF;
+		negotiatedFrameSize = -1;
+		maxLinkHandles = 0x7FFFFFFF;
+		this.maxSessionCount = 0xFFFF;
+		channelMax = -1;
+		saslMode = 1;
+		idleTimeout = 15;
+		remoteIdleTimeout = -1;
+		state = -1;
+		nextChannel = 0;
+		nextHandle = 0;
+		expectingHeader = false;
+		timeout = 60;
+		deliveryMode = 0;
+		Y(60);
+		outcome.IsArray();
+		simplifiedJson = true;
+		autoMessageId = false;
+		currentMessage.SetFilter(this);
+			
+		IQ(5672);
+	}
+		
+	/**
+	 * Closes the current connection.
+	 */
+	public override void Shutdown()
+	{
+		lock(sa)
+		{
+			try
+			{
+				CloseConnection(false);
+			}
+			catch (AmqpException)
+			{
+			}
+			this.Hl();
+		}
+	}
+		
+	/**
+	 * Connects to an AMQP Service.
+	 *
+	 * Connects to the AMQP Service specified by Host and Port.
+	 */
+	public void Connect(string host, int port)
+	{
+		If(host);
+		IQ(port);
+		this.PerformAction(0);
+	}
+		
+	/**
+	 * Disconnects from an AMQP Service.
+	 *
+	 * Closes the AMQP connection.
+	 */
+	public void Disconnect()
+	{
+		this.PerformAction(6);
+	}
+		
+	/**
+	 * Creates a new session on the AMQP channel.
+	 * Creates a new session on the AMQP channel under the specific name.
+	 */
+	public void BeginSession(string sessionName)
+	{
+		if (this.FindSessionByName(sessionName) != null)
+			throw new AmqpException(202, "A session named '" + sessionName + "' already exists.");
+		
+		if (sessions.Q() > channelMax)
+			throw new AmqpException(603, "The maximum number of sessions has been reached.");
+		
+		pendingSession = sessionName;
+ 		this.PerformAction(1);
+	}
+		
+	/**
+	 * Ends the specified session.
+	 */
+	public void EndSession(string sessionName)
+	{
+		if (this.FindSessionByName(sessionName) == null)
+			throw new AmqpException(202, "No session named '" + sessionName + "' exists.");			
+			
+		pendingSession = sessionName;
+		this.PerformAction(5);
+	}
+
+	/**
+	 * Creates a new receiver link within the specified session.
+	 */
+	public void AttachReceiver(string sessionName, string linkName, string address)
+	{
+		MessageSegment session;
+		
+		session = this.FindSessionByName(sessionName);
+		if (session == null)
+			throw new AmqpException(202, "No session named '" + sessionName + "' exists.");
+		if (this.FindLink(linkName) != null)
+			throw new AmqpException(202, "A link named '" + linkName + "' already exists.");
+		if (session.GetSessionCount() > session.GetMaxSize())
+			throw new AmqpException(603, "The maximum number of links for this session has been reached.");
+		
+		pendingSession = sessionName;
+		pendingLink = linkName;
+		pendingAddress = address;
+		this.PerformAction(2);
+	}
+
+	/**
+	 * Creates a new sender link within the specified session.
+	 */
+	public void AttachSender(string sessionName, string linkName, string address)
+	{
+		MessageSegment session;
+		
+		session = this.FindSessionByName(sessionName);
+		if (session == null)
+			throw new AmqpException(202, "No session named '" + sessionName + "' exists.");		
+		if (this.FindLink(linkName) != null)
+			throw new AmqpException(202, "A link named '" + linkName + "' already exists.");	
+		if (session.GetSessionCount() > session.GetMaxSize())
+			throw new AmqpException(603, "The maximum number of links for this session has been reached.");
+		
+		pendingSession = sessionName;
+		pendingLink = linkName;
+		pendingAddress = address;
+		this.PerformAction(3);
+	}
+
+	/**
+	 * Ends the specified link within its parent session.
+	 */
+	public void DetachLink(string linkName)
+	{
+		if (this.FindLink(linkName) == null)
+			throw new AmqpException(202, "No link named '" + linkName + "' exists.");
+			
+		pendingLink = linkName;
+		this.PerformAction(4);
+	}
+
+	/**
+	 * Sends an outgoing message on the specified sender link.
+	 */
+	public void SendMessage(string linkName)
+	{
+		LinkState link;
+		
+		link = this.FindLink(linkName);
+		if (link == null)
+			throw new AmqpException(202, "No link named '" + linkName + "' exists.");
+		if (link.GetLinkState() != 0)
+			throw new AmqpException(202, "The specified link is a receiver link and cannot send messages.");
+		if (link.GetErrorCode() != 3)
+			throw new AmqpException(202, "The specified link is not attached.");
+		if (!link.IsIdle())
+			throw new AmqpException(135, link.GetBlockedReason());
+		
+		pendingLink = linkName;
+		this.PerformAction(7);
+	}
+	
+	/**
+	 * Receives an incoming message on the specified receiver link.
+	 */
+	public void ReceiveMessage(string linkName)
+	{
+		LinkState link;
+		
+		link = this.FindLink(linkName);
+		if (link == null)
+			throw new AmqpException(202, "No link named '" + linkName + "' exists.");
+		if (link.GetLinkState() != 1)
+			throw new AmqpException(202, "The specified link is a sender link and cannot receive messages.");
+		if (link.GetErrorCode() != 3)
+			throw new AmqpException(202, "The specified link is not attached.");
+		if (link.GetUnsettledCount() != 1)
+			throw new AmqpException(202, "The specified receiver link is operating in rmAutomatic (0) mode; this method is only valid rmSyncGet (1) mode.");
+		
+		pendingLink = linkName;
+		this.PerformAction(8);
+	}
+	
+	/**
+	 * Resets the message that will be sent next.
+	 */
+	public void ResetCurrentMessage()
+	{
+		currentMessage.Reset();
+		currentMessage.SetFilter(this);
+	}
+		
+	public override void ValidateState()
+	{
+		if (Uh() && UX() == 5672)
+			IQ(5671);
+		if (!Uh() && UX() == 5671)
+			IQ(5672);
+	}
+
+////////
+//The following methods are mostly protocol logic:
+////////
+		
+	public override void ProcessReceivedBytes(byte[] data, bool last)
+	{
+		byte[] header;
+		Frame frame;
+		receiveBuffer.K(data);
+		if (expectingHeader)
+		{
+			if (receiveBuffer.T() < 8)
+				return;
+			
+			header = receiveBuffer.p(0, 8);
+			if (ByteStream.N(header, AmqpHeader))
+			{
+				if (state != 2)
+					throw new AmqpException(600, "Unexpected AMQP header.");
+				state = 3;
+				LogDebug("Receive AMQP Header(['A', 'M', 'Q', 'P', 0, 1, 0, 0])", "Frame");
+				LogInfo("AMQP Header is exchanged.");
+			}
+			else if (ByteStream.N(header, SaslHeader))
+			{
+				if (state != 14)
+					throw new AmqpException(600, "Unexpected SASL header.");
+				state = 15;
+				LogDebug("Receive SASL Header(['A', 'M', 'Q', 'P', 3, 1, 0, 0])", "Frame");
+				LogInfo("SASL Header is exchanged.");
+			}
+			else
+			{
+				throw new AmqpException(600, "Invalid AMQP header.");
+			}
+			
+			expectingHeader = false;
+			receiveBuffer.d(0, 8);
+		}
+		
+		while ((frame = Frame.TryParse(receiveBuffer)) != null)
+		{
+			this.HandleFrame(frame);
+		}
+	}
+		
+	public void NotifyLinkReadyToSend(string linkName)
+	{
+		if (tk != null && tk != Monitors.d())
+		{
+			callbackCommand.PrepareBind(linkName);
+			WaitForCallbacks();
+		}
+		else if (listener != null)
+		{
+			listener.FireLinkReadyToSend(linkName, this.IndexOfLink(linkName));
+		}
+	}
+	
+	public override void OnOpened(int code, string description)
+	{
+		if (listener != null)
+		{
+			if (code == 0 && description.Equals("OK") && !IsOpen())
+				return;
+				
+			listener.FireConnected(code, description);
+		}
+	}
+		
+	public override void OnConnectionStatus(string connectionEvent, int code, string description, string extra)
+	{
+		if (listener != null)
+		{
+			listener.FireConnectionStatus(connectionEvent, code, description);
+		}
+	}
+		
+	public override void OnDisconnected(int code, string description)
+	{
+		if(listener != null)
+		{
+			listener.FireDisconnected(code, description);
+		}
+	}
+
+	public override void OnError(int code, string description)
+	{
+		if (tk != null && tk != Monitors.d())
+		{
+			callbackCommand.PrepareCancel(code, description);
+			WaitForCallbacks();
+		}
+		else if (listener != null)
+		{
+			listener.FireError(code, description);
+		}
+	}
+	
+	public override void ProcessPendingLinks()
+	{
+		try
+		{
+			FlushPendingBytes();
+		}
+		catch (AmqpException)
+		{
+			return;
+		}
+		
+		for (int i = 0; i < links.Q(); i++)
+		{
+			LinkState link = (LinkState)links.J(i);
+			
+			if (link.UpdateStateFlag(3))
+			 NotifyLinkReadyToSend(link.GetLinkName());
+		}
+	}
+	
+	public void OnLog(int level, string message, string logType)
+	{
+		if(listener != null)
+		{
+			listener.FireLog(level, message, logType);
+		}
+	}
+	
+	public void OnMessageIn(string sessionName, string linkName, string messageId, int[] result)
+	{
+		if (tk != null && tk != Monitors.d())
+		{
+			callbackCommand.PrepareDeclare(sessionName, linkName, messageId, result);
+			WaitForCallbacks();
+		}
+		else if (listener != null)
+		  {
+ 		  listener.FireMessageIn(sessionName, IndexOfSession(sessionName), linkName, this.IndexOfLink(linkName), messageId, result);
+		}
+	}
+
+	public void OnMessageOut(string sessionName, string linkName, string messageId)
+	{
+		if (tk != null && tk != Monitors.d())
+		{
+			callbackCommand.PrepareUnbind(sessionName, linkName, messageId);
+			WaitForCallbacks();
+		}
+		else if (listener != null)
+		{
+			listener.FireMessageOut(sessionName, IndexOfSession(sessionName), linkName, this.IndexOfLink(linkName), messageId);
+		}
+	}
+
+	public void OnMessageOutcome(string sessionName, string linkName, string messageId, int direction, int messageOutcome)
+	{
+		if (tk != null && tk != Monitors.d())
+		 {
+			callbackCommand.PrepareConsume(sessionName, linkName, messageId, direction, messageOutcome);
+			WaitForCallbacks();
+		}
+		else if (listener != null)
+		{
+			listener.FireMessageOutcome(sessionName, IndexOfSession(sessionName), linkName, this.IndexOfLink(linkName), messageId, direction, messageOutcome);
+		}
+	}
+
+	/**
+	 * Reenter user code to get return value
+	 */	
+	internal void WaitForCallbacks()
+	{
+		Monitors.Q(sa);
+		while (ry == null && !callbackCommand.IsIdle())
+		    Monitors.k(sa, 20);
+	}
+
+	/**
+	 * Processing for AMQP
+	 */	
+	 public void CheckIdleTimeout()
+	{
+		base.QQ();
+
+		lock(sa)
+		{
+			int i;
+			DataMessage message;
+			Frame frame;
+			CloseFrame close;
+
+			if (IsOpen())
+			{
+				for (i = 0; i < links.Q(); i++)
+				{
+					message = ((LinkState)links.J(i)).GetLinkEndpoint();
+					if (message != null)
+					{
+						SendNonBlocking(message);
+					}
+				}
+
+				if (idleTimeout > 0 && Clock.t() > idleDeadline)
+				{
+					frame = BuildClose();
+					close = (CloseFrame)frame.Performative();
+					close.SetError(new ErrorCondition("amqp:resource-limited-exceeded", "Idle timeout; the AMQP peer has not been heard from in over " + idleTimeout + " seconds."));
+					this.SendFrame(frame);
+					throw new AmqpException(201, "Idle timeout; the AMQP peer has not been heard from in over " + idleTimeout + " seconds.");
+				}
+
+				if (remoteIdleTimeout > 0 && Clock.t() >= keepAliveDeadline)
+				{
+					this.SendFrame(BuildEmptyFrame());
+				}
+			}
+		}
+	}
+	
+	private void PerformAction(int action)
+	{
+		int previousTimeout;
+		MessageSegment session;
+		LinkState sender;
+		LinkState receiver;
+		LinkState link;
+		DataMessage message;
+		long deadline;
+		
+		if (action != 0 && !IsOpen())
+			throw new AmqpException(1117, "Action impossible while not connected.");
+		
+		lock(sa)
+		{
+			Us();
+			
+			switch (action)
+			{
+				case 0:
+					// Connect
+					if (IsOpen())
+						throw new AmqpException(104, "Already connected. To reconnect, close the current connection first.");
+					
+					previousTimeout = ((TimeoutSettings)this).h();
+					if (base.L() > 0)
+						this.Hi(base.L());
+					else if (((TimeoutSettings)this).h() == 0)
+						this.Hi(60);
+					
+					try
+					{
+						IH(true);
+						
+						state = 0;
+						expectingHeader = true;
+						
+						if (saslMode == 0)
+						{
+							//No SASL authentication
+							LogDebug("Sending AMQP header: ['A', 'M', 'Q', 'P', 0, 1, 0, 0].", "Frame");
+							Id(AmqpHeader);
+							LogInfo("AMQP header sent.");
+							state = 2;
+						}
+						else
+						{
+							LogDebug("Sending SASL header: ['A', 'M', 'Q', 'P', 3, 1, 0, 0].", "Frame");
+							Id(SaslHeader);
+							LogInfo("SASL header sent.");
+							state = 14;
+						}
+						// Block until the AMQP header has been exchanged
+						while (state != 3)
+						{
+							base.QQ();
+							if (!Uo())
+								throw new AmqpException(1120, "Connection dropped by remote host.");
+						}
+						
+						this.SendFrame(BuildOpen());
+						state = 7;
+						
+						while (!IsOpen())
+						{
+							base.QQ();
+							if (!Uo())
+								throw new AmqpException(1120, "Connection dropped by remote host.");
+						}
+						
+						OnConnectionStatus("Connected to AMQP peer.", 0, "OK", "");
+						this.OnOpened(0, "OK");
+					}
+					catch (AmqpException ex)
+					{
+						state = -1;
+						OnConnectionStatus("Disconnected from AMQP server.", ex.m(), ex.Y(), "");
+						throw ex;
+					}
+					finally
+					{
+						this.Hi(previousTimeout);
+					}
+					break;
+					
+				case 1: // Begin Session
+					session = new MessageSegment();
+					session.CopyFrom(sessionDefaults);
+					
+					session.SetLabel(pendingSession);
+					session.SetMode(NextChannel());
+					
+					this.SendFrame(BuildBegin(session));
+					session.SetFirstIndex(1);
+					
+					sessions.Add(session);
+					
+					// Block our thread until our session is started
+					while (session.GetFirstIndex() != 3)
+						base.QQ();
+					break;
+					
+				case 3: // Attach (Sender)
+					session = this.FindSessionByName(pendingSession);
+					
+					sender = new LinkState();
+					sender.CopyFrom(linkDefaults);
+					
+					sender.SetPendingValue(session.GetMode());
+					sender.SetLinkName(pendingLink);
+					
+					sender.SetRemoteCredit(NextLinkHandle());
+					sender.SetLinkState(0);
+					
+					sender.SetTargetAddress(pendingAddress);
+					
+					sender.SetSessionEndpoint(session);
+					
+					links.Add(sender);
+					session.AddSession(sender);
+					
+					AttachLink(sender, true);
+ 					break;
+					
+				case 2: // Attach (Receiver)
+					session = this.FindSessionByName(pendingSession);
+					
+					receiver = new LinkState();
+					receiver.CopyFrom(linkDefaults);
+					
+					receiver.SetPendingValue(session.GetMode());
+					receiver.SetLinkName(pendingLink);
+					
+					receiver.SetRemoteCredit(NextLinkHandle());
+					receiver.SetLinkState(1);
+					
+					receiver.SetSourceAddress(pendingAddress);
+					if (deliveryMode == 1)
+						receiver.SetLinkCredit(0);
+					receiver.SetUnsettledCount(deliveryMode);
+					
+					receiver.SetSessionEndpoint(session);
+					
+					links.Add(receiver);
+					session.AddSession(receiver);
+					
+					AttachLink(receiver, true);
+					
+					this.SendFrame(BuildFlow(session, receiver));
+					break;
+					
+				case 7: // Send Message
+					link = this.FindLink(pendingLink);
+					
+					if (autoMessageId)
+						currentMessage.SetPayloadKind(NewMessageId());
+					
+					message = new DataMessage();
+					message.CopyFrom(currentMessage);
+					
+					message.SetSegment(link.GetSessionEndpoint());
+					message.SetSession(link);
+					
+					message.GetSegment().AddMessage(message);
+
+					message.SetDirection(1);
+					outgoingMessages.Add(message);
+					if (((TimeoutSettings)this).h() > 0)
+						this.SendBlocking(message);
+					else
+						SendNonBlocking(message);
+					break;
+				
+				case 4: // Detach Link
+					link = this.FindLink(pendingLink);
+					
+					this.SendFrame(this.BuildDetach(link));
+					link.SetErrorCode(4);
+
+					// Block our thread until our link is closed
+					while (link.GetErrorCode() != 6)
+						base.QQ();
+					this.DropLink(link);
+					break;
+				
+				case 5: // End Session
+					session = this.FindSessionByName(pendingSession);
+					
+					this.SendFrame(BuildEnd(session.GetMode()));
+					session.SetFirstIndex(4);
+					
+					while (session.GetFirstIndex() != 5)
+						base.QQ();
+					this.DropSession(session);
+					break;
+
+				case 6: // Disconnect
+					this.SendFrame(BuildClose());
+					state = 11;
+					
+					while (state != 13)
+						base.QQ();
+					break;
+					
+				case 8: // FetchMessage
+					link = this.FindLink(pendingLink);
+					
+					link.SetLinkCredit(1);
+					link.SetAttached(false);
+					
+					this.SendFrame(this.BuildFlow(link.GetSessionEndpoint(), link));
+					
+					deadline = timeout == 0 ? long.MaxValue : Clock.t() + timeout * 1000;
+					while (Clock.t() < deadline && link.GetLinkCredit() > 0)
+					 CheckIdleTimeout();
+					
+					if (link.GetLinkCredit() > 0)
+					{
+						link.SetAttached(true);
+						
+						this.SendFrame(this.BuildFlow(link.GetSessionEndpoint(), link));
+						
+						while (link.GetLinkCredit() > 0)
+							CheckIdleTimeout();
+						
+						throw new AmqpException(201, "Fetch message timeout; did not receive a message from the AMQP peer.");
+					}
+					break;
+			}
+		}
+	}
+	
+	private void SendFrame(Frame frame)
+	{
+		int i;
+		byte[] bytes;
+		lock (sa)
+		{
+			FlushPendingBytes();
+			
+			try
+			{
+				Id(frame.Encode());
+			}
+			catch (AmqpException ex)
+			{
+				if (ex.m() == 135)
+				{
+					for (i = 0; i < links.Q(); i++)
+						((LinkState)links.J(i)).UpdateStateFlag(2);
+				}
+				
+				if (ex.m() == 135 && CC() > 0) //OperationWouldBlock, sent some bytes
+				{
+					bytes = frame.Encode();
+					pendingBytes.G(bytes, CC(), bytes.Length);
+					LogInfo("TCP would block. " + CC() + " out of " + bytes.Length + " bytes sent successfully.");
+				}
+				else
+				{
+					LogDebug("Failed to send frame.", "Frame");
+					throw ex;
+				}
+			}
+			
+			if (remoteIdleTimeout > 0)
+				keepAliveDeadline = Clock.t() + (remoteIdleTimeout / 2);
+			LogFrame(frame, true);
+		}
+	}
+	
+	private void FlushPendingBytes()
+	{
+		byte[] bytes;
+		if (pendingBytes.T() == 0)
+			return;
+
+		if (((TimeoutSettings)this).h() == 0 && !base.HF())
+			throw new AmqpException(135, "Operation would block.");
+
+		bytes = pendingBytes.C();
+		pendingBytes.W();
+
+		try
+		{
+			Id(bytes);
+			LogInfo("Successfully sent all " + bytes.Length + " leftover bytes.");
+		}
+		catch (AmqpException ex)
+		{
+			if (ex.m() == 135 && CC() > 0)
+			{
+				pendingBytes.G(bytes, CC(), bytes.Length - CC());
+				LogInfo("Successfully sent " + CC() + " leftover bytes; " + pendingBytes.T() + " bytes still remain.");
+			}
+			throw ex;
+		}
+	}
+	
+	private void HandleFrame(Frame frame)
+	{
+		string[] mechanisms;
+		int saslCode;
+		OpenFrame open;
+		long performative;
+		MessageSegment session;
+		int channel;
+		ErrorCondition closeError;
+		ErrorCondition finalError;
+
+		if (idleTimeout > 0)
+			idleDeadline = Clock.t() + ((idleTimeout + 1) * 1000);
+		LogFrame(frame, false);
+		
+		lock (sa)
+		{
+			try
+			{
+				switch (state)
+				{
+				case 15: // Receive SASL Mechanisms and send SASL Init
+					ExpectFrame(frame, 64);
+					mechanisms = ((SaslMechanisms) frame.Performative()).GetTypeClass();
+					this.CheckSaslMechanism(mechanisms);
+					this.SendFrame(BuildSaslInit());
+					state = 17;
+					break;
+					
+				case 17: // Receive SASL Outcome
+					ExpectFrame(frame, 68);
+					saslCode = ((SaslOutcome) frame.Performative()).GetSaslCode();
+					if (saslCode != 0)
+						throw new AmqpException(602, GetSaslErrorText(saslCode));
+
+					expectingHeader = true;
+					Id(AmqpHeader);
+					state = 2;
+					break;
+					
+				case 7: // Receive Open
+					ExpectFrame(frame, 16);
+					open = (OpenFrame) frame.Performative();
+					channelMax = open.IsArray() > maxSessionCount ? maxSessionCount : open.IsArray();
+					negotiatedFrameSize = open.GetTypeClass() > maxFrameSize ? maxFrameSize : open.GetTypeClass();
+					remoteIdleTimeout = open.IsList();
+					state = 9;
+					break;
+
+				case 9: // Active processing
+					performative = frame.PerformativeCode();
+					if (performative == 17 || performative == 23 || performative == 18 || performative == 22 || performative == 19 || performative == 21 || performative == 20)
+					{
+						session = null;
+
+						if (performative == 17)
+						{
+							channel = ((BeginFrame) frame.Performative()).Reset();
+							session = FindSessionByChannel(channel);
+							if (session == null)
+							{
+								this.OnError(600, "No session with local channel Id '" + channel + "' exists.");
+								return;
+							}
+						}
+						else
+						{
+							session = FindSessionByRemoteChannel(frame.Channel());
+							if (session == null)
+							{
+								this.OnError(600, "No session with remote channel Id '" + frame.Channel() + "' exists.");
+								return;
+							}
+						}
+
+						// Process
+						HandleSessionFrame(session, frame);
+					}
+					else if (frame.PerformativeCode() == 24) // Close received from the peer
+					{
+						this.SendFrame(BuildClose());
+						IH(false);
+						
+						closeError = ((CloseFrame) frame.Performative()).GetError();
+						if (closeError == null) 
+						{
+							OnConnectionStatus("Disconnected from AMQP peer.", 0, "OK", "");
+							OnDisconnected(0, "OK");
+						}
+						else
+						{
+							throw new AmqpException(600, FormatError(closeError, 0));
+						}
+						
+						state = 13;
+					}
+					break;
+				
+				case 11: // Disconnecting (Receive Close)
+					if (frame.PerformativeCode() != 24)
+						return;
+					
+					IH(false);
+					
+					finalError = ((CloseFrame) frame.Performative()).GetError();
+					if (finalError == null)
+					{	
+						OnConnectionStatus("Disconnected from AMQP peer.", 0, "OK", "");
+						OnDisconnected(0, "OK");
+					}
+					else
+					{
+						throw new AmqpException(600, FormatError(finalError, 0));
+					}
+					
+					state = 13;
+					break;
+
+				case 12:
+				case 13: // Disconnected (Ignore Everything)
+					break;
+
+				default:
+					throw new AmqpException(600, "AMQP protocol error.");
+				}
+			}
+			catch (AmqpException ex)
+			{
+				C(ex);
+			}
+		}
+	}
+	
+	private void HandleSessionFrame(MessageSegment session, Frame frame)
+	{
+		BeginFrame begin;
+		long performative, handle;
+		LinkState link;
+		AttachFrame attach;
+		FlowFrame flow;
+		int i;
+		DispositionFrame disposition;
+		long first, last, id;
+		DataMessage message;
+		ErrorCondition endError, error;
+
+		switch (session.GetFirstIndex())
+		{
+			case 1:
+				ExpectFrame(frame, 17);
+				
+				session.SetLastIndex(frame.Channel());
+				
+				begin = (BeginFrame) frame.Performative();
+				session.SetCredit(begin.GetTypeClass());
+				session.SetWindow(begin.IsNull());
+				session.SetLimit(begin.GetOutgoingWindow());
+				session.SetMaxSize(begin.IsList() > session.GetMaxSize() ? session.GetMaxSize() : begin.IsList());
+				
+				session.SetFirstIndex(3);
+				break;
+
+			case 3:
+				performative = frame.PerformativeCode();
+				if (performative == 18 || performative == 22)
+				{
+					handle = 0;
+					link = null;
+
+					if (performative == 18)
+					{
+						attach = (AttachFrame) frame.Performative();
+						link = this.FindLink(attach.IsMap());
+						if (link == null)
+						{
+							this.OnError(600, "No link with name '" + attach.IsMap() + "' exists.");
+							break;
+						}
+					}
+
+					if (performative == 22)
+					{
+						handle = ((DetachFrame) frame.Performative()).GetHandle();
+						link = session.FindSession(handle);
+						if (link == null)
+						{
+							this.OnError(600, "No link with handle '" + handle + "' exists.");
+							break;
+						}
+					}
+
+					HandleLinkFrame(session, link, frame);
+				}
+				else if (performative == 19) // Flow
+				{
+					LogInfo("Flow frame received; updating state for session '" + session.GetLabel() + "'.");
+					flow = (FlowFrame) frame.Performative();
+					if (flow.HasNextOutgoingId())
+						session.SetCredit(flow.IsArray());
+
+					if (flow.HasOutgoingWindow())
+						session.SetLimit(flow.IsList());
+
+					if (flow.GetTypeCode())
+						session.SetWindow(flow.GetNextIncomingId() + flow.GetIncomingWindow() - session.GetElapsed());
+					else
+						throw new AmqpException(600, "Malformed flow frame received; the 'next-incoming-id' field is missing.");
+					
+					for (i = 0; i < session.GetSessionCount(); i++)
+					{
+						link = session.GetSession(i);
+						if (link.UpdateStateFlag(1))
+							NotifyLinkReadyToSend(link.GetLinkName());
+					}
+					
+					if (flow.GetItemCount() >= 0)
+					{
+						link = session.FindSession(flow.GetItemCount());
+						HandleLinkFrame(session, link, frame);
+					}
+				}
+				else if (performative == 21) // Disposition
+				{
+					disposition = (DispositionFrame) frame.Performative();
+					first = disposition.IsArray();
+					last = disposition.HasLast() ? disposition.GetLast() : first;
+					
+					for (id = first; id <= last; id++)
+					{
+						message = session.FindMessage(id);
+						if (message == null)
+						{
+							this.OnError(600, "Malformed disposition frame received.");
+							break;
+						}
+						
+						HandleLinkFrame(session, message.GetSession(), frame);
+					}
+				}
+				else if (performative == 20) // Transfer
+				{
+					link = session.FindSession(((TransferFrame) frame.Performative()).IsArray());
+					HandleLinkFrame(session, link, frame);
+				}
+				else if (performative == 23)	// End
+				{
+					// The peer ended the session; respond
+					this.SendFrame(BuildEnd(session.GetMode()));
+
+					endError = ((EndFrame) frame.Performative()).AsUByte();
+					if (endError != null)
+						this.OnError(600, FormatError(endError, 1));
+					
+					session.SetFirstIndex(5);
+					this.DropSession(session);
+				}
+				break;
+			
+			case 4: // Ending (Receive End)
+				if (frame.PerformativeCode() != 23)
+					return;
+
+				error = ((EndFrame) frame.Performative()).AsUByte();
+				if (error != null)
+					throw new AmqpException(600, FormatError(error, 1));
+				
+				session.SetFirstIndex(5);
+				break;
+			}
+	}
+	
+	private void HandleLinkFrame(MessageSegment session, LinkState link, Frame frame)
+	{
+		AttachFrame attach;
+		int role;
+		long performative;
+		FlowFrame flow;
+		DispositionFrame disposition;
+		DeliveryOutcome deliveryState;
+		long first, last, id;
+		DataMessage message;
+		TransferFrame transfer;
+		int settleMode;
+		int[] result;
+		ErrorCondition detachError, error;
+
+		switch (link.GetErrorCode())
+		{
+			case 1:
+				ExpectFrame(frame, 18);
+				
+				attach = (AttachFrame) frame.Performative();
+				if (!link.GetLinkName().Equals(attach.IsMap()))
+					throw new AmqpException(600, "Malformed attach frame; the local and remote link names do not match.");
+				
+				link.SetPeerDeliveryCount(attach.Reset());
+				role = attach.GetRole() ? 1 : 0;
+				if (role == link.GetLinkState())
+					throw new AmqpException(600, "Malformed attach frame; the local and remote link roles are the same.");
+
+				if (attach.HasMaxMessageSize())
+					link.SetMaxMessageSize(attach.GetTypeClass() > link.GetMaxMessageSize() ? link.GetMaxMessageSize() : attach.GetTypeClass());
+				
+				if (link.GetLinkState() == 1)
+				{
+					if (attach.HasSndSettleMode())
+						link.SetSettleMode(attach.GetDescriptor());
+					if (attach.HasRcvSettleMode())
+						link.SetLinkRole(attach.GetRcvSettleMode());
+					if (attach.HasInitialDeliveryCount())
+						link.SetDeliveryCount((int) attach.IsList());
+				}
+				
+				link.SetErrorCode(3);
+				break;
+				
+			case 3:
+				performative = frame.PerformativeCode();
+				
+				if (performative == 19)
+				{
+					LogInfo("Flow frame received; updating state for link '" + link.GetLinkName() + "'.");
+					flow = (FlowFrame) frame.Performative();
+					
+					if (link.GetLinkState() == 0)
+					{
+						if (!flow.HasLinkCredit() || !flow.GetTypeClass())
+							throw new AmqpException(600, "Malformed flow frame; the credit and delivery-count fields must be present.");
+
+						link.SetLinkCredit(flow.IsMap() + flow.GetValueBytes() - link.GetDeliveryCount());
+						link.SetAttached(flow.IsDrain());
+					}
+					else
+					{
+						if (flow.GetTypeClass())
+							link.SetDeliveryCount(flow.IsMap());
+						if (flow.HasLinkCredit())
+							link.SetLinkCredit(flow.GetValueBytes());
+						if (flow.GetDescriptor())
+							link.SetLinkHandle(flow.GetAvailable());
+					}
+					
+					if (link.UpdateStateFlag(0))
+						NotifyLinkReadyToSend(link.GetLinkName());
+				}
+				else if(performative == 21) // Disposition
+				{
+					disposition = (DispositionFrame) frame.Performative();
+					if (link.GetLinkState() == 0) //sender link
+					{
+						deliveryState = disposition.GetDescriptor();
+						
+						first = disposition.IsArray();
+						last = disposition.HasLast() ? disposition.GetLast() : first;
+ 
+						for (id = first; id <= last; id++)
+						{
+							message = session.FindMessage(id);
+							if (message == null)
+							{
+								this.OnError(600, "Malformed disposition frame received.");
+								break;
+							}
+							
+							if (disposition.IsSettled())
+								message.SetSequence(2);
+							
+							session.RemoveMessage(id);
+
+							outcome.CopyFrom(deliveryState);
+							OnMessageOutcome(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded(), 1, deliveryState.GetTypeClass());
+							outcome.IsArray();
+							
+							outgoingMessages.Remove(message);
+							this.OnMessageOut(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded());
+						}
+					}
+				}
+				else if (performative == 20) // Transfer
+				{
+					transfer = (TransferFrame) frame.Performative();
+					session.ConsumeCredit();
+					link.ConsumeCreditWithoutFlag();
+					
+					message = this.FindIncomingMessage(transfer.GetEncodedLength());
+					
+					if (message == null)
+					{
+						message = new DataMessage();
+						message.SetDirection(2);
+						message.SetFilter(this);
+						
+						incomingMessages.Add(message);
+					}
+					
+					message.AddEntry(frame);
+					if (transfer.IsSettled())
+						message.SetDirty(true);
+					
+					if (!transfer.HasMore())
+					{
+						if (message.IsDirty() && link.GetSettleMode() == 0)
+							throw new AmqpException(600, "Sender's settle mode is 'unsettled', but a settled message was received.");
+						if (!message.IsDirty() && link.GetSettleMode() == 1)
+							throw new AmqpException(600, "Sender's settle mode is 'settled', but an unsettled message was received.");
+						
+						settleMode = link.GetSettleMode() == 2 ? transfer.GetItemCount() : link.GetLinkRole();
+						
+						if (settleMode == 0)	//first
+						{
+							message.ParseEntries();
+							message.SetEditable(message.IsDirty());
+							
+							incomingMessage = message;
+							incomingMessages.Remove(message);
+							
+							result = new int[1];
+							
+							outcome.IsArray();
+							outcome.CreateBoolean(true);
+							
+							OnMessageIn(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded(), result);
+							if (!message.IsDirty() && (link.GetSettleMode() != 1))
+							{
+								if ((result[0] < 0) || (result[0] > 3))
+									throw new AmqpException(202, "Invalid message state '" + result[0] + "'.");
+								
+								outcome.SetTypeCode(result[0]);
+								this.SendFrame(BuildDisposition(1, transfer.GetEncodedLength(), true, session.GetMode(), outcome));
+								OnMessageOutcome(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded(), 0, outcome.GetTypeClass());
+								outcome.IsArray();
+							}
+						}
+						else
+							throw new AmqpException("QoS2 Message is not supported.");
+					}
+					
+					if (link.GetUnsettledCount() == 0)	//automatic
+					{
+						if (session.GetCountdown() <= 0)
+						{
+							LogInfo("Incoming window has dropped below threshold; sending a flow frame to update it to " + (sessionDefaults.GetCountdown()) + ".");
+							session.SetCountdown(sessionDefaults.GetCountdown());
+							session.SetTicks(sessionDefaults.GetTicks());
+							this.SendFrame(this.BuildFlow(session, null));
+						}
+						if (link.GetLinkCredit() <= link.GetOutgoingBufferSize())
+						{
+							LogInfo("Link credit has dropped below threshold; sending a flow frame to update it to " + (linkDefaults.GetLinkCredit()) + ".");
+							link.SetLinkCredit(link.GetMaxCredit());
+							this.SendFrame(this.BuildFlow(session, link));
+						}
+					}
+				}
+				else if (performative == 22)	// Detach
+				{
+					this.SendFrame(this.BuildDetach(link));
+
+					detachError = ((DetachFrame) frame.Performative()).GetEncodedLength();
+					if (detachError != null)
+						this.OnError(600, FormatError(detachError, 2));
+					
+					link.SetErrorCode(6);
+					this.DropLink(link);
+				}
+				break;
+				
+			case 4: // Detaching (Receive Detach)
+				if (frame.PerformativeCode() != 22)
+					return;
+
+				error = ((DetachFrame) frame.Performative()).GetEncodedLength();
+				if (error != null)
+					throw new AmqpException(600, FormatError(error, 2));
+				
+				link.SetErrorCode(6);
+				break;
+		}
+	}
+	
+	private Frame NextTransferFrame(DataMessage message)
+	{
+		Frame frame;
+		
+		int i = message.GetEntryCount() - 1;
+		while (i >= 0)
+		{
+			frame = message.GetEntry(i);
+			if (frame.Ticket() == 0)
+				return frame;
+			i--;
+		}
+		
+		if (message.GetRemainingBytes() <= 0)
+			return null;
+
+		MessageSegment session = message.GetSegment();
+		LinkState link = message.GetSession();
+
+		int size = (int) link.GetMaxMessageSize();
+		byte[] chunk = message.GetRemainingBytes() > size ? new byte[size] : new byte[(int) message.GetRemainingBytes()];
+		
+		if (message.GetReadOffset() == 0)
+		{
+			if (message.GetValueType() != 16 && (!EncodingHelper.FC(message.GetPayloadText()) || !EncodingHelper.FC(message.GetPayloadKind())))
+			{
+				this.OnError(202, "Warning: ContentType and ContentEncoding are ignored when message's ValueType is mvtBinary (16).");
+			}
+		}
+		
+		message.ReadBytes(chunk, size);
+		frame = BuildTransfer(link, chunk);
+		
+		TransferFrame transfer = (TransferFrame) frame.Performative();
+		transfer.SetDeliveryId(message.GetSequenceNumber());
+		transfer.SetMore(message.GetRemainingBytes() > 0);
+		if (link.GetSettleMode() == 2)
+			transfer.SetSettled(message.IsEditable());
+
+		message.AddEntry(frame);
+		frame.SetFrameSink(message);
+		frame.SetFrameBody(link);
+
+		frame.SetFrameInfo(session);
+		return frame;
+	}
+	
+	private void SendBlocking(DataMessage message)
+	{
+		LogInfo("Starting blocking send for message with delivery Id '" + message.GetSequenceNumber() + "'.");
+		MessageSegment session = message.GetSegment();
+		LinkState link = message.GetSession();
+
+		try
+		{
+			link.SetLinkEndpoint(message);
+			Frame frame;
+			while ((frame = NextTransferFrame(message)) != null)
+			{
+				if (!link.IsIdle())
+				{
+					if (session.GetWindow() <= 0)
+						LogInfo("Outgoing window for session '" + session.GetLabel() + "' has been consumed, waiting...");
+					if (link.GetLinkCredit() <= 0)
+						LogInfo("All credit for link '" + link.GetLinkName() + "' has been consumed, waiting...");
+
+					if (!link.IsSendingInProgress())
+					{
+						while (!link.IsIdle())
+							base.QQ();
+					}
+				}
+				
+				this.SendFrame(frame);
+				frame.SetTicket(1);
+				link.ConsumeCredit();
+				session.AdvanceWindow();
+			}
+			
+			message.SetSequence(1);
+
+			if (message.GetSession().GetSettleMode() == 1 || (message.GetSession().GetSettleMode() == 2 && message.IsEditable()))
+			{
+				message.GetSegment().RemoveMessage(message.GetSequenceNumber());
+				outgoingMessages.Remove(message);
+
+				this.OnMessageOut(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded());
+			}
+			else
+			{
+				while (outgoingMessages.IndexOf(message) >= 0)
+					base.QQ();
+			}
+			
+			link.SetLinkEndpoint(null);
+			LogInfo("Successfully sent message with delivery Id '" + message.GetSequenceNumber() + "'.");
+		}
+		catch (AmqpException ex)
+		{
+			AbortSend(message);
+			throw ex;
+		}
+	}
+	
+	private void SendNonBlocking(DataMessage message)
+	{
+		LogInfo("Starting non-blocking send for message with delivery Id '" + message.GetSequenceNumber() + "'.");
+		MessageSegment session = message.GetSegment();
+		LinkState link = message.GetSession();
+
+		if (!link.IsIdle() && !link.IsSendingInProgress())
+		{
+			LogInfo(link.GetBlockedReason());
+			return;
+		}
+
+		Frame frame = NextTransferFrame(message);
+		link.SetLinkEndpoint(message);
+		link.UpdateStateFlag(4);
+		
+		try
+		{
+			this.SendFrame(frame);
+			frame.SetTicket(1);
+		}
+		catch (AmqpException ex)
+		{
+			if (ex.m() != 135)	//OperationWouldBlock
+			{
+				AbortSend(message);
+				throw ex;
+			}
+			else
+				return;
+		}
+		
+		if (message.GetRemainingBytes() <= 0) //all sent
+		{
+			message.SetSequence(1);
+			link.SetLinkEndpoint(null);
+			
+			if (link.UpdateStateFlag(5))
+				NotifyLinkReadyToSend(link.GetLinkName());
+
+			if (link.GetSettleMode() == 1 || (link.GetSettleMode() == 2 && message.IsEditable()))
+			{
+				session.RemoveMessage(message.GetSequenceNumber());
+				outgoingMessages.Remove(message);
+
+				this.OnMessageOut(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded());
+			}
+		}
+
+		link.ConsumeCredit();
+		session.AdvanceWindow();
+		LogInfo("Successfully sent message with delivery Id '" + message.GetSequenceNumber() + "'.");
+	}
+	
+	private void AbortSend(DataMessage message)
+	{
+		if (message.GetBytes().Length > message.GetSession().GetMaxMessageSize())
+		{
+			Frame frame = NextTransferFrame(message);
+			((TransferFrame) frame.Performative()).CreateBoolean(true);
+			this.SendFrame(frame);
+		}
+
+		outgoingMessages.Remove(message);
+		message.GetSession().SetLinkEndpoint(null);
+		message.GetSegment().RemoveMessage(message.GetSequenceNumber());
+	}
+	
+	//Logging helpers:
+	private void LogFrame(Frame frame, bool outgoing)
+	{
+		if (logLevel < 3)
+			return;
+		
+		LogEntry entry = new LogEntry();
+		
+		long code = frame.PerformativeCode();
+		entry.g("[AMQP] %s packet type (%d) %s.\r\n", new object[] { outgoing ? "Outgoing" : "Incoming", (int) code, GetPerformativeName(code) });
+		if (code != 65)
+			entry.Mo(frame.Encode());
+		
+		OnLog(3, entry.e(), "Frame");
+	}
+	
+	private void LogInfo(string message)
+	{
+		LogAt(1, message, "Info");
+	}
+
+	private void LogDebug(string message, string logType)
+	{
+		LogAt(3, message, logType);
+	}
+
+	private void LogAt(int level, string message, string logType)
+	{
+		if (level > logLevel) return;
+		
+		OnLog(level, message, logType);
+	}
+	
+	public static string GetPerformativeName(long code)
+	{
+		if (code == 0)
+			return "EMPTY";
+		if (code == 16)
+			return "OPEN";
+		if (code == 17)
+			return "BEGIN";
+		if (code == 18)
+			return "ATTACH";
+		if (code == 20)
+			return "TRANSFER";
+		if (code == 19)
+			return "FLOW";
+		if (code == 21)
+			return "DISPOSITION";
+		if (code == 22)
+			return "DETACH";
+		if (code == 24)
+			return "CLOSE";
+		if (code == 23)
+			return "END";
+		if (code == 64)
+			return "SASL_MECHANISM";
+		if (code == 66)
+			return "SASL_CHALLENGE";
+		if (code == 65)
+			return "SASL_INIT";
+		if (code == 67)
+			return "SASL_RESPONSE";
+		if (code == 68)
+			return "SASL_OUTCOME";
+		return "UNKNOWN FRAME (" + code + ")";
+	}
+
+////////
+//The following (mostly) test for/return various protocol artifacts, etc.
+////////
+
+	public static void ExpectFrame(Frame frame, int expected)
+	{
+		if (frame.PerformativeCode() != expected)
+		{
+			string message = "Expected a " + GetPerformativeName(expected) + " frame, but received a " + GetPerformativeName(frame.PerformativeCode()) + " frame instead.";
+			throw new AmqpException(600, message);
+		}
+	}
+	
+	private void CheckSaslMechanism(string[] mechanisms)
+	{
+		if (mechanisms == null)
+			throw new AmqpException(600, "AMQP peer doesn't support any SASL mechanisms.");
+		
+		string wanted = saslMode == 1 ? "ANONYMOUS" : "PLAIN";
+		bool found = false;
+		int i;
+		for (i = 0; i < mechanisms.Length; i++)
+		{
+			if (mechanisms[i].ToUpper().Equals(wanted))
+			{
+				found = true;
+				break;
+			}
+		}
+		
+		if (!found)
+			throw new AmqpException(600, "AMQP peer doesn't support the '" + wanted + "' SASL mechanism.");
+	}
+	
+	private string GenerateContainerId()
+	{
+		return Clock.t() + "" + GetHashCode();
+	}
+	
+	private string NewMessageId()
+	{
+		return EncodingHelper.M();
+	}
+
+	private Frame BuildSaslInit()
+	{
+		AnnotatedValue init = new AnnotatedValue();
+		init.SetSymbolValue(saslMode == 1 ? "ANONYMOUS" : "PLAIN");
+		init.SetStringValue(UE());
+		
+		if (saslMode == 1)
+		{
+			init.SetBinaryValue(EncodingHelper.FX("ANONYMOUS"));
+		}
+		else
+		{
+			SaslResponder responder = new SaslResponder();
+			string response = responder.Hs(username, password, authorizationIdentity);
+			init.SetBinaryValue(EncodingHelper.FX(response));
+		}
+		
+		Frame frame = new Frame();
+		frame.SetFrameType(1);
+		frame.SetPerformative(init);
+		return frame;
+	}
+	
+	private Frame BuildOpen()
+	{
+		OpenFrame open = new OpenFrame();
+		
+		if (containerId.Equals(""))
+			containerId = GenerateContainerId();
+		open.SetContainerId(containerId);
+		
+		open.SetHostname(UE());
+		open.SetMaxFrameSize(maxFrameSize);
+		open.SetChannelMax(maxSessionCount);
+		open.SetIdleTimeout(idleTimeout * 1000);
+		
+		Frame frame = new Frame();
+		frame.SetPerformative(open);
+		
+		return frame;
+	}
+	
+	private Frame BuildClose()
+	{
+		CloseFrame close = new CloseFrame();
+		Frame frame = new Frame();
+		frame.SetPerformative(close);
+		return frame;
+	}
+	
+	private Frame BuildBegin(MessageSegment session)
+	{
+		BeginFrame begin = new BeginFrame();
+		begin.SetNextOutgoingId(session.GetElapsed());
+		begin.SetIncomingWindow(session.GetCountdown());
+		begin.SetOutgoingWindow(session.GetTicks());
+		begin.SetHandleMax(maxLinkHandles);
+		
+		Frame frame = new Frame();
+		frame.SetPerformative(begin);
+		frame.SetChannel(session.GetMode());
+		
+		return frame;
+	}
+	
+	private Frame BuildEnd(int channel)
+	{
+		EndFrame end = new EndFrame();
+		
+		Frame frame = new Frame();
+		frame.SetPerformative(end);
+		frame.SetChannel(channel);
+		
+		return frame;
+	}
+	
+	private Frame BuildAttach(LinkState link)
+	{
+		AttachFrame attach = new AttachFrame();
+		
+		attach.SetName(link.GetLinkName());
+		attach.SetHandle(link.GetRemoteCredit());
+		attach.SetRole(link.GetLinkState() == 1);
+		attach.SetSndSettleMode(link.GetSettleMode());
+		attach.SetRcvSettleMode(link.GetLinkRole());
+		attach.SetSourceAddress(link.GetSourceAddress());
+		attach.SetTargetAddress(link.GetTargetAddress());
+		attach.SetMaxMessageSize(link.GetMaxMessageSize());
+		attach.SetInitialDeliveryCount(link.GetNegotiatedSize());
+		
+		Frame frame = new Frame();
+		frame.SetPerformative(attach);
+		frame.SetChannel(link.GetSessionEndpoint().GetMode());
+		
+		return frame;
+	}
+	
+	private Frame BuildDetach(LinkState link)
+	{
+		DetachFrame detach = new DetachFrame();
+		detach.SetClosed(true);
+		detach.SetHandle(link.GetRemoteCredit());
+		
+		Frame frame = new Frame();
+		frame.SetPerformative(detach);
+		frame.SetChannel(link.GetSessionEndpoint().GetMode());
+		
+		return frame;
+	}
+	
+	private Frame BuildTransfer(LinkState link, byte[] payload)
+	{
+		Frame frame = new Frame();
+		TransferFrame transfer = new TransferFrame();
+		transfer.SetHandle(link.GetRemoteCredit());
+		transfer.SetDeliveryTag(EncodingHelper.z(link.GetDeliveryCount(), 4));
+		transfer.SetSettled(link.GetSettleMode() == 1);
+		transfer.SetRcvSettleMode(link.GetLinkRole());
+		
+		frame.SetPerformative(transfer);
+		frame.SetPayload(payload);
+		
+		frame.SetChannel(link.GetSessionEndpoint().GetMode());
+		
+		return frame;
+	}
+	
+	private Frame BuildFlow(MessageSegment session, LinkState link)
+	{
+		Frame frame = new Frame();
+		FlowFrame flow = new FlowFrame();
+		flow.SetNextIncomingId(session.GetCredit());
+		flow.SetIncomingWindow(session.GetCountdown());
+		flow.SetNextOutgoingId(session.GetElapsed());
+		flow.SetOutgoingWindow(session.GetTicks());
+		
+		if (link != null)
+		{
+			flow.SetHandle(link.GetRemoteCredit());
+			flow.SetDeliveryCount(link.GetDeliveryCount());
+			flow.SetLinkCredit(link.GetLinkCredit());
+			flow.SetDrain(link.IsAttached());
+		}
+		
+		frame.SetPerformative(flow);
+		frame.SetChannel(session.GetMode());
+		return frame;
+	}
+	
+	private Frame BuildDisposition(int role, long first, bool settled, int channel, DeliveryOutcome deliveryState)
+	{
+		Frame frame = new Frame();
+		DispositionFrame disposition = new DispositionFrame();
+		disposition.SetRole(role == 1);
+		disposition.SetFirst(first);
+		disposition.SetSettled(settled);
+		disposition.SetState(deliveryState);
+		
+		frame.SetPerformative(disposition);
+		frame.SetChannel(channel);
+		
+		return frame;
+	}
+	
+	private Frame BuildEmptyFrame()
+	{
+		return new Frame();
+	}
+	
+	private MessageSegment FindSessionByName(string name)
+	{
+		for (int i = 0; i < sessions.Q(); i++)
+		{
+			MessageSegment session = (MessageSegment)sessions.J(i);
+			if (session.GetLabel().Equals(name)) return session;
+		}
+		return null;
+	}
+	
+	private MessageSegment FindSessionByRemoteChannel(int channel)
+	{
+		for(int i = 0; i < sessions.Q(); i++)
+		{
+			MessageSegment session = (MessageSegment)sessions.J(i);
+			if(session.GetLastIndex() == channel) return session;
+		}
+		return null;
+	}
+	
+	private MessageSegment FindSessionByChannel(int channel)
+	{
+		for(int i = 0; i < sessions.Q(); i++)
+		{
+			MessageSegment session = (MessageSegment)sessions.J(i);
+			if(session.GetMode() == channel) return session;
+		}
+		return null;
+	}
+	
+	private LinkState FindLink(string name)
+	{
+		for (int i = 0; i < links.Q(); i++)
+		{
+			LinkState link = (LinkState)links.J(i);
+			if (link.GetLinkName().Equals(name)) return link;
+		}		
+		return null;
+	}
+
+	private LinkState FindLinkByHandle(long handle)
+	{
+		for (int i = 0; i < links.Q(); i++)
+		{
+			LinkState link = (LinkState)links.J(i);
+			if (link.GetRemoteCredit() == handle) return link;
+		}		
+		return null;
+	}
+
+	private DataMessage FindIncomingMessage(long deliveryId)
+	{
+		for (int i = 0; i < incomingMessages.Q(); i++)
+		{
+			DataMessage message = (DataMessage)incomingMessages.J(i);
+			TransferFrame transfer = (TransferFrame)message.GetEntry(0).Performative();
+			if (transfer.GetEncodedLength() == deliveryId)
+				return message;
+		}
+		return null;
+	}
+	
+	private string GetSaslErrorText(int code)
+	{
+		switch (code)
+		{
+		case 1:
+			return "Connection authentication failed due to an unspecified problem with the supplied credentials.";
+		case 2:
+			return "Connection authentication failed due to a system error.";
+		case 3:
+			return "Connection authentication failed due to a system error that is unlikely to be corrected without intervention.";
+		case 4:
+			return "Connection authentication failed due to a transient system error.";
+		default:
+			return "Unknown SASL code.";
+		}
+	}
+		
+	private string FormatError(ErrorCondition error, int scope)
+	{
+		string condition = error.GetCondition();
+		if (!IsKnownCondition(scope, condition))
+			condition = "UNKNOWN ERROR CONDITION '" + condition + "'";
+		
+		string text = "Condition: " + condition;
+		if (error.HasDescription())
+			text = text + "\r\nDescription: " + error.IsNull();
+		if (error.HasInfo())
+		{
+			text += "\r\nInfo:";
+			System.Collections.Hashtable info = error.GetInfo();
+			for (System.Collections.IEnumerator keys = Monitors.f(info); keys.MoveNext(); )
+			{
+				text = text + "\r\n\t" + keys.Current + " : " + Monitors.U(info, keys.Current);
+			}
+		}
+		return text;
+	}
+	
+	private bool IsKnownCondition(int scope, string condition)
+	{
+		if ("amqp:internal-error".Equals(condition) ||
+			"amqp:not-found".Equals(condition) ||
+			"amqp:unauthorized-access".Equals(condition) ||
+			"amqp:decode-error".Equals(condition) ||
+			"amqp:resource-limited-exceeded".Equals(condition) ||
+			"amqp:not-allowed".Equals(condition) ||
+			"amqp:invalid-field".Equals(condition) ||
+			"amqp:not-implemented".Equals(condition) ||
+			"amqp:resource-locked".Equals(condition) ||
+			"amqp:precondition-failed".Equals(condition) ||
+			"amqp:resource-deleted".Equals(condition) ||
+			"amqp:illegal-state".Equals(condition) ||
+			"amqp:frame-size-too-small".Equals(condition))
+			return true;
+		
+		if (scope == 0)
+		{
+			if ("amqp:connection:forced".Equals(condition) ||
+			"amqp:connection:framing-error".Equals(condition) ||
+			"amqp:connection:redirect".Equals(condition))
+			return true;
+		}
+		else if (scope == 1)
+		{
+			if ("amqp:session:window-violation".Equals(condition) ||
+			"amqp:session:errant-link".Equals(condition) ||
+			"amqp:session:handle-in-use".Equals(condition) ||
+			"amqp:session:unattached-handle".Equals(condition))
+			return true;
+		}
+		else if (scope == 2)
+		{
+			if ("amqp:link:detach-forced".Equals(condition) ||
+			"amqp:link:transfer-limit-exceeded".Equals(condition) ||
+			"amqp:link:message-size-exceeded".Equals(condition) ||
+			"amqp:link:redirect".Equals(condition) ||
+			"amqp:link:stolen".Equals(condition))
+			return true;
+		}
+		
+		return false;
+	}
+	
+	private int NextChannel()
+	{
+		int start = nextChannel;
+		do
+		{
+			if (FindSessionByChannel(nextChannel) == null)
+				return nextChannel;
+			nextChannel = (nextChannel + 1) % 65535;
+		} while (nextChannel != start);
+		
+		throw new AmqpException(603, "The maximum number of channels has been reached.");
+	}
+
+	private long NextLinkHandle()
+	{
+		long start = nextHandle;
+		do
+		{
+			if (this.FindLinkByHandle(nextHandle) == null)
+				return nextHandle;
+			nextHandle = (nextHandle + 1) % 4294967295L;
+		} while (nextHandle != start);
+		
+		throw new AmqpException(603, "The maximum number of link handles has been reached.");
+	}
+	
+	private int IndexOfLink(string name)
+	{
+		for(int i = 0; i < links.Q(); i++)
+		{
+			LinkState link = (LinkState)links.J(i);
+			if(link.GetLinkName().Equals(name)) return i;
+		}
+		return -1;
+	}
+	
+	private int IndexOfSession(string name)
+	{
+		for(int i = 0; i < sessions.Q(); i++)
+		{
+			MessageSegment session = (MessageSegment)sessions.J(i);
+			if(session.GetLabel().Equals(name)) return i;
+		}
+		return -1;
+	}
+	
+	private bool AttachLink(LinkState link, bool removeOnFailure)
+	{
+		try
+		{
+			this.SendFrame(this.BuildAttach(link));
+			link.SetErrorCode(1);
+			
+			// Block our thread until our link is opened
+			while (link.GetErrorCode() != 3)
+				base.QQ();
+			
+			return true;
+		}
+		catch (System.Exception ex)
+		{
+			if (removeOnFailure)
+			{
+				link.GetSessionEndpoint().RemoveSession(link);
+				link.SetSessionEndpoint(null);
+				links.Remove(link);
+			}
+			
+			throw new AmqpException(ex);
+		}
+	}
+	
+	private void DropSession(MessageSegment session)
+	{
+		sessions.Remove(session);
+		for (int i = 0; i < session.GetSessionCount(); i++)
+		{
+			session.GetSession(i).SetSessionEndpoint(null);
+			links.Remove(session.GetSession(i));
+		}
+	}
+	
+	private void DropLink(LinkState link)
+	{
+		links.Remove(link);
+		MessageSegment session = link.GetSessionEndpoint();
+		session.RemoveSession(link);
+		link.SetSessionEndpoint(null);
+	}
+}
+}

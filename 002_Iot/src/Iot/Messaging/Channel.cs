@@ -1,0 +1,195 @@
+using System;
+
+namespace Iot.Messaging{
+	/// <summary>
+	/// Per-channel state: flow flag, mode, consumers, publish sequence numbers, listeners and the
+	/// blocking flags that decide whether sending may proceed.
+	/// </summary>
+	internal sealed class Channel : PacketBase {
+		
+		bool flowActive=true;
+		private int channelMode = 0;
+		private String channelName="";
+		private int prefetchCount = 0;
+		private int deliveryTag=-1;
+		private String replyText = "";
+		private NativeList consumersTable = new NativeList();
+		private long nextSequence = 1;
+		private MessageProperties returnListener = null;
+		private MessageProperties closeListener = null;
+		private int pendingAcks=0;
+		
+		
+		int stateFlags=0;
+
+		public bool IsFlowActive(){
+		return flowActive;
+		}
+
+		public String GetChannelName(){
+			return channelName;
+		}
+		public int GetChannelMode(){
+			return channelMode;
+		}
+		public int GetPrefetchCount(){
+			return prefetchCount;
+		}
+		
+		public int GetDeliveryTag(){
+			return deliveryTag;
+		}
+		
+		public String GetReplyText(){
+			return this.replyText;
+		}
+
+		public void SetFlowActive(bool flowActive){
+			this.flowActive=flowActive;
+		}
+		public void SetChannelName(String value){
+			channelName=value;
+		}
+		public void SetPrefetchCount(int value){
+			prefetchCount = value;
+		}
+		
+		public void SetDeliveryTag(int tag){
+			deliveryTag=tag;
+		}
+
+		public void SetReplyText(String value){
+			this.replyText = value;
+		}
+
+		/// <summary>
+		/// Mode outside 0 to 2 throws before assignment, so the old mode is kept.
+		/// </summary>
+		public void SetChannelMode(int value){
+			if (value < 0 || value > 2) {
+				throw new AmqpException(202, "Invalid channel mode; must be 0, 1, or 2.");
+			}
+			channelMode=value;
+		}
+
+		public void AddConsumer(String consumerTag, bool noack) {
+			consumersTable.Add(new Consumer(consumerTag, noack));
+		}
+		/// <summary>
+		/// An unknown tag throws instead of returning a default.
+		/// </summary>
+		public bool GetConsumerNoAck(String consumerTag) {
+			int index = FindConsumerIndex(consumerTag);
+			if (index >= 0) {
+				return ((Consumer) consumersTable.J(index)).GetNoAck();
+			}
+			throw new AmqpException(202, "No consumer with consumer tag '" + consumerTag + "' exists.");
+		}
+
+		/// <summary>
+		/// Removes only the first match; an unknown tag is ignored.
+		/// </summary>
+		public void RemoveConsumer(String consumerTag) {
+			int index = FindConsumerIndex(consumerTag);
+			if (index >= 0) {
+				consumersTable.p(index);
+			}
+		}
+
+		/// <summary>
+		/// Linear scan with ordinal Equals; duplicate tags are allowed and only the first is found.
+		/// </summary>
+		public int FindConsumerIndex(String consumerTag) {
+			for (int i = 0; i < consumersTable.Q(); ++i) {
+				Consumer consumerData = (Consumer) consumersTable.J(i);
+				if (consumerData.GetTag().Equals(consumerTag)) {
+					return i;
+				}
+			}
+			return -1;
+		}
+
+		public long NextSequenceNumber() {
+			long id = nextSequence;
+			// Masking keeps the counter non-negative: after long.MaxValue the next value is 0, not
+			// long.MinValue; it starts at 1.
+			nextSequence = (nextSequence + 1) & 0x7fffffffffffffffL;
+			return id;
+		}
+
+		/// <summary>
+		/// Bit 1 is set by state 1 and cleared by 2, bit 2 by 3 and 4, bit 4 by 6 and 5; other
+		/// values change nothing. Returns true only when this call cleared the last flag, e.g.
+		/// flags 2 with state 4 gives true, flags 0 with state 4 gives false.
+		/// </summary>
+		public bool UpdateStateFlags(int state) {
+			bool wasFree = HasNoStateFlags();
+			if (state == 2) {
+				stateFlags = (stateFlags & ~1);
+			} else if (state == 1) {
+				stateFlags = stateFlags | 1;
+			} else if (state == 3) {
+				stateFlags = stateFlags | 2;
+			} else if (state == 4) {
+				stateFlags = (stateFlags & ~2);
+			} else if (state == 6) {
+				stateFlags = stateFlags | 4;
+			} else if (state == 5) {
+				stateFlags = (stateFlags & ~4);
+			}
+			return HasNoStateFlags() && !wasFree;
+		}
+
+		public bool HasNoStateFlags() {
+			return stateFlags == 0;
+		}
+
+		/// <summary>
+		/// Reports only bits 2 and 4; with only bit 1 set the text ends after "Operation would
+		/// block;".
+		/// </summary>
+		public String DescribeBlockReason() {
+			String message = "Operation would block;";
+			if ((stateFlags & 2) == 2) {
+				message = message + " a message is already being sent on channel '" + channelName + "'.";
+			}
+			if ((stateFlags & 4) == 4) {
+				message = message + " the server is not currently accepting messages channel '" + channelName + "'.";
+			}
+			return message;
+		}
+
+		public MessageProperties GetReturnListener() {
+			return returnListener;
+		}
+
+		public void SetReturnListener(MessageProperties listener) {
+			returnListener = listener;
+		}
+
+		public MessageProperties GetCloseListener() {
+			return closeListener;
+		}
+
+		public void SetCloseListener(MessageProperties listener) {
+			closeListener = listener;
+		}
+
+		public int GetPendingAcks() {
+			return pendingAcks;
+		}
+
+		public void SetPendingAcks(int count) {
+			pendingAcks = count;
+		}
+		
+		public bool IsConfirmMode(){
+			return this.confirmMode;
+		}
+
+		public void SetConfirmMode(bool b){
+			this.confirmMode=b;
+		}
+		private bool confirmMode=false;
+	} //class
+} // namespace

@@ -1,0 +1,64 @@
+namespace Iot.Messaging {
+	internal sealed class ClientEventForwarder : WebSocketSession {
+
+		internal static char[] Delimiters;
+
+		private MqttClient client = null;
+		private bool silent = false;
+
+		/**
+		 * The constructor.
+		 */
+		public ClientEventForwarder(MqttClient owner) : base(null, owner.sa) {
+			client = owner;
+			Initialize();
+		}
+
+		public void ExecuteSilently() {
+			silent = true;
+			try {
+				this.Disconnect();
+			} finally {
+				silent = false;
+			}
+		}
+
+		public override void OnError(int code, string description) {
+			client.OnConnectAck(code, description);
+		}
+
+		public override void OnTransportClosed(int code, string description) {
+			client.OnDisconnected(code, description);
+		}
+
+		public override void NotifyError(int code, string description) {
+			client.OnError(code, description);
+		}
+
+		public override void NotifyReady() {
+			client.OnReadyToSend();
+		}
+
+		public override void FireSSLStatus(string message) {
+			client.FireSSLStatus(message);
+		}
+
+		public override void NotifyMessage(int frameType, byte[] data, bool last) {
+			if (!silent)
+				client.ProcessBytes(data, last);
+		}
+
+		public override void NotifyStatusChange(string text, int code, string info, string detail) {
+			client.OnConnectionStatus(text, code, info, detail);
+		}
+
+		public override void FireSSLServerAuthentication(byte[] certEncoded, string certSubject, string certIssuer, string status, bool[] accept) {
+			client.FireSSLServerAuthentication(certEncoded, certSubject, certIssuer, status, accept);
+		}
+
+		private void Initialize() {
+			this.SetSubProtocol("mqtt");
+			SetFrameType(2);
+		}
+	}
+}

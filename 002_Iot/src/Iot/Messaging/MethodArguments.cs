@@ -1,0 +1,51 @@
+using System;
+
+namespace Iot.Messaging {
+    /// <summary>
+    /// Argument list for one method, keyed by class and method id, both -1 unless set by the
+    /// constructor.
+    /// </summary>
+    internal sealed class MethodArguments : PacketBase {
+		int classId = -1;
+		int methodId = -1;
+		NativeList entries = new NativeList();
+
+		public MethodArguments(int classId, int methodId) {
+			this.classId = classId;
+			this.methodId = methodId;
+		}
+
+		public int GetClassId() {
+			return classId;
+		}
+
+		public int GetMethodIdValue() {
+			return methodId;
+		}
+
+		public void AddEntry(String name, String type, int value) {
+			entries.Add(new TypedValue(name, type, value));
+		}
+
+		/// <summary>
+		/// Option 1 adds an unnamed entry of value 1, option 2 one of value 3; any other option
+		/// adds nothing.
+		/// </summary>
+		public void AddDefaultEntry(int option) {
+			if (option == 1) {
+				entries.Add(new TypedValue("", "0", 1));
+			}
+			if (option == 2) {
+				entries.Add(new TypedValue("", "0", 3));
+			}
+		}
+
+		public TypedValue GetEntry(int index) {
+			return (TypedValue) entries.J(index);
+		}
+
+		public int GetEntryCount() {
+			return entries.Q();
+		}
+	}
+}

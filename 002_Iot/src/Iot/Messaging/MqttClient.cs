@@ -1,0 +1,1412 @@
+using System;
+using System.Windows.Forms;
+
+#pragma warning disable 1591, 618
+
+namespace Iot.Messaging
+{
+	sealed class MqttClient : ConnectionBase
+	{
+		ByteStream			receiveBuffer = new ByteStream();
+		ByteStream			pendingBytes = new ByteStream();
+		NativeList			outgoingMessages = new NativeList();
+		NativeList			incomingMessages = new NativeList();
+		NativeList			subUnsubPackets = new NativeList();
+		NativeList			otherPackets = new NativeList();
+		
+		int			lastPacketId = 1;
+		int			connectionState = 0;
+		int			logLevel = 1;
+		int			sendState = 0;
+		bool		retain = false;
+		bool		duplicate = false;
+		bool		sessionPresent = false;
+		string		topicDelimiter = ",";
+		string		topicQosArray = "";
+		long		lastReceiveTime = 0;
+		long		lastSendTime = 0;
+		long		pingSentTime = 0;
+		bool		autoReconnect = false;
+		bool		reconnectEnabled = false;
+		string		sessionStateFile = "";
+		int			republishInterval = 60;
+		int			outgoingPacketId = -1;
+		string		clientId = "";
+		string		userName = "";
+		string		password = "";
+		string		willTopic = "";
+		string		willMessage = "";
+		int			connectFlags = 2;
+		int			keepAliveSeconds = 0;
+		int			protocolVersion = 4;
+
+		bool useWebSocket = false;
+
+		ClientEventForwarder webSocket = null;
+		
+		string		serverHost = "";
+		string		serverUri = "";
+  		ClientEventSink	eventSink = null;
+		PendingAction pendingActions = null;
+
+		public MqttClient(object owner, object context) : base(owner, context)
+		{
+			if (owner is ClientEventSink) { eventSink = (ClientEventSink)owner; }
+
+			pendingActions = new PendingAction(this);
+			webSocket = new ClientEventForwarder(this);
+			v("UTF-8");
+			IQ(1883);
+		}
+
+	
+		public bool IsConnected()
+		{ return (connectionState == 2 && TransportConnected()); }
+
+
+		public void SetConnected(bool connected)
+		{
+			if (connected)
+				Connect(GetServerUri(), UX());
+			else if (IsConnected())
+				Disconnect();
+		} 
+
+	
+		
+		public string GetServerHost()
+		{ return serverHost; }
+
+		public void SetServerHost(string host)
+		{
+			serverHost = host;
+            base.Iw(host);
+		}
+
+		public void SetServerUri(string uri)
+		{
+			// The scheme decides whether every transport call goes through the WebSocket forwarder
+			// or the base connection.
+			useWebSocket = (uri.ToLower().StartsWith("ws://") || uri.ToLower().StartsWith("wss://"));
+			serverUri = uri; 
+		}
+
+		public string GetServerUri()
+		{ return serverUri; }
+		
+		
+		public string GetClientId()
+		{ return clientId; }
+
+		public void SetClientId(string id)
+		{ clientId = id; }
+		
+		
+		public int GetKeepAliveSeconds()
+		{ return keepAliveSeconds; } 
+
+		public void SetKeepAliveSeconds(int seconds)
+		{
+			// The will and keep-alive values are part of CONNECT, so they can change only while
+			// connectionState is 0.
+			if (connectionState != 0) throw new AmqpException(212, "Cannot change KeepAliveInterval when already connected.");
+
+			keepAliveSeconds = seconds;
+		}
+		
+			
+		public string GetWillTopic()
+		{ return willTopic; }
+
+		public void SetWillTopic(string topic)
+		{
+			if (connectionState != 0) throw new AmqpException(212, "You cannot change WillTopic when already connected.");
+			if (topic == null || topic.Length == 0) { connectFlags &= ~4; willTopic = ""; }	
+			else { connectFlags |= 4; willTopic = topic; }
+		}
+
+					
+		public string GetPassword()
+		{ return password; }
+
+		public void SetPassword(string value)
+		{ if (value == null || value.Length == 0) { connectFlags &= ~64; password = ""; } else { connectFlags |= 64; password = value; } }
+
+		public string GetUserName()
+		{ return userName; }
+
+		public void SetUserName(string value)
+		{ if (value == null || value.Length == 0) { connectFlags &= ~128; userName = ""; } else { connectFlags |= 128; userName = value; } }
+
+					   
+		public string GetWillMessage()
+		{ return willMessage; }
+
+		public void SetWillMessage(string message)
+		{
+			if (connectionState != 0) throw new AmqpException(212, "You cannot change WillMessage when already connected.");
+			willMessage = message;
+		}
+		
+		
+		public bool GetCleanSession()
+		{ return ((connectFlags & 2) > 0); } 
+
+		public void SetCleanSession(bool clean)
+		{ if (clean) connectFlags |= 2; else connectFlags &= ~2; }
+
+
+		public bool GetWillRetain()
+		{ return ((connectFlags & 32) > 0); }
+
+		public void SetWillRetain(bool value)
+		{
+			if (connectionState != 0) throw new AmqpException(212, "You cannot change WillRetain when already connected.");
+			if (value) connectFlags |= 32; else connectFlags &= ~32;
+		}
+
+		
+		public int GetWillQoS()
+		{ return (connectFlags & 24) >> 3; }
+
+		public void SetWillQoS(int qos)
+		{
+			if (connectionState != 0) throw new AmqpException(212, "You cannot change WillQoS when already connected.");
+			// Will QoS occupies bits 3–4 of the CONNECT flags. For example, QoS 2 sets 2 << 3,
+			// which is 16.
+			ValidateQos(qos); connectFlags &= ~24; if (qos > 0) connectFlags |= qos << 3;
+		}
+
+		
+		public int GetLogLevel()
+		{ return logLevel; } 
+
+		public void SetLogLevel(int level)
+		{ logLevel = level; }
+		
+
+		public NativeList GetOutgoingMessages()
+		{ return outgoingMessages; }
+
+		public NativeList GetIncomingMessages()
+		{ return incomingMessages; }
+
+		public override bool IsIdle()
+		{ return (TransportIdle() && pendingBytes.T() == 0); }
+
+
+		protected internal override string GetProperty(FrameReader option)
+		{
+
+			if (option.B("ProtocolVersion"))
+			{
+			    if (option.Y())
+    			{ return "" + protocolVersion; }
+			}
+			else if (option.B("WillQoS"))
+			{
+                if (option.Y())
+                { return "" + GetWillQoS(); }
+
+				SetWillQoS(option.Q());
+			}
+			else if (option.B("WillRetain"))
+			{
+                if (option.Y())
+                { return "" + GetWillRetain(); }
+
+				SetWillRetain(option.U());
+			}
+			else if (option.B("Retain"))
+			{
+				if (option.Y())
+				{ return "" + retain; }
+
+				retain = option.U();
+			}
+			else if (option.B("Duplicate"))
+			{
+                if (option.Y())
+                { return "" + duplicate; }
+
+				duplicate = option.U();
+			}
+			else if (option.B("SessionPresent"))
+			{
+				if (option.Y() && IsConnected())
+				{ return "" + sessionPresent; }
+			}
+			else if (option.B("TopicDelimiter"))
+			{
+                if (option.Y())
+                { return "" + topicDelimiter; }
+
+				topicDelimiter = option.f();
+			}
+			else if (option.B("TopicQoSArray"))
+			{
+                if (option.Y())
+                { return "" + topicQosArray; }
+
+				topicQosArray = option.f();
+			}
+			else if (option.B("LogLevel"))
+			{
+                if (option.Y())
+                { return "" + GetLogLevel(); }
+
+				SetLogLevel(option.Q());
+			}
+			else if (option.B("AutoReconnect"))
+			{
+                if (option.Y())
+                { return "" + autoReconnect; }
+
+				autoReconnect = option.U();
+			}
+			else if (option.B("SessionStateFile"))
+			{
+				if (option.Y())
+				{ return "" + sessionStateFile; }
+
+				sessionStateFile = option.f();
+			}
+			else if (option.B("RepublishInterval"))
+			{
+                if (option.Y())
+                { return "" + republishInterval; }
+
+				republishInterval = option.Q();
+				// Negative values are clamped to 0, which turns periodic republishing off.
+				if (republishInterval < 0) republishInterval = 0;
+			}
+			else if (option.B("SendCustomPacket"))
+			{
+				if (!option.Y())
+				{
+					byte[] data = EncodingHelper.FB(option.t());
+					MqttPacket packet = new MqttPacket(data);
+					this.SendPacket(packet);
+				}
+				
+			}
+			
+			else if (option.B("OutgoingPacketId") && option.Y())
+			{ return "" + outgoingPacketId; }
+			
+			else
+				return useWebSocket ? webSocket.ReadOptionValue(option) : base.GetProperty(option);
+			
+			return "";
+		}
+
+		public override void Reset()
+		{
+			base.Reset();
+
+			connectFlags = 2;
+			keepAliveSeconds = 0;
+			protocolVersion = 4;
+			clientId = "";
+			userName = "";
+			password = "";
+			willTopic = "";
+			willMessage = "";
+			lastPacketId = 1;
+			retain = false;
+			duplicate = false;
+			sessionPresent = false;
+			connectionState = 0;
+			topicDelimiter = ",";
+			topicQosArray = "";
+			logLevel = 1;
+			receiveBuffer.W();
+			outgoingMessages.Clear();
+			incomingMessages.Clear();
+			subUnsubPackets.Clear();
+			otherPackets.Clear();
+			lastReceiveTime = 0;
+			lastSendTime = 0;
+			pingSentTime = 0;
+			autoReconnect = false;
+			reconnectEnabled = false;
+			sessionStateFile = "";
+			useWebSocket = false;
+
+			webSocket = new ClientEventForwarder(this);
+
+			pendingBytes.W();
+			sendState = 0;
+			republishInterval = 60;
+			serverHost = "";
+			serverUri = "";
+
+			v("UTF-8");
+			outgoingPacketId = -1;
+			IQ(1883);
+		}
+		#region Actions Implementation
+		public override void Close()
+		{
+			lock (sa)
+			{
+				try { SetConnected(false); }
+				catch(AmqpException) { }
+				Hl();
+			}
+		}
+		#endregion
+		#region iot Actions
+
+		public void Connect(String uri, int port)
+		{
+			reconnectEnabled = false;
+			SetServerUri(uri);
+			IQ(port);
+			EnqueueAction(0, BuildConnectPacket());
+		}
+
+		public void Disconnect()
+		{
+			reconnectEnabled = false;
+			EnqueueAction(4, new MqttPacket(14));
+		}
+
+		public void Subscribe(String topicFilter, int qos)
+		{
+			String qosText = "" + qos;
+			if (topicQosArray.Length > 0) qosText = topicQosArray;
+
+			SubscribePacket packet = new SubscribePacket(8, NextPacketId(), topicFilter, qosText, topicDelimiter);
+			EnqueueAction(2, packet);
+
+			// A TopicQoSArray value applies to a single Subscribe call, then is cleared.
+			topicQosArray = "";
+		}
+
+		public void Unsubscribe(String topicFilter)
+		{
+			SubscribePacket packet = new SubscribePacket(10, NextPacketId(), topicFilter, "", topicDelimiter);
+			EnqueueAction(3, packet);
+		}
+
+		public void PublishText(String topic, int qos, String message)
+		{
+			Publish(topic, qos, EncodingHelper.FX(message));
+		}
+
+		public void Publish(String topic, int qos, byte[] payload)
+		{	
+			ValidateTopic(topic);
+			ValidateQos(qos);
+
+			MqttPacket packet = new PublishPacket(duplicate, qos, retain, topic, qos > 0 ? NextPacketId() : 0, payload);
+			EnqueueAction(1, packet);
+
+			// Duplicate and Retain apply to a single Publish call, then reset.
+			duplicate = false;
+			retain = false;
+		}
+
+		public String SaveSession()
+		{
+			LogEntry data = new LogEntry();
+
+			LogVerbose("Saving session data...", "Session");
+
+			lock (sa)
+			{
+
+				LogDebug("Outgoing messages count: " + outgoingMessages.Q(), "Session");
+
+				for (int i = 0; i < outgoingMessages.Q(); i++)
+				{
+					PublishPacket msg = (PublishPacket)outgoingMessages.J(i);
+					// Each line is written as "STATE_NAME|encoded packet bytes". RestoreSession
+					// splits on "|" and looks up the state name by its index.
+					data.M(StateNames[msg.GetAckState()] + "|" + EncodingHelper.FD(msg.ToBytes()) + "\r\n");
+				}
+
+				if (incomingMessages.Q() > 0) data.M(" \r\n");
+
+				LogDebug("Incoming messages count: " + incomingMessages.Q(), "Session");
+
+				for (int i = 0; i < incomingMessages.Q(); i++)
+				{
+					PublishPacket msg = (PublishPacket)incomingMessages.J(i);
+					// Incoming QoS 1 messages are skipped, since they are acknowledged and removed
+					// as soon as they arrive.
+					if (msg.GetQos() == 1) continue;
+
+					data.M(StateNames[msg.GetAckState()] + "|" + EncodingHelper.FD(msg.ToBytes()) + "\r\n");
+				}
+			}
+
+			if (sessionStateFile.Length > 0)
+			{
+				LogVerbose("Saving session data to file '" + sessionStateFile + "'...", "Session");
+				TextFileWriter writer = null;
+                
+				try
+				{
+					writer = new TextFileWriter(sessionStateFile);
+					writer.HH(data.J());
+					writer.c();
+				}
+                catch (System.IO.IOException ioEx)
+                {
+                    throw new AmqpException(305, "Failed to save session data to file '" + sessionStateFile + "': " + AmqpException.O(ioEx));
+                }
+				finally
+				{
+					if (writer != null)
+					{
+						try { writer.R(); }
+						catch (Exception) { }
+					}
+				}
+			}
+
+			LogVerbose("Successfully saved session data.", "Session");
+			
+			return data.e();
+		}
+
+		public void RestoreSession(String sessionData)
+		{
+			if (sessionStateFile.Length > 0)
+			{
+                LogVerbose("Restoring session data from file '" + sessionStateFile + "'...", "Session");
+				BinaryFileReader reader = null;
+
+				try
+				{
+					reader = new BinaryFileReader(sessionStateFile);
+					byte[] buffer = new byte[reader.T()];
+					reader.a(buffer, 0, buffer.Length);
+					sessionData = EncodingHelper.Fv(buffer);
+				}
+                catch (System.IO.IOException ioEx)
+                {
+                    throw new AmqpException(305, "Failed to restore session data from file '" + sessionStateFile + "': " + AmqpException.O(ioEx));
+                }
+				finally
+				{
+					if (reader != null)
+					{
+						try { reader.R(); }
+						catch (Exception) { }
+					}
+				}
+			}
+            else
+            {
+                LogVerbose("Restoring session data...", "Session");
+            }
+
+			PublishPacket message = null;
+			try
+			{
+				string[] lines = EncodingHelper.O(sessionData, "\r\n");
+
+				for (int i = 0; i < lines.Length; i++)
+				{
+					if (lines[i].Trim().Length == 0)
+						continue;
+                    
+					string[] parts = EncodingHelper.O(lines[i], "|");
+					if (parts.Length < 2) throw new AmqpException(504, "The state data entry is malformed.");
+
+					string stateName = parts[0].Trim();
+					string encoded = parts[1].Trim();
+
+					int state = GetStateIndex(stateName);
+					if (state == -1) throw new AmqpException(504, "The message state is invalid.");
+
+					message = (PublishPacket)MqttPacket.ParsePacket(new ByteStream(EncodingHelper.FB(encoded)));
+					if (message == null) throw new AmqpException(504, "The message data is malformed.");
+
+					message.SetAckState(state);
+
+					// State indices 0–4 are outgoing states and 5–9 are incoming, which follows
+					// the order of StateNames.
+					if (state >= 0 && state <= 4) outgoingMessages.Add(message);
+					else incomingMessages.Add(message);
+				}
+			}
+			catch (AmqpException)
+			{
+				throw new AmqpException(504, "The message data is malformed.");
+			}
+			// Restored messages only make sense if the broker keeps the session, so clean session
+			// is turned off.
+			SetCleanSession(false);
+
+			LogVerbose("Successfully restored session data.", "Session");;
+		}
+
+		public override void ToggleTlsPort()
+		{
+			// Switches between the default plain port 1883 and TLS port 8883 only when the port is
+			// still at the other default.
+			if (Uh() && UX() == 1883) IQ(8883);
+			if (!Uh() && UX() == 8883) IQ(1883);
+		}
+		
+		public override void ProcessBytes(byte[] data, bool flag)
+		{
+			receiveBuffer.K(data);
+			MqttPacket packet = null;
+			while ((packet = MqttPacket.ParsePacket(receiveBuffer)) != null) HandlePacket(packet);
+		}
+
+		public override void OnConnectAck(int code, string description)
+		{
+			if (eventSink != null)
+			{
+  		        // A success acknowledgement is suppressed if the connection has already dropped.
+  		        if (code == 0 && description.Equals("OK") && !IsConnected()) return;
+				eventSink.FireConnected(code, description);
+			}
+		}
+
+		public override void OnConnectionStatus(string connectionEvent, int code, string description, string detail)
+		{
+			if (eventSink != null) { eventSink.FireConnectionStatus(connectionEvent, code, description); }
+		}
+
+		public override void OnDisconnected(int code, string description)
+		{
+			if (eventSink != null) { eventSink.FireDisconnected(code, description); }
+		}
+
+		public override void OnError(int code, string description)
+		{
+			if (eventSink != null) { eventSink.FireError(code, description); }
+		}
+
+		public override void OnReadyToSend()
+		{
+			// During a partial write, ready-to-send is recorded for ServiceTick to flush rather
+			// than passed to the application.
+			if (pendingBytes.T() > 0 && sendState == 1)
+				sendState = 2;
+
+			else if (eventSink != null)
+			{
+				eventSink.FireReadyToSend();
+			}
+		}
+
+		public void RaiseLog(int level, string message, string logType)
+		{
+			if (eventSink != null) { eventSink.FireLog(level, message, logType); }
+		}
+
+		public void RaiseMessageIn(int packetId, string topic, int qos, byte[] payload, bool retained, bool dup)
+		{
+			// Events raised on a thread other than tk are queued and handed to the tk thread. This
+			// thread then waits until they are dispatched, or until ry is set.
+			if (tk != null && Monitors.d() != tk)
+			{
+                pendingActions.QueuePublish(packetId, topic, qos, payload, retained, dup);
+                PumpCallbacks();
+			}
+			else if (eventSink != null) { eventSink.FireMessageIn(packetId, topic, qos, payload, retained, dup); }
+		}
+
+		public void RaiseSubscribed(string topicFilter, int qos, int resultCode)
+		{
+			if (tk != null && Monitors.d() != tk)
+			{
+			    pendingActions.QueueSubscribe(topicFilter, qos, resultCode);
+			    PumpCallbacks();
+		    }
+		    else if (eventSink != null) { eventSink.FireSubscribed(topicFilter, qos, resultCode); }
+		}
+
+		public void RaiseUnsubscribed(String topicFilter)
+		{
+			if (tk != null && Monitors.d() != tk)
+			{
+			pendingActions.QueueUnsubscribe(topicFilter);
+			PumpCallbacks();
+			}
+			else if (eventSink != null) { eventSink.FireUnsubscribed(topicFilter); }
+		}
+
+		public void RaiseMessageAck(int packetId, int direction, int index)
+		{
+			if (tk != null && Monitors.d() != tk)
+			{
+			pendingActions.QueueAck(packetId, direction, index);
+			PumpCallbacks();
+			}
+			else if (eventSink != null) { eventSink.FireMessageAck(packetId, direction, index); }
+		}
+
+		public void RaiseMessageOut(int packetId, string topic, int qos, byte[] payload, bool retained, bool dup)
+		{
+			if (tk != null && Monitors.d() != tk)
+			{
+			pendingActions.QueueRepublish(packetId, topic, qos, payload, retained, dup);
+			PumpCallbacks();
+			}
+			else if (eventSink != null) { eventSink.FireMessageOut(packetId, topic, qos, payload, retained, dup); }
+		}
+		
+		internal void PumpCallbacks()
+		{
+			Monitors.Q(sa);
+
+			// Polls in 20 ms steps. The loop ends once the queued events have been dispatched by
+			// ServiceTick on the tk thread, or when ry becomes non-null.
+			while (ry == null && !pendingActions.IsIdle())
+				Monitors.k(sa, 20);
+		}
+
+		internal override void ServiceTick(int timeout)
+		{
+			try
+			{
+				TransportServiceTick(timeout);
+			}
+			catch(AmqpException ex)
+			{
+				// Transport failures are turned into a reconnect only after a successful connect
+				// has set reconnectEnabled and AutoReconnect is on. Otherwise the error is
+				// rethrown.
+				if (reconnectEnabled && autoReconnect)
+				{
+					OnError(ex.m(), ex.Y());
+					Reconnect();
+				}
+				else
+					throw(ex);
+			}
+			finally
+			{
+				// Queued events are dispatched only on the tk thread, even when the tick failed.
+				if (Monitors.d() == tk)
+					pendingActions.Dispatch();
+			}
+			
+				lock (sa)
+			{
+				if (IsConnected())
+				{
+					
+					bool failed = false;
+					// sendState 2 means the transport reported it can take data again while
+					// leftover bytes of a partly sent packet are waiting. Those bytes must go out
+					// before anything else, or the stream would be corrupted.
+					if (sendState == 2)
+					{
+						try { FlushPending(); } catch (Exception) { failed = true; }
+						if (!failed) { OnReadyToSend(); sendState = 0; }
+					}
+					
+					if (GetKeepAliveSeconds() > 0 && !failed)
+					{
+						long now = Clock.t();
+						// A PINGREQ goes out when nothing has been received for a full keep-alive
+						// period while no ping is outstanding, or when nothing has been sent for
+						// that long. With 30 seconds, silence of more than 30000 ms in either
+						// direction triggers it.
+						if ((pingSentTime == 0 && (now - lastReceiveTime > GetKeepAliveSeconds() * 1000)) || (now - lastSendTime > GetKeepAliveSeconds() * 1000))
+						{
+							SendPacket(new MqttPacket(12));
+
+							pingSentTime = now;
+						}
+						// If no PINGRESP clears pingSentTime within one keep-alive period, the
+						// connection is treated as dead. Disconnect is attempted first, then the
+						// exception reaches the caller or the auto-reconnect path.
+						if (pingSentTime > 0 && (now - pingSentTime > GetKeepAliveSeconds() * 1000))
+						{
+							Disconnect();
+							throw new AmqpException(201, "MQTT server failed to send PINGRESP within " + GetKeepAliveSeconds() + " seconds.");
+						}
+					}
+
+					if (republishInterval > 0 && !failed)
+					{
+						// Any outgoing message stamped before now minus the interval is resent.
+						// With the default of 60, a message last sent more than 60000 ms ago
+						// qualifies.
+						long threshold = Clock.t() - republishInterval * 1000;
+						for (int i = 0; i < outgoingMessages.Q(); i++)
+						{
+							PublishPacket message = (PublishPacket)outgoingMessages.J(i);
+							if (threshold > message.GetTimestamp())
+								Resend(message, "RepublishInterval expired: ");
+						}
+					}
+				}
+			}
+		}
+
+		private void EnqueueAction(int action, MqttPacket packet)
+		{
+			lock (sa)
+			{
+				TransportCheck();
+				
+				switch (action)
+				{
+					case 0:
+						if (connectionState == 2) throw new AmqpException(104, "Already connected. To reconnect, close the current connection first.");
+						// The current timeout is saved and replaced by the value from L(), or 60
+						// when both are zero, so the CONNACK wait below cannot hang with no limit.
+						// It is restored in finally.
+						int savedTimeout = h();
+						if (L() > 0) Hi(L());
+						else if (h() == 0) Hi(60);
+		
+						try
+						{
+							TransportConnect(true);
+							
+							connectionState = 1;
+							SendPacket(packet);
+							
+							// Blocks until HandlePacket sets connectionState to 2 on a successful
+							// CONNACK. A refused CONNACK or a dropped transport ends the wait with
+							// an exception.
+							while (!IsConnected()) { QQ();  if (!TransportConnected()) throw new AmqpException(1120, "Connection dropped by remote host."); }
+							
+							OnConnectionStatus("Connected to MQTT server.", 0, "OK", "");
+							OnConnectAck(0, "OK");
+							reconnectEnabled = true;
+							
+							Hi(savedTimeout);
+							
+							// Unacknowledged messages from a restored or earlier session are
+							// resent after connecting. The call waits until the outgoing queue is
+							// empty.
+							ResendOutgoing();
+						}
+						catch (AmqpException ex)
+						{
+							connectionState = 0;
+							OnConnectionStatus("Disconnected from MQTT server.", ex.m(), ex.Y(), "");
+							throw (ex);
+						}
+						finally
+						{
+							Hi(savedTimeout);
+						}
+
+						break;
+
+					case 4:
+						if (IsConnected())
+						{
+							SendPacket(packet);
+							TransportConnect(false);
+							
+							connectionState = 0;
+							OnConnectionStatus("Disconnected from MQTT server.", 0, "OK", "");
+						}
+						break;
+
+					case 1:
+						if (!IsConnected()) throw new AmqpException(1117, "Action impossible while not connected.");
+
+						SendPacket(packet);
+
+						if (packet.GetQos() > 0)
+						{
+							((PublishPacket)packet).SetAckState(packet.GetQos() == 2 ? 1 : 0);
+							outgoingMessages.Add(packet);
+
+							outgoingPacketId = packet.GetPacketId();
+
+							// With a non-zero timeout the publish is synchronous. It waits until
+							// every outgoing message is acknowledged, not just this one.
+							if (h() > 0)
+							{
+								do { QQ(); } while (outgoingMessages.Q() > 0);
+							}
+						}
+						else
+						{
+							PublishPacket published = (PublishPacket)packet;
+
+							outgoingPacketId = -1;
+							RaiseMessageOut(-1, published.GetTopic(), published.GetQos(), published.ReadPayload(), published.IsRetained(), published.HasDuplicateFlag());
+						}
+
+						break;
+
+					case 2:
+						if (!IsConnected()) throw new AmqpException(1117, "Action impossible while not connected.");
+
+						SendPacket(packet);
+						subUnsubPackets.Add(packet);
+						if (h() > 0)
+						{
+							do { QQ(); } while (subUnsubPackets.Q() > 0);
+						}
+						break;
+
+					case 3:
+						if (!IsConnected()) throw new AmqpException(1117, "Action impossible while not connected.");
+
+						SendPacket(packet);
+						subUnsubPackets.Add(packet);
+						if (h() > 0)
+						{
+							do { QQ(); } while (subUnsubPackets.Q() > 0);
+						}
+						break;
+				}
+			}
+		}
+
+		private void SendPacket(MqttPacket packet)
+		{
+			lock (sa)
+			{
+				// Leftover bytes from an earlier partial write must reach the wire before this
+				// packet's bytes.
+				if (pendingBytes.T() > 0) FlushPending();
+
+				try
+				{
+					TransportSend(packet.ToBytes());
+				}
+				catch (AmqpException ex)
+				{
+					// Error 135 with some bytes already written means a partial write. The unsent
+					// tail is kept in pendingBytes and flushed before the next packet, so packets
+					// are never interleaved on the wire.
+					if (ex.m() == 135 && TransportBytesSent() > 0)
+					{
+						pendingBytes.G(packet.ToBytes(), TransportBytesSent(), packet.ToBytes().Length);
+						LogInfo("TCP would block. " + TransportBytesSent() + " out of " + packet.ToBytes().Length + " bytes sent successfully.");
+						sendState = 1;
+					}
+					else
+					{
+						LogDebug("Failed to send packet.", "Packet");
+						throw ex;
+					}
+				}
+
+				if (GetKeepAliveSeconds() > 0) lastSendTime = Clock.t();
+
+				LogPacket(packet, true);
+			}
+		}
+
+		private void HandlePacket(MqttPacket packet)
+		{
+			if (GetKeepAliveSeconds() > 0) lastReceiveTime = Clock.t();
+			
+			LogPacket(packet, false);
+			
+			lock (sa)
+			{
+				try
+				{
+					int packetType = packet.GetPacketType();
+					switch (packetType)
+					{
+						case 2: // CONNACK
+							if (connectionState == 1)
+							{
+								// The first CONNACK byte carries the session-present flag in bit
+								// 0. The second byte is the return code, where 0 means accepted.
+								sessionPresent = ((packet.ReadByte() & 0x01) == 0x01);
+
+								int returnCode = packet.ReadByte() & 0xFF;
+								if (returnCode != 0)
+								{
+									connectionState = 0;
+									throw new AmqpException(500, GetConnAckMessage(returnCode));
+								}
+
+								connectionState = 2;
+							}
+							else
+							{
+								throw new AmqpException(500, "Already connected, but received a CONNACK packet.");
+							}
+							break;
+
+						case 4: // PUBACK
+							int pubAckIndex = FindPacket(outgoingMessages, packet.GetPacketId());
+							if (pubAckIndex < 0)
+							{
+								OnError(500, "No unacknowledged packet found in OutgoingMessages queue with Id '" + packet.GetPacketId() + "'.");
+								return;
+							}
+							PublishPacket pubAckMessage = (PublishPacket)outgoingMessages.J(pubAckIndex);
+
+							if (pubAckMessage.GetQos() != 1) throw new AmqpException(500, "Sent a PUBLISH packet with QoS=2, but received a PUBACK packet.");
+
+							RaiseMessageAck(pubAckMessage.GetPacketId(), 0, pubAckIndex);
+
+							outgoingMessages.p(pubAckIndex);
+
+							RaiseMessageOut(pubAckMessage.GetPacketId(), pubAckMessage.GetTopic(), pubAckMessage.GetQos(), pubAckMessage.ReadPayload(), pubAckMessage.IsRetained(), pubAckMessage.HasDuplicateFlag());
+
+							break;
+						case 5: // PUBREC
+							int pubRecIndex = FindPacket(outgoingMessages, packet.GetPacketId());
+							if (pubRecIndex < 0)
+							{
+								OnError(500, "No unacknowledged packet found in OutgoingMessages queue with Id '" + packet.GetPacketId() + "'.");
+								return;
+							}
+							PublishPacket pubRecMessage = (PublishPacket)outgoingMessages.J(pubRecIndex);
+							
+							if (pubRecMessage.GetQos() != 2) throw new AmqpException(500, "Sent a PUBLISH packet with QoS=1, but received a PUBREC packet.");
+
+							// Marked as sending PUBREL, then waiting for PUBCOMP once sent. If
+							// SendPacket fails, the state stays 2 and Resend does not retry it.
+							pubRecMessage.SetAckState(2);
+							SendPacket(CreateAck(6, pubRecMessage.GetPacketId()));
+							pubRecMessage.SetAckState(3);
+							break;
+
+						case 7: // PUBCOMP
+							int pubCompIndex = FindPacket(outgoingMessages, packet.GetPacketId());
+							if (pubCompIndex < 0)
+							{
+								OnError(500, "No unacknowledged packet found in OutgoingMessages queue with Id '" + packet.GetPacketId() + "'.");
+								return;
+							}
+							PublishPacket pubCompMessage = (PublishPacket)outgoingMessages.J(pubCompIndex);
+							
+							if (pubCompMessage.GetQos() != 2) throw new AmqpException(500, "Sent a PUBLISH packet with QoS=1, but received a PUBCOMP packet.");
+
+							RaiseMessageAck(pubCompMessage.GetPacketId(), 0, pubCompIndex);
+
+							outgoingMessages.p(pubCompIndex);
+
+							RaiseMessageOut(pubCompMessage.GetPacketId(), pubCompMessage.GetTopic(), pubCompMessage.GetQos(), pubCompMessage.ReadPayload(), pubCompMessage.IsRetained(), pubCompMessage.HasDuplicateFlag());
+
+							break;
+
+						case 9: // SUBACK
+							int subAckIndex = FindPacket(subUnsubPackets, packet.GetPacketId());
+							if (subAckIndex < 0) throw new AmqpException(500, "No unacknowledged packet found in SubUnsubPackets queue with Id '" + packet.GetPacketId() + "'.");
+							SubscribePacket subscribe = (SubscribePacket)subUnsubPackets.J(subAckIndex);
+							subscribe.ReadAcknowledgement(packet);
+
+							String[] topics = subscribe.GetRemainingLength();
+							int[] qosLevels = subscribe.GetQosLevels();
+							byte[] results = subscribe.GetReturnPayload();
+
+							for (int i = 0; i < subscribe.GetReturnPayload().Length; i++)
+							{
+								RaiseSubscribed(topics[i], qosLevels[i], results[i]);
+							}
+
+							subUnsubPackets.p(subAckIndex);
+							
+							break;
+
+						case 11: // UNSUBACK
+							int unsubAckIndex = FindPacket(subUnsubPackets, packet.GetPacketId());
+							if (unsubAckIndex < 0) throw new AmqpException(500, "No unacknowledged packet found in SubUnsubPackets queue with Id '" + packet.GetPacketId() + "'.");
+							RaiseUnsubscribed(((SubscribePacket)subUnsubPackets.J(unsubAckIndex)).GetTopicsText());
+							subUnsubPackets.p(unsubAckIndex);
+
+							break;
+
+						case 3: // PUBLISH
+							PublishPacket incoming = (PublishPacket)packet;
+
+							// A redelivered PUBLISH replaces any earlier copy with the same id, so
+							// the incoming queue never holds duplicates.
+							if (incoming.HasDuplicateFlag())
+							{
+								int existingIndex = FindPacket(incomingMessages, incoming.GetPacketId());
+								if (existingIndex >= 0) incomingMessages.p(existingIndex);
+							}
+
+							switch (incoming.GetQos())
+							{
+								case 0: // QoS=0 method
+									RaiseMessageIn(-1, incoming.GetTopic(), incoming.GetQos(), incoming.ReadPayload(), incoming.IsRetained(), incoming.HasDuplicateFlag());
+									break;
+
+								case 1: // QoS=1 method
+									// QoS 1 is acknowledged at once. The message is queued only
+									// long enough to give RaiseMessageAck a valid index, then
+									// removed before delivery.
+									incoming.SetAckState(5);
+									incomingMessages.Add(incoming);
+									
+									SendPacket(CreateAck(4, incoming.GetPacketId()));
+									RaiseMessageAck(incoming.GetPacketId(), 1, incomingMessages.Q() - 1);
+
+									incomingMessages.p(incomingMessages.Q() - 1);
+
+									RaiseMessageIn(incoming.GetPacketId(), incoming.GetTopic(), incoming.GetQos(), incoming.ReadPayload(), incoming.IsRetained(), incoming.HasDuplicateFlag());
+
+									break;
+
+								case 2: // QoS=2 method
+									// QoS 2 is held in the incoming queue after PUBREC. It is
+									// delivered only when the matching PUBREL arrives.
+									incoming.SetAckState(6);
+									incomingMessages.Add(incoming);
+
+									SendPacket(CreateAck(5, incoming.GetPacketId()));
+									
+									incoming.SetAckState(7);
+									break;
+							}
+
+							break;
+
+						case 6: // PUBREL
+							int pubRelIndex = FindPacket(incomingMessages, packet.GetPacketId());
+							if (pubRelIndex < 0)
+							{
+								OnError(500, "No unacknowledged packet found in IncomingMessages queue with Id '" + packet.GetPacketId() + "'.");
+								return;
+							}
+							PublishPacket pubRelMessage = (PublishPacket)incomingMessages.J(pubRelIndex);
+
+							if (pubRelMessage.GetQos() != 2) throw new AmqpException(500, "Sent a PUBLISH packet with QoS=1, but received a PUBCOMP packet.");
+
+							pubRelMessage.SetAckState(8);
+							SendPacket(CreateAck(7, pubRelMessage.GetPacketId()));
+							RaiseMessageAck(packet.GetPacketId(), 1, pubRelIndex);
+
+							incomingMessages.p(pubRelIndex);
+
+							RaiseMessageIn(pubRelMessage.GetPacketId(), pubRelMessage.GetTopic(), pubRelMessage.GetQos(), pubRelMessage.ReadPayload(), pubRelMessage.IsRetained(), pubRelMessage.HasDuplicateFlag());
+							
+							break;
+
+						case 13: // PINGRESP
+							pingSentTime = 0;
+							break;
+					}
+					// Wakes any thread blocked in PumpCallbacks or waiting on sa, so a caller
+					// waiting for an acknowledgement re-checks its queue after every handled
+					// packet.
+					Monitors.Q(sa);
+				}
+				catch (AmqpException ex)
+				{
+					TransportFail(ex);
+				}
+			}
+		}
+		
+		private void FlushPending()
+		{
+			if (pendingBytes.T() == 0) return;
+			// With a zero timeout the call must not block, so it fails fast unless the transport
+			// is idle.
+			if (h() == 0 && !TransportIdle()) throw new AmqpException(135, "Operation would block.");
+
+			// The buffer is copied and cleared before sending. On a second partial write only the
+			// unsent remainder is stored again, and the exception still propagates.
+			byte[] msg = pendingBytes.C();
+			pendingBytes.W();
+
+			try
+			{
+				TransportSend(msg);
+                LogInfo("Successfully sent all " + msg.Length + " leftover bytes.");
+			}
+			catch (AmqpException ex)
+			{
+				if (ex.m() == 135 && TransportBytesSent() > 0)
+				{
+					pendingBytes.G(msg, TransportBytesSent(), msg.Length - TransportBytesSent());
+					LogInfo("Successfully sent " + TransportBytesSent() + " leftover bytes; " + pendingBytes.T() + " bytes still remain.");
+					sendState = 1;
+				}
+				throw ex;
+			}
+		}
+
+		private void ResendOutgoing()
+		{
+			LogInfo("Connected. Resending outgoing messages...");
+			
+			for (int i = 0; i < outgoingMessages.Q(); i++)
+				Resend((PublishPacket)outgoingMessages.J(i), "");
+			
+			while (outgoingMessages.Q() > 0) QQ();
+			
+			LogInfo("Successfully resent outgoing messages.");
+		}
+
+		private void Resend(PublishPacket message, String prefix)
+		{
+			// States 0 and 1 mean the PUBLISH itself is unacknowledged, so it is resent with the
+			// DUP flag. State 3 means PUBREC was received and only the PUBREL is repeated.
+			if (message.GetAckState() == 0 || message.GetAckState() == 1)
+			{
+				LogInfo(prefix + "Resending message with Id " + message.GetPacketId() + ".");
+				message.SetDuplicate(true);
+				SendPacket(message);
+				message.SetAckState(message.GetQos() == 1 ? 0 : 1);
+			}
+			else if (message.GetAckState() == 3)
+			{
+				LogInfo(prefix + "Resending PUBREL for message with Id " + message.GetPacketId() + ".");
+				SendPacket(CreateAck(6, message.GetPacketId()));
+				message.SetAckState(3);
+			}
+		}
+
+		private int GetStateIndex(String stateName)
+		{
+			int index = 0;
+			
+			for (index = 0; index < StateNames.Length; index++)
+			{
+				if (StateNames[index].Equals(stateName))
+				{
+					return index;
+				}
+			}
+			
+			return -1;
+		}
+ 
+
+		private void Reconnect()
+		{
+			// Cleared so a failure inside the reconnect loop cannot start a nested reconnect from
+			// ServiceTick.
+			reconnectEnabled = false;
+			TransportAbort(false, false);
+			
+			// Retries until connected, with no attempt limit. Each failure is reported, then the
+			// transport is serviced in 50 ms ticks for about 5 seconds before the next try.
+			while (!IsConnected())
+			{
+				try
+				{
+					connectionState = 0;
+					pingSentTime = 0;
+					// Partial bytes from the dead connection must not be prefixed to the new
+					// session's CONNECT.
+					pendingBytes.W();
+					LogVerbose("Starting reconnection...", "Reconnect");
+					EnqueueAction(0, BuildConnectPacket());
+					LogVerbose("Successfully reconnected.", "Reconnect");
+				}
+				catch (Exception ex)
+				{
+					OnError(0, "Error while reconnecting: " + AmqpException.O(ex));
+					LogVerbose("Failed to reconnect: " + AmqpException.O(ex), "Reconnect");
+
+					long waitUntil = Clock.t() + 5000;
+					
+					while (Clock.t() < waitUntil)
+					{
+						try { TransportServiceTick(50); }
+						catch (Exception) { }
+					}
+				}
+			}
+		}
+
+		private int NextPacketId()
+		{
+			int attempts = 0;
+			// Searches ids from 1 to 65535 that are not used by pending publishes or
+			// subscribe/unsubscribe packets, wrapping back to 1 after 65535. Id 0 is never
+			// returned.
+			while (IsPacketIdInUse(lastPacketId) && attempts < 65535)
+			{
+				lastPacketId++;
+				attempts++;
+				
+				if (lastPacketId > 65535) lastPacketId = 1;
+			}
+
+			if (attempts > 65535) throw new AmqpException(501, "No more packet Ids are available.");
+
+			int packetId = lastPacketId;
+			lastPacketId++;
+			if (lastPacketId > 65535) lastPacketId = 1;
+
+			return packetId;
+		}
+
+		private MqttPacket CreateAck(int packetType, int packetId)
+		{
+			MqttPacket ack = new MqttPacket(packetType);
+			// PUBREL is sent with flags value 2 in the fixed header. Setting QoS to 1 produces
+			// that bit.
+			if (packetType == 6) ack.SetQos(1);
+			ack.WritePacketId(packetId);
+			return ack;
+		}
+		
+		private MqttPacket BuildConnectPacket()
+		{
+			MqttPacket packet = new MqttPacket(1); 
+			packet.WriteString("MQTT"); 
+			packet.WriteByte(protocolVersion);
+
+			int flags = connectFlags;
+			// Without a will topic, the will retain and will QoS bits are cleared, so the CONNECT
+			// flags describe no will.
+			if (willTopic.Length == 0) { flags &= ~32; flags &= ~24; }
+			packet.WriteByte(flags);
+			
+			// Keep-alive is written as a two-byte value, the same encoding as a packet id.
+			packet.WritePacketId(keepAliveSeconds);
+
+			// An empty client id is allowed only with a clean session. In that case one is
+			// generated from the clock and hash code, and kept for later connects.
+			if (clientId.Length == 0) 
+			{
+				if (!GetCleanSession()) throw new AmqpException(202, "Must specify a ClientId when not using a clean session.");
+
+				clientId = GenerateClientId();
+			}
+
+			packet.WriteString(clientId);
+
+			if (willTopic.Length > 0) { packet.WriteString(willTopic); packet.WriteString(willMessage); }
+
+			// The password is written only when a user name is present, yet the password flag
+			// stays set from SetPassword.
+			if (userName.Length > 0 ) {
+				packet.WriteString(userName); 
+				if (password.Length > 0 ) {
+					packet.WriteString(password);
+				}
+			}
+
+			return packet;
+		}
+
+		private String GenerateClientId()
+		{
+			return (Clock.t() + "" + GetHashCode());
+		}
+
+		private void ValidateTopic(String topic)
+		{
+			int length = EncodingHelper.FX(topic).Length;
+			if (length < 1 || length > 65535) throw new AmqpException(502, "Topic name must be between '1' and '65535' characters long.");
+			if (topic.Contains("#") || topic.Contains("+") || topic.Contains("" + '\0')) throw new AmqpException(502, "Topic name must not contain any wildcard or null characters (#, +, \\0).");
+		}
+
+		private bool IsPacketIdInUse(int packetId)
+		{
+			return (FindPacket(outgoingMessages, packetId) >= 0 || FindPacket(subUnsubPackets, packetId) >= 0);
+		}
+
+		private int FindPacket(NativeList list, int packetId)
+		{
+			int index = 0;
+			for (index = 0; index < list.Q(); index++)
+			{
+				MqttPacket packet = (MqttPacket)list.J(index);
+				if (packet.GetPacketId() == packetId) return index;
+			}
+
+			return -1;
+		}
+		
+		private void ValidateQos(int qos) { if (qos > 2 || qos < 0) throw new AmqpException(505, "Invalid QoS; must be 0, 1, or 2."); }
+ 
+
+		private String GetConnAckMessage(int returnCode)
+		{
+			if (returnCode == 2) return "The Client identifier is correct UTF-8 but not allowed by the Server";
+			else if (returnCode == 1) return "The Server does not support the level of the MQTT protocol requested by the Client";
+			else if (returnCode == 3) return "The Network Connection has been made but the MQTT service is unavailable";
+			else if (returnCode == 4) return "The data in the user name or password is malformed";
+			else if (returnCode == 5) return "The Client is not authorized to connect";
+			return "Unknown connection return code";
+		}
+
+		private void TransportServiceTick(int timeout) { if (useWebSocket) webSocket.ServiceTick(timeout); else base.ServiceTick(timeout); }
+		private bool TransportConnected() { return useWebSocket ? webSocket.IsOpen() : Uo(); }
+		private bool TransportIdle() { return useWebSocket ? webSocket.IsIdle() : base.IsIdle(); }
+		private void TransportAbort(bool first, bool second) { if (useWebSocket) ((ConnectionBase)webSocket).u(first, second); else base.u(first, second); }
+		private int TransportBytesSent() { return useWebSocket ? webSocket.GetBytesSent() : CC(); }
+
+		private void TransportConnect(bool connect)
+		{
+			if (useWebSocket)
+			{
+				if (connect)
+				{
+					webSocket.Iw(this.GetServerHost());
+					webSocket.IC(Uj());
+					webSocket.If(GetServerUri());
+					webSocket.IQ(UX());
+					webSocket.IV(Ut());
+					webSocket.Ir(UD());
+					webSocket.Hq(Hj());
+					webSocket.Hi(h());
+
+					String url = GetServerUri();
+					if (UX() > 0) url = url + ":" + UX();
+					webSocket.ConnectTo(url);
+				}
+				else
+				{
+					webSocket.ExecuteSilently();
+				}
+			}
+			else
+			{
+				if (connect)
+					If(GetServerUri());
+					
+				IH(connect);
+			}
+			
+		}
+		
+		private void TransportSend(byte[] data) { if (useWebSocket) webSocket.Id(data); else Id(data); }
+		private void TransportFail(Exception ex) { if (useWebSocket) ((ComponentBase)webSocket).C(ex); else base.C(ex); }
+		private void TransportCheck() { if (useWebSocket) webSocket.Z(); else Us(); }
+		
+		private static string[] StateNames = new string[]
+		{
+			"OUTGOING_WAIT_PUBACK",
+			"OUTGOING_WAIT_PUBREC",
+			"OUTGOING_SEND_PUBREL",
+			"OUTGOING_WAIT_PUBCOMP",
+			"OUTGOING_SEND_FINISH",
+			"INCOMING_SEND_PUBACK",
+			"INCOMING_SEND_PUBREC",
+			"INCOMING_WAIT_PUBREL",
+			"INCOMING_SEND_PUBCOMP",
+			"INCOMING_RECV_FINISH"
+		};
+
+		private void LogPacket(MqttPacket packet, bool outgoing) 
+		{
+			if (logLevel < 3) return;
+
+			LogEntry entry = new LogEntry();
+			byte[] data = packet.ToBytes();
+			// The packet type is the high nibble of the first byte. For example, 0x30 gives 3,
+			// which is PUBLISH.
+			int packetType = (data[0] >> 4) & 0x0f;
+			entry.g("[MQTT] %s packet type (%d) %s.\r\n", outgoing ? "Outgoing" : "Incoming", packetType, MqttPacket.GetPacketTypeName(packetType));
+			entry.Mo(data);
+			RaiseLog(3, entry.e(), "Packet");
+		}
+
+		private void LogInfo(String message) { Log(1, message, "Info"); }
+		private void LogVerbose(String message, String logType) { Log(2, message, logType); }
+		private void LogDebug(String message, String logType) { Log(3, message, logType); }
+		private void Log(int level, String message, String logType) { if (level > logLevel) return; RaiseLog(level, message, logType); }
+		
+		#endregion
+	}
+}

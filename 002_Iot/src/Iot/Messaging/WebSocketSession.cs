@@ -1,0 +1,610 @@
+namespace Iot.Messaging {
+  internal class WebSocketSession : SocketClientBase {
+    private WebSocketEvents events = null;
+    /// <summary>
+    /// State values as used here: 0 handshaking, 1 open, 2 closing, 3 closed. Sends require 1;
+    /// incoming frames are parsed only in 1 and 2.
+    /// </summary>
+    private int state = 3;
+    private int frameType = 0;
+    private string origin = "";
+    private string subProtocol = "";
+    private int maxFrameSize = 131072;
+    private WebSocketFrame frame = new WebSocketFrame();
+    private ByteStream inputBuffer = new ByteStream();
+    private bool sending = false;
+    private int closeCode = 1000;
+    private string closeReason = WebSocketFrame.r(1000);
+    private int disconnectCode = -1;
+    private string disconnectDescription = "";
+    private string handshakeKey = "";
+    private global::ByteStream dataStream = null;
+    private bool bufferMessage = false;
+    private int bytesSent = 0;
+
+    public WebSocketSession(object owner, object context) : base(owner, context) {
+      if (owner is WebSocketEvents) {
+        events = (WebSocketEvents)owner;
+      }
+      Reset();
+    }
+    public bool IsOpen() {
+      if (state == 0) {
+        return Uo();
+      } else {
+        return Uo() && state == 1;
+      }
+    }
+    public void SetConnection(bool connect) {
+      int statusCode;
+      string statusText;
+      if (connect) {
+        if (state == 1) {
+          throw new AmqpException(104, "Already connected. If you want to reconnect, close the current connection first.");
+        }
+        bytesSent = 0;
+        state = 0;
+        this.Re(1);
+        base.e(true);
+        Nk(1);
+        statusCode = 
+SM.I(Ng(MM()));
+        statusText = NI(MM());
+        // Anything other than 101 Switching Protocols means the upgrade was refused, so the
+        // session falls back to closed without sending a close frame.
+        if (!(statusCode == 101)) {
+          state = 3;
+          this.NotifyStatusChange("Websocket connection broken.", statusCode, statusText, "");
+        }
+        else {
+        if (!ValidateHandshake()) {
+          statusCode = 1002;
+          statusText = WebSocketFrame.r(1002);
+          this.NotifyError(4003, "Invalid handshake packet.");
+          this.NotifyStatusChange("Websocket connection broken.", statusCode, statusText, "");
+          // On a bad handshake a close frame with 1002 is sent and the state is left at closing,
+          // so the peer's close reply or transport shutdown finishes the teardown.
+          this.SendFrame(WebSocketFrame.n(13, statusCode, statusText, true));
+          state = 2;
+        } else {
+          this.n(false, (long)Cy());
+          NotifyStatusChange("Websocket connection complete.", 0, "OK", "");
+          this.NotifyConnectResult(0, "OK");
+          state = 1;
+          // Bytes that arrived with the handshake response were buffered in inputBuffer while
+          // handshaking; an empty call now parses them as frames because the state is open.
+          ProcessData(ComponentBase.rs,
+false
+		  );
+          IB(true);
+          NotifyReady();
+        }
+        }
+      } else {
+        if (!(state == 1)) {
+          return;
+        }
+        state = 2;
+        try {
+          // A code or description set through the options applies to this one close only and is
+          // then cleared.
+          closeCode = (disconnectCode > -1) ? disconnectCode : 1000;
+          closeReason = IsEmpty(disconnectDescription) ? WebSocketFrame.r(closeCode) : disconnectDescription;
+          disconnectCode = -1;
+          disconnectDescription = "";
+          try {
+            this.SendFrame(WebSocketFrame.n(13, closeCode, closeReason, true));
+          }
+          catch (AmqpException e) {
+            throw new AmqpException(4002, e.Y());
+          }
+          // Keeps pumping input until the peer's close reply moves the state to 3 or the transport
+          // drops; the finally forces closed even if this throws.
+          while (Uo() && (state == 2)) {
+            QQ();
+            Y();
+          }
+        }
+        finally {
+          state = 3;
+        }
+      }
+    }
+    public void SetFrameType(int type) {
+      frameType = type;
+    }
+    public override void Send(byte[] data, int offset, int length) {
+      int opcode;
+      if ((data == null) || (data.Length == 0)) {
+        return;
+      }
+      if (!(state == 1)) {
+        throw new AmqpException(1117, "Action impossible while not connected.");
+      }
+      opcode = 2;
+      switch (frameType) {
+        case 0: {
+          // Frame type 0 picks a text frame when the data checks as text and binary otherwise;
+          // values beyond 2 are used as the opcode directly.
+          opcode = WebSocketFrame.B(data, offset, length) ? 1 : 2;
+          break;
+        }
+        case
+ 1: {
+          opcode = 1;
+          break;
+        }
+        case 2: {
+          opcode = 2;
+          break;
+        }
+        default: {
+          opcode = frameType;
+          break;
+        }
+      }
+      bytesSent = 0;
+      SendFrame(new WebSocketFrame(13, opcode, true, data, offset, length, maxFrameSize));
+      bytesSent = length;
+    }
+    public void SetSubProtocol(string protocol) {
+      subProtocol = protocol;
+    }
+    public int GetBytesSent() {
+      return bytesSent;
+    }
+    public void ConnectTo(string url) {
+      Nf(url);
+      SetConnection(true);
+    }
+    public void Disconnect() {
+      SetConnection(false);
+    }
+    protected internal override string ReadOptionValue(FrameReader option) {
+      if (option.B("StatusLine")) {
+        if (option.Y()) {
+          return MM();
+        }
+      }
+      else {
+        if (option.B("TransferredData")) {
+          if (option.Y()) {
+            return EncodingHelper.Fk(Mp());
+          }
+        }
+        else {
+          if (option.B("MaxFrameSize")) {
+            if (option.Y()) {
+              return "" + maxFrameSize;
+            }
+            maxFrameSize = option.Q();
+          }
+          else {
+            if (option.B("DisconnectStatusCode")) {
+              if (option.Y()) {
+                return "" + disconnectCode;
+              }
+              disconnectCode = option.Q();
+            }
+            else {
+              if (option.B("DisconnectStatusDescription")) {
+                if (option.Y()) {
+                  return disconnectDescription;
+                }
+                disconnectDescription = option.t();
+              }
+              else {
+                if (option.B("BufferMessage")) {
+                  if (option.Y()) {
+                    return "" + bufferMessage;
+                  }
+                  bufferMessage = option.U();
+                }
+                else {
+                  if (option.B("URL")) {
+                    if (option.Y()) {
+                      return "" + yJ();
+                    }
+                  }
+                  else {
+                    return base.ReadOptionValue(option);
+                  }
+                }
+              }
+            }
+          }
+        }
+      }
+      return "";
+    }
+    protected internal override void OnStart() {
+    }
+    protected internal override void WriteHandshake(StringAccumulator request) {
+      request.c("Upgrade: websocket").c("\r\n");
+      request.c("Connection: Upgrade").c("\r\n");
+      // A fresh 16-byte random key is base64-encoded per handshake and kept, because
+      // ValidateHandshake checks the server's accept header against this exact value.
+      handshakeKey = EncodingHelper.X(Iot.Messaging.yS.w(16));
+      request.c("Sec-WebSocket-Key: " + handshakeKey).c("\r\n");
+      request.c("Sec-WebSocket-Version: " + 13).c("\r\n");
+      if (!IsEmpty(subProtocol)) {
+        request.c("Sec-WebSocket-Protocol: " + subProtocol).c("\r\n");
+      }
+      request.c("Origin: " + (IsEmpty(origin) ? "null" : origin)).c("\r\n");
+    }
+    public override void ProcessData(byte[] data, bool last) {
+      int consumed;
+      byte[] pingData;
+      byte[] closeData;
+      byte[] payload;
+      System.Exception error;
+      try {
+        switch (state) {
+          case 1:
+          case 2: {
+            inputBuffer.K(data);
+            consumed = 0;
+            // One chunk can hold several frames or part of one; the loop stops when the parser
+            // consumes nothing or reports neither a complete nor a partial frame, leaving the rest
+            // buffered.
+            do {
+              consumed = frame.B(inputBuffer.C(), 0);
+              inputBuffer.d(0, consumed);
+              if (!frame.g() && !frame.d()) {
+                break;
+              }
+              // With BufferMessage on, fragments are held until the message is complete; otherwise
+              // each fragment is delivered as it arrives.
+              if (frame.g() || !bufferMessage) {
+                switch (frame.K()) {
+                  case 9: {
+                    pingData = frame.r();
+                    // A ping is answered with a pong carrying the same payload, as the protocol
+                    // requires.
+                    SendFrame(new WebSocketFrame(13, 10, true, pingData, 0, pingData.Length, -1));
+                    break;
+                  }
+                  case 8: {
+                    // In closing state the close frame is the peer's reply to our close, so only
+                    // local teardown remains.
+                    if (state == 2) {
+                      OnDisconnected(closeCode, closeReason);
+                      state = 3;
+                      u(false, false);
+                    }
+                    else {
+                      state = 2;
+                      closeCode = 1000;
+                      closeReason = WebSocketFrame.r(closeCode);
+                      closeData = frame.r();
+                      if ((closeData != null) && (closeData.Length > 0)) {
+                        // A close payload starts with a two-byte status code followed by a UTF-8
+                        // reason; an empty payload keeps 1000.
+                        closeCode = (int)WebSocketFrame.Y(closeData, 0, 2);
+                        closeReason = EncodingHelper.O(closeData, 2, closeData.Length - 2);
+                        if (IsEmpty(closeReason)) {
+                          closeReason = WebSocketFrame.r(closeCode);
+                        }
+                      }
+                      // The reply close is sent best-effort; the finally still reports the
+                      // disconnect and shuts the transport if sending fails.
+                      try {
+                        try {
+                          SendFrame(WebSocketFrame.n(13, 1000, WebSocketFrame.r(1000), true));
+                        }
+                        catch (System.Exception) {
+                        }
+                      }
+                      finally {
+                        OnDisconnected(closeCode, closeReason);
+                        state = 3;
+                        u(false, false);
+                      }
+                    }
+                    break;
+                  }
+                  default: {
+                    payload = null;
+                    if (frame.g()) {
+                      payload = frame.r();
+                    }
+                    else {
+                      payload = frame.h();
+                    }
+                    // Pong payloads are not written to the data stream, though a non-empty one is
+                    // still passed to NotifyMessage.
+                    if (frame.K() != 10) {
+                      try {
+                        if (dataStream != null) {
+                          dataStream.HH(payload);
+                        }
+                      }
+                      catch (System.Exception e) {
+                        error = e;
+                        C(error);
+                      }
+                    }
+                    if ((payload != null) && (payload.Length > 0)) {
+                      NotifyMessage(frame.K(), payload, frame.g());
+                    }
+                    break;
+                  }
+                }
+                if (frame.g()) {
+                  frame.O();
+                }
+                else {
+                  frame.M();
+                }
+              }
+            }
+            while ((consumed > 0) && (inputBuffer.T() > 0));
+            break;
+          }
+          case 0: {
+            // While a handshake is still in progress, data after the response headers is buffered
+            // here to be parsed as frames once the session is open.
+            if (asd == 3) {
+              inputBuffer.K(data);
+              if (last) inputBuffer.K(m);
+            }
+            else {
+              base.ProcessData(data, last);
+            }
+            break;
+          }
+          default: {
+            base.ProcessData(data, last);
+            break;
+          }
+        }
+      }
+      catch (System.Exception e) {
+        error = e;
+        // Every failure reaches the error handler as an AmqpException, wrapping other exception
+        // types.
+        C((System.Exception)((error is AmqpException) ? 
+((AmqpException)error) : new AmqpException(error)));
+      }
+    }
+    public override void SendStream(global::ByteStream stream, bool closeStream) {
+      byte[] chunk;
+      int read;
+      WebSocketFrame pending;
+      int opcode;
+      System.IO.IOException ioError;
+      if (!(state == 1)) {
+        throw new AmqpException(1117, "Action impossible while not connected.");
+      }
+      try {
+        if (!va.HR() && (h() == 0)) {
+          throw new AmqpException(702, "This operation cannot be performed in a non-blocking manner.");
+        }
+        chunk = new byte[maxFrameSize];
+        read = -1;
+        pending = null;
+        opcode = 2;
+        switch (frameType) {
+          case 0:
+          case 2: {
+            opcode = 2;
+            break;
+          }
+          case 1: {
+            opcode = frameType;
+            break;
+          }
+        }
+        bytesSent = 0;
+        while ((read = stream.a(chunk, 0, chunk.Length)) > 0) {
+          lock (sa) {
+            // Each chunk is held back one iteration so the final frame can be marked FIN once the
+            // stream reports end; earlier frames go out with FIN cleared.
+            if (pending != null) {
+              pending.v(false);
+              SendFrame(pending);
+              bytesSent += chunk.Length;
+            }
+            pending = new WebSocketFrame(13, opcode, true, chunk, 0, read, -1);
+            // After the first frame, later frames use opcode 0, which marks a continuation of the
+            // same message.
+            opcode = 0;
+          }
+        }
+        if (pending != null) {
+          pending.v(true);
+          SendFrame(pending);
+          bytesSent += read;
+        }
+      }
+      catch (System.IO.IOException e) {
+        ioError = e;
+        throw new AmqpException(305, "Cannot read from stream: " + AmqpException.O(ioError));
+      }
+      finally {
+        try {
+          if (closeStream) if (stream
+ != null) stream.R();
+        }
+        catch (System.IO.IOException e) {
+          ioError = e;
+        }
+      }
+    }
+    private void Reset() {
+      state = 3;
+      frameType = 0;
+      origin = "";
+      subProtocol = "";
+      maxFrameSize = 131072;
+      frame.O();
+      inputBuffer.W();
+      sending = false;
+      closeCode = 1000;
+      closeReason = WebSocketFrame.r(1000);
+      disconnectCode = -1;
+      disconnectDescription = "";
+      handshakeKey = "";
+      dataStream = null;
+      bufferMessage = false;
+      bytesSent = 0;
+      Re(1);
+      base.e(true);
+      atz = CE = "WS";
+      Cy = "WSS";
+    }
+    private bool ValidateHandshake() {
+      HttpHeader header = Iot.Messaging.GC.F(aum, "Upgrade");
+      string value;
+      byte[] expected;
+      if (header == null) return false; else {
+        value = header.S().ToLower();
+        
+	    if (value.IndexOf("websocket") < 0) return false; else {
+          header = Iot.Messaging.GC.F(aum, "Connection");
+          if (header == null) return false; else {
+            value = header.S().ToLower();
+            if (value.IndexOf("upgrade") < 0) return false; else {
+              // The accept value is base64 of a hash of the sent key joined with this fixed GUID
+              // string; a reply missing that value, the websocket Upgrade header or the Upgrade
+              // token in Connection fails the handshake.
+              expected = EncodingHelper.Fh(handshakeKey + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11");
+              expected = EncodingHelper.k(7, expected);
+              header = Iot.Messaging.GC.F(aum, "Sec-WebSocket-Accept");
+              if (header == null) return false; else {
+                value = header.S().ToLower();
+              
+				if (value.IndexOf(EncodingHelper.X(expected).ToLower()) < 0) return false; else {
+                  header = Iot.Messaging.GC.F(aum, "Sec-WebSocket-Protocol");
+                  if (header != null) {
+                    value = header.S().ToLower();
+                    // A server-chosen subprotocol is accepted only if one was requested and the
+                    // requested text contains it; the server's spelling then replaces the
+                    // requested value.
+                    if (IsEmpty(subProtocol) || subProtocol.ToLower().IndexOf(value) < 0) {
+                      return false;
+                    }
+                    subProtocol = header.S();
+                  }
+                  return true;
+                }
+              }
+            }
+          }
+        }
+      }
+    }
+    private void SendFrame(WebSocketFrame outgoing) {
+      System.Exception error;
+      string message;
+      int index;
+      if (outgoing == null) return;
+      // Waits for any other send in progress so frames from different callers are never
+      // interleaved on the wire.
+      while (sending) {
+        QQ();
+      }
+      lock (sa) {
+        sending = true;
+      }
+      try {
+        lock (sa) {
+          try {
+            e(outgoing.p(), 1);
+          }
+          catch (System.Exception e) {
+            error = e;
+            u(false, false);
+            message = "Error sending packet: " + AmqpException.O(error);
+
+			throw new AmqpException(error, 4001, message);   
+          }
+        }
+        // Large payloads are split into extra frame parts when built; each is written after the
+        // first, and any write failure closes the transport before rethrowing.
+        for (index = 0; index < outgoing.f(); index++) {
+          lock (sa) {
+            try {
+              e(outgoing.W(index).p(), 1);
+            }
+            catch (System.Exception e) {
+              error = e;
+              u(false, false);
+              message = "Error sending packet: " + AmqpException.O(error);
+              throw new AmqpException(error, 4001, message);
+            }
+          }
+        }
+      }
+      finally {
+        // Cleared even after a failed write so later sends do not wait forever.
+        sending = false;
+      }
+    }
+    public virtual void NotifyConnectResult(int code, string description) {
+      if (events != null) {
+        events.x(code, description);
+      }
+    }
+    public
+ override void NotifyStatusChange(string message, int code, string description, string extra) {
+      if (events != null) {
+        events.f(message, code, description);
+      }
+    }
+    public virtual void NotifyMessage(int opcode, byte[] payload, bool complete) {
+      if (events != null) {
+        events.V(opcode, payload, complete);
+      }
+    }
+    public virtual void OnDisconnected(int code, string description) {
+      NotifyStatusChange("Websocket disconnected.", code, description, "");
+      if (events != null) {
+        events.Q(code, description);
+      }
+    }
+    public override void OnTransportClosed(int code, string description) {
+      // A transport drop during closing reports the negotiated close; a drop from open or
+      // handshaking reports 1001; an already closed session reports nothing.
+      if (state == 2) {
+        OnDisconnected(closeCode, closeReason);
+      }
+      else {
+        if (!(state == 3)) {
+          OnDisconnected(1001, WebSocketFrame.r(1001));
+        }
+      }
+      state = 3;
+    }
+    public override void NotifyError(int code, string description) {
+      if (events != null) {
+        events.O(code, description);
+      }
+    }
+    public override void NotifyInfo(string name, string value) {
+      if (events != null) {
+        events.f(name, value);
+      }
+    }
+    public override void NotifyReady() {
+      // Ready is signalled only while open, so callbacks during handshake or close are suppressed.
+      if (!(state == 1)) return;
+      if (events != null) {
+        events.k();
+      }
+    }
+    public override void NotifyFlags(string name, bool[] flags) {
+      if (events != null) {
+        events.J(name, flags);
+      }
+    }
+    public override void NotifyHttpResponse(string first, string second, string third, string fourth, string fifth, bool flag) {
+      if (events != null) {
+        events.f(first, second, third, fourth, fifth, flag);
+      }
+    }
+    private static bool IsEmpty(string value) {
+      return (value == null) || (value.Length == 0);
+    }
+  }
+}
