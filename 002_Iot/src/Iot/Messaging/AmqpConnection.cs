@@ -80,7 +80,7 @@ namespace Iot.Messaging
 	public void CloseConnection(bool connect)
 	{
 		if (connect)
-			Connect(UE(), UX());
+			Connect(GetRemoteHost(), GetRemotePort());
 		else if (IsOpen())
 			this.Disconnect();
 	}
@@ -521,7 +521,7 @@ namespace Iot.Messaging
 		autoMessageId = false;
 		currentMessage.SetFilter(this);
 			
-		IQ(5672);
+		SetRemotePort(5672);
 	}
 		
 	/**
@@ -549,8 +549,8 @@ namespace Iot.Messaging
 	 */
 	public void Connect(string host, int port)
 	{
-		If(host);
-		IQ(port);
+		SetRemoteHost(host);
+		SetRemotePort(port);
 		this.PerformAction(0);
 	}
 		
@@ -697,12 +697,12 @@ namespace Iot.Messaging
 		currentMessage.SetFilter(this);
 	}
 		
-	public override void ValidateState()
+	public override void ToggleTlsPort()
 	{
-		if (Uh() && UX() == 5672)
-			IQ(5671);
-		if (!Uh() && UX() == 5671)
-			IQ(5672);
+		if (GetSSLEnabled() && GetRemotePort() == 5672)
+			SetRemotePort(5671);
+		if (!GetSSLEnabled() && GetRemotePort() == 5671)
+			SetRemotePort(5672);
 	}
 
 ////////
@@ -764,7 +764,7 @@ namespace Iot.Messaging
 		}
 	}
 	
-	public override void OnOpened(int code, string description)
+	public override void OnConnected(int code, string description)
 	{
 		if (listener != null)
 		{
@@ -804,7 +804,7 @@ namespace Iot.Messaging
 		}
 	}
 	
-	public override void ProcessPendingLinks()
+	public override void OnReadyToSend()
 	{
 		try
 		{
@@ -878,7 +878,17 @@ namespace Iot.Messaging
 	{
 		Monitors.Q(sa);
 		while (ry == null && !callbackCommand.IsIdle())
-		    Monitors.k(sa, 20);
+		    Monitors.Sleep(sa, 20);
+	}
+
+	/**
+	 * Fires on the waiting (owner) thread the event that the reader thread queued.
+	 */
+	internal override void ServiceTick(int timeout)
+	{
+		base.ServiceTick(timeout);
+		if (Monitors.d() == tk)
+			callbackCommand.Dispatch();
 	}
 
 	/**
@@ -947,11 +957,11 @@ namespace Iot.Messaging
 					if (IsOpen())
 						throw new AmqpException(104, "Already connected. To reconnect, close the current connection first.");
 					
-					previousTimeout = ((TimeoutSettings)this).h();
+					previousTimeout = ((TimeoutSettings)this).GetConnectionTimeout();
 					if (base.L() > 0)
-						this.Hi(base.L());
-					else if (((TimeoutSettings)this).h() == 0)
-						this.Hi(60);
+						this.SetConnectionTimeout(base.L());
+					else if (((TimeoutSettings)this).GetConnectionTimeout() == 0)
+						this.SetConnectionTimeout(60);
 					
 					try
 					{
@@ -994,17 +1004,17 @@ namespace Iot.Messaging
 						}
 						
 						OnConnectionStatus("Connected to AMQP peer.", 0, "OK", "");
-						this.OnOpened(0, "OK");
+						this.OnConnected(0, "OK");
 					}
 					catch (AmqpException ex)
 					{
 						state = -1;
-						OnConnectionStatus("Disconnected from AMQP server.", ex.m(), ex.Y(), "");
+						OnConnectionStatus("Disconnected from AMQP server.", ex.GetCode(), ex.GetDescription(), "");
 						throw ex;
 					}
 					finally
 					{
-						this.Hi(previousTimeout);
+						this.SetConnectionTimeout(previousTimeout);
 					}
 					break;
 					
@@ -1090,7 +1100,7 @@ namespace Iot.Messaging
 
 					message.SetDirection(1);
 					outgoingMessages.Add(message);
-					if (((TimeoutSettings)this).h() > 0)
+					if (((TimeoutSettings)this).GetConnectionTimeout() > 0)
 						this.SendBlocking(message);
 					else
 						SendNonBlocking(message);
@@ -1145,7 +1155,8 @@ namespace Iot.Messaging
 						
 						this.SendFrame(this.BuildFlow(link.GetSessionEndpoint(), link));
 						
-						while (link.GetLinkCredit() > 0)
+						// The peer may end the session instead of answering the drain.
+						while (link.GetLinkCredit() > 0 && link.GetSessionEndpoint() != null)
 							CheckIdleTimeout();
 						
 						throw new AmqpException(201, "Fetch message timeout; did not receive a message from the AMQP peer.");
@@ -1169,13 +1180,13 @@ namespace Iot.Messaging
 			}
 			catch (AmqpException ex)
 			{
-				if (ex.m() == 135)
+				if (ex.GetCode() == 135)
 				{
 					for (i = 0; i < links.Q(); i++)
 						((LinkState)links.J(i)).UpdateStateFlag(2);
 				}
 				
-				if (ex.m() == 135 && CC() > 0) //OperationWouldBlock, sent some bytes
+				if (ex.GetCode() == 135 && CC() > 0) //OperationWouldBlock, sent some bytes
 				{
 					bytes = frame.Encode();
 					pendingBytes.G(bytes, CC(), bytes.Length);
@@ -1200,7 +1211,7 @@ namespace Iot.Messaging
 		if (pendingBytes.T() == 0)
 			return;
 
-		if (((TimeoutSettings)this).h() == 0 && !base.HF())
+		if (((TimeoutSettings)this).GetConnectionTimeout() == 0 && !base.GetReadyToSend())
 			throw new AmqpException(135, "Operation would block.");
 
 		bytes = pendingBytes.C();
@@ -1213,7 +1224,7 @@ namespace Iot.Messaging
 		}
 		catch (AmqpException ex)
 		{
-			if (ex.m() == 135 && CC() > 0)
+			if (ex.GetCode() == 135 && CC() > 0)
 			{
 				pendingBytes.G(bytes, CC(), bytes.Length - CC());
 				LogInfo("Successfully sent " + CC() + " leftover bytes; " + pendingBytes.T() + " bytes still remain.");
@@ -1350,7 +1361,7 @@ namespace Iot.Messaging
 			}
 			catch (AmqpException ex)
 			{
-				C(ex);
+				SetError(ex);
 			}
 		}
 	}
@@ -1437,7 +1448,7 @@ namespace Iot.Messaging
 							NotifyLinkReadyToSend(link.GetLinkName());
 					}
 					
-					if (flow.GetItemCount() >= 0)
+					if (flow.HasItem(4))
 					{
 						link = session.FindSession(flow.GetItemCount());
 						HandleLinkFrame(session, link, frame);
@@ -1446,20 +1457,12 @@ namespace Iot.Messaging
 				else if (performative == 21) // Disposition
 				{
 					disposition = (DispositionFrame) frame.Performative();
-					first = disposition.IsArray();
-					last = disposition.HasLast() ? disposition.GetLast() : first;
-					
-					for (id = first; id <= last; id++)
-					{
-						message = session.FindMessage(id);
-						if (message == null)
-						{
-							this.OnError(600, "Malformed disposition frame received.");
-							break;
-						}
-						
+					// HandleLinkFrame settles the whole first..last range
+					message = session.FindMessage(disposition.IsArray());
+					if (message == null)
+						this.OnError(600, "Malformed disposition frame received.");
+					else
 						HandleLinkFrame(session, message.GetSession(), frame);
-					}
 				}
 				else if (performative == 20) // Transfer
 				{
@@ -1548,8 +1551,9 @@ namespace Iot.Messaging
 					
 					if (link.GetLinkState() == 0)
 					{
-						if (!flow.HasLinkCredit() || !flow.GetTypeClass())
-							throw new AmqpException(600, "Malformed flow frame; the credit and delivery-count fields must be present.");
+						// The delivery-count may be null before the receiver has seen the attach; it then counts from 0.
+						if (!flow.HasLinkCredit())
+							throw new AmqpException(600, "Malformed flow frame; the credit field must be present.");
 
 						link.SetLinkCredit(flow.IsMap() + flow.GetValueBytes() - link.GetDeliveryCount());
 						link.SetAttached(flow.IsDrain());
@@ -1726,7 +1730,7 @@ namespace Iot.Messaging
 		
 		if (message.GetReadOffset() == 0)
 		{
-			if (message.GetValueType() != 16 && (!EncodingHelper.FC(message.GetPayloadText()) || !EncodingHelper.FC(message.GetPayloadKind())))
+			if (message.GetValueType() != 16 && (!EncodingHelper.IsNullOrEmpty(message.GetPayloadText()) || !EncodingHelper.IsNullOrEmpty(message.GetPayloadKind())))
 			{
 				this.OnError(202, "Warning: ContentType and ContentEncoding are ignored when message's ValueType is mvtBinary (16).");
 			}
@@ -1829,7 +1833,7 @@ namespace Iot.Messaging
 		}
 		catch (AmqpException ex)
 		{
-			if (ex.m() != 135)	//OperationWouldBlock
+			if (ex.GetCode() != 135)	//OperationWouldBlock
 			{
 				AbortSend(message);
 				throw ex;
@@ -1990,7 +1994,7 @@ namespace Iot.Messaging
 	{
 		AnnotatedValue init = new AnnotatedValue();
 		init.SetSymbolValue(saslMode == 1 ? "ANONYMOUS" : "PLAIN");
-		init.SetStringValue(UE());
+		init.SetStringValue(GetRemoteHost());
 		
 		if (saslMode == 1)
 		{
@@ -2017,7 +2021,7 @@ namespace Iot.Messaging
 			containerId = GenerateContainerId();
 		open.SetContainerId(containerId);
 		
-		open.SetHostname(UE());
+		open.SetHostname(GetRemoteHost());
 		open.SetMaxFrameSize(maxFrameSize);
 		open.SetChannelMax(maxSessionCount);
 		open.SetIdleTimeout(idleTimeout * 1000);

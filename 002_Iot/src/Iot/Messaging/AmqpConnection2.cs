@@ -50,7 +50,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   public void SetConnected(bool connected) {
     bool check = !connected;
 
-    if (!check) Connect(UE(), UX());
+    if (!check) Connect(GetRemoteHost(), GetRemotePort());
     else {
       check = !IsConnected();
       if (!check) this.Disconnect();
@@ -160,8 +160,8 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   /// All settings go back to their defaults and the port back to 5672; open channels and pending
   /// messages are discarded without any frames being sent.
   /// </summary>
-  public void Reset() {
-    base.Hq();
+  public override void Reset() {
+    base.Reset();
     pendingMessage = new MessageProperties(this);
     receivedMessage = new MessageProperties(this);
     readBuffer.W();
@@ -195,7 +195,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     rabbitMqCompatible = true;
     nackMultiple = false;
     typeCodes = rabbitTypeCodes;
-    IQ(5672);
+    SetRemotePort(5672);
   }
 
   public void Open() {
@@ -214,7 +214,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     }
   }
 
-  protected internal override String GetProperty(FrameReader setting) {
+  protected internal override String ReadProperty(FrameReader setting) {
     bool check = !setting.B("QueueName") || !setting.Y();
 
     if (!check) return queueName;
@@ -289,14 +289,14 @@ internal sealed class AmqpConnection2 : ConnectionBase{
                   authorizationIdentity = setting.f();
                 }
                 else
-              return base.GetProperty(setting);
+              return base.ReadProperty(setting);
           }   }  }  }  }  }
     return "";
   }
 
   public void Connect(String host, int  port) {
-    If(host);
-    IQ(port);
+    SetRemoteHost(host);
+    SetRemotePort(port);
     this.PerformAction(0);
   }
 
@@ -419,7 +419,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
     // A consume with noWait and an empty tag is refused, because the server-chosen tag would come
     // back in consume-ok, which noWait skips.
-    if (!(!EncodingHelper.FC(tag) ? true : !noWaitFlag)) throw new AmqpException(202, "ConsumerTag must be non-empty when NoWait is True.");
+    if (!(!EncodingHelper.IsNullOrEmpty(tag) ? true : !noWaitFlag)) throw new AmqpException(202, "ConsumerTag must be non-empty when NoWait is True.");
     channelArg = channelName;
     queueArg = queue;
     consumerTagArg = tag;
@@ -573,14 +573,15 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   public override void ToggleTlsPort() {
     // Only the default ports are swapped, 5672 for plain and 5671 for TLS, so a custom port is
     // kept as it is.
-    bool check = !Uh() || !(UX() == 5672);
-    if (!check) IQ(5671);
+    bool check = !GetSSLEnabled() || !(GetRemotePort() == 5672);
+    if (!check) SetRemotePort(5671);
 
-    check = Uh() || !(UX() == 5671);
-    if (!check) IQ(5672);
+    check = GetSSLEnabled() || !(GetRemotePort() == 5671);
+    if (!check) SetRemotePort(5672);
   }
 
-  public override void OnReceive(byte[] data, bool endOfData) {
+  public override void ProcessReceivedBytes(byte[] data, bool endOfData) {
+    receiving = true;
     try {
       readBuffer.K(data);
       PendingContent frame = null;
@@ -590,10 +591,12 @@ internal sealed class AmqpConnection2 : ConnectionBase{
       }
     }
     catch (Exception err) {
-      ((ComponentBase)this).C(err);
+      ((ComponentBase)this).SetError(err);
     }
+    receiving = false;
   }
 
+  private bool receiving = false;
   private DeferredCall dispatcher = null;
   private ConnectionListener listener = null;
   private int prefetchSize = 0;
@@ -605,12 +608,24 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     // The wait ends when the dispatcher has drained or when the wait flag is set, polling every 20
     // ms.
     while (ry == null && !dispatcher.IsIdle()){
-      Monitors.k(sa, 20);
+      Monitors.Sleep(sa, 20);
+    }
+  }
+
+  // Events queued while a caller waits in QQ are dispatched here, on that caller's thread; the
+  // reader then finishes the received data (acks, state changes) before the caller goes on.
+  internal override void ServiceTick(int timeout) {
+    base.ServiceTick(timeout);
+    while (Monitors.d() == tk && !dispatcher.IsIdle()) {
+      dispatcher.Replay();
+      while (receiving && ry == null && dispatcher.IsIdle()) Monitors.Sleep(sa, 10);
     }
   }
 
   public override void OnConnected(int code, String description) {
     if (listener != null) {
+      // The transport's OK comes before the AMQP handshake; PerformAction raises it once that is done.
+      if (code == 0 && description.Equals("OK") && !IsConnected()) return;
       listener.FireConnected(code, description);
     }
   }
@@ -775,7 +790,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   public static NativeList ParseJsonTable(String json) {
     NativeList result = new NativeList();
     TableWriter parser = new TableWriter(null, new Object());
-    ((ComponentBase)parser).M("ShowXTextForComplexElement=true");
+    ((ComponentBase)parser).Config("ShowXTextForComplexElement=true");
     parser.W(true);
     parser.C(json);
     parser.Ka();
@@ -828,14 +843,14 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
           // A zero timeout would let the handshake loop spin with no limit, so 60 is used unless a
           // base value is set. The saved value is put back in finally.
-          savedTimeout = ((TimeoutSettings) this).h();
+          savedTimeout = ((TimeoutSettings) this).GetConnectionTimeout();
 
           if (base.L() > 0) {
-            ((TimeoutSettings) this).Hi(base.L());
+            ((TimeoutSettings) this).SetConnectionTimeout(base.L());
           }
           else {
-            check = !(((TimeoutSettings) this).h() == 0);
-            if (!check) ((TimeoutSettings) this).Hi(60);
+            check = !(((TimeoutSettings) this).GetConnectionTimeout() == 0);
+            if (!check) ((TimeoutSettings) this).SetConnectionTimeout(60);
           }
 
           try {
@@ -855,18 +870,18 @@ internal sealed class AmqpConnection2 : ConnectionBase{
               OnConnectionStatus("Connected to AMQP server.", 0, "OK", "");
               this.OnConnected(0, "OK");
 
-  ((TimeoutSettings) this).Hi(savedTimeout);
+  ((TimeoutSettings) this).SetConnectionTimeout(savedTimeout);
             }
             catch (AmqpException err) {
               // A failed connect resets the state to 0 so that settings can be changed and Connect
               // called again.
               state = 0;
-              OnConnectionStatus("Disconnected from AMQP server.", err.m(), err.Y(), "");
+              OnConnectionStatus("Disconnected from AMQP server.", err.GetCode(), err.GetDescription(), "");
 
               throw err;
             }
           } finally {
-            ((TimeoutSettings) this).Hi(savedTimeout);
+            ((TimeoutSettings) this).SetConnectionTimeout(savedTimeout);
           }
           break;
         case 3:
@@ -971,7 +986,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
         case 15:
           channel = this.FindChannel(channelArg);
 
-          check = EncodingHelper.FC(consumerTagArg);
+          check = EncodingHelper.IsNullOrEmpty(consumerTagArg);
           // A caller-chosen tag is registered before sending, so deliveries that arrive before
           // consume-ok find their consumer.
           if (!check) channel.AddConsumer(consumerTagArg, noAck);
@@ -1067,7 +1082,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     } catch (AmqpException err) {
       // Any error other than would-block abandons the message. It is removed from the pending
       // confirms and unhooked from the channel before the error is rethrown.
-      check = err.m() == 135;
+      check = err.GetCode() == 135;
       if (!check) {
         check = message.Payload().Length <= maxFrameSize;
         if (!check) {
@@ -1113,7 +1128,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     if (!check) {
       channel.SetReplyText(expectedReply);
 
-      while (!EncodingHelper.FC(channel.GetReplyText())){
+      while (!EncodingHelper.IsNullOrEmpty(channel.GetReplyText())){
         QQ();
 }
     }
@@ -1138,7 +1153,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
       } catch (AmqpException err) {
         // Error 135 means the socket would block. Every channel is flagged so that OnReadyToSend
         // can later tell listeners which channels may send again.
-        check = !(err.m() == 135);
+        check = !(err.GetCode() == 135);
         if (!check) {
           for (index = 0; index < channels.Q(); index++){
             ((Channel) channels.J(index)).UpdateStateFlags(1);
@@ -1148,7 +1163,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
         // When part of the frame was written, the rest is kept in the write buffer and the call
         // returns normally. The frame then counts as sent, and FlushPending finishes it later.
         // When nothing was written, the error is rethrown.
-        check = err.m() != 135 || !(CC() > 0);
+        check = err.GetCode() != 135 || !(CC() > 0);
 
         if (!check) {
           writeBuffer.G(data, CC(), data.Length);
@@ -1176,7 +1191,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
     // With a zero timeout and no override, flushing could block the caller, so this reports 135
     // instead.
-    check = ((TimeoutSettings) this).h() != 0 || base.HF();
+    check = ((TimeoutSettings) this).GetConnectionTimeout() != 0 || base.GetReadyToSend();
     if (!check) throw new AmqpException(135, "Operation would block.");
 
     data = writeBuffer.C();
@@ -1186,7 +1201,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
       Id(data);
 LogInfo("Successfully sent all "+data.Length+" leftover bytes.");
     } catch (AmqpException err) {
-      check = err.m() != 135 || !(CC() > 0);
+      check = err.GetCode() != 135 || !(CC() > 0);
       if (!check) {
         // After a partial flush only the unsent tail is kept. The error is still rethrown, so
         // callers know the buffer is not empty.
@@ -1274,7 +1289,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
     if (!check) {
       name = field.Key();
 
-      check = EncodingHelper.FC(name);
+      check = EncodingHelper.IsNullOrEmpty(name);
       if (!check) {
         output.R(name.Length);
         output.K(EncodingHelper.Fh(name));
@@ -1575,7 +1590,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
       writer = new TableWriter(null, new Object());
       writer.Km();
 
-      check = EncodingHelper.FC(name);
+      check = EncodingHelper.IsNullOrEmpty(name);
       if (!check) writer.T("name", name, 2);
 
       check = !typeName.Equals("table") && !typeName.Equals("array");
@@ -1716,7 +1731,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 	      }
 	    }
 	    catch (Exception err) {
-	      ((ComponentBase)this).C(err);
+	      ((ComponentBase)this).SetError(err);
 	    }
     }
   }
@@ -1795,7 +1810,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
                 consumerTag = args.GetEntry(0).Text();
                 // An empty consumer tag on consume means the server generated the tag. The
                 // consumer can only be registered now, under the tag the server sent back.
-                check = !EncodingHelper.FC(consumerTagArg);
+                check = !EncodingHelper.IsNullOrEmpty(consumerTagArg);
                 //handle automatic consumer tag generation 
                 if (!check) channel.AddConsumer(consumerTag, noAck);
               }
@@ -2015,7 +2030,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
             // No ack is sent when the message came from a get issued with noAck, or from a
             // consumer registered with noAck. An empty tag marks a get; confirm mode holds the
             // get's noAck flag.
-            check = (!EncodingHelper.FC(tag) || channel.IsConfirmMode()) && (!(!EncodingHelper.FC(tag) && channel.FindConsumerIndex(tag) >= 0) || channel.GetConsumerNoAck(receivedMessage.ChannelName()));
+            check = (!EncodingHelper.IsNullOrEmpty(tag) || channel.IsConfirmMode()) && (!(!EncodingHelper.IsNullOrEmpty(tag) && channel.FindConsumerIndex(tag) >= 0) || channel.GetConsumerNoAck(receivedMessage.ChannelName()));
             if (!check) {
               // Accept values from the listener: 0 acks this message, 1 sends nothing, 2 acks with
               // multiple, 3 rejects without requeue and 4 rejects with requeue. Values outside 0
@@ -2060,16 +2075,17 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 
             // After a get completes, the channel's confirm-mode flag that was borrowed for that
             // get's noAck is cleared.
-            check = !EncodingHelper.FC(receivedMessage.ChannelName());
+            check = !EncodingHelper.IsNullOrEmpty(receivedMessage.ChannelName());
             if (!check) channel.SetConfirmMode(false);
             break;
           }
+          // A header or body frame that does not complete the message is stored; nothing to report.
+          break;
         }
       }
 
       // This is reached only when a branch above did not break, for example a method nobody is
-      // waiting for, or a content frame that does not complete a message. Such a frame is
-      // reported, not thrown.
+      // waiting for. Such a frame is reported, not thrown.
       this.OnError(600, "An unexpected \'" + this.DescribeFrame(frame) + "\' frame was received.");
       break;
     }

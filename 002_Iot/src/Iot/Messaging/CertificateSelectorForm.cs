@@ -813,11 +813,11 @@ namespace Iot.Messaging {
 
     // properties
     [System.Runtime.CompilerServices.SpecialName]
-    protected CertificateHandle GetSelectedEntry() {
+    internal CertificateHandle GetSelectedEntry() {
       return selected;
     }
     [System.Runtime.CompilerServices.SpecialName]
-    protected void SetSelectedEntry(CertificateHandle entry) {
+    internal void SetSelectedEntry(CertificateHandle entry) {
       // The order matters: pick the tab from the entry's kind, then reload through OnTabChanged,
       // then select. Reloading replaces the list items, so any selection made before it would be
       // lost. A null entry falls back to the system store tab. Any failure is shown to the user
@@ -859,9 +859,11 @@ namespace Iot.Messaging {
         if (entry != null) {
           switch (entry.p()) {
           case 0:
+            UserStoreCombo.SelectedItem = EncodingHelper.Fk(entry.X());
             SelectCertificate(UserCertificatesList, entry);
             break;
           case 1:
+            SystemStoreCombo.SelectedItem = EncodingHelper.Fk(entry.X());
             SelectCertificate(SystemCertificatesList, entry);
             break;
           case 2:

@@ -3,7 +3,7 @@ using System;
 namespace Iot.Messaging{
 	/// <summary>
 	/// Holds one pending channel command; state is 0 when idle and 1 to 5 after declare, consume,
-	/// cancel, bind or unbind, and no shown method resets it to 0.
+	/// cancel, bind or unbind, until Dispatch fires it.
 	/// </summary>
 	internal sealed class ChannelCommand {
 		private AmqpConnection connection;
@@ -69,6 +69,37 @@ namespace Iot.Messaging{
 			this.channel = channel;
 			this.routingKey = routingKey;
 			this.exchange = exchange;
+		}
+
+		/// <summary>
+		/// Fires the stored event through the connection on the calling (owner) thread: declare is
+		/// MessageIn, consume MessageOutcome, cancel Error, bind LinkReadyToSend and unbind
+		/// MessageOut. Then returns to idle and wakes the thread that stored it.
+		/// </summary>
+		internal void Dispatch() {
+			lock (sharedState) {
+				switch (state) {
+				case 1:
+					connection.OnMessageIn(channel, routingKey, exchange, bindingProperties);
+					break;
+				case 2:
+					connection.OnMessageOutcome(channel, routingKey, exchange, messageType, addresseesMode);
+					break;
+				case 3:
+					connection.OnError(channelMode, cancelChannel);
+					break;
+				case 4:
+					connection.NotifyLinkReadyToSend(routingKey);
+					break;
+				case 5:
+					connection.OnMessageOut(channel, routingKey, exchange);
+					break;
+				default:
+					return;
+				}
+				state = 0;
+				Monitors.Q(sharedState);
+			}
 		}
 
 		internal bool IsIdle() {

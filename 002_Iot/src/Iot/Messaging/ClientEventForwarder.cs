@@ -23,19 +23,21 @@ namespace Iot.Messaging {
 			}
 		}
 
+		public override void OnConnected(int code, string description) {
+			client.OnConnected(code, description);
+		}
+
+		public override void OnDisconnected(int code, string description) {
+			// While the client closes the session itself, it reports the disconnection.
+			if (!silent)
+				client.OnDisconnected(code, description);
+		}
+
 		public override void OnError(int code, string description) {
-			client.OnConnectAck(code, description);
-		}
-
-		public override void OnTransportClosed(int code, string description) {
-			client.OnDisconnected(code, description);
-		}
-
-		public override void NotifyError(int code, string description) {
 			client.OnError(code, description);
 		}
 
-		public override void NotifyReady() {
+		public override void OnReadyToSend() {
 			client.OnReadyToSend();
 		}
 
@@ -45,10 +47,10 @@ namespace Iot.Messaging {
 
 		public override void NotifyMessage(int frameType, byte[] data, bool last) {
 			if (!silent)
-				client.ProcessBytes(data, last);
+				client.ProcessReceivedBytes(data, last);
 		}
 
-		public override void NotifyStatusChange(string text, int code, string info, string detail) {
+		public override void OnConnectionStatus(string text, int code, string info, string detail) {
 			client.OnConnectionStatus(text, code, info, detail);
 		}
 

@@ -630,7 +630,7 @@ internal sealed class DataMessage : PacketBase {
 	/// </summary>
 	private string WrapValueJson(string json) {
 		TableWriter reader = new TableWriter(null, new Object());
-		reader.M("ShowXTextForComplexElement=true");
+		reader.Config("ShowXTextForComplexElement=true");
 		reader.W(true);
 		reader.C(json);
 		reader.Ka();
@@ -715,7 +715,7 @@ internal sealed class DataMessage : PacketBase {
 	private long ParseULong(string value) {
 		// When FC(value) is true the result is 0. Otherwise the text is parsed as unsigned, and
 		// values above long.MaxValue keep their bits as a negative long.
-		return (EncodingHelper.FC(value) ? 0 : (long) Convert.ToUInt64(value));
+		return (EncodingHelper.IsNullOrEmpty(value) ? 0 : (long) Convert.ToUInt64(value));
 	}
 
 	/// <summary>

@@ -204,7 +204,7 @@ namespace Iot.Messaging {
 			Validate();
 			if (value.Length > 255)
 				throw new AmqpException(202, "The length of content-type cannot exceed 255 bytes.");
-			_presentFields = EncodingHelper.FC(value) ? (_presentFields & ~32768) : (_presentFields | 32768);
+			_presentFields = EncodingHelper.IsNullOrEmpty(value) ? (_presentFields & ~32768) : (_presentFields | 32768);
 			_contentType = value;
 		}
 
@@ -212,13 +212,13 @@ namespace Iot.Messaging {
 			Validate();
 			if (value.Length > 255)
 				throw new AmqpException(202, "The length of content-encoding cannot exceed 255 bytes.");
-			_presentFields = EncodingHelper.FC(value) ? (_presentFields & ~16384) : (_presentFields | 16384);
+			_presentFields = EncodingHelper.IsNullOrEmpty(value) ? (_presentFields & ~16384) : (_presentFields | 16384);
 			_contentEncoding = value;
 		}
 
 		public void SetGroupId(string value) {
 			Validate();
-			_presentFields = EncodingHelper.FC(value) ? (_presentFields & ~8192) : (_presentFields | 8192);
+			_presentFields = EncodingHelper.IsNullOrEmpty(value) ? (_presentFields & ~8192) : (_presentFields | 8192);
 			_groupId = value;
 		}
 
@@ -226,7 +226,7 @@ namespace Iot.Messaging {
 			Validate();
 			if (value.Length > 255)
 				throw new AmqpException(202, "The length of correlation-id cannot exceed 255 bytes.");
-			_presentFields = EncodingHelper.FC(value) ? (_presentFields & ~1024) : (_presentFields | 1024);
+			_presentFields = EncodingHelper.IsNullOrEmpty(value) ? (_presentFields & ~1024) : (_presentFields | 1024);
 			_correlationId = value;
 		}
 
@@ -234,7 +234,7 @@ namespace Iot.Messaging {
 			Validate();
 			if (value.Length > 255)
 				throw new AmqpException(202, "The length of reply-to cannot exceed 255 bytes.");
-			_presentFields = EncodingHelper.FC(value) ? (_presentFields & ~512) : (_presentFields | 512);
+			_presentFields = EncodingHelper.IsNullOrEmpty(value) ? (_presentFields & ~512) : (_presentFields | 512);
 			_replyTo = value;
 		}
 
@@ -242,7 +242,7 @@ namespace Iot.Messaging {
 			Validate();
 			if (value.Length > 255)
 				throw new AmqpException(202, "The length of expiration cannot exceed 255 bytes.");
-			_presentFields = EncodingHelper.FC(value) ? (_presentFields & ~256) : (_presentFields | 256);
+			_presentFields = EncodingHelper.IsNullOrEmpty(value) ? (_presentFields & ~256) : (_presentFields | 256);
 			_expiration = value;
 		}
 
@@ -250,7 +250,7 @@ namespace Iot.Messaging {
 			Validate();
 			if (value.Length > 255)
 				throw new AmqpException(202, "The length of message-id cannot exceed 255 bytes.");
-			_presentFields = EncodingHelper.FC(value) ? (_presentFields & ~128) : (_presentFields | 128);
+			_presentFields = EncodingHelper.IsNullOrEmpty(value) ? (_presentFields & ~128) : (_presentFields | 128);
 			_messageId = value;
 		}
 
@@ -258,7 +258,7 @@ namespace Iot.Messaging {
 			Validate();
 			if (value.Length > 255)
 				throw new AmqpException(202, "The length of type cannot exceed 255 bytes.");
-			_presentFields = EncodingHelper.FC(value) ? (_presentFields & ~32) : (_presentFields | 32);
+			_presentFields = EncodingHelper.IsNullOrEmpty(value) ? (_presentFields & ~32) : (_presentFields | 32);
 			_type = value;
 		}
 
@@ -266,7 +266,7 @@ namespace Iot.Messaging {
 			Validate();
 			if (value.Length > 255)
 				throw new AmqpException(202, "The length of user-id cannot exceed 255 bytes.");
-			_presentFields = EncodingHelper.FC(value) ? (_presentFields & ~16) : (_presentFields | 16);
+			_presentFields = EncodingHelper.IsNullOrEmpty(value) ? (_presentFields & ~16) : (_presentFields | 16);
 			_userId = value;
 		}
 
@@ -274,7 +274,7 @@ namespace Iot.Messaging {
 			Validate();
 			if (value.Length > 255)
 				throw new AmqpException(202, "The length of app-id cannot exceed 255 bytes.");
-			_presentFields = EncodingHelper.FC(value) ? (_presentFields & ~8) : (_presentFields | 8);
+			_presentFields = EncodingHelper.IsNullOrEmpty(value) ? (_presentFields & ~8) : (_presentFields | 8);
 			_appId = value;
 		}
 

@@ -599,18 +599,25 @@ namespace Iot.Messaging{
 			
 			if (command <= 1) return new FrameHeader(name, value);
 			
-			// Decoding runs in the reverse order of EncodeHeader, and the double backslash is
-			// restored last so escaped sequences are not expanded twice.
-			if (protocolVersion == 2)
+			return new FrameHeader(Unescape(name), Unescape(value));
+		}
+		
+		// Undoes EncodeHeader in one left-to-right pass, so "\\c" gives "\c" and not ":". \r is an
+		// escape only for protocol version 2.
+		private string Unescape(string text)
+		{
+			System.Text.StringBuilder result = new System.Text.StringBuilder(text.Length);
+			for (int index = 0; index < text.Length; index++)
 			{
-				name = name.Replace("\\r", EmptyArrays.rg);
-				value = value.Replace("\\r", EmptyArrays.rg);
+				char next = index + 1 < text.Length ? text[index + 1] : '\0';
+				if (text[index] == '\\' && (next == '\\' || next == 'c' || next == 'n' || (next == 'r' && protocolVersion == 2)))
+				{
+					result.Append(next == 'c' ? EmptyArrays.D : next == 'n' ? EmptyArrays.F : next == 'r' ? EmptyArrays.rg : "\\");
+					index++;
+				}
+				else result.Append(text[index]);
 			}
-			
-			name = name.Replace("\\n", EmptyArrays.F).Replace("\\c", EmptyArrays.D).Replace("\\\\", "\\");
-			value = value.Replace("\\n", EmptyArrays.F).Replace("\\c", EmptyArrays.D).Replace("\\\\", "\\");
-			
-			return new FrameHeader(name, value);
+			return result.ToString();
 		}
 		
 		private int FindCommand(string name)

@@ -56,7 +56,7 @@ namespace Iot.Messaging
 			pendingActions = new PendingAction(this);
 			webSocket = new ClientEventForwarder(this);
 			v("UTF-8");
-			IQ(1883);
+			SetRemotePort(1883);
 		}
 
 	
@@ -67,7 +67,7 @@ namespace Iot.Messaging
 		public void SetConnected(bool connected)
 		{
 			if (connected)
-				Connect(GetServerUri(), UX());
+				Connect(GetServerUri(), GetRemotePort());
 			else if (IsConnected())
 				Disconnect();
 		} 
@@ -80,7 +80,7 @@ namespace Iot.Messaging
 		public void SetServerHost(string host)
 		{
 			serverHost = host;
-            base.Iw(host);
+            base.SetLocalHost(host);
 		}
 
 		public void SetServerUri(string uri)
@@ -191,11 +191,11 @@ namespace Iot.Messaging
 		public NativeList GetIncomingMessages()
 		{ return incomingMessages; }
 
-		public override bool IsIdle()
+		public override bool GetReadyToSend()
 		{ return (TransportIdle() && pendingBytes.T() == 0); }
 
 
-		protected internal override string GetProperty(FrameReader option)
+		protected internal override string ReadProperty(FrameReader option)
 		{
 
 			if (option.B("ProtocolVersion"))
@@ -295,7 +295,7 @@ namespace Iot.Messaging
 			{ return "" + outgoingPacketId; }
 			
 			else
-				return useWebSocket ? webSocket.ReadOptionValue(option) : base.GetProperty(option);
+				return useWebSocket ? webSocket.ReadProperty(option) : base.ReadProperty(option);
 			
 			return "";
 		}
@@ -343,10 +343,10 @@ namespace Iot.Messaging
 
 			v("UTF-8");
 			outgoingPacketId = -1;
-			IQ(1883);
+			SetRemotePort(1883);
 		}
 		#region Actions Implementation
-		public override void Close()
+		public override void Shutdown()
 		{
 			lock (sa)
 			{
@@ -362,7 +362,7 @@ namespace Iot.Messaging
 		{
 			reconnectEnabled = false;
 			SetServerUri(uri);
-			IQ(port);
+			SetRemotePort(port);
 			EnqueueAction(0, BuildConnectPacket());
 		}
 
@@ -549,18 +549,18 @@ namespace Iot.Messaging
 		{
 			// Switches between the default plain port 1883 and TLS port 8883 only when the port is
 			// still at the other default.
-			if (Uh() && UX() == 1883) IQ(8883);
-			if (!Uh() && UX() == 8883) IQ(1883);
+			if (GetSSLEnabled() && GetRemotePort() == 1883) SetRemotePort(8883);
+			if (!GetSSLEnabled() && GetRemotePort() == 8883) SetRemotePort(1883);
 		}
 		
-		public override void ProcessBytes(byte[] data, bool flag)
+		public override void ProcessReceivedBytes(byte[] data, bool flag)
 		{
 			receiveBuffer.K(data);
 			MqttPacket packet = null;
 			while ((packet = MqttPacket.ParsePacket(receiveBuffer)) != null) HandlePacket(packet);
 		}
 
-		public override void OnConnectAck(int code, string description)
+		public override void OnConnected(int code, string description)
 		{
 			if (eventSink != null)
 			{
@@ -662,7 +662,7 @@ namespace Iot.Messaging
 			// Polls in 20 ms steps. The loop ends once the queued events have been dispatched by
 			// ServiceTick on the tk thread, or when ry becomes non-null.
 			while (ry == null && !pendingActions.IsIdle())
-				Monitors.k(sa, 20);
+				Monitors.Sleep(sa, 20);
 		}
 
 		internal override void ServiceTick(int timeout)
@@ -678,7 +678,7 @@ namespace Iot.Messaging
 				// rethrown.
 				if (reconnectEnabled && autoReconnect)
 				{
-					OnError(ex.m(), ex.Y());
+					OnError(ex.GetCode(), ex.GetDescription());
 					Reconnect();
 				}
 				else
@@ -709,11 +709,10 @@ namespace Iot.Messaging
 					if (GetKeepAliveSeconds() > 0 && !failed)
 					{
 						long now = Clock.t();
-						// A PINGREQ goes out when nothing has been received for a full keep-alive
-						// period while no ping is outstanding, or when nothing has been sent for
-						// that long. With 30 seconds, silence of more than 30000 ms in either
-						// direction triggers it.
-						if ((pingSentTime == 0 && (now - lastReceiveTime > GetKeepAliveSeconds() * 1000)) || (now - lastSendTime > GetKeepAliveSeconds() * 1000))
+						// A PINGREQ goes out, while no ping is outstanding, when nothing has been
+						// received or nothing has been sent for a full keep-alive period. With 30
+						// seconds, silence of more than 30000 ms in either direction triggers it.
+						if (pingSentTime == 0 && ((now - lastReceiveTime > GetKeepAliveSeconds() * 1000) || (now - lastSendTime > GetKeepAliveSeconds() * 1000)))
 						{
 							SendPacket(new MqttPacket(12));
 
@@ -759,9 +758,9 @@ namespace Iot.Messaging
 						// The current timeout is saved and replaced by the value from L(), or 60
 						// when both are zero, so the CONNACK wait below cannot hang with no limit.
 						// It is restored in finally.
-						int savedTimeout = h();
-						if (L() > 0) Hi(L());
-						else if (h() == 0) Hi(60);
+						int savedTimeout = GetConnectionTimeout();
+						if (L() > 0) SetConnectionTimeout(L());
+						else if (GetConnectionTimeout() == 0) SetConnectionTimeout(60);
 		
 						try
 						{
@@ -776,10 +775,10 @@ namespace Iot.Messaging
 							while (!IsConnected()) { QQ();  if (!TransportConnected()) throw new AmqpException(1120, "Connection dropped by remote host."); }
 							
 							OnConnectionStatus("Connected to MQTT server.", 0, "OK", "");
-							OnConnectAck(0, "OK");
+							OnConnected(0, "OK");
 							reconnectEnabled = true;
 							
-							Hi(savedTimeout);
+							SetConnectionTimeout(savedTimeout);
 							
 							// Unacknowledged messages from a restored or earlier session are
 							// resent after connecting. The call waits until the outgoing queue is
@@ -789,12 +788,12 @@ namespace Iot.Messaging
 						catch (AmqpException ex)
 						{
 							connectionState = 0;
-							OnConnectionStatus("Disconnected from MQTT server.", ex.m(), ex.Y(), "");
+							OnConnectionStatus("Disconnected from MQTT server.", ex.GetCode(), ex.GetDescription(), "");
 							throw (ex);
 						}
 						finally
 						{
-							Hi(savedTimeout);
+							SetConnectionTimeout(savedTimeout);
 						}
 
 						break;
@@ -807,6 +806,7 @@ namespace Iot.Messaging
 							
 							connectionState = 0;
 							OnConnectionStatus("Disconnected from MQTT server.", 0, "OK", "");
+							OnDisconnected(0, "OK");
 						}
 						break;
 
@@ -824,7 +824,7 @@ namespace Iot.Messaging
 
 							// With a non-zero timeout the publish is synchronous. It waits until
 							// every outgoing message is acknowledged, not just this one.
-							if (h() > 0)
+							if (GetConnectionTimeout() > 0)
 							{
 								do { QQ(); } while (outgoingMessages.Q() > 0);
 							}
@@ -844,7 +844,7 @@ namespace Iot.Messaging
 
 						SendPacket(packet);
 						subUnsubPackets.Add(packet);
-						if (h() > 0)
+						if (GetConnectionTimeout() > 0)
 						{
 							do { QQ(); } while (subUnsubPackets.Q() > 0);
 						}
@@ -855,7 +855,7 @@ namespace Iot.Messaging
 
 						SendPacket(packet);
 						subUnsubPackets.Add(packet);
-						if (h() > 0)
+						if (GetConnectionTimeout() > 0)
 						{
 							do { QQ(); } while (subUnsubPackets.Q() > 0);
 						}
@@ -881,7 +881,7 @@ namespace Iot.Messaging
 					// Error 135 with some bytes already written means a partial write. The unsent
 					// tail is kept in pendingBytes and flushed before the next packet, so packets
 					// are never interleaved on the wire.
-					if (ex.m() == 135 && TransportBytesSent() > 0)
+					if (ex.GetCode() == 135 && TransportBytesSent() > 0)
 					{
 						pendingBytes.G(packet.ToBytes(), TransportBytesSent(), packet.ToBytes().Length);
 						LogInfo("TCP would block. " + TransportBytesSent() + " out of " + packet.ToBytes().Length + " bytes sent successfully.");
@@ -1106,7 +1106,7 @@ namespace Iot.Messaging
 			if (pendingBytes.T() == 0) return;
 			// With a zero timeout the call must not block, so it fails fast unless the transport
 			// is idle.
-			if (h() == 0 && !TransportIdle()) throw new AmqpException(135, "Operation would block.");
+			if (GetConnectionTimeout() == 0 && !TransportIdle()) throw new AmqpException(135, "Operation would block.");
 
 			// The buffer is copied and cleared before sending. On a second partial write only the
 			// unsent remainder is stored again, and the exception still propagates.
@@ -1120,7 +1120,7 @@ namespace Iot.Messaging
 			}
 			catch (AmqpException ex)
 			{
-				if (ex.m() == 135 && TransportBytesSent() > 0)
+				if (ex.GetCode() == 135 && TransportBytesSent() > 0)
 				{
 					pendingBytes.G(msg, TransportBytesSent(), msg.Length - TransportBytesSent());
 					LogInfo("Successfully sent " + TransportBytesSent() + " leftover bytes; " + pendingBytes.T() + " bytes still remain.");
@@ -1256,8 +1256,10 @@ namespace Iot.Messaging
 
 			int flags = connectFlags;
 			// Without a will topic, the will retain and will QoS bits are cleared, so the CONNECT
-			// flags describe no will.
+			// flags describe no will. Without a user name the password flag is cleared, as the
+			// password is then not written.
 			if (willTopic.Length == 0) { flags &= ~32; flags &= ~24; }
+			if (userName.Length == 0) flags &= ~64;
 			packet.WriteByte(flags);
 			
 			// Keep-alive is written as a two-byte value, the same encoding as a packet id.
@@ -1276,8 +1278,7 @@ namespace Iot.Messaging
 
 			if (willTopic.Length > 0) { packet.WriteString(willTopic); packet.WriteString(willMessage); }
 
-			// The password is written only when a user name is present, yet the password flag
-			// stays set from SetPassword.
+			// The password is written only when a user name is present.
 			if (userName.Length > 0 ) {
 				packet.WriteString(userName); 
 				if (password.Length > 0 ) {
@@ -1330,9 +1331,10 @@ namespace Iot.Messaging
 			return "Unknown connection return code";
 		}
 
-		private void TransportServiceTick(int timeout) { if (useWebSocket) webSocket.ServiceTick(timeout); else base.ServiceTick(timeout); }
+		// A transport error recorded by the reader thread is thrown here when AutoReconnect is to handle it; otherwise QQ reports it.
+		private void TransportServiceTick(int timeout) { if (useWebSocket) webSocket.ServiceTick(timeout); else { base.ServiceTick(timeout); Exception pending = ry; if (pending != null && reconnectEnabled && autoReconnect) throw pending; } }
 		private bool TransportConnected() { return useWebSocket ? webSocket.IsOpen() : Uo(); }
-		private bool TransportIdle() { return useWebSocket ? webSocket.IsIdle() : base.IsIdle(); }
+		private bool TransportIdle() { return useWebSocket ? webSocket.GetReadyToSend() : base.GetReadyToSend(); }
 		private void TransportAbort(bool first, bool second) { if (useWebSocket) ((ConnectionBase)webSocket).u(first, second); else base.u(first, second); }
 		private int TransportBytesSent() { return useWebSocket ? webSocket.GetBytesSent() : CC(); }
 
@@ -1342,17 +1344,19 @@ namespace Iot.Messaging
 			{
 				if (connect)
 				{
-					webSocket.Iw(this.GetServerHost());
-					webSocket.IC(Uj());
-					webSocket.If(GetServerUri());
-					webSocket.IQ(UX());
-					webSocket.IV(Ut());
-					webSocket.Ir(UD());
-					webSocket.Hq(Hj());
-					webSocket.Hi(h());
+					webSocket.SetLocalHost(this.GetServerHost());
+					webSocket.SetLocalPort(GetLocalPort());
+					webSocket.SetRemoteHost(GetServerUri());
+					webSocket.SetRemotePort(GetRemotePort());
+					webSocket.SetFirewall(GetFirewall());
+					webSocket.SetSSLAcceptServerCert(GetSSLAcceptServerCert());
+					webSocket.SetSSLCert(GetSSLCert());
+					webSocket.SetConnectionTimeout(GetConnectionTimeout());
 
+					// The port goes after the host, before any path, unless the URI names one.
 					String url = GetServerUri();
-					if (UX() > 0) url = url + ":" + UX();
+					int hostStart = url.IndexOf("//") + 2, pathStart = (url + "/").IndexOf('/', hostStart);
+					if (GetRemotePort() > 0 && url.IndexOf(':', hostStart, pathStart - hostStart) < 0) url = url.Substring(0, pathStart) + ":" + GetRemotePort() + url.Substring(pathStart);
 					webSocket.ConnectTo(url);
 				}
 				else
@@ -1363,7 +1367,7 @@ namespace Iot.Messaging
 			else
 			{
 				if (connect)
-					If(GetServerUri());
+					SetRemoteHost(GetServerUri());
 					
 				IH(connect);
 			}
@@ -1371,7 +1375,7 @@ namespace Iot.Messaging
 		}
 		
 		private void TransportSend(byte[] data) { if (useWebSocket) webSocket.Id(data); else Id(data); }
-		private void TransportFail(Exception ex) { if (useWebSocket) ((ComponentBase)webSocket).C(ex); else base.C(ex); }
+		private void TransportFail(Exception ex) { if (useWebSocket) ((ComponentBase)webSocket).SetError(ex); else base.SetError(ex); }
 		private void TransportCheck() { if (useWebSocket) webSocket.Z(); else Us(); }
 		
 		private static string[] StateNames = new string[]

@@ -17,16 +17,16 @@ internal sealed class StompConnection : ConnectionBase {
   
   // Construct and initialize object
   public StompConnection(object obj0, object obj1) : base(obj0,obj1) {
-    // Events are only delivered when the first constructor argument is a StompEventListener.
+    // Events are only delivered when the first constructor argument is an IStompComponent.
     // Otherwise every Raise method does nothing, because listener stays null.
-    if (obj0 is StompEventListener)
-      listener = (StompEventListener) obj0;
+    if (obj0 is IStompComponent)
+      listener = (IStompComponent) obj0;
       
     deferredEvents = new StompDeferredEvents(this);
     
     ((ComponentBase)this).v("UTF-8");
     // 61613 is the default STOMP port. Hq sets it again so that a reset matches a fresh object.
-    this.IQ(61613);
+    this.SetRemotePort(61613);
   } //new
   
   // Return whether or not component is connected
@@ -44,7 +44,7 @@ internal sealed class StompConnection : ConnectionBase {
   public void Disconnect(bool value)
   {
     if (value)
-      this.Connect(this.UE(), this.UX());
+      this.Connect(this.GetRemoteHost(), this.GetRemotePort());
     else
       this.SendDisconnectFrame();
   } //Disconnect
@@ -104,12 +104,12 @@ internal sealed class StompConnection : ConnectionBase {
     password = value;
   } //SetPassword
 
-  public override bool HF()
+  public override bool GetReadyToSend()
   {
     // Also reports not ready while bytes from a partially sent frame still wait in
     // pendingSendBuffer.
-    return base.HF() && pendingSendBuffer.T() == 0;
-  } //HF
+    return base.GetReadyToSend() && pendingSendBuffer.T() == 0;
+  } //GetReadyToSend
 
   public bool SendReceipts()
   {
@@ -148,7 +148,7 @@ internal sealed class StompConnection : ConnectionBase {
   } //SetUsername
   
   // Get or set configuration settings
-  protected internal override string R(FrameReader setting)
+  protected internal override string ReadProperty(FrameReader setting)
   {
     if (setting.B("AckTransactionId")) {
       if(setting.Y()) return this.ackTransactionId;
@@ -231,17 +231,17 @@ internal sealed class StompConnection : ConnectionBase {
       virtualHost = setting.t();
     }
     else
-      return base.R(setting);
+      return base.ReadProperty(setting);
       
     return string.Empty;
-  } //R
+  } //ReadProperty
 
   /// <summary>
   /// Resets every setting and session field to its declared initial value, then restores UTF-8 and
   /// port 61613, as the constructor does.
   /// </summary>
-  public override void Hq() {
-    base.Hq();
+  public override void Reset() {
+    base.Reset();
     
     this.versionIndex = 0;
     this.ackTransactionId = "";
@@ -280,8 +280,8 @@ internal sealed class StompConnection : ConnectionBase {
     nextSubscriptionId = 0L;
     
     ((ComponentBase)this).v("UTF-8");
-    this.IQ(61613);
-  } //Hq
+    this.SetRemotePort(61613);
+  } //Reset
   
   /******************************
   COMMANDS
@@ -328,14 +328,14 @@ internal sealed class StompConnection : ConnectionBase {
   // Connects the component to a given host using the given port.
   public void Connect(string host, int port)
   {
-    this.If(host);
-    this.IQ(port);
+    this.SetRemoteHost(host);
+    this.SetRemotePort(port);
     StompFrame frame = CreateFrame(0);
     // A version accepted by a server that reports one outside ProtocolVersions[1..2] still fails
     // in HandleFrame with error 600.
     frame.SetAcceptVersion(ProtocolVersions[this.versionIndex]);
     // The host header falls back to the connection host when no VirtualHost is set.
-    frame.SetHost(virtualHost.Length > 0 ? virtualHost : this.UE());
+    frame.SetHost(virtualHost.Length > 0 ? virtualHost : this.GetRemoteHost());
     if (username.Length > 0) frame.SetLogin(username);
     if (password.Length > 0) frame.SetPasscode(password);
     // The header carries milliseconds, e.g. incoming 10 and outgoing 5 give heart-beat values
@@ -354,7 +354,7 @@ internal sealed class StompConnection : ConnectionBase {
     PerformAction(1, frame);
   } //SendDisconnectFrame
   
-  public override void z()
+  public override void Shutdown()
   {object syncObject;
   Monitor.Enter(syncObject = sa);
   try
@@ -373,7 +373,7 @@ internal sealed class StompConnection : ConnectionBase {
   {
     Monitor.Exit(syncObject);
   }
-  } //z
+  } //Shutdown
   
   // Clears the custom headers sent with SEND frames.
   public void ClearCustomHeaders()
@@ -445,10 +445,10 @@ internal sealed class StompConnection : ConnectionBase {
     PerformAction(2, frame);
   } //SendMessage
 
-  internal override void Hy(int elapsed)
+  internal override void ServiceTick(int elapsed)
   {try
   {
-    base.Hy(elapsed);
+    base.ServiceTick(elapsed);
   }
   finally
   {if (Monitors.d() == tk) deferredEvents.RunPending();
@@ -472,7 +472,7 @@ internal sealed class StompConnection : ConnectionBase {
           }
           
           if (!over) {
-            this.HV();
+            this.OnReadyToSend();
             pendingState = 0;
           }
         }
@@ -505,7 +505,7 @@ internal sealed class StompConnection : ConnectionBase {
     {
       Monitor.Exit(syncObject);
     }
-  } //Hy
+  } //ServiceTick
 
   private void PerformAction(int act, StompFrame frame)
   {
@@ -526,11 +526,11 @@ internal sealed class StompConnection : ConnectionBase {
       	  
       	  // The current timeout is saved and restored in finally. During the handshake it is
       	  // replaced by L() when positive, or by 60 when it was 0, so the CONNECTED wait can end.
-      	  int idleTimeout0 = ((TimeoutSettings)this).h();
+      	  int idleTimeout0 = ((TimeoutSettings)this).GetConnectionTimeout();
       	  if (base.L() > 0)
-	    this.Hi(base.L());
-      	  else if (((TimeoutSettings)this).h() == 0)
-      	    this.Hi(60);
+	    this.SetConnectionTimeout(base.L());
+      	  else if (((TimeoutSettings)this).GetConnectionTimeout() == 0)
+      	    this.SetConnectionTimeout(60);
       	  
       	  try {
 	        this.IH(true);
@@ -548,8 +548,8 @@ internal sealed class StompConnection : ConnectionBase {
 	            throw new AmqpException(1120, "Connection dropped by remote host.");
 	        }
 	        
-	        this.P("Connected to STOMP server.", 0, "OK", "");
-	        this.a(0, "OK");
+	        this.OnConnectionStatus("Connected to STOMP server.", 0, "OK", "");
+	        this.OnConnected(0, "OK");
 	        
 	        this.LogInfo("Negotiated STOMP Protocol Version: " + ProtocolVersions[protocolVersion]);
 	        if (serverInfo.Length > 0)  this.LogInfo("STOMP Server: " + serverInfo);
@@ -558,11 +558,11 @@ internal sealed class StompConnection : ConnectionBase {
 	        // before rethrowing.
 	        connectionState = 0;
 	        
-	        this.P("Disconnected from STOMP server.", error.m(), error.Y(), "");
+	        this.OnConnectionStatus("Disconnected from STOMP server.", error.GetCode(), error.GetDescription(), "");
 	        throw error;
 	      }
 	      finally {
-	        this.Hi(idleTimeout0);
+	        this.SetConnectionTimeout(idleTimeout0);
 	      }
 	      
 	      break;
@@ -632,7 +632,7 @@ internal sealed class StompConnection : ConnectionBase {
     } catch (AmqpException error) {
       // Error 135 means the send would block. When CC() bytes were already written, only the tail
       // is kept and the call returns normally. With 0 bytes written, the error is rethrown.
-      if (error.m() == 135 && CC() > 0) {
+      if (error.GetCode() == 135 && CC() > 0) {
         pendingSendBuffer.G(frame.ToBytes(), CC(), frame.ToBytes().Length);
         
         this.LogInfo("TCP would block. " + CC() + " out of " + frame.ToBytes().Length + " bytes sent successfully.");
@@ -661,7 +661,7 @@ internal sealed class StompConnection : ConnectionBase {
     
     // A zero timeout means non-blocking, so it fails with 135 rather than write into a socket that
     // is not ready.
-    if (((TimeoutSettings)this).h() == 0 && !base.HF())
+    if (((TimeoutSettings)this).GetConnectionTimeout() == 0 && !base.GetReadyToSend())
       throw new AmqpException(135, "Operation would block.");
       
     byte[] buf = pendingSendBuffer.C();
@@ -673,7 +673,7 @@ internal sealed class StompConnection : ConnectionBase {
       this.Id(buf);
       this.LogInfo("Successfully sent all " + buf.Length + " leftover bytes.");
     } catch (AmqpException error) {
-      if (error.m() == 135 && CC() > 0) {
+      if (error.GetCode() == 135 && CC() > 0) {
         pendingSendBuffer.G(buf, CC(), buf.Length - CC());
         
         this.LogInfo("Successfully sent " + CC() + " leftover bytes; " + pendingSendBuffer.T() + " bytes still remain.");
@@ -750,8 +750,8 @@ internal sealed class StompConnection : ConnectionBase {
           // shutdown.
           if (connectionState == 3) {
             this.IH(false);
-            this.P("Disconnected from STOMP server.", 0, "OK", "");
-            this.j(0, "OK");
+            this.OnConnectionStatus("Disconnected from STOMP server.", 0, "OK", "");
+            this.OnDisconnected(0, "OK");
             connectionState = 0;
           }
           break;
@@ -761,7 +761,7 @@ internal sealed class StompConnection : ConnectionBase {
     }
     catch (AmqpException error)
     {
-      ((ComponentBase)this).C(error);
+      ((ComponentBase)this).SetError(error);
     }
     finally
     {
@@ -942,7 +942,7 @@ internal sealed class StompConnection : ConnectionBase {
     return new StompFrame(command, protocolVersion);
   } //CreateFrame
 
-  public override void k(byte[] data, bool more)
+  public override void ProcessReceivedBytes(byte[] data, bool more)
   {
     receiveBuffer.K(data);
     StompFrame frame = null;
@@ -960,43 +960,44 @@ internal sealed class StompConnection : ConnectionBase {
         return;
       }
     }
-  } //k
+  } //ProcessReceivedBytes
 
-  public override void y(int code, string description)
+  public override void OnError(int code, string description)
   {
     this.RaiseError(code, description, (byte[]) null);
-  } //y
+  } //OnError
   
-  public override void HG()
+  public override void ToggleTlsPort()
   {
     // Moves between 61613 and 61612 only when the port is still at one of these defaults. Any
     // other port is left alone.
-    if (this.Uh() && this.UX() == 61613) this.IQ(61612);
-    if (!this.Uh() && this.UX() == 61612) this.IQ(61613);
-  } //HG
+    if (this.GetSSLEnabled() && this.GetRemotePort() == 61613) this.SetRemotePort(61612);
+    if (!this.GetSSLEnabled() && this.GetRemotePort() == 61612) this.SetRemotePort(61613);
+  } //ToggleTlsPort
 
-  public override void a(int statusCode, string description) {
+  public override void OnConnected(int statusCode, string description) {
     if (listener != null) {
       // An OK connected notice is dropped while the handshake has not finished. PerformAction
       // raises it again after CONNECTED is received.
       if (statusCode == 0 && description.Equals("OK") && !this.IsConnected()) return;
       listener.FireConnected(statusCode, description);
      }
-} //a
+} //OnConnected
 
-  public override void P(string connectionEvent, int statusCode, string description, string extra) {
+  public override void OnConnectionStatus(string connectionEvent, int statusCode, string description, string extra) {
 	if (listener != null) {
 	  listener.FireConnectionStatus(connectionEvent, statusCode, description);
      }
-} //P
+} //OnConnectionStatus
 
-  public override void j(int statusCode, string description) {
+  public override void OnDisconnected(int statusCode, string description) {
 	if (listener != null) {
 	  listener.FireDisconnected(statusCode, description);
      }
-} //j
+} //OnDisconnected
 
   public void RaiseError(int code, string description, byte[] data) {
+    System.Console.Error.WriteLine("DBG RaiseError tk=" + (tk==null?"null":((Thread)tk).ManagedThreadId.ToString()) + " cur=" + Thread.CurrentThread.ManagedThreadId + " hdrs=" + errorHeaders.Length + "\n" + System.Environment.StackTrace);
     // Called from a thread other than tk, the event is queued and left for the owning thread. Only
     // one event can be queued at a time.
     if (this.tk != null && Monitors.d() != this.tk) {
@@ -1040,7 +1041,7 @@ internal sealed class StompConnection : ConnectionBase {
      }
    } //RaiseMessageOut
 
-  public override void HV() {
+  public override void OnReadyToSend() {
     if (pendingSendBuffer.T() > 0) {
       // While leftover bytes remain, the ready event is withheld. A partial flush (state 1) is
       // marked for retry by the timer.
@@ -1051,7 +1052,7 @@ internal sealed class StompConnection : ConnectionBase {
         listener.FireReadyToSend();
        }
      }
-} //HV
+} //OnReadyToSend
 
   public void RaiseReceiptIn(string receiptId) {
     if (this.tk != null && Monitors.d() != this.tk) {
@@ -1101,7 +1102,7 @@ internal sealed class StompConnection : ConnectionBase {
     Monitors.Q(sa);
     
     while (ry == null && !deferredEvents.HasPending()) {
-      Monitors.k(sa, 20);
+      Monitors.Sleep(sa, 20);
     }
   } //DrainDeferredEvents
 
@@ -1138,7 +1139,7 @@ internal sealed class StompConnection : ConnectionBase {
   private long outgoingDeadline = 0L;
   private long nextSubscriptionId = 0L;
   
-  private StompEventListener listener = null;
+  private IStompComponent listener = null;
   private StompDeferredEvents deferredEvents = null;
 }
 

@@ -26,7 +26,7 @@ namespace Iot.Messaging {
       if (owner is WebSocketEvents) {
         events = (WebSocketEvents)owner;
       }
-      Reset();
+      ResetSession();
     }
     public bool IsOpen() {
       if (state == 0) {
@@ -54,30 +54,30 @@ SM.I(Ng(MM()));
         // session falls back to closed without sending a close frame.
         if (!(statusCode == 101)) {
           state = 3;
-          this.NotifyStatusChange("Websocket connection broken.", statusCode, statusText, "");
+          this.OnConnectionStatus("Websocket connection broken.", statusCode, statusText, "");
         }
         else {
         if (!ValidateHandshake()) {
           statusCode = 1002;
           statusText = WebSocketFrame.r(1002);
-          this.NotifyError(4003, "Invalid handshake packet.");
-          this.NotifyStatusChange("Websocket connection broken.", statusCode, statusText, "");
+          this.OnError(4003, "Invalid handshake packet.");
+          this.OnConnectionStatus("Websocket connection broken.", statusCode, statusText, "");
           // On a bad handshake a close frame with 1002 is sent and the state is left at closing,
           // so the peer's close reply or transport shutdown finishes the teardown.
           this.SendFrame(WebSocketFrame.n(13, statusCode, statusText, true));
           state = 2;
         } else {
-          this.n(false, (long)Cy());
-          NotifyStatusChange("Websocket connection complete.", 0, "OK", "");
+          this.n(false, (long)GetContentLength());
+          OnConnectionStatus("Websocket connection complete.", 0, "OK", "");
           this.NotifyConnectResult(0, "OK");
           state = 1;
           // Bytes that arrived with the handshake response were buffered in inputBuffer while
           // handshaking; an empty call now parses them as frames because the state is open.
-          ProcessData(ComponentBase.rs,
+          ProcessReceivedBytes(ComponentBase.rs,
 false
 		  );
           IB(true);
-          NotifyReady();
+          OnReadyToSend();
         }
         }
       } else {
@@ -96,12 +96,13 @@ false
             this.SendFrame(WebSocketFrame.n(13, closeCode, closeReason, true));
           }
           catch (AmqpException e) {
-            throw new AmqpException(4002, e.Y());
+            throw new AmqpException(4002, e.GetDescription());
           }
           // Keeps pumping input until the peer's close reply moves the state to 3 or the transport
           // drops; the finally forces closed even if this throws.
           while (Uo() && (state == 2)) {
-            QQ();
+            // A peer that drops the transport instead of replying also ends the close.
+            try { QQ(); } catch (AmqpException) { if (Uo()) throw; ry = null; }
             Y();
           }
         }
@@ -160,7 +161,7 @@ false
     public void Disconnect() {
       SetConnection(false);
     }
-    protected internal override string ReadOptionValue(FrameReader option) {
+    protected internal override string ReadProperty(FrameReader option) {
       if (option.B("StatusLine")) {
         if (option.Y()) {
           return MM();
@@ -207,7 +208,7 @@ false
                     }
                   }
                   else {
-                    return base.ReadOptionValue(option);
+                    return base.ReadProperty(option);
                   }
                 }
               }
@@ -232,7 +233,7 @@ false
       }
       request.c("Origin: " + (IsEmpty(origin) ? "null" : origin)).c("\r\n");
     }
-    public override void ProcessData(byte[] data, bool last) {
+    public override void ProcessReceivedBytes(byte[] data, bool last) {
       int consumed;
       byte[] pingData;
       byte[] closeData;
@@ -268,7 +269,7 @@ false
                     // In closing state the close frame is the peer's reply to our close, so only
                     // local teardown remains.
                     if (state == 2) {
-                      OnDisconnected(closeCode, closeReason);
+                      NotifyDisconnected(closeCode, closeReason);
                       state = 3;
                       u(false, false);
                     }
@@ -296,7 +297,7 @@ false
                         }
                       }
                       finally {
-                        OnDisconnected(closeCode, closeReason);
+                        NotifyDisconnected(closeCode, closeReason);
                         state = 3;
                         u(false, false);
                       }
@@ -321,7 +322,7 @@ false
                       }
                       catch (System.Exception e) {
                         error = e;
-                        C(error);
+                        SetError(error);
                       }
                     }
                     if ((payload != null) && (payload.Length > 0)) {
@@ -349,12 +350,12 @@ false
               if (last) inputBuffer.K(m);
             }
             else {
-              base.ProcessData(data, last);
+              base.ProcessReceivedBytes(data, last);
             }
             break;
           }
           default: {
-            base.ProcessData(data, last);
+            base.ProcessReceivedBytes(data, last);
             break;
           }
         }
@@ -363,7 +364,7 @@ false
         error = e;
         // Every failure reaches the error handler as an AmqpException, wrapping other exception
         // types.
-        C((System.Exception)((error is AmqpException) ? 
+        SetError((System.Exception)((error is AmqpException) ? 
 ((AmqpException)error) : new AmqpException(error)));
       }
     }
@@ -377,7 +378,7 @@ false
         throw new AmqpException(1117, "Action impossible while not connected.");
       }
       try {
-        if (!va.HR() && (h() == 0)) {
+        if (!va.HR() && (GetConnectionTimeout() == 0)) {
           throw new AmqpException(702, "This operation cannot be performed in a non-blocking manner.");
         }
         chunk = new byte[maxFrameSize];
@@ -431,7 +432,7 @@ false
         }
       }
     }
-    private void Reset() {
+    private void ResetSession() {
       state = 3;
       frameType = 0;
       origin = "";
@@ -547,7 +548,7 @@ false
       }
     }
     public
- override void NotifyStatusChange(string message, int code, string description, string extra) {
+ override void OnConnectionStatus(string message, int code, string description, string extra) {
       if (events != null) {
         events.f(message, code, description);
       }
@@ -557,26 +558,26 @@ false
         events.V(opcode, payload, complete);
       }
     }
-    public virtual void OnDisconnected(int code, string description) {
-      NotifyStatusChange("Websocket disconnected.", code, description, "");
+    public virtual void NotifyDisconnected(int code, string description) {
+      OnConnectionStatus("Websocket disconnected.", code, description, "");
       if (events != null) {
         events.Q(code, description);
       }
     }
-    public override void OnTransportClosed(int code, string description) {
+    public override void OnDisconnected(int code, string description) {
       // A transport drop during closing reports the negotiated close; a drop from open or
       // handshaking reports 1001; an already closed session reports nothing.
       if (state == 2) {
-        OnDisconnected(closeCode, closeReason);
+        NotifyDisconnected(closeCode, closeReason);
       }
       else {
         if (!(state == 3)) {
-          OnDisconnected(1001, WebSocketFrame.r(1001));
+          NotifyDisconnected(1001, WebSocketFrame.r(1001));
         }
       }
       state = 3;
     }
-    public override void NotifyError(int code, string description) {
+    public override void OnError(int code, string description) {
       if (events != null) {
         events.O(code, description);
       }
@@ -586,7 +587,7 @@ false
         events.f(name, value);
       }
     }
-    public override void NotifyReady() {
+    public override void OnReadyToSend() {
       // Ready is signalled only while open, so callbacks during handshake or close are suppressed.
       if (!(state == 1)) return;
       if (events != null) {

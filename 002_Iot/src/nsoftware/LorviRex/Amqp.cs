@@ -39,7 +39,7 @@ namespace nsoftware.LorviRex {
 	/// </remarks>
 	[DefaultEvent("OnSSLStatus")]
 	[LicenseProviderAttribute(typeof(AmqpExtraValues))]
-	public class Amqp : System.ComponentModel.Component, IIotComponent, IComponentInvoker {
+	public class Amqp : System.ComponentModel.Component, IConnectionListener, IComponentInvoker {
 		/// <summary>
 		/// Static, so every instance uses one key. LockContext and UnlockContext must receive this
 		/// same object, or the unlock fails.
@@ -872,7 +872,7 @@ namespace nsoftware.LorviRex {
 		[Browsable(false)]
 		[Description("The authentication scheme to use when connecting.")]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-		[DefaultValue(AmqpAuthSchemes.smNone)]
+		[DefaultValue(AmqpAuthSchemes.asNone)]
 		public AmqpAuthSchemes AuthScheme {
 			get {
 				// The cast does no checking. An int from obj with no matching AmqpAuthSchemes

@@ -127,7 +127,7 @@ namespace nsoftware.LorviRex {
 				// treats an untouched Timeout as default.
 				obj.SetLocalPort(0);
 				obj.SetRemoteHost("");
-				obj.SetTimeout(60);
+				obj.SetConnectionTimeout(60);
 			}
 			catch (AmqpException) {
 			}
@@ -136,14 +136,14 @@ namespace nsoftware.LorviRex {
 			// caller-supplied key, then the hosted-runtime path, and finally the standard
 			// LicenseManager check. Only the first two set rtk_pass here. In the other cases the
 			// first method call validates again.
-			if (ComponentBase.IsLicensed()) {
+			if (ComponentBase.IsLicensingDisabled()) {
 				rtk_pass = true;
 			}
 			else if (null != rtk) {
 				this.rtk = rtk;
-				// Validate is called before rtk_pass is set. If it throws, the constructor fails
+				// Init is called before rtk_pass is set. If it throws, the constructor fails
 				// and the flag stays false.
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			else if (GetHttpContext() != null && System.ComponentModel.LicenseManager.CurrentContext.UsageMode == System.ComponentModel.LicenseUsageMode.Runtime) {
@@ -201,7 +201,7 @@ namespace nsoftware.LorviRex {
 					int __retcode = 0;
 					// The looked-up key is cached in rtk, so later reads return it directly. A
 					// lookup failure is swallowed and leaves rtk unchanged.
-					rtk = LicenseKeyLookup.GetRuntimeKey(40, typeof(Amqpclassic), ref __retcode);
+					rtk = LicenseKeyLookup.Check(40, typeof(Amqpclassic), ref __retcode);
 				}
 				catch (Exception) {
 				}
@@ -290,7 +290,7 @@ namespace nsoftware.LorviRex {
 						lock(_syncObj) {
 							ar = invoker.BeginInvoke(OnChannelReadyToSend, new object [] {this, e});
 							while (!ar.IsCompleted)
-								Monitors.Wait(_syncObj, 10);
+								Monitors.Sleep(_syncObj, 10);
 							// EndInvoke rethrows any exception the handler threw on the UI thread.
 							// That lets the catch below treat marshalled and direct handler
 							// failures the same way.
@@ -311,7 +311,7 @@ namespace nsoftware.LorviRex {
 						errorArgs._Description = __iplx.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).ReportError(__iplx);
+					((ComponentBase)obj).SetError(__iplx);
 				}
 			}
 		}
@@ -333,7 +333,7 @@ namespace nsoftware.LorviRex {
 						lock(_syncObj) {
 							ar = invoker.BeginInvoke(OnConnected, new object [] {this, e});
 							while (!ar.IsCompleted)
-								Monitors.Wait(_syncObj, 10);
+								Monitors.Sleep(_syncObj, 10);
 							invoker.EndInvoke(ar);
 						}
 					}
@@ -348,7 +348,7 @@ namespace nsoftware.LorviRex {
 						errorArgs._Description = __iplx.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).ReportError(__iplx);
+					((ComponentBase)obj).SetError(__iplx);
 				}
 			}
 		}
@@ -367,7 +367,7 @@ namespace nsoftware.LorviRex {
 						lock(_syncObj) {
 							ar = invoker.BeginInvoke(OnConnectionStatus, new object [] {this, e});
 							while (!ar.IsCompleted)
-								Monitors.Wait(_syncObj, 10);
+								Monitors.Sleep(_syncObj, 10);
 							invoker.EndInvoke(ar);
 						}
 					}
@@ -382,7 +382,7 @@ namespace nsoftware.LorviRex {
 						errorArgs._Description = __iplx.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).ReportError(__iplx);
+					((ComponentBase)obj).SetError(__iplx);
 				}
 			}
 		}
@@ -400,7 +400,7 @@ namespace nsoftware.LorviRex {
 						lock(_syncObj) {
 							ar = invoker.BeginInvoke(OnDisconnected, new object [] {this, e});
 							while (!ar.IsCompleted)
-								Monitors.Wait(_syncObj, 10);
+								Monitors.Sleep(_syncObj, 10);
 							invoker.EndInvoke(ar);
 						}
 					}
@@ -415,7 +415,7 @@ namespace nsoftware.LorviRex {
 						errorArgs._Description = __iplx.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).ReportError(__iplx);
+					((ComponentBase)obj).SetError(__iplx);
 				}
 			}
 		}
@@ -435,7 +435,7 @@ namespace nsoftware.LorviRex {
 						lock(_syncObj) {
 							ar = invoker.BeginInvoke(OnError, new object [] {this, e});
 							while (!ar.IsCompleted)
-								Monitors.Wait(_syncObj, 10);
+								Monitors.Sleep(_syncObj, 10);
 							invoker.EndInvoke(ar);
 						}
 					}
@@ -444,7 +444,7 @@ namespace nsoftware.LorviRex {
 				}
 				catch (Exception ex) {
 					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
-					((ComponentBase)obj).ReportError(__iplx);
+					((ComponentBase)obj).SetError(__iplx);
 				}
 			}
 		}
@@ -463,7 +463,7 @@ namespace nsoftware.LorviRex {
 						lock(_syncObj) {
 							ar = invoker.BeginInvoke(OnLog, new object [] {this, e});
 							while (!ar.IsCompleted)
-								Monitors.Wait(_syncObj, 10);
+								Monitors.Sleep(_syncObj, 10);
 							invoker.EndInvoke(ar);
 						}
 					}
@@ -478,7 +478,7 @@ namespace nsoftware.LorviRex {
 						errorArgs._Description = __iplx.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).ReportError(__iplx);
+					((ComponentBase)obj).SetError(__iplx);
 				}
 			}
 		}
@@ -504,7 +504,7 @@ namespace nsoftware.LorviRex {
 						lock(_syncObj) {
 							ar = invoker.BeginInvoke(OnMessageIn, new object [] {this, e});
 							while (!ar.IsCompleted)
-								Monitors.Wait(_syncObj, 10);
+								Monitors.Sleep(_syncObj, 10);
 							invoker.EndInvoke(ar);
 						}
 					}
@@ -519,7 +519,7 @@ namespace nsoftware.LorviRex {
 						errorArgs._Description = __iplx.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).ReportError(__iplx);
+					((ComponentBase)obj).SetError(__iplx);
 				}
 				// This write-back sits outside the try block. The handler's Accept value is
 				// returned even when the handler threw after changing it.
@@ -544,7 +544,7 @@ namespace nsoftware.LorviRex {
 						lock(_syncObj) {
 							ar = invoker.BeginInvoke(OnMessageOut, new object [] {this, e});
 							while (!ar.IsCompleted)
-								Monitors.Wait(_syncObj, 10);
+								Monitors.Sleep(_syncObj, 10);
 							invoker.EndInvoke(ar);
 						}
 					}
@@ -559,7 +559,7 @@ namespace nsoftware.LorviRex {
 						errorArgs._Description = __iplx.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).ReportError(__iplx);
+					((ComponentBase)obj).SetError(__iplx);
 				}
 			}
 		}
@@ -580,7 +580,7 @@ namespace nsoftware.LorviRex {
 						lock(_syncObj) {
 							ar = invoker.BeginInvoke(OnMessageReturned, new object [] {this, e});
 							while (!ar.IsCompleted)
-								Monitors.Wait(_syncObj, 10);
+								Monitors.Sleep(_syncObj, 10);
 							invoker.EndInvoke(ar);
 						}
 					}
@@ -595,7 +595,7 @@ namespace nsoftware.LorviRex {
 						errorArgs._Description = __iplx.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).ReportError(__iplx);
+					((ComponentBase)obj).SetError(__iplx);
 				}
 			}
 		}
@@ -616,7 +616,7 @@ namespace nsoftware.LorviRex {
 						lock(_syncObj) {
 							ar = invoker.BeginInvoke(OnSSLServerAuthentication, new object [] {this, e});
 							while (!ar.IsCompleted)
-								Monitors.Wait(_syncObj, 10);
+								Monitors.Sleep(_syncObj, 10);
 							invoker.EndInvoke(ar);
 						}
 					}
@@ -631,7 +631,7 @@ namespace nsoftware.LorviRex {
 						errorArgs._Description = __iplx.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).ReportError(__iplx);
+					((ComponentBase)obj).SetError(__iplx);
 				}
 				// The decision is copied back even if the handler threw, so the value left in
 				// e._Accept at that point is what the connection sees.
@@ -651,7 +651,7 @@ namespace nsoftware.LorviRex {
 						lock(_syncObj) {
 							ar = invoker.BeginInvoke(OnSSLStatus, new object [] {this, e});
 							while (!ar.IsCompleted)
-								Monitors.Wait(_syncObj, 10);
+								Monitors.Sleep(_syncObj, 10);
 							invoker.EndInvoke(ar);
 						}
 					}
@@ -666,7 +666,7 @@ namespace nsoftware.LorviRex {
 						errorArgs._Description = __iplx.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).ReportError(__iplx);
+					((ComponentBase)obj).SetError(__iplx);
 				}
 			}
 		}
@@ -863,7 +863,7 @@ namespace nsoftware.LorviRex {
 		public Certificate SSLAcceptServerCert {
 			get {
 				try {
-					CertificateHandle __iqrRet = obj.GetAcceptServerCert();
+					CertificateHandle __iqrRet = obj.GetSSLAcceptServerCert();
 					return __iqrRet == null ? null : new Certificate(__iqrRet);
 				}
 				catch (AmqpException __ex) {
@@ -872,7 +872,7 @@ namespace nsoftware.LorviRex {
 			}
 			set {
 				try {
-					obj.SetAcceptServerCert(value == null ? null : value.Unwrap());
+					obj.SetSSLAcceptServerCert(value == null ? null : value.Unwrap());
 				}
 				catch (AmqpException __ex) {
 					throw new LorviRexAmqpclassicException(__ex);
@@ -892,7 +892,7 @@ namespace nsoftware.LorviRex {
 		public Certificate SSLCert {
 			get {
 				try {
-					CertificateHandle __iqrRet = obj.GetSslCert();
+					CertificateHandle __iqrRet = obj.GetSSLCert();
 					return __iqrRet == null ? null : new Certificate(__iqrRet);
 				}
 				catch (AmqpException __ex) {
@@ -901,7 +901,7 @@ namespace nsoftware.LorviRex {
 			}
 			set {
 				try {
-					obj.SetSslCert(value == null ? null : value.Unwrap());
+					obj.SetSSLCert(value == null ? null : value.Unwrap());
 				}
 				catch (AmqpException __ex) {
 					throw new LorviRexAmqpclassicException(__ex);
@@ -921,7 +921,7 @@ namespace nsoftware.LorviRex {
 		public Certificate SSLServerCert {
 			get {
 				try {
-					CertificateHandle __iqrRet = obj.GetServerCert();
+					CertificateHandle __iqrRet = obj.GetSSLServerCert();
 					return __iqrRet == null ? null : new Certificate(__iqrRet);
 				}
 				catch (AmqpException __ex) {
@@ -979,7 +979,7 @@ namespace nsoftware.LorviRex {
 			// Reading it does not.
 			set {
 				if (!rtk_pass) {
-					LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+					LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 					rtk_pass = true;
 				}
 				try {
@@ -1160,7 +1160,7 @@ namespace nsoftware.LorviRex {
 		public bool SSLEnabled {
 			get {
 				try {
-					return obj.GetSslEnabled();
+					return obj.GetSSLEnabled();
 				}
 				catch (AmqpException ex) {
 					throw new LorviRexAmqpclassicException(ex);
@@ -1168,7 +1168,7 @@ namespace nsoftware.LorviRex {
 			}
 			set {
 				try {
-					obj.SetSslEnabled(value);
+					obj.SetSSLEnabled(value);
 				}
 				catch (AmqpException ex) {
 					throw new LorviRexAmqpclassicException(ex);
@@ -1184,8 +1184,8 @@ namespace nsoftware.LorviRex {
 			get {
 				try {
 					// The timeout is read through the TimeoutSettings view of the connection,
-					// while it is set through SetTimeout on the connection directly.
-					return ((TimeoutSettings)obj).GetTimeout();
+					// while it is set through SetConnectionTimeout on the connection directly.
+					return ((TimeoutSettings)obj).GetConnectionTimeout();
 				}
 				catch (AmqpException __ex) {
 					throw new LorviRexAmqpclassicException(__ex);
@@ -1193,7 +1193,7 @@ namespace nsoftware.LorviRex {
 			}
 			set {
 				try {
-					obj.SetTimeout(value);
+					obj.SetConnectionTimeout(value);
 				}
 				catch (AmqpException __ex) {
 					throw new LorviRexAmqpclassicException(__ex);
@@ -1267,7 +1267,7 @@ namespace nsoftware.LorviRex {
 			// first success rtk_pass is true and later calls skip the check. If Validate throws,
 			// the flag stays false and the operation does not run.
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1290,7 +1290,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="noWait">Whether to wait for a response from the server.</param>
 		public void CancelConsume(string channelName, string consumerTag, bool noWait) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1310,7 +1310,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="channelName">The name of the channel to close.</param>
 		public void CloseChannel(string channelName) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1329,7 +1329,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="channelName">The name of the channel to commit.</param>
 		public void CommitTransaction(string channelName) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1348,19 +1348,19 @@ namespace nsoftware.LorviRex {
 		/// <returns>Additional configuration information.</returns>
 		public string Config(string configurationString) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 	
 			// Only the exact string "NodeID" is answered here, before the connection sees it. Any
-			// other spelling or casing goes to Configure.
+			// other spelling or casing goes to Config.
 			if (configurationString == "NodeID")
-				return ConfigDefaults.GetNodeId();
+				return ConfigDefaults.GetSystemId();
 	
 			try {
-				// Configure receives the whole string unchanged, including multiple
+				// Config receives the whole string unchanged, including multiple
 				// semicolon-separated settings.
-				return ((ComponentBase)obj).Configure(configurationString);
+				return ((ComponentBase)obj).Config(configurationString);
 			}
 			catch (AmqpException __ex) {
 				throw new LorviRexAmqpclassicException(__ex);
@@ -1378,7 +1378,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="port">The port to connect to.</param>
 		public void Connect(string host, int port) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1406,7 +1406,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="noWait">Whether to wait for a response from the server.</param>
 		public void Consume(string channelName, string queueName, string consumerTag, bool noLocal, bool noAck, bool exclusive, bool noWait) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1426,7 +1426,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="channelName">The name of the channel to create.</param>
 		public void CreateChannel(string channelName) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1454,7 +1454,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="noWait">Whether to wait for a response from the server.</param>
 		public void DeclareExchange(string channelName, string exchangeName, string exchangeType, bool passive, bool durable, bool autoDelete, bool noWait) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1479,7 +1479,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="noWait">Whether to wait for a response from the server.</param>
 		public void DeclareQueue(string channelName, string queueName, bool passive, bool durable, bool exclusive, bool autoDelete, bool noWait) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1501,7 +1501,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="noWait">Whether to wait for a response from the server.</param>
 		public void DeleteExchange(string channelName, string exchangeName, bool ifUnused, bool noWait) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1524,7 +1524,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="noWait">Whether to wait for a response from the server.</param>
 		public void DeleteQueue(string channelName, string queueName, bool ifUnused, bool ifEmpty, bool noWait) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1542,7 +1542,7 @@ namespace nsoftware.LorviRex {
 		/// </remarks>
 		public void Disconnect() {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1559,7 +1559,7 @@ namespace nsoftware.LorviRex {
 		/// </summary>
 		public void DoEvents() {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1580,7 +1580,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="noWait">Whether to wait for a response from the server.</param>
 		public void EnablePublishConfirms(string channelName, bool noWait) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1600,7 +1600,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="channelName">The name of the channel to use.</param>
 		public void EnableTransactionMode(string channelName) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1623,7 +1623,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="noAck">Whether messages received will need to be explicitly acknowledged.</param>
 		public void FetchMessage(string channelName, string queueName, bool noAck) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1641,7 +1641,7 @@ namespace nsoftware.LorviRex {
 		/// </summary>
 		public void Interrupt() {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1664,7 +1664,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="immediate">Whether delivery is immediate.  If delivery is immediate and cannot be satisfied the message will be returned.</param>
 		public void PublishMessage(string channelName, string exchangeName, string routingKey, bool mandatory, bool immediate) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1687,7 +1687,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="noWait">Whether to wait for a response from the server.</param>
 		public void PurgeQueue(string channelName, string queueName, bool noWait) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1703,7 +1703,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="requeue">Whether the messages may be requeued.</param>
 		public void Recover(string channelName, bool requeue) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1720,7 +1720,7 @@ namespace nsoftware.LorviRex {
 		/// </remarks>
 		public void Reset() {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1737,7 +1737,7 @@ namespace nsoftware.LorviRex {
 		/// </summary>
 		public void ResetMessage() {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1756,7 +1756,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="channelName">The name of the channel to rollback.</param>
 		public void RollbackTransaction(string channelName) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1772,7 +1772,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="accept">Whether to accept or reject the message.</param>
 		public void SetChannelAccept(string channelName, bool accept) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1795,7 +1795,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="global">Whether to apply these settings to the channel or to the underlying connection.</param>
 		public void SetQoS(string channelName, int prefetchSize, int prefetchCount, bool global) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1818,7 +1818,7 @@ namespace nsoftware.LorviRex {
 		/// <param name="routingKey">The binding key to be used.  If not specified all bindings from this queue to the specified exchange will be removed.</param>
 		public void UnbindQueue(string channelName, string queueName, string exchangeName, string routingKey) {
 			if (!rtk_pass) {
-				LicenseKeyLookup.Validate(40, typeof(Amqpclassic), rtk);
+				LicenseKeyLookup.Init(40, typeof(Amqpclassic), rtk);
 				rtk_pass = true;
 			}
 			try {
@@ -1854,8 +1854,8 @@ namespace nsoftware.LorviRex {
 		public object SyncRoot {
 			// The sync root is owned by the connection. Both reading and replacing it go straight
 			// to the connection.
-			get { return obj.GetSyncRoot(); }
-			set { obj.SetSyncRoot(value); }
+			get { return obj.GetSyncObject(); }
+			set { obj.SetSyncObject(value); }
 		}
 	
 		#endregion

@@ -12,7 +12,7 @@ namespace nsoftware.LorviRex {
 	/// </summary>
 	[DefaultEvent("OnUnsubscribed")]
 	[LicenseProviderAttribute(typeof(MqttExtraValues))]
-	public class Mqtt : System.ComponentModel.Component, Iot.Messaging.IMqttComponent, Iot.Messaging.IComponentInvoker {
+	public class Mqtt : System.ComponentModel.Component, Iot.Messaging.ClientEventSink, Iot.Messaging.IComponentInvoker {
  private Iot.Messaging.MqttClient obj;
 		  /// <summary>
 		  /// This is the lock object given to the client and held by every Fire method while an
@@ -20,12 +20,12 @@ namespace nsoftware.LorviRex {
 		  /// </summary>
 		  private object syncObj;
 		  private string rtk;
-		  private License license;
+		  private System.ComponentModel.License license;
 
   [Description("Gets or sets an object that can be used to synchronize access to this component.")]
   [Browsable(false)]
   [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-  public object SyncRoot { get { return (((Iot.Messaging.ComponentBase)obj).r()); } set { obj.I(value); } }
+  public object SyncRoot { get { return (((Iot.Messaging.ComponentBase)obj).GetSyncObject()); } set { obj.SetSyncObject(value); } }
 
 /// <summary>
 /// This is shared by all instances so LockContext and UnlockContext always pair with the same
@@ -67,9 +67,9 @@ private static readonly object licenseManagerLock = new object();
 
 		}
 		/// <summary>
-		/// This is false until a key has been handed to LicenseKeyLookup.k or the check was
+		/// This is false until a key has been handed to LicenseKeyLookup.Init or the check was
 		/// skipped. While it is false, every licensed member runs that call first. It is set only
-		/// after k returns, so if k does not complete, the next call tries again.
+		/// after Init returns, so if Init does not complete, the next call tries again.
 		/// </summary>
 		bool rtk_pass = false;
 
@@ -81,25 +81,25 @@ private static readonly object licenseManagerLock = new object();
 			try{
 			syncObj = new object();
 			obj = new Iot.Messaging.MqttClient(this, syncObj);
-			// IC is the same setter that LocalPort uses, so the local port starts at 0, matching
+			// SetLocalPort is the same setter that LocalPort uses, so the local port starts at 0, matching
 			// its DefaultValue.
-			obj.IC(0);
+			obj.SetLocalPort(0);
 			// SetServerUri backs RemoteHost, so the host starts as "", matching its DefaultValue.
 			obj.SetServerUri("");
-			// Hi is the Timeout setter. Keep 60 in step with [DefaultValue(60)], otherwise the
+			// SetConnectionTimeout is the Timeout setter. Keep 60 in step with [DefaultValue(60)], otherwise the
 			// designer treats an untouched Timeout as changed and serializes it.
-			obj.Hi(60);
+			obj.SetConnectionTimeout(60);
 			} catch (Iot.Messaging.AmqpException iotEx) {
 			}
-			// When ComponentBase.e() returns false, no licence check runs at all. Otherwise an
+			// When ComponentBase.IsLicensingDisabled() returns true, no licence check runs at all. Otherwise an
 			// explicit key takes precedence over LicenseManager validation.
-			if (!Iot.Messaging.ComponentBase.e()){
+			if (Iot.Messaging.ComponentBase.IsLicensingDisabled()){
 				rtk_pass = true;
 			} else if (rtk != null) {
 				this.rtk = rtk;
 				// A key passed to the constructor is applied at once, so the deferred check in
 				// each method is skipped.
-				Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), rtk);
+				Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), rtk);
 				rtk_pass = true;
 			} else if ((GetHttpContext() != null) && (System.ComponentModel.LicenseManager.CurrentContext.UsageMode == LicenseUsageMode.Runtime)) {
 				// Locking the LicenseManager type plus LockContext keeps other threads from
@@ -146,7 +146,7 @@ private static readonly object licenseManagerLock = new object();
 				if (rtk != null && rtk.Length > 0) return rtk;
 				try {
 					int creatorId = 0;
-					rtk = Iot.Messaging.LicenseKeyLookup.d((int) 10, typeof(Mqtt), ref creatorId);
+					rtk = Iot.Messaging.LicenseKeyLookup.Check((int) 10, typeof(Mqtt), ref creatorId);
 				} catch (Exception e) {
 					// ignore
 				}
@@ -353,7 +353,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireConnected(int statusCode, string description) {
 			if (connectedHandler == null) return;
 			MqttConnectedEventArgs e = new MqttConnectedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._StatusCode = statusCode;
 			e._Description = description;
 			try {
@@ -363,11 +363,11 @@ private static readonly object licenseManagerLock = new object();
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(connectedHandler, new object[]{this, e});
 					// Each pass re-checks whether the UI thread has finished the handler and calls
-					// Monitors.k with syncObj and 10. The raising thread holds syncObj for the
+					// Monitors.Sleep with syncObj and 10. The raising thread holds syncObj for the
 					// whole wait, so the event stays synchronous even when marshalled. That is
 					// what lets results written into the event args, such as Accept, be read back
 					// after the handler returns.
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					// Control.EndInvoke rethrows an exception raised by the handler on the UI
 					// thread, so the catch below also covers handlers run through InvokeThrough.
 					invoker.EndInvoke(ar); }
@@ -376,15 +376,15 @@ private static readonly object licenseManagerLock = new object();
 			} catch(Exception ex) {
 				// A handler's exception is wrapped with code -1 and an "External application
 				// error: " prefix. OnError hears about it first, and it is then passed to the
-				// client through C.
+				// client through SetError.
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 
@@ -392,7 +392,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireConnectionStatus(string connectionEvent, int statusCode, string description) {
 			if (connectionStatusHandler == null) return;
 			MqttConnectionStatusEventArgs e = new MqttConnectionStatusEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._ConnectionEvent = connectionEvent;
 			e._StatusCode = statusCode;
 			e._Description = description;
@@ -400,7 +400,7 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(connectionStatusHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else connectionStatusHandler(this, e);
@@ -408,11 +408,11 @@ private static readonly object licenseManagerLock = new object();
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 
@@ -420,14 +420,14 @@ private static readonly object licenseManagerLock = new object();
 		public void FireDisconnected(int statusCode, string description) {
 			if (disconnectedHandler == null) return;
 			MqttDisconnectedEventArgs e = new MqttDisconnectedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._StatusCode = statusCode;
 			e._Description = description;
 			try {
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(disconnectedHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else disconnectedHandler(this, e);
@@ -435,11 +435,11 @@ private static readonly object licenseManagerLock = new object();
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 
@@ -449,14 +449,14 @@ private static readonly object licenseManagerLock = new object();
 			// else is touched.
 			if (errorHandler == null) return;
 			MqttErrorEventArgs e = new MqttErrorEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._ErrorCode = errorCode;
 			e._Description = description;
 			try {
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(errorHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else errorHandler(this, e);
@@ -464,7 +464,7 @@ private static readonly object licenseManagerLock = new object();
 				// No OnError call is made here, because the handler that just threw is OnError
 				// itself. Raising it again would recurse.
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 
@@ -472,7 +472,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireLog(int logLevel, string message, string logType) {
 			if (logHandler == null) return;
 			MqttLogEventArgs e = new MqttLogEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._LogLevel = logLevel;
 			e._Message = message;
 			e._LogType = logType;
@@ -480,7 +480,7 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(logHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else logHandler(this, e);
@@ -488,11 +488,11 @@ private static readonly object licenseManagerLock = new object();
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 
@@ -500,7 +500,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireMessageAck(int packetId, int direction, int index) {
 			if (messageAckHandler == null) return;
 			MqttMessageAckEventArgs e = new MqttMessageAckEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._PacketId = packetId;
 			e._Direction = direction;
 			e._Index = index;
@@ -508,7 +508,7 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(messageAckHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else messageAckHandler(this, e);
@@ -516,11 +516,11 @@ private static readonly object licenseManagerLock = new object();
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 
@@ -528,7 +528,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireMessageIn(int packetId, string topic, int QOS, byte[] message, bool retained, bool duplicate) {
 			if (messageInHandler == null) return;
 			MqttMessageInEventArgs e = new MqttMessageInEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._PacketId = packetId;
 			e._Topic = topic;
 			e._QOS = QOS;
@@ -539,7 +539,7 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(messageInHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else messageInHandler(this, e);
@@ -547,11 +547,11 @@ private static readonly object licenseManagerLock = new object();
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 
@@ -559,7 +559,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireMessageOut(int packetId, string topic, int QOS, byte[] message, bool retained, bool duplicate) {
 			if (messageOutHandler == null) return;
 			MqttMessageOutEventArgs e = new MqttMessageOutEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._PacketId = packetId;
 			e._Topic = topic;
 			e._QOS = QOS;
@@ -570,7 +570,7 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(messageOutHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else messageOutHandler(this, e);
@@ -578,11 +578,11 @@ private static readonly object licenseManagerLock = new object();
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 
@@ -590,12 +590,12 @@ private static readonly object licenseManagerLock = new object();
 		public void FireReadyToSend() {
 			if (readyToSendHandler == null) return;
 			MqttReadyToSendEventArgs e = new MqttReadyToSendEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			try {
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(readyToSendHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else readyToSendHandler(this, e);
@@ -603,11 +603,11 @@ private static readonly object licenseManagerLock = new object();
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 
@@ -620,7 +620,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireSSLServerAuthentication(byte[] certEncoded, string certSubject, string certIssuer, string status, bool[] accept) {
 			if (sslServerAuthenticationHandler == null) return;
 			MqttSSLServerAuthenticationEventArgs e = new MqttSSLServerAuthenticationEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._CertEncodedB = certEncoded;
 			e._CertSubject = certSubject;
 			e._CertIssuer = certIssuer;
@@ -630,7 +630,7 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(sslServerAuthenticationHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else sslServerAuthenticationHandler(this, e);
@@ -638,11 +638,11 @@ private static readonly object licenseManagerLock = new object();
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 			// This runs after the try/catch, so the caller also gets the value when a handler
 			// threw and the error path completed. With no handler attached, the early return
@@ -654,13 +654,13 @@ private static readonly object licenseManagerLock = new object();
 		public void FireSSLStatus(string message) {
 			if (sslStatusHandler == null) return;
 			MqttSSLStatusEventArgs e = new MqttSSLStatusEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._Message = message;
 			try {
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(sslStatusHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else sslStatusHandler(this, e);
@@ -668,11 +668,11 @@ private static readonly object licenseManagerLock = new object();
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 
@@ -680,7 +680,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireSubscribed(string topicFilter, int QOS, int responseCode) {
 			if (subscribedHandler == null) return;
 			MqttSubscribedEventArgs e = new MqttSubscribedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._TopicFilter = topicFilter;
 			e._QOS = QOS;
 			e._ResponseCode = responseCode;
@@ -688,7 +688,7 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(subscribedHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else subscribedHandler(this, e);
@@ -696,11 +696,11 @@ private static readonly object licenseManagerLock = new object();
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 
@@ -708,13 +708,13 @@ private static readonly object licenseManagerLock = new object();
 		public void FireUnsubscribed(string topicFilters) {
 			if (unsubscribedHandler == null) return;
 			MqttUnsubscribedEventArgs e = new MqttUnsubscribedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._TopicFilters = topicFilters;
 			try {
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(unsubscribedHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.k(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
 					invoker.EndInvoke(ar); }
 				}
 				else unsubscribedHandler(this, e);
@@ -722,11 +722,11 @@ private static readonly object licenseManagerLock = new object();
 				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.m();
-					errargs._Description = vtEx.Y();
+					errargs._ErrorCode = vtEx.GetCode();
+					errargs._Description = vtEx.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtEx);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
 			}
 		}
 		#endregion
@@ -741,7 +741,7 @@ private static readonly object licenseManagerLock = new object();
 			  // gives null rather than an empty object.
 			  get {
 				try {
-					Iot.Messaging.FirewallSettings val = obj.Ut();
+					Iot.Messaging.FirewallSettings val = obj.GetFirewall();
 					return (val == null) ? null : new Firewall(val);
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
@@ -750,7 +750,7 @@ private static readonly object licenseManagerLock = new object();
 			  // Assigning null passes null through to IV instead of unwrapping.
 			  set {
 				try {
-					obj.IV(value == null ? null : value.Unwrap());
+					obj.SetFirewall(value == null ? null : value.Unwrap());
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
@@ -809,7 +809,7 @@ private static readonly object licenseManagerLock = new object();
 		public Certificate SSLAcceptServerCert {
 			  get {
 				try {
-					Iot.Messaging.CertificateHandle val = obj.UD();
+					Iot.Messaging.CertificateHandle val = obj.GetSSLAcceptServerCert();
 					return (val == null) ? null : new Certificate(val);
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
@@ -817,7 +817,7 @@ private static readonly object licenseManagerLock = new object();
 			  }
 			  set {
 				try {
-					obj.Ir(value == null ? null : value.Unwrap());
+					obj.SetSSLAcceptServerCert(value == null ? null : value.Unwrap());
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
@@ -837,7 +837,7 @@ private static readonly object licenseManagerLock = new object();
 		public Certificate SSLCert {
 			  get {
 				try {
-					Iot.Messaging.CertificateHandle val = obj.Hj();
+					Iot.Messaging.CertificateHandle val = obj.GetSSLCert();
 					return (val == null) ? null : new Certificate(val);
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
@@ -845,7 +845,7 @@ private static readonly object licenseManagerLock = new object();
 			  }
 			  set {
 				try {
-					obj.Hq(value == null ? null : value.Unwrap());
+					obj.SetSSLCert(value == null ? null : value.Unwrap());
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
@@ -865,7 +865,7 @@ private static readonly object licenseManagerLock = new object();
 		public Certificate SSLServerCert {
 			  get {
 				try {
-					Iot.Messaging.CertificateHandle val = obj.Ui();
+					Iot.Messaging.CertificateHandle val = obj.GetSSLServerCert();
 					return (val == null) ? null : new Certificate(val);
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
@@ -946,7 +946,7 @@ private static readonly object licenseManagerLock = new object();
 			  // client.
 			  set {
 				if (!rtk_pass){
-					Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+					Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 					rtk_pass = true;
 				}
 				try {
@@ -1015,14 +1015,14 @@ private static readonly object licenseManagerLock = new object();
 		public int LocalPort {
 			  get {
 				try {
-					return obj.Uj();
+					return obj.GetLocalPort();
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
 			  }
 			  set {
 				try {
-					obj.IC(value);
+					obj.SetLocalPort(value);
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
@@ -1060,7 +1060,7 @@ private static readonly object licenseManagerLock = new object();
 		public bool ReadyToSend {
 			  get {
 				try {
-					return obj.IsIdle();
+					return obj.GetReadyToSend();
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
@@ -1100,14 +1100,14 @@ private static readonly object licenseManagerLock = new object();
 		public int RemotePort {
 			  get {
 				try {
-					return obj.UX();
+					return obj.GetRemotePort();
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
 			  }
 			  set {
 				try {
-					obj.IQ(value);
+					obj.SetRemotePort(value);
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
@@ -1122,14 +1122,14 @@ private static readonly object licenseManagerLock = new object();
 		public bool SSLEnabled {
 			  get {
 				try {
-					return obj.Uh();
+					return obj.GetSSLEnabled();
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
 			  }
 			  set {
 				try {
-					obj.II(value);
+					obj.SetSSLEnabled(value);
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
@@ -1143,14 +1143,14 @@ private static readonly object licenseManagerLock = new object();
 		public int Timeout {
 			  get {
 				try {
-					return ((Iot.Messaging.TimeoutSettings)obj).h();
+					return ((Iot.Messaging.TimeoutSettings)obj).GetConnectionTimeout();
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
 			  }
 			  set {
 				try {
-					obj.Hi(value);
+					obj.SetConnectionTimeout(value);
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}
@@ -1233,18 +1233,18 @@ private static readonly object licenseManagerLock = new object();
 		// construction is the one used. Once rtk_pass is true, later changes to RuntimeLicense no
 		// longer reach this call.
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
-		// This is an exact, case-sensitive match. Only "NodeID" is answered by ConfigDefaults.M()
-		// without the client, and for example "nodeid" goes to obj.M. The licence check above
+		// This is an exact, case-sensitive match. Only "NodeID" is answered by ConfigDefaults.GetSystemId()
+		// without the client, and for example "nodeid" goes to obj.Config. The licence check above
 		// still runs first.
 		if (configurationString == "NodeID")
 		{
-			return (Iot.Messaging.ConfigDefaults.M());
+			return (Iot.Messaging.ConfigDefaults.GetSystemId());
 		}
 			try {
-			  return obj.M(configurationString);
+			  return obj.Config(configurationString);
 			} catch(Iot.Messaging.AmqpException ex) {
 				throw new LorviRexMqttException(ex);
 			}
@@ -1255,7 +1255,7 @@ private static readonly object licenseManagerLock = new object();
 		// Methods
 		public void Connect(string host, int port) {
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
 		  try {
@@ -1269,7 +1269,7 @@ private static readonly object licenseManagerLock = new object();
 
 		public void Disconnect() {
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
 		  try {
@@ -1283,7 +1283,7 @@ private static readonly object licenseManagerLock = new object();
 
 		public void DoEvents() {
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
 		  try {
@@ -1296,16 +1296,16 @@ private static readonly object licenseManagerLock = new object();
 
 
 		/// <summary>
-		/// This closes through Close, unlike Disconnect, which goes through the client's
+		/// This closes through Shutdown, unlike Disconnect, which goes through the client's
 		/// Disconnect.
 		/// </summary>
 		public void Interrupt() {
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
 		  try {
-			obj.Close();
+			obj.Shutdown();
 		  } catch(Iot.Messaging.AmqpException ex) {
 			  throw new LorviRexMqttException(ex);
 		  }
@@ -1315,7 +1315,7 @@ private static readonly object licenseManagerLock = new object();
 
 		public void PublishData(string topic, int QOS, byte[] data) {
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
 		  try {
@@ -1329,7 +1329,7 @@ private static readonly object licenseManagerLock = new object();
 
 		public void PublishMessage(string topic, int QOS, string message) {
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
 		  try {
@@ -1343,7 +1343,7 @@ private static readonly object licenseManagerLock = new object();
 
 		public void Reset() {
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
 		  try {
@@ -1357,7 +1357,7 @@ private static readonly object licenseManagerLock = new object();
 
 		public void RestoreSession(string stateData) {
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
 		  try {
@@ -1371,7 +1371,7 @@ private static readonly object licenseManagerLock = new object();
 
 		public string SaveSession() {
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
 		  try {
@@ -1385,7 +1385,7 @@ private static readonly object licenseManagerLock = new object();
 
 		public void Subscribe(string topicFilter, int QOS) {
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
 		  try {
@@ -1399,7 +1399,7 @@ private static readonly object licenseManagerLock = new object();
 
 		public void Unsubscribe(string topicFilter) {
 		if (!rtk_pass){
-			Iot.Messaging.LicenseKeyLookup.k((int) 10, typeof(Mqtt), this.rtk);
+			Iot.Messaging.LicenseKeyLookup.Init((int) 10, typeof(Mqtt), this.rtk);
 			rtk_pass = true;
 		}
 		  try {

@@ -88,14 +88,14 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 			// These are the same setters that LocalPort, RemoteHost and Timeout use, so the
 			// connection starts with the values declared in those properties' DefaultValue
 			// attributes.
-			obj.IC(0);
-			obj.If("");
-			obj.Hi(60);
+			obj.SetLocalPort(0);
+			obj.SetRemoteHost("");
+			obj.SetConnectionTimeout(60);
 		}
 		catch (Iot.Messaging.AmqpException e) { }
-		// When this check is false the component is treated as already licensed and no validation
-		// runs in the constructor.
-		if (!Iot.Messaging.ComponentBase.e()) {
+		// When licensing is disabled the component is treated as already licensed and no
+		// validation runs in the constructor.
+		if (Iot.Messaging.ComponentBase.IsLicensingDisabled()) {
 			rtk_pass = true;
 			return;
 		}
@@ -104,7 +104,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		// to validate it again.
 		if (rtk != (string)null) {
 			this.rtk = rtk;
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 			
 		}
@@ -164,7 +164,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 			try { if(rtk?.Length > 0) return rtk;
 				else {
 					int offset = 0;
-					rtk = Iot.Messaging.LicenseKeyLookup.d(30, typeof(Stomp), ref offset);
+					rtk = Iot.Messaging.LicenseKeyLookup.Check(30, typeof(Stomp), ref offset);
 				}
 
 			}
@@ -331,11 +331,11 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (connectedHandler != null) {
 			
 			StompConnectedEventArgs e = new StompConnectedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._StatusCode = statusCode;
 			e._Description = description;
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(connectedHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(connectedHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else connectedHandler(this, e);
 			}
 			catch (Exception ex){
@@ -345,11 +345,11 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -360,23 +360,23 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (connectionStatusHandler != null) {
 			
 			StompConnectionStatusEventArgs e = new StompConnectionStatusEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._ConnectionEvent = connectionEvent;
 			e._StatusCode = statusCode;
 			e._Description = description;
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(connectionStatusHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(connectionStatusHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else connectionStatusHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -387,22 +387,22 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (disconnectedHandler != null) {
 			
 			StompDisconnectedEventArgs e = new StompDisconnectedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._StatusCode = statusCode;
 			e._Description = description;
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(disconnectedHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(disconnectedHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else disconnectedHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -417,17 +417,17 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (errorHandler != null) {
 			
 			StompErrorEventArgs e = new StompErrorEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._ErrorCode = errorCode;
 			e._Description = description;
 			e._DataB = data;
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(errorHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(errorHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else errorHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -438,23 +438,23 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (logHandler != null) {
 			
 			StompLogEventArgs e = new StompLogEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._LogLevel = logLevel;
 			e._Message = message;
 			e._LogType = logType;
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(logHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(logHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else logHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -470,7 +470,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (messageInHandler != null) {
 			
 			StompMessageInEventArgs e = new StompMessageInEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._MessageId = messageId;
 			e._SubscriptionId = subscriptionId;
 			e._Destination = destination;
@@ -478,18 +478,18 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 			e._ContentType = contentType;
 			e._Ack = ack[0];			
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(messageInHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(messageInHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else messageInHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
 			// The write-back comes after the catch, so a value the handler set before it threw is
 			// still returned to the caller.
@@ -503,23 +503,23 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (messageOutHandler != null) {
 			
 			StompMessageOutEventArgs e = new StompMessageOutEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._Destination = destination;
 			e._DataB = data;
 			e._ContentType = contentType;
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(messageOutHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(messageOutHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else messageOutHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -530,20 +530,20 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (readyToSendHandler != null) {
 			
 			StompReadyToSendEventArgs e = new StompReadyToSendEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(readyToSendHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(readyToSendHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else readyToSendHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -554,21 +554,21 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (receiptInHandler != null) {
 			
 			StompReceiptInEventArgs e = new StompReceiptInEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._ReceiptId = receiptId;
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(receiptInHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(receiptInHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else receiptInHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -579,21 +579,21 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (receiptOutHandler != null) {
 			
 			StompReceiptOutEventArgs e = new StompReceiptOutEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._ReceiptId = receiptId;
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(receiptOutHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(receiptOutHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else receiptOutHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -608,25 +608,25 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (sslServerAuthenticationHandler != null) {
 			
 			StompSSLServerAuthenticationEventArgs e = new StompSSLServerAuthenticationEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._CertEncodedB = certEncoded;
 			e._CertSubject = certSubject;
 			e._CertIssuer = certIssuer;
 			e._Status = status;
 			e._Accept = accept[0];			
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(sslServerAuthenticationHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(sslServerAuthenticationHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else sslServerAuthenticationHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
 			accept[0] = e._Accept;
        }
@@ -638,21 +638,21 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (sslStatusHandler != null) {
 			
 			StompSSLStatusEventArgs e = new StompSSLStatusEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._Message = message;
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(sslStatusHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(sslStatusHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else sslStatusHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -663,23 +663,23 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (subscribedHandler != null) {
 			
 			StompSubscribedEventArgs e = new StompSubscribedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._Id = id;
 			e._Destination = destination;
 			e._RequireAcks = requireAcks;
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(subscribedHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(subscribedHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else subscribedHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -690,22 +690,22 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (unsubscribedHandler != null) {
 			
 			StompUnsubscribedEventArgs e = new StompUnsubscribedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).g();
+			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
 			e._Id = id;
 			e._Destination = destination;
 			try {
-				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(unsubscribedHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.k(syncObj, 10); invoker.EndInvoke(ar); } }
+				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(unsubscribedHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else unsubscribedHandler(this, e);
 			}
 			catch (Exception ex){
 				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.m();
-					errArgs._Description = vtex.Y();
+					errArgs._ErrorCode = vtex.GetCode();
+					errArgs._Description = vtex.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).C(vtex);
+				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
 			}
        }
 	}
@@ -726,7 +726,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public Firewall Firewall { 
 		get { 
 		try {
-			Iot.Messaging.FirewallSettings val = obj.Ut();
+			Iot.Messaging.FirewallSettings val = obj.GetFirewall();
 		return (val != null) ? new Firewall(val) : null; }
 		catch (Iot.Messaging.AmqpException ex) {
 		// Connection exceptions are rethrown as LorviRexStompException. Exceptions of any other
@@ -738,7 +738,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		}
 		set {
 		try {
-		obj.IV((value != null) ? value.Unwrap() : null);}
+		obj.SetFirewall((value != null) ? value.Unwrap() : null);}
 		catch (Iot.Messaging.AmqpException ex) {
 		throw new LorviRexStompException(ex);
 		}
@@ -802,7 +802,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public Certificate SSLAcceptServerCert { 
 		get { 
 		try {
-			Iot.Messaging.CertificateHandle val = obj.UD();
+			Iot.Messaging.CertificateHandle val = obj.GetSSLAcceptServerCert();
 		return (val != null) ? new Certificate(val) : null; }
 		catch (Iot.Messaging.AmqpException ex) {
 		throw new LorviRexStompException(ex);
@@ -812,7 +812,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		}
 		set {
 		try {
-		obj.Ir((value != null) ? value.Unwrap() : null);}
+		obj.SetSSLAcceptServerCert((value != null) ? value.Unwrap() : null);}
 		catch (Iot.Messaging.AmqpException ex) {
 		throw new LorviRexStompException(ex);
 		}
@@ -837,7 +837,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public Certificate SSLCert { 
 		get { 
 		try {
-			Iot.Messaging.CertificateHandle val = obj.Hj();
+			Iot.Messaging.CertificateHandle val = obj.GetSSLCert();
 		return (val != null) ? new Certificate(val) : null; }
 		catch (Iot.Messaging.AmqpException ex) {
 		throw new LorviRexStompException(ex);
@@ -847,7 +847,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		}
 		set {
 		try {
-		obj.Hq((value != null) ? value.Unwrap() : null);}
+		obj.SetSSLCert((value != null) ? value.Unwrap() : null);}
 		catch (Iot.Messaging.AmqpException ex) {
 		throw new LorviRexStompException(ex);
 		}
@@ -868,7 +868,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public Certificate SSLServerCert { 
 		get { 
 		try {
-			Iot.Messaging.CertificateHandle val = obj.Ui();
+			Iot.Messaging.CertificateHandle val = obj.GetSSLServerCert();
 		return (val != null) ? new Certificate(val) : null; }
 		catch (Iot.Messaging.AmqpException ex) {
 		throw new LorviRexStompException(ex);
@@ -927,7 +927,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		}
 		set {
 			if (!rtk_pass) {     
-				Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+				Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 				rtk_pass = true;
 			}
 		try {
@@ -1010,7 +1010,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public string LocalHost { 
 		get { 
 		try {
-			return obj.Un();;
+			return obj.GetLocalHost();;
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1021,7 +1021,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		set {
 			
 		try {
-			obj.Iw(value);
+			obj.SetLocalHost(value);
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1039,7 +1039,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public int LocalPort { 
 		get { 
 		try {
-			return obj.Uj();;
+			return obj.GetLocalPort();;
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1050,7 +1050,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		set {
 			
 		try {
-			obj.IC(value);
+			obj.SetLocalPort(value);
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1130,7 +1130,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public bool ReadyToSend { 
 		get { 
 		try {
-			return obj.HF();;
+			return obj.GetReadyToSend();;
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1148,7 +1148,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public string RemoteHost { 
 		get { 
 		try {
-			return obj.UE();;
+			return obj.GetRemoteHost();;
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1159,7 +1159,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		set {
 			
 		try {
-			obj.If(value);
+			obj.SetRemoteHost(value);
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1182,7 +1182,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public int RemotePort { 
 		get { 
 		try {
-			return obj.UX();;
+			return obj.GetRemotePort();;
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1193,7 +1193,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		set {
 			
 		try {
-			obj.IQ(value);
+			obj.SetRemotePort(value);
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1242,7 +1242,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public bool SSLEnabled { 
 		get { 
 		try {
-			return obj.Uh();;
+			return obj.GetSSLEnabled();;
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1253,7 +1253,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		set {
 			
 		try {
-			obj.II(value);
+			obj.SetSSLEnabled(value);
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1274,7 +1274,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public int Timeout { 
 		get { 
 		try {
-			return ((Iot.Messaging.TimeoutSettings)obj).h();;
+			return ((Iot.Messaging.TimeoutSettings)obj).GetConnectionTimeout();;
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1285,7 +1285,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		set {
 			
 		try {
-			obj.Hi(value);
+			obj.SetConnectionTimeout(value);
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1377,8 +1377,8 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	[Description("Gets or sets an object that can be used to synchronize access to this component.")]
 	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
 	public object SyncRoot {
-		get { return obj.r(); }
-		set { obj.I(value); }
+		get { return obj.GetSyncObject(); }
+		set { obj.SetSyncObject(value); }
 	}
 	
 	#endregion
@@ -1392,7 +1392,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	/// </summary>
 	public void AbortTransaction(string id) {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1408,7 +1408,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 
 	public void AddHeader(string key, string value) {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1424,7 +1424,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 
 	public void BeginTransaction(string id) {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1440,7 +1440,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 
 	public void CommitTransaction(string id) {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1460,18 +1460,18 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	/// </summary>
 	public string Config(string configurationString) {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		// This branch comes before the try block, so a "NodeID" lookup is never wrapped in
 		// LorviRexStompException.
 		if (configurationString == "NodeID") {
-			return Iot.Messaging.ConfigDefaults.M();
+			return Iot.Messaging.ConfigDefaults.GetSystemId();
 		}
 		else
 		{
 		try {
-			return obj.M(configurationString);
+			return obj.Config(configurationString);
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1488,7 +1488,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	/// </summary>
 	public void Connect(string host, int port) {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1508,7 +1508,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	/// </summary>
 	public void Disconnect() {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1524,7 +1524,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 
 	public void DoEvents() {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1540,11 +1540,11 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 
 	public void Interrupt() {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
-			obj.z();
+			obj.Shutdown();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1556,11 +1556,11 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 
 	public void Reset() {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
-			obj.Hq();
+			obj.Reset();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1572,7 +1572,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 
 	public void ResetHeaders() {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1592,7 +1592,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	/// </summary>
 	public void SendData(string destination, byte[] data) {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1608,7 +1608,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 
 	public void SendMessage(string destination, string message) {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1624,7 +1624,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 
 	public string Subscribe(string destination, bool requireAcks) {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1640,7 +1640,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 
 	public void Unsubscribe(string id) {
 		if (!rtk_pass) {     
-			Iot.Messaging.LicenseKeyLookup.k(30, typeof(Stomp), rtk);
+			Iot.Messaging.LicenseKeyLookup.Init(30, typeof(Stomp), rtk);
 			rtk_pass = true;
 		}
 		try {
@@ -1692,5 +1692,9 @@ namespace nsoftware.LorviRex {
 	/// <summary>
 	///   Editor for About property.
 	/// </summary>
-	internal class AboutStompTypeEditor : CustomUITypeEditor { }
+	internal class AboutStompTypeEditor : BaseTypeEditor {
+		public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value) {
+			return base.EditProductValue(30, context, provider, value);
+		}
+	}
 }

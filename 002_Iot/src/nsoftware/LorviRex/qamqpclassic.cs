@@ -35,7 +35,7 @@ sealed class AmqpclassicExtraValues : System.ComponentModel.LicenseProvider {
     if(l == null) {
       string key = null;
       try {
-        key = LicenseKeyLookup.d(40, type, ref _length);
+        key = LicenseKeyLookup.Check(40, type, ref _length);
       } catch (Exception) {}             
       // A key is saved only when the lookup returns one; lookup exceptions leave it null.
       if(key != null) {
@@ -50,7 +50,7 @@ sealed class AmqpclassicExtraValues : System.ComponentModel.LicenseProvider {
 [global::System.Runtime.InteropServices.ComVisible(false)]
 public class AboutAmqpclassicTypeEditor : BaseTypeEditor {
   public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, Object value) {
-    return N(40, context, provider, value);
+    return EditProductValue(40, context, provider, value);
   }
 }
 } 

@@ -8,15 +8,15 @@ namespace nsoftware.LorviRex {
   using Iot.Messaging;
 
   /// <summary>
-  /// License provider for the Xmpp component. At runtime it prefers the key saved in the license
+  /// License provider for the Amqp component. At runtime it prefers the key saved in the license
   /// context; otherwise it resolves a key and stores it in the context so a build can embed it.
   /// </summary>
-  internal sealed class XmppExtraValues : LicenseProvider {
+  internal sealed class AmqpExtraValues : LicenseProvider {
     /// <summary>
     /// A null context gives a null license, which the license manager treats as a failure. Any
     /// non-null context yields a license object, even when no key was found.
     /// </summary>
-    public override License GetLicense(LicenseContext context, Type type, Object instance, bool allowExceptions) {
+    public override System.ComponentModel.License GetLicense(LicenseContext context, Type type, Object instance, bool allowExceptions) {
       int vt = 0;
       LicenseKey pr = null;
       if (context != null) {
@@ -32,9 +32,9 @@ namespace nsoftware.LorviRex {
             // The key text is passed with a trailing NUL appended. It is encoded with the system
             // default ANSI code page, so non-ASCII key text depends on the machine's locale.
             pr = new LicenseKey(Encoding.Default.GetBytes(val + "\0"));
-            // This cast assumes the licensed instance is an Xmpp. Any other type throws
+            // This cast assumes the licensed instance is an Amqp. Any other type throws
             // InvalidCastException, and a null instance throws on the next line.
-            Xmpp instanceX = (Xmpp)instance;
+            Amqp instanceX = (Amqp)instance;
             instanceX.RuntimeLicense = val;
           }
 
@@ -49,9 +49,9 @@ namespace nsoftware.LorviRex {
         if (pr == null) {
           String r = null;
           try {
-            // The product code 70 must match the one the about editor passes. vt is filled by
+            // The product code 20 must match the one the about editor passes. vt is filled by
             // reference but not read afterwards.
-            r = LicenseKeyLookup.Resolve(70, type, ref vt);
+            r = LicenseKeyLookup.Check(20, type, ref vt);
           } catch (Exception) {}
 
           // The key is saved only when the lookup found one, so a missing key leaves the context
@@ -67,7 +67,7 @@ namespace nsoftware.LorviRex {
   }
 
 [System.Runtime.InteropServices.ComVisible(false)]
-  public class AboutXmppTypeEditor
+  public class AboutAmqpTypeEditor
       : BaseTypeEditor {
 
     /// <summary>
@@ -75,7 +75,7 @@ namespace nsoftware.LorviRex {
     /// </summary>
     public override Object EditValue(ITypeDescriptorContext context, System.IServiceProvider provider, Object value)
       {
-      return base.EditProductValue(70, context, provider, value);
+      return base.EditProductValue(20, context, provider, value);
     }
   }
 
@@ -933,7 +933,7 @@ namespace nsoftware.LorviRex {
     /// </summary>
     public void Dispose() {
       if (obj != null && obj is IDisposable)
-        ((IDisposable)obj).Dispose();
+        ((IDisposable)(object)obj).Dispose();
 
       obj = null;
     }
@@ -952,14 +952,14 @@ namespace nsoftware.LorviRex {
     [EditorBrowsable(EditorBrowsableState.Never)]
     public string[] GetDescriptiveProps() {
       if (obj is IDescriptiveObject)
-        return ((IDescriptiveObject)obj).GetDescriptiveProps();
+        return ((IDescriptiveObject)(object)obj).GetDescriptiveProps();
       else return new string[] {};
     }
 
     [EditorBrowsable(EditorBrowsableState.Never)]
     public bool GetShouldSerialize() {
       if (obj is IDescriptiveObject)
-        return ((IDescriptiveObject)obj).GetShouldSerialize();
+        return ((IDescriptiveObject)(object)obj).GetShouldSerialize();
       else return false;
     }
 
@@ -1294,7 +1294,7 @@ namespace nsoftware.LorviRex {
     /// </summary>
     public void Dispose() {
       if (obj != null && obj is IDisposable)
-        ((IDisposable)obj).Dispose();
+        ((IDisposable)(object)obj).Dispose();
 
       obj = null;
     }
@@ -1310,14 +1310,14 @@ namespace nsoftware.LorviRex {
     [EditorBrowsable(EditorBrowsableState.Never)]
     public string[] GetDescriptiveProps() {
       if (obj is IDescriptiveObject)
-        return ((IDescriptiveObject)obj).GetDescriptiveProps();
+        return ((IDescriptiveObject)(object)obj).GetDescriptiveProps();
       else return new string[] {};
     }
 
     [EditorBrowsable(EditorBrowsableState.Never)]
     public bool GetShouldSerialize() {
       if (obj is IDescriptiveObject)
-        return ((IDescriptiveObject)obj).GetShouldSerialize();
+        return ((IDescriptiveObject)(object)obj).GetShouldSerialize();
       else return false;
     }
 

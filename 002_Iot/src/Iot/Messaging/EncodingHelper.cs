@@ -1,0 +1,166 @@
+using System;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Iot.Messaging {
+	/// <summary>
+	/// Conversions shared by the protocol classes. Text on the wire is UTF-8 (FX, Fp, O); AMQP 0-9-1
+	/// short strings, HTTP text and file names map one byte to one char (Latin-1: Fh, Fk); AMQP
+	/// symbols are ASCII (Fj). Hex text is upper case; FB reads either case.
+	/// </summary>
+	internal static class EncodingHelper {
+		private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+
+		public static bool IsNullOrEmpty(string value) {
+			return value == null || value.Length == 0;
+		}
+
+		/// <summary>UTF-8 bytes of a string.</summary>
+		public static byte[] FX(string value) {
+			return Encoding.UTF8.GetBytes(value);
+		}
+
+		/// <summary>String from UTF-8 bytes.</summary>
+		public static string Fp(byte[] data) {
+			return Encoding.UTF8.GetString(data);
+		}
+
+		/// <summary>Text of a binary AMQP field (UTF-8); null gives "".</summary>
+		public static string BytesToString(byte[] data) {
+			return data == null ? "" : Encoding.UTF8.GetString(data);
+		}
+
+		/// <summary>Text of a saved session file (UTF-8).</summary>
+		public static string Fv(byte[] data) {
+			return Encoding.UTF8.GetString(data);
+		}
+
+		/// <summary>UTF-8 text of length bytes of data from offset.</summary>
+		public static string O(byte[] data, int offset, int length) {
+			return Encoding.UTF8.GetString(data, offset, length);
+		}
+
+		/// <summary>One byte per char (Latin-1), so the byte count equals value.Length.</summary>
+		public static byte[] Fh(string value) {
+			return Latin1.GetBytes(value);
+		}
+
+		/// <summary>One char per byte (Latin-1).</summary>
+		public static string Fk(byte[] data) {
+			return Latin1.GetString(data);
+		}
+
+		/// <summary>ASCII bytes (AMQP symbols).</summary>
+		public static byte[] Fj(string value) {
+			return Encoding.ASCII.GetBytes(value);
+		}
+
+		/// <summary>Hex text of the bytes, two upper-case digits per byte.</summary>
+		public static string FD(byte[] data) {
+			StringBuilder sb = new StringBuilder(data.Length * 2);
+			foreach (byte b in data) sb.Append(b.ToString("X2"));
+			return sb.ToString();
+		}
+
+		/// <summary>Bytes of hex text (two digits per byte).</summary>
+		public static byte[] FB(string hex) {
+			if (hex.Length % 2 != 0) throw new FormatException("Hex text must have an even number of digits.");
+			byte[] data = new byte[hex.Length / 2];
+			for (int i = 0; i < data.Length; i++)
+				data[i] = byte.Parse(hex.Substring(i * 2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+			return data;
+		}
+
+		/// <summary>
+		/// Whether the bytes are hex text: not empty, an even count, only hex digits. Such a long
+		/// string is sent as the binary it encodes (AmqpConnection2.EncodeValue).
+		/// </summary>
+		public static bool FQ(byte[] data) {
+			if (data.Length == 0 || data.Length % 2 != 0) return false;
+			foreach (byte b in data) {
+				bool digit = (b >= '0' && b <= '9') || (b >= 'A' && b <= 'F') || (b >= 'a' && b <= 'f');
+				if (!digit) return false;
+			}
+			return true;
+		}
+
+		/// <summary>Base64 text of the bytes.</summary>
+		public static string X(byte[] data) {
+			return Convert.ToBase64String(data);
+		}
+
+		/// <summary>Hash of the data; algorithm 7 is SHA-1.</summary>
+		public static byte[] k(int algorithm, byte[] data) {
+			if (algorithm != 7) throw new ArgumentException("Unsupported hash algorithm " + algorithm + ".");
+			using (SHA1 sha = SHA1.Create()) return sha.ComputeHash(data);
+		}
+
+		/// <summary>Java-style substring from start up to, not including, end.</summary>
+		public static string j(string value, int start, int end) {
+			return value.Substring(start, end - start);
+		}
+
+		/// <summary>Substring from start to the end.</summary>
+		public static string L(string value, int start) {
+			return value.Substring(start);
+		}
+
+		/// <summary>Splits at every separator; empty parts are kept.</summary>
+		public static string[] O(string value, string separator) {
+			return value.Split(new string[] { separator }, StringSplitOptions.None);
+		}
+
+		/// <summary>Integer value of the text; empty or blank text gives 0.</summary>
+		public static int O(string value) {
+			value = value.Trim();
+			return value.Length == 0 ? 0 : int.Parse(value, CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>Long value of the text; empty or blank text gives 0.</summary>
+		public static long FF(string value) {
+			value = value.Trim();
+			return value.Length == 0 ? 0 : long.Parse(value, CultureInfo.InvariantCulture);
+		}
+
+		/// <summary>Case-insensitive equality.</summary>
+		public static bool M(string a, string b) {
+			return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+		}
+
+		/// <summary>A new unique message id.</summary>
+		public static string M() {
+			return Guid.NewGuid().ToString();
+		}
+
+		/// <summary>Big-endian integer of length bytes from offset.</summary>
+		public static int Q(byte[] data, int offset, int length) {
+			return (int)S(data, offset, length);
+		}
+
+		/// <summary>Big-endian long of length bytes from offset.</summary>
+		public static long S(byte[] data, int offset, int length) {
+			long value = 0;
+			for (int i = 0; i < length; i++)
+				value = (value << 8) | data[offset + i];
+			return value;
+		}
+
+		/// <summary>The low byteCount bytes of value, big-endian.</summary>
+		public static byte[] z(long value, int byteCount) {
+			byte[] data = new byte[byteCount];
+			for (int i = byteCount - 1; i >= 0; i--) {
+				data[i] = (byte)value;
+				value >>= 8;
+			}
+			return data;
+		}
+
+		/// <summary>Copy of length bytes of data from offset.</summary>
+		public static byte[] T(byte[] data, int offset, int length) {
+			byte[] copy = new byte[length];
+			Array.Copy(data, offset, copy, 0, length);
+			return copy;
+		}
+	}
+}

@@ -1,0 +1,21 @@
+namespace Iot.Messaging
+{
+	/// <summary>
+	/// Receives what a CertificateProvider finds: store names and certificates. The other overloads
+	/// are the ones CertificateSelectorForm implements; the provider does not call them.
+	/// </summary>
+	internal interface IKeyImportSink
+	{
+		void l(byte[] data, string value, string issuer, string subject, int code, int flags);
+
+		/// <summary>A certificate found while enumerating a store.</summary>
+		void l(byte[] encoded, string subject, string issuer, string serial, bool hasPrivateKey);
+
+		void l(string text, int code, string detail, int status);
+
+		void l(int index, string data);
+
+		/// <summary>A store name found while listing stores.</summary>
+		void l(string storeName);
+	}
+}

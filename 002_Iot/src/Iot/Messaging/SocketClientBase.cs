@@ -1,0 +1,361 @@
+using System;
+using System.Collections;
+using System.IO;
+
+namespace Iot.Messaging
+{
+	/// <summary>
+	/// The HTTP client layer under WebSocketSession: it takes the URL (Nf), opens the transport,
+	/// writes the request (the subclass adds its headers in WriteHandshake), reads the status line
+	/// and the headers, and then hands every further byte on to the subclass's
+	/// ProcessReceivedBytes.
+	/// </summary>
+	internal class SocketClientBase : ConnectionBase
+	{
+		/// <summary>
+		/// Scheme names, compared without case: atz is the default scheme, CE the plain one and Cy
+		/// the one that runs over TLS.
+		/// </summary>
+		internal string atz = "HTTP";
+		internal string CE = "HTTP";
+		internal string Cy = "HTTPS";
+
+		/// <summary>
+		/// Response state: 0 no request, 1 reading the status line and headers, 3 headers done.
+		/// </summary>
+		internal int asd = 0;
+
+		/// <summary>
+		/// The bytes that followed the headers (the start of the body or of the upgraded stream).
+		/// </summary>
+		internal byte[] m = rs;
+
+		/// <summary>
+		/// The response headers (HttpHeader), looked up through GC.F.
+		/// </summary>
+		internal ArrayList aum = new ArrayList();
+
+		private string url = "";
+		private int httpMinor = 1;
+		private bool keepAlive = true;
+		private bool rawMode = false;
+		private string statusLine = "";
+		private long contentLength = -1;
+		private long bodyLimit = -1;
+		private long lastWriteTime = 0;
+		private MemoryStream headerBytes = new MemoryStream();
+
+		public SocketClientBase(object owner, object context) : base(owner, context)
+		{
+		}
+
+		/// <summary>
+		/// Sets the URL of the next request.
+		/// </summary>
+		public void Nf(string value)
+		{
+			url = value == null ? "" : value;
+		}
+
+		/// <summary>
+		/// The URL of the request.
+		/// </summary>
+		public string yJ()
+		{
+			return url;
+		}
+
+		/// <summary>
+		/// The minor HTTP version of the request: 1 gives HTTP/1.1.
+		/// </summary>
+		public void Re(int minor)
+		{
+			httpMinor = minor;
+		}
+
+		/// <summary>
+		/// Keep-alive: when false the request asks the server to close the connection after the
+		/// response.
+		/// </summary>
+		public void e(bool value)
+		{
+			keepAlive = value;
+		}
+
+		/// <summary>
+		/// Writes raw bytes to the transport (no framing).
+		/// </summary>
+		public void e(byte[] data, int flags)
+		{
+			lastWriteTime = Clock.t();
+			base.Id(data);
+		}
+
+		/// <summary>
+		/// One step of a wait for the peer's reply (the close handshake): once the timeout has
+		/// passed since the last write, the transport is dropped, which ends the wait.
+		/// </summary>
+		public void Y()
+		{
+			if (GetConnectionTimeout() > 0 && Clock.t() - lastWriteTime > GetConnectionTimeout() * 1000L)
+				u(false, false);
+		}
+
+		/// <summary>
+		/// Sends data through the subclass's Send, which frames it.
+		/// </summary>
+		public new void Id(byte[] data)
+		{
+			Send(data, 0, data.Length);
+		}
+
+		/// <summary>
+		/// The start-of-action check (Us) in WebSocket mode.
+		/// </summary>
+		public void Z()
+		{
+			Us();
+		}
+
+		/// <summary>
+		/// The status line of the last response.
+		/// </summary>
+		public string MM()
+		{
+			return statusLine;
+		}
+
+		/// <summary>
+		/// The status code text of a status line ("101" in "HTTP/1.1 101 Switching Protocols").
+		/// </summary>
+		public string Ng(string line)
+		{
+			string[] parts = line.Split(new char[] { ' ' }, 3);
+			return parts.Length > 1 ? parts[1] : "";
+		}
+
+		/// <summary>
+		/// The reason phrase of a status line.
+		/// </summary>
+		public string NI(string line)
+		{
+			string[] parts = line.Split(new char[] { ' ' }, 3);
+			return parts.Length > 2 ? parts[2] : "";
+		}
+
+		/// <summary>
+		/// The Content-Length of the last response, -1 when it has none.
+		/// </summary>
+		public long GetContentLength()
+		{
+			return contentLength;
+		}
+
+		/// <summary>
+		/// Starts a new body: unless append, the bytes collected in m are dropped; then up to length
+		/// bytes (-1: no limit) that arrive in HTTP mode are collected in m.
+		/// </summary>
+		public void n(bool append, long length)
+		{
+			if (!append) m = rs;
+			bodyLimit = length;
+		}
+
+		/// <summary>
+		/// Raw mode: received bytes are no longer read as HTTP; the subclass takes them as they come.
+		/// </summary>
+		public void IB(bool value)
+		{
+			rawMode = value;
+		}
+
+		/// <summary>
+		/// The body bytes collected in HTTP mode.
+		/// </summary>
+		public byte[] Mp()
+		{
+			return m;
+		}
+
+		/// <summary>
+		/// Sends a GET request (method 1, the only one) to the URL set with Nf and waits until the
+		/// status line and the headers of the response have arrived.
+		/// </summary>
+		public void Nk(int method)
+		{
+			lock (sa)
+			{
+				string rest = url;
+				int schemeEnd = rest.IndexOf("://");
+				string scheme = schemeEnd < 0 ? atz : rest.Substring(0, schemeEnd);
+				if (schemeEnd >= 0) rest = rest.Substring(schemeEnd + 3);
+				bool secure = scheme.ToUpper() == Cy.ToUpper();
+				if (!secure && scheme.ToUpper() != CE.ToUpper() && scheme.ToUpper() != atz.ToUpper())
+					throw new AmqpException(4005, "Unsupported URL scheme '" + scheme + "'.");
+
+				int pathStart = rest.IndexOf('/');
+				string path = pathStart < 0 ? "/" : rest.Substring(pathStart);
+				string authority = pathStart < 0 ? rest : rest.Substring(0, pathStart);
+				int defaultPort = secure ? 443 : 80;
+				int port = defaultPort;
+				string host = authority;
+				int colon = authority.LastIndexOf(':');
+				if (colon >= 0 && authority.IndexOf(']', colon) < 0)
+				{
+					host = authority.Substring(0, colon);
+					port = int.Parse(authority.Substring(colon + 1));
+				}
+
+				SetRemoteHost(host.Trim('[', ']'));
+				SetRemotePort(port);
+				SetSSLEnabled(secure);
+
+				asd = 0;
+				rawMode = false;
+				statusLine = "";
+				contentLength = -1;
+				bodyLimit = -1;
+				m = rs;
+				aum.Clear();
+				headerBytes.SetLength(0);
+
+				IH(true);
+				OnStart();
+
+				StringAccumulator request = new StringAccumulator();
+				request.c("GET ").c(path).c(" HTTP/1." + httpMinor).c("\r\n");
+				request.c("Host: " + host + (port == defaultPort ? "" : ":" + port)).c("\r\n");
+				if (!keepAlive) request.c("Connection: close").c("\r\n");
+				WriteHandshake(request);
+				request.c("\r\n");
+
+				asd = 1;
+				e(EncodingHelper.Fh(request.t()), 1);
+
+				while (asd != 3)
+				{
+					if (!Uo()) throw new AmqpException(1120, "Connection dropped by remote host.");
+					QQ();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Reads the status line and the headers. The bytes after them go to m, and the subclass is
+		/// then called once with last = true so that it can take them.
+		/// </summary>
+		public override void ProcessReceivedBytes(byte[] data, bool last)
+		{
+			if (rawMode || asd == 0) return;
+			if (asd == 3)
+			{
+				if (bodyLimit >= 0 && m.Length + data.Length > bodyLimit)
+					data = EncodingHelper.T(data, 0, (int)Math.Max(0, bodyLimit - m.Length));
+				m = Concat(m, data);
+				return;
+			}
+
+			headerBytes.Write(data, 0, data.Length);
+			byte[] received = headerBytes.ToArray();
+			int end = -1;
+			for (int i = 0; i + 3 < received.Length; i++)
+			{
+				if (received[i] == '\r' && received[i + 1] == '\n' && received[i + 2] == '\r' && received[i + 3] == '\n') { end = i; break; }
+			}
+			if (end < 0) return;
+
+			string[] lines = EncodingHelper.Fk(EncodingHelper.T(received, 0, end)).Split(new string[] { "\r\n" }, StringSplitOptions.None);
+			statusLine = lines[0];
+			for (int i = 1; i < lines.Length; i++)
+			{
+				int colon = lines[i].IndexOf(':');
+				if (colon <= 0) continue;
+				HttpHeader header = new HttpHeader(lines[i].Substring(0, colon).Trim(), lines[i].Substring(colon + 1).Trim());
+				aum.Add(header);
+				if (EncodingHelper.M(header.GetName(), "Content-Length")) contentLength = EncodingHelper.FF(header.S());
+				NotifyInfo(header.GetName(), header.S());
+			}
+			headerBytes.SetLength(0);
+			m = EncodingHelper.T(received, end + 4, received.Length - end - 4);
+			asd = 3;
+			Monitors.Q(sa);
+			ProcessReceivedBytes(rs, true);
+		}
+
+		/// <summary>
+		/// Throws what the reader thread or an event handler recorded on this connection, so that
+		/// a caller who pumps it through another connection's wait (MqttClient) sees the error.
+		/// </summary>
+		internal override void ServiceTick(int timeout)
+		{
+			base.ServiceTick(timeout);
+			Exception error = TakeError();
+			if (error != null) throw (error is AmqpException) ? (AmqpException)error : new AmqpException(error);
+			Exception pending = ry;
+			if (pending != null) throw pending;
+		}
+
+		/// <summary>
+		/// Sends length bytes of data from offset; the subclass frames them.
+		/// </summary>
+		public virtual void Send(byte[] data, int offset, int length)
+		{
+			e(EncodingHelper.T(data, offset, length), 1);
+		}
+
+		/// <summary>
+		/// Sends what the stream holds, chunk by chunk, through Send.
+		/// </summary>
+		public virtual void SendStream(global::ByteStream stream, bool closeStream)
+		{
+			byte[] chunk = new byte[65536];
+			int read;
+			while ((read = stream.a(chunk, 0, chunk.Length)) > 0)
+				Send(chunk, 0, read);
+			if (closeStream) stream.R();
+		}
+
+		/// <summary>
+		/// Called once the transport is open, before the request is written.
+		/// </summary>
+		protected internal virtual void OnStart()
+		{
+		}
+
+		/// <summary>
+		/// Adds the subclass's request headers.
+		/// </summary>
+		protected internal virtual void WriteHandshake(StringAccumulator request)
+		{
+		}
+
+		/// <summary>
+		/// Called for each response header.
+		/// </summary>
+		public virtual void NotifyInfo(string name, string value)
+		{
+		}
+
+		/// <summary>
+		/// Called on a redirect (not followed by this client).
+		/// </summary>
+		public virtual void NotifyFlags(string name, bool[] flags)
+		{
+		}
+
+		/// <summary>
+		/// Called for each cookie the response sets (not kept by this client).
+		/// </summary>
+		public virtual void NotifyHttpResponse(string first, string second, string third, string fourth, string fifth, bool flag)
+		{
+		}
+
+		private static byte[] Concat(byte[] a, byte[] b)
+		{
+			byte[] result = new byte[a.Length + b.Length];
+			Array.Copy(a, result, a.Length);
+			Array.Copy(b, 0, result, a.Length, b.Length);
+			return result;
+		}
+	}
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Iot.Messaging {
+	/// <summary>Told when a SubscriptionState's label changes.</summary>
+	internal interface StatusNotifier {
+		void Mz(SubscriptionState state);
+	}
+}

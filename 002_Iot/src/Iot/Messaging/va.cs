@@ -1,0 +1,10 @@
+namespace Iot.Messaging {
+  internal static class va {
+    /// <summary>
+    /// Whether a blocking operation may run while the timeout is 0 (non-blocking use): never.
+    /// </summary>
+    public static bool HR() {
+      return false;
+    }
+  }
+}

@@ -1,0 +1,24 @@
+using System;
+
+namespace nsoftware.LorviRex {
+	/// <summary>The argument class for the Amqpclassic Error event.</summary>
+	public class AmqpclassicErrorEventArgs : EventArgs {
+		internal string Charset = null;
+
+		/// <summary>
+		/// The error code.
+		/// </summary>
+		public int ErrorCode {
+			get { return _ErrorCode; }
+		}
+		internal int _ErrorCode = 0;
+
+		/// <summary>
+		/// The description of the error.
+		/// </summary>
+		public string Description {
+			get { return _Description; }
+		}
+		internal string _Description = null;
+	}
+}

@@ -1,0 +1,22 @@
+using Iot.Messaging;
+
+namespace nsoftware.LorviRex
+{
+	/// <summary>
+	/// A certificate as the components' SSL properties take and return it.
+	/// </summary>
+	public class Certificate
+	{
+		private CertificateHandle obj;
+
+		internal Certificate(CertificateHandle obj)
+		{
+			this.obj = obj;
+		}
+
+		internal CertificateHandle Unwrap()
+		{
+			return obj;
+		}
+	}
+}

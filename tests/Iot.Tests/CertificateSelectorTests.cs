@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using System.Windows.Forms;
+using System.Windows.Forms.Design;
+using Iot.Messaging;
+using nsoftware.LorviRex;
+using Xunit;
+
+namespace Iot.Tests
+{
+	/// <summary>
+	/// The SSLCert editor and the certificate dialog's store listing (the form needs a display: run
+	/// under xvfb-run; the PFX files are made with openssl).
+	/// </summary>
+	public class CertificateSelectorTests
+	{
+		// A PFX file with a new self-signed certificate, in the legacy encryption that Mono reads.
+		static string MakePfx(string name, string password)
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "certform-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			Run(dir, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=" + name);
+			Run(dir, "pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -in cert.pem -inkey key.pem -out cert.pfx -passout pass:" + password);
+			return Path.Combine(dir, "cert.pfx");
+		}
+
+		static void Run(string dir, string arguments)
+		{
+			ProcessStartInfo info = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true };
+			using (Process process = Process.Start(info))
+			{
+				process.StandardError.ReadToEnd();
+				process.WaitForExit();
+				Assert.Equal(0, process.ExitCode);
+			}
+		}
+
+		// The property grid's side of the editor: shows the form and lets the test act in it.
+		class EditorHost : IServiceProvider, IWindowsFormsEditorService
+		{
+			public Action<CertificateSelectorForm> InDialog;
+			public object GetService(Type type) { return type == typeof(IWindowsFormsEditorService) ? this : null; }
+			public DialogResult ShowDialog(Form form)
+			{
+				Exception failure = null;
+				form.Shown += (s, e) =>
+				{
+					try { InDialog((CertificateSelectorForm)form); }
+					catch (Exception ex) { failure = ex; form.Close(); }
+				};
+				DialogResult result = form.ShowDialog();
+				if (failure != null) throw failure;
+				return result;
+			}
+			public void CloseDropDown() { }
+			public void DropDownControl(Control control) { }
+		}
+
+		class Sink : IKeyImportSink
+		{
+			public List<string> Subjects = new List<string>();
+			void IKeyImportSink.l(byte[] encoded, string subject, string issuer, string serial, bool hasPrivateKey) { Subjects.Add(subject); }
+			void IKeyImportSink.l(byte[] data, string value, string issuer, string subject, int code, int flags) { }
+			void IKeyImportSink.l(string text, int code, string detail, int status) { }
+			void IKeyImportSink.l(int index, string data) { }
+			void IKeyImportSink.l(string storeName) { }
+		}
+
+		[Fact]
+		public void EditorReturnsTheCertificateChosenFromAPfxFile()
+		{
+			string pfx = MakePfx("certform-editor", "secret");
+			EditorHost host = new EditorHost();
+			host.InDialog = form =>
+			{
+				form.SetSelectedEntry(new CertificateHandle(2, pfx, "secret", "CN=certform-editor"));
+				((Button)form.AcceptButton).PerformClick();
+			};
+
+			Certificate chosen = (Certificate)new CertificateUITypeEditor().EditValue(null, host, null);
+
+			X509Certificate2 certificate = chosen.Unwrap().GetCertificate();
+			Assert.Equal("CN=certform-editor", certificate.Subject);
+			Assert.True(certificate.HasPrivateKey);
+		}
+
+		[Fact]
+		public void ProviderListsTheCertificatesOfAStore()
+		{
+			X509Certificate2 certificate = new X509Certificate2(MakePfx("certform-store", "pw"), "pw");
+			X509Store store = new X509Store("IotTestsCertform", StoreLocation.CurrentUser);
+			store.Open(OpenFlags.ReadWrite);
+			store.Add(certificate);
+			try
+			{
+				Sink sink = new Sink();
+				CertificateProvider provider = new CertificateProvider(sink, null);
+				provider.f(0);
+				provider.S("");
+				provider.Q(EncodingHelper.Fh("IotTestsCertform"));
+				provider.ie();
+				Assert.Equal(new[] { "CN=certform-store" }, sink.Subjects);
+			}
+			finally
+			{
+				store.Remove(certificate);
+				store.Close();
+			}
+		}
+	}
+}
