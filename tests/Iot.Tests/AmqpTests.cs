@@ -105,7 +105,7 @@ namespace Iot.Tests
 				Assert.True(Pump(amqp, () => outcomes.Count >= 4, 5000), string.Join(", ", outcomes));
 				Assert.Equal(new[] { "s in m0=body 0", "s in m1=body 1", "s in m2=body 2", "s in m2=body 2" }, received.ToArray());
 				Assert.Equal(new[] { "0 m0:0", "0 m1:1", "0 m2:2", "0 m2:0" }, outcomes.ToArray());
-				Assert.Equal(0, amqp.IncomingMessages.Count);
+				Assert.Empty(amqp.IncomingMessages);
 
 				// RabbitMQ 3.10 does not take the modified outcome: it ends the session with an error.
 				Send(amqp, "out", "m3", "body 3");
@@ -113,7 +113,7 @@ namespace Iot.Tests
 				Assert.Contains("0 m3:3", outcomes);
 				Assert.StartsWith("600 Condition: amqp:invalid-field", errors.First());
 				Assert.Contains("modified", errors.First());
-				Assert.Equal(0, amqp.Sessions.Count);
+				Assert.Empty(amqp.Sessions);
 			}
 		}
 
@@ -124,7 +124,7 @@ namespace Iot.Tests
 			ConcurrentQueue<string> events = new ConcurrentQueue<string>();
 			using (Amqp amqp = NewAmqp())
 			{
-				amqp.OnMessageOutcome += (s, e) => events.Enqueue("outcome " + e.Direction + " " + e.MessageId + " " + e.State);
+				amqp.OnMessageOutcome += (s, e) => events.Enqueue("outcome " + e.Direction + " " + e.MessageId + " " + e.State + " " + amqp.OutgoingMessages.Count);
 				amqp.OnMessageOut += (s, e) => events.Enqueue("out " + e.SessionName + " " + e.LinkName + " " + e.MessageId);
 				amqp.CreateSession("s");
 				amqp.CreateSenderLink("s", "out", queue);
@@ -143,9 +143,8 @@ namespace Iot.Tests
 				message.ValueType = AMQPValueTypes.mvtString;
 				message.Value = "hello";
 				amqp.SendMessage("out");
-				Assert.Equal(1, amqp.OutgoingMessages.Count);
 				Assert.True(Pump(amqp, () => amqp.OutgoingMessages.Count == 0, 5000));
-				Assert.Equal(new[] { "outcome 1 id-1 0", "out s out id-1" }, events.ToArray());
+				Assert.Equal(new[] { "outcome 1 id-1 0 1", "out s out id-1" }, events.ToArray());
 
 				amqp.Timeout = 10;
 				amqp.CreateReceiverLink("s", "in", queue);
@@ -176,11 +175,11 @@ namespace Iot.Tests
 				amqp.CreateReceiverLink("b", "r", Unique("queue"));
 				Assert.Equal("b", amqp.Links[0].ChannelName);
 				amqp.CloseLink("r");
-				Assert.Equal(0, amqp.Links.Count);
+				Assert.Empty(amqp.Links);
 				amqp.CloseSession("a");
 				Assert.Equal(new[] { "b" }, amqp.Sessions.Cast<AMQPSession>().Select(s => s.Name).ToArray());
 				amqp.CloseSession("b");
-				Assert.Equal(0, amqp.Sessions.Count);
+				Assert.Empty(amqp.Sessions);
 				amqp.Disconnect();
 			}
 		}
@@ -253,7 +252,7 @@ namespace Iot.Tests
 				amqp.Reset();
 				Assert.Equal("1", amqp.Config("LogLevel"));
 				Assert.Equal("", amqp.User);
-				Assert.Equal(0, amqp.Links.Count);
+				Assert.Empty(amqp.Links);
 			}
 		}
 	}

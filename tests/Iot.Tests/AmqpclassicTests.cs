@@ -70,9 +70,15 @@ namespace Iot.Tests
 				amqp.Connect(Host, Port);
 				Assert.True(amqp.Connected);
 				Assert.Contains(amqp.ServerProperties, f => f.Name == "product" && f.Value == "RabbitMQ");
+				amqp.CreateChannel("a");
 				amqp.Disconnect();
 				Assert.False(amqp.Connected);
 				Assert.Equal(new[] { "connected 0", "disconnected 0" }, events.ToArray());
+
+				// The channels of the first connection do not carry over to the next one.
+				amqp.Connect(Host, Port);
+				amqp.CreateChannel("a");
+				Assert.Equal(1, amqp.Channels.Count);
 			}
 
 			// A wrong password: RabbitMQ closes the connection during the handshake.
@@ -185,8 +191,7 @@ namespace Iot.Tests
 				// Only "third" is left, unacknowledged; closing the channel puts it back in the queue.
 				amqp.CloseChannel("c");
 				amqp.CreateChannel("c");
-				int n = Count(amqp, "c", queue);
-				Assert.True(n == 1, n + " " + string.Join(",", received) + " / " + string.Join(",", errors));
+				Assert.Equal(1, Count(amqp, "c", queue));
 				Assert.Empty(errors);
 			}
 		}

@@ -840,6 +840,8 @@ internal sealed class AmqpConnection2 : ConnectionBase{
         case 0:
           check = !IsConnected();
           if (!check) throw new AmqpException(104, "Already connected. To reconnect, close the current connection first.");
+          // Channels and messages of an earlier connection are gone with it.
+          channels.Clear(); pendingConfirms.Clear(); incomingMessages.Clear();
 
           // A zero timeout would let the handshake loop spin with no limit, so 60 is used unless a
           // base value is set. The saved value is put back in finally.

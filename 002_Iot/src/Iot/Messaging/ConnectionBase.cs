@@ -32,7 +32,7 @@ namespace Iot.Messaging
 		private CertificateHandle sslAcceptServerCert;
 		private CertificateHandle sslServerCert;
 		private FirewallSettings firewall = new FirewallSettings();
-		private int connectTimeout;
+		private int linger;
 
 		private TcpClient client;
 		private Stream stream;
@@ -75,9 +75,14 @@ namespace Iot.Messaging
 
 		/// <summary>
 		/// The timeout of the connect phase; when above 0 it replaces the connection timeout there.
+		/// None is configured, so the connection timeout applies.
 		/// </summary>
-		public int L() { return connectTimeout; }
-		public void Y(int seconds) { connectTimeout = seconds; }
+		public int L() { return 0; }
+
+		/// <summary>
+		/// How long closing the socket may wait for unsent data, in seconds.
+		/// </summary>
+		public void Y(int seconds) { linger = seconds; }
 
 		/// <summary>
 		/// True while the transport is connected.
@@ -126,6 +131,7 @@ namespace Iot.Messaging
 				}
 				tcp.EndConnect(ar);
 				tcp.NoDelay = true;
+				tcp.LingerState = new LingerOption(linger > 0, linger);
 				tcp.ReceiveTimeout = 0;
 				tcp.SendTimeout = timeout;
 				client = tcp;
@@ -168,7 +174,7 @@ namespace Iot.Messaging
 			if (sslCert != null)
 				clientCerts.Add(sslCert.GetCertificate());
 			FireSSLStatus("Starting the TLS handshake with " + remoteHost + ".");
-			tls.ReadTimeout = timeout > 0 ? timeout : Timeout.Infinite;
+			inner.ReadTimeout = timeout > 0 ? timeout : Timeout.Infinite;
 			try
 			{
 				tls.AuthenticateAsClient(remoteHost, clientCerts, System.Security.Authentication.SslProtocols.Tls12, false);
@@ -183,10 +189,7 @@ namespace Iot.Messaging
 					throw (AmqpException) ry;
 				throw new AmqpException(ex, 270, "TLS handshake failed: " + AmqpException.O(ex));
 			}
-			finally
-			{
-				tls.ReadTimeout = Timeout.Infinite;
-			}
+			inner.ReadTimeout = Timeout.Infinite;
 			ry = null;
 			FireSSLStatus("TLS handshake complete: " + tls.SslProtocol + ", " + tls.CipherAlgorithm + ".");
 			return tls;

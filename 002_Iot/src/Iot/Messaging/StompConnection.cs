@@ -997,7 +997,6 @@ internal sealed class StompConnection : ConnectionBase {
 } //OnDisconnected
 
   public void RaiseError(int code, string description, byte[] data) {
-    System.Console.Error.WriteLine("DBG RaiseError tk=" + (tk==null?"null":((Thread)tk).ManagedThreadId.ToString()) + " cur=" + Thread.CurrentThread.ManagedThreadId + " hdrs=" + errorHeaders.Length + "\n" + System.Environment.StackTrace);
     // Called from a thread other than tk, the event is queued and left for the owning thread. Only
     // one event can be queued at a time.
     if (this.tk != null && Monitors.d() != this.tk) {

@@ -18,5 +18,13 @@ namespace nsoftware.LorviRex
 		{
 			return obj;
 		}
+
+		/// <summary>
+		/// The subject, which a property grid shows for the SSL properties.
+		/// </summary>
+		public override string ToString()
+		{
+			return obj.fC();
+		}
 	}
 }
