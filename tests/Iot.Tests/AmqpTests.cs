@@ -140,8 +140,9 @@ namespace Iot.Tests
 				message.Durable = true;
 				message.Priority = 7;
 				message.Settled = false;
-				message.ValueType = AMQPValueTypes.mvtString;
-				message.Value = "hello";
+				message.ContentType = "text/plain";
+				message.ValueType = AMQPValueTypes.mvtBinary;
+				message.Value = "68656C6C6F";
 				amqp.SendMessage("out");
 				Assert.True(Pump(amqp, () => amqp.OutgoingMessages.Count == 0, 5000));
 				Assert.Equal(new[] { "outcome 1 id-1 0 1", "out s out id-1" }, events.ToArray());
@@ -158,8 +159,36 @@ namespace Iot.Tests
 				Assert.Equal("/queue/reply", got.ReplyTo);
 				Assert.True(got.Durable);
 				Assert.Equal(7, got.Priority);
-				Assert.Equal(AMQPValueTypes.mvtString, got.ValueType);
-				Assert.Equal("hello", got.Value);
+				Assert.Equal("text/plain", got.ContentType);
+				Assert.Equal(AMQPValueTypes.mvtBinary, got.ValueType);
+				Assert.Equal("68656C6C6F", got.Value);
+			}
+		}
+
+		[Fact]
+		public void UnsettledSendsSettledByRanges()
+		{
+			// RabbitMQ settles a burst of unsettled sends with dispositions that cover ranges
+			// (first..last); each message gets one outcome and no error is raised.
+			ConcurrentQueue<string> outcomes = new ConcurrentQueue<string>();
+			ConcurrentQueue<string> errors = new ConcurrentQueue<string>();
+			using (Amqp amqp = NewAmqp())
+			{
+				amqp.OnMessageOutcome += (s, e) => outcomes.Enqueue(e.MessageId);
+				amqp.OnError += (s, e) => errors.Enqueue(e.ErrorCode + " " + e.Description);
+				amqp.CreateSession("s");
+				amqp.CreateSenderLink("s", "out", Unique("queue"));
+				amqp.Timeout = 0;
+				for (int i = 0; i < 20; i++)
+				{
+					amqp.ResetMessage();
+					amqp.Message.MessageId = "u" + i;
+					amqp.Message.Settled = false;
+					amqp.SendMessage("out");
+				}
+				Assert.True(Pump(amqp, () => amqp.OutgoingMessages.Count == 0, 5000));
+				Assert.Empty(errors);
+				Assert.Equal(Enumerable.Range(0, 20).Select(i => "u" + i), outcomes.ToArray());
 			}
 		}
 
@@ -180,6 +209,19 @@ namespace Iot.Tests
 				Assert.Equal(new[] { "b" }, amqp.Sessions.Cast<AMQPSession>().Select(s => s.Name).ToArray());
 				amqp.CloseSession("b");
 				Assert.Empty(amqp.Sessions);
+
+				// An address the broker does not know: it ends the session (its error, with a null
+				// info field, comes as OnError) and CreateReceiverLink fails at once.
+				ConcurrentQueue<string> errors = new ConcurrentQueue<string>();
+				amqp.OnError += (s, e) => errors.Enqueue(e.ErrorCode + " " + e.Description);
+				amqp.CreateSession("c");
+				Stopwatch watch = Stopwatch.StartNew();
+				Assert.Throws<LorviRexAmqpException>(() => amqp.CreateReceiverLink("c", "bad", "/nosuch/x"));
+				Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
+				Assert.StartsWith("600 Condition: amqp:invalid-field", Assert.Single(errors));
+				Assert.Empty(amqp.Sessions);
+				Assert.Empty(amqp.Links);
+				Assert.True(amqp.Connected);
 				amqp.Disconnect();
 			}
 		}

@@ -920,7 +920,7 @@ namespace Iot.Messaging
 				{
 					frame = BuildClose();
 					close = (CloseFrame)frame.Performative();
-					close.SetError(new ErrorCondition("amqp:resource-limited-exceeded", "Idle timeout; the AMQP peer has not been heard from in over " + idleTimeout + " seconds."));
+					close.SetError(new ErrorCondition("amqp:resource-limit-exceeded", "Idle timeout; the AMQP peer has not been heard from in over " + idleTimeout + " seconds."));
 					this.SendFrame(frame);
 					throw new AmqpException(201, "Idle timeout; the AMQP peer has not been heard from in over " + idleTimeout + " seconds.");
 				}
@@ -1375,7 +1375,6 @@ namespace Iot.Messaging
 		FlowFrame flow;
 		int i;
 		DispositionFrame disposition;
-		long first, last, id;
 		DataMessage message;
 		ErrorCondition endError, error;
 
@@ -1560,10 +1559,13 @@ namespace Iot.Messaging
 					}
 					else
 					{
-						if (flow.GetTypeClass())
+						// The receiver keeps its own credit: the sender's flow (possibly the echo of an older
+						// flow) takes from it only the deliveries counted beyond ours, as after a drain.
+						if (flow.GetTypeClass() && flow.IsMap() > link.GetDeliveryCount())
+						{
+							link.SetLinkCredit(link.GetLinkCredit() - (flow.IsMap() - link.GetDeliveryCount()));
 							link.SetDeliveryCount(flow.IsMap());
-						if (flow.HasLinkCredit())
-							link.SetLinkCredit(flow.GetValueBytes());
+						}
 						if (flow.GetDescriptor())
 							link.SetLinkHandle(flow.GetAvailable());
 					}
@@ -2265,7 +2267,7 @@ namespace Iot.Messaging
 			"amqp:not-found".Equals(condition) ||
 			"amqp:unauthorized-access".Equals(condition) ||
 			"amqp:decode-error".Equals(condition) ||
-			"amqp:resource-limited-exceeded".Equals(condition) ||
+			"amqp:resource-limit-exceeded".Equals(condition) ||
 			"amqp:not-allowed".Equals(condition) ||
 			"amqp:invalid-field".Equals(condition) ||
 			"amqp:not-implemented".Equals(condition) ||
@@ -2357,15 +2359,19 @@ namespace Iot.Messaging
 			this.SendFrame(this.BuildAttach(link));
 			link.SetErrorCode(1);
 			
-			// Block our thread until our link is opened
+			// Block our thread until our link is opened, or the peer refuses it by ending the session
 			while (link.GetErrorCode() != 3)
+			{
+				if (link.GetSessionEndpoint() == null)
+					throw new AmqpException(600, "The AMQP peer ended the session.");
 				base.QQ();
+			}
 			
 			return true;
 		}
 		catch (System.Exception ex)
 		{
-			if (removeOnFailure)
+			if (removeOnFailure && link.GetSessionEndpoint() != null)
 			{
 				link.GetSessionEndpoint().RemoveSession(link);
 				link.SetSessionEndpoint(null);

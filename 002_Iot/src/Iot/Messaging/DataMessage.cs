@@ -452,7 +452,7 @@ internal sealed class DataMessage : PacketBase {
 	}
 
 	/// <summary>
-	/// Copies name, header, properties, body, editability and connection only. Annotations, footer,
+	/// Copies name, header, properties, body, value type, editability and connection only. Annotations, footer,
 	/// direction and segment links stay as they were, and a section missing in the source is not
 	/// cleared here.
 	/// </summary>
@@ -472,6 +472,7 @@ internal sealed class DataMessage : PacketBase {
 		if (!missing) {
 			body = other.body.Clone();
 		}
+		valueType = other.valueType;
 		editable = other.editable;
 		connection = other.connection;
 	}

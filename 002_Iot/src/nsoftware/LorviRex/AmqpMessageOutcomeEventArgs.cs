@@ -73,17 +73,17 @@ namespace nsoftware.LorviRex {
 		/// </summary>
 		/// <remarks>The possible values are as follows:
 		/// <list type="table">
-		/// <item><description>0 (mostReceived - default)</description><description>Received</description></item>
-		/// <item><description>1 (mostAccepted)</description><description>Accepted</description></item>
-		/// <item><description>2 (mostRejected)</description><description>Rejected</description></item>
-		/// <item><description>3 (mostReleased)</description><description>Released</description></item>
-		/// <item><description>4 (mostModified)</description><description>Modified</description></item>
+		/// <item><description>0 (mostAccepted - default)</description><description>Accepted</description></item>
+		/// <item><description>1 (mostRejected)</description><description>Rejected</description></item>
+		/// <item><description>2 (mostReleased)</description><description>Released</description></item>
+		/// <item><description>3 (mostModified)</description><description>Modified</description></item>
+		/// <item><description>4 (mostReceived)</description><description>Received</description></item>
 		/// </list></remarks>
 		public int State {
 			get { return _State; }
 		}
 		/// <summary>
-		/// Defaults to 0, the Received state; nothing here limits the value to 0 through 4.
+		/// Defaults to 0, the Accepted state; nothing here limits the value to 0 through 4.
 		/// </summary>
 		internal int _State = 0;
 	}

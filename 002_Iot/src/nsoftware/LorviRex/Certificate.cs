@@ -24,7 +24,10 @@ namespace nsoftware.LorviRex
 		/// </summary>
 		public override string ToString()
 		{
-			return obj.fC();
+			string subject = obj.fC();
+			if (subject.Length > 0 && subject != "*")
+				return subject;
+			try { return obj.GetCertificate().Subject; } catch (AmqpException) { return subject; }
 		}
 	}
 }
