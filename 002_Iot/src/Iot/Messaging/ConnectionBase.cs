@@ -117,6 +117,7 @@ namespace Iot.Messaging
 			try
 			{
 				TcpClient tcp = new TcpClient(AddressFamily.InterNetwork);
+				client = tcp;
 				if (localHost.Length > 0 || localPort > 0)
 					tcp.Client.Bind(new IPEndPoint(localHost.Length > 0 ? ResolveHost(localHost) : IPAddress.Any, localPort));
 				int timeout = GetConnectionTimeout() * 1000;
@@ -125,16 +126,12 @@ namespace Iot.Messaging
 				int port = proxied ? firewall.GetPort() : remotePort;
 				IAsyncResult ar = tcp.BeginConnect(ResolveHost(host), port, null, null);
 				if (!ar.AsyncWaitHandle.WaitOne(timeout > 0 ? timeout : Timeout.Infinite))
-				{
-					tcp.Close();
 					throw new AmqpException(301, "Timeout while connecting to " + host + ":" + port + ".");
-				}
 				tcp.EndConnect(ar);
 				tcp.NoDelay = true;
 				tcp.LingerState = new LingerOption(linger > 0, linger);
 				tcp.ReceiveTimeout = 0;
 				tcp.SendTimeout = timeout;
-				client = tcp;
 				Stream s = tcp.GetStream();
 				if (proxied)
 					firewall.OpenTunnel(s, remoteHost, remotePort, timeout);
