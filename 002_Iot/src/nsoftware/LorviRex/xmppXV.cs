@@ -933,7 +933,7 @@ namespace nsoftware.LorviRex {
     /// </summary>
     public void Dispose() {
       if (obj != null && obj is IDisposable)
-        ((IDisposable)(object)obj).Dispose();
+        ((IDisposable)obj).Dispose();
 
       obj = null;
     }
@@ -952,14 +952,14 @@ namespace nsoftware.LorviRex {
     [EditorBrowsable(EditorBrowsableState.Never)]
     public string[] GetDescriptiveProps() {
       if (obj is IDescriptiveObject)
-        return ((IDescriptiveObject)(object)obj).GetDescriptiveProps();
+        return ((IDescriptiveObject)obj).GetDescriptiveProps();
       else return new string[] {};
     }
 
     [EditorBrowsable(EditorBrowsableState.Never)]
     public bool GetShouldSerialize() {
       if (obj is IDescriptiveObject)
-        return ((IDescriptiveObject)(object)obj).GetShouldSerialize();
+        return ((IDescriptiveObject)obj).GetShouldSerialize();
       else return false;
     }
 
@@ -1294,7 +1294,7 @@ namespace nsoftware.LorviRex {
     /// </summary>
     public void Dispose() {
       if (obj != null && obj is IDisposable)
-        ((IDisposable)(object)obj).Dispose();
+        ((IDisposable)obj).Dispose();
 
       obj = null;
     }
@@ -1310,14 +1310,14 @@ namespace nsoftware.LorviRex {
     [EditorBrowsable(EditorBrowsableState.Never)]
     public string[] GetDescriptiveProps() {
       if (obj is IDescriptiveObject)
-        return ((IDescriptiveObject)(object)obj).GetDescriptiveProps();
+        return ((IDescriptiveObject)obj).GetDescriptiveProps();
       else return new string[] {};
     }
 
     [EditorBrowsable(EditorBrowsableState.Never)]
     public bool GetShouldSerialize() {
       if (obj is IDescriptiveObject)
-        return ((IDescriptiveObject)(object)obj).GetShouldSerialize();
+        return ((IDescriptiveObject)obj).GetShouldSerialize();
       else return false;
     }
 
