@@ -376,8 +376,14 @@ namespace Iot.Messaging
 				Exception handlerError = TakeError();
 				if (handlerError != null)
 					throw ToAmqpException(handlerError);
-				if (ry != null)
-					throw ToAmqpException(ry);
+				Exception pending = ry;
+				if (pending != null)
+				{
+					// Outside an action (DoEvents) a pending error is reported once.
+					if (!inAction)
+						ry = null;
+					throw ToAmqpException(pending);
+				}
 				if (inAction && timeout > 0 && lastWait - waitStart > timeout * 1000L)
 					throw new AmqpException(301, "Timeout.");
 			}
