@@ -35,13 +35,7 @@ namespace Iot.Tests
 		// Pumps the component's events until the condition holds or the time is up.
 		static bool Pump(Amqp amqp, Func<bool> condition, int milliseconds)
 		{
-			Stopwatch watch = Stopwatch.StartNew();
-			while (!condition())
-			{
-				if (watch.ElapsedMilliseconds > milliseconds) return false;
-				amqp.DoEvents();
-			}
-			return true;
+			return Wait.Until(condition, amqp.DoEvents, milliseconds);
 		}
 
 		static void Send(Amqp amqp, string link, string messageId, string value)

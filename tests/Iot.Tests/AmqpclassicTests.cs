@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Linq;
 using nsoftware.LorviRex;
 using Xunit;
@@ -36,13 +35,7 @@ namespace Iot.Tests
 		// Pumps the component's events until the condition holds or the time is up.
 		static bool Pump(Amqpclassic amqp, Func<bool> condition, int milliseconds = 5000)
 		{
-			Stopwatch watch = Stopwatch.StartNew();
-			while (!condition())
-			{
-				if (watch.ElapsedMilliseconds > milliseconds) return false;
-				amqp.DoEvents();
-			}
-			return true;
+			return Wait.Until(condition, amqp.DoEvents, milliseconds);
 		}
 
 		// The number of ready messages in a queue, by a passive declare.

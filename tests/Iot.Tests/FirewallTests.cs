@@ -114,13 +114,7 @@ namespace Iot.Tests
 
 		static bool Pump(Action doEvents, Func<bool> condition)
 		{
-			Stopwatch watch = Stopwatch.StartNew();
-			while (!condition())
-			{
-				if (watch.ElapsedMilliseconds > 5000) return false;
-				doEvents();
-			}
-			return true;
+			return Wait.Until(condition, doEvents);
 		}
 
 		// Sends one message to a unique queue and receives it back on the same connection.

@@ -35,13 +35,7 @@ namespace Iot.Tests
 		// Pumps the components' events until the condition holds or the time is up.
 		static bool Pump(Func<bool> condition, int milliseconds, params Mqtt[] clients)
 		{
-			Stopwatch watch = Stopwatch.StartNew();
-			while (!condition())
-			{
-				if (watch.ElapsedMilliseconds > milliseconds) return false;
-				foreach (Mqtt mqtt in clients) mqtt.DoEvents();
-			}
-			return true;
+			return Wait.Until(condition, () => { foreach (Mqtt mqtt in clients) mqtt.DoEvents(); }, milliseconds);
 		}
 
 		// A broker stand-in on a free port: it answers CONNECT with a CONNACK and then nothing else.

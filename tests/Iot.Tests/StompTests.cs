@@ -36,13 +36,7 @@ namespace Iot.Tests
 		// Pumps the components' events until the condition holds or the time is up.
 		static bool Pump(Func<bool> condition, int milliseconds, params Stomp[] stomps)
 		{
-			Stopwatch watch = Stopwatch.StartNew();
-			while (!condition())
-			{
-				if (watch.ElapsedMilliseconds > milliseconds) return false;
-				foreach (Stomp stomp in stomps) stomp.DoEvents();
-			}
-			return true;
+			return Wait.Until(condition, () => { foreach (Stomp stomp in stomps) stomp.DoEvents(); }, milliseconds);
 		}
 
 		[Fact]

@@ -32,13 +32,7 @@ namespace Iot.Tests
 
 		static bool Pump(Func<bool> condition, Action doEvents, int milliseconds = 5000)
 		{
-			Stopwatch watch = Stopwatch.StartNew();
-			while (!condition())
-			{
-				if (watch.ElapsedMilliseconds > milliseconds) return false;
-				doEvents();
-			}
-			return true;
+			return Wait.Until(condition, doEvents, milliseconds);
 		}
 
 		static string Subject(Certificate certificate)
