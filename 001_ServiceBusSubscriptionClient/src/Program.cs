@@ -8,6 +8,8 @@ namespace ServiceBusSubscriptionClient
 		[STAThread]
 		static void Main()
 		{
+			// A failed Connect shows its error and leaves the form open, so the fields can be corrected.
+			Application.ThreadException += (sender, e) => MessageBox.Show(e.Exception.Message, "Error");
 			Application.Run(new SubscriptionClient());
 		}
 	}
