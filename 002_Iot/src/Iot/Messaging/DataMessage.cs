@@ -714,7 +714,7 @@ internal sealed class DataMessage : PacketBase {
 	}
 
 	private long ParseULong(string value) {
-		// When FC(value) is true the result is 0. Otherwise the text is parsed as unsigned, and
+		// When IsNullOrEmpty(value) is true the result is 0. Otherwise the text is parsed as unsigned, and
 		// values above long.MaxValue keep their bits as a negative long.
 		return (EncodingHelper.IsNullOrEmpty(value) ? 0 : (long) Convert.ToUInt64(value));
 	}

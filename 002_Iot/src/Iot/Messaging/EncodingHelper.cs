@@ -5,7 +5,7 @@ using System.Text;
 
 namespace Iot.Messaging {
 	/// <summary>
-	/// Conversions shared by the protocol classes. Text on the wire is UTF-8 (FX, Fp, O); AMQP 0-9-1
+	/// Conversions shared by the protocol classes. Text on the wire is UTF-8 (FX, BytesToString, O); AMQP 0-9-1
 	/// short strings, HTTP text and file names map one byte to one char (Latin-1: Fh, Fk); AMQP
 	/// symbols are ASCII (Fj). Hex text is upper case; FB reads either case.
 	/// </summary>
@@ -21,19 +21,9 @@ namespace Iot.Messaging {
 			return Encoding.UTF8.GetBytes(value);
 		}
 
-		/// <summary>String from UTF-8 bytes.</summary>
-		public static string Fp(byte[] data) {
-			return Encoding.UTF8.GetString(data);
-		}
-
-		/// <summary>Text of a binary AMQP field (UTF-8); null gives "".</summary>
+		/// <summary>String from UTF-8 bytes; null gives "".</summary>
 		public static string BytesToString(byte[] data) {
 			return data == null ? "" : Encoding.UTF8.GetString(data);
-		}
-
-		/// <summary>Text of a saved session file (UTF-8).</summary>
-		public static string Fv(byte[] data) {
-			return Encoding.UTF8.GetString(data);
 		}
 
 		/// <summary>UTF-8 text of length bytes of data from offset.</summary>

@@ -407,7 +407,7 @@ namespace Iot.Messaging{
 				
 				bodyData = new ByteStream(buffer.p(), bodyStart, buffer.T() - bodyStart);
 				
-				lines = EncodingHelper.O(headerText, EncodingHelper.Fp(lineBreak));
+				lines = EncodingHelper.O(headerText, EncodingHelper.BytesToString(lineBreak));
 				command = FindCommand(lines[0]);
 				
 				contentLength = - 1;

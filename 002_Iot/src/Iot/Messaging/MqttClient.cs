@@ -484,7 +484,7 @@ namespace Iot.Messaging
 					reader = new BinaryFileReader(sessionStateFile);
 					byte[] buffer = new byte[reader.T()];
 					reader.a(buffer, 0, buffer.Length);
-					sessionData = EncodingHelper.Fv(buffer);
+					sessionData = EncodingHelper.BytesToString(buffer);
 				}
                 catch (System.IO.IOException ioEx)
                 {

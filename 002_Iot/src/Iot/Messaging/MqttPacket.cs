@@ -137,7 +137,7 @@ namespace Iot.Messaging {
 		public string ReadString() {
 			int length = buffer.N();
 			byte[] bytes = buffer.Mq(length);
-			return EncodingHelper.Fp(bytes);
+			return EncodingHelper.BytesToString(bytes);
 		}
 
 		public int ReadUInt16() {

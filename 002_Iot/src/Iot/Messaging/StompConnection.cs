@@ -25,7 +25,7 @@ internal sealed class StompConnection : ConnectionBase {
     deferredEvents = new StompDeferredEvents(this);
     
     ((ComponentBase)this).v("UTF-8");
-    // 61613 is the default STOMP port. Hq sets it again so that a reset matches a fresh object.
+    // 61613 is the default STOMP port. Reset sets it again so that a reset matches a fresh object.
     this.SetRemotePort(61613);
   } //new
   

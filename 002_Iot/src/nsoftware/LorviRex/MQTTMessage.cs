@@ -47,7 +47,7 @@ namespace nsoftware.LorviRex {
     /// The payload of the message as UTF-8 text.
     /// </summary>
     public string Message {
-      get { return EncodingHelper.Fp(obj.ReadPayload()); }
+      get { return EncodingHelper.BytesToString(obj.ReadPayload()); }
     }
   }
 }

@@ -140,8 +140,8 @@ private static readonly object licenseManagerLock = new object();
 		[Description("Runtime license key (derived automatically from the development license).")]
 		[Category("MQTT")] [Browsable(false)] [DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
 		public string RuntimeLicense {
-			// A non-empty stored key wins. Otherwise a key is derived through LicenseKeyLookup.d
-			// and cached in rtk, and any failure there is ignored.
+			// A non-empty stored key wins. Otherwise a recorded key is looked up through
+			// LicenseKeyLookup.Check and cached in rtk, and any failure there is ignored.
 			get {
 				if (rtk != null && rtk.Length > 0) return rtk;
 				try {
