@@ -224,8 +224,9 @@ namespace Iot.Tests
 			{
 				Assert.Equal("0.9.1", amqp.Config("ProtocolVersion"));
 				Assert.Equal("True", amqp.Config("RabbitMQCompatible"));
-				amqp.Config("NackMultiple=true");
+				amqp.Config("NackMultiple=true;LogLevel=2");
 				Assert.Equal("True", amqp.Config("NackMultiple"));
+				Assert.Equal("2", amqp.Config("LogLevel"));
 
 				amqp.CreateChannel("tx");
 				amqp.DeclareQueue("tx", queue, false, false, true, false, false);

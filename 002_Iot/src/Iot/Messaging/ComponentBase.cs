@@ -58,13 +58,17 @@ namespace Iot.Messaging
 		}
 
 		/// <summary>
-		/// Sets ("name=value") or reads ("name") one configuration setting.
+		/// Sets ("name=value") or reads ("name") configuration settings, several separated by
+		/// semicolons, in turn; returns the last one's result.
 		/// </summary>
 		public string Config(string configurationString)
 		{
 			if (configurationString == null)
 				configurationString = "";
-			return ReadProperty(new FrameReader(configurationString));
+			string result = "";
+			foreach (string setting in configurationString.Split(';'))
+				result = ReadProperty(new FrameReader(setting));
+			return result;
 		}
 
 		/// <summary>
