@@ -273,6 +273,7 @@ namespace Iot.Tests
 				mqtt.OnLog += (s, e) => logs.Enqueue(e.LogType);
 				mqtt.Config("LogLevel=3");
 				Assert.Equal("3", mqtt.Config("LogLevel"));
+				Assert.Equal(202, Assert.Throws<LorviRexMqttException>(() => mqtt.Config("SendCustomPacket=zz")).Code);
 				mqtt.Connect(Host, 1883);
 				Assert.Contains("Packet", logs);
 

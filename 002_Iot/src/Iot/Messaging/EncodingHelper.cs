@@ -65,10 +65,11 @@ namespace Iot.Messaging {
 
 		/// <summary>Bytes of hex text (two digits per byte).</summary>
 		public static byte[] FB(string hex) {
-			if (hex.Length % 2 != 0) throw new FormatException("Hex text must have an even number of digits.");
+			if (hex.Length % 2 != 0) throw new AmqpException(202, "Hex text must have an even number of digits.");
 			byte[] data = new byte[hex.Length / 2];
 			for (int i = 0; i < data.Length; i++)
-				data[i] = byte.Parse(hex.Substring(i * 2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+				if (!byte.TryParse(hex.Substring(i * 2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out data[i]))
+					throw new AmqpException(202, "Invalid hex text '" + hex + "'.");
 			return data;
 		}
 
