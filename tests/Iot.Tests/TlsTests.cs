@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
-using Iot.Messaging;
 using nsoftware.LorviRex;
 using Xunit;
 
@@ -179,7 +178,7 @@ namespace Iot.Tests
 						if (byHandler)
 							amqp.OnSSLServerAuthentication += (s, e) => { Assert.NotEqual("OK", e.Status); e.Accept = true; };
 						else
-							amqp.SSLAcceptServerCert = new Certificate(new CertificateHandle(TinyTlsServer.CertFile));
+							amqp.SSLAcceptServerCert = new Certificate(8, TinyTlsServer.CertFile, "", "*");
 						LorviRexAmqpException ex = Assert.Throws<LorviRexAmqpException>(() => amqp.Connect(Host, server.Port));
 						Assert.Equal(301, ex.Code);
 						Assert.Equal(server.Subject, Subject(amqp.SSLServerCert));
@@ -198,8 +197,8 @@ namespace Iot.Tests
 				mqtt.ClientId = Unique("client");
 				mqtt.Timeout = 2;
 				mqtt.SSLEnabled = true;
-				mqtt.SSLAcceptServerCert = new Certificate(new CertificateHandle(TinyTlsServer.CertFile));
-				mqtt.SSLCert = new Certificate(new CertificateHandle(2, Path.Combine(BrokerDir, "client.pfx"), "test", "*"));
+				mqtt.SSLAcceptServerCert = new Certificate(8, TinyTlsServer.CertFile, "", "*");
+				mqtt.SSLCert = new Certificate(2, Path.Combine(BrokerDir, "client.pfx"), "test", "*");
 				LorviRexMqttException ex = Assert.Throws<LorviRexMqttException>(() => mqtt.Connect(Host, server.Port));
 				Assert.Equal(301, ex.Code);
 				Assert.Equal(1, server.Handshakes);

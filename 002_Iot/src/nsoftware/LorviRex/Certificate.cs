@@ -9,6 +9,16 @@ namespace nsoftware.LorviRex
 	{
 		private CertificateHandle obj;
 
+		/// <summary>
+		/// The certificate named by subject ("*": the first with a private key) in store, of the
+		/// given store type (0 user store, 1 machine store, 2 PFX file, 3 PFX blob, 6 PEM file,
+		/// 8 certificate file), opened with storePassword.
+		/// </summary>
+		public Certificate(int storeType, string store, string storePassword, string subject)
+			: this(new CertificateHandle(storeType, store, storePassword, subject))
+		{
+		}
+
 		internal Certificate(CertificateHandle obj)
 		{
 			this.obj = obj;
