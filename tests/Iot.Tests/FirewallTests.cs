@@ -145,7 +145,7 @@ namespace Iot.Tests
 		[Fact]
 		public void Socks4()
 		{
-			// Stomp: subscribe, send and receive on one connection.
+			// Stomp to a host name (the proxy gets its address): subscribe, send and receive on one connection.
 			string queue = "/queue/firewall-test-" + Guid.NewGuid().ToString("N").Substring(0, 12);
 			ConcurrentQueue<string> received = new ConcurrentQueue<string>();
 			using (Stomp stomp = new Stomp { User = "guest", Password = "guest", Timeout = 10 })
@@ -153,7 +153,7 @@ namespace Iot.Tests
 				stomp.Firewall = Proxy(FirewallTypes.fwSOCKS4, proxies.DantePort);
 				stomp.Config("VirtualHost=/");
 				stomp.OnMessageIn += (s, e) => received.Enqueue(e.Data);
-				stomp.Connect(Host, 61613);
+				stomp.Connect("localhost", 61613);
 				stomp.Subscribe(queue, false);
 				stomp.SendMessage(queue, "through socks4");
 				Assert.True(Pump(stomp.DoEvents, () => received.Count > 0));

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 
 namespace Iot.Messaging
@@ -116,18 +117,14 @@ namespace Iot.Messaging
 			request.WriteByte((byte) (targetPort >> 8));
 			request.WriteByte((byte) targetPort);
 			IPAddress address;
-			bool named = !IPAddress.TryParse(targetHost, out address);
-			byte[] ip = named ? new byte[] { 0, 0, 0, 1 } : address.GetAddressBytes();
-			request.Write(ip, 0, 4);
+			if (!IPAddress.TryParse(targetHost, out address))
+				address = Array.Find(Dns.GetHostAddresses(targetHost), a => a.AddressFamily == AddressFamily.InterNetwork);
+			if (address == null)
+				throw new AmqpException(11001, "Host not found: " + targetHost);
+			request.Write(address.GetAddressBytes(), 0, 4);
 			byte[] id = Encoding.ASCII.GetBytes(user);
 			request.Write(id, 0, id.Length);
 			request.WriteByte(0);
-			if (named)
-			{
-				byte[] name = Encoding.ASCII.GetBytes(targetHost);
-				request.Write(name, 0, name.Length);
-				request.WriteByte(0);
-			}
 			Write(s, request.ToArray());
 			byte[] reply = ReadBytes(s, 8);
 			if (reply[1] != 90)
