@@ -216,6 +216,15 @@ namespace Iot.Tests
 				Assert.Empty(amqp.Sessions);
 				Assert.Empty(amqp.Links);
 				Assert.True(amqp.Connected);
+
+				// A new connection starts without the sessions and links of the last one.
+				amqp.CreateSession("a");
+				amqp.CreateSenderLink("a", "out", Unique("queue"));
+				amqp.Disconnect();
+				amqp.Connect(Host, Port);
+				Assert.Empty(amqp.Links);
+				amqp.CreateSession("a");
+				Assert.Single(amqp.Sessions);
 				amqp.Disconnect();
 			}
 		}

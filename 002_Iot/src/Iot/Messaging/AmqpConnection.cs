@@ -956,6 +956,11 @@ namespace Iot.Messaging
 					// Connect
 					if (IsOpen())
 						throw new AmqpException(104, "Already connected. To reconnect, close the current connection first.");
+					// Sessions, links and messages of an earlier connection are gone with it.
+					links.Clear();
+					sessions.Clear();
+					outgoingMessages.Clear();
+					incomingMessages.Clear();
 					
 					previousTimeout = ((TimeoutSettings)this).GetConnectionTimeout();
 					if (base.L() > 0)
