@@ -103,6 +103,14 @@ namespace Iot.Tests
 				receiver.Unsubscribe(id);
 				Assert.Equal(id + " " + queue, unsubscribed);
 				Assert.Equal(0, receiver.Subscriptions.Count);
+
+				// A new connection starts without the subscriptions and transactions of the last one.
+				receiver.Subscribe(queue, false);
+				receiver.BeginTransaction("t");
+				receiver.Disconnect();
+				receiver.Connect(Host, Port);
+				Assert.Equal(0, receiver.Subscriptions.Count);
+				receiver.BeginTransaction("t");
 			}
 		}
 

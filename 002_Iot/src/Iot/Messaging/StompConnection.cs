@@ -523,6 +523,8 @@ internal sealed class StompConnection : ConnectionBase {
       switch(act) {
       	case 0:
       	  if (this.IsConnected()) throw new AmqpException(104, "Already connected. To reconnect, close the current connection first.");
+      	  // Subscriptions and transactions of an earlier connection are gone with it.
+      	  subscriptions.Clear(); openTransactions.f();
       	  
       	  // The current timeout is saved and restored in finally. During the handshake it is
       	  // replaced by L() when positive, or by 60 when it was 0, so the CONNECTED wait can end.
