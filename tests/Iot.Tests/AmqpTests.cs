@@ -135,6 +135,7 @@ namespace Iot.Tests
 				message.Priority = 7;
 				message.Settled = false;
 				message.ContentType = "text/plain";
+				message.UserId = "guest";
 				message.ValueType = AMQPValueTypes.mvtBinary;
 				message.Value = "68656C6C6F";
 				amqp.SendMessage("out");
@@ -154,6 +155,7 @@ namespace Iot.Tests
 				Assert.True(got.Durable);
 				Assert.Equal(7, got.Priority);
 				Assert.Equal("text/plain", got.ContentType);
+				Assert.Equal("guest", got.UserId);
 				Assert.Equal(AMQPValueTypes.mvtBinary, got.ValueType);
 				Assert.Equal("68656C6C6F", got.Value);
 			}

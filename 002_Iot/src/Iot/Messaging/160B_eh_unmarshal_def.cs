@@ -153,7 +153,7 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>
-		/// Field 1 is read as binary and converted to text. The setter writes it as a string.
+		/// Field 1 is read as binary and converted to text; the setter writes the UTF-8 bytes.
 		/// </summary>
 		public String GetMessageIdText() {
 			if (GetItem(1) == null)
@@ -169,7 +169,7 @@ namespace Iot.Messaging {
 		}
 
 		public void SetMessageIdText(String value) {
-			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateString(value), 1);
+			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateBinary(EncodingHelper.FX(value)), 1);
 		}
 
 		public void SetUserId(String value) {
