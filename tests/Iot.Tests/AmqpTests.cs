@@ -287,10 +287,16 @@ namespace Iot.Tests
 				amqp.CreateSenderLink("s", "out", queue);
 				amqp.CreateReceiverLink("s", "in", queue);
 				Assert.Equal(10, amqp.Links[1].Credit);
-				amqp.Message.Value = "x";
+				// A message larger than the 65536-byte frame size goes out in frames that fit it.
+				amqp.Message.ValueType = AMQPValueTypes.mvtString;
+				amqp.Message.Value = new string('x', 70000);
 				amqp.SendMessage("out");
 				Assert.True(Pump(amqp, () => amqp.ReceivedMessage != null, 5000));
 				Assert.NotEqual("", amqp.ReceivedMessage.MessageId);
+				Assert.Equal(70000, amqp.ReceivedMessage.Value.Length);
+				int[] sizes = log.Where(l => l.StartsWith("Frame [AMQP] Outgoing packet type (20)"))
+					.Select(l => Convert.ToInt32(l.Split('\n')[1].Substring(6, 11).Replace(" ", ""), 16)).ToArray();
+				Assert.True(sizes.Length == 2 && sizes.All(n => n <= 65536), string.Join(", ", sizes));
 				amqp.ResetMessage();
 				Assert.Equal("", amqp.Message.MessageId);
 

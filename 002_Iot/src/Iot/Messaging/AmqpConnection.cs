@@ -1732,7 +1732,17 @@ namespace Iot.Messaging
 		MessageSegment session = message.GetSegment();
 		LinkState link = message.GetSession();
 
-		int size = (int) link.GetMaxMessageSize();
+		frame = BuildTransfer(link, null);
+		
+		TransferFrame transfer = (TransferFrame) frame.Performative();
+		transfer.SetDeliveryId(message.GetSequenceNumber());
+		transfer.SetMore(true);
+		if (link.GetSettleMode() == 2)
+			transfer.SetSettled(message.IsEditable());
+		
+		// The frame, its header and transfer included, stays within the negotiated frame size.
+		long room = negotiatedFrameSize - frame.Encode().Length;
+		int size = (int) (room < link.GetMaxMessageSize() ? room : link.GetMaxMessageSize());
 		byte[] chunk = message.GetRemainingBytes() > size ? new byte[size] : new byte[(int) message.GetRemainingBytes()];
 		
 		if (message.GetReadOffset() == 0)
@@ -1744,13 +1754,8 @@ namespace Iot.Messaging
 		}
 		
 		message.ReadBytes(chunk, size);
-		frame = BuildTransfer(link, chunk);
-		
-		TransferFrame transfer = (TransferFrame) frame.Performative();
-		transfer.SetDeliveryId(message.GetSequenceNumber());
+		frame.SetPayload(chunk);
 		transfer.SetMore(message.GetRemainingBytes() > 0);
-		if (link.GetSettleMode() == 2)
-			transfer.SetSettled(message.IsEditable());
 
 		message.AddEntry(frame);
 		frame.SetFrameSink(message);
@@ -1788,7 +1793,8 @@ namespace Iot.Messaging
 				
 				this.SendFrame(frame);
 				frame.SetTicket(1);
-				link.ConsumeCredit();
+				if (!((TransferFrame) frame.Performative()).HasMore())
+					link.ConsumeCredit();
 				session.AdvanceWindow();
 			}
 			
@@ -1866,16 +1872,18 @@ namespace Iot.Messaging
 			}
 		}
 
-		link.ConsumeCredit();
+		if (!((TransferFrame) frame.Performative()).HasMore())
+			link.ConsumeCredit();
 		session.AdvanceWindow();
 		LogInfo("Successfully sent message with delivery Id '" + message.GetSequenceNumber() + "'.");
 	}
 	
 	private void AbortSend(DataMessage message)
 	{
-		if (message.GetBytes().Length > message.GetSession().GetMaxMessageSize())
+		// A delivery cut into several frames and not all sent yet is aborted.
+		Frame frame = NextTransferFrame(message);
+		if (frame != null && (message.GetEntryCount() > 1 || ((TransferFrame) frame.Performative()).HasMore()))
 		{
-			Frame frame = NextTransferFrame(message);
 			((TransferFrame) frame.Performative()).CreateBoolean(true);
 			this.SendFrame(frame);
 		}
