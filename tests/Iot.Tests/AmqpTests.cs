@@ -135,6 +135,7 @@ namespace Iot.Tests
 				message.Priority = 7;
 				message.Settled = false;
 				message.ContentType = "text/plain";
+				message.UserId = "guest";
 				message.ValueType = AMQPValueTypes.mvtBinary;
 				message.Value = "68656C6C6F";
 				amqp.SendMessage("out");
@@ -154,6 +155,7 @@ namespace Iot.Tests
 				Assert.True(got.Durable);
 				Assert.Equal(7, got.Priority);
 				Assert.Equal("text/plain", got.ContentType);
+				Assert.Equal("guest", got.UserId);
 				Assert.Equal(AMQPValueTypes.mvtBinary, got.ValueType);
 				Assert.Equal("68656C6C6F", got.Value);
 			}
@@ -216,6 +218,15 @@ namespace Iot.Tests
 				Assert.Empty(amqp.Sessions);
 				Assert.Empty(amqp.Links);
 				Assert.True(amqp.Connected);
+
+				// A new connection starts without the sessions and links of the last one.
+				amqp.CreateSession("a");
+				amqp.CreateSenderLink("a", "out", Unique("queue"));
+				amqp.Disconnect();
+				amqp.Connect(Host, Port);
+				Assert.Empty(amqp.Links);
+				amqp.CreateSession("a");
+				Assert.Single(amqp.Sessions);
 				amqp.Disconnect();
 			}
 		}
@@ -276,10 +287,16 @@ namespace Iot.Tests
 				amqp.CreateSenderLink("s", "out", queue);
 				amqp.CreateReceiverLink("s", "in", queue);
 				Assert.Equal(10, amqp.Links[1].Credit);
-				amqp.Message.Value = "x";
+				// A message larger than the 65536-byte frame size goes out in frames that fit it.
+				amqp.Message.ValueType = AMQPValueTypes.mvtString;
+				amqp.Message.Value = new string('x', 70000);
 				amqp.SendMessage("out");
 				Assert.True(Pump(amqp, () => amqp.ReceivedMessage != null, 5000));
 				Assert.NotEqual("", amqp.ReceivedMessage.MessageId);
+				Assert.Equal(70000, amqp.ReceivedMessage.Value.Length);
+				int[] sizes = log.Where(l => l.StartsWith("Frame [AMQP] Outgoing packet type (20)"))
+					.Select(l => Convert.ToInt32(l.Split('\n')[1].Substring(6, 11).Replace(" ", ""), 16)).ToArray();
+				Assert.True(sizes.Length == 2 && sizes.All(n => n <= 65536), string.Join(", ", sizes));
 				amqp.ResetMessage();
 				Assert.Equal("", amqp.Message.MessageId);
 
