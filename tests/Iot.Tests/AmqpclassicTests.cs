@@ -135,7 +135,7 @@ namespace Iot.Tests
 		[Fact]
 		public void PublishConsumeAcknowledge()
 		{
-			string queue = Unique("q");
+			string queue = Unique("q"), exchange = Unique("ex");
 			ConcurrentQueue<string> received = new ConcurrentQueue<string>();
 			ConcurrentQueue<string> sent = new ConcurrentQueue<string>();
 			ConcurrentQueue<string> errors = new ConcurrentQueue<string>();
@@ -145,6 +145,13 @@ namespace Iot.Tests
 				amqp.OnMessageOut += (s, e) => sent.Enqueue(e.ChannelName + "|" + e.RoutingKey + "|" + e.MessageId + "|" + e.DeliveryTag);
 				amqp.CreateChannel("c");
 				amqp.DeclareQueue("c", queue, false, false, true, false, false);
+				// "first" goes through a headers exchange bound on the same values with float and double
+				// swapped: the broker routes it only if it reads both types as the component meant them.
+				amqp.DeclareExchange("c", exchange, "headers", false, false, true, false);
+				amqp.Arguments.Add(new AMQPCTableField("f", "1.5", 10));
+				amqp.Arguments.Add(new AMQPCTableField("d", "2.25", 9));
+				amqp.BindQueue("c", queue, exchange, "", false);
+				amqp.Arguments.Clear();
 
 				amqp.ResetMessage();
 				AMQPCMessage message = amqp.Message;
@@ -155,9 +162,10 @@ namespace Iot.Tests
 				message.DeliveryMode = 2;
 				message.Priority = 5;
 				message.Timestamp = 1700000000;
-				string headers = "[{\"name\":\"x-note\",\"value\":\"hi\",\"type\":\"string\"},{\"name\":\"x-n\",\"value\":\"42\",\"type\":\"int\"}]";
+				string headers = "[{\"name\":\"x-note\",\"value\":\"hi\",\"type\":\"string\"},{\"name\":\"x-n\",\"value\":\"42\",\"type\":\"int\"},"
+					+ "{\"name\":\"f\",\"value\":\"1.5\",\"type\":\"float\"},{\"name\":\"d\",\"value\":\"2.25\",\"type\":\"double\"}]";
 				message.Headers = headers;
-				amqp.PublishMessage("c", "", queue, false, false);
+				amqp.PublishMessage("c", exchange, queue, false, false);
 				Assert.Equal(new[] { "c|" + queue + "|m1|-1" }, sent.ToArray());
 				Publish(amqp, "c", queue, "second");
 				Publish(amqp, "c", queue, "third");

@@ -1333,12 +1333,12 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
       case 9:
         floatValue = Single.Parse(value);
         bytes = BitConverter.GetBytes(floatValue);
-        output.K(bytes);
+        output.MM(BitConverter.ToInt32(bytes, 0));
         break;
       case 10:
         doubleValue = Double.Parse(value);
         bytes = BitConverter.GetBytes(doubleValue);
-        output.K(bytes);
+        output.MH(BitConverter.ToInt64(bytes, 0));
         break;
       case 11:
         output.K(EncodingHelper.FB(value));
@@ -1487,14 +1487,14 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
                     else {
                       check = !(typeCode == typeCodes[9]);
                       if (!check) {
-                        floatValue = BitConverter.ToSingle(reader.Mq(4), 0);
+                        floatValue = BitConverter.ToSingle(BitConverter.GetBytes(reader.W()), 0);
                         value = floatValue + "";
                         typeName = "float";
                       }
                       else {
                         check = !(typeCode == typeCodes[10]);
                         if (!check) {
-                          doubleValue = BitConverter.ToDouble(reader.Mq(8), 0);
+                          doubleValue = BitConverter.Int64BitsToDouble(reader.f());
                           value = doubleValue + "";
                           typeName = "double";
                         }
