@@ -228,6 +228,7 @@ namespace Iot.Tests
 			string queue = Unique("q");
 			ConcurrentQueue<string> sent = new ConcurrentQueue<string>();
 			ConcurrentQueue<string> received = new ConcurrentQueue<string>();
+			ConcurrentQueue<string> errors = new ConcurrentQueue<string>();
 			using (Amqpclassic amqp = NewAmqp())
 			{
 				Assert.Equal("0.9.1", amqp.Config("ProtocolVersion"));
@@ -244,14 +245,18 @@ namespace Iot.Tests
 				amqp.CommitTransaction("tx");
 				Assert.Equal(1, Count(amqp, "tx", queue));
 
+				amqp.OnError += (s, e) => errors.Enqueue(e.ErrorCode + " " + e.Description);
 				amqp.OnMessageOut += (s, e) => sent.Enqueue(e.DeliveryTag + "|" + e.Accepted);
 				amqp.CreateChannel("confirm");
-				amqp.EnablePublishConfirms("confirm", false);
+				// noWait: the broker sends no select-ok. The empty body counts in the broker's numbering too.
+				amqp.EnablePublishConfirms("confirm", true);
 				Publish(amqp, "confirm", queue, "confirmed 1");
-				Publish(amqp, "confirm", queue, "confirmed 2");
-				Assert.True(Pump(amqp, () => sent.Count == 2));
-				Assert.Equal(new[] { "1|True", "2|True" }, sent.ToArray());
+				Publish(amqp, "confirm", queue, "");
+				Publish(amqp, "confirm", queue, "confirmed 3");
+				Assert.True(Pump(amqp, () => sent.Count == 3));
+				Assert.Equal(new[] { "1|True", "2|True", "3|True" }, sent.ToArray());
 				Assert.Equal(0, amqp.OutgoingMessages.Count);
+				Assert.Empty(errors);
 				Assert.Throws<LorviRexAmqpclassicException>(() => amqp.EnableTransactionMode("confirm"));
 
 				// With a prefetch of 1 and no acknowledgement only one message arrives; Recover

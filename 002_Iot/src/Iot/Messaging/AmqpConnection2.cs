@@ -1011,10 +1011,11 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           contentFrame = this.BuildContentHeader(channel.GetPrefetchCount(), pendingMessage);
           SendFrame(contentFrame);
 
-          // An empty payload sends only the method and header frames. It is not tracked for
-          // confirms and raises no message-out event.
+          // An empty payload sends only the method and header frames. Outside confirm mode it is
+          // not tracked and raises no message-out event; in confirm mode the server numbers it,
+          // so it takes a sequence number and waits for its confirm like any other message.
           check = pendingMessage.Payload() != null && pendingMessage.Payload().Length != 0;
-          if (!check) return;
+          if (!check && channel.GetChannelMode() != 2) return;
 
           message = new MessageProperties(this);
           message.CopyFrom(pendingMessage);
@@ -1032,7 +1033,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           if (!check) message.SetTimestamp(channel.NextSequenceNumber());
 
           pendingConfirms.Add(message);
-          SendMessage(message);
+          if (message.Payload() != null && message.Payload().Length != 0) SendMessage(message);
           break;
         case 18:
           channel = this.FindChannel(channelArg);
@@ -2553,7 +2554,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 
   PendingContent BuildConfirmSelect(int channelId, bool noWaitFlag) {
     MethodArguments args = new MethodArguments(85, 10);
-    args.AddEntry("", noWaitFlag ? "1" : "0", 0);
+    args.AddEntry("", noWaitFlag ? "1" : "0", 1);
 
     return new PendingContent(channelId, args);
   }
