@@ -86,12 +86,15 @@ namespace Iot.Tests
 		[Fact]
 		public void ChannelsCreateAndClose()
 		{
-			using (Amqpclassic amqp = NewAmqp())
+			using (Amqpclassic amqp = NewAmqp(false))
 			{
+				amqp.Config("MaxChannelCount=2");
+				amqp.Connect(Host, Port);
 				amqp.CreateChannel("a");
 				amqp.CreateChannel("b");
 				Assert.Equal(new[] { "a", "b" }, amqp.Channels.Select(c => c.Name).ToArray());
 				Assert.Throws<LorviRexAmqpclassicException>(() => amqp.CreateChannel("a"));
+				Assert.Equal(601, Assert.Throws<LorviRexAmqpclassicException>(() => amqp.CreateChannel("c")).Code);
 				amqp.CloseChannel("a");
 				Assert.Equal(new[] { "b" }, amqp.Channels.Select(c => c.Name).ToArray());
 				amqp.CreateChannel("a");

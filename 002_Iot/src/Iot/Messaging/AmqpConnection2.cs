@@ -309,7 +309,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
     // Channel names are unique; every lookup below is by name.
     if (!check) throw new AmqpException(202, "A channel named \'" + name + "\' already exists.");
-    check = channels.Q() <= maxChannelCount;
+    check = channels.Q() < maxChannelCount;
 
     if (!check) throw new AmqpException(601, "The maximum number of channels has been reached.");
     channelArg = name;
