@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Linq;
 using nsoftware.LorviRex;
 using Xunit;
@@ -45,6 +46,12 @@ namespace Iot.Tests
 			return amqp.QueueMessageCount;
 		}
 
+		static string Rabbitmqctl(string arguments)
+		{
+			using (Process process = Process.Start(new ProcessStartInfo("rabbitmqctl", arguments) { RedirectStandardOutput = true, UseShellExecute = false }))
+				return process.StandardOutput.ReadToEnd();
+		}
+
 		static void Publish(Amqpclassic amqp, string channel, string queue, string body)
 		{
 			amqp.ResetMessage();
@@ -56,10 +63,12 @@ namespace Iot.Tests
 		public void ConnectAndDisconnect()
 		{
 			ConcurrentQueue<string> events = new ConcurrentQueue<string>();
+			string name = Unique("connection");
 			using (Amqpclassic amqp = NewAmqp(false))
 			{
 				amqp.OnConnected += (s, e) => events.Enqueue("connected " + e.StatusCode);
 				amqp.OnDisconnected += (s, e) => events.Enqueue("disconnected " + e.StatusCode);
+				amqp.ClientProperties.Add(new AMQPCTableField("connection_name", name, 13));
 				amqp.Connect(Host, Port);
 				Assert.True(amqp.Connected);
 				Assert.Contains(amqp.ServerProperties, f => f.Name == "product" && f.Value == "RabbitMQ");
@@ -72,6 +81,13 @@ namespace Iot.Tests
 				amqp.Connect(Host, Port);
 				amqp.CreateChannel("a");
 				Assert.Equal(1, amqp.Channels.Count);
+
+				// The broker closes this connection (found by its name): OnDisconnected carries the
+				// broker's code, and the next DoEvents throws it.
+				string pid = Rabbitmqctl("-q list_connections pid client_properties").Split('\n').Single(l => l.Contains(name)).Split('\t')[0];
+				Rabbitmqctl("close_connection \"" + pid + "\" test");
+				Assert.Equal(320, Assert.Throws<LorviRexAmqpclassicException>(() => Pump(amqp, () => false, 10000)).Code);
+				Assert.Equal("disconnected 320", events.Last());
 			}
 
 			// A wrong password: RabbitMQ closes the connection during the handshake.

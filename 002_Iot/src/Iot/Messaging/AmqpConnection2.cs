@@ -1693,8 +1693,8 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 	        if (!check) return;
 
 	        // This is a connection close sent by the server. The client replies close-ok, drops
-	        // the transport and resets the state to 0 before throwing, so the failure leaves no
-	        // half-open connection behind.
+	        // the transport, resets the state to 0 and raises OnDisconnected before throwing, so
+	        // the failure leaves no half-open connection behind.
 	        check = !(frame.GetMethodId() == 0 && frame.HasProperties() && frame.GetProperties().GetClassId() == 10) || !(frame.GetProperties().GetMethodIdValue() == 50);
 	        if (!check) {
 	          SendFrame(this.BuildConnectionCloseOk());
@@ -1704,6 +1704,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 	          closeArgs = frame.GetProperties();
 	          methodName = this.GetMethodName((int) closeArgs.GetEntry(2).AsInteger(), (int) closeArgs.GetEntry(3).AsInteger());
 	          closeText = methodName + " : " + closeArgs.GetEntry(1).Text();
+	          OnDisconnected((int) closeArgs.GetEntry(0).AsInteger(), closeText);
 	          throw new AmqpException((int) closeArgs.GetEntry(0).AsInteger(), closeText);
 	        }
 
