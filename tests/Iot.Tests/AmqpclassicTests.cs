@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Linq;
 using nsoftware.LorviRex;
 using Xunit;
@@ -45,6 +46,12 @@ namespace Iot.Tests
 			return amqp.QueueMessageCount;
 		}
 
+		static string Rabbitmqctl(string arguments)
+		{
+			using (Process process = Process.Start(new ProcessStartInfo("rabbitmqctl", arguments) { RedirectStandardOutput = true, UseShellExecute = false }))
+				return process.StandardOutput.ReadToEnd();
+		}
+
 		static void Publish(Amqpclassic amqp, string channel, string queue, string body)
 		{
 			amqp.ResetMessage();
@@ -56,10 +63,12 @@ namespace Iot.Tests
 		public void ConnectAndDisconnect()
 		{
 			ConcurrentQueue<string> events = new ConcurrentQueue<string>();
+			string name = Unique("connection");
 			using (Amqpclassic amqp = NewAmqp(false))
 			{
 				amqp.OnConnected += (s, e) => events.Enqueue("connected " + e.StatusCode);
 				amqp.OnDisconnected += (s, e) => events.Enqueue("disconnected " + e.StatusCode);
+				amqp.ClientProperties.Add(new AMQPCTableField("connection_name", name, 13));
 				amqp.Connect(Host, Port);
 				Assert.True(amqp.Connected);
 				Assert.Contains(amqp.ServerProperties, f => f.Name == "product" && f.Value == "RabbitMQ");
@@ -72,6 +81,13 @@ namespace Iot.Tests
 				amqp.Connect(Host, Port);
 				amqp.CreateChannel("a");
 				Assert.Equal(1, amqp.Channels.Count);
+
+				// The broker closes this connection (found by its name): OnDisconnected carries the
+				// broker's code, and the next DoEvents throws it.
+				string pid = Rabbitmqctl("-q list_connections pid client_properties").Split('\n').Single(l => l.Contains(name)).Split('\t')[0];
+				Rabbitmqctl("close_connection \"" + pid + "\" test");
+				Assert.Equal(320, Assert.Throws<LorviRexAmqpclassicException>(() => Pump(amqp, () => false, 10000)).Code);
+				Assert.Equal("disconnected 320", events.Last());
 			}
 
 			// A wrong password: RabbitMQ closes the connection during the handshake.
@@ -86,12 +102,15 @@ namespace Iot.Tests
 		[Fact]
 		public void ChannelsCreateAndClose()
 		{
-			using (Amqpclassic amqp = NewAmqp())
+			using (Amqpclassic amqp = NewAmqp(false))
 			{
+				amqp.Config("MaxChannelCount=2");
+				amqp.Connect(Host, Port);
 				amqp.CreateChannel("a");
 				amqp.CreateChannel("b");
 				Assert.Equal(new[] { "a", "b" }, amqp.Channels.Select(c => c.Name).ToArray());
 				Assert.Throws<LorviRexAmqpclassicException>(() => amqp.CreateChannel("a"));
+				Assert.Equal(601, Assert.Throws<LorviRexAmqpclassicException>(() => amqp.CreateChannel("c")).Code);
 				amqp.CloseChannel("a");
 				Assert.Equal(new[] { "b" }, amqp.Channels.Select(c => c.Name).ToArray());
 				amqp.CreateChannel("a");
@@ -135,7 +154,7 @@ namespace Iot.Tests
 		[Fact]
 		public void PublishConsumeAcknowledge()
 		{
-			string queue = Unique("q");
+			string queue = Unique("q"), exchange = Unique("ex");
 			ConcurrentQueue<string> received = new ConcurrentQueue<string>();
 			ConcurrentQueue<string> sent = new ConcurrentQueue<string>();
 			ConcurrentQueue<string> errors = new ConcurrentQueue<string>();
@@ -145,6 +164,13 @@ namespace Iot.Tests
 				amqp.OnMessageOut += (s, e) => sent.Enqueue(e.ChannelName + "|" + e.RoutingKey + "|" + e.MessageId + "|" + e.DeliveryTag);
 				amqp.CreateChannel("c");
 				amqp.DeclareQueue("c", queue, false, false, true, false, false);
+				// "first" goes through a headers exchange bound on the same values with float and double
+				// swapped: the broker routes it only if it reads both types as the component meant them.
+				amqp.DeclareExchange("c", exchange, "headers", false, false, true, false);
+				amqp.Arguments.Add(new AMQPCTableField("f", "1.5", 10));
+				amqp.Arguments.Add(new AMQPCTableField("d", "2.25", 9));
+				amqp.BindQueue("c", queue, exchange, "", false);
+				amqp.Arguments.Clear();
 
 				amqp.ResetMessage();
 				AMQPCMessage message = amqp.Message;
@@ -155,9 +181,10 @@ namespace Iot.Tests
 				message.DeliveryMode = 2;
 				message.Priority = 5;
 				message.Timestamp = 1700000000;
-				string headers = "[{\"name\":\"x-note\",\"value\":\"hi\",\"type\":\"string\"},{\"name\":\"x-n\",\"value\":\"42\",\"type\":\"int\"}]";
+				string headers = "[{\"name\":\"x-note\",\"value\":\"hi\",\"type\":\"string\"},{\"name\":\"x-n\",\"value\":\"42\",\"type\":\"int\"},"
+					+ "{\"name\":\"f\",\"value\":\"1.5\",\"type\":\"float\"},{\"name\":\"d\",\"value\":\"2.25\",\"type\":\"double\"}]";
 				message.Headers = headers;
-				amqp.PublishMessage("c", "", queue, false, false);
+				amqp.PublishMessage("c", exchange, queue, false, false);
 				Assert.Equal(new[] { "c|" + queue + "|m1|-1" }, sent.ToArray());
 				Publish(amqp, "c", queue, "second");
 				Publish(amqp, "c", queue, "third");
@@ -220,6 +247,7 @@ namespace Iot.Tests
 			string queue = Unique("q");
 			ConcurrentQueue<string> sent = new ConcurrentQueue<string>();
 			ConcurrentQueue<string> received = new ConcurrentQueue<string>();
+			ConcurrentQueue<string> errors = new ConcurrentQueue<string>();
 			using (Amqpclassic amqp = NewAmqp())
 			{
 				Assert.Equal("0.9.1", amqp.Config("ProtocolVersion"));
@@ -237,14 +265,18 @@ namespace Iot.Tests
 				amqp.CommitTransaction("tx");
 				Assert.Equal(1, Count(amqp, "tx", queue));
 
+				amqp.OnError += (s, e) => errors.Enqueue(e.ErrorCode + " " + e.Description);
 				amqp.OnMessageOut += (s, e) => sent.Enqueue(e.DeliveryTag + "|" + e.Accepted);
 				amqp.CreateChannel("confirm");
-				amqp.EnablePublishConfirms("confirm", false);
+				// noWait: the broker sends no select-ok. The empty body counts in the broker's numbering too.
+				amqp.EnablePublishConfirms("confirm", true);
 				Publish(amqp, "confirm", queue, "confirmed 1");
-				Publish(amqp, "confirm", queue, "confirmed 2");
-				Assert.True(Pump(amqp, () => sent.Count == 2));
-				Assert.Equal(new[] { "1|True", "2|True" }, sent.ToArray());
+				Publish(amqp, "confirm", queue, "");
+				Publish(amqp, "confirm", queue, "confirmed 3");
+				Assert.True(Pump(amqp, () => sent.Count == 3));
+				Assert.Equal(new[] { "1|True", "2|True", "3|True" }, sent.ToArray());
 				Assert.Equal(0, amqp.OutgoingMessages.Count);
+				Assert.Empty(errors);
 				Assert.Throws<LorviRexAmqpclassicException>(() => amqp.EnableTransactionMode("confirm"));
 
 				// With a prefetch of 1 and no acknowledgement only one message arrives; Recover

@@ -309,7 +309,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
     // Channel names are unique; every lookup below is by name.
     if (!check) throw new AmqpException(202, "A channel named \'" + name + "\' already exists.");
-    check = channels.Q() <= maxChannelCount;
+    check = channels.Q() < maxChannelCount;
 
     if (!check) throw new AmqpException(601, "The maximum number of channels has been reached.");
     channelArg = name;
@@ -1011,10 +1011,11 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           contentFrame = this.BuildContentHeader(channel.GetPrefetchCount(), pendingMessage);
           SendFrame(contentFrame);
 
-          // An empty payload sends only the method and header frames. It is not tracked for
-          // confirms and raises no message-out event.
+          // An empty payload sends only the method and header frames. Outside confirm mode it is
+          // not tracked and raises no message-out event; in confirm mode the server numbers it,
+          // so it takes a sequence number and waits for its confirm like any other message.
           check = pendingMessage.Payload() != null && pendingMessage.Payload().Length != 0;
-          if (!check) return;
+          if (!check && channel.GetChannelMode() != 2) return;
 
           message = new MessageProperties(this);
           message.CopyFrom(pendingMessage);
@@ -1032,7 +1033,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           if (!check) message.SetTimestamp(channel.NextSequenceNumber());
 
           pendingConfirms.Add(message);
-          SendMessage(message);
+          if (message.Payload() != null && message.Payload().Length != 0) SendMessage(message);
           break;
         case 18:
           channel = this.FindChannel(channelArg);
@@ -1333,12 +1334,12 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
       case 9:
         floatValue = Single.Parse(value);
         bytes = BitConverter.GetBytes(floatValue);
-        output.K(bytes);
+        output.MM(BitConverter.ToInt32(bytes, 0));
         break;
       case 10:
         doubleValue = Double.Parse(value);
         bytes = BitConverter.GetBytes(doubleValue);
-        output.K(bytes);
+        output.MH(BitConverter.ToInt64(bytes, 0));
         break;
       case 11:
         output.K(EncodingHelper.FB(value));
@@ -1487,14 +1488,14 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
                     else {
                       check = !(typeCode == typeCodes[9]);
                       if (!check) {
-                        floatValue = BitConverter.ToSingle(reader.Mq(4), 0);
+                        floatValue = BitConverter.ToSingle(BitConverter.GetBytes(reader.W()), 0);
                         value = floatValue + "";
                         typeName = "float";
                       }
                       else {
                         check = !(typeCode == typeCodes[10]);
                         if (!check) {
-                          doubleValue = BitConverter.ToDouble(reader.Mq(8), 0);
+                          doubleValue = BitConverter.Int64BitsToDouble(reader.f());
                           value = doubleValue + "";
                           typeName = "double";
                         }
@@ -1692,8 +1693,8 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 	        if (!check) return;
 
 	        // This is a connection close sent by the server. The client replies close-ok, drops
-	        // the transport and resets the state to 0 before throwing, so the failure leaves no
-	        // half-open connection behind.
+	        // the transport, resets the state to 0 and raises OnDisconnected before throwing, so
+	        // the failure leaves no half-open connection behind.
 	        check = !(frame.GetMethodId() == 0 && frame.HasProperties() && frame.GetProperties().GetClassId() == 10) || !(frame.GetProperties().GetMethodIdValue() == 50);
 	        if (!check) {
 	          SendFrame(this.BuildConnectionCloseOk());
@@ -1703,6 +1704,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 	          closeArgs = frame.GetProperties();
 	          methodName = this.GetMethodName((int) closeArgs.GetEntry(2).AsInteger(), (int) closeArgs.GetEntry(3).AsInteger());
 	          closeText = methodName + " : " + closeArgs.GetEntry(1).Text();
+	          OnDisconnected((int) closeArgs.GetEntry(0).AsInteger(), closeText);
 	          throw new AmqpException((int) closeArgs.GetEntry(0).AsInteger(), closeText);
 	        }
 
@@ -2553,7 +2555,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 
   PendingContent BuildConfirmSelect(int channelId, bool noWaitFlag) {
     MethodArguments args = new MethodArguments(85, 10);
-    args.AddEntry("", noWaitFlag ? "1" : "0", 0);
+    args.AddEntry("", noWaitFlag ? "1" : "0", 1);
 
     return new PendingContent(channelId, args);
   }
