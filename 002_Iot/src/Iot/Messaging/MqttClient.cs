@@ -577,6 +577,7 @@ namespace Iot.Messaging
 
 		public override void OnDisconnected(int code, string description)
 		{
+			connectionState = 0;
 			if (eventSink != null) { eventSink.FireDisconnected(code, description); }
 		}
 
