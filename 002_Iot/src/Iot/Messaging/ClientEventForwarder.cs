@@ -28,6 +28,7 @@ namespace Iot.Messaging {
 		}
 
 		public override void OnDisconnected(int code, string description) {
+			base.OnDisconnected(code, description);
 			// While the client closes the session itself, it reports the disconnection.
 			if (!silent)
 				client.OnDisconnected(code, description);
