@@ -292,6 +292,7 @@ namespace Iot.Messaging
 			Exception error = TakeError();
 			if (error != null) throw (error is AmqpException) ? (AmqpException)error : new AmqpException(error);
 			Exception pending = ry;
+			ry = null;
 			if (pending != null) throw pending;
 		}
 
