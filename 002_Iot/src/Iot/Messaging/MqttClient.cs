@@ -1338,6 +1338,7 @@ namespace Iot.Messaging
 		private bool TransportIdle() { return useWebSocket ? webSocket.GetReadyToSend() : base.GetReadyToSend(); }
 		private void TransportAbort(bool first, bool second) { if (useWebSocket) ((ConnectionBase)webSocket).u(first, second); else base.u(first, second); }
 		private int TransportBytesSent() { return useWebSocket ? webSocket.GetBytesSent() : CC(); }
+		public CertificateHandle TransportSSLServerCert() { return useWebSocket ? webSocket.GetSSLServerCert() : GetSSLServerCert(); }
 
 		private void TransportConnect(bool connect)
 		{

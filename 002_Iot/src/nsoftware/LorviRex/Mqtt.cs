@@ -865,7 +865,7 @@ private static readonly object licenseManagerLock = new object();
 		public Certificate SSLServerCert {
 			  get {
 				try {
-					Iot.Messaging.CertificateHandle val = obj.GetSSLServerCert();
+					Iot.Messaging.CertificateHandle val = obj.TransportSSLServerCert();
 					return (val == null) ? null : new Certificate(val);
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
