@@ -13,7 +13,7 @@ namespace Iot.Tests
 {
 	/// <summary>
 	/// The Mqtt component against the local mosquitto (127.0.0.1: 1883 anonymous, 1884 user "user" /
-	/// password "pass", ws://127.0.0.1:8080; start it with scripts/brokers.sh).
+	/// password "pass", ws://127.0.0.1:8080, wss://localhost:8081; start it with scripts/brokers.sh).
 	/// </summary>
 	public class MqttTests
 	{
@@ -160,6 +160,11 @@ namespace Iot.Tests
 				mqtt.Disconnect();
 				Assert.False(mqtt.Connected);
 				Assert.Equal(1, disconnected);
+
+				// Over wss:// the TLS handshake runs on the WebSocket connection.
+				mqtt.Connect("wss://localhost/mqtt", 8081);
+				Assert.Equal("CN=localhost", mqtt.SSLServerCert.Unwrap().GetCertificate().Subject);
+				mqtt.Disconnect();
 			}
 		}
 
@@ -233,28 +238,35 @@ namespace Iot.Tests
 			}
 		}
 
-		[Fact]
-		public void AutoReconnectAfterBrokerDrop()
+		[Theory]
+		[InlineData(Host, 1883)]
+		[InlineData("ws://" + Host + "/mqtt", 8080)]
+		public void AutoReconnectAfterBrokerDrop(string host, int port)
 		{
 			string clientId = Unique("client");
 			ConcurrentQueue<string> events = new ConcurrentQueue<string>();
+			// A second client with the same id makes the broker drop the first.
+			Action drop = () => { using (Mqtt other = NewMqtt(clientId)) { other.Connect(Host, 1883); other.Disconnect(); } };
 			using (Mqtt mqtt = NewMqtt(clientId))
 			{
-				mqtt.Config("AutoReconnect=true");
 				mqtt.OnConnected += (s, e) => events.Enqueue("connected " + e.StatusCode);
 				mqtt.OnDisconnected += (s, e) => events.Enqueue("disconnected");
 				mqtt.OnError += (s, e) => events.Enqueue("error");
-				mqtt.Connect(Host, 1883);
+				mqtt.Connect(host, port);
 
-				// A second client with the same id makes the broker drop the first.
-				using (Mqtt other = NewMqtt(clientId))
-				{
-					other.Connect(Host, 1883);
-					other.Disconnect();
-				}
-				Assert.True(Pump(() => events.Count(e => e == "connected 0") == 2, 10000, mqtt));
+				// Without AutoReconnect the drop is reported once, and the same object connects again.
+				drop();
+				Assert.True(Wait.Until(() => events.Contains("disconnected"), () => Thread.Sleep(10)));
+				Assert.Equal(1120, Assert.Throws<LorviRexMqttException>(() => mqtt.DoEvents()).Code);
+				mqtt.DoEvents();
+				mqtt.KeepAliveInterval = 30;
+				mqtt.Connect(host, port);
+
+				mqtt.Config("AutoReconnect=true");
+				drop();
+				Assert.True(Pump(() => events.Count(e => e == "connected 0") == 3, 10000, mqtt));
 				Assert.True(mqtt.Connected);
-				Assert.Equal(new[] { "connected 0", "disconnected", "error", "connected 0" }, events.ToArray());
+				Assert.Equal(new[] { "connected 0", "disconnected", "connected 0", "disconnected", "error", "connected 0" }, events.ToArray());
 				mqtt.Disconnect();
 			}
 		}
