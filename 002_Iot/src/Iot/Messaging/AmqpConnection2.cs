@@ -1014,8 +1014,8 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           // An empty payload sends only the method and header frames. Outside confirm mode it is
           // not tracked and raises no message-out event; in confirm mode the server numbers it,
           // so it takes a sequence number and waits for its confirm like any other message.
-          check = pendingMessage.Payload() != null && pendingMessage.Payload().Length != 0;
-          if (!check && channel.GetChannelMode() != 2) return;
+          bool hasBody = pendingMessage.Payload() != null && pendingMessage.Payload().Length != 0;
+          if (!hasBody && channel.GetChannelMode() != 2) return;
 
           message = new MessageProperties(this);
           message.CopyFrom(pendingMessage);
@@ -1033,7 +1033,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           if (!check) message.SetTimestamp(channel.NextSequenceNumber());
 
           pendingConfirms.Add(message);
-          if (message.Payload() != null && message.Payload().Length != 0) SendMessage(message);
+          if (hasBody) SendMessage(message);
           break;
         case 18:
           channel = this.FindChannel(channelArg);

@@ -153,7 +153,7 @@ namespace Iot.Messaging
 			OnReadyToSend();
 		}
 
-		private static IPAddress ResolveHost(string host)
+		internal static IPAddress ResolveHost(string host)
 		{
 			IPAddress address;
 			if (IPAddress.TryParse(host, out address))

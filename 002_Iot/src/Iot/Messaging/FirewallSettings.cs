@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace Iot.Messaging
@@ -116,12 +115,7 @@ namespace Iot.Messaging
 			request.WriteByte(1);
 			request.WriteByte((byte) (targetPort >> 8));
 			request.WriteByte((byte) targetPort);
-			IPAddress address;
-			if (!IPAddress.TryParse(targetHost, out address))
-				address = Array.Find(Dns.GetHostAddresses(targetHost), a => a.AddressFamily == AddressFamily.InterNetwork);
-			if (address == null)
-				throw new AmqpException(11001, "Host not found: " + targetHost);
-			request.Write(address.GetAddressBytes(), 0, 4);
+			request.Write(ConnectionBase.ResolveHost(targetHost).GetAddressBytes(), 0, 4);
 			byte[] id = Encoding.ASCII.GetBytes(user);
 			request.Write(id, 0, id.Length);
 			request.WriteByte(0);
