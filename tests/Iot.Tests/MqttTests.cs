@@ -5,7 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using nsoftware.LorviRex;
 using Xunit;
 
@@ -38,8 +42,9 @@ namespace Iot.Tests
 			return Wait.Until(condition, () => { foreach (Mqtt mqtt in clients) mqtt.DoEvents(); }, milliseconds);
 		}
 
-		// A broker stand-in on a free port: it answers CONNECT with a CONNACK and then nothing else.
-		static int SilentBroker()
+		// A broker stand-in on a free port: it answers CONNECT with a CONNACK and then nothing else. Over WebSocket it
+		// answers the upgrade first, answers the first connection's next packet with a second CONNACK, and takes a second one.
+		static int SilentBroker(bool webSocket = false)
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
@@ -47,12 +52,25 @@ namespace Iot.Tests
 			{
 				try
 				{
+					for (int connection = 0; connection < (webSocket ? 2 : 1); connection++)
 					using (TcpClient client = listener.AcceptTcpClient())
 					{
 						NetworkStream stream = client.GetStream();
 						byte[] buffer = new byte[4096];
-						stream.Read(buffer, 0, buffer.Length);
-						stream.Write(new byte[] { 0x20, 2, 0, 0 }, 0, 4);
+						string request = Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
+						byte[] connack = { 0x20, 2, 0, 0 };
+						if (webSocket)
+						{
+							string key = Regex.Match(request, @"Sec-WebSocket-Key: *(\S+)").Groups[1].Value;
+							string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+							byte[] upgrade = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
+							stream.Write(upgrade, 0, upgrade.Length);
+							stream.Read(buffer, 0, buffer.Length);
+							connack = new byte[] { 0x82, 4, 0x20, 2, 0, 0 };
+						}
+						stream.Write(connack, 0, connack.Length);
+						if (webSocket && connection == 0 && stream.Read(buffer, 0, buffer.Length) > 0)
+							stream.Write(connack, 0, connack.Length);
 						while (stream.Read(buffer, 0, buffer.Length) > 0) { }
 					}
 				}
@@ -157,6 +175,19 @@ namespace Iot.Tests
 				mqtt.PublishMessage(topic, 1, "over websocket");
 				Assert.True(Pump(() => received.Count == 1, 5000, mqtt));
 				Assert.Equal(topic + " over websocket", received.Single());
+
+				// Connect after Interrupt connects again; Reset ends that connection without DISCONNECT, so the broker publishes the will.
+				using (Mqtt other = NewMqtt())
+				{
+					other.Connect("ws://" + Host + "/mqtt", 8080);
+					other.Interrupt();
+					other.WillTopic = topic;
+					other.WillMessage = "gone";
+					other.Connect("ws://" + Host + "/mqtt", 8080);
+					other.Reset();
+					Assert.True(Pump(() => received.Count == 2, 5000, mqtt));
+					Assert.Equal(topic + " gone", received.Last());
+				}
 				mqtt.Disconnect();
 				Assert.False(mqtt.Connected);
 				Assert.Equal(1, disconnected);
@@ -269,6 +300,25 @@ namespace Iot.Tests
 				Assert.Equal(new[] { "connected 0", "disconnected", "connected 0", "disconnected", "error", "connected 0" }, events.ToArray());
 				mqtt.Disconnect();
 			}
+		}
+
+		[Fact]
+		public void AutoReconnectAfterProtocolErrorOverWebSocket()
+		{
+			ConcurrentQueue<string> events = new ConcurrentQueue<string>();
+			// Disposed only on success: without the reconnect DoEvents would not return and would keep the
+			// component's lock, so the pump runs on another thread.
+			Mqtt mqtt = NewMqtt();
+			mqtt.OnConnected += (s, e) => events.Enqueue("connected");
+			mqtt.OnError += (s, e) => events.Enqueue("error " + e.ErrorCode);
+			mqtt.Config("AutoReconnect=true");
+			// A second CONNACK is an error (500), not a drop; the reconnect opens a new WebSocket connection.
+			mqtt.Connect("ws://" + Host + "/mqtt", SilentBroker(true));
+			mqtt.PublishMessage("any", 0, "");
+			Task<bool> reconnected = Task.Run(() => Pump(() => events.Count(e => e == "connected") == 2, 10000, mqtt));
+			Assert.True(reconnected.Wait(15000) && reconnected.Result);
+			Assert.Equal(new[] { "connected", "error 500", "connected" }, events.ToArray());
+			mqtt.Dispose();
 		}
 
 		[Fact]

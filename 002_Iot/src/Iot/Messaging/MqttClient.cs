@@ -333,6 +333,7 @@ namespace Iot.Messaging
 			sessionStateFile = "";
 			useWebSocket = false;
 
+			webSocket.Dispose();
 			webSocket = new ClientEventForwarder(this);
 
 			pendingBytes.W();
@@ -1378,7 +1379,7 @@ namespace Iot.Messaging
 		
 		private void TransportSend(byte[] data) { if (useWebSocket) webSocket.Id(data); else Id(data); }
 		private void TransportFail(Exception ex) { if (useWebSocket) ((ComponentBase)webSocket).SetError(ex); else base.SetError(ex); }
-		private void TransportCheck() { if (useWebSocket) webSocket.Z(); else Us(); }
+		private void TransportCheck() { Us(); if (useWebSocket) webSocket.Z(); }
 		
 		private static string[] StateNames = new string[]
 		{

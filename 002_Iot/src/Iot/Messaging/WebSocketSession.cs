@@ -39,7 +39,7 @@ namespace Iot.Messaging {
       int statusCode;
       string statusText;
       if (connect) {
-        if (state == 1) {
+        if (state == 1 && Uo()) {
           throw new AmqpException(104, "Already connected. If you want to reconnect, close the current connection first.");
         }
         bytesSent = 0;
