@@ -187,7 +187,13 @@ namespace Iot.Tests
 					other.Reset();
 					Assert.True(Pump(() => received.Count == 2, 5000, mqtt));
 					Assert.Equal(topic + " gone", received.Last());
+					// Dispose also closes the WebSocket connection without DISCONNECT.
+					other.WillTopic = topic;
+					other.WillMessage = "disposed";
+					other.Connect("ws://" + Host + "/mqtt", 8080);
 				}
+				Assert.True(Pump(() => received.Count == 3, 5000, mqtt));
+				Assert.Equal(topic + " disposed", received.Last());
 				mqtt.Disconnect();
 				Assert.False(mqtt.Connected);
 				Assert.Equal(1, disconnected);

@@ -420,7 +420,7 @@ namespace Iot.Messaging
 				OnDisconnected(error ? 1120 : 0, error ? "Connection aborted." : "OK");
 		}
 
-		public void Dispose()
+		public virtual void Dispose()
 		{
 			CloseTransport();
 		}

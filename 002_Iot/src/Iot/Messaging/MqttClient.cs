@@ -300,6 +300,12 @@ namespace Iot.Messaging
 			return "";
 		}
 
+		public override void Dispose()
+		{
+			base.Dispose();
+			webSocket.Dispose();
+		}
+
 		public override void Reset()
 		{
 			base.Reset();
