@@ -139,7 +139,7 @@ namespace Iot.Tests
 				message.ValueType = AMQPValueTypes.mvtBinary;
 				message.Value = "68656C6C6F";
 				amqp.SendMessage("out");
-				Assert.True(Pump(amqp, () => amqp.OutgoingMessages.Count == 0, 5000));
+				Assert.True(Pump(amqp, () => events.Count == 2 && amqp.OutgoingMessages.Count == 0, 5000));
 				Assert.Equal(new[] { "outcome 1 id-1 0 1", "out s out id-1" }, events.ToArray());
 
 				amqp.Timeout = 10;
