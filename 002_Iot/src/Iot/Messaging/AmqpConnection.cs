@@ -1194,7 +1194,7 @@ namespace Iot.Messaging
 				if (ex.GetCode() == 135 && CC() > 0) //OperationWouldBlock, sent some bytes
 				{
 					bytes = frame.Encode();
-					pendingBytes.G(bytes, CC(), bytes.Length);
+					pendingBytes.G(bytes, CC(), bytes.Length - CC());
 					LogInfo("TCP would block. " + CC() + " out of " + bytes.Length + " bytes sent successfully.");
 				}
 				else
@@ -1229,7 +1229,7 @@ namespace Iot.Messaging
 		}
 		catch (AmqpException ex)
 		{
-			if (ex.GetCode() == 135 && CC() > 0)
+			if (ex.GetCode() == 135)
 			{
 				pendingBytes.G(bytes, CC(), bytes.Length - CC());
 				LogInfo("Successfully sent " + CC() + " leftover bytes; " + pendingBytes.T() + " bytes still remain.");
@@ -1749,7 +1749,7 @@ namespace Iot.Messaging
 		{
 			if (message.GetValueType() != 16 && (!EncodingHelper.IsNullOrEmpty(message.GetPayloadText()) || !EncodingHelper.IsNullOrEmpty(message.GetPayloadKind())))
 			{
-				this.OnError(202, "Warning: ContentType and ContentEncoding are ignored when message's ValueType is mvtBinary (16).");
+				this.OnError(202, "Warning: ContentType and ContentEncoding are ignored unless message's ValueType is mvtBinary (16).");
 			}
 		}
 		
