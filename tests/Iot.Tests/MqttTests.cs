@@ -206,6 +206,21 @@ namespace Iot.Tests
 		}
 
 		[Fact]
+		public void WebSocketSendStreamCountsBytesSent()
+		{
+			// A CONNECT sent as a stream: the bytes of the last (here the only) frame are counted too.
+			byte[] connect = { 0x10, 12, 0, 4, (byte)'M', (byte)'Q', (byte)'T', (byte)'T', 4, 2, 0, 30, 0, 0 };
+			Iot.Messaging.WebSocketSession session = new Iot.Messaging.WebSocketSession(null, null);
+			session.SetSubProtocol("mqtt");
+			session.SetConnectionTimeout(10);
+			session.ConnectTo("ws://" + Host + ":8080/mqtt");
+			Assert.True(session.IsOpen());
+			session.SendStream(new ByteStream(connect), true);
+			Assert.Equal(connect.Length, session.GetBytesSent());
+			session.Disconnect();
+		}
+
+		[Fact]
 		public void WillMessageOnDrop()
 		{
 			string topic = Unique("will");

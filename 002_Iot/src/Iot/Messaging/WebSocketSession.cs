@@ -372,6 +372,7 @@ false
       byte[] chunk;
       int read;
       WebSocketFrame pending;
+      int pendingLength;
       int opcode;
       System.IO.IOException ioError;
       if (!(state == 1)) {
@@ -384,6 +385,7 @@ false
         chunk = new byte[maxFrameSize];
         read = -1;
         pending = null;
+        pendingLength = 0;
         opcode = 2;
         switch (frameType) {
           case 0:
@@ -404,9 +406,10 @@ false
             if (pending != null) {
               pending.v(false);
               SendFrame(pending);
-              bytesSent += chunk.Length;
+              bytesSent += pendingLength;
             }
             pending = new WebSocketFrame(13, opcode, true, chunk, 0, read, -1);
+            pendingLength = read;
             // After the first frame, later frames use opcode 0, which marks a continuation of the
             // same message.
             opcode = 0;
@@ -415,7 +418,7 @@ false
         if (pending != null) {
           pending.v(true);
           SendFrame(pending);
-          bytesSent += read;
+          bytesSent += pendingLength;
         }
       }
       catch (System.IO.IOException e) {
