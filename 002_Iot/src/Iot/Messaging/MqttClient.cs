@@ -891,7 +891,7 @@ namespace Iot.Messaging
 					// are never interleaved on the wire.
 					if (ex.GetCode() == 135 && TransportBytesSent() > 0)
 					{
-						pendingBytes.G(packet.ToBytes(), TransportBytesSent(), packet.ToBytes().Length);
+						pendingBytes.G(packet.ToBytes(), TransportBytesSent(), packet.ToBytes().Length - TransportBytesSent());
 						LogInfo("TCP would block. " + TransportBytesSent() + " out of " + packet.ToBytes().Length + " bytes sent successfully.");
 						sendState = 1;
 					}
