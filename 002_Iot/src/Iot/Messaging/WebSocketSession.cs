@@ -375,10 +375,10 @@ false
       int pendingLength;
       int opcode;
       System.IO.IOException ioError;
-      if (!(state == 1)) {
-        throw new AmqpException(1117, "Action impossible while not connected.");
-      }
       try {
+        if (!(state == 1)) {
+          throw new AmqpException(1117, "Action impossible while not connected.");
+        }
         if (!va.HR() && (GetConnectionTimeout() == 0)) {
           throw new AmqpException(702, "This operation cannot be performed in a non-blocking manner.");
         }
