@@ -504,11 +504,12 @@ false
       int index;
       if (outgoing == null) return;
       // Waits for any other send in progress so frames from different callers are never
-      // interleaved on the wire.
-      while (sending) {
-        QQ();
-      }
+      // interleaved on the wire; the check and the set are made under the lock, so only one
+      // caller passes.
       lock (sa) {
+        while (sending) {
+          QQ();
+        }
         sending = true;
       }
       try {
