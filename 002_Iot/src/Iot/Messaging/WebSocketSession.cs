@@ -372,18 +372,20 @@ false
       byte[] chunk;
       int read;
       WebSocketFrame pending;
+      int pendingLength;
       int opcode;
       System.IO.IOException ioError;
-      if (!(state == 1)) {
-        throw new AmqpException(1117, "Action impossible while not connected.");
-      }
       try {
+        if (!(state == 1)) {
+          throw new AmqpException(1117, "Action impossible while not connected.");
+        }
         if (!va.HR() && (GetConnectionTimeout() == 0)) {
           throw new AmqpException(702, "This operation cannot be performed in a non-blocking manner.");
         }
         chunk = new byte[maxFrameSize];
         read = -1;
         pending = null;
+        pendingLength = 0;
         opcode = 2;
         switch (frameType) {
           case 0:
@@ -404,9 +406,10 @@ false
             if (pending != null) {
               pending.v(false);
               SendFrame(pending);
-              bytesSent += chunk.Length;
+              bytesSent += pendingLength;
             }
             pending = new WebSocketFrame(13, opcode, true, chunk, 0, read, -1);
+            pendingLength = read;
             // After the first frame, later frames use opcode 0, which marks a continuation of the
             // same message.
             opcode = 0;
@@ -415,7 +418,7 @@ false
         if (pending != null) {
           pending.v(true);
           SendFrame(pending);
-          bytesSent += read;
+          bytesSent += pendingLength;
         }
       }
       catch (System.IO.IOException e) {
@@ -501,11 +504,12 @@ false
       int index;
       if (outgoing == null) return;
       // Waits for any other send in progress so frames from different callers are never
-      // interleaved on the wire.
-      while (sending) {
-        QQ();
-      }
+      // interleaved on the wire; the check and the set are made under the lock, so only one
+      // caller passes.
       lock (sa) {
+        while (sending) {
+          QQ();
+        }
         sending = true;
       }
       try {
