@@ -1169,7 +1169,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
         check = err.GetCode() != 135 || !(CC() > 0);
 
         if (!check) {
-          writeBuffer.G(data, CC(), data.Length);
+          writeBuffer.G(data, CC(), data.Length - CC());
                     LogInfo("TCP would block. "+ CC()+ " out of "+ data.Length+ " bytes sent successfully.");
         } else {
           LogVerbose("Failed to send frame.", "Frame");
