@@ -182,6 +182,7 @@ namespace Iot.Tests
 				message.Priority = 5;
 				message.Timestamp = 1700000000;
 				string headers = "[{\"name\":\"x-note\",\"value\":\"hi\",\"type\":\"string\"},{\"name\":\"x-n\",\"value\":\"42\",\"type\":\"int\"},"
+					+ "{\"name\":\"x-b\",\"value\":\"-1\",\"type\":\"byte\"},"
 					+ "{\"name\":\"f\",\"value\":\"1.5\",\"type\":\"float\"},{\"name\":\"d\",\"value\":\"2.25\",\"type\":\"double\"}]";
 				message.Headers = headers;
 				amqp.PublishMessage("c", exchange, queue, false, false);
@@ -214,6 +215,13 @@ namespace Iot.Tests
 				Assert.Equal(1, Count(amqp, "c", queue));
 				Assert.Empty(errors);
 			}
+		}
+
+		[Fact]
+		public void SignedIntegerValues()
+		{
+			Assert.Equal(-1L, new Iot.Messaging.TypedValue("", "-1", 1).AsInteger());
+			Assert.Equal(-2L, new Iot.Messaging.TypedValue("", "-2", 5).AsInteger());
 		}
 
 		[Fact]

@@ -1438,7 +1438,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
     else {
       check = !(typeCode == typeCodes[1]);
       if (!check) {
-        value = reader.U()+"";
+        value = ((sbyte) reader.U())+"";
         typeName = "byte";
       }
       else {

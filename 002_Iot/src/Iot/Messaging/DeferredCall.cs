@@ -793,7 +793,7 @@ namespace Iot.Messaging {
 			long val = EncodingHelper.FF(_fieldValue);
 
 			if (1 == _fieldType)
-				return (byte)(val & 0xff);
+				return (sbyte)(val & 0xff);
 
 			if (2 == _fieldType)
 				return val & 0xff;
@@ -805,7 +805,7 @@ namespace Iot.Messaging {
 				return val & 0xffff;
 
 			if (5 == _fieldType)
-				return ((int)val) & 0xFFFFFFFFL;
+				return (int)(val & 0xFFFFFFFFL);
 
 			if (6 == _fieldType)
 				return val & 0xFFFFFFFFL;
