@@ -229,8 +229,10 @@ namespace Iot.Tests
 		{
 			string queue = Unique("q");
 			ConcurrentQueue<string> received = new ConcurrentQueue<string>();
-			using (Amqpclassic amqp = NewAmqp())
+			using (Amqpclassic amqp = NewAmqp(false))
 			{
+				amqp.Config("MaxFrameSize=4096");
+				amqp.Connect(Host, Port);
 				amqp.OnMessageIn += (s, e) => received.Enqueue(amqp.ReceivedMessage.Body + "|" + e.ConsumerTag + "|" + e.MessageCount);
 				amqp.CreateChannel("c");
 				amqp.DeclareQueue("c", queue, false, false, true, false, false);
@@ -246,6 +248,19 @@ namespace Iot.Tests
 				amqp.FetchMessage("c", queue, true);
 				Assert.True(Pump(amqp, () => received.Count == 2));
 				Assert.Equal("||0", received.Last());
+
+				// A body as large as the frame size goes out in body frames that, with their 8 bytes
+				// of header and end byte, stay within it (the frame log dumps 16 bytes a line).
+				int longest = 0;
+				amqp.OnLog += (s, e) => { if (e.LogType == "Frame") longest = Math.Max(longest, 16 * e.Message.Split('\n').Count(l => l.Length > 5 && l[4] == ':')); };
+				amqp.Config("LogLevel=3");
+				string large = new string('x', 4096);
+				Publish(amqp, "c", queue, large);
+				Assert.True(Pump(amqp, () => amqp.OutgoingMessages.Count == 0));
+				amqp.FetchMessage("c", queue, true);
+				Assert.True(Pump(amqp, () => received.Count == 3));
+				Assert.Equal(large + "||0", received.Last());
+				Assert.InRange(longest, 16, 4096);
 			}
 		}
 

@@ -1072,9 +1072,10 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     // cannot be completed now.
     channel.SetReturnListener(message);
     channel.UpdateStateFlags(3);
-    // The body chunk is capped at the negotiated frame size. A larger payload is sent over several
-    // calls, driven by CheckHeartbeat through the return listener.
-    byte[] chunk = message.ReadChunk(maxFrameSize);
+    // The body chunk is capped so that the frame, with its 7-byte header and end byte, fits the
+    // negotiated frame size. A larger payload is sent over several calls, driven by CheckHeartbeat
+    // through the return listener.
+    byte[] chunk = message.ReadChunk(maxFrameSize - 8);
     PendingContent frame = new PendingContent();
     frame.SetMethodId(channel.GetPrefetchCount());
     frame.SetBodyBytes(chunk);
@@ -1087,7 +1088,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
       // confirms and unhooked from the channel before the error is rethrown.
       check = err.GetCode() == 135;
       if (!check) {
-        check = message.Payload().Length <= maxFrameSize;
+        check = message.Payload().Length <= maxFrameSize - 8;
         if (!check) {
           SendFrame(this.GetHeartbeatFrame());
         }
