@@ -65,7 +65,7 @@ internal class ByteStream {
 
 	/// <summary>
 	/// Appends up to length bytes of bytes from offset; length is clamped to what is left after
-	/// offset, so G(b, sent, b.Length) appends the unsent tail.
+	/// offset.
 	/// </summary>
 	public void G(byte[] bytes, int offset, int length) {
 		length = Math.Min(length, bytes.Length - offset);
