@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
+using Iot.Messaging;
 using nsoftware.LorviRex;
 using Xunit;
 
@@ -45,6 +46,26 @@ namespace Iot.Tests
 			amqp.Message.ValueType = AMQPValueTypes.mvtString;
 			amqp.Message.Value = value;
 			amqp.SendMessage(link);
+		}
+
+		static AmqpData Decode(params byte[] bytes)
+		{
+			AmqpData data = new AmqpData();
+			data.Decode(new ByteBuffer(bytes));
+			return data;
+		}
+
+		[Fact]
+		public void DataEncoding()
+		{
+			// Float, double and char (UTF-32) are big-endian, both ways.
+			byte[] f = { 0x72, 0x3f, 0xc0, 0, 0 }, d = { 0x82, 0x40, 0x02, 0, 0, 0, 0, 0, 0 }, c = { 0x73, 0, 0, 0, 0x41 };
+			Assert.Equal(f, AmqpData.CreateFloat(1.5f).Encode());
+			Assert.Equal(d, AmqpData.CreateDouble(2.25).Encode());
+			Assert.Equal(c, AmqpData.CreateChar('A').Encode());
+			Assert.Equal(1.5f, Decode(f).AsFloat());
+			Assert.Equal(2.25, Decode(d).AsDouble());
+			Assert.Equal('A', Decode(c).AsChar());
 		}
 
 		[Fact]
