@@ -55,6 +55,13 @@ namespace Iot.Tests
 			return data;
 		}
 
+		static AmqpData FromJson(string json)
+		{
+			AmqpData data = new AmqpData();
+			data.FromJson(json);
+			return data;
+		}
+
 		[Fact]
 		public void DataEncoding()
 		{
@@ -66,6 +73,12 @@ namespace Iot.Tests
 			Assert.Equal(1.5f, Decode(f).AsFloat());
 			Assert.Equal(2.25, Decode(d).AsDouble());
 			Assert.Equal('A', Decode(c).AsChar());
+
+			// A negative byte or short from JSON keeps its sign, and a byte's JSON shows it.
+			AmqpData b = FromJson("{\"type\":\"byte\",\"value\":\"-1\"}");
+			Assert.Equal(new byte[] { 0x51, 0xff }, b.Encode());
+			Assert.Equal("{\"type\":\"byte\",\"value\":-1}", b.ToJson(false));
+			Assert.Equal(new byte[] { 0x61, 0xff, 0xfe }, FromJson("{\"type\":\"short\",\"value\":\"-2\"}").Encode());
 		}
 
 		[Fact]
