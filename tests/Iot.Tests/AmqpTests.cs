@@ -79,6 +79,10 @@ namespace Iot.Tests
 			Assert.Equal(new byte[] { 0x51, 0xff }, b.Encode());
 			Assert.Equal("{\"type\":\"byte\",\"value\":-1}", b.ToJson(false));
 			Assert.Equal(new byte[] { 0x61, 0xff, 0xfe }, FromJson("{\"type\":\"short\",\"value\":\"-2\"}").Encode());
+
+			// A list32 read from a peer is written back with 4-byte size and count.
+			byte[] list32 = { 0xd0, 0, 0, 0, 5, 0, 0, 0, 1, 0x41 };
+			Assert.Equal(list32, Decode(list32).Encode());
 		}
 
 		[Fact]
@@ -192,6 +196,24 @@ namespace Iot.Tests
 				Assert.Equal("guest", got.UserId);
 				Assert.Equal(AMQPValueTypes.mvtBinary, got.ValueType);
 				Assert.Equal("68656C6C6F", got.Value);
+			}
+		}
+
+		[Fact]
+		public void TypedValueAndLongProperties()
+		{
+			// A properties list past 255 bytes goes out as list32.
+			string queue = Unique("queue");
+			using (Amqp amqp = NewAmqp())
+			{
+				amqp.CreateSession("s");
+				amqp.CreateSenderLink("s", "out", queue);
+				amqp.ResetMessage();
+				amqp.Message.Subject = new string('s', 300);
+				amqp.SendMessage("out");
+				amqp.CreateReceiverLink("s", "in", queue);
+				Assert.True(Pump(amqp, () => amqp.ReceivedMessage != null, 5000));
+				Assert.Equal(300, amqp.ReceivedMessage.Subject.Length);
 			}
 		}
 
