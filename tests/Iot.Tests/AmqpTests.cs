@@ -83,6 +83,17 @@ namespace Iot.Tests
 			// A list32 read from a peer is written back with 4-byte size and count.
 			byte[] list32 = { 0xd0, 0, 0, 0, 5, 0, 0, 0, 1, 0x41 };
 			Assert.Equal(list32, Decode(list32).Encode());
+
+			// An array has one constructor, the widest form of its items' type, and every value in
+			// its width: 0, 5 and 70000 all as uint; a null has no value bytes.
+			AmqpData array = new AmqpData(0xe0, null);
+			array.SetItem(AmqpData.CreateUInt(0), 0);
+			array.SetItem(AmqpData.CreateUInt(5), 1);
+			array.SetItem(AmqpData.CreateUInt(70000), 2);
+			Assert.Equal(new byte[] { 0xe0, 14, 3, 0x70, 0, 0, 0, 0, 0, 0, 0, 5, 0, 1, 0x11, 0x70 }, array.Encode());
+			array = new AmqpData(0xe0, null);
+			array.SetItem(AmqpData.CreateNull(), 0);
+			Assert.Equal(new byte[] { 0xe0, 2, 1, 0x40 }, array.Encode());
 		}
 
 		[Fact]
@@ -202,18 +213,24 @@ namespace Iot.Tests
 		[Fact]
 		public void TypedValueAndLongProperties()
 		{
-			// A properties list past 255 bytes goes out as list32.
+			// A properties list past 255 bytes goes out as list32; a JSON value with an array of
+			// booleans and empty collections reaches the broker and comes back as sent.
 			string queue = Unique("queue");
+			string json = "{\"type\":\"map\",\"value\":[\"a\",{\"type\":\"array\",\"value\":[true,false]},"
+				+ "\"b\",{\"type\":\"array\",\"value\":[]},\"c\",{\"type\":\"map\",\"value\":[]}]}";
 			using (Amqp amqp = NewAmqp())
 			{
 				amqp.CreateSession("s");
 				amqp.CreateSenderLink("s", "out", queue);
 				amqp.ResetMessage();
 				amqp.Message.Subject = new string('s', 300);
+				amqp.Message.ValueType = AMQPValueTypes.mvtJSON;
+				amqp.Message.Value = json;
 				amqp.SendMessage("out");
 				amqp.CreateReceiverLink("s", "in", queue);
 				Assert.True(Pump(amqp, () => amqp.ReceivedMessage != null, 5000));
 				Assert.Equal(300, amqp.ReceivedMessage.Subject.Length);
+				Assert.Equal(json, amqp.ReceivedMessage.Value);
 			}
 		}
 
