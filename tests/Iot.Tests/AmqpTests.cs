@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
+using Iot.Messaging;
 using nsoftware.LorviRex;
 using Xunit;
 
@@ -45,6 +46,54 @@ namespace Iot.Tests
 			amqp.Message.ValueType = AMQPValueTypes.mvtString;
 			amqp.Message.Value = value;
 			amqp.SendMessage(link);
+		}
+
+		static AmqpData Decode(params byte[] bytes)
+		{
+			AmqpData data = new AmqpData();
+			data.Decode(new ByteBuffer(bytes));
+			return data;
+		}
+
+		static AmqpData FromJson(string json)
+		{
+			AmqpData data = new AmqpData();
+			data.FromJson(json);
+			return data;
+		}
+
+		[Fact]
+		public void DataEncoding()
+		{
+			// Float, double and char (UTF-32) are big-endian, both ways.
+			byte[] f = { 0x72, 0x3f, 0xc0, 0, 0 }, d = { 0x82, 0x40, 0x02, 0, 0, 0, 0, 0, 0 }, c = { 0x73, 0, 0, 0, 0x41 };
+			Assert.Equal(f, AmqpData.CreateFloat(1.5f).Encode());
+			Assert.Equal(d, AmqpData.CreateDouble(2.25).Encode());
+			Assert.Equal(c, AmqpData.CreateChar('A').Encode());
+			Assert.Equal(1.5f, Decode(f).AsFloat());
+			Assert.Equal(2.25, Decode(d).AsDouble());
+			Assert.Equal('A', Decode(c).AsChar());
+
+			// A negative byte or short from JSON keeps its sign, and a byte's JSON shows it.
+			AmqpData b = FromJson("{\"type\":\"byte\",\"value\":\"-1\"}");
+			Assert.Equal(new byte[] { 0x51, 0xff }, b.Encode());
+			Assert.Equal("{\"type\":\"byte\",\"value\":-1}", b.ToJson(false));
+			Assert.Equal(new byte[] { 0x61, 0xff, 0xfe }, FromJson("{\"type\":\"short\",\"value\":\"-2\"}").Encode());
+
+			// A list32 read from a peer is written back with 4-byte size and count.
+			byte[] list32 = { 0xd0, 0, 0, 0, 5, 0, 0, 0, 1, 0x41 };
+			Assert.Equal(list32, Decode(list32).Encode());
+
+			// An array has one constructor, the widest form of its items' type, and every value in
+			// its width: 0, 5 and 70000 all as uint; a null has no value bytes.
+			AmqpData array = new AmqpData(0xe0, null);
+			array.SetItem(AmqpData.CreateUInt(0), 0);
+			array.SetItem(AmqpData.CreateUInt(5), 1);
+			array.SetItem(AmqpData.CreateUInt(70000), 2);
+			Assert.Equal(new byte[] { 0xe0, 14, 3, 0x70, 0, 0, 0, 0, 0, 0, 0, 5, 0, 1, 0x11, 0x70 }, array.Encode());
+			array = new AmqpData(0xe0, null);
+			array.SetItem(AmqpData.CreateNull(), 0);
+			Assert.Equal(new byte[] { 0xe0, 2, 1, 0x40 }, array.Encode());
 		}
 
 		[Fact]
@@ -158,6 +207,30 @@ namespace Iot.Tests
 				Assert.Equal("guest", got.UserId);
 				Assert.Equal(AMQPValueTypes.mvtBinary, got.ValueType);
 				Assert.Equal("68656C6C6F", got.Value);
+			}
+		}
+
+		[Fact]
+		public void TypedValueAndLongProperties()
+		{
+			// A properties list past 255 bytes goes out as list32; a JSON value with an array of
+			// booleans and empty collections reaches the broker and comes back as sent.
+			string queue = Unique("queue");
+			string json = "{\"type\":\"map\",\"value\":[\"a\",{\"type\":\"array\",\"value\":[true,false]},"
+				+ "\"b\",{\"type\":\"array\",\"value\":[]},\"c\",{\"type\":\"map\",\"value\":[]}]}";
+			using (Amqp amqp = NewAmqp())
+			{
+				amqp.CreateSession("s");
+				amqp.CreateSenderLink("s", "out", queue);
+				amqp.ResetMessage();
+				amqp.Message.Subject = new string('s', 300);
+				amqp.Message.ValueType = AMQPValueTypes.mvtJSON;
+				amqp.Message.Value = json;
+				amqp.SendMessage("out");
+				amqp.CreateReceiverLink("s", "in", queue);
+				Assert.True(Pump(amqp, () => amqp.ReceivedMessage != null, 5000));
+				Assert.Equal(300, amqp.ReceivedMessage.Subject.Length);
+				Assert.Equal(json, amqp.ReceivedMessage.Value);
 			}
 		}
 
