@@ -79,6 +79,10 @@ namespace Iot.Tests
 			Assert.Equal(new byte[] { 0x51, 0xff }, b.Encode());
 			Assert.Equal("{\"type\":\"byte\",\"value\":-1}", b.ToJson(false));
 			Assert.Equal(new byte[] { 0x61, 0xff, 0xfe }, FromJson("{\"type\":\"short\",\"value\":\"-2\"}").Encode());
+			DataMessage message = new DataMessage();
+			message.SetValueType(6);
+			message.SetTypedValueText("-1");
+			Assert.Equal("-1", message.GetTypedValueText());
 
 			// A list32 read from a peer is written back with 4-byte size and count.
 			byte[] list32 = { 0xd0, 0, 0, 0, 5, 0, 0, 0, 1, 0x41 };

@@ -233,7 +233,7 @@ internal sealed class DataMessage : PacketBase {
 		// The cast to ulong prints the unsigned value. The signed form of a large ulong would show
 		// as negative.
 		case 5: text = (ulong)body.AsULong() + ""; break;
-		case 6: text = body.AsByte() + ""; break;
+		case 6: text = (sbyte) body.AsByte() + ""; break;
 		case 7: text = body.AsShort() + ""; break;
 		case 8: text = body.AsInt() + ""; break;
 		case 9: text = body.AsLong() + ""; break;
