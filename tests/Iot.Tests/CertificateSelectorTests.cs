@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
@@ -59,6 +60,14 @@ namespace Iot.Tests
 			public void DropDownControl(Control control) { }
 		}
 
+		// Key presses as the box gets them: one WM_CHAR each, through its own WndProc.
+		static void Type(TextBox box, string text)
+		{
+			MethodInfo wndProc = typeof(TextBoxBase).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+			foreach (char c in text)
+				wndProc.Invoke(box, new object[] { Message.Create(box.Handle, 0x0102, (IntPtr)c, IntPtr.Zero) });
+		}
+
 		class Sink : IKeyImportSink
 		{
 			public List<string> Subjects = new List<string>();
@@ -85,6 +94,35 @@ namespace Iot.Tests
 			X509Certificate2 certificate = chosen.Unwrap().GetCertificate();
 			Assert.Equal("CN=certform-editor", certificate.Subject);
 			Assert.True(certificate.HasPrivateKey);
+		}
+
+		[Fact]
+		public void SshKeyTypedAfterAPartialLineIsSelected()
+		{
+			const string key = "ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIJSpx+zs5zSy/AuiSd7n/RBqqHftv4pb5k0lzao8ibmH";
+			int errors = 0;
+			EditorHost host = new EditorHost();
+			host.InDialog = form =>
+			{
+				// Each partial line fails to parse and shows a message box; the user closes it and types on.
+				EventHandler closeMessageBox = (s, e) =>
+				{
+					foreach (Form open in Application.OpenForms)
+						if (open != form) { errors++; open.Close(); break; }
+				};
+				Application.Idle += closeMessageBox;
+				TextBox box = (TextBox)typeof(CertificateSelectorForm).GetField("SshKeyTextBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+				((TabControl)box.Parent.Parent.Parent).SelectedTab = (TabPage)box.Parent.Parent;
+				Type(box, key);
+				Application.Idle -= closeMessageBox;
+				Assert.NotNull(form.GetSelectedEntry());
+				((Button)form.AcceptButton).PerformClick();
+			};
+
+			Certificate chosen = (Certificate)new CertificateUITypeEditor().EditValue(null, host, null);
+
+			Assert.True(errors > 0);
+			Assert.Equal(key, EncodingHelper.Fk(chosen.Unwrap().Z()));
 		}
 
 		[Fact]

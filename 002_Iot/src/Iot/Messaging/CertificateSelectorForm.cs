@@ -1108,8 +1108,9 @@ namespace Iot.Messaging {
     }
     /// <summary>
     /// ModifiedChanged also fires when Modified drops back to false. The check skips that case, and
-    /// ShowPublicKey clears Modified, so text set by code is not parsed again. Empty text clears
-    /// the selection and disables OK and Clear.
+    /// ShowPublicKey clears Modified, so text set by code is not parsed again. A parse error clears
+    /// it too, so the next key press parses again. Empty text clears the selection and disables OK
+    /// and Clear.
     /// </summary>
     private void OnPublicKeyChanged(object sender, EventArgs e) {
       if (PublicKeyTextBox.Modified) {
@@ -1122,6 +1123,7 @@ namespace Iot.Messaging {
             ShowPublicKey(new CertificateHandle(EncodingHelper.Fh(text)));
           }
         } catch (Exception ex) {
+          PublicKeyTextBox.Modified = false;
           MessageBox.Show(this, ex.Message, "Error Parsing Public Key Data", MessageBoxButtons.OK, MessageBoxIcon.Hand);
         }
       }
@@ -1160,6 +1162,7 @@ namespace Iot.Messaging {
             ShowSshKey(new CertificateHandle(10, EncodingHelper.Fh(text), "", "*"));
           }
         } catch (Exception ex) {
+          SshKeyTextBox.Modified = false;
           MessageBox.Show(this, ex.Message, "Error Parsing SSH Public Key Data", MessageBoxButtons.OK, MessageBoxIcon.Hand);
         }
       }
