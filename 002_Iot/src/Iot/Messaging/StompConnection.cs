@@ -635,7 +635,7 @@ internal sealed class StompConnection : ConnectionBase {
       // Error 135 means the send would block. When CC() bytes were already written, only the tail
       // is kept and the call returns normally. With 0 bytes written, the error is rethrown.
       if (error.GetCode() == 135 && CC() > 0) {
-        pendingSendBuffer.G(frame.ToBytes(), CC(), frame.ToBytes().Length);
+        pendingSendBuffer.G(frame.ToBytes(), CC(), frame.ToBytes().Length - CC());
         
         this.LogInfo("TCP would block. " + CC() + " out of " + frame.ToBytes().Length + " bytes sent successfully.");
       } else {
