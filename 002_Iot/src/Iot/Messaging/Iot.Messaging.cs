@@ -521,6 +521,7 @@ namespace Iot.Messaging{
 				// bytes this frame used.
 				if (bodyData.T() > contentLength + 1)
 				{
+					if (bodyData.e((int) contentLength) != 0) throw new AmqpException(601, "Malformed STOMP frame; missing final NULL byte.");
 					bodyData.I((int) contentLength + 1);
 					
 					position = bodyStart + bodyData.T();
