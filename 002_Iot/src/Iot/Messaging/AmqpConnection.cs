@@ -1229,7 +1229,7 @@ namespace Iot.Messaging
 		}
 		catch (AmqpException ex)
 		{
-			if (ex.GetCode() == 135)
+			if (ex.GetCode() == 135 && CC() > 0)
 			{
 				pendingBytes.G(bytes, CC(), bytes.Length - CC());
 				LogInfo("Successfully sent " + CC() + " leftover bytes; " + pendingBytes.T() + " bytes still remain.");

@@ -1205,7 +1205,6 @@ namespace Iot.Messaging {
           userManager.Q(dialog.g(), dialog.r());
           LoadUserStores();
         }
-        dialog.Dispose();
       } catch (Exception ex) {
         userManager.t();
         MessageBox.Show(this, ex.Message, "Failed User Change", MessageBoxButtons.OK, MessageBoxIcon.Hand);

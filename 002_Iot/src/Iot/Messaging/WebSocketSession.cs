@@ -375,10 +375,10 @@ false
       int pendingLength;
       int opcode;
       System.IO.IOException ioError;
+      if (!(state == 1)) {
+        throw new AmqpException(1117, "Action impossible while not connected.");
+      }
       try {
-        if (!(state == 1)) {
-          throw new AmqpException(1117, "Action impossible while not connected.");
-        }
         if (!va.HR() && (GetConnectionTimeout() == 0)) {
           throw new AmqpException(702, "This operation cannot be performed in a non-blocking manner.");
         }
@@ -406,7 +406,7 @@ false
             if (pending != null) {
               pending.v(false);
               SendFrame(pending);
-              bytesSent += pendingLength;
+              bytesSent += chunk.Length;
             }
             pending = new WebSocketFrame(13, opcode, true, chunk, 0, read, -1);
             pendingLength = read;
