@@ -20,12 +20,12 @@ namespace Iot.Messaging {
 	/// <summary>
 	/// SASLInit
 	/// </summary>
-	internal sealed class AnnotatedValue: AmqpData {
+	internal sealed class SaslInit: AmqpData {
 		/// <summary>
 		/// Descriptor 65 is the SASL init frame: mechanism symbol in field 0, initial response in
 		/// field 1, hostname in field 2.
 		/// </summary>
-		public AnnotatedValue() : base() {
+		public SaslInit() : base() {
 			SetDescriptor(AmqpData.CreateULong(65L));
 			SetTypeCode(192);
 		}

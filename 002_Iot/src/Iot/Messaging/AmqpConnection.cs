@@ -2007,7 +2007,7 @@ namespace Iot.Messaging
 
 	private Frame BuildSaslInit()
 	{
-		AnnotatedValue init = new AnnotatedValue();
+		SaslInit init = new SaslInit();
 		init.SetSymbolValue(saslMode == 1 ? "ANONYMOUS" : "PLAIN");
 		init.SetStringValue(GetRemoteHost());
 		

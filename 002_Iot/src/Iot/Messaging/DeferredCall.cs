@@ -992,7 +992,7 @@ namespace Iot.Messaging {
 				bu = new SaslMechanisms();
 			}
 			else if(f == 65L) {
-				bu = new AnnotatedValue();
+				bu = new SaslInit();
 			} else if(f == 68L) {
 				bu = new SaslOutcome();
 			} else {

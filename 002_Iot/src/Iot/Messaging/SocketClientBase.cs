@@ -31,7 +31,7 @@ namespace Iot.Messaging
 		internal byte[] m = rs;
 
 		/// <summary>
-		/// The response headers (HttpHeader), looked up through GC.F.
+		/// The response headers (HttpHeader), looked up through HttpHeaders.Find.
 		/// </summary>
 		internal ArrayList aum = new ArrayList();
 

@@ -127,7 +127,7 @@ namespace Iot.Messaging {
       frame[0] = (byte)((fin ? 0x80 : 0) | (opcode & 0x0f));
       frame[1] = (byte)(0x80 | (lengthBytes == 0 ? length : (lengthBytes == 2 ? 126 : 127)));
       for (int i = 0; i < lengthBytes; i++) frame[2 + i] = (byte)((long)length >> (8 * (lengthBytes - 1 - i)));
-      byte[] mask = yS.w(4);
+      byte[] mask = SecureRandom.GetBytes(4);
       int start = 2 + lengthBytes;
       Array.Copy(mask, 0, frame, start, 4);
       for (int i = 0; i < length; i++) frame[start + 4 + i] = (byte)(payload[i] ^ mask[i % 4]);

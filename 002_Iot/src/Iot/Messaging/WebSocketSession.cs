@@ -48,7 +48,7 @@ namespace Iot.Messaging {
         base.e(true);
         Nk(1);
         statusCode = 
-SM.I(Ng(MM()));
+HttpStatus.Parse(Ng(MM()));
         statusText = NI(MM());
         // Anything other than 101 Switching Protocols means the upgrade was refused, so the
         // session falls back to closed without sending a close frame.
@@ -225,7 +225,7 @@ false
       request.c("Connection: Upgrade").c("\r\n");
       // A fresh 16-byte random key is base64-encoded per handshake and kept, because
       // ValidateHandshake checks the server's accept header against this exact value.
-      handshakeKey = EncodingHelper.X(Iot.Messaging.yS.w(16));
+      handshakeKey = EncodingHelper.X(Iot.Messaging.SecureRandom.GetBytes(16));
       request.c("Sec-WebSocket-Key: " + handshakeKey).c("\r\n");
       request.c("Sec-WebSocket-Version: " + 13).c("\r\n");
       if (!IsEmpty(subProtocol)) {
@@ -379,7 +379,7 @@ false
         throw new AmqpException(1117, "Action impossible while not connected.");
       }
       try {
-        if (!va.HR() && (GetConnectionTimeout() == 0)) {
+        if (!NonBlocking.IsSupported() && (GetConnectionTimeout() == 0)) {
           throw new AmqpException(702, "This operation cannot be performed in a non-blocking manner.");
         }
         chunk = new byte[maxFrameSize];
@@ -458,14 +458,14 @@ false
       Cy = "WSS";
     }
     private bool ValidateHandshake() {
-      HttpHeader header = Iot.Messaging.GC.F(aum, "Upgrade");
+      HttpHeader header = Iot.Messaging.HttpHeaders.Find(aum, "Upgrade");
       string value;
       byte[] expected;
       if (header == null) return false; else {
         value = header.S().ToLower();
         
 	    if (value.IndexOf("websocket") < 0) return false; else {
-          header = Iot.Messaging.GC.F(aum, "Connection");
+          header = Iot.Messaging.HttpHeaders.Find(aum, "Connection");
           if (header == null) return false; else {
             value = header.S().ToLower();
             if (value.IndexOf("upgrade") < 0) return false; else {
@@ -474,12 +474,12 @@ false
               // token in Connection fails the handshake.
               expected = EncodingHelper.Fh(handshakeKey + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11");
               expected = EncodingHelper.k(7, expected);
-              header = Iot.Messaging.GC.F(aum, "Sec-WebSocket-Accept");
+              header = Iot.Messaging.HttpHeaders.Find(aum, "Sec-WebSocket-Accept");
               if (header == null) return false; else {
                 value = header.S().ToLower();
               
 				if (value.IndexOf(EncodingHelper.X(expected).ToLower()) < 0) return false; else {
-                  header = Iot.Messaging.GC.F(aum, "Sec-WebSocket-Protocol");
+                  header = Iot.Messaging.HttpHeaders.Find(aum, "Sec-WebSocket-Protocol");
                   if (header != null) {
                     value = header.S().ToLower();
                     // A server-chosen subprotocol is accepted only if one was requested and the

@@ -1,9 +1,9 @@
 namespace Iot.Messaging {
-  internal static class va {
+  internal static class NonBlocking {
     /// <summary>
     /// Whether a blocking operation may run while the timeout is 0 (non-blocking use): never.
     /// </summary>
-    public static bool HR() {
+    public static bool IsSupported() {
       return false;
     }
   }

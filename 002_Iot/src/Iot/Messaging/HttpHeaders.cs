@@ -2,12 +2,12 @@ namespace Iot.Messaging {
   /// <summary>
   /// Header lookup (always written Iot.Messaging.GC, apart from System.GC).
   /// </summary>
-  internal static class GC {
+  internal static class HttpHeaders {
     /// <summary>
     /// The first header of the list (HttpHeader items) with the given name, compared without
     /// case as HTTP requires; null when there is none.
     /// </summary>
-    public static HttpHeader F(System.Collections.IList headers, string name) {
+    public static HttpHeader Find(System.Collections.IList headers, string name) {
       foreach (HttpHeader header in headers) {
         if (EncodingHelper.M(header.GetName(), name)) return header;
       }
