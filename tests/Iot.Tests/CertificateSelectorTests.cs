@@ -122,7 +122,7 @@ namespace Iot.Tests
 			Certificate chosen = (Certificate)new CertificateUITypeEditor().EditValue(null, host, null);
 
 			Assert.True(errors > 0);
-			Assert.Equal(key, EncodingHelper.Fk(chosen.Unwrap().Z()));
+			Assert.Equal(key, EncodingHelper.Fk(chosen.Unwrap().GetData()));
 		}
 
 		[Fact]
@@ -136,10 +136,10 @@ namespace Iot.Tests
 			{
 				Sink sink = new Sink();
 				CertificateProvider provider = new CertificateProvider(sink, null);
-				provider.f(0);
-				provider.S("");
-				provider.Q(EncodingHelper.Fh("IotTestsCertform"));
-				provider.ie();
+				provider.SetStoreType(0);
+				provider.SetPassword("");
+				provider.OpenStore(EncodingHelper.Fh("IotTestsCertform"));
+				provider.ListCertificates();
 				Assert.Equal(new[] { "CN=certform-store" }, sink.Subjects);
 			}
 			finally

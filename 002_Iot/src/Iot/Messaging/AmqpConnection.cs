@@ -2018,7 +2018,7 @@ namespace Iot.Messaging
 		else
 		{
 			SaslResponder responder = new SaslResponder();
-			string response = responder.Hs(username, password, authorizationIdentity);
+			string response = responder.GetResponse(username, password, authorizationIdentity);
 			init.SetBinaryValue(EncodingHelper.FX(response));
 		}
 		

@@ -2207,9 +2207,9 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
     }
     else {
       SaslResponder responder = new SaslResponder();
-      responder.C(8);
+      responder.SetMode(8);
 
-      String plainResponse = responder.Hs(this.userName, password, authorizationIdentity);
+      String plainResponse = responder.GetResponse(this.userName, password, authorizationIdentity);
 
       args.AddEntry("response", plainResponse, 13);
     }

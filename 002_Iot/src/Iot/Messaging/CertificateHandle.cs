@@ -48,36 +48,36 @@ namespace Iot.Messaging
 		}
 
 		/// <summary>The store type.</summary>
-		public int p()
+		public int GetStoreType()
 		{
 			return storeType;
 		}
 
 		/// <summary>The store: its name, the file name, or the blob.</summary>
-		public byte[] X()
+		public byte[] GetStore()
 		{
 			return store;
 		}
 
 		/// <summary>The password.</summary>
-		public string e()
+		public string GetPassword()
 		{
 			return password;
 		}
 
 		/// <summary>The subject the certificate was chosen by.</summary>
-		public string fC()
+		public string GetSubject()
 		{
 			return subject;
 		}
 
-		public string fl()
+		public string GetIssuer()
 		{
 			return GetCertificate().Issuer;
 		}
 
 		/// <summary>The expiration date as "dd-MMM-yyyy HH:mm:ss" (invariant culture).</summary>
-		public string fN()
+		public string GetExpirationDate()
 		{
 			return GetCertificate().NotAfter.ToString("dd-MMM-yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 		}
@@ -86,7 +86,7 @@ namespace Iot.Messaging
 		/// The key as text: the key blocks of a PEM file, or the public key of a PPK file in
 		/// OpenSSH form.
 		/// </summary>
-		public string fO()
+		public string GetKeyText()
 		{
 			if (storeType == 6)
 				return PemBlocks(ReadSource(), false);
@@ -99,7 +99,7 @@ namespace Iot.Messaging
 		/// The data as text bytes: the certificate blocks of a PEM file, the certificate of types 8
 		/// and 9 in PEM form, or the SSH public key line of types 10 and 13.
 		/// </summary>
-		public byte[] Z()
+		public byte[] GetData()
 		{
 			switch (storeType)
 			{

@@ -20,43 +20,43 @@ namespace Iot.Messaging
 		}
 
 		/// <summary>Sets the store type.</summary>
-		public void f(int storeType)
+		public void SetStoreType(int storeType)
 		{
 			this.storeType = storeType;
 		}
 
 		/// <summary>The store type.</summary>
-		public int W()
+		public int GetStoreType()
 		{
 			return storeType;
 		}
 
 		/// <summary>The open store: its name or PFX file.</summary>
-		public string t()
+		public string GetStoreName()
 		{
 			return EncodingHelper.Fk(store);
 		}
 
 		/// <summary>The store's password.</summary>
-		public string r()
+		public string GetPassword()
 		{
 			return password;
 		}
 
 		/// <summary>Sets the password of the store opened next.</summary>
-		public void S(string password)
+		public void SetPassword(string password)
 		{
 			this.password = password ?? "";
 		}
 
 		/// <summary>Lists the user's stores.</summary>
-		public void L()
+		public void ListUserStores()
 		{
 			ListStores();
 		}
 
 		/// <summary>Lists the machine's stores.</summary>
-		public void J()
+		public void ListMachineStores()
 		{
 			ListStores();
 		}
@@ -72,21 +72,21 @@ namespace Iot.Messaging
 		/// Opens a store of the current type and reads its certificates; throws when it cannot (a PFX
 		/// file with a wrong password, for one).
 		/// </summary>
-		public void Q(byte[] store)
+		public void OpenStore(byte[] store)
 		{
 			this.store = store ?? new byte[0];
 			certificates = CertificateHandle.ReadStore(storeType, this.store, password, true);
 		}
 
 		/// <summary>Reports each certificate of the open store to the sink.</summary>
-		public void ie()
+		public void ListCertificates()
 		{
 			foreach (X509Certificate2 certificate in certificates)
 				sink.l(certificate.RawData, certificate.Subject, certificate.Issuer, certificate.SerialNumber, certificate.HasPrivateKey);
 		}
 
 		/// <summary>Told of the certificate the user picked; the form keeps the choice itself.</summary>
-		public void d(CertificateHandle selected)
+		public void Select(CertificateHandle selected)
 		{
 		}
 	}

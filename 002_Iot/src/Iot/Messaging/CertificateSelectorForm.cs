@@ -797,7 +797,7 @@ namespace Iot.Messaging {
     /// </summary>
     void IKeyImportSink.l(byte[] encoded, string subject, string issuer, string serial, bool hasPrivateKey) {
       if (!privateKeyMode || hasPrivateKey)
-        entries.Add(new CertificateHandle(provider.W(), provider.t(), provider.r(), subject));
+        entries.Add(new CertificateHandle(provider.GetStoreType(), provider.GetStoreName(), provider.GetPassword(), subject));
     }
     void IKeyImportSink.l(string text, int code, string detail, int status) {
     }
@@ -824,7 +824,7 @@ namespace Iot.Messaging {
       // and not rethrown.
       try {
         if (entry != null) {
-          switch (entry.p()) {
+          switch (entry.GetStoreType()) {
           case 0:
             SourceTabs.SelectedTab = UserStoreTab;
             break;
@@ -857,20 +857,20 @@ namespace Iot.Messaging {
         OnTabChanged(null, null);
 
         if (entry != null) {
-          switch (entry.p()) {
+          switch (entry.GetStoreType()) {
           case 0:
-            UserStoreCombo.SelectedItem = EncodingHelper.Fk(entry.X());
+            UserStoreCombo.SelectedItem = EncodingHelper.Fk(entry.GetStore());
             SelectCertificate(UserCertificatesList, entry);
             break;
           case 1:
-            SystemStoreCombo.SelectedItem = EncodingHelper.Fk(entry.X());
+            SystemStoreCombo.SelectedItem = EncodingHelper.Fk(entry.GetStore());
             SelectCertificate(SystemCertificatesList, entry);
             break;
           case 2:
             // A PFX entry reopens its file with the stored password and refills the list before
             // the matching certificate can be selected.
-            PfxFileTextBox.Text = EncodingHelper.Fk(entry.X());
-            PfxPasswordTextBox.Text = entry.e();
+            PfxFileTextBox.Text = EncodingHelper.Fk(entry.GetStore());
+            PfxPasswordTextBox.Text = entry.GetPassword();
             OpenStore(2, PfxFileTextBox.Text, PfxPasswordTextBox.Text);
             FillCertificates(PfxCertificatesList);
             SelectCertificate(PfxCertificatesList, entry);
@@ -915,13 +915,13 @@ namespace Iot.Messaging {
       storeNames.Clear();
       combo.Items.Clear();
 
-      provider.f(storeType);
+      provider.SetStoreType(storeType);
       switch (storeType) {
       case 0: // User
-          provider.L();
+          provider.ListUserStores();
         break;
       case 1: // System
-          provider.J();
+          provider.ListMachineStores();
         break;
       }
 
@@ -936,9 +936,9 @@ namespace Iot.Messaging {
       storeNames.Clear();
     }
     private void OpenStore(int storeType, string store, string password) {
-      provider.f(storeType);      
-      provider.S(password);
-      provider.Q(EncodingHelper.Fh(store));
+      provider.SetStoreType(storeType);      
+      provider.SetPassword(password);
+      provider.OpenStore(EncodingHelper.Fh(store));
     }
 
     private void OnUserStoreChanged(object sender, EventArgs e) {
@@ -959,13 +959,13 @@ namespace Iot.Messaging {
       list.Focus();
       
       entries.Clear();
-      provider.ie();
+      provider.ListCertificates();
       
       foreach (CertificateHandle entry in entries) {
         ListViewItem item = new ListViewItem();
-        item.Text = entry.fC();
-        item.SubItems.Add(entry.fl());
-        item.SubItems.Add(FormatDate(entry.fN()));
+        item.Text = entry.GetSubject();
+        item.SubItems.Add(entry.GetIssuer());
+        item.SubItems.Add(FormatDate(entry.GetExpirationDate()));
         item.Tag = entry;
 
         list.Items.Add(item);
@@ -987,12 +987,12 @@ namespace Iot.Messaging {
       if (list != null && list.SelectedItems.Count > 0) {
         selected = (CertificateHandle) list.SelectedItems[0].Tag;
         
-        provider.d(selected);
+        provider.Select(selected);
         ClearButton.Enabled = OkButton.Enabled = true;
       }
     }
     /// <summary>
-    /// Matches on fC() through EncodingHelper.M. Every matching item is selected, and selected ends
+    /// Matches on GetSubject() through EncodingHelper.M. Every matching item is selected, and selected ends
     /// up as the last match. With no match, selected and the button states stay as they were.
     /// </summary>
     private void SelectCertificate(ListView list, CertificateHandle target) {
@@ -1001,7 +1001,7 @@ namespace Iot.Messaging {
       
       foreach (ListViewItem item in list.Items) {
         CertificateHandle entry = (CertificateHandle) item.Tag;
-        if (EncodingHelper.M(target.fC(), entry.fC())) {
+        if (EncodingHelper.M(target.GetSubject(), entry.GetSubject())) {
           item.Selected = true;
           item.Focused = true;
 
@@ -1051,7 +1051,7 @@ namespace Iot.Messaging {
       while (!opened) {
         try {
           if (DialogResult.OK == dialog.ShowDialog(this)) {
-            OpenStore(2, PfxFileTextBox.Text, dialog.p());
+            OpenStore(2, PfxFileTextBox.Text, dialog.GetPassword());
             FillCertificates(PfxCertificatesList);
 
             opened = true;
@@ -1063,7 +1063,7 @@ namespace Iot.Messaging {
         }
       }
 
-      if (opened) PfxPasswordTextBox.Text = dialog.p();
+      if (opened) PfxPasswordTextBox.Text = dialog.GetPassword();
 
       dialog.Dispose();
     }
@@ -1082,12 +1082,12 @@ namespace Iot.Messaging {
       }
     }
     private void ShowPem(CertificateHandle entry) {
-      PemFileTextBox.Text = EncodingHelper.Fk(entry.X());
-      PemPasswordTextBox.Text = entry.e();
+      PemFileTextBox.Text = EncodingHelper.Fk(entry.GetStore());
+      PemPasswordTextBox.Text = entry.GetPassword();
      
-      PemKeyTextBox.Text = entry.fO();
+      PemKeyTextBox.Text = entry.GetKeyText();
       // The second part is appended after a CRLF only when it is non-empty.
-      string extra = EncodingHelper.Fk(entry.Z());
+      string extra = EncodingHelper.Fk(entry.GetData());
       if (extra.Length > 0) {
         PemKeyTextBox.Text += "\r\n" + extra;
       }
@@ -1095,11 +1095,11 @@ namespace Iot.Messaging {
       ClearButton.Enabled = OkButton.Enabled = true;
     }
     private void ShowPpk(CertificateHandle entry) {
-      PpkFileTextBox.Text = EncodingHelper.Fk(entry.X());
-      PpkPasswordTextBox.Text = entry.e();
+      PpkFileTextBox.Text = EncodingHelper.Fk(entry.GetStore());
+      PpkPasswordTextBox.Text = entry.GetPassword();
 
-      PpkKeyTextBox.Text = entry.fO();
-      string extra = EncodingHelper.Fk(entry.Z());
+      PpkKeyTextBox.Text = entry.GetKeyText();
+      string extra = EncodingHelper.Fk(entry.GetData());
       if (extra.Length > 0) {
         PpkKeyTextBox.Text += "\r\n" + extra;
       }
@@ -1129,17 +1129,17 @@ namespace Iot.Messaging {
       }
     }
     /// <summary>
-    /// Kind 8 comes from a file, so the path and its Z() data are shown. Other kinds put X() into
+    /// Kind 8 comes from a file, so the path and its GetData() are shown. Other kinds put GetStore() into
     /// the data box and blank the path.
     /// </summary>
     private void ShowPublicKey(CertificateHandle entry) {
       if (entry != null) {
-        if (entry.p() == 8) {
-          PublicKeyFileTextBox.Text = EncodingHelper.Fk(entry.X());
-          PublicKeyTextBox.Text = EncodingHelper.Fk(entry.Z());
+        if (entry.GetStoreType() == 8) {
+          PublicKeyFileTextBox.Text = EncodingHelper.Fk(entry.GetStore());
+          PublicKeyTextBox.Text = EncodingHelper.Fk(entry.GetData());
         } else {
           PublicKeyFileTextBox.Text = "";
-          PublicKeyTextBox.Text = EncodingHelper.Fk(entry.X());
+          PublicKeyTextBox.Text = EncodingHelper.Fk(entry.GetStore());
         }
         
         ClearButton.Enabled = OkButton.Enabled = true;
@@ -1169,7 +1169,7 @@ namespace Iot.Messaging {
     }
     private void ShowSshKey(CertificateHandle entry) {
       if (entry != null) {
-        SshKeyTextBox.Text = EncodingHelper.Fk(entry.Z());
+        SshKeyTextBox.Text = EncodingHelper.Fk(entry.GetData());
 
         ClearButton.Enabled = OkButton.Enabled = true;
       } else {
@@ -1194,19 +1194,19 @@ namespace Iot.Messaging {
       }
     }
     /// <summary>
-    /// On any failure, userManager.t() runs before the message, whatever step threw.
+    /// On any failure, userManager.Revert() runs before the message, whatever step threw.
     /// </summary>
     private void OnChangeUserClick(object sender, EventArgs e) {
       try {
         UserChangeDialog dialog = new UserChangeDialog();
-        dialog.M(GetResources());
+        dialog.ApplyResources(GetResources());
         
         if (dialog.ShowDialog(this) == DialogResult.OK) {
-          userManager.Q(dialog.g(), dialog.r());
+          userManager.Impersonate(dialog.GetUser(), dialog.GetPassword());
           LoadUserStores();
         }
       } catch (Exception ex) {
-        userManager.t();
+        userManager.Revert();
         MessageBox.Show(this, ex.Message, "Failed User Change", MessageBoxButtons.OK, MessageBoxIcon.Hand);
       }
     }

@@ -14,7 +14,7 @@ namespace Iot.Messaging {
 			Initialize();
 		}
 
-		public void ExecuteSilently() {
+		public void DisconnectSilently() {
 			silent = true;
 			try {
 				this.Disconnect();

@@ -18,7 +18,7 @@ namespace Iot.Messaging {
     /// <summary>
     /// The header value.
     /// </summary>
-    public string S() {
+    public string GetValue() {
       return value;
     }
   }

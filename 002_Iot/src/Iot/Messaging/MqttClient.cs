@@ -1370,7 +1370,7 @@ namespace Iot.Messaging
 				}
 				else
 				{
-					webSocket.ExecuteSilently();
+					webSocket.DisconnectSilently();
 				}
 			}
 			else

@@ -37,7 +37,7 @@ namespace Iot.Messaging
 		}
 
 		/// <summary>The password entered.</summary>
-		public string p()
+		public string GetPassword()
 		{
 			return passwordTextBox.Text;
 		}

@@ -11,11 +11,11 @@ namespace Iot.Messaging {
 		private int mode;
 
 		/// <summary>Selects the output form: 8 = hex text.</summary>
-		public void C(int mode) {
+		public void SetMode(int mode) {
 			this.mode = mode;
 		}
 
-		public string Hs(string user, string password, string authorizationIdentity) {
+		public string GetResponse(string user, string password, string authorizationIdentity) {
 			string response = authorizationIdentity + "\0" + user + "\0" + password;
 			if (mode != 8) return response;
 			return BitConverter.ToString(Encoding.UTF8.GetBytes(response)).Replace("-", "");

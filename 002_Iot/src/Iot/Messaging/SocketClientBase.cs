@@ -272,8 +272,8 @@ namespace Iot.Messaging
 				if (colon <= 0) continue;
 				HttpHeader header = new HttpHeader(lines[i].Substring(0, colon).Trim(), lines[i].Substring(colon + 1).Trim());
 				aum.Add(header);
-				if (EncodingHelper.M(header.GetName(), "Content-Length")) contentLength = EncodingHelper.FF(header.S());
-				NotifyInfo(header.GetName(), header.S());
+				if (EncodingHelper.M(header.GetName(), "Content-Length")) contentLength = EncodingHelper.FF(header.GetValue());
+				NotifyInfo(header.GetName(), header.GetValue());
 			}
 			headerBytes.SetLength(0);
 			m = EncodingHelper.T(received, end + 4, received.Length - end - 4);

@@ -8,7 +8,7 @@ namespace Iot.Messaging
 	/// <summary>
 	/// Lets CertificateSelectorForm show another user's stores: signs in as that user through a
 	/// Windows logon and impersonates them on the calling thread. Other platforms offer no such
-	/// logon, and Q fails there.
+	/// logon, and Impersonate fails there.
 	/// </summary>
 	internal class UserAccountManager
 	{
@@ -22,9 +22,9 @@ namespace Iot.Messaging
 		private static extern bool CloseHandle(IntPtr handle);
 
 		/// <summary>Signs in as user ("DOMAIN\user" or "user") and impersonates them; throws on failure.</summary>
-		public void Q(string user, string password)
+		public void Impersonate(string user, string password)
 		{
-			t();
+			Revert();
 			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
 				throw new AmqpException(290, "Changing the user needs a Windows logon, which this platform does not offer.");
 			int slash = user.IndexOf('\\');
@@ -34,7 +34,7 @@ namespace Iot.Messaging
 		}
 
 		/// <summary>Returns to the original user.</summary>
-		public void t()
+		public void Revert()
 		{
 			if (impersonation != null)
 				impersonation.Undo();

@@ -51,7 +51,7 @@ namespace Iot.Messaging
 		}
 
 		/// <summary>Takes the texts ("$this.Text", "NAME.Text") from resources when there are any.</summary>
-		public void M(ResourceManager resources)
+		public void ApplyResources(ResourceManager resources)
 		{
 			if (resources == null)
 				return;
@@ -61,13 +61,13 @@ namespace Iot.Messaging
 		}
 
 		/// <summary>The user name.</summary>
-		public string g()
+		public string GetUser()
 		{
 			return userTextBox.Text;
 		}
 
 		/// <summary>The password.</summary>
-		public string r()
+		public string GetPassword()
 		{
 			return passwordTextBox.Text;
 		}

@@ -3,9 +3,9 @@ using System.Text;
 
 namespace Iot.Messaging {
   /// <summary>
-  /// One WebSocket frame (RFC 6455). Built by the client, it is serialised (p) with a random
+  /// One WebSocket frame (RFC 6455). Built by the client, it is serialised (Encode) with a random
   /// mask, as the protocol requires of client frames; a payload longer than the maximum frame
-  /// size is split into extra continuation frames (f, W). As a parser (B) it reads one frame at a
+  /// size is split into extra continuation frames (GetPartCount, GetPart). As a parser (Parse) it reads one frame at a
   /// time and keeps the message that its fragments make up.
   /// </summary>
   internal class WebSocketFrame {
@@ -26,7 +26,7 @@ namespace Iot.Messaging {
     /// <summary>
     /// A frame of the given opcode with length bytes of data from offset. With maxFrameSize above
     /// 0 a longer payload is cut into frames of that size: this one carries the first part and
-    /// W(i) the others, the last of which carries fin.
+    /// GetPart(i) the others, the last of which carries fin.
     /// </summary>
     public WebSocketFrame(int version, int opcode, bool fin, byte[] data, int offset, int length, int maxFrameSize) {
       this.opcode = opcode;
@@ -38,13 +38,13 @@ namespace Iot.Messaging {
         int start = first + i * maxFrameSize;
         parts[i] = new WebSocketFrame(version, 0, false, data, offset + start, Math.Min(maxFrameSize, length - start), -1);
       }
-      v(fin);
+      SetFin(fin);
     }
 
     /// <summary>
     /// A close frame with a two-byte status code and a UTF-8 reason.
     /// </summary>
-    public static WebSocketFrame n(int version, int code, string reason, bool fin) {
+    public static WebSocketFrame CreateCloseFrame(int version, int code, string reason, bool fin) {
       byte[] text = EncodingHelper.FX(reason == null ? "" : reason);
       byte[] data = new byte[2 + text.Length];
       data[0] = (byte)(code >> 8);
@@ -56,7 +56,7 @@ namespace Iot.Messaging {
     /// <summary>
     /// The text of a close status code.
     /// </summary>
-    public static string r(int code) {
+    public static string GetCloseStatusText(int code) {
       switch (code) {
         case 1000: return "Normal closure";
         case 1001: return "Going away";
@@ -77,7 +77,7 @@ namespace Iot.Messaging {
     /// <summary>
     /// Whether length bytes of data from offset are valid UTF-8 text.
     /// </summary>
-    public static bool B(byte[] data, int offset, int length) {
+    public static bool IsValidUtf8(byte[] data, int offset, int length) {
       try {
         new UTF8Encoding(false, true).GetString(data, offset, length);
         return true;
@@ -90,7 +90,7 @@ namespace Iot.Messaging {
     /// <summary>
     /// The big-endian unsigned integer in length bytes of data from offset.
     /// </summary>
-    public static long Y(byte[] data, int offset, int length) {
+    public static long ReadBigEndian(byte[] data, int offset, int length) {
       long value = 0;
       for (int i = 0; i < length; i++) value = (value << 8) | data[offset + i];
       return value;
@@ -99,7 +99,7 @@ namespace Iot.Messaging {
     /// <summary>
     /// Sets the FIN bit; with extra parts it goes on the last one.
     /// </summary>
-    public void v(bool value) {
+    public void SetFin(bool value) {
       if (parts.Length > 0) {
         fin = false;
         parts[parts.Length - 1].fin = value;
@@ -109,18 +109,18 @@ namespace Iot.Messaging {
       }
     }
 
-    public int f() {
+    public int GetPartCount() {
       return parts.Length;
     }
 
-    public WebSocketFrame W(int index) {
+    public WebSocketFrame GetPart(int index) {
       return parts[index];
     }
 
     /// <summary>
     /// The frame on the wire, masked with a random key.
     /// </summary>
-    public byte[] p() {
+    public byte[] Encode() {
       int length = payload.Length;
       int lengthBytes = length < 126 ? 0 : (length <= 0xffff ? 2 : 8);
       byte[] frame = new byte[2 + lengthBytes + 4 + length];
@@ -136,10 +136,10 @@ namespace Iot.Messaging {
 
     /// <summary>
     /// Reads one frame from data at offset and returns the bytes it used, or 0 when the frame is
-    /// not complete yet. Afterwards g() tells whether a message (or a control frame) is complete
-    /// and d() whether a fragment of a longer message is ready.
+    /// not complete yet. Afterwards IsComplete() tells whether a message (or a control frame) is complete
+    /// and IsFragmentReady() whether a fragment of a longer message is ready.
     /// </summary>
-    public int B(byte[] data, int offset) {
+    public int Parse(byte[] data, int offset) {
       fragmentReady = false;
       int available = data.Length - offset;
       if (available < 2) return 0;
@@ -151,7 +151,7 @@ namespace Iot.Messaging {
       if (length == 126 || length == 127) {
         int lengthBytes = length == 126 ? 2 : 8;
         if (available < header + lengthBytes) return 0;
-        length = Y(data, offset + header, lengthBytes);
+        length = ReadBigEndian(data, offset + header, lengthBytes);
         header += lengthBytes;
       }
       int maskStart = offset + header;
@@ -187,39 +187,39 @@ namespace Iot.Messaging {
       return header + (int)length;
     }
 
-    public bool g() {
+    public bool IsComplete() {
       return complete;
     }
 
-    public bool d() {
+    public bool IsFragmentReady() {
       return fragmentReady;
     }
 
     /// <summary>
     /// The opcode of the message (of its first fragment).
     /// </summary>
-    public int K() {
+    public int GetOpcode() {
       return opcode;
     }
 
     /// <summary>
-    /// The payload of the message: its fragments since the last M() joined.
+    /// The payload of the message: its fragments since the last ClearFragment() joined.
     /// </summary>
-    public byte[] r() {
+    public byte[] GetMessage() {
       return message;
     }
 
     /// <summary>
     /// The payload of the last fragment.
     /// </summary>
-    public byte[] h() {
+    public byte[] GetFragment() {
       return fragment;
     }
 
     /// <summary>
     /// Resets the parser for the next message.
     /// </summary>
-    public void O() {
+    public void Reset() {
       opcode = 0;
       message = ComponentBase.rs;
       fragment = ComponentBase.rs;
@@ -231,7 +231,7 @@ namespace Iot.Messaging {
     /// Drops the fragment that was handed on, so that the message payload holds only what
     /// follows; the opcode is kept.
     /// </summary>
-    public void M() {
+    public void ClearFragment() {
       message = ComponentBase.rs;
       fragment = ComponentBase.rs;
       fragmentReady = false;

@@ -14,7 +14,7 @@ namespace Iot.Messaging {
     private ByteStream inputBuffer = new ByteStream();
     private bool sending = false;
     private int closeCode = 1000;
-    private string closeReason = WebSocketFrame.r(1000);
+    private string closeReason = WebSocketFrame.GetCloseStatusText(1000);
     private int disconnectCode = -1;
     private string disconnectDescription = "";
     private string handshakeKey = "";
@@ -59,15 +59,15 @@ HttpStatus.Parse(Ng(MM()));
         else {
         if (!ValidateHandshake()) {
           statusCode = 1002;
-          statusText = WebSocketFrame.r(1002);
+          statusText = WebSocketFrame.GetCloseStatusText(1002);
           this.OnError(4003, "Invalid handshake packet.");
           this.OnConnectionStatus("Websocket connection broken.", statusCode, statusText, "");
           // On a bad handshake a close frame with 1002 is sent and the state is left at closing,
           // so the peer's close reply or transport shutdown finishes the teardown.
-          this.SendFrame(WebSocketFrame.n(13, statusCode, statusText, true));
+          this.SendFrame(WebSocketFrame.CreateCloseFrame(13, statusCode, statusText, true));
           state = 2;
         } else {
-          this.n(false, (long)GetContentLength());
+          this.n(false, GetContentLength());
           OnConnectionStatus("Websocket connection complete.", 0, "OK", "");
           this.NotifyConnectResult(0, "OK");
           state = 1;
@@ -89,11 +89,11 @@ false
           // A code or description set through the options applies to this one close only and is
           // then cleared.
           closeCode = (disconnectCode > -1) ? disconnectCode : 1000;
-          closeReason = IsEmpty(disconnectDescription) ? WebSocketFrame.r(closeCode) : disconnectDescription;
+          closeReason = IsEmpty(disconnectDescription) ? WebSocketFrame.GetCloseStatusText(closeCode) : disconnectDescription;
           disconnectCode = -1;
           disconnectDescription = "";
           try {
-            this.SendFrame(WebSocketFrame.n(13, closeCode, closeReason, true));
+            this.SendFrame(WebSocketFrame.CreateCloseFrame(13, closeCode, closeReason, true));
           }
           catch (AmqpException e) {
             throw new AmqpException(4002, e.GetDescription());
@@ -127,7 +127,7 @@ false
         case 0: {
           // Frame type 0 picks a text frame when the data checks as text and binary otherwise;
           // values beyond 2 are used as the opcode directly.
-          opcode = WebSocketFrame.B(data, offset, length) ? 1 : 2;
+          opcode = WebSocketFrame.IsValidUtf8(data, offset, length) ? 1 : 2;
           break;
         }
         case
@@ -238,7 +238,6 @@ false
       byte[] pingData;
       byte[] closeData;
       byte[] payload;
-      System.Exception error;
       try {
         switch (state) {
           case 1:
@@ -249,17 +248,17 @@ false
             // consumes nothing or reports neither a complete nor a partial frame, leaving the rest
             // buffered.
             do {
-              consumed = frame.B(inputBuffer.C(), 0);
+              consumed = frame.Parse(inputBuffer.C(), 0);
               inputBuffer.d(0, consumed);
-              if (!frame.g() && !frame.d()) {
+              if (!frame.IsComplete() && !frame.IsFragmentReady()) {
                 break;
               }
               // With BufferMessage on, fragments are held until the message is complete; otherwise
               // each fragment is delivered as it arrives.
-              if (frame.g() || !bufferMessage) {
-                switch (frame.K()) {
+              if (frame.IsComplete() || !bufferMessage) {
+                switch (frame.GetOpcode()) {
                   case 9: {
-                    pingData = frame.r();
+                    pingData = frame.GetMessage();
                     // A ping is answered with a pong carrying the same payload, as the protocol
                     // requires.
                     SendFrame(new WebSocketFrame(13, 10, true, pingData, 0, pingData.Length, -1));
@@ -276,22 +275,22 @@ false
                     else {
                       state = 2;
                       closeCode = 1000;
-                      closeReason = WebSocketFrame.r(closeCode);
-                      closeData = frame.r();
+                      closeReason = WebSocketFrame.GetCloseStatusText(closeCode);
+                      closeData = frame.GetMessage();
                       if ((closeData != null) && (closeData.Length > 0)) {
                         // A close payload starts with a two-byte status code followed by a UTF-8
                         // reason; an empty payload keeps 1000.
-                        closeCode = (int)WebSocketFrame.Y(closeData, 0, 2);
+                        closeCode = (int)WebSocketFrame.ReadBigEndian(closeData, 0, 2);
                         closeReason = EncodingHelper.O(closeData, 2, closeData.Length - 2);
                         if (IsEmpty(closeReason)) {
-                          closeReason = WebSocketFrame.r(closeCode);
+                          closeReason = WebSocketFrame.GetCloseStatusText(closeCode);
                         }
                       }
                       // The reply close is sent best-effort; the finally still reports the
                       // disconnect and shuts the transport if sending fails.
                       try {
                         try {
-                          SendFrame(WebSocketFrame.n(13, 1000, WebSocketFrame.r(1000), true));
+                          SendFrame(WebSocketFrame.CreateCloseFrame(13, 1000, WebSocketFrame.GetCloseStatusText(1000), true));
                         }
                         catch (System.Exception) {
                         }
@@ -306,36 +305,35 @@ false
                   }
                   default: {
                     payload = null;
-                    if (frame.g()) {
-                      payload = frame.r();
+                    if (frame.IsComplete()) {
+                      payload = frame.GetMessage();
                     }
                     else {
-                      payload = frame.h();
+                      payload = frame.GetFragment();
                     }
                     // Pong payloads are not written to the data stream, though a non-empty one is
                     // still passed to NotifyMessage.
-                    if (frame.K() != 10) {
+                    if (frame.GetOpcode() != 10) {
                       try {
                         if (dataStream != null) {
                           dataStream.HH(payload);
                         }
                       }
                       catch (System.Exception e) {
-                        error = e;
-                        SetError(error);
+                        SetError(e);
                       }
                     }
                     if ((payload != null) && (payload.Length > 0)) {
-                      NotifyMessage(frame.K(), payload, frame.g());
+                      NotifyMessage(frame.GetOpcode(), payload, frame.IsComplete());
                     }
                     break;
                   }
                 }
-                if (frame.g()) {
-                  frame.O();
+                if (frame.IsComplete()) {
+                  frame.Reset();
                 }
                 else {
-                  frame.M();
+                  frame.ClearFragment();
                 }
               }
             }
@@ -361,11 +359,10 @@ false
         }
       }
       catch (System.Exception e) {
-        error = e;
         // Every failure reaches the error handler as an AmqpException, wrapping other exception
         // types.
-        SetError((System.Exception)((error is AmqpException) ? 
-((AmqpException)error) : new AmqpException(error)));
+        SetError((e is AmqpException) ? 
+((AmqpException)e) : new AmqpException(e));
       }
     }
     public override void SendStream(global::ByteStream stream, bool closeStream) {
@@ -374,7 +371,6 @@ false
       WebSocketFrame pending;
       int pendingLength;
       int opcode;
-      System.IO.IOException ioError;
       if (!(state == 1)) {
         throw new AmqpException(1117, "Action impossible while not connected.");
       }
@@ -404,7 +400,7 @@ false
             // Each chunk is held back one iteration so the final frame can be marked FIN once the
             // stream reports end; earlier frames go out with FIN cleared.
             if (pending != null) {
-              pending.v(false);
+              pending.SetFin(false);
               SendFrame(pending);
               bytesSent += chunk.Length;
             }
@@ -416,22 +412,20 @@ false
           }
         }
         if (pending != null) {
-          pending.v(true);
+          pending.SetFin(true);
           SendFrame(pending);
           bytesSent += pendingLength;
         }
       }
       catch (System.IO.IOException e) {
-        ioError = e;
-        throw new AmqpException(305, "Cannot read from stream: " + AmqpException.O(ioError));
+        throw new AmqpException(305, "Cannot read from stream: " + AmqpException.O(e));
       }
       finally {
         try {
           if (closeStream) if (stream
  != null) stream.R();
         }
-        catch (System.IO.IOException e) {
-          ioError = e;
+        catch (System.IO.IOException) {
         }
       }
     }
@@ -441,11 +435,11 @@ false
       origin = "";
       subProtocol = "";
       maxFrameSize = 131072;
-      frame.O();
+      frame.Reset();
       inputBuffer.W();
       sending = false;
       closeCode = 1000;
-      closeReason = WebSocketFrame.r(1000);
+      closeReason = WebSocketFrame.GetCloseStatusText(1000);
       disconnectCode = -1;
       disconnectDescription = "";
       handshakeKey = "";
@@ -462,12 +456,12 @@ false
       string value;
       byte[] expected;
       if (header == null) return false; else {
-        value = header.S().ToLower();
+        value = header.GetValue().ToLower();
         
 	    if (value.IndexOf("websocket") < 0) return false; else {
           header = Iot.Messaging.HttpHeaders.Find(aum, "Connection");
           if (header == null) return false; else {
-            value = header.S().ToLower();
+            value = header.GetValue().ToLower();
             if (value.IndexOf("upgrade") < 0) return false; else {
               // The accept value is base64 of a hash of the sent key joined with this fixed GUID
               // string; a reply missing that value, the websocket Upgrade header or the Upgrade
@@ -476,19 +470,19 @@ false
               expected = EncodingHelper.k(7, expected);
               header = Iot.Messaging.HttpHeaders.Find(aum, "Sec-WebSocket-Accept");
               if (header == null) return false; else {
-                value = header.S().ToLower();
+                value = header.GetValue().ToLower();
               
 				if (value.IndexOf(EncodingHelper.X(expected).ToLower()) < 0) return false; else {
                   header = Iot.Messaging.HttpHeaders.Find(aum, "Sec-WebSocket-Protocol");
                   if (header != null) {
-                    value = header.S().ToLower();
+                    value = header.GetValue().ToLower();
                     // A server-chosen subprotocol is accepted only if one was requested and the
                     // requested text contains it; the server's spelling then replaces the
                     // requested value.
                     if (IsEmpty(subProtocol) || subProtocol.ToLower().IndexOf(value) < 0) {
                       return false;
                     }
-                    subProtocol = header.S();
+                    subProtocol = header.GetValue();
                   }
                   return true;
                 }
@@ -499,8 +493,6 @@ false
       }
     }
     private void SendFrame(WebSocketFrame outgoing) {
-      System.Exception error;
-      string message;
       int index;
       if (outgoing == null) return;
       // Waits for any other send in progress so frames from different callers are never
@@ -515,28 +507,24 @@ false
       try {
         lock (sa) {
           try {
-            e(outgoing.p(), 1);
+            e(outgoing.Encode(), 1);
           }
           catch (System.Exception e) {
-            error = e;
             u(false, false);
-            message = "Error sending packet: " + AmqpException.O(error);
 
-			throw new AmqpException(error, 4001, message);   
+			throw new AmqpException(e, 4001, "Error sending packet: " + AmqpException.O(e));   
           }
         }
         // Large payloads are split into extra frame parts when built; each is written after the
         // first, and any write failure closes the transport before rethrowing.
-        for (index = 0; index < outgoing.f(); index++) {
+        for (index = 0; index < outgoing.GetPartCount(); index++) {
           lock (sa) {
             try {
-              e(outgoing.W(index).p(), 1);
+              e(outgoing.GetPart(index).Encode(), 1);
             }
             catch (System.Exception e) {
-              error = e;
               u(false, false);
-              message = "Error sending packet: " + AmqpException.O(error);
-              throw new AmqpException(error, 4001, message);
+              throw new AmqpException(e, 4001, "Error sending packet: " + AmqpException.O(e));
             }
           }
         }
@@ -576,7 +564,7 @@ false
       }
       else {
         if (!(state == 3)) {
-          NotifyDisconnected(1001, WebSocketFrame.r(1001));
+          NotifyDisconnected(1001, WebSocketFrame.GetCloseStatusText(1001));
         }
       }
       state = 3;

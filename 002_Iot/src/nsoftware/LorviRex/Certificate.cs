@@ -34,7 +34,7 @@ namespace nsoftware.LorviRex
 		/// </summary>
 		public override string ToString()
 		{
-			string subject = obj.fC();
+			string subject = obj.GetSubject();
 			if (subject.Length > 0 && subject != "*")
 				return subject;
 			try { return obj.GetCertificate().Subject; } catch (AmqpException) { return subject; }
