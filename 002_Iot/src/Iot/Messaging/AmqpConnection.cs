@@ -29,8 +29,8 @@ namespace Iot.Messaging
 	private long remoteIdleTimeout = -1;
 	private int state = -1;
 	private int nextChannel = 0;
-	private int timeout = 60;
-	private int deliveryMode = 0;
+	private int fetchTimeout = 60;
+	private int receiveMode = 0;
 	private long nextHandle = 0;
 	private bool expectingHeader = false;
 	private bool simplifiedJson = true;
@@ -68,7 +68,7 @@ namespace Iot.Messaging
 	/**
 	 * Returns true if the remote endpoint is connected, false otherwise.
 	 */
-	public bool IsOpen()
+	public bool IsConnected()
 	{
 		return state == 9 && Uo();
 	}
@@ -77,11 +77,11 @@ namespace Iot.Messaging
 	 * If true, connects to the provided AMQPHost and initializes the AMQP connection. If false,
 	 * disconnects from the remote host and terminates the AMQP connection.
 	 */
-	public void CloseConnection(bool connect)
+	public void SetConnected(bool connect)
 	{
 		if (connect)
 			Connect(GetRemoteHost(), GetRemotePort());
-		else if (IsOpen())
+		else if (IsConnected())
 			this.Disconnect();
 	}
 	
@@ -258,24 +258,24 @@ namespace Iot.Messaging
 		idleTimeout = value;
 	}
 
-	public int GetTimeout()
+	public int GetFetchTimeout()
 	{
-		return timeout;
+		return fetchTimeout;
 	}
 	
-	public void SetTimeout(int value)
+	public void SetFetchTimeout(int value)
 	{
-		timeout = value;
+		fetchTimeout = value;
 	}
 
-	public int GetDeliveryMode()
+	public int GetReceiveMode()
 	{
-		return deliveryMode;
+		return receiveMode;
 	}
 	
-	public void SetDeliveryMode(int value)
+	public void SetReceiveMode(int value)
 	{
-		deliveryMode = value;
+		receiveMode = value;
 	}
 	
 	public void SetSimplifiedJsonFormat(bool value)
@@ -513,8 +513,8 @@ namespace Iot.Messaging
 		nextChannel = 0;
 		nextHandle = 0;
 		expectingHeader = false;
-		timeout = 60;
-		deliveryMode = 0;
+		fetchTimeout = 60;
+		receiveMode = 0;
 		Y(60);
 		outcome.IsArray();
 		simplifiedJson = true;
@@ -533,7 +533,7 @@ namespace Iot.Messaging
 		{
 			try
 			{
-				CloseConnection(false);
+				SetConnected(false);
 			}
 			catch (AmqpException)
 			{
@@ -768,7 +768,7 @@ namespace Iot.Messaging
 	{
 		if (listener != null)
 		{
-			if (code == 0 && description.Equals("OK") && !IsOpen())
+			if (code == 0 && description.Equals("OK") && !IsConnected())
 				return;
 				
 			listener.FireConnected(code, description);
@@ -894,7 +894,7 @@ namespace Iot.Messaging
 	/**
 	 * Processing for AMQP
 	 */	
-	 public void CheckIdleTimeout()
+	 public void DoEvents()
 	{
 		base.QQ();
 
@@ -905,7 +905,7 @@ namespace Iot.Messaging
 			Frame frame;
 			CloseFrame close;
 
-			if (IsOpen())
+			if (IsConnected())
 			{
 				for (i = 0; i < links.Q(); i++)
 				{
@@ -943,7 +943,7 @@ namespace Iot.Messaging
 		DataMessage message;
 		long deadline;
 		
-		if (action != 0 && !IsOpen())
+		if (action != 0 && !IsConnected())
 			throw new AmqpException(1117, "Action impossible while not connected.");
 		
 		lock(sa)
@@ -954,7 +954,7 @@ namespace Iot.Messaging
 			{
 				case 0:
 					// Connect
-					if (IsOpen())
+					if (IsConnected())
 						throw new AmqpException(104, "Already connected. To reconnect, close the current connection first.");
 					// Sessions, links and messages of an earlier connection are gone with it.
 					links.Clear();
@@ -962,10 +962,10 @@ namespace Iot.Messaging
 					outgoingMessages.Clear();
 					incomingMessages.Clear();
 					
-					previousTimeout = ((TimeoutSettings)this).GetConnectionTimeout();
+					previousTimeout = GetConnectionTimeout();
 					if (base.L() > 0)
 						this.SetConnectionTimeout(base.L());
-					else if (((TimeoutSettings)this).GetConnectionTimeout() == 0)
+					else if (GetConnectionTimeout() == 0)
 						this.SetConnectionTimeout(60);
 					
 					try
@@ -1001,7 +1001,7 @@ namespace Iot.Messaging
 						this.SendFrame(BuildOpen());
 						state = 7;
 						
-						while (!IsOpen())
+						while (!IsConnected())
 						{
 							base.QQ();
 							if (!Uo())
@@ -1075,9 +1075,9 @@ namespace Iot.Messaging
 					receiver.SetLinkState(1);
 					
 					receiver.SetSourceAddress(pendingAddress);
-					if (deliveryMode == 1)
+					if (receiveMode == 1)
 						receiver.SetLinkCredit(0);
-					receiver.SetUnsettledCount(deliveryMode);
+					receiver.SetUnsettledCount(receiveMode);
 					
 					receiver.SetSessionEndpoint(session);
 					
@@ -1105,7 +1105,7 @@ namespace Iot.Messaging
 
 					message.SetDirection(1);
 					outgoingMessages.Add(message);
-					if (((TimeoutSettings)this).GetConnectionTimeout() > 0)
+					if (GetConnectionTimeout() > 0)
 						this.SendBlocking(message);
 					else
 						SendNonBlocking(message);
@@ -1150,9 +1150,9 @@ namespace Iot.Messaging
 					
 					this.SendFrame(this.BuildFlow(link.GetSessionEndpoint(), link));
 					
-					deadline = timeout == 0 ? long.MaxValue : Clock.t() + timeout * 1000;
+					deadline = fetchTimeout == 0 ? long.MaxValue : Clock.t() + fetchTimeout * 1000;
 					while (Clock.t() < deadline && link.GetLinkCredit() > 0)
-					 CheckIdleTimeout();
+					 DoEvents();
 					
 					if (link.GetLinkCredit() > 0)
 					{
@@ -1162,7 +1162,7 @@ namespace Iot.Messaging
 						
 						// The peer may end the session instead of answering the drain.
 						while (link.GetLinkCredit() > 0 && link.GetSessionEndpoint() != null)
-							CheckIdleTimeout();
+							DoEvents();
 						
 						throw new AmqpException(201, "Fetch message timeout; did not receive a message from the AMQP peer.");
 					}
@@ -1216,7 +1216,7 @@ namespace Iot.Messaging
 		if (pendingBytes.T() == 0)
 			return;
 
-		if (((TimeoutSettings)this).GetConnectionTimeout() == 0 && !base.GetReadyToSend())
+		if (GetConnectionTimeout() == 0 && !base.GetReadyToSend())
 			throw new AmqpException(135, "Operation would block.");
 
 		bytes = pendingBytes.C();

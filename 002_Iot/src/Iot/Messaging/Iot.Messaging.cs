@@ -571,7 +571,7 @@ namespace Iot.Messaging{
 			
 			// Commands 0 and 1 go through without escaping, so a colon or newline in CONNECT or
 			// CONNECTED values is sent as is.
-			if (command <= 1) return name + (char) ':' + value;
+			if (command <= 1) return name + ':' + value;
 			
 			// The backslash must be escaped first, otherwise the backslashes added by the later
 			// replacements would be doubled again.
@@ -586,7 +586,7 @@ namespace Iot.Messaging{
 				value = value.Replace(EmptyArrays.rg, "\\r");
 			}
 			
-			return name + (char) ':' + value;
+			return name + ':' + value;
 		}
 		
 		private FrameHeader DecodeHeader(string line)
@@ -688,29 +688,29 @@ namespace Iot.Messaging{
 
 	internal sealed class LabeledFlag : PacketBase
 	{
-		private string label;
-		private string text;
-		private bool required;
+		private string id;
+		private string destination;
+		private bool ackRequired;
 		
-		public LabeledFlag(string label, string text, bool required)
+		public LabeledFlag(string id, string destination, bool ackRequired)
 		{
-			this.label = label;
-			this.text = text;
-			this.required = required;
+			this.id = id;
+			this.destination = destination;
+			this.ackRequired = ackRequired;
 		}
 		
-		public string GetLabel()
+		public string GetId()
 		{
-			return label;
+			return id;
 		}
-		public string GetText()
+		public string GetDestination()
 		{
-			return text;
+			return destination;
 		}
 		
-		public bool IsRequired()
+		public bool IsAckRequired()
 		{
-			return required;
+			return ackRequired;
 		}
 	}
 
@@ -823,7 +823,7 @@ namespace Iot.Messaging{
 		{
 			if (other is SubscriptionState)
 			{
-				return ((TopicAddress) this.Topic).Equals(((SubscriptionState) other).Topic);
+				return this.Topic.Equals(((SubscriptionState) other).Topic);
 			}
 			else if (other is TopicAddress)
 			{
@@ -846,7 +846,7 @@ namespace Iot.Messaging{
 		}
 		public string GetTopicName()
 		{
-			return Topic.a;
+			return Topic.Name;
 		}
 		public string GetReference()
 		{

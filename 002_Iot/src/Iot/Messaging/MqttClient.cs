@@ -49,7 +49,7 @@ namespace Iot.Messaging
   		ClientEventSink	eventSink = null;
 		PendingAction pendingActions = null;
 
-		public MqttClient(object owner, object context) : base(owner, context)
+		public MqttClient(object owner, object syncObject) : base(owner, syncObject)
 		{
 			if (owner is ClientEventSink) { eventSink = (ClientEventSink)owner; }
 
@@ -560,7 +560,7 @@ namespace Iot.Messaging
 			if (!GetSSLEnabled() && GetRemotePort() == 8883) SetRemotePort(1883);
 		}
 		
-		public override void ProcessReceivedBytes(byte[] data, bool flag)
+		public override void ProcessReceivedBytes(byte[] data, bool last)
 		{
 			receiveBuffer.K(data);
 			MqttPacket packet = null;
@@ -617,7 +617,7 @@ namespace Iot.Messaging
 			// thread then waits until they are dispatched, or until ry is set.
 			if (tk != null && Monitors.d() != tk)
 			{
-                pendingActions.QueuePublish(packetId, topic, qos, payload, retained, dup);
+                pendingActions.QueueMessageIn(packetId, topic, qos, payload, retained, dup);
                 PumpCallbacks();
 			}
 			else if (eventSink != null) { eventSink.FireMessageIn(packetId, topic, qos, payload, retained, dup); }
@@ -627,7 +627,7 @@ namespace Iot.Messaging
 		{
 			if (tk != null && Monitors.d() != tk)
 			{
-			    pendingActions.QueueSubscribe(topicFilter, qos, resultCode);
+			    pendingActions.QueueSubscribed(topicFilter, qos, resultCode);
 			    PumpCallbacks();
 		    }
 		    else if (eventSink != null) { eventSink.FireSubscribed(topicFilter, qos, resultCode); }
@@ -637,7 +637,7 @@ namespace Iot.Messaging
 		{
 			if (tk != null && Monitors.d() != tk)
 			{
-			pendingActions.QueueUnsubscribe(topicFilter);
+			pendingActions.QueueUnsubscribed(topicFilter);
 			PumpCallbacks();
 			}
 			else if (eventSink != null) { eventSink.FireUnsubscribed(topicFilter); }
@@ -647,7 +647,7 @@ namespace Iot.Messaging
 		{
 			if (tk != null && Monitors.d() != tk)
 			{
-			pendingActions.QueueAck(packetId, direction, index);
+			pendingActions.QueueMessageAck(packetId, direction, index);
 			PumpCallbacks();
 			}
 			else if (eventSink != null) { eventSink.FireMessageAck(packetId, direction, index); }
@@ -657,7 +657,7 @@ namespace Iot.Messaging
 		{
 			if (tk != null && Monitors.d() != tk)
 			{
-			pendingActions.QueueRepublish(packetId, topic, qos, payload, retained, dup);
+			pendingActions.QueueMessageOut(packetId, topic, qos, payload, retained, dup);
 			PumpCallbacks();
 			}
 			else if (eventSink != null) { eventSink.FireMessageOut(packetId, topic, qos, payload, retained, dup); }
@@ -1004,7 +1004,7 @@ namespace Iot.Messaging
 							SubscribePacket subscribe = (SubscribePacket)subUnsubPackets.J(subAckIndex);
 							subscribe.ReadAcknowledgement(packet);
 
-							String[] topics = subscribe.GetRemainingLength();
+							String[] topics = subscribe.GetTopicFilters();
 							int[] qosLevels = subscribe.GetQosLevels();
 							byte[] results = subscribe.GetReturnPayload();
 
@@ -1343,7 +1343,7 @@ namespace Iot.Messaging
 		private void TransportServiceTick(int timeout) { if (useWebSocket) webSocket.ServiceTick(timeout); else { base.ServiceTick(timeout); Exception pending = ry; if (pending != null && reconnectEnabled && autoReconnect) throw pending; } }
 		private bool TransportConnected() { return useWebSocket ? webSocket.IsOpen() : Uo(); }
 		private bool TransportIdle() { return useWebSocket ? webSocket.GetReadyToSend() : base.GetReadyToSend(); }
-		private void TransportAbort(bool first, bool second) { if (useWebSocket) ((ConnectionBase)webSocket).u(first, second); else base.u(first, second); }
+		private void TransportAbort(bool notify, bool error) { if (useWebSocket) webSocket.u(notify, error); else base.u(notify, error); }
 		private int TransportBytesSent() { return useWebSocket ? webSocket.GetBytesSent() : CC(); }
 		public CertificateHandle TransportSSLServerCert() { return useWebSocket ? webSocket.GetSSLServerCert() : GetSSLServerCert(); }
 
@@ -1384,7 +1384,7 @@ namespace Iot.Messaging
 		}
 		
 		private void TransportSend(byte[] data) { if (useWebSocket) webSocket.Id(data); else Id(data); }
-		private void TransportFail(Exception ex) { if (useWebSocket) ((ComponentBase)webSocket).SetError(ex); else base.SetError(ex); }
+		private void TransportFail(Exception ex) { if (useWebSocket) webSocket.SetError(ex); else base.SetError(ex); }
 		private void TransportCheck() { Us(); if (useWebSocket) webSocket.Z(); }
 		
 		private static string[] StateNames = new string[]

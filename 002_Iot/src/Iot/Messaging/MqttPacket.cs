@@ -13,9 +13,7 @@ namespace Iot.Messaging {
 
 			packetType = (data[0] & 0xf0) >> 4;
 			flags = data[0] & 0x0f;
-			int[] lengthBytes;
-			int[] holder = new int[1];
-			lengthBytes = holder;
+			int[] lengthBytes = new int[1];
 			this.remainingLength = DecodeRemainingLength(data, lengthBytes);
 			this.lengthByteCount = lengthBytes[0];
 
@@ -210,9 +208,9 @@ namespace Iot.Messaging {
 					return -1;
 				digit = data[index];
 				index++;
-				value += (((int)digit) & 0x7f) * multiplier;
+				value += (digit & 0x7f) * multiplier;
 				multiplier *= 128;
-				more = !((digit & (byte)0x80) == 0);
+				more = !((digit & 0x80) == 0);
 			} while (more);
 
 			more = lengthBytes == null;
@@ -229,9 +227,9 @@ namespace Iot.Messaging {
 			byte[] body = buffer.h(1, this.remainingLength);
 
 			this.lengthByteCount = 0;
-			long remaining = (long)this.remainingLength;
+			long remaining = this.remainingLength;
 			byte[] encoded = new byte[4];
-			byte digit = (byte)0;
+			byte digit = 0;
 
 			bool test;
 			do {
@@ -239,11 +237,8 @@ namespace Iot.Messaging {
 				remaining /= 128;
 				test = remaining <= 0;
 				if (!test)
-					digit |= (int)0x80;
-				byte[] target = encoded;
-				int position;
-				lengthByteCount = (position = lengthByteCount) + 1;
-				target[position] = digit;
+					digit |= 0x80;
+				encoded[lengthByteCount++] = digit;
 
 				test = remaining > 0 && this.lengthByteCount < 4;
 			} while (test);

@@ -5,31 +5,31 @@ namespace Iot.Messaging {
 		private object syncRoot;
 		private int actionType;
 		private int packetId;
-		private int ackType;
-		private int ackResult;
+		private int ackDirection;
+		private int ackIndex;
 		internal string topic;
 		internal int qos;
 		internal byte[] payload;
 		internal bool retain;
 		internal bool duplicate;
-		internal string filterTopic;
-		internal int filterQos;
-		internal int filterFlag;
-		internal string unsubscribeTopic;
+		internal string subscribedTopic;
+		internal int subscribedQos;
+		internal int subscribedResult;
+		internal string unsubscribedTopic;
 
 		internal PendingAction(MqttClient owner) {
 			this.client = owner;
 			syncRoot = owner.sa;
 		}
 
-		internal void QueueAck(int id, int type, int result) {
+		internal void QueueMessageAck(int id, int direction, int index) {
 			actionType = 1;
 			packetId = id;
-			ackType = type;
-			this.ackResult = result;
+			ackDirection = direction;
+			this.ackIndex = index;
 		}
 
-		internal void QueuePublish(int id, string topicName, int qosLevel, byte[] data, bool retainFlag, bool duplicateFlag) {
+		internal void QueueMessageIn(int id, string topicName, int qosLevel, byte[] data, bool retainFlag, bool duplicateFlag) {
 			actionType = 2;
 			packetId = id;
 			topic = topicName;
@@ -39,19 +39,19 @@ namespace Iot.Messaging {
 			duplicate = duplicateFlag;
 		}
 
-		internal void QueueSubscribe(string topicFilter, int qosLevel, int flag) {
+		internal void QueueSubscribed(string topicFilter, int qosLevel, int resultCode) {
 			actionType = 3;
-			filterTopic = topicFilter;
-			filterQos = qosLevel;
-			filterFlag = flag;
+			subscribedTopic = topicFilter;
+			subscribedQos = qosLevel;
+			subscribedResult = resultCode;
 		}
 
-		internal void QueueUnsubscribe(string topicFilter) {
+		internal void QueueUnsubscribed(string topicFilter) {
 			actionType = 4;
-			this.unsubscribeTopic = topicFilter;
+			this.unsubscribedTopic = topicFilter;
 		}
 
-		internal void QueueRepublish(int id, string topicName, int qosLevel, byte[] data, bool retainFlag, bool duplicateFlag) {
+		internal void QueueMessageOut(int id, string topicName, int qosLevel, byte[] data, bool retainFlag, bool duplicateFlag) {
 			actionType = 5;
 			packetId = id;
 			topic = topicName;
@@ -67,16 +67,16 @@ namespace Iot.Messaging {
 				actionType = 0;
 				switch (type) {
 				case 1: /* MessageAck */
-					this.client.RaiseMessageAck(packetId, ackType, ackResult);
+					this.client.RaiseMessageAck(packetId, ackDirection, ackIndex);
 					break;
 				case 2: /* MessageReceivedEvent */
 					this.client.RaiseMessageIn(packetId, topic, qos, payload, retain, duplicate);
 					break;
 				case 3: /* SubscribedEvent */
-					this.client.RaiseSubscribed(filterTopic, filterQos, filterFlag);
+					this.client.RaiseSubscribed(subscribedTopic, subscribedQos, subscribedResult);
 					break;
 				case 4: /* UnsubscribedEvent */
-					this.client.RaiseUnsubscribed(this.unsubscribeTopic);
+					this.client.RaiseUnsubscribed(this.unsubscribedTopic);
 					break;
 				case 5: /* MessageSentEvent */
 					this.client.RaiseMessageOut(packetId, topic, qos, payload, retain, duplicate);

@@ -16,15 +16,15 @@ internal sealed class StompConnection : ConnectionBase {
   private static string[] ProtocolVersions = {"1.1,1.2", "1.1", "1.2"};
   
   // Construct and initialize object
-  public StompConnection(object obj0, object obj1) : base(obj0,obj1) {
+  public StompConnection(object owner, object syncObject) : base(owner,syncObject) {
     // Events are only delivered when the first constructor argument is an IStompComponent.
     // Otherwise every Raise method does nothing, because listener stays null.
-    if (obj0 is IStompComponent)
-      listener = (IStompComponent) obj0;
+    if (owner is IStompComponent)
+      listener = (IStompComponent) owner;
       
     deferredEvents = new StompDeferredEvents(this);
     
-    ((ComponentBase)this).v("UTF-8");
+    this.v("UTF-8");
     // 61613 is the default STOMP port. Reset sets it again so that a reset matches a fresh object.
     this.SetRemotePort(61613);
   } //new
@@ -41,9 +41,9 @@ internal sealed class StompConnection : ConnectionBase {
   /// True reconnects to the current host and port, and throws 104 if already connected. False sends
   /// DISCONNECT and waits for the receipt.
   /// </summary>
-  public void Disconnect(bool value)
+  public void SetConnected(bool connected)
   {
-    if (value)
+    if (connected)
       this.Connect(this.GetRemoteHost(), this.GetRemotePort());
     else
       this.SendDisconnectFrame();
@@ -279,7 +279,7 @@ internal sealed class StompConnection : ConnectionBase {
     outgoingDeadline = Clock.t();
     nextSubscriptionId = 0L;
     
-    ((ComponentBase)this).v("UTF-8");
+    this.v("UTF-8");
     this.SetRemotePort(61613);
   } //Reset
   
@@ -362,7 +362,7 @@ internal sealed class StompConnection : ConnectionBase {
     try
     {
       // A failed DISCONNECT is ignored so that the call after the try still runs.
-      this.Disconnect(false);
+      this.SetConnected(false);
     } //try
     catch (AmqpException)
     {
@@ -445,10 +445,10 @@ internal sealed class StompConnection : ConnectionBase {
     PerformAction(2, frame);
   } //SendMessage
 
-  internal override void ServiceTick(int elapsed)
+  internal override void ServiceTick(int timeout)
   {try
   {
-    base.ServiceTick(elapsed);
+    base.ServiceTick(timeout);
   }
   finally
   {if (Monitors.d() == tk) deferredEvents.RunPending();
@@ -464,14 +464,14 @@ internal sealed class StompConnection : ConnectionBase {
         // flush still blocks, the state stays 2 and is retried on the next tick. Otherwise the
         // ready event is passed on and the state cleared.
         if (pendingState == 2) {
-          bool over = false;
+          bool failed = false;
           try {
             this.FlushPending();
           } catch (AmqpException) {
-            over = true;
+            failed = true;
           }
           
-          if (!over) {
+          if (!failed) {
             this.OnReadyToSend();
             pendingState = 0;
           }
@@ -507,12 +507,12 @@ internal sealed class StompConnection : ConnectionBase {
     }
   } //ServiceTick
 
-  private void PerformAction(int act, StompFrame frame)
+  private void PerformAction(int action, StompFrame frame)
   {
     // Rejected before taking the lock, so callers fail fast during shutdown.
     if (connectionState == 3) throw new AmqpException(1117, "Action impossible while disconnecting.");
     // Only CONNECT (act 0) is allowed while not connected.
-    if (act != 0 && !this.IsConnected()) throw new AmqpException(1117, "Action impossible while not connected.");
+    if (action != 0 && !this.IsConnected()) throw new AmqpException(1117, "Action impossible while not connected.");
     
     object syncObject;
     Monitor.Enter(syncObject = sa);
@@ -520,7 +520,7 @@ internal sealed class StompConnection : ConnectionBase {
     {
       this.Us();
     
-      switch(act) {
+      switch(action) {
       	case 0:
       	  if (this.IsConnected()) throw new AmqpException(104, "Already connected. To reconnect, close the current connection first.");
       	  // Subscriptions and transactions of an earlier connection are gone with it.
@@ -528,10 +528,10 @@ internal sealed class StompConnection : ConnectionBase {
       	  
       	  // The current timeout is saved and restored in finally. During the handshake it is
       	  // replaced by L() when positive, or by 60 when it was 0, so the CONNECTED wait can end.
-      	  int idleTimeout0 = ((TimeoutSettings)this).GetConnectionTimeout();
+      	  int savedTimeout = this.GetConnectionTimeout();
       	  if (base.L() > 0)
 	    this.SetConnectionTimeout(base.L());
-      	  else if (((TimeoutSettings)this).GetConnectionTimeout() == 0)
+      	  else if (this.GetConnectionTimeout() == 0)
       	    this.SetConnectionTimeout(60);
       	  
       	  try {
@@ -564,7 +564,7 @@ internal sealed class StompConnection : ConnectionBase {
 	        throw error;
 	      }
 	      finally {
-	        this.SetConnectionTimeout(idleTimeout0);
+	        this.SetConnectionTimeout(savedTimeout);
 	      }
 	      
 	      break;
@@ -585,10 +585,10 @@ internal sealed class StompConnection : ConnectionBase {
 	      
 	      // The subscription is recorded only after its SUBSCRIBE was written, so a failed send
 	      // leaves no entry.
-	      LabeledFlag item = new LabeledFlag(frame.GetId(), frame.GetDestination(), frame.GetAck().Length > 0);
+	      LabeledFlag subscription = new LabeledFlag(frame.GetId(), frame.GetDestination(), frame.GetAck().Length > 0);
 	      
-	      subscriptions.Add(item);
-	      this.RaiseSubscribed(item.GetLabel(), item.GetText(), item.IsRequired());
+	      subscriptions.Add(subscription);
+	      this.RaiseSubscribed(subscription.GetId(), subscription.GetDestination(), subscription.IsAckRequired());
 	      break;
 	    case 4:
 	      this.SendFrame(frame);
@@ -596,7 +596,7 @@ internal sealed class StompConnection : ConnectionBase {
 	      int index = this.IndexOfSubscription(frame.GetId());
 	      LabeledFlag removed = (LabeledFlag) subscriptions.J(index);
 	      subscriptions.p(index);
-	      this.RaiseUnsubscribed(removed.GetLabel(), removed.GetText());
+	      this.RaiseUnsubscribed(removed.GetId(), removed.GetDestination());
 	      break;
 	    case 5:
 	      this.SendFrame(frame);
@@ -663,7 +663,7 @@ internal sealed class StompConnection : ConnectionBase {
     
     // A zero timeout means non-blocking, so it fails with 135 rather than write into a socket that
     // is not ready.
-    if (((TimeoutSettings)this).GetConnectionTimeout() == 0 && !base.GetReadyToSend())
+    if (this.GetConnectionTimeout() == 0 && !base.GetReadyToSend())
       throw new AmqpException(135, "Operation would block.");
       
     byte[] buf = pendingSendBuffer.C();
@@ -679,7 +679,7 @@ internal sealed class StompConnection : ConnectionBase {
         pendingSendBuffer.G(buf, CC(), buf.Length - CC());
         
         this.LogInfo("Successfully sent " + CC() + " leftover bytes; " + pendingSendBuffer.T() + " bytes still remain.");
-        // State 1 asks HV to turn the next ready notification into a retry from the timer. The
+        // State 1 asks OnReadyToSend to turn the next ready notification into a retry from the timer. The
         // error is still rethrown to the caller.
         pendingState = 1;
       }
@@ -730,18 +730,18 @@ internal sealed class StompConnection : ConnectionBase {
         case 12:
           // A one-element array so that the MessageIn handler can change the accept decision. True
           // means ACK and false means NACK.
-          bool[] done = { true };
+          bool[] accept = { true };
           
           try {
             this.messageHeaders = frame.GetHeaders();
             inMessageIn = true;
-            this.RaiseMessageIn(frame.GetMessageId(), frame.GetSubscription(), frame.GetDestination(), frame.GetBody(), frame.GetContentType(), done);
+            this.RaiseMessageIn(frame.GetMessageId(), frame.GetSubscription(), frame.GetDestination(), frame.GetBody(), frame.GetContentType(), accept);
           } finally {
             inMessageIn = false;
             messageHeaders = new NativeList();
             // Runs in finally, so an acknowledgement is sent even if a handler throws.
             // ackTransactionId set in the handler is used, then cleared.
-            this.SendAcknowledgement(frame, done[0]);
+            this.SendAcknowledgement(frame, accept[0]);
             this.ackTransactionId = "";
           }
           break;
@@ -763,7 +763,7 @@ internal sealed class StompConnection : ConnectionBase {
     }
     catch (AmqpException error)
     {
-      ((ComponentBase)this).SetError(error);
+      this.SetError(error);
     }
     finally
     {
@@ -782,7 +782,7 @@ internal sealed class StompConnection : ConnectionBase {
       LabeledFlag subscription = this.FindSubscription(frame.GetSubscription());
       // On 1.1, subscriptions without client acknowledgement get no frame. An unknown subscription
       // is always answered with NACK.
-      if (subscription != null && !subscription.IsRequired())
+      if (subscription != null && !subscription.IsAckRequired())
         return;
       else if (subscription == null && ack.GetCommandIndex() != 11) 
         ack = this.CreateFrame(11);
@@ -812,17 +812,17 @@ internal sealed class StompConnection : ConnectionBase {
     if (incomingHeartbeat <= 0 || serverSend <= 0)
       incomingHeartbeat = 0;
     else {
-      int serverHeartbeat0 = (int) (serverSend / 1000 + ((serverSend % 1000) > 0 ? 1 : 0));
-      if (serverHeartbeat0 > incomingHeartbeat)
-	incomingHeartbeat = serverHeartbeat0;
+      int serverSendSeconds = (int) (serverSend / 1000 + ((serverSend % 1000) > 0 ? 1 : 0));
+      if (serverSendSeconds > incomingHeartbeat)
+	incomingHeartbeat = serverSendSeconds;
     }
 
     if (outgoingHeartbeat <= 0 || serverReceive <= 0)
       outgoingHeartbeat = 0;
     else {
-      int clientHeartbeat0 = (int) (serverReceive / 1000);
-      if (clientHeartbeat0 > outgoingHeartbeat)
-	outgoingHeartbeat = clientHeartbeat0;
+      int serverReceiveSeconds = (int) (serverReceive / 1000);
+      if (serverReceiveSeconds > outgoingHeartbeat)
+	outgoingHeartbeat = serverReceiveSeconds;
     }
   } //NegotiateHeartbeats
   
@@ -840,9 +840,9 @@ internal sealed class StompConnection : ConnectionBase {
 
   private void CheckTransaction(string transaction, bool creating)
   {
-    bool fnd = openTransactions.u(transaction) >= 0;
-    if (creating && fnd) throw new AmqpException(604, "A transaction with Id '" + transaction + "' is already open.");
-    if (!creating && !fnd)
+    bool found = openTransactions.u(transaction) >= 0;
+    if (creating && found) throw new AmqpException(604, "A transaction with Id '" + transaction + "' is already open.");
+    if (!creating && !found)
       throw new AmqpException(604, "No open transaction found for Id '" + transaction + "'.");
   } //CheckTransaction
 
@@ -865,7 +865,7 @@ internal sealed class StompConnection : ConnectionBase {
   private int IndexOfSubscription(string subscriptionId)
   {
     for (int index = 0; index < subscriptions.Q(); index++)
-      if (((LabeledFlag) subscriptions.J(index)).GetLabel().Equals(subscriptionId))
+      if (((LabeledFlag) subscriptions.J(index)).GetId().Equals(subscriptionId))
         return index;
     return -1;
   } //IndexOfSubscription
@@ -944,7 +944,7 @@ internal sealed class StompConnection : ConnectionBase {
     return new StompFrame(command, protocolVersion);
   } //CreateFrame
 
-  public override void ProcessReceivedBytes(byte[] data, bool more)
+  public override void ProcessReceivedBytes(byte[] data, bool last)
   {
     receiveBuffer.K(data);
     StompFrame frame = null;
@@ -966,7 +966,7 @@ internal sealed class StompConnection : ConnectionBase {
 
   public override void OnError(int code, string description)
   {
-    this.RaiseError(code, description, (byte[]) null);
+    this.RaiseError(code, description, null);
   } //OnError
   
   public override void ToggleTlsPort()
@@ -1102,7 +1102,7 @@ internal sealed class StompConnection : ConnectionBase {
   internal void DrainDeferredEvents() {
     Monitors.Q(sa);
     
-    while (ry == null && !deferredEvents.HasPending()) {
+    while (ry == null && !deferredEvents.IsIdle()) {
       Monitors.Sleep(sa, 20);
     }
   } //DrainDeferredEvents
@@ -1242,7 +1242,7 @@ internal sealed class StompDeferredEvents {
     }
   }
   
-  internal bool HasPending() {
+  internal bool IsIdle() {
     return this.pendingAction == 0;
   }
 

@@ -52,7 +52,7 @@ namespace Iot.Messaging {
 			return topicsText;
 		}
 
-		public string[] GetRemainingLength() {
+		public string[] GetTopicFilters() {
 			return topicFilters;
 		}
 

@@ -1,8 +1,8 @@
 using System;
 
 namespace Iot.Messaging {
-	/// <summary>The topic of a SubscriptionState; a holds its name.</summary>
+	/// <summary>The topic of a SubscriptionState; Name holds its name.</summary>
 	internal sealed class TopicAddress {
-		internal string a = "";
+		internal string Name = "";
 	}
 }

@@ -42,9 +42,9 @@ namespace nsoftware.LorviRex {
     /// </summary>
     public bool Remove(AMQPSession value) {
       if (readOnly) throw new System.NotSupportedException("Operation prohibited: list is read-only.");
-      bool r = m_List.Contains(UnwrapHelper(value));
+      bool found = m_List.Contains(UnwrapHelper(value));
       m_List.Remove(UnwrapHelper(value));
-      return r;
+      return found;
     }
 
     public void CopyTo(AMQPSession[] array, int index) {

@@ -231,7 +231,7 @@ namespace nsoftware.LorviRex {
 				AmqpConnectedEventArgs e = new AmqpConnectedEventArgs();
 				// Charset is copied from obj before the handler runs, so the args carry the
 				// connection's setting at the moment the event fires.
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._StatusCode = statusCode;
 				e._Description = description;
 				try {
@@ -255,14 +255,14 @@ namespace nsoftware.LorviRex {
 					// with the handler's message prefixed, and it is reported through OnError.
 					// OnError is called directly on this thread, not through InvokeThrough. The
 					// error is also recorded on obj with SetError.
-					AmqpException ce = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
-						AmqpErrorEventArgs ee = new AmqpErrorEventArgs();
-						ee._ErrorCode = ce.GetCode();
-						ee._Description = ce.GetDescription();
-						OnError(this, ee);
+						AmqpErrorEventArgs errorArgs = new AmqpErrorEventArgs();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
+						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(ce);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -277,7 +277,7 @@ namespace nsoftware.LorviRex {
 		public void FireConnectionStatus(string connectionEvent, int statusCode, string description) {
 			if (OnConnectionStatus != null) {
 				AmqpConnectionStatusEventArgs e = new AmqpConnectionStatusEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._ConnectionEvent = connectionEvent;
 				e._StatusCode = statusCode;
 				e._Description = description;
@@ -291,14 +291,14 @@ namespace nsoftware.LorviRex {
 				}
 				else this.OnConnectionStatus(this, e);
 				} catch (Exception ex) {
-					AmqpException ce = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
-						AmqpErrorEventArgs ee = new AmqpErrorEventArgs();
-						ee._ErrorCode = ce.GetCode();
-						ee._Description = ce.GetDescription();
-						OnError(this, ee);
+						AmqpErrorEventArgs errorArgs = new AmqpErrorEventArgs();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
+						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(ce);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -313,7 +313,7 @@ namespace nsoftware.LorviRex {
 		public void FireDisconnected(int statusCode, string description) {
 			if (OnDisconnected != null) {
 				AmqpDisconnectedEventArgs e = new AmqpDisconnectedEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._StatusCode = statusCode;
 				e._Description = description;
 				try {
@@ -326,14 +326,14 @@ namespace nsoftware.LorviRex {
 				}
 				else this.OnDisconnected(this, e);
 				} catch (Exception ex) {
-					AmqpException ce = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
-						AmqpErrorEventArgs ee = new AmqpErrorEventArgs();
-						ee._ErrorCode = ce.GetCode();
-						ee._Description = ce.GetDescription();
-						OnError(this, ee);
+						AmqpErrorEventArgs errorArgs = new AmqpErrorEventArgs();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
+						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(ce);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -348,7 +348,7 @@ namespace nsoftware.LorviRex {
 		public void FireError(int errorCode, string description) {
 			if (OnError != null) {
 				AmqpErrorEventArgs e = new AmqpErrorEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._ErrorCode = errorCode;
 				e._Description = description;
 				try {
@@ -364,8 +364,8 @@ namespace nsoftware.LorviRex {
 					// Unlike the other events, a failing OnError handler is not reported through
 					// OnError again, since that would call the same failing handler and could
 					// recurse without end. The failure is only recorded with SetError.
-					AmqpException ce = new AmqpException(ex, -1, "External application error: " + ex.Message);
-					((ComponentBase)obj).SetError(ce);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -380,7 +380,7 @@ namespace nsoftware.LorviRex {
 		public void FireLinkReadyToSend(string linkName, int linkIndex) {
 			if (OnLinkReadyToSend != null) {
 				AmqpLinkReadyToSendEventArgs e = new AmqpLinkReadyToSendEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._LinkName = linkName;
 				e._LinkIndex = linkIndex;
 				try {
@@ -393,14 +393,14 @@ namespace nsoftware.LorviRex {
 				}
 				else this.OnLinkReadyToSend(this, e);
 				} catch (Exception ex) {
-					AmqpException ce = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
-						AmqpErrorEventArgs ee = new AmqpErrorEventArgs();
-						ee._ErrorCode = ce.GetCode();
-						ee._Description = ce.GetDescription();
-						OnError(this, ee);
+						AmqpErrorEventArgs errorArgs = new AmqpErrorEventArgs();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
+						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(ce);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -415,7 +415,7 @@ namespace nsoftware.LorviRex {
 		public void FireLog(int logLevel, string message, string logType) {
 			if (OnLog != null) {
 				AmqpLogEventArgs e = new AmqpLogEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._LogLevel = logLevel;
 				e._Message = message;
 				e._LogType = logType;
@@ -429,14 +429,14 @@ namespace nsoftware.LorviRex {
 				}
 				else this.OnLog(this, e);
 				} catch (Exception ex) {
-					AmqpException ce = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
-						AmqpErrorEventArgs ee = new AmqpErrorEventArgs();
-						ee._ErrorCode = ce.GetCode();
-						ee._Description = ce.GetDescription();
-						OnError(this, ee);
+						AmqpErrorEventArgs errorArgs = new AmqpErrorEventArgs();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
+						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(ce);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -451,7 +451,7 @@ namespace nsoftware.LorviRex {
 		public void FireMessageIn(string sessionName, int sessionIndex, string linkName, int linkIndex, string messageId, int[] state) {
 			if (OnMessageIn != null) {
 				AmqpMessageInEventArgs e = new AmqpMessageInEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._SessionName = sessionName;
 				e._SessionIndex = sessionIndex;
 				e._LinkName = linkName;
@@ -471,14 +471,14 @@ namespace nsoftware.LorviRex {
 				}
 				else this.OnMessageIn(this, e);
 				} catch (Exception ex) {
-					AmqpException ce = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
-						AmqpErrorEventArgs ee = new AmqpErrorEventArgs();
-						ee._ErrorCode = ce.GetCode();
-						ee._Description = ce.GetDescription();
-						OnError(this, ee);
+						AmqpErrorEventArgs errorArgs = new AmqpErrorEventArgs();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
+						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(ce);
+					obj.SetError(handlerError);
 				}
 				// The write-back happens after the catch. A handler that throws still returns any
 				// State it set before throwing. With no handlers attached, the array is left
@@ -497,7 +497,7 @@ namespace nsoftware.LorviRex {
 		public void FireMessageOut(string sessionName, int sessionIndex, string linkName, int linkIndex, string messageId) {
 			if (OnMessageOut != null) {
 				AmqpMessageOutEventArgs e = new AmqpMessageOutEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._SessionName = sessionName;
 				e._SessionIndex = sessionIndex;
 				e._LinkName = linkName;
@@ -513,14 +513,14 @@ namespace nsoftware.LorviRex {
 				}
 				else this.OnMessageOut(this, e);
 				} catch (Exception ex) {
-					AmqpException ce = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
-						AmqpErrorEventArgs ee = new AmqpErrorEventArgs();
-						ee._ErrorCode = ce.GetCode();
-						ee._Description = ce.GetDescription();
-						OnError(this, ee);
+						AmqpErrorEventArgs errorArgs = new AmqpErrorEventArgs();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
+						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(ce);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -535,7 +535,7 @@ namespace nsoftware.LorviRex {
 		public void FireMessageOutcome(string sessionName, int sessionIndex, string linkName, int linkIndex, string messageId, int direction, int state) {
 			if (OnMessageOutcome != null) {
 				AmqpMessageOutcomeEventArgs e = new AmqpMessageOutcomeEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._SessionName = sessionName;
 				e._SessionIndex = sessionIndex;
 				e._LinkName = linkName;
@@ -553,14 +553,14 @@ namespace nsoftware.LorviRex {
 				}
 				else this.OnMessageOutcome(this, e);
 				} catch (Exception ex) {
-					AmqpException ce = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
-						AmqpErrorEventArgs ee = new AmqpErrorEventArgs();
-						ee._ErrorCode = ce.GetCode();
-						ee._Description = ce.GetDescription();
-						OnError(this, ee);
+						AmqpErrorEventArgs errorArgs = new AmqpErrorEventArgs();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
+						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(ce);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -575,7 +575,7 @@ namespace nsoftware.LorviRex {
 		public void FireSSLServerAuthentication(byte[] certEncoded, string certSubject, string certIssuer, string status, bool[] accept) {
 			if (OnSSLServerAuthentication != null) {
 				AmqpSSLServerAuthenticationEventArgs e = new AmqpSSLServerAuthenticationEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._CertEncodedB = certEncoded;
 				e._CertSubject = certSubject;
 				e._CertIssuer = certIssuer;
@@ -593,14 +593,14 @@ namespace nsoftware.LorviRex {
 				}
 				else this.OnSSLServerAuthentication(this, e);
 				} catch (Exception ex) {
-					AmqpException ce = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
-						AmqpErrorEventArgs ee = new AmqpErrorEventArgs();
-						ee._ErrorCode = ce.GetCode();
-						ee._Description = ce.GetDescription();
-						OnError(this, ee);
+						AmqpErrorEventArgs errorArgs = new AmqpErrorEventArgs();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
+						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(ce);
+					obj.SetError(handlerError);
 				}
 				// The value is written back even when the handler threw. With no handler attached,
 				// accept[0] keeps the value the caller passed in.
@@ -618,7 +618,7 @@ namespace nsoftware.LorviRex {
 		public void FireSSLStatus(string message) {
 			if (OnSSLStatus != null) {
 				AmqpSSLStatusEventArgs e = new AmqpSSLStatusEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._Message = message;
 				try {
 				if (invoker != null && invoker.InvokeRequired) {
@@ -630,14 +630,14 @@ namespace nsoftware.LorviRex {
 				}
 				else this.OnSSLStatus(this, e);
 				} catch (Exception ex) {
-					AmqpException ce = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
-						AmqpErrorEventArgs ee = new AmqpErrorEventArgs();
-						ee._ErrorCode = ce.GetCode();
-						ee._Description = ce.GetDescription();
-						OnError(this, ee);
+						AmqpErrorEventArgs errorArgs = new AmqpErrorEventArgs();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
+						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(ce);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -650,7 +650,7 @@ namespace nsoftware.LorviRex {
 		[Description("If set to a valid Control, all event calls are synchronized through it.")]
 		public Control InvokeThrough {
 			// With invoker left null, every event runs on the thread that raised it.
-			get { return (Control)invoker; }
+			get { return invoker; }
 			set { invoker = value; }
 		}
 
@@ -658,7 +658,7 @@ namespace nsoftware.LorviRex {
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
 		[Description("Gets or sets an object that can be used to synchronize access to this component.")]
 		public object SyncRoot{
-			get { return ((ComponentBase)obj).GetSyncObject(); }
+			get { return obj.GetSyncObject(); }
 			set { obj.SetSyncObject(value); }
 		}
 
@@ -674,10 +674,10 @@ namespace nsoftware.LorviRex {
 		public Firewall Firewall {
 			get {
 				try {
-					FirewallSettings eo = obj.GetFirewall();
+					FirewallSettings val = obj.GetFirewall();
 					// Each read builds a new wrapper around what obj returns, and a null setting
 					// reads as null. Assigning null passes null on to obj.
-					return eo == null ? null : new Firewall(eo);
+					return val == null ? null : new Firewall(val);
 				} catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 			set {
 				try { obj.SetFirewall(value == null ? null : value.Unwrap()); } catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
@@ -731,8 +731,8 @@ namespace nsoftware.LorviRex {
 		public AMQPMessage Message {
 			get {
 				try {
-					DataMessage eo = obj.GetCurrentMessage();
-					return eo == null ? null : new AMQPMessage(eo);
+					DataMessage val = obj.GetCurrentMessage();
+					return val == null ? null : new AMQPMessage(val);
 				} catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 			set {
 				try { obj.SetCurrentMessage(value == null ? null : value.Unwrap()); } catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
@@ -768,8 +768,8 @@ namespace nsoftware.LorviRex {
 		public AMQPMessage ReceivedMessage {
 			get {
 				try {
-					DataMessage eo = obj.GetIncomingMessage();
-					return eo == null ? null : new AMQPMessage(eo);
+					DataMessage val = obj.GetIncomingMessage();
+					return val == null ? null : new AMQPMessage(val);
 				} catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 		}
 
@@ -805,8 +805,8 @@ namespace nsoftware.LorviRex {
 		public Certificate SSLAcceptServerCert {
 			get {
 				try {
-					CertificateHandle eo = obj.GetSSLAcceptServerCert();
-					return eo == null ? null : new Certificate(eo);
+					CertificateHandle val = obj.GetSSLAcceptServerCert();
+					return val == null ? null : new Certificate(val);
 				} catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 			set {
 				try { obj.SetSSLAcceptServerCert(value == null ? null : value.Unwrap()); } catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
@@ -828,8 +828,8 @@ namespace nsoftware.LorviRex {
 		public Certificate SSLCert {
 			get {
 				try {
-					CertificateHandle eo = obj.GetSSLCert();
-					return eo == null ? null : new Certificate(eo);
+					CertificateHandle val = obj.GetSSLCert();
+					return val == null ? null : new Certificate(val);
 				} catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 			set {
 				try { obj.SetSSLCert(value == null ? null : value.Unwrap()); } catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
@@ -851,8 +851,8 @@ namespace nsoftware.LorviRex {
 		public Certificate SSLServerCert {
 			get {
 				try {
-					CertificateHandle eo = obj.GetSSLServerCert();
-					return eo == null ? null : new Certificate(eo);
+					CertificateHandle val = obj.GetSSLServerCert();
+					return val == null ? null : new Certificate(val);
 				} catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 		}
 
@@ -894,7 +894,7 @@ namespace nsoftware.LorviRex {
 		[DefaultValue(false)]
 		public bool Connected {
 		get {
-				try { return obj.IsOpen(); }
+				try { return obj.IsConnected(); }
 				catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 			set {
 				// Setting Connected goes through the same one-time license registration as the
@@ -903,7 +903,7 @@ namespace nsoftware.LorviRex {
 					LicenseKeyLookup.Init(20, typeof(Amqp), rtk);
 					rtk_pass = true;
 				}
-				try { obj.CloseConnection(value); } catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
+				try { obj.SetConnected(value); } catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 		}
 
 		/// <summary>
@@ -932,10 +932,10 @@ namespace nsoftware.LorviRex {
 		[DefaultValue(60)]
 		public int FetchTimeout {
 			get {
-				try { return obj.GetTimeout(); }
+				try { return obj.GetFetchTimeout(); }
 				catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 			set {
-				try { obj.SetTimeout(value); } catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
+				try { obj.SetFetchTimeout(value); } catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 		}
 
 		/// <summary>
@@ -1027,10 +1027,10 @@ namespace nsoftware.LorviRex {
 		public AmqpReceiveModes ReceiveMode {
 			get {
 				// Same unchecked int-to-enum mapping as AuthScheme, here for AmqpReceiveModes.
-				try { return (AmqpReceiveModes) obj.GetDeliveryMode(); }
+				try { return (AmqpReceiveModes) obj.GetReceiveMode(); }
 				catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 			set {
-				try { obj.SetDeliveryMode((int)value); } catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
+				try { obj.SetReceiveMode((int)value); } catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 		}
 
 		/// <summary>
@@ -1089,9 +1089,9 @@ namespace nsoftware.LorviRex {
 		[DefaultValue(60)]
 		public int Timeout {
 			get {
-				// The connection timeout is read through the TimeoutSettings view of obj. The
+				// The connection timeout is read from obj with GetConnectionTimeout. The
 				// constructor's default of 60 matches DefaultValue(60) on this property.
-				try { return ((TimeoutSettings)obj).GetConnectionTimeout(); }
+				try { return obj.GetConnectionTimeout(); }
 				catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
 			set {
 				try { obj.SetConnectionTimeout(value); } catch (AmqpException ce) { throw new LorviRexAmqpException(ce); } }
@@ -1177,7 +1177,7 @@ namespace nsoftware.LorviRex {
 				return ConfigDefaults.GetSystemId();
 			}
 			try {
-				return ((ComponentBase)obj).Config(configurationString);
+				return obj.Config(configurationString);
 			}
 			catch (AmqpException ce) {
 				throw new LorviRexAmqpException(ce);
@@ -1292,7 +1292,7 @@ namespace nsoftware.LorviRex {
 				rtk_pass = true;
 			}
 			try {
-				obj.CheckIdleTimeout();
+				obj.DoEvents();
 			}
 			catch (AmqpException ce) {
 				throw new LorviRexAmqpException(ce);

@@ -275,7 +275,7 @@ namespace nsoftware.LorviRex {
 		public void FireChannelReadyToSend(string channelName) {
 			if (OnChannelReadyToSend != null) {
 				AmqpclassicChannelReadyToSendEventArgs e = new AmqpclassicChannelReadyToSendEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._ChannelName = channelName;
 				IAsyncResult ar;
 				try {
@@ -301,17 +301,17 @@ namespace nsoftware.LorviRex {
 						OnChannelReadyToSend(this, e);
 				}
 				catch (Exception ex) {
-					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					// OnError is called directly here, not through FireError. This runs on the
 					// current thread even when InvokeThrough is set, and it does not pass through
 					// FireError's own catch.
 					if (OnError != null) {
 						AmqpclassicErrorEventArgs errorArgs = new AmqpclassicErrorEventArgs();
-						errorArgs._ErrorCode = __iplx.GetCode();
-						errorArgs._Description = __iplx.GetDescription();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(__iplx);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -324,7 +324,7 @@ namespace nsoftware.LorviRex {
 				AmqpclassicConnectedEventArgs e = new AmqpclassicConnectedEventArgs();
 				// Charset is copied from the connection before the args reach the handler. Any
 				// string conversion in the args can then use the connection's current setting.
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._StatusCode = statusCode;
 				e._Description = description;
 				IAsyncResult ar;
@@ -341,14 +341,14 @@ namespace nsoftware.LorviRex {
 						OnConnected(this, e);
 				}
 				catch (Exception ex) {
-					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
 						AmqpclassicErrorEventArgs errorArgs = new AmqpclassicErrorEventArgs();
-						errorArgs._ErrorCode = __iplx.GetCode();
-						errorArgs._Description = __iplx.GetDescription();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(__iplx);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -357,7 +357,7 @@ namespace nsoftware.LorviRex {
 		public void FireConnectionStatus(string connectionEvent, int statusCode, string description) {
 			if (OnConnectionStatus != null) {
 				AmqpclassicConnectionStatusEventArgs e = new AmqpclassicConnectionStatusEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._ConnectionEvent = connectionEvent;
 				e._StatusCode = statusCode;
 				e._Description = description;
@@ -375,14 +375,14 @@ namespace nsoftware.LorviRex {
 						OnConnectionStatus(this, e);
 				}
 				catch (Exception ex) {
-					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
 						AmqpclassicErrorEventArgs errorArgs = new AmqpclassicErrorEventArgs();
-						errorArgs._ErrorCode = __iplx.GetCode();
-						errorArgs._Description = __iplx.GetDescription();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(__iplx);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -391,7 +391,7 @@ namespace nsoftware.LorviRex {
 		public void FireDisconnected(int statusCode, string description) {
 			if (OnDisconnected != null) {
 				AmqpclassicDisconnectedEventArgs e = new AmqpclassicDisconnectedEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._StatusCode = statusCode;
 				e._Description = description;
 				IAsyncResult ar;
@@ -408,14 +408,14 @@ namespace nsoftware.LorviRex {
 						OnDisconnected(this, e);
 				}
 				catch (Exception ex) {
-					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
 						AmqpclassicErrorEventArgs errorArgs = new AmqpclassicErrorEventArgs();
-						errorArgs._ErrorCode = __iplx.GetCode();
-						errorArgs._Description = __iplx.GetDescription();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(__iplx);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -426,7 +426,7 @@ namespace nsoftware.LorviRex {
 			// OnError. This prevents an error handler from triggering itself.
 			if (OnError != null) {
 				AmqpclassicErrorEventArgs e = new AmqpclassicErrorEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._ErrorCode = errorCode;
 				e._Description = description;
 				IAsyncResult ar;
@@ -443,8 +443,8 @@ namespace nsoftware.LorviRex {
 						OnError(this, e);
 				}
 				catch (Exception ex) {
-					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
-					((ComponentBase)obj).SetError(__iplx);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -453,7 +453,7 @@ namespace nsoftware.LorviRex {
 		public void FireLog(int logLevel, string message, string logType) {
 			if (OnLog != null) {
 				AmqpclassicLogEventArgs e = new AmqpclassicLogEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._LogLevel = logLevel;
 				e._Message = message;
 				e._LogType = logType;
@@ -471,14 +471,14 @@ namespace nsoftware.LorviRex {
 						OnLog(this, e);
 				}
 				catch (Exception ex) {
-					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
 						AmqpclassicErrorEventArgs errorArgs = new AmqpclassicErrorEventArgs();
-						errorArgs._ErrorCode = __iplx.GetCode();
-						errorArgs._Description = __iplx.GetDescription();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(__iplx);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -487,7 +487,7 @@ namespace nsoftware.LorviRex {
 		public void FireMessageIn(string channelName, string consumerTag, long deliveryTag, bool redelivered, string exchangeName, string routingKey, int messageCount, int[] accept) {
 			if (OnMessageIn != null) {
 				AmqpclassicMessageInEventArgs e = new AmqpclassicMessageInEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._ChannelName = channelName;
 				e._ConsumerTag = consumerTag;
 				e._DeliveryTag = deliveryTag;
@@ -512,14 +512,14 @@ namespace nsoftware.LorviRex {
 						OnMessageIn(this, e);
 				}
 				catch (Exception ex) {
-					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
 						AmqpclassicErrorEventArgs errorArgs = new AmqpclassicErrorEventArgs();
-						errorArgs._ErrorCode = __iplx.GetCode();
-						errorArgs._Description = __iplx.GetDescription();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(__iplx);
+					obj.SetError(handlerError);
 				}
 				// This write-back sits outside the try block. The handler's Accept value is
 				// returned even when the handler threw after changing it.
@@ -531,7 +531,7 @@ namespace nsoftware.LorviRex {
 		public void FireMessageOut(string channelName, string exchangeName, string routingKey, string messageId, long deliveryTag, bool accepted) {
 			if (OnMessageOut != null) {
 				AmqpclassicMessageOutEventArgs e = new AmqpclassicMessageOutEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._ChannelName = channelName;
 				e._ExchangeName = exchangeName;
 				e._RoutingKey = routingKey;
@@ -552,14 +552,14 @@ namespace nsoftware.LorviRex {
 						OnMessageOut(this, e);
 				}
 				catch (Exception ex) {
-					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
 						AmqpclassicErrorEventArgs errorArgs = new AmqpclassicErrorEventArgs();
-						errorArgs._ErrorCode = __iplx.GetCode();
-						errorArgs._Description = __iplx.GetDescription();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(__iplx);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -568,7 +568,7 @@ namespace nsoftware.LorviRex {
 		public void FireMessageReturned(string channelName, int replyCode, string replyText, string exchangeName, string routingKey) {
 			if (OnMessageReturned != null) {
 				AmqpclassicMessageReturnedEventArgs e = new AmqpclassicMessageReturnedEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._ChannelName = channelName;
 				e._ReplyCode = replyCode;
 				e._ReplyText = replyText;
@@ -588,14 +588,14 @@ namespace nsoftware.LorviRex {
 						OnMessageReturned(this, e);
 				}
 				catch (Exception ex) {
-					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
 						AmqpclassicErrorEventArgs errorArgs = new AmqpclassicErrorEventArgs();
-						errorArgs._ErrorCode = __iplx.GetCode();
-						errorArgs._Description = __iplx.GetDescription();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(__iplx);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -604,7 +604,7 @@ namespace nsoftware.LorviRex {
 		public void FireSSLServerAuthentication(byte[] certEncoded, string certSubject, string certIssuer, string status, bool[] accept) {
 			if (OnSSLServerAuthentication != null) {
 				AmqpclassicSSLServerAuthenticationEventArgs e = new AmqpclassicSSLServerAuthenticationEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._CertEncodedB = certEncoded;
 				e._CertSubject = certSubject;
 				e._CertIssuer = certIssuer;
@@ -624,14 +624,14 @@ namespace nsoftware.LorviRex {
 						OnSSLServerAuthentication(this, e);
 				}
 				catch (Exception ex) {
-					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
 						AmqpclassicErrorEventArgs errorArgs = new AmqpclassicErrorEventArgs();
-						errorArgs._ErrorCode = __iplx.GetCode();
-						errorArgs._Description = __iplx.GetDescription();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(__iplx);
+					obj.SetError(handlerError);
 				}
 				// The decision is copied back even if the handler threw, so the value left in
 				// e._Accept at that point is what the connection sees.
@@ -643,7 +643,7 @@ namespace nsoftware.LorviRex {
 		public void FireSSLStatus(string message) {
 			if (OnSSLStatus != null) {
 				AmqpclassicSSLStatusEventArgs e = new AmqpclassicSSLStatusEventArgs();
-				e.Charset = ((ComponentBase)obj).GetCharset();
+				e.Charset = obj.GetCharset();
 				e._Message = message;
 				IAsyncResult ar;
 				try {
@@ -659,14 +659,14 @@ namespace nsoftware.LorviRex {
 						OnSSLStatus(this, e);
 				}
 				catch (Exception ex) {
-					AmqpException __iplx = new AmqpException(ex, -1, "External application error: " + ex.Message);
+					AmqpException handlerError = new AmqpException(ex, -1, "External application error: " + ex.Message);
 					if (OnError != null) {
 						AmqpclassicErrorEventArgs errorArgs = new AmqpclassicErrorEventArgs();
-						errorArgs._ErrorCode = __iplx.GetCode();
-						errorArgs._Description = __iplx.GetDescription();
+						errorArgs._ErrorCode = handlerError.GetCode();
+						errorArgs._Description = handlerError.GetDescription();
 						OnError(this, errorArgs);
 					}
-					((ComponentBase)obj).SetError(__iplx);
+					obj.SetError(handlerError);
 				}
 			}
 		}
@@ -731,14 +731,14 @@ namespace nsoftware.LorviRex {
 		public Firewall Firewall {
 			get {
 				try {
-					FirewallSettings __iqrRet = obj.GetFirewall();
+					FirewallSettings val = obj.GetFirewall();
 					// A null settings object from the connection is returned as null rather than
 					// as an empty wrapper. The same null rule applies to Message and the
 					// certificate properties.
-					return __iqrRet == null ? null : new Firewall(__iqrRet);
+					return val == null ? null : new Firewall(val);
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 			set {
@@ -747,8 +747,8 @@ namespace nsoftware.LorviRex {
 					// unwrapped to the inner settings object first.
 					obj.SetFirewall(value == null ? null : value.Unwrap());
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 		}
@@ -782,11 +782,11 @@ namespace nsoftware.LorviRex {
 		public AMQPCMessage Message {
 			get {
 				try {
-					MessageProperties __iqrRet = obj.PendingMessage();
-					return __iqrRet == null ? null : new AMQPCMessage(__iqrRet);
+					MessageProperties val = obj.PendingMessage();
+					return val == null ? null : new AMQPCMessage(val);
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 			set {
@@ -794,8 +794,8 @@ namespace nsoftware.LorviRex {
 					// Setting Message replaces the message that PublishMessage will send.
 					obj.PendingMessage(value == null ? null : value.Unwrap());
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 		}
@@ -827,11 +827,11 @@ namespace nsoftware.LorviRex {
 		public AMQPCMessage ReceivedMessage {
 			get {
 				try {
-					MessageProperties __iqrRet = obj.ReceivedMessage();
-					return __iqrRet == null ? null : new AMQPCMessage(__iqrRet);
+					MessageProperties val = obj.ReceivedMessage();
+					return val == null ? null : new AMQPCMessage(val);
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 		}
@@ -863,19 +863,19 @@ namespace nsoftware.LorviRex {
 		public Certificate SSLAcceptServerCert {
 			get {
 				try {
-					CertificateHandle __iqrRet = obj.GetSSLAcceptServerCert();
-					return __iqrRet == null ? null : new Certificate(__iqrRet);
+					CertificateHandle val = obj.GetSSLAcceptServerCert();
+					return val == null ? null : new Certificate(val);
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 			set {
 				try {
 					obj.SetSSLAcceptServerCert(value == null ? null : value.Unwrap());
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 		}
@@ -892,19 +892,19 @@ namespace nsoftware.LorviRex {
 		public Certificate SSLCert {
 			get {
 				try {
-					CertificateHandle __iqrRet = obj.GetSSLCert();
-					return __iqrRet == null ? null : new Certificate(__iqrRet);
+					CertificateHandle val = obj.GetSSLCert();
+					return val == null ? null : new Certificate(val);
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 			set {
 				try {
 					obj.SetSSLCert(value == null ? null : value.Unwrap());
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 		}
@@ -921,11 +921,11 @@ namespace nsoftware.LorviRex {
 		public Certificate SSLServerCert {
 			get {
 				try {
-					CertificateHandle __iqrRet = obj.GetSSLServerCert();
-					return __iqrRet == null ? null : new Certificate(__iqrRet);
+					CertificateHandle val = obj.GetSSLServerCert();
+					return val == null ? null : new Certificate(val);
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 		}
@@ -1027,16 +1027,16 @@ namespace nsoftware.LorviRex {
 				try {
 					return obj.GetLocalHost();
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 			set {
 				try {
 					obj.SetLocalHost(value);
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 		}
@@ -1050,16 +1050,16 @@ namespace nsoftware.LorviRex {
 				try {
 					return obj.GetLocalPort();
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 			set {
 				try {
 					obj.SetLocalPort(value);
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 		}
@@ -1183,20 +1183,20 @@ namespace nsoftware.LorviRex {
 		public int Timeout {
 			get {
 				try {
-					// The timeout is read through the TimeoutSettings view of the connection,
-					// while it is set through SetConnectionTimeout on the connection directly.
-					return ((TimeoutSettings)obj).GetConnectionTimeout();
+					// The timeout is read through GetConnectionTimeout on the connection,
+					// and it is set through SetConnectionTimeout on the connection.
+					return obj.GetConnectionTimeout();
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 			set {
 				try {
 					obj.SetConnectionTimeout(value);
 				}
-				catch (AmqpException __ex) {
-					throw new LorviRexAmqpclassicException(__ex);
+				catch (AmqpException ex) {
+					throw new LorviRexAmqpclassicException(ex);
 				}
 			}
 		}
@@ -1275,8 +1275,8 @@ namespace nsoftware.LorviRex {
 				// translation is used by every method below.
 				obj.BindQueue(channelName, queueName, exchangeName, routingKey, noWait);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1298,8 +1298,8 @@ namespace nsoftware.LorviRex {
 				// connection's method.
 				obj.CancelConsumer(channelName, consumerTag, noWait);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1316,8 +1316,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.CloseChannel(channelName);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1335,8 +1335,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.CommitTransaction(channelName);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1360,10 +1360,10 @@ namespace nsoftware.LorviRex {
 			try {
 				// Config receives the whole string unchanged, including multiple
 				// semicolon-separated settings.
-				return ((ComponentBase)obj).Config(configurationString);
+				return obj.Config(configurationString);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1386,8 +1386,8 @@ namespace nsoftware.LorviRex {
 				// consulted by this wrapper.
 				obj.Connect(host, port);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1412,8 +1412,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.Consume(channelName, queueName, consumerTag, noLocal, noAck, exclusive, noWait);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1434,8 +1434,8 @@ namespace nsoftware.LorviRex {
 				// channel label.
 				obj.OpenChannel(channelName);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1460,8 +1460,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.DeclareExchange(channelName, exchangeName, exchangeType, passive, durable, autoDelete, noWait);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1485,8 +1485,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.DeclareQueue(channelName, queueName, passive, durable, exclusive, autoDelete, noWait);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1507,8 +1507,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.DeleteExchange(channelName, exchangeName, ifUnused, noWait);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1530,8 +1530,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.DeleteQueue(channelName, queueName, ifUnused, ifEmpty, noWait);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1548,8 +1548,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.Disconnect();
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1565,8 +1565,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.CheckHeartbeat();
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1586,8 +1586,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.EnablePublishConfirms(channelName, noWait);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1607,8 +1607,8 @@ namespace nsoftware.LorviRex {
 				// Forwards to EnableTransactions on the connection.
 				obj.EnableTransactions(channelName);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1630,8 +1630,8 @@ namespace nsoftware.LorviRex {
 				// Forwards to GetMessage on the connection.
 				obj.GetMessage(channelName, queueName, noAck);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1647,8 +1647,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.Open();
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1672,8 +1672,8 @@ namespace nsoftware.LorviRex {
 				// connection.
 				obj.Publish(channelName, exchangeName, routingKey, mandatory, immediate);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1693,8 +1693,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.PurgeQueue(channelName, queueName, noWait);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1709,8 +1709,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.Recover(channelName, requeue);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1726,8 +1726,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.Reset();
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1743,8 +1743,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.SendPending();
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1762,8 +1762,8 @@ namespace nsoftware.LorviRex {
 			try {
 				obj.RollbackTransaction(channelName);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1779,8 +1779,8 @@ namespace nsoftware.LorviRex {
 				// The accept flag is passed to SetChannelActive on the connection.
 				obj.SetChannelActive(channelName, accept);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1802,8 +1802,8 @@ namespace nsoftware.LorviRex {
 				// Sizes and counts are passed as given. This wrapper does no range checking.
 				obj.SetQos(channelName, prefetchSize, prefetchCount, global);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 	
@@ -1825,8 +1825,8 @@ namespace nsoftware.LorviRex {
 				// The routing key is passed as given, including null or empty.
 				obj.UnbindQueue(channelName, queueName, exchangeName, routingKey);
 			}
-			catch (AmqpException __ex) {
-				throw new LorviRexAmqpclassicException(__ex);
+			catch (AmqpException ex) {
+				throw new LorviRexAmqpclassicException(ex);
 			}
 		}
 		#region Synchronization

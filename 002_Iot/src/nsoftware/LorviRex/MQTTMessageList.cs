@@ -36,9 +36,9 @@ namespace nsoftware.LorviRex {
 
     public bool Remove(MQTTMessage value) {
       if (readOnly) throw new System.NotSupportedException("Operation prohibited: list is read-only.");
-      bool r = m_List.Contains(UnwrapHelper(value));
+      bool found = m_List.Contains(UnwrapHelper(value));
       m_List.Remove(UnwrapHelper(value));
-      return r;
+      return found;
     }
 
     public void CopyTo(MQTTMessage[] array, int index) {

@@ -25,7 +25,7 @@ namespace nsoftware.LorviRex {
   [Description("Gets or sets an object that can be used to synchronize access to this component.")]
   [Browsable(false)]
   [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-  public object SyncRoot { get { return (((Iot.Messaging.ComponentBase)obj).GetSyncObject()); } set { obj.SetSyncObject(value); } }
+  public object SyncRoot { get { return obj.GetSyncObject(); } set { obj.SetSyncObject(value); } }
 
 /// <summary>
 /// This is shared by all instances so LockContext and UnlockContext always pair with the same
@@ -353,7 +353,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireConnected(int statusCode, string description) {
 			if (connectedHandler == null) return;
 			MqttConnectedEventArgs e = new MqttConnectedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._StatusCode = statusCode;
 			e._Description = description;
 			try {
@@ -367,7 +367,7 @@ private static readonly object licenseManagerLock = new object();
 					// whole wait, so the event stays synchronous even when marshalled. That is
 					// what lets results written into the event args, such as Accept, be read back
 					// after the handler returns.
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					// Control.EndInvoke rethrows an exception raised by the handler on the UI
 					// thread, so the catch below also covers handlers run through InvokeThrough.
 					invoker.EndInvoke(ar); }
@@ -377,14 +377,14 @@ private static readonly object licenseManagerLock = new object();
 				// A handler's exception is wrapped with code -1 and an "External application
 				// error: " prefix. OnError hears about it first, and it is then passed to the
 				// client through SetError.
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 		}
 
@@ -392,7 +392,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireConnectionStatus(string connectionEvent, int statusCode, string description) {
 			if (connectionStatusHandler == null) return;
 			MqttConnectionStatusEventArgs e = new MqttConnectionStatusEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._ConnectionEvent = connectionEvent;
 			e._StatusCode = statusCode;
 			e._Description = description;
@@ -400,19 +400,19 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(connectionStatusHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else connectionStatusHandler(this, e);
 			} catch(Exception ex) {
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 		}
 
@@ -420,26 +420,26 @@ private static readonly object licenseManagerLock = new object();
 		public void FireDisconnected(int statusCode, string description) {
 			if (disconnectedHandler == null) return;
 			MqttDisconnectedEventArgs e = new MqttDisconnectedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._StatusCode = statusCode;
 			e._Description = description;
 			try {
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(disconnectedHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else disconnectedHandler(this, e);
 			} catch(Exception ex) {
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 		}
 
@@ -449,22 +449,22 @@ private static readonly object licenseManagerLock = new object();
 			// else is touched.
 			if (errorHandler == null) return;
 			MqttErrorEventArgs e = new MqttErrorEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._ErrorCode = errorCode;
 			e._Description = description;
 			try {
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(errorHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else errorHandler(this, e);
 			} catch(Exception ex) {
 				// No OnError call is made here, because the handler that just threw is OnError
 				// itself. Raising it again would recurse.
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				obj.SetError(handlerError);
 			}
 		}
 
@@ -472,7 +472,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireLog(int logLevel, string message, string logType) {
 			if (logHandler == null) return;
 			MqttLogEventArgs e = new MqttLogEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._LogLevel = logLevel;
 			e._Message = message;
 			e._LogType = logType;
@@ -480,19 +480,19 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(logHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else logHandler(this, e);
 			} catch(Exception ex) {
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 		}
 
@@ -500,7 +500,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireMessageAck(int packetId, int direction, int index) {
 			if (messageAckHandler == null) return;
 			MqttMessageAckEventArgs e = new MqttMessageAckEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._PacketId = packetId;
 			e._Direction = direction;
 			e._Index = index;
@@ -508,19 +508,19 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(messageAckHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else messageAckHandler(this, e);
 			} catch(Exception ex) {
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 		}
 
@@ -528,7 +528,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireMessageIn(int packetId, string topic, int QOS, byte[] message, bool retained, bool duplicate) {
 			if (messageInHandler == null) return;
 			MqttMessageInEventArgs e = new MqttMessageInEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._PacketId = packetId;
 			e._Topic = topic;
 			e._QOS = QOS;
@@ -539,19 +539,19 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(messageInHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else messageInHandler(this, e);
 			} catch(Exception ex) {
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 		}
 
@@ -559,7 +559,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireMessageOut(int packetId, string topic, int QOS, byte[] message, bool retained, bool duplicate) {
 			if (messageOutHandler == null) return;
 			MqttMessageOutEventArgs e = new MqttMessageOutEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._PacketId = packetId;
 			e._Topic = topic;
 			e._QOS = QOS;
@@ -570,19 +570,19 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(messageOutHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else messageOutHandler(this, e);
 			} catch(Exception ex) {
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 		}
 
@@ -590,24 +590,24 @@ private static readonly object licenseManagerLock = new object();
 		public void FireReadyToSend() {
 			if (readyToSendHandler == null) return;
 			MqttReadyToSendEventArgs e = new MqttReadyToSendEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			try {
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(readyToSendHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else readyToSendHandler(this, e);
 			} catch(Exception ex) {
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 		}
 
@@ -620,7 +620,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireSSLServerAuthentication(byte[] certEncoded, string certSubject, string certIssuer, string status, bool[] accept) {
 			if (sslServerAuthenticationHandler == null) return;
 			MqttSSLServerAuthenticationEventArgs e = new MqttSSLServerAuthenticationEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._CertEncodedB = certEncoded;
 			e._CertSubject = certSubject;
 			e._CertIssuer = certIssuer;
@@ -630,19 +630,19 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(sslServerAuthenticationHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else sslServerAuthenticationHandler(this, e);
 			} catch(Exception ex) {
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 			// This runs after the try/catch, so the caller also gets the value when a handler
 			// threw and the error path completed. With no handler attached, the early return
@@ -654,25 +654,25 @@ private static readonly object licenseManagerLock = new object();
 		public void FireSSLStatus(string message) {
 			if (sslStatusHandler == null) return;
 			MqttSSLStatusEventArgs e = new MqttSSLStatusEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._Message = message;
 			try {
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(sslStatusHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else sslStatusHandler(this, e);
 			} catch(Exception ex) {
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 		}
 
@@ -680,7 +680,7 @@ private static readonly object licenseManagerLock = new object();
 		public void FireSubscribed(string topicFilter, int QOS, int responseCode) {
 			if (subscribedHandler == null) return;
 			MqttSubscribedEventArgs e = new MqttSubscribedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._TopicFilter = topicFilter;
 			e._QOS = QOS;
 			e._ResponseCode = responseCode;
@@ -688,19 +688,19 @@ private static readonly object licenseManagerLock = new object();
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(subscribedHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else subscribedHandler(this, e);
 			} catch(Exception ex) {
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 		}
 
@@ -708,25 +708,25 @@ private static readonly object licenseManagerLock = new object();
 		public void FireUnsubscribed(string topicFilters) {
 			if (unsubscribedHandler == null) return;
 			MqttUnsubscribedEventArgs e = new MqttUnsubscribedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._TopicFilters = topicFilters;
 			try {
 				if (invoker != null && invoker.InvokeRequired) {
 					lock(syncObj) {
 					IAsyncResult ar = invoker.BeginInvoke(unsubscribedHandler, new object[]{this, e});
-					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, (int)(10)); }
+					while (!ar.IsCompleted) { Iot.Messaging.Monitors.Sleep(syncObj, 10); }
 					invoker.EndInvoke(ar); }
 				}
 				else unsubscribedHandler(this, e);
 			} catch(Exception ex) {
-				Iot.Messaging.AmqpException vtEx = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					MqttErrorEventArgs errargs = new MqttErrorEventArgs();
-					errargs._ErrorCode = vtEx.GetCode();
-					errargs._Description = vtEx.GetDescription();
+					errargs._ErrorCode = handlerError.GetCode();
+					errargs._Description = handlerError.GetDescription();
 					errorHandler(this, errargs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtEx);
+				obj.SetError(handlerError);
 			}
 		}
 		#endregion
@@ -776,8 +776,7 @@ private static readonly object licenseManagerLock = new object();
 				try {
 				// Every read builds a new MQTTMessageList over the client's current list, so
 				// repeated reads create repeated wrappers.
-				MQTTMessageList res = new MQTTMessageList(obj.GetIncomingMessages(), true);
-				return res;
+				return new MQTTMessageList(obj.GetIncomingMessages(), true);
 				} catch(Iot.Messaging.AmqpException ex) {
 					// Failures here surface as LorviRexException, not LorviRexMqttException as
 					// in the other properties.
@@ -793,8 +792,7 @@ private static readonly object licenseManagerLock = new object();
 		public MQTTMessageList OutgoingMessages {
 			  get {
 				try {
-				MQTTMessageList res = new MQTTMessageList(obj.GetOutgoingMessages(), true);
-				return res;
+				return new MQTTMessageList(obj.GetOutgoingMessages(), true);
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexException(ex);
 				}
@@ -1143,7 +1141,7 @@ private static readonly object licenseManagerLock = new object();
 		public int Timeout {
 			  get {
 				try {
-					return ((Iot.Messaging.TimeoutSettings)obj).GetConnectionTimeout();
+					return obj.GetConnectionTimeout();
 				} catch(Iot.Messaging.AmqpException ex) {
 					throw new LorviRexMqttException(ex);
 				}

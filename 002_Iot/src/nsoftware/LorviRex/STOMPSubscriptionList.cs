@@ -14,17 +14,17 @@ namespace nsoftware.LorviRex {
 
 		/// <summary>The subscription id.</summary>
 		public string Id {
-			get { return obj.GetLabel(); }
+			get { return obj.GetId(); }
 		}
 
 		/// <summary>The subscribed destination.</summary>
 		public string Destination {
-			get { return obj.GetText(); }
+			get { return obj.GetDestination(); }
 		}
 
 		/// <summary>Whether messages on the subscription need acknowledgement.</summary>
 		public bool RequireAcks {
-			get { return obj.IsRequired(); }
+			get { return obj.IsAckRequired(); }
 		}
 	}
 

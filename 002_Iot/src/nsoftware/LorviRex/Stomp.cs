@@ -331,7 +331,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (connectedHandler != null) {
 			
 			StompConnectedEventArgs e = new StompConnectedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._StatusCode = statusCode;
 			e._Description = description;
 			try {
@@ -342,14 +342,14 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				// A handler exception is reported with code -1 and an "External application error:
 				// " prefix. OnError is raised directly on the current thread, not through the
 				// invoker, and then the connection receives the exception.
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -360,7 +360,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (connectionStatusHandler != null) {
 			
 			StompConnectionStatusEventArgs e = new StompConnectionStatusEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._ConnectionEvent = connectionEvent;
 			e._StatusCode = statusCode;
 			e._Description = description;
@@ -369,14 +369,14 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				else connectionStatusHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -387,7 +387,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (disconnectedHandler != null) {
 			
 			StompDisconnectedEventArgs e = new StompDisconnectedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._StatusCode = statusCode;
 			e._Description = description;
 			try {
@@ -395,14 +395,14 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				else disconnectedHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -417,7 +417,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (errorHandler != null) {
 			
 			StompErrorEventArgs e = new StompErrorEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._ErrorCode = errorCode;
 			e._Description = description;
 			e._DataB = data;
@@ -426,8 +426,8 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				else errorHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -438,7 +438,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (logHandler != null) {
 			
 			StompLogEventArgs e = new StompLogEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._LogLevel = logLevel;
 			e._Message = message;
 			e._LogType = logType;
@@ -447,14 +447,14 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				else logHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -470,7 +470,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (messageInHandler != null) {
 			
 			StompMessageInEventArgs e = new StompMessageInEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._MessageId = messageId;
 			e._SubscriptionId = subscriptionId;
 			e._Destination = destination;
@@ -482,14 +482,14 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				else messageInHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
 			// The write-back comes after the catch, so a value the handler set before it threw is
 			// still returned to the caller.
@@ -503,7 +503,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (messageOutHandler != null) {
 			
 			StompMessageOutEventArgs e = new StompMessageOutEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._Destination = destination;
 			e._DataB = data;
 			e._ContentType = contentType;
@@ -512,14 +512,14 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				else messageOutHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -530,20 +530,20 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (readyToSendHandler != null) {
 			
 			StompReadyToSendEventArgs e = new StompReadyToSendEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			try {
 				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(readyToSendHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else readyToSendHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -554,21 +554,21 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (receiptInHandler != null) {
 			
 			StompReceiptInEventArgs e = new StompReceiptInEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._ReceiptId = receiptId;
 			try {
 				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(receiptInHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else receiptInHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -579,21 +579,21 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (receiptOutHandler != null) {
 			
 			StompReceiptOutEventArgs e = new StompReceiptOutEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._ReceiptId = receiptId;
 			try {
 				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(receiptOutHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else receiptOutHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -608,7 +608,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (sslServerAuthenticationHandler != null) {
 			
 			StompSSLServerAuthenticationEventArgs e = new StompSSLServerAuthenticationEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._CertEncodedB = certEncoded;
 			e._CertSubject = certSubject;
 			e._CertIssuer = certIssuer;
@@ -619,14 +619,14 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				else sslServerAuthenticationHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
 			accept[0] = e._Accept;
        }
@@ -638,21 +638,21 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (sslStatusHandler != null) {
 			
 			StompSSLStatusEventArgs e = new StompSSLStatusEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._Message = message;
 			try {
 				if (invoker != null && invoker.InvokeRequired) { lock(syncObj) { IAsyncResult ar = invoker.BeginInvoke(sslStatusHandler, new object[] {this, e}); while (!ar.IsCompleted) Iot.Messaging.Monitors.Sleep(syncObj, 10); invoker.EndInvoke(ar); } }
 				else sslStatusHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -663,7 +663,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (subscribedHandler != null) {
 			
 			StompSubscribedEventArgs e = new StompSubscribedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._Id = id;
 			e._Destination = destination;
 			e._RequireAcks = requireAcks;
@@ -672,14 +672,14 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				else subscribedHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -690,7 +690,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 		if (unsubscribedHandler != null) {
 			
 			StompUnsubscribedEventArgs e = new StompUnsubscribedEventArgs();
-			e.Charset = ((Iot.Messaging.ComponentBase)obj).GetCharset();
+			e.Charset = obj.GetCharset();
 			e._Id = id;
 			e._Destination = destination;
 			try {
@@ -698,14 +698,14 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				else unsubscribedHandler(this, e);
 			}
 			catch (Exception ex){
-				Iot.Messaging.AmqpException vtex = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
+				Iot.Messaging.AmqpException handlerError = new Iot.Messaging.AmqpException(ex, -1, "External application error: " + ex.Message);
 				if (errorHandler != null) {
 					StompErrorEventArgs errArgs = new StompErrorEventArgs();
-					errArgs._ErrorCode = vtex.GetCode();
-					errArgs._Description = vtex.GetDescription();
+					errArgs._ErrorCode = handlerError.GetCode();
+					errArgs._Description = handlerError.GetDescription();
 					errorHandler(this, errArgs);
 				}
-				((Iot.Messaging.ComponentBase)obj).SetError(vtex);
+				obj.SetError(handlerError);
 			}
        }
 	}
@@ -768,8 +768,8 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 			return new STOMPHeaderList(obj.CustomHeaders(), false);
 		}
 		
-		catch (Iot.Messaging.AmqpException vtex) {
-		throw new LorviRexException(vtex);
+		catch (Iot.Messaging.AmqpException e) {
+		throw new LorviRexException(e);
 		}
 
 		}
@@ -786,8 +786,8 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 			return new STOMPHeaderList(obj.MessageHeaders(), true);
 		}
 		
-		catch (Iot.Messaging.AmqpException vtex) {
-		throw new LorviRexException(vtex);
+		catch (Iot.Messaging.AmqpException e) {
+		throw new LorviRexException(e);
 		}
 
 		}
@@ -897,8 +897,8 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 			return new STOMPSubscriptionList(obj.Subscriptions(), true);
 		}
 		
-		catch (Iot.Messaging.AmqpException vtex) {
-		throw new LorviRexException(vtex);
+		catch (Iot.Messaging.AmqpException e) {
+		throw new LorviRexException(e);
 		}
 
 		}
@@ -917,7 +917,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public bool Connected { 
 		get { 
 		try {
-			return obj.IsConnected();;
+			return obj.IsConnected();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -931,7 +931,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 				rtk_pass = true;
 			}
 		try {
-			obj.Disconnect(value);
+			obj.SetConnected(value);
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -950,7 +950,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public string ContentType { 
 		get { 
 		try {
-			return obj.ContentType();;
+			return obj.ContentType();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -980,7 +980,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public int IncomingHeartbeat { 
 		get { 
 		try {
-			return obj.IncomingHeartbeat();;
+			return obj.IncomingHeartbeat();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1010,7 +1010,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public string LocalHost { 
 		get { 
 		try {
-			return obj.GetLocalHost();;
+			return obj.GetLocalHost();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1039,7 +1039,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public int LocalPort { 
 		get { 
 		try {
-			return obj.GetLocalPort();;
+			return obj.GetLocalPort();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1069,7 +1069,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public int OutgoingHeartbeat { 
 		get { 
 		try {
-			return obj.OutgoingHeartbeat();;
+			return obj.OutgoingHeartbeat();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1099,7 +1099,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public string Password { 
 		get { 
 		try {
-			return obj.Password();;
+			return obj.Password();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1130,7 +1130,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public bool ReadyToSend { 
 		get { 
 		try {
-			return obj.GetReadyToSend();;
+			return obj.GetReadyToSend();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1148,7 +1148,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public string RemoteHost { 
 		get { 
 		try {
-			return obj.GetRemoteHost();;
+			return obj.GetRemoteHost();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1182,7 +1182,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public int RemotePort { 
 		get { 
 		try {
-			return obj.GetRemotePort();;
+			return obj.GetRemotePort();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1212,7 +1212,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public bool RequestReceipts { 
 		get { 
 		try {
-			return obj.SendReceipts();;
+			return obj.SendReceipts();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1242,7 +1242,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public bool SSLEnabled { 
 		get { 
 		try {
-			return obj.GetSSLEnabled();;
+			return obj.GetSSLEnabled();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1274,7 +1274,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public int Timeout { 
 		get { 
 		try {
-			return ((Iot.Messaging.TimeoutSettings)obj).GetConnectionTimeout();;
+			return obj.GetConnectionTimeout();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1304,7 +1304,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public string TransactionId { 
 		get { 
 		try {
-			return obj.TransactionId();;
+			return obj.TransactionId();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
@@ -1334,7 +1334,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 	public string User { 
 		get { 
 		try {
-			return obj.Username();;
+			return obj.Username();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {

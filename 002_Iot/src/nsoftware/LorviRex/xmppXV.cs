@@ -308,9 +308,9 @@ namespace nsoftware.LorviRex {
       if (readOnly) throw new System.NotSupportedException("Operation prohibited: list is read-only.");
       // The underlying IList.Remove returns nothing, so presence is checked first to report
       // whether an item was removed.
-      bool r = m_List.Contains(UnwrapHelper(value));
+      bool found = m_List.Contains(UnwrapHelper(value));
       m_List.Remove(UnwrapHelper(value));
-      return r;
+      return found;
     }
 
     /// <summary>
@@ -1004,9 +1004,9 @@ namespace nsoftware.LorviRex {
     /// </summary>
     public bool Remove(AMQPMessage value) {
       if (readOnly) throw new System.NotSupportedException("Operation prohibited: list is read-only.");
-      bool r = m_List.Contains(UnwrapHelper(value));
+      bool found = m_List.Contains(UnwrapHelper(value));
       m_List.Remove(UnwrapHelper(value));
-      return r;
+      return found;
     }
 
     public void CopyTo(AMQPMessage[] array, int index) {
