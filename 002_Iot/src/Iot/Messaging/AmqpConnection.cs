@@ -350,17 +350,17 @@ namespace Iot.Messaging
 		{
 			if (setting.Y())
 			{
-				return linkDefaults.GetSettleMode() + "";
+				return linkDefaults.GetSndSettleMode() + "";
 			}
 			
-			linkDefaults.SetSettleMode(setting.Q());
+			linkDefaults.SetSndSettleMode(setting.Q());
 		}
 		else if (setting.B("SenderSettleMode") && (setting.Y()))
 		{
 			link = this.FindLink(setting.m());
 			if (link == null)
 				throw new AmqpException(202, "No link named '" + setting.m() + "' exists.");
-			return link.GetSettleMode() + "";
+			return link.GetSndSettleMode() + "";
 		}
 		else if (setting.B("DefaultCredit"))
 		{
@@ -375,25 +375,25 @@ namespace Iot.Messaging
 		{
 			if (setting.Y())
 			{
-				return sessionDefaults.GetCountdown() + "";
+				return sessionDefaults.GetIncomingWindow() + "";
 			}
 			
-			sessionDefaults.SetCountdown(setting.Q());
+			sessionDefaults.SetIncomingWindow(setting.Q());
 		}
 		else if (setting.B("DefaultOutgoingWindow"))
 		{
 			if (setting.Y())
 			{
-				return sessionDefaults.GetTicks() + "";
+				return sessionDefaults.GetOutgoingWindow() + "";
 			}
 
-			sessionDefaults.SetTicks(setting.Q());
+			sessionDefaults.SetOutgoingWindow(setting.Q());
 		}
 		else if (setting.B("RejectErrorCondition"))
 		{
 			if (setting.Y())
 			{
-				return outcome.IsList();
+				return outcome.GetRejectErrorCondition();
 			}
 			
 			outcome.SetRejectErrorCondition(setting.f());
@@ -402,7 +402,7 @@ namespace Iot.Messaging
 		{
 			if (setting.Y())
 			{
-				return outcome.IsMap();
+				return outcome.GetRejectErrorDescription();
 			}
 			
 			outcome.SetRejectErrorDescription(setting.f());
@@ -411,7 +411,7 @@ namespace Iot.Messaging
  		{
 			if (setting.Y())
 			{
-				return outcome.GetItemCount() + "";
+				return outcome.GetModifiedDeliveryFailed() + "";
 			}
 			
 			outcome.SetModifiedDeliveryFailed(setting.U());
@@ -420,7 +420,7 @@ namespace Iot.Messaging
 		{
 			if (setting.Y())
 			{
-				return outcome.GetTypeCode() + "";
+				return outcome.GetModifiedUndeliverableHere() + "";
 			}
 			
 			outcome.SetModifiedUndeliverableHere(setting.U());
@@ -438,10 +438,10 @@ namespace Iot.Messaging
 		{
 			if (setting.Y())
 			{
-				return linkDefaults.GetOutgoingBufferSize() + "";
+				return linkDefaults.GetCreditThreshold() + "";
 			}
 			
-			linkDefaults.SetOutgoingBufferSize(setting.Q());
+			linkDefaults.SetCreditThreshold(setting.Q());
 		}
 		else if (setting.B("SimplifiedJSONFormat"))
 		{
@@ -516,10 +516,10 @@ namespace Iot.Messaging
 		fetchTimeout = 60;
 		receiveMode = 0;
 		Y(60);
-		outcome.IsArray();
+		outcome.ResetOutcome();
 		simplifiedJson = true;
 		autoMessageId = false;
-		currentMessage.SetFilter(this);
+		currentMessage.SetConnection(this);
 			
 		SetRemotePort(5672);
 	}
@@ -604,7 +604,7 @@ namespace Iot.Messaging
 			throw new AmqpException(202, "No session named '" + sessionName + "' exists.");
 		if (this.FindLink(linkName) != null)
 			throw new AmqpException(202, "A link named '" + linkName + "' already exists.");
-		if (session.GetSessionCount() > session.GetMaxSize())
+		if (session.GetLinkCount() > session.GetHandleMax())
 			throw new AmqpException(603, "The maximum number of links for this session has been reached.");
 		
 		pendingSession = sessionName;
@@ -625,7 +625,7 @@ namespace Iot.Messaging
 			throw new AmqpException(202, "No session named '" + sessionName + "' exists.");		
 		if (this.FindLink(linkName) != null)
 			throw new AmqpException(202, "A link named '" + linkName + "' already exists.");	
-		if (session.GetSessionCount() > session.GetMaxSize())
+		if (session.GetLinkCount() > session.GetHandleMax())
 			throw new AmqpException(603, "The maximum number of links for this session has been reached.");
 		
 		pendingSession = sessionName;
@@ -656,11 +656,11 @@ namespace Iot.Messaging
 		link = this.FindLink(linkName);
 		if (link == null)
 			throw new AmqpException(202, "No link named '" + linkName + "' exists.");
-		if (link.GetLinkState() != 0)
+		if (link.GetRole() != 0)
 			throw new AmqpException(202, "The specified link is a receiver link and cannot send messages.");
-		if (link.GetErrorCode() != 3)
+		if (link.GetLinkState() != 3)
 			throw new AmqpException(202, "The specified link is not attached.");
-		if (!link.IsIdle())
+		if (!link.IsReadyToSend())
 			throw new AmqpException(135, link.GetBlockedReason());
 		
 		pendingLink = linkName;
@@ -677,11 +677,11 @@ namespace Iot.Messaging
 		link = this.FindLink(linkName);
 		if (link == null)
 			throw new AmqpException(202, "No link named '" + linkName + "' exists.");
-		if (link.GetLinkState() != 1)
+		if (link.GetRole() != 1)
 			throw new AmqpException(202, "The specified link is a sender link and cannot receive messages.");
-		if (link.GetErrorCode() != 3)
+		if (link.GetLinkState() != 3)
 			throw new AmqpException(202, "The specified link is not attached.");
-		if (link.GetUnsettledCount() != 1)
+		if (link.GetReceiveMode() != 1)
 			throw new AmqpException(202, "The specified receiver link is operating in rmAutomatic (0) mode; this method is only valid rmSyncGet (1) mode.");
 		
 		pendingLink = linkName;
@@ -694,7 +694,7 @@ namespace Iot.Messaging
 	public void ResetCurrentMessage()
 	{
 		currentMessage.Reset();
-		currentMessage.SetFilter(this);
+		currentMessage.SetConnection(this);
 	}
 		
 	public override void ToggleTlsPort()
@@ -909,7 +909,7 @@ namespace Iot.Messaging
 			{
 				for (i = 0; i < links.Q(); i++)
 				{
-					message = ((LinkState)links.J(i)).GetLinkEndpoint();
+					message = ((LinkState)links.J(i)).GetSendingMessage();
 					if (message != null)
 					{
 						SendNonBlocking(message);
@@ -1027,16 +1027,16 @@ namespace Iot.Messaging
 					session = new MessageSegment();
 					session.CopyFrom(sessionDefaults);
 					
-					session.SetLabel(pendingSession);
-					session.SetMode(NextChannel());
+					session.SetName(pendingSession);
+					session.SetChannel(NextChannel());
 					
 					this.SendFrame(BuildBegin(session));
-					session.SetFirstIndex(1);
+					session.SetState(1);
 					
 					sessions.Add(session);
 					
 					// Block our thread until our session is started
-					while (session.GetFirstIndex() != 3)
+					while (session.GetState() != 3)
 						base.QQ();
 					break;
 					
@@ -1046,18 +1046,18 @@ namespace Iot.Messaging
 					sender = new LinkState();
 					sender.CopyFrom(linkDefaults);
 					
-					sender.SetPendingValue(session.GetMode());
+					sender.SetChannel(session.GetChannel());
 					sender.SetLinkName(pendingLink);
 					
-					sender.SetRemoteCredit(NextLinkHandle());
-					sender.SetLinkState(0);
+					sender.SetHandle(NextLinkHandle());
+					sender.SetRole(0);
 					
 					sender.SetTargetAddress(pendingAddress);
 					
-					sender.SetSessionEndpoint(session);
+					sender.SetSession(session);
 					
 					links.Add(sender);
-					session.AddSession(sender);
+					session.AddLink(sender);
 					
 					AttachLink(sender, true);
  					break;
@@ -1068,21 +1068,21 @@ namespace Iot.Messaging
 					receiver = new LinkState();
 					receiver.CopyFrom(linkDefaults);
 					
-					receiver.SetPendingValue(session.GetMode());
+					receiver.SetChannel(session.GetChannel());
 					receiver.SetLinkName(pendingLink);
 					
-					receiver.SetRemoteCredit(NextLinkHandle());
-					receiver.SetLinkState(1);
+					receiver.SetHandle(NextLinkHandle());
+					receiver.SetRole(1);
 					
 					receiver.SetSourceAddress(pendingAddress);
 					if (receiveMode == 1)
 						receiver.SetLinkCredit(0);
-					receiver.SetUnsettledCount(receiveMode);
+					receiver.SetReceiveMode(receiveMode);
 					
-					receiver.SetSessionEndpoint(session);
+					receiver.SetSession(session);
 					
 					links.Add(receiver);
-					session.AddSession(receiver);
+					session.AddLink(receiver);
 					
 					AttachLink(receiver, true);
 					
@@ -1093,15 +1093,15 @@ namespace Iot.Messaging
 					link = this.FindLink(pendingLink);
 					
 					if (autoMessageId)
-						currentMessage.SetPayloadKind(NewMessageId());
+						currentMessage.SetMessageId(NewMessageId());
 					
 					message = new DataMessage();
 					message.CopyFrom(currentMessage);
 					
-					message.SetSegment(link.GetSessionEndpoint());
-					message.SetSession(link);
+					message.SetSession(link.GetSession());
+					message.SetLink(link);
 					
-					message.GetSegment().AddMessage(message);
+					message.GetSession().AddMessage(message);
 
 					message.SetDirection(1);
 					outgoingMessages.Add(message);
@@ -1115,10 +1115,10 @@ namespace Iot.Messaging
 					link = this.FindLink(pendingLink);
 					
 					this.SendFrame(this.BuildDetach(link));
-					link.SetErrorCode(4);
+					link.SetLinkState(4);
 
 					// Block our thread until our link is closed
-					while (link.GetErrorCode() != 6)
+					while (link.GetLinkState() != 6)
 						base.QQ();
 					this.DropLink(link);
 					break;
@@ -1126,10 +1126,10 @@ namespace Iot.Messaging
 				case 5: // End Session
 					session = this.FindSessionByName(pendingSession);
 					
-					this.SendFrame(BuildEnd(session.GetMode()));
-					session.SetFirstIndex(4);
+					this.SendFrame(BuildEnd(session.GetChannel()));
+					session.SetState(4);
 					
-					while (session.GetFirstIndex() != 5)
+					while (session.GetState() != 5)
 						base.QQ();
 					this.DropSession(session);
 					break;
@@ -1146,9 +1146,9 @@ namespace Iot.Messaging
 					link = this.FindLink(pendingLink);
 					
 					link.SetLinkCredit(1);
-					link.SetAttached(false);
+					link.SetDrain(false);
 					
-					this.SendFrame(this.BuildFlow(link.GetSessionEndpoint(), link));
+					this.SendFrame(this.BuildFlow(link.GetSession(), link));
 					
 					deadline = fetchTimeout == 0 ? long.MaxValue : Clock.t() + fetchTimeout * 1000;
 					while (Clock.t() < deadline && link.GetLinkCredit() > 0)
@@ -1156,12 +1156,12 @@ namespace Iot.Messaging
 					
 					if (link.GetLinkCredit() > 0)
 					{
-						link.SetAttached(true);
+						link.SetDrain(true);
 						
-						this.SendFrame(this.BuildFlow(link.GetSessionEndpoint(), link));
+						this.SendFrame(this.BuildFlow(link.GetSession(), link));
 						
 						// The peer may end the session instead of answering the drain.
-						while (link.GetLinkCredit() > 0 && link.GetSessionEndpoint() != null)
+						while (link.GetLinkCredit() > 0 && link.GetSession() != null)
 							DoEvents();
 						
 						throw new AmqpException(201, "Fetch message timeout; did not receive a message from the AMQP peer.");
@@ -1261,7 +1261,7 @@ namespace Iot.Messaging
 				{
 				case 15: // Receive SASL Mechanisms and send SASL Init
 					ExpectFrame(frame, 64);
-					mechanisms = ((SaslMechanisms) frame.Performative()).GetTypeClass();
+					mechanisms = ((SaslMechanisms) frame.Performative()).GetSaslServerMechanisms();
 					this.CheckSaslMechanism(mechanisms);
 					this.SendFrame(BuildSaslInit());
 					state = 17;
@@ -1281,9 +1281,9 @@ namespace Iot.Messaging
 				case 7: // Receive Open
 					ExpectFrame(frame, 16);
 					open = (OpenFrame) frame.Performative();
-					channelMax = open.IsArray() > maxSessionCount ? maxSessionCount : open.IsArray();
-					negotiatedFrameSize = open.GetTypeClass() > maxFrameSize ? maxFrameSize : open.GetTypeClass();
-					remoteIdleTimeout = open.IsList();
+					channelMax = open.GetChannelMax() > maxSessionCount ? maxSessionCount : open.GetChannelMax();
+					negotiatedFrameSize = open.GetMaxFrameSize() > maxFrameSize ? maxFrameSize : open.GetMaxFrameSize();
+					remoteIdleTimeout = open.GetIdleTimeout();
 					state = 9;
 					break;
 
@@ -1295,7 +1295,7 @@ namespace Iot.Messaging
 
 						if (performative == 17)
 						{
-							channel = ((BeginFrame) frame.Performative()).Reset();
+							channel = ((BeginFrame) frame.Performative()).GetRemoteChannel();
 							session = FindSessionByChannel(channel);
 							if (session == null)
 							{
@@ -1383,20 +1383,20 @@ namespace Iot.Messaging
 		DataMessage message;
 		ErrorCondition endError, error;
 
-		switch (session.GetFirstIndex())
+		switch (session.GetState())
 		{
 			case 1:
 				ExpectFrame(frame, 17);
 				
-				session.SetLastIndex(frame.Channel());
+				session.SetRemoteChannel(frame.Channel());
 				
 				begin = (BeginFrame) frame.Performative();
-				session.SetCredit(begin.GetTypeClass());
-				session.SetWindow(begin.IsNull());
-				session.SetLimit(begin.GetOutgoingWindow());
-				session.SetMaxSize(begin.IsList() > session.GetMaxSize() ? session.GetMaxSize() : begin.IsList());
+				session.SetNextIncomingId(begin.GetNextOutgoingId());
+				session.SetRemoteIncomingWindow(begin.GetIncomingWindow());
+				session.SetRemoteOutgoingWindow(begin.GetOutgoingWindow());
+				session.SetHandleMax(begin.GetHandleMax() > session.GetHandleMax() ? session.GetHandleMax() : begin.GetHandleMax());
 				
-				session.SetFirstIndex(3);
+				session.SetState(3);
 				break;
 
 			case 3:
@@ -1409,10 +1409,10 @@ namespace Iot.Messaging
 					if (performative == 18)
 					{
 						attach = (AttachFrame) frame.Performative();
-						link = this.FindLink(attach.IsMap());
+						link = this.FindLink(attach.GetName());
 						if (link == null)
 						{
-							this.OnError(600, "No link with name '" + attach.IsMap() + "' exists.");
+							this.OnError(600, "No link with name '" + attach.GetName() + "' exists.");
 							break;
 						}
 					}
@@ -1420,7 +1420,7 @@ namespace Iot.Messaging
 					if (performative == 22)
 					{
 						handle = ((DetachFrame) frame.Performative()).GetHandle();
-						link = session.FindSession(handle);
+						link = session.FindLink(handle);
 						if (link == null)
 						{
 							this.OnError(600, "No link with handle '" + handle + "' exists.");
@@ -1432,29 +1432,29 @@ namespace Iot.Messaging
 				}
 				else if (performative == 19) // Flow
 				{
-					LogInfo("Flow frame received; updating state for session '" + session.GetLabel() + "'.");
+					LogInfo("Flow frame received; updating state for session '" + session.GetName() + "'.");
 					flow = (FlowFrame) frame.Performative();
 					if (flow.HasNextOutgoingId())
-						session.SetCredit(flow.IsArray());
+						session.SetNextIncomingId(flow.GetNextOutgoingId());
 
 					if (flow.HasOutgoingWindow())
-						session.SetLimit(flow.IsList());
+						session.SetRemoteOutgoingWindow(flow.GetOutgoingWindow());
 
-					if (flow.GetTypeCode())
-						session.SetWindow(flow.GetNextIncomingId() + flow.GetIncomingWindow() - session.GetElapsed());
+					if (flow.HasNextIncomingId())
+						session.SetRemoteIncomingWindow(flow.GetNextIncomingId() + flow.GetIncomingWindow() - session.GetNextOutgoingId());
 					else
 						throw new AmqpException(600, "Malformed flow frame received; the 'next-incoming-id' field is missing.");
 					
-					for (i = 0; i < session.GetSessionCount(); i++)
+					for (i = 0; i < session.GetLinkCount(); i++)
 					{
-						link = session.GetSession(i);
+						link = session.GetLink(i);
 						if (link.UpdateStateFlag(1))
 							NotifyLinkReadyToSend(link.GetLinkName());
 					}
 					
 					if (flow.HasItem(4))
 					{
-						link = session.FindSession(flow.GetItemCount());
+						link = session.FindLink(flow.GetHandle());
 						HandleLinkFrame(session, link, frame);
 					}
 				}
@@ -1462,27 +1462,27 @@ namespace Iot.Messaging
 				{
 					disposition = (DispositionFrame) frame.Performative();
 					// HandleLinkFrame settles the whole first..last range
-					message = session.FindMessage(disposition.IsArray());
+					message = session.FindMessage(disposition.GetFirst());
 					if (message == null)
 						this.OnError(600, "Malformed disposition frame received.");
 					else
-						HandleLinkFrame(session, message.GetSession(), frame);
+						HandleLinkFrame(session, message.GetLink(), frame);
 				}
 				else if (performative == 20) // Transfer
 				{
-					link = session.FindSession(((TransferFrame) frame.Performative()).IsArray());
+					link = session.FindLink(((TransferFrame) frame.Performative()).GetHandle());
 					HandleLinkFrame(session, link, frame);
 				}
 				else if (performative == 23)	// End
 				{
 					// The peer ended the session; respond
-					this.SendFrame(BuildEnd(session.GetMode()));
+					this.SendFrame(BuildEnd(session.GetChannel()));
 
-					endError = ((EndFrame) frame.Performative()).AsUByte();
+					endError = ((EndFrame) frame.Performative()).GetError();
 					if (endError != null)
 						this.OnError(600, FormatError(endError, 1));
 					
-					session.SetFirstIndex(5);
+					session.SetState(5);
 					this.DropSession(session);
 				}
 				break;
@@ -1491,11 +1491,11 @@ namespace Iot.Messaging
 				if (frame.PerformativeCode() != 23)
 					return;
 
-				error = ((EndFrame) frame.Performative()).AsUByte();
+				error = ((EndFrame) frame.Performative()).GetError();
 				if (error != null)
 					throw new AmqpException(600, FormatError(error, 1));
 				
-				session.SetFirstIndex(5);
+				session.SetState(5);
 				break;
 			}
 	}
@@ -1515,34 +1515,34 @@ namespace Iot.Messaging
 		int[] result;
 		ErrorCondition detachError, error;
 
-		switch (link.GetErrorCode())
+		switch (link.GetLinkState())
 		{
 			case 1:
 				ExpectFrame(frame, 18);
 				
 				attach = (AttachFrame) frame.Performative();
-				if (!link.GetLinkName().Equals(attach.IsMap()))
+				if (!link.GetLinkName().Equals(attach.GetName()))
 					throw new AmqpException(600, "Malformed attach frame; the local and remote link names do not match.");
 				
-				link.SetPeerDeliveryCount(attach.Reset());
+				link.SetRemoteHandle(attach.GetHandle());
 				role = attach.GetRole() ? 1 : 0;
-				if (role == link.GetLinkState())
+				if (role == link.GetRole())
 					throw new AmqpException(600, "Malformed attach frame; the local and remote link roles are the same.");
 
 				if (attach.HasMaxMessageSize())
-					link.SetMaxMessageSize(attach.GetTypeClass() > link.GetMaxMessageSize() ? link.GetMaxMessageSize() : attach.GetTypeClass());
+					link.SetMaxMessageSize(attach.GetMaxMessageSize() > link.GetMaxMessageSize() ? link.GetMaxMessageSize() : attach.GetMaxMessageSize());
 				
-				if (link.GetLinkState() == 1)
+				if (link.GetRole() == 1)
 				{
 					if (attach.HasSndSettleMode())
-						link.SetSettleMode(attach.GetDescriptor());
+						link.SetSndSettleMode(attach.GetSndSettleMode());
 					if (attach.HasRcvSettleMode())
-						link.SetLinkRole(attach.GetRcvSettleMode());
+						link.SetRcvSettleMode(attach.GetRcvSettleMode());
 					if (attach.HasInitialDeliveryCount())
-						link.SetDeliveryCount((int) attach.IsList());
+						link.SetDeliveryCount((int) attach.GetInitialDeliveryCount());
 				}
 				
-				link.SetErrorCode(3);
+				link.SetLinkState(3);
 				break;
 				
 			case 3:
@@ -1553,26 +1553,26 @@ namespace Iot.Messaging
 					LogInfo("Flow frame received; updating state for link '" + link.GetLinkName() + "'.");
 					flow = (FlowFrame) frame.Performative();
 					
-					if (link.GetLinkState() == 0)
+					if (link.GetRole() == 0)
 					{
 						// The delivery-count may be null before the receiver has seen the attach; it then counts from 0.
 						if (!flow.HasLinkCredit())
 							throw new AmqpException(600, "Malformed flow frame; the credit field must be present.");
 
-						link.SetLinkCredit(flow.IsMap() + flow.GetValueBytes() - link.GetDeliveryCount());
-						link.SetAttached(flow.IsDrain());
+						link.SetLinkCredit(flow.GetDeliveryCount() + flow.GetLinkCredit() - link.GetDeliveryCount());
+						link.SetDrain(flow.IsDrain());
 					}
 					else
 					{
 						// The receiver keeps its own credit: the sender's flow (possibly the echo of an older
 						// flow) takes from it only the deliveries counted beyond ours, as after a drain.
-						if (flow.GetTypeClass() && flow.IsMap() > link.GetDeliveryCount())
+						if (flow.HasDeliveryCount() && flow.GetDeliveryCount() > link.GetDeliveryCount())
 						{
-							link.SetLinkCredit(link.GetLinkCredit() - (flow.IsMap() - link.GetDeliveryCount()));
-							link.SetDeliveryCount(flow.IsMap());
+							link.SetLinkCredit(link.GetLinkCredit() - (flow.GetDeliveryCount() - link.GetDeliveryCount()));
+							link.SetDeliveryCount(flow.GetDeliveryCount());
 						}
-						if (flow.GetDescriptor())
-							link.SetLinkHandle(flow.GetAvailable());
+						if (flow.HasAvailable())
+							link.SetAvailable(flow.GetAvailable());
 					}
 					
 					if (link.UpdateStateFlag(0))
@@ -1581,11 +1581,11 @@ namespace Iot.Messaging
 				else if(performative == 21) // Disposition
 				{
 					disposition = (DispositionFrame) frame.Performative();
-					if (link.GetLinkState() == 0) //sender link
+					if (link.GetRole() == 0) //sender link
 					{
-						deliveryState = disposition.GetDescriptor();
+						deliveryState = disposition.GetState();
 						
-						first = disposition.IsArray();
+						first = disposition.GetFirst();
 						last = disposition.HasLast() ? disposition.GetLast() : first;
  
 						for (id = first; id <= last; id++)
@@ -1603,11 +1603,11 @@ namespace Iot.Messaging
 							session.RemoveMessage(id);
 
 							outcome.CopyFrom(deliveryState);
-							OnMessageOutcome(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded(), 1, deliveryState.GetTypeClass());
-							outcome.IsArray();
+							OnMessageOutcome(session.GetName(), link.GetLinkName(), message.GetMessageId(), 1, deliveryState.GetOutcomeKind());
+							outcome.ResetOutcome();
 							
 							outgoingMessages.Remove(message);
-							this.OnMessageOut(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded());
+							this.OnMessageOut(session.GetName(), link.GetLinkName(), message.GetMessageId());
 						}
 					}
 				}
@@ -1617,69 +1617,69 @@ namespace Iot.Messaging
 					session.ConsumeCredit();
 					link.ConsumeCreditWithoutFlag();
 					
-					message = this.FindIncomingMessage(transfer.GetEncodedLength());
+					message = this.FindIncomingMessage(transfer.GetDeliveryId());
 					
 					if (message == null)
 					{
 						message = new DataMessage();
 						message.SetDirection(2);
-						message.SetFilter(this);
+						message.SetConnection(this);
 						
 						incomingMessages.Add(message);
 					}
 					
-					message.AddEntry(frame);
+					message.AddFrame(frame);
 					if (transfer.IsSettled())
-						message.SetDirty(true);
+						message.SetReceivedSettled(true);
 					
 					if (!transfer.HasMore())
 					{
-						if (message.IsDirty() && link.GetSettleMode() == 0)
+						if (message.IsReceivedSettled() && link.GetSndSettleMode() == 0)
 							throw new AmqpException(600, "Sender's settle mode is 'unsettled', but a settled message was received.");
-						if (!message.IsDirty() && link.GetSettleMode() == 1)
+						if (!message.IsReceivedSettled() && link.GetSndSettleMode() == 1)
 							throw new AmqpException(600, "Sender's settle mode is 'settled', but an unsettled message was received.");
 						
-						settleMode = link.GetSettleMode() == 2 ? transfer.GetItemCount() : link.GetLinkRole();
+						settleMode = link.GetSndSettleMode() == 2 ? transfer.GetRcvSettleMode() : link.GetRcvSettleMode();
 						
 						if (settleMode == 0)	//first
 						{
-							message.ParseEntries();
-							message.SetEditable(message.IsDirty());
+							message.ParseSections();
+							message.SetSettled(message.IsReceivedSettled());
 							
 							incomingMessage = message;
 							incomingMessages.Remove(message);
 							
 							result = new int[1];
 							
-							outcome.IsArray();
-							outcome.CreateBoolean(true);
+							outcome.ResetOutcome();
+							outcome.SetInMessageHandler(true);
 							
-							OnMessageIn(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded(), result);
-							if (!message.IsDirty() && (link.GetSettleMode() != 1))
+							OnMessageIn(session.GetName(), link.GetLinkName(), message.GetMessageId(), result);
+							if (!message.IsReceivedSettled() && (link.GetSndSettleMode() != 1))
 							{
 								if ((result[0] < 0) || (result[0] > 3))
 									throw new AmqpException(202, "Invalid message state '" + result[0] + "'.");
 								
-								outcome.SetTypeCode(result[0]);
-								this.SendFrame(BuildDisposition(1, transfer.GetEncodedLength(), true, session.GetMode(), outcome));
-								OnMessageOutcome(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded(), 0, outcome.GetTypeClass());
-								outcome.IsArray();
+								outcome.SetOutcomeKind(result[0]);
+								this.SendFrame(BuildDisposition(1, transfer.GetDeliveryId(), true, session.GetChannel(), outcome));
+								OnMessageOutcome(session.GetName(), link.GetLinkName(), message.GetMessageId(), 0, outcome.GetOutcomeKind());
+								outcome.ResetOutcome();
 							}
 						}
 						else
 							throw new AmqpException("QoS2 Message is not supported.");
 					}
 					
-					if (link.GetUnsettledCount() == 0)	//automatic
+					if (link.GetReceiveMode() == 0)	//automatic
 					{
-						if (session.GetCountdown() <= 0)
+						if (session.GetIncomingWindow() <= 0)
 						{
-							LogInfo("Incoming window has dropped below threshold; sending a flow frame to update it to " + (sessionDefaults.GetCountdown()) + ".");
-							session.SetCountdown(sessionDefaults.GetCountdown());
-							session.SetTicks(sessionDefaults.GetTicks());
+							LogInfo("Incoming window has dropped below threshold; sending a flow frame to update it to " + (sessionDefaults.GetIncomingWindow()) + ".");
+							session.SetIncomingWindow(sessionDefaults.GetIncomingWindow());
+							session.SetOutgoingWindow(sessionDefaults.GetOutgoingWindow());
 							this.SendFrame(this.BuildFlow(session, null));
 						}
-						if (link.GetLinkCredit() <= link.GetOutgoingBufferSize())
+						if (link.GetLinkCredit() <= link.GetCreditThreshold())
 						{
 							LogInfo("Link credit has dropped below threshold; sending a flow frame to update it to " + (linkDefaults.GetLinkCredit()) + ".");
 							link.SetLinkCredit(link.GetMaxCredit());
@@ -1691,11 +1691,11 @@ namespace Iot.Messaging
 				{
 					this.SendFrame(this.BuildDetach(link));
 
-					detachError = ((DetachFrame) frame.Performative()).GetEncodedLength();
+					detachError = ((DetachFrame) frame.Performative()).GetError();
 					if (detachError != null)
 						this.OnError(600, FormatError(detachError, 2));
 					
-					link.SetErrorCode(6);
+					link.SetLinkState(6);
 					this.DropLink(link);
 				}
 				break;
@@ -1704,11 +1704,11 @@ namespace Iot.Messaging
 				if (frame.PerformativeCode() != 22)
 					return;
 
-				error = ((DetachFrame) frame.Performative()).GetEncodedLength();
+				error = ((DetachFrame) frame.Performative()).GetError();
 				if (error != null)
 					throw new AmqpException(600, FormatError(error, 2));
 				
-				link.SetErrorCode(6);
+				link.SetLinkState(6);
 				break;
 		}
 	}
@@ -1717,10 +1717,10 @@ namespace Iot.Messaging
 	{
 		Frame frame;
 		
-		int i = message.GetEntryCount() - 1;
+		int i = message.GetFrameCount() - 1;
 		while (i >= 0)
 		{
-			frame = message.GetEntry(i);
+			frame = message.GetFrame(i);
 			if (frame.Ticket() == 0)
 				return frame;
 			i--;
@@ -1729,16 +1729,16 @@ namespace Iot.Messaging
 		if (message.GetRemainingBytes() <= 0)
 			return null;
 
-		MessageSegment session = message.GetSegment();
-		LinkState link = message.GetSession();
+		MessageSegment session = message.GetSession();
+		LinkState link = message.GetLink();
 
 		frame = BuildTransfer(link, null);
 		
 		TransferFrame transfer = (TransferFrame) frame.Performative();
-		transfer.SetDeliveryId(message.GetSequenceNumber());
+		transfer.SetDeliveryId(message.GetDeliveryId());
 		transfer.SetMore(true);
-		if (link.GetSettleMode() == 2)
-			transfer.SetSettled(message.IsEditable());
+		if (link.GetSndSettleMode() == 2)
+			transfer.SetSettled(message.IsSettled());
 		
 		// The frame, its header and transfer included, stays within the negotiated frame size.
 		long room = negotiatedFrameSize - frame.Encode().Length;
@@ -1747,7 +1747,7 @@ namespace Iot.Messaging
 		
 		if (message.GetReadOffset() == 0)
 		{
-			if (message.GetValueType() != 16 && (!EncodingHelper.IsNullOrEmpty(message.GetPayloadText()) || !EncodingHelper.IsNullOrEmpty(message.GetPayloadKind())))
+			if (message.GetValueType() != 16 && (!EncodingHelper.IsNullOrEmpty(message.GetContentEncoding()) || !EncodingHelper.IsNullOrEmpty(message.GetContentType())))
 			{
 				this.OnError(202, "Warning: ContentType and ContentEncoding are ignored unless message's ValueType is mvtBinary (16).");
 			}
@@ -1757,7 +1757,7 @@ namespace Iot.Messaging
 		frame.SetPayload(chunk);
 		transfer.SetMore(message.GetRemainingBytes() > 0);
 
-		message.AddEntry(frame);
+		message.AddFrame(frame);
 		frame.SetFrameSink(message);
 		frame.SetFrameBody(link);
 
@@ -1767,26 +1767,26 @@ namespace Iot.Messaging
 	
 	private void SendBlocking(DataMessage message)
 	{
-		LogInfo("Starting blocking send for message with delivery Id '" + message.GetSequenceNumber() + "'.");
-		MessageSegment session = message.GetSegment();
-		LinkState link = message.GetSession();
+		LogInfo("Starting blocking send for message with delivery Id '" + message.GetDeliveryId() + "'.");
+		MessageSegment session = message.GetSession();
+		LinkState link = message.GetLink();
 
 		try
 		{
-			link.SetLinkEndpoint(message);
+			link.SetSendingMessage(message);
 			Frame frame;
 			while ((frame = NextTransferFrame(message)) != null)
 			{
-				if (!link.IsIdle())
+				if (!link.IsReadyToSend())
 				{
-					if (session.GetWindow() <= 0)
-						LogInfo("Outgoing window for session '" + session.GetLabel() + "' has been consumed, waiting...");
+					if (session.GetRemoteIncomingWindow() <= 0)
+						LogInfo("Outgoing window for session '" + session.GetName() + "' has been consumed, waiting...");
 					if (link.GetLinkCredit() <= 0)
 						LogInfo("All credit for link '" + link.GetLinkName() + "' has been consumed, waiting...");
 
 					if (!link.IsSendingInProgress())
 					{
-						while (!link.IsIdle())
+						while (!link.IsReadyToSend())
 							base.QQ();
 					}
 				}
@@ -1800,12 +1800,12 @@ namespace Iot.Messaging
 			
 			message.SetSequence(1);
 
-			if (message.GetSession().GetSettleMode() == 1 || (message.GetSession().GetSettleMode() == 2 && message.IsEditable()))
+			if (message.GetLink().GetSndSettleMode() == 1 || (message.GetLink().GetSndSettleMode() == 2 && message.IsSettled()))
 			{
-				message.GetSegment().RemoveMessage(message.GetSequenceNumber());
+				message.GetSession().RemoveMessage(message.GetDeliveryId());
 				outgoingMessages.Remove(message);
 
-				this.OnMessageOut(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded());
+				this.OnMessageOut(session.GetName(), link.GetLinkName(), message.GetMessageId());
 			}
 			else
 			{
@@ -1813,8 +1813,8 @@ namespace Iot.Messaging
 					base.QQ();
 			}
 			
-			link.SetLinkEndpoint(null);
-			LogInfo("Successfully sent message with delivery Id '" + message.GetSequenceNumber() + "'.");
+			link.SetSendingMessage(null);
+			LogInfo("Successfully sent message with delivery Id '" + message.GetDeliveryId() + "'.");
 		}
 		catch (AmqpException ex)
 		{
@@ -1825,18 +1825,18 @@ namespace Iot.Messaging
 	
 	private void SendNonBlocking(DataMessage message)
 	{
-		LogInfo("Starting non-blocking send for message with delivery Id '" + message.GetSequenceNumber() + "'.");
-		MessageSegment session = message.GetSegment();
-		LinkState link = message.GetSession();
+		LogInfo("Starting non-blocking send for message with delivery Id '" + message.GetDeliveryId() + "'.");
+		MessageSegment session = message.GetSession();
+		LinkState link = message.GetLink();
 
-		if (!link.IsIdle() && !link.IsSendingInProgress())
+		if (!link.IsReadyToSend() && !link.IsSendingInProgress())
 		{
 			LogInfo(link.GetBlockedReason());
 			return;
 		}
 
 		Frame frame = NextTransferFrame(message);
-		link.SetLinkEndpoint(message);
+		link.SetSendingMessage(message);
 		link.UpdateStateFlag(4);
 		
 		try
@@ -1858,39 +1858,39 @@ namespace Iot.Messaging
 		if (message.GetRemainingBytes() <= 0) //all sent
 		{
 			message.SetSequence(1);
-			link.SetLinkEndpoint(null);
+			link.SetSendingMessage(null);
 			
 			if (link.UpdateStateFlag(5))
 				NotifyLinkReadyToSend(link.GetLinkName());
 
-			if (link.GetSettleMode() == 1 || (link.GetSettleMode() == 2 && message.IsEditable()))
+			if (link.GetSndSettleMode() == 1 || (link.GetSndSettleMode() == 2 && message.IsSettled()))
 			{
-				session.RemoveMessage(message.GetSequenceNumber());
+				session.RemoveMessage(message.GetDeliveryId());
 				outgoingMessages.Remove(message);
 
-				this.OnMessageOut(session.GetLabel(), link.GetLinkName(), message.GetPayloadEncoded());
+				this.OnMessageOut(session.GetName(), link.GetLinkName(), message.GetMessageId());
 			}
 		}
 
 		if (!((TransferFrame) frame.Performative()).HasMore())
 			link.ConsumeCredit();
 		session.AdvanceWindow();
-		LogInfo("Successfully sent message with delivery Id '" + message.GetSequenceNumber() + "'.");
+		LogInfo("Successfully sent message with delivery Id '" + message.GetDeliveryId() + "'.");
 	}
 	
 	private void AbortSend(DataMessage message)
 	{
 		// A delivery cut into several frames and not all sent yet is aborted.
 		Frame frame = NextTransferFrame(message);
-		if (frame != null && (message.GetEntryCount() > 1 || ((TransferFrame) frame.Performative()).HasMore()))
+		if (frame != null && (message.GetFrameCount() > 1 || ((TransferFrame) frame.Performative()).HasMore()))
 		{
-			((TransferFrame) frame.Performative()).CreateBoolean(true);
+			((TransferFrame) frame.Performative()).SetAborted(true);
 			this.SendFrame(frame);
 		}
 
 		outgoingMessages.Remove(message);
-		message.GetSession().SetLinkEndpoint(null);
-		message.GetSegment().RemoveMessage(message.GetSequenceNumber());
+		message.GetLink().SetSendingMessage(null);
+		message.GetSession().RemoveMessage(message.GetDeliveryId());
 	}
 	
 	//Logging helpers:
@@ -2008,18 +2008,18 @@ namespace Iot.Messaging
 	private Frame BuildSaslInit()
 	{
 		SaslInit init = new SaslInit();
-		init.SetSymbolValue(saslMode == 1 ? "ANONYMOUS" : "PLAIN");
-		init.SetStringValue(GetRemoteHost());
+		init.SetMechanism(saslMode == 1 ? "ANONYMOUS" : "PLAIN");
+		init.SetHostname(GetRemoteHost());
 		
 		if (saslMode == 1)
 		{
-			init.SetBinaryValue(EncodingHelper.FX("ANONYMOUS"));
+			init.SetInitialResponse(EncodingHelper.FX("ANONYMOUS"));
 		}
 		else
 		{
 			SaslResponder responder = new SaslResponder();
 			string response = responder.GetResponse(username, password, authorizationIdentity);
-			init.SetBinaryValue(EncodingHelper.FX(response));
+			init.SetInitialResponse(EncodingHelper.FX(response));
 		}
 		
 		Frame frame = new Frame();
@@ -2058,14 +2058,14 @@ namespace Iot.Messaging
 	private Frame BuildBegin(MessageSegment session)
 	{
 		BeginFrame begin = new BeginFrame();
-		begin.SetNextOutgoingId(session.GetElapsed());
-		begin.SetIncomingWindow(session.GetCountdown());
-		begin.SetOutgoingWindow(session.GetTicks());
+		begin.SetNextOutgoingId(session.GetNextOutgoingId());
+		begin.SetIncomingWindow(session.GetIncomingWindow());
+		begin.SetOutgoingWindow(session.GetOutgoingWindow());
 		begin.SetHandleMax(maxLinkHandles);
 		
 		Frame frame = new Frame();
 		frame.SetPerformative(begin);
-		frame.SetChannel(session.GetMode());
+		frame.SetChannel(session.GetChannel());
 		
 		return frame;
 	}
@@ -2086,18 +2086,18 @@ namespace Iot.Messaging
 		AttachFrame attach = new AttachFrame();
 		
 		attach.SetName(link.GetLinkName());
-		attach.SetHandle(link.GetRemoteCredit());
-		attach.SetRole(link.GetLinkState() == 1);
-		attach.SetSndSettleMode(link.GetSettleMode());
-		attach.SetRcvSettleMode(link.GetLinkRole());
+		attach.SetHandle(link.GetHandle());
+		attach.SetRole(link.GetRole() == 1);
+		attach.SetSndSettleMode(link.GetSndSettleMode());
+		attach.SetRcvSettleMode(link.GetRcvSettleMode());
 		attach.SetSourceAddress(link.GetSourceAddress());
 		attach.SetTargetAddress(link.GetTargetAddress());
 		attach.SetMaxMessageSize(link.GetMaxMessageSize());
-		attach.SetInitialDeliveryCount(link.GetNegotiatedSize());
+		attach.SetInitialDeliveryCount(link.GetInitialDeliveryCount());
 		
 		Frame frame = new Frame();
 		frame.SetPerformative(attach);
-		frame.SetChannel(link.GetSessionEndpoint().GetMode());
+		frame.SetChannel(link.GetSession().GetChannel());
 		
 		return frame;
 	}
@@ -2106,11 +2106,11 @@ namespace Iot.Messaging
 	{
 		DetachFrame detach = new DetachFrame();
 		detach.SetClosed(true);
-		detach.SetHandle(link.GetRemoteCredit());
+		detach.SetHandle(link.GetHandle());
 		
 		Frame frame = new Frame();
 		frame.SetPerformative(detach);
-		frame.SetChannel(link.GetSessionEndpoint().GetMode());
+		frame.SetChannel(link.GetSession().GetChannel());
 		
 		return frame;
 	}
@@ -2119,15 +2119,15 @@ namespace Iot.Messaging
 	{
 		Frame frame = new Frame();
 		TransferFrame transfer = new TransferFrame();
-		transfer.SetHandle(link.GetRemoteCredit());
+		transfer.SetHandle(link.GetHandle());
 		transfer.SetDeliveryTag(EncodingHelper.z(link.GetDeliveryCount(), 4));
-		transfer.SetSettled(link.GetSettleMode() == 1);
-		transfer.SetRcvSettleMode(link.GetLinkRole());
+		transfer.SetSettled(link.GetSndSettleMode() == 1);
+		transfer.SetRcvSettleMode(link.GetRcvSettleMode());
 		
 		frame.SetPerformative(transfer);
 		frame.SetPayload(payload);
 		
-		frame.SetChannel(link.GetSessionEndpoint().GetMode());
+		frame.SetChannel(link.GetSession().GetChannel());
 		
 		return frame;
 	}
@@ -2136,21 +2136,21 @@ namespace Iot.Messaging
 	{
 		Frame frame = new Frame();
 		FlowFrame flow = new FlowFrame();
-		flow.SetNextIncomingId(session.GetCredit());
-		flow.SetIncomingWindow(session.GetCountdown());
-		flow.SetNextOutgoingId(session.GetElapsed());
-		flow.SetOutgoingWindow(session.GetTicks());
+		flow.SetNextIncomingId(session.GetNextIncomingId());
+		flow.SetIncomingWindow(session.GetIncomingWindow());
+		flow.SetNextOutgoingId(session.GetNextOutgoingId());
+		flow.SetOutgoingWindow(session.GetOutgoingWindow());
 		
 		if (link != null)
 		{
-			flow.SetHandle(link.GetRemoteCredit());
+			flow.SetHandle(link.GetHandle());
 			flow.SetDeliveryCount(link.GetDeliveryCount());
 			flow.SetLinkCredit(link.GetLinkCredit());
-			flow.SetDrain(link.IsAttached());
+			flow.SetDrain(link.IsDrain());
 		}
 		
 		frame.SetPerformative(flow);
-		frame.SetChannel(session.GetMode());
+		frame.SetChannel(session.GetChannel());
 		return frame;
 	}
 	
@@ -2179,7 +2179,7 @@ namespace Iot.Messaging
 		for (int i = 0; i < sessions.Q(); i++)
 		{
 			MessageSegment session = (MessageSegment)sessions.J(i);
-			if (session.GetLabel().Equals(name)) return session;
+			if (session.GetName().Equals(name)) return session;
 		}
 		return null;
 	}
@@ -2189,7 +2189,7 @@ namespace Iot.Messaging
 		for(int i = 0; i < sessions.Q(); i++)
 		{
 			MessageSegment session = (MessageSegment)sessions.J(i);
-			if(session.GetLastIndex() == channel) return session;
+			if(session.GetRemoteChannel() == channel) return session;
 		}
 		return null;
 	}
@@ -2199,7 +2199,7 @@ namespace Iot.Messaging
 		for(int i = 0; i < sessions.Q(); i++)
 		{
 			MessageSegment session = (MessageSegment)sessions.J(i);
-			if(session.GetMode() == channel) return session;
+			if(session.GetChannel() == channel) return session;
 		}
 		return null;
 	}
@@ -2219,7 +2219,7 @@ namespace Iot.Messaging
 		for (int i = 0; i < links.Q(); i++)
 		{
 			LinkState link = (LinkState)links.J(i);
-			if (link.GetRemoteCredit() == handle) return link;
+			if (link.GetHandle() == handle) return link;
 		}		
 		return null;
 	}
@@ -2229,8 +2229,8 @@ namespace Iot.Messaging
 		for (int i = 0; i < incomingMessages.Q(); i++)
 		{
 			DataMessage message = (DataMessage)incomingMessages.J(i);
-			TransferFrame transfer = (TransferFrame)message.GetEntry(0).Performative();
-			if (transfer.GetEncodedLength() == deliveryId)
+			TransferFrame transfer = (TransferFrame)message.GetFrame(0).Performative();
+			if (transfer.GetDeliveryId() == deliveryId)
 				return message;
 		}
 		return null;
@@ -2261,7 +2261,7 @@ namespace Iot.Messaging
 		
 		string text = "Condition: " + condition;
 		if (error.HasDescription())
-			text = text + "\r\nDescription: " + error.IsNull();
+			text = text + "\r\nDescription: " + error.GetDescription();
 		if (error.HasInfo())
 		{
 			text += "\r\nInfo:";
@@ -2360,7 +2360,7 @@ namespace Iot.Messaging
 		for(int i = 0; i < sessions.Q(); i++)
 		{
 			MessageSegment session = (MessageSegment)sessions.J(i);
-			if(session.GetLabel().Equals(name)) return i;
+			if(session.GetName().Equals(name)) return i;
 		}
 		return -1;
 	}
@@ -2370,12 +2370,12 @@ namespace Iot.Messaging
 		try
 		{
 			this.SendFrame(this.BuildAttach(link));
-			link.SetErrorCode(1);
+			link.SetLinkState(1);
 			
 			// Block our thread until our link is opened, or the peer refuses it by ending the session
-			while (link.GetErrorCode() != 3)
+			while (link.GetLinkState() != 3)
 			{
-				if (link.GetSessionEndpoint() == null)
+				if (link.GetSession() == null)
 					throw new AmqpException(600, "The AMQP peer ended the session.");
 				base.QQ();
 			}
@@ -2384,10 +2384,10 @@ namespace Iot.Messaging
 		}
 		catch (System.Exception ex)
 		{
-			if (removeOnFailure && link.GetSessionEndpoint() != null)
+			if (removeOnFailure && link.GetSession() != null)
 			{
-				link.GetSessionEndpoint().RemoveSession(link);
-				link.SetSessionEndpoint(null);
+				link.GetSession().RemoveLink(link);
+				link.SetSession(null);
 				links.Remove(link);
 			}
 			
@@ -2398,19 +2398,19 @@ namespace Iot.Messaging
 	private void DropSession(MessageSegment session)
 	{
 		sessions.Remove(session);
-		for (int i = 0; i < session.GetSessionCount(); i++)
+		for (int i = 0; i < session.GetLinkCount(); i++)
 		{
-			session.GetSession(i).SetSessionEndpoint(null);
-			links.Remove(session.GetSession(i));
+			session.GetLink(i).SetSession(null);
+			links.Remove(session.GetLink(i));
 		}
 	}
 	
 	private void DropLink(LinkState link)
 	{
 		links.Remove(link);
-		MessageSegment session = link.GetSessionEndpoint();
-		session.RemoveSession(link);
-		link.SetSessionEndpoint(null);
+		MessageSegment session = link.GetSession();
+		session.RemoveLink(link);
+		link.SetSession(null);
 	}
 }
 }

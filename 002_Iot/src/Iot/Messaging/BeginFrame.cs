@@ -8,15 +8,15 @@ namespace Iot.Messaging {
 		/// <summary>
 		/// Reads the remote channel from field 0, or 0 when it is absent.
 		/// </summary>
-		public int Reset() {
+		public int GetRemoteChannel() {
 			return UShortOr(GetItem(0), 0);
 		}
 
-		public long GetTypeClass() {
+		public long GetNextOutgoingId() {
 			return UIntOr(GetItem(1), 0L);
 		}
 
-		public long IsNull() {
+		public long GetIncomingWindow() {
 			return UIntOr(GetItem(2), 0L);
 		}
 
@@ -28,7 +28,7 @@ namespace Iot.Messaging {
 		/// Reads the handle maximum from field 4; when absent, the largest unsigned 32-bit value
 		/// applies.
 		/// </summary>
-		public long IsList() {
+		public long GetHandleMax() {
 			return UIntOr(GetItem(4), DefaultHandleMax);
 		}
 

@@ -12,76 +12,76 @@ internal sealed class DataMessage : PacketBase {
 	/// Each payload getter returns a neutral value (0 or empty text) when no properties section
 	/// exists, so reading never creates one.
 	/// </summary>
-	public long GetPayloadSize() {
-		return properties == null ? 0L : properties.AsUByte();
+	public long GetAbsoluteExpiryTime() {
+		return properties == null ? 0L : properties.GetAbsoluteExpiryTime();
 	}
 
-	public string GetPayloadText() {
-		return properties == null ? "" : properties.IsList();
+	public string GetContentEncoding() {
+		return properties == null ? "" : properties.GetContentEncoding();
 	}
 
-	private string name = null;
-	public string GetPayloadKind() {
+	private string linkName = null;
+	public string GetContentType() {
+		return properties == null ? "" : properties.GetContentType();
+	}
+
+	public string GetCorrelationId() {
 		return properties == null ? "" : properties.GetCorrelationId();
 	}
 
-	public string GetPayloadLabel() {
-		return properties == null ? "" : properties.IsNull();
+	public long GetCreationTime() {
+		return properties == null ? 0L : properties.GetCreationTime();
 	}
 
-	public long GetPayloadTicks() {
-		return properties == null ? 0L : properties.GetTypeCode();
-	}
-
-	public string GetPayloadFormat() {
+	public string GetGroupId() {
 		return properties == null ? "" : properties.GetGroupId();
 	}
 
-	public string GetName() {
-		return name;
+	public string GetLinkName() {
+		return linkName;
 	}
 
-	public string GetPayloadEncoded() {
-		return properties == null ? "" : properties.GetMessageId(IsFilterPassing());
+	public string GetMessageId() {
+		return properties == null ? "" : properties.GetMessageId(IsSimplifiedJsonFormat());
 	}
 
-	public string GetPayloadValue() {
-		return properties == null ? "" : properties.AsBoolean();
+	public string GetReplyTo() {
+		return properties == null ? "" : properties.GetReplyTo();
 	}
 
-	public string GetPayloadNote() {
-		return properties == null ? "" : properties.Reset();
+	public string GetReplyToGroupId() {
+		return properties == null ? "" : properties.GetReplyToGroupId();
 	}
 
-	public string GetPayloadUnit() {
-		return properties == null ? "" : properties.GetTypeClass();
+	public string GetSubject() {
+		return properties == null ? "" : properties.GetSubject();
 	}
 
-	public string GetPayloadAlias() {
+	public string GetTo() {
+		return properties == null ? "" : properties.GetTo();
+	}
+
+	public string GetUserId() {
 		return properties == null ? "" : properties.GetUserId();
 	}
 
-	public string GetPayloadDescription() {
-		return properties == null ? "" : properties.GetMessageIdText();
-	}
-
-	public long GetHeaderLength() {
+	public long GetDeliveryCount() {
 		return header == null ? 0L : header.GetDeliveryCount();
 	}
 
-	public bool HasHeaderFlag() {
-		return header != null && header.GetEncodedLength();
+	public bool IsDurable() {
+		return header != null && header.IsDurable();
 	}
 
-	public bool HasHeaderOption() {
+	public bool IsFirstAcquirer() {
 		return header != null && header.IsFirstAcquirer();
 	}
 
-	public long GetPayloadOffset() {
+	public long GetGroupSequence() {
 		return properties == null ? 0L : properties.GetGroupSequence();
 	}
 
-	public long GetHeaderOffset() {
+	public long GetTtl() {
 		return header == null ? 0L : header.GetTtl();
 	}
 
@@ -89,128 +89,128 @@ internal sealed class DataMessage : PacketBase {
 	/// Returns 4 when there is no header section, so a message without a header still reports a
 	/// priority code.
 	/// </summary>
-	public int GetHeaderCode() {
-		return header == null ? 4 : header.AsBoolean();
+	public int GetPriority() {
+		return header == null ? 4 : header.GetPriority();
 	}
 
-	public bool IsEditable() {
-		return editable;
+	public bool IsSettled() {
+		return settled;
 	}
 
 	/// <summary>
 	/// Each setter checks editability before it creates the properties section, so a read-only
 	/// message is never given an empty section as a side effect.
 	/// </summary>
-	public void SetPayloadOffset(long value) {
+	public void SetAbsoluteExpiryTime(long value) {
 		EnsureEditable();
 		if (properties == null) properties = new PropertiesFrame();
 		properties.SetAbsoluteExpiryTime(value);
 	}
 
-	public void SetPayloadAlias(String value) {
+	public void SetContentEncoding(String value) {
+		EnsureEditable();
+		if (properties == null) properties = new PropertiesFrame();
+		properties.SetContentEncoding(value);
+	}
+
+	public void SetContentType(String value) {
 		EnsureEditable();
 		if (properties == null) properties = new PropertiesFrame();
 		properties.SetContentType(value);
 	}
 
-	public void SetPayloadNote(String value) {
+	public void SetCorrelationId(String value) {
 		EnsureEditable();
 		if (properties == null) properties = new PropertiesFrame();
 		properties.SetCorrelationId(value);
 	}
 
-	public void SetPayloadText(String value) {
-		EnsureEditable();
-		if (properties == null) properties = new PropertiesFrame();
-		properties.SetReplyTo(value);
-	}
-
-	public void SetPayloadSize(long value) {
+	public void SetCreationTime(long value) {
 		EnsureEditable();
 		if (properties == null) properties = new PropertiesFrame();
 		properties.SetCreationTime(value);
 	}
 
-	public void SetPayloadTag(string value) {
+	public void SetGroupId(string value) {
 		EnsureEditable();
 		if (properties == null) properties = new PropertiesFrame();
 		properties.SetGroupId(value);
 	}
 
-	public void SetPayloadKind(string value) {
+	public void SetMessageId(string value) {
 		EnsureEditable();
 		if (properties == null) properties = new PropertiesFrame();
 		properties.SetMessageId(value);
 	}
 
-	public void SetPayloadUnit(string value) {
+	public void SetReplyTo(string value) {
 		EnsureEditable();
 		if (properties == null) properties = new PropertiesFrame();
-		properties.SetSubject(value);
+		properties.SetReplyTo(value);
 	}
 
-	public void SetPayloadFormat(string value) {
+	public void SetReplyToGroupId(string value) {
 		EnsureEditable();
 		if (properties == null) properties = new PropertiesFrame();
 		properties.SetReplyToGroupId(value);
 	}
 
-	public void SetPayloadValue(string value) {
+	public void SetSubject(string value) {
+		EnsureEditable();
+		if (properties == null) properties = new PropertiesFrame();
+		properties.SetSubject(value);
+	}
+
+	public void SetTo(string value) {
 		EnsureEditable();
 		if (properties == null) properties = new PropertiesFrame();
 		properties.SetTo(value);
 	}
 
-	public void SetPayloadLabel(string value) {
+	public void SetUserId(string value) {
 		EnsureEditable();
 		if (properties == null) properties = new PropertiesFrame();
 		properties.SetUserId(value);
 	}
 
-	public void SetPayloadEncoding(string value) {
-		EnsureEditable();
-		if (properties == null) properties = new PropertiesFrame();
-		properties.SetMessageIdText(value);
-	}
-
-	public void SetPayloadStamp(long value) {
+	public void SetGroupSequence(long value) {
 		EnsureEditable();
 		if (properties == null) properties = new PropertiesFrame();
 		properties.SetGroupSequence(value);
 	}
 
-	public void SetHeaderLength(long value) {
+	public void SetDeliveryCount(long value) {
 		EnsureEditable();
 		if (header == null) header = new HeaderFrame();
-		header.CreateULong(value);
+		header.SetDeliveryCount(value);
 	}
 
-	public void SetHeaderFlag(bool value) {
+	public void SetDurable(bool value) {
 		EnsureEditable();
 		if (header == null) header = new HeaderFrame();
 		header.SetDurable(value);
 	}
 
-	public void SetHeaderOption(bool value) {
+	public void SetFirstAcquirer(bool value) {
 		EnsureEditable();
 		if (header == null) header = new HeaderFrame();
 		header.SetFirstAcquirer(value);
 	}
 
-	public void SetHeaderOffset(long value) {
+	public void SetTtl(long value) {
 		EnsureEditable();
 		if (header == null) header = new HeaderFrame();
 		header.SetTtl(value);
 	}
 
-	public void SetHeaderCode(int value) {
+	public void SetPriority(int value) {
 		EnsureEditable();
 		if (header == null) header = new HeaderFrame();
 		header.SetPriority(value);
 	}
 
-	public void SetEditable(bool value) {
-		editable = value;
+	public void SetSettled(bool value) {
+		settled = value;
 	}
 
 	public void SetDirection(int value) {
@@ -350,12 +350,12 @@ internal sealed class DataMessage : PacketBase {
 
 	public void SetValueType(int value) {
 		// Accepts only 0 to 19, the same range the text conversions handle.
-		if (!(value < 0 ? false : value <= 19)) throw new AmqpException(202, "Invalid value type.");
+		if (value < 0 || value > 19) throw new AmqpException(202, "Invalid value type.");
 		valueType = value;
 	}
 
 	public string GetDescriptorText() {
-		return StripDescriptor(body.ToJson(IsFilterPassing()));
+		return StripDescriptor(body.ToJson(IsSimplifiedJsonFormat()));
 	}
 
 	/// <summary>
@@ -371,10 +371,10 @@ internal sealed class DataMessage : PacketBase {
 	private byte[] encoded = null;
 	private int readOffset = 0;
 	private AmqpConnection connection = null;
-	private MessageSegment segment = null;
-	private LinkState session = null;
+	private MessageSegment session = null;
+	private LinkState link = null;
 	private int sequence = 0;
-	private NativeList entries = new NativeList();
+	private NativeList frames = new NativeList();
 	private HeaderFrame header = null;
 	private AmqpData deliveryAnnotations = null;
 	private AmqpData messageAnnotations = null;
@@ -382,98 +382,95 @@ internal sealed class DataMessage : PacketBase {
 	private AmqpData applicationProperties = null;
 	private AmqpData body = null;
 	private AmqpData footer = null;
-	private bool dirty = false;
-	private long sequenceNumber = 0L;
+	private bool receivedSettled = false;
+	private long deliveryId = 0L;
 	private int valueType = 0;
-	private bool editable = true;
+	private bool settled = true;
 	private int direction = 0;
 	/// <summary>
-	/// Reset gives the defaults: editable, direction 0, value type 0 and no sections.
+	/// Reset gives the defaults: settled, direction 0, value type 0 and no sections.
 	/// </summary>
 	public DataMessage() {
 		Reset();
 	}
 
-	public MessageSegment GetSegment() {
-		return segment;
+	public MessageSegment GetSession() {
+		return session;
 	}
 
-	public LinkState GetSession() { return session; }
+	public LinkState GetLink() { return link; }
 
-	public void SetFilter(AmqpConnection value) {
+	public void SetConnection(AmqpConnection value) {
 		connection = value;
 	}
 
-	public void SetSegment(MessageSegment value) {
-		segment = value;
+	public void SetSession(MessageSegment value) {
+		session = value;
 	}
 
-	public void SetSession(LinkState value) {
-		session = value;
+	public void SetLink(LinkState value) {
+		link = value;
 	}
 
 	public void SetSequence(int value) {
 		sequence = value;
 	}
 
-	public Frame GetEntry(int index) {
-			return (Frame)entries.J(index);
+	public Frame GetFrame(int index) {
+			return (Frame)frames.J(index);
 	}
 
-	public void AddEntry(Frame frame) {
-		entries.Add(frame);
+	public void AddFrame(Frame frame) {
+		frames.Add(frame);
 	}
 
-	public int GetEntryCount() {
-		return entries.Q();
+	public int GetFrameCount() {
+		return frames.Q();
 	}
 
-	public void SetDirty(bool value) {
-		dirty = value;
+	public void SetReceivedSettled(bool value) {
+		receivedSettled = value;
 	}
 
-	public bool IsDirty() {
-		return dirty;
+	public bool IsReceivedSettled() {
+		return receivedSettled;
 	}
 
-	public long GetSequenceNumber() {
-		return sequenceNumber;
+	public long GetDeliveryId() {
+		return deliveryId;
 	}
 
-	public void SetSequenceNumberValue(long value) {
-		sequenceNumber = value;
+	public void SetDeliveryId(long value) {
+		deliveryId = value;
 	}
 
 	/// <summary>
 	/// With no connection set, the simplified JSON format is used.
 	/// </summary>
-	public bool IsFilterPassing() {
+	public bool IsSimplifiedJsonFormat() {
 		return connection == null || connection.IsSimplifiedJsonFormat();
 	}
 
 	/// <summary>
-	/// Copies name, header, properties, body, value type, editability and connection only. Annotations, footer,
-	/// direction and segment links stay as they were, and a section missing in the source is not
+	/// Copies link name, header, properties, body, value type, settled flag and connection only. Annotations, footer,
+	/// direction and session and link references stay as they were, and a section missing in the source is not
 	/// cleared here.
 	/// </summary>
 	public void CopyFrom(DataMessage other) {
-		name = other.name;
-		bool missing = other.header == null;
-		if (!missing) {
+		linkName = other.linkName;
+		if (other.header != null) {
 			header = new HeaderFrame();
 			header.CopyFrom(other.header);
 		}
-		missing = other.properties == null;
-		if (!missing) {
+		if (other.properties != null) {
 			properties = new PropertiesFrame();
 			properties.CopyFrom(other.properties);
 		}
-		missing = other.body == null;
-		if (!missing) {
+		if (other.body != null) {
 			body = other.body.Clone();
 		}
 		valueType = other.valueType;
-		editable = other.editable;
+		settled = other.settled;
 		connection = other.connection;
 	}
 
@@ -485,17 +482,17 @@ internal sealed class DataMessage : PacketBase {
 		applicationProperties = null;
 		body = null;
 		footer = null;
-		name = "";
+		linkName = "";
 		encoded = null;
 		readOffset = 0;
-		segment = null;
 		session = null;
+		link = null;
 		sequence = 0;
-		entries = new NativeList();
-		dirty = false;
-		sequenceNumber = 0L;
+		frames = new NativeList();
+		receivedSettled = false;
+		deliveryId = 0L;
 		valueType = 0;
-		editable = true;
+		settled = true;
 		direction = 0;
 		connection = null;
 	}
@@ -506,22 +503,18 @@ internal sealed class DataMessage : PacketBase {
 	/// </summary>
 	private byte[] BuildBytes() {
 		ByteBuffer buffer = new ByteBuffer();
-		bool missing = header == null;
-		if (!missing) buffer.K(header.Encode());
-		missing = properties == null;
-		if (!missing) {
-			// Unless the value type is 16 (binary), the correlation id and content type are
+		if (header != null) buffer.K(header.Encode());
+		if (properties != null) {
+			// Unless the value type is 16 (binary), the content type and content encoding are
 			// cleared on the shared properties object before encoding, so this changes the
 			// message's own properties too.
-			missing = valueType == 16;
-			if (!missing) {
-				properties.SetCorrelationId((string)null);
+			if (valueType != 16) {
 				properties.SetContentType(null);
+				properties.SetContentEncoding(null);
 			}
 			buffer.K(properties.Encode());
 		}
-		missing = body == null;
-		if (!missing) buffer.K(body.Encode());
+		if (body != null) buffer.K(body.Encode());
 		return buffer.c();
 	}
 
@@ -565,11 +558,11 @@ internal sealed class DataMessage : PacketBase {
 	/// frames, and then decodes the sections one after another. A section with the same descriptor
 	/// as an earlier one replaces it, and an unknown descriptor throws 601.
 	/// </summary>
-	public void ParseEntries() {
+	public void ParseSections() {
 		ByteBuffer buffer = new ByteBuffer();
 		int index = 0;
-		while (index < GetEntryCount()) {
-			buffer.K(GetEntry(index).Payload());
+		while (index < GetFrameCount()) {
+			buffer.K(GetFrame(index).Payload());
 			index++;
 		}
 		buffer.h();
@@ -682,7 +675,7 @@ internal sealed class DataMessage : PacketBase {
 	}
 
 	/// <summary>
-	/// Editing is refused by direction, not by the editable flag.
+	/// Editing is refused by direction, not by the settled flag.
 	/// </summary>
 	private void EnsureEditable() {
 		if (direction == 1) throw new AmqpException(605, "Outgoing messages cannot be edited.");

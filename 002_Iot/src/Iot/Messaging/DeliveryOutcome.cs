@@ -11,7 +11,7 @@ namespace Iot.Messaging {
 		/// 35 gives 4, and any other descriptor gives -1. Kind 1 carries an error, and kind 3
 		/// carries flags and annotations.
 		/// </summary>
-		public int GetTypeClass()
+		public int GetOutcomeKind()
 		{
 			switch (GetDescriptorULong())
 			{
@@ -76,10 +76,10 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>
-		/// Despite its name, this clears all request state and the handler flag. It also calls
+		/// Clears all request state and the handler flag. It also calls
 		/// Reset, whose effect is not shown here.
 		/// </summary>
-		public void IsArray()
+		public void ResetOutcome()
 		{
 			Reset();
 			mErrorCondition = "";
@@ -98,7 +98,7 @@ namespace Iot.Messaging {
 		/// <exception cref="AmqpException">Called outside of the MessageIn event handler.</exception>
 		public void SetRejectErrorCondition(String errorCondition)
 		{
-			// Throws 606 unless CreateBoolean(true) has marked the call as being inside the
+			// Throws 606 unless SetInMessageHandler(true) has marked the call as being inside the
 			// MessageIn handler.
 			CheckCanSetProperty("RejectErrorCondition");
 			mErrorCondition = errorCondition;
@@ -151,7 +151,7 @@ namespace Iot.Messaging {
 		/// <summary>
 		/// Sets the outcome kind that will be encoded.
 		/// </summary>
-		public void SetTypeCode(int outcome)
+		public void SetOutcomeKind(int outcome)
 		{
 			mOutcomeKind = outcome;
 		}
@@ -160,9 +160,9 @@ namespace Iot.Messaging {
 		/// Returns the rejection condition, or an empty string when this is not kind 1 or no error
 		/// is present.
 		/// </summary>
-		public String IsList()
+		public String GetRejectErrorCondition()
 		{
-			if (GetTypeClass() != 1)
+			if (GetOutcomeKind() != 1)
 				return "";
 			ErrorCondition error = ErrorCondition.FromDescribedValue(GetItem(0));
 			if (error == null)
@@ -174,43 +174,43 @@ namespace Iot.Messaging {
 		/// Returns the rejection description; the same empty-string rules apply as for the
 		/// condition.
 		/// </summary>
-		public String IsMap()
+		public String GetRejectErrorDescription()
 		{
-			if (GetTypeClass() != 1)
+			if (GetOutcomeKind() != 1)
 				return "";
 			ErrorCondition error = ErrorCondition.FromDescribedValue(GetItem(0));
 			if (error == null)
 				return "";
-			return error.IsNull();
+			return error.GetDescription();
 		}
 
 		/// <summary>
 		/// Reads field 0, the delivery-failed flag, only for the modified outcome (kind 3);
 		/// otherwise returns false.
 		/// </summary>
-		public bool GetItemCount()
+		public bool GetModifiedDeliveryFailed()
 		{
-			return GetTypeClass() == 3 ? BooleanOr(GetItem(0), false) : false;
+			return GetOutcomeKind() == 3 ? BooleanOr(GetItem(0), false) : false;
 		}
 
 		/// <summary>
 		/// Reads field 1, the undeliverable-here flag, only for kind 3; otherwise returns false.
 		/// </summary>
-		public bool GetTypeCode()
+		public bool GetModifiedUndeliverableHere()
 		{
-			return GetTypeClass() == 3 ? BooleanOr(GetItem(1), false) : false;
+			return GetOutcomeKind() == 3 ? BooleanOr(GetItem(1), false) : false;
 		}
 
 		public String GetModifiedMessageAnnotations(bool pretty)
 		{
-			return GetTypeClass() == 3 && GetItem(2) != null ? GetItem(2).ToJson(pretty) : "";
+			return GetOutcomeKind() == 3 && GetItem(2) != null ? GetItem(2).ToJson(pretty) : "";
 		}
 
 		/// <summary>
-		/// Despite its name, this toggles whether the Set methods are allowed. Set it true on
+		/// Toggles whether the Set methods are allowed. Set it true on
 		/// entering the MessageIn handler and false on leaving.
 		/// </summary>
-		public void CreateBoolean(bool isInMessageEventHandler)
+		public void SetInMessageHandler(bool isInMessageEventHandler)
 		{
 			mCanUseSetFunctions = isInMessageEventHandler;
 		}

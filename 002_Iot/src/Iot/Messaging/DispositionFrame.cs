@@ -5,7 +5,7 @@ namespace Iot.Messaging {
 	/// Disposition
 	/// </summary>
 	internal sealed class DispositionFrame: AmqpData {
-		public long IsArray() {
+		public long GetFirst() {
 			return UIntOr(GetItem(1), 0L);
 		}
 
@@ -23,7 +23,7 @@ namespace Iot.Messaging {
 		/// <summary>
 		/// Always returns a new outcome object, even when field 4 is absent.
 		/// </summary>
-		public DeliveryOutcome GetDescriptor() {
+		public DeliveryOutcome GetState() {
 			DeliveryOutcome state = new DeliveryOutcome();
 			state.CopyFrom(GetItem(4));
 			return state;

@@ -17,23 +17,23 @@ namespace Iot.Messaging {
 		/// Fields 2 to 7 read as 0 when absent. Use the matching Has or flag method to tell an
 		/// absent field from a real zero.
 		/// </summary>
-		public long IsArray() {
+		public long GetNextOutgoingId() {
 			return UIntOr(GetItem(2), 0L);
 		}
 
-		public long IsList() {
+		public long GetOutgoingWindow() {
 			return UIntOr(GetItem(3), 0L);
 		}
 
-		public long GetItemCount() {
+		public long GetHandle() {
 			return UIntOr(GetItem(4), 0L);
 		}
 
-		public long IsMap() {
+		public long GetDeliveryCount() {
 			return UIntOr(GetItem(5), 0L);
 		}
 
-		public long GetValueBytes() {
+		public long GetLinkCredit() {
 			return UIntOr(GetItem(6), 0L);
 		}
 
@@ -46,9 +46,9 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>
-		/// Despite its name, this returns whether field 0, the next incoming id, is present.
+		/// Returns whether field 0, the next incoming id, is present.
 		/// </summary>
-		public bool GetTypeCode() {
+		public bool HasNextIncomingId() {
 			return HasItem(0);
 		}
 
@@ -63,7 +63,7 @@ namespace Iot.Messaging {
 		/// <summary>
 		/// These report whether field 5 (delivery count) and field 7 (available) are present.
 		/// </summary>
-		public bool GetTypeClass() {
+		public bool HasDeliveryCount() {
 			return HasItem(5);
 		}
 
@@ -71,7 +71,7 @@ namespace Iot.Messaging {
 			return HasItem(6);
 		}
 
-		public bool GetDescriptor() {
+		public bool HasAvailable() {
 			return HasItem(7);
 		}
 

@@ -1,150 +1,150 @@
 namespace Iot.Messaging {
 
 /// <summary>
-/// Session-level flow state. It holds the counters, the pending messages keyed by sequence number,
+/// Session-level flow state. It holds the counters, the pending messages keyed by delivery id,
 /// and the links attached to the session.
 /// </summary>
 internal sealed class MessageSegment : PacketBase {
-	private long countdown = -1L;
+	private long incomingWindow = -1L;
 
-	private long ticks = -1L;
+	private long outgoingWindow = -1L;
 
-	private long window = -1L;
+	private long remoteIncomingWindow = -1L;
 
-	private long limit = -1L;
+	private long remoteOutgoingWindow = -1L;
 
-	private string label = "";
+	private string name = "";
 
-	private long credit = -1L;
+	private long nextIncomingId = -1L;
 
-	private long elapsed = -1L;
+	private long nextOutgoingId = -1L;
 
-	private long maxSize = -1L;
+	private long handleMax = -1L;
 
-	private int firstIndex = -1;
+	private int state = -1;
 
-	private int lastIndex = -1;
+	private int remoteChannel = -1;
 
-	private int mode = -1;
+	private int channel = -1;
 
-	private long sequence = 0L;
+	private long nextDeliveryId = 0L;
 
 	private NativeList messages = new NativeList();
 
-	private NativeList sessions = new NativeList();
+	private NativeList links = new NativeList();
 	public MessageSegment() {
 		Reset();
 	}
 
-	public long GetCountdown() {
-		return countdown;
+	public long GetIncomingWindow() {
+		return incomingWindow;
 	}
 
-	public string GetLabel() {
-		return label;
+	public string GetName() {
+		return name;
 	}
 
-	public long GetTicks() {
-		return ticks;
+	public long GetOutgoingWindow() {
+		return outgoingWindow;
 	}
 
-	public int GetMode() {
-		return mode;
+	public int GetChannel() {
+		return channel;
 	}
 
-	public long GetCredit() {
-		return credit;
+	public long GetNextIncomingId() {
+		return nextIncomingId;
 	}
 
-	public long GetElapsed() {
-		return elapsed;
+	public long GetNextOutgoingId() {
+		return nextOutgoingId;
 	}
 
-	public long GetMaxSize() {
-		return maxSize;
+	public long GetHandleMax() {
+		return handleMax;
 	}
 
-	public long GetWindow() {
-		return window;
+	public long GetRemoteIncomingWindow() {
+		return remoteIncomingWindow;
 	}
 
-	public int GetFirstIndex() {
-		return firstIndex;
+	public int GetState() {
+		return state;
 	}
 
-	public int GetLastIndex() {
-		return lastIndex;
+	public int GetRemoteChannel() {
+		return remoteChannel;
 	}
 
-	public void SetCountdown(long value) {
-		countdown = value;
+	public void SetIncomingWindow(long value) {
+		incomingWindow = value;
 	}
 
-	public void SetLabel(string value) {
-		label = value;
+	public void SetName(string value) {
+		name = value;
 	}
 
-	public void SetTicks(long value) {
-		ticks = value;
+	public void SetOutgoingWindow(long value) {
+		outgoingWindow = value;
 	}
 
-	public void SetMode(int value) {
-		mode = value;
+	public void SetChannel(int value) {
+		channel = value;
 	}
 
-	public void SetCredit(long value) {
-		credit = value;
+	public void SetNextIncomingId(long value) {
+		nextIncomingId = value;
 	}
 
-	public void SetMaxSize(long value) {
-		maxSize = value;
+	public void SetHandleMax(long value) {
+		handleMax = value;
 	}
 
-	public void SetWindow(long value) {
-		window = value;
+	public void SetRemoteIncomingWindow(long value) {
+		remoteIncomingWindow = value;
 	}
 
-	public void SetLimit(long value) {
-		limit = value;
+	public void SetRemoteOutgoingWindow(long value) {
+		remoteOutgoingWindow = value;
 	}
 
-	public void SetFirstIndex(int value) {
-		firstIndex = value;
+	public void SetState(int value) {
+		state = value;
 	}
 
-	public void SetLastIndex(int value) {
-		lastIndex = value;
+	public void SetRemoteChannel(int value) {
+		remoteChannel = value;
 	}
 
 	public void CopyFrom(MessageSegment other) {
-		countdown = other.countdown;
-		ticks = other.ticks;
-		window = other.window;
-		limit = other.limit;
-		label = other.label;
-		credit = other.credit;
-		elapsed = other.elapsed;
-		maxSize = other.maxSize;
-		firstIndex = other.firstIndex;
-		lastIndex = other.lastIndex;
-		mode = other.mode;
+		incomingWindow = other.incomingWindow;
+		outgoingWindow = other.outgoingWindow;
+		remoteIncomingWindow = other.remoteIncomingWindow;
+		remoteOutgoingWindow = other.remoteOutgoingWindow;
+		name = other.name;
+		nextIncomingId = other.nextIncomingId;
+		nextOutgoingId = other.nextOutgoingId;
+		handleMax = other.handleMax;
+		state = other.state;
+		remoteChannel = other.remoteChannel;
+		channel = other.channel;
 	}
 
 	public void Reset() {
-		countdown = 2014L;
-		ticks = 2014L;
-		window = -1L;
-		limit = -1L;
-		label = "";
-		credit = 0L;
-		elapsed = 0L;
-		maxSize = 262144L;
-		firstIndex = -1;
-		lastIndex = -1;
-		mode = -1;
-		sequence = 0L;
+		incomingWindow = 2014L;
+		outgoingWindow = 2014L;
+		remoteIncomingWindow = -1L;
+		remoteOutgoingWindow = -1L;
+		name = "";
+		nextIncomingId = 0L;
+		nextOutgoingId = 0L;
+		handleMax = 262144L;
+		state = -1;
+		remoteChannel = -1;
+		channel = -1;
+		nextDeliveryId = 0L;
 		messages.Clear();
-		sessions.Clear();
+		links.Clear();
 	}
 
 	/// <summary>
@@ -152,88 +152,88 @@ internal sealed class MessageSegment : PacketBase {
 	/// link gets state flag 1.
 	/// </summary>
 	public void AdvanceWindow() {
-		window--;
-		ticks--;
-		elapsed++;
-		if (window > 0L) return; else {
+		remoteIncomingWindow--;
+		outgoingWindow--;
+		nextOutgoingId++;
+		if (remoteIncomingWindow > 0L) return; else {
 			int index = 0;
-			while (index < sessions.Q()) {
-				GetSession(index).UpdateStateFlag(1);
+			while (index < links.Q()) {
+				GetLink(index).UpdateStateFlag(1);
 				index++;
 			}
 		}
 	}
 
 	/// <summary>
-	/// Lowers countdown and raises credit by one for each call.
+	/// Lowers the incoming window and raises the next incoming id by one for each call.
 	/// </summary>
 	public void ConsumeCredit() {
-		countdown--;
-		credit++;
+		incomingWindow--;
+		nextIncomingId++;
 	}
 
 	/// <summary>
 	/// Returns the current number and then increments, keeping the counter within 0 to
 	/// long.MaxValue. After long.MaxValue the next number is 0.
 	/// </summary>
-	public long NextSequence() {
-		long current = sequence;
-		sequence = (sequence + 1L) & 9223372036854775807L;
+	public long NextDeliveryId() {
+		long current = nextDeliveryId;
+		nextDeliveryId = (nextDeliveryId + 1L) & 9223372036854775807L;
 		return current;
 	}
 
 	/// <summary>
-	/// Stamps the message with the next sequence number, so that RemoveMessage and FindMessage can
+	/// Stamps the message with the next delivery id, so that RemoveMessage and FindMessage can
 	/// locate it later.
 	/// </summary>
 	public void AddMessage(DataMessage message) {
-		message.SetSequenceNumberValue(NextSequence());
+		message.SetDeliveryId(NextDeliveryId());
 		messages.Add(message);
 	}
 
 	/// <summary>
-	/// An unknown sequence number is ignored.
+	/// An unknown delivery id is ignored.
 	/// </summary>
-	public void RemoveMessage(long sequenceNumber) {
-		DataMessage message = FindMessage(sequenceNumber);
+	public void RemoveMessage(long deliveryId) {
+		DataMessage message = FindMessage(deliveryId);
 		if (message == null) return;
 		messages.Remove(message);
 	}
 
-	public DataMessage FindMessage(long sequenceNumber) {
+	public DataMessage FindMessage(long deliveryId) {
 		int index = 0;
 		while (index < messages.Q()) {
 			DataMessage message = (DataMessage)messages.J(index);
-			if (message.GetSequenceNumber() == sequenceNumber) return message;
+			if (message.GetDeliveryId() == deliveryId) return message;
 			index++;
 		}
 		return null;
 	}
 
-	public void AddSession(LinkState link) {
-		sessions.Add(link);
+	public void AddLink(LinkState link) {
+		links.Add(link);
 	}
 
-	public void RemoveSession(LinkState link) {
-		sessions.Remove(link);
+	public void RemoveLink(LinkState link) {
+		links.Remove(link);
 	}
 
-	public int GetSessionCount() {
-		return sessions.Q();
+	public int GetLinkCount() {
+		return links.Q();
 	}
 
-	public LinkState GetSession(int index) {
-		return (LinkState)sessions.J(index);
+	public LinkState GetLink(int index) {
+		return (LinkState)links.J(index);
 	}
 
 	/// <summary>
-	/// Returns the first link whose peer delivery count equals the value, or null if none matches.
+	/// Returns the first link whose remote handle equals the value, or null if none matches.
 	/// </summary>
-	public LinkState FindSession(long value) {
+	public LinkState FindLink(long remoteHandle) {
 		int index = 0;
-		while (index < sessions.Q()) {
-			LinkState link = (LinkState)sessions.J(index);
-			if (link.GetPeerDeliveryCount() == value) return link;
+		while (index < links.Q()) {
+			LinkState link = (LinkState)links.J(index);
+			if (link.GetRemoteHandle() == remoteHandle) return link;
 			index++;
 		}
 		return null;

@@ -10,21 +10,21 @@ namespace Iot.Messaging {
 		/// Reads the maximum frame size from field 2; when the peer left it out, the largest
 		/// unsigned 32-bit value applies.
 		/// </summary>
-		public long GetTypeClass() {
+		public long GetMaxFrameSize() {
 			return UIntOr(GetItem(2), DefaultMaxFrameSize);
 		}
 
 		/// <summary>
 		/// Reads the channel maximum from field 3, or 65535 when it is absent.
 		/// </summary>
-		public int IsArray() {
+		public int GetChannelMax() {
 			return UShortOr(GetItem(3), 65535);
 		}
 
 		/// <summary>
 		/// Reads the idle timeout from field 4, or 0 when it is absent.
 		/// </summary>
-		public long IsList() {
+		public long GetIdleTimeout() {
 			return UIntOr(GetItem(4), 0L);
 		}
 

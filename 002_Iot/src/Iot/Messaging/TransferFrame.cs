@@ -5,11 +5,11 @@ namespace Iot.Messaging {
 	/// Transfer
 	/// </summary>
 	internal sealed class TransferFrame: AmqpData {
-		public long IsArray() {
+		public long GetHandle() {
 			return UIntOr(GetItem(0), 0L);
 		}
 
-		public long GetEncodedLength() {
+		public long GetDeliveryId() {
 			return UIntOr(GetItem(1), 0L);
 		}
 
@@ -25,7 +25,7 @@ namespace Iot.Messaging {
 			return BooleanOr(GetItem(5), false);
 		}
 
-		public int GetItemCount() {
+		public int GetRcvSettleMode() {
 			return UByteOr(GetItem(6));
 		}
 
@@ -58,9 +58,9 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>
-		/// Despite its name, this method writes field 9, the aborted flag, on this frame.
+		/// Writes field 9, the aborted flag, on this frame.
 		/// </summary>
-		public void CreateBoolean(bool aborted) {
+		public void SetAborted(bool aborted) {
 			SetItem(AmqpData.CreateBoolean(aborted), 9);
 		}
 

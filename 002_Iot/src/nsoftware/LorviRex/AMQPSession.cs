@@ -33,7 +33,7 @@ namespace nsoftware.LorviRex {
     public string Name {
       get {
         try {
-          return obj.GetLabel();
+          return obj.GetName();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }

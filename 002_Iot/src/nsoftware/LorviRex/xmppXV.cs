@@ -527,14 +527,14 @@ namespace nsoftware.LorviRex {
       get {
         try {
           // Native failures surface as LorviRexException. Other exceptions pass through.
-          return obj.GetPayloadSize();
+          return obj.GetAbsoluteExpiryTime();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadOffset(value);
+          obj.SetAbsoluteExpiryTime(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -545,14 +545,14 @@ namespace nsoftware.LorviRex {
     public string ContentEncoding {
       get {
         try {
-          return obj.GetPayloadText();
+          return obj.GetContentEncoding();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadAlias(value);
+          obj.SetContentEncoding(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -563,14 +563,14 @@ namespace nsoftware.LorviRex {
     public string ContentType {
       get {
         try {
-          return obj.GetPayloadKind();
+          return obj.GetContentType();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadNote(value);
+          obj.SetContentType(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -581,14 +581,14 @@ namespace nsoftware.LorviRex {
     public string CorrelationId {
       get {
         try {
-          return obj.GetPayloadLabel();
+          return obj.GetCorrelationId();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadText(value);
+          obj.SetCorrelationId(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -599,14 +599,14 @@ namespace nsoftware.LorviRex {
     public long CreationTime {
       get {
         try {
-          return obj.GetPayloadTicks();
+          return obj.GetCreationTime();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadSize(value);
+          obj.SetCreationTime(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -617,14 +617,14 @@ namespace nsoftware.LorviRex {
     public long DeliveryCount {
       get {
         try {
-          return obj.GetHeaderLength();
+          return obj.GetDeliveryCount();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetHeaderLength(value);
+          obj.SetDeliveryCount(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -635,14 +635,14 @@ namespace nsoftware.LorviRex {
     public bool Durable {
       get {
         try {
-          return obj.HasHeaderFlag();
+          return obj.IsDurable();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetHeaderFlag(value);
+          obj.SetDurable(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -653,14 +653,14 @@ namespace nsoftware.LorviRex {
     public bool FirstAcquirer {
       get {
         try {
-          return obj.HasHeaderOption();
+          return obj.IsFirstAcquirer();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetHeaderOption(value);
+          obj.SetFirstAcquirer(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -671,14 +671,14 @@ namespace nsoftware.LorviRex {
     public string GroupId {
       get {
         try {
-          return obj.GetPayloadFormat();
+          return obj.GetGroupId();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadTag(value);
+          obj.SetGroupId(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -689,14 +689,14 @@ namespace nsoftware.LorviRex {
     public long GroupSequence {
       get {
         try {
-          return obj.GetPayloadOffset();
+          return obj.GetGroupSequence();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadStamp(value);
+          obj.SetGroupSequence(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -710,7 +710,7 @@ namespace nsoftware.LorviRex {
     public string LinkName {
       get {
         try {
-          return obj.GetName();
+          return obj.GetLinkName();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -721,14 +721,14 @@ namespace nsoftware.LorviRex {
     public string MessageId {
       get {
         try {
-          return obj.GetPayloadEncoded();
+          return obj.GetMessageId();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadKind(value);
+          obj.SetMessageId(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -743,14 +743,14 @@ namespace nsoftware.LorviRex {
     public int Priority {
       get {
         try {
-          return obj.GetHeaderCode();
+          return obj.GetPriority();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetHeaderCode(value);
+          obj.SetPriority(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -761,14 +761,14 @@ namespace nsoftware.LorviRex {
     public string ReplyTo {
       get {
         try {
-          return obj.GetPayloadValue();
+          return obj.GetReplyTo();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadUnit(value);
+          obj.SetReplyTo(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -779,14 +779,14 @@ namespace nsoftware.LorviRex {
     public string ReplyToGroupId {
       get {
         try {
-          return obj.GetPayloadNote();
+          return obj.GetReplyToGroupId();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadFormat(value);
+          obj.SetReplyToGroupId(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -800,14 +800,14 @@ namespace nsoftware.LorviRex {
     public bool Settled {
       get {
         try {
-          return obj.IsEditable();
+          return obj.IsSettled();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetEditable(value);
+          obj.SetSettled(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -818,14 +818,14 @@ namespace nsoftware.LorviRex {
     public string Subject {
       get {
         try {
-          return obj.GetPayloadUnit();
+          return obj.GetSubject();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadValue(value);
+          obj.SetSubject(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -836,14 +836,14 @@ namespace nsoftware.LorviRex {
     public string To {
       get {
         try {
-          return obj.GetPayloadAlias();
+          return obj.GetTo();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadLabel(value);
+          obj.SetTo(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -854,14 +854,14 @@ namespace nsoftware.LorviRex {
     public long TTL {
       get {
         try {
-          return obj.GetHeaderOffset();
+          return obj.GetTtl();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetHeaderOffset(value);
+          obj.SetTtl(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -872,14 +872,14 @@ namespace nsoftware.LorviRex {
     public string UserId {
       get {
         try {
-          return obj.GetPayloadDescription();
+          return obj.GetUserId();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
       }
       set {
         try {
-          obj.SetPayloadEncoding(value);
+          obj.SetUserId(value);
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -1199,7 +1199,7 @@ namespace nsoftware.LorviRex {
     public long Available {
       get {
         try {
-          return obj.GetLinkHandle();
+          return obj.GetAvailable();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -1254,7 +1254,7 @@ namespace nsoftware.LorviRex {
     public bool ReadyToSend {
       get {
         try {
-          return obj.IsIdle();
+          return obj.IsReadyToSend();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -1269,7 +1269,7 @@ namespace nsoftware.LorviRex {
     public AMQPLinkReceiveModes ReceiveMode {
       get {
         try {
-          return (AMQPLinkReceiveModes)obj.GetUnsettledCount();
+          return (AMQPLinkReceiveModes)obj.GetReceiveMode();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }
@@ -1280,7 +1280,7 @@ namespace nsoftware.LorviRex {
     public Roles Role {
       get {
         try {
-          return (Roles)obj.GetLinkState();
+          return (Roles)obj.GetRole();
         } catch (AmqpException e) {
           throw new LorviRexException(e);
         }

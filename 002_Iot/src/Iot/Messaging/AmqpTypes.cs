@@ -33,7 +33,7 @@ namespace Iot.Messaging {
 			return SymbolOr(GetItem(0), null);
 		}
 
-		public String IsNull()
+		public String GetDescription()
 		{
 			return StringOr(GetItem(1), "");
 		}
@@ -89,28 +89,28 @@ namespace Iot.Messaging {
 		/// These fields start at -1 here, but the constructor runs Reset, which sets the working
 		/// defaults.
 		/// </summary>
-		private long linkHandle = -1L;
+		private long available = -1L;
 		private long linkCredit = -1L;
 		private long deliveryCount = -1L;
-		private long remoteCredit = -1L;
-		private long peerDeliveryCount = -1L;
-		private int pendingValue = -1;
-		private int linkState = -1;
-		private int linkRole = -1;
-		private int settleMode = -1;
+		private long handle = -1L;
+		private long remoteHandle = -1L;
+		private int channel = -1;
+		private int role = -1;
+		private int rcvSettleMode = -1;
+		private int sndSettleMode = -1;
 		private String linkName = "";
 		private long maxMessageSize = -1L;
 		private String sourceAddress = "";
 		private String targetAddress = "";
-		private int errorCode = -1;
-		private long negotiatedSize = -1L;
-		private bool attached = false;
-		private DataMessage linkEndpoint = null;
-		private MessageSegment sessionEndpoint = null;
+		private int linkState = -1;
+		private long initialDeliveryCount = -1L;
+		private bool drain = false;
+		private DataMessage sendingMessage = null;
+		private MessageSegment session = null;
 		private int blockedFlags = 0;
-		private int unsettledCount = 0;
+		private int receiveMode = 0;
 		private long maxCredit = 1024L;
-		private long outgoingBufferSize = 0L;
+		private long creditThreshold = 0L;
 
 		#endregion
 
@@ -119,51 +119,51 @@ namespace Iot.Messaging {
 			Reset();
 		}
 
-		public long GetLinkHandle() { return linkHandle; }
+		public long GetAvailable() { return available; }
 		public long GetLinkCredit() { return linkCredit; }
 		public long GetDeliveryCount() { return deliveryCount; }
-		public long GetRemoteCredit() { return remoteCredit; }
-		public long GetPeerDeliveryCount() { return peerDeliveryCount; }
-		public int GetLinkState() { return linkState; }
-		public int GetSettleMode() { return settleMode; }
-		public int GetLinkRole() { return linkRole; }
+		public long GetHandle() { return handle; }
+		public long GetRemoteHandle() { return remoteHandle; }
+		public int GetRole() { return role; }
+		public int GetSndSettleMode() { return sndSettleMode; }
+		public int GetRcvSettleMode() { return rcvSettleMode; }
 		public String GetLinkName() { return linkName; }
 		public long GetMaxMessageSize() { return maxMessageSize; }
 		public String GetSourceAddress() { return sourceAddress; }
 		public String GetTargetAddress() { return targetAddress; }
-		public int GetErrorCode() { return errorCode; }
-		public long GetNegotiatedSize() { return negotiatedSize; }
-		public bool IsAttached() { return attached; }
-		public bool IsIdle() { return blockedFlags == 0; }
+		public int GetLinkState() { return linkState; }
+		public long GetInitialDeliveryCount() { return initialDeliveryCount; }
+		public bool IsDrain() { return drain; }
+		public bool IsReadyToSend() { return blockedFlags == 0; }
 		/// <summary>
-		/// Throws when no session endpoint is set, and Reset clears it.
+		/// Throws when no session is set, and Reset clears it.
 		/// </summary>
-		public String GetSessionName() { return sessionEndpoint.GetLabel(); }
+		public String GetSessionName() { return session.GetName(); }
 		public long GetMaxCredit() { return maxCredit; }
-		public long GetOutgoingBufferSize() { return outgoingBufferSize; }
-		public DataMessage GetLinkEndpoint() { return linkEndpoint; }
-		public MessageSegment GetSessionEndpoint() { return sessionEndpoint; }
-		public int GetUnsettledCount() { return unsettledCount; }
+		public long GetCreditThreshold() { return creditThreshold; }
+		public DataMessage GetSendingMessage() { return sendingMessage; }
+		public MessageSegment GetSession() { return session; }
+		public int GetReceiveMode() { return receiveMode; }
 
-		public void SetLinkHandle(long value) { linkHandle = value; }
+		public void SetAvailable(long value) { available = value; }
 		public void SetLinkCredit(long value) { linkCredit = value; }
 		public void SetDeliveryCount(long value) { deliveryCount = value; }
-		public void SetRemoteCredit(long value) { remoteCredit = value; }
-		public void SetPeerDeliveryCount(long value) { peerDeliveryCount = value; }
-		public void SetPendingValue(int value) { pendingValue = value; }
-		public void SetLinkState(int value) { linkState = value; }
-		public void SetSettleMode(int value) { settleMode = value; }
-		public void SetLinkRole(int value) { linkRole = value; }
+		public void SetHandle(long value) { handle = value; }
+		public void SetRemoteHandle(long value) { remoteHandle = value; }
+		public void SetChannel(int value) { channel = value; }
+		public void SetRole(int value) { role = value; }
+		public void SetSndSettleMode(int value) { sndSettleMode = value; }
+		public void SetRcvSettleMode(int value) { rcvSettleMode = value; }
 		public void SetLinkName(String value) { linkName = value; }
 		public void SetMaxMessageSize(long value) { maxMessageSize = value; }
 		public void SetSourceAddress(String value) { sourceAddress = value; }
 		public void SetTargetAddress(String value) { targetAddress = value; }
-		public void SetErrorCode(int value) { errorCode = value; }
-		public void SetAttached(bool value) { attached = value; }
-		public void SetOutgoingBufferSize(long value) { outgoingBufferSize = value; }
-		public void SetLinkEndpoint(DataMessage value) { linkEndpoint = value; }
-		public void SetSessionEndpoint(MessageSegment value) { sessionEndpoint = value; }
-		public void SetUnsettledCount(int value) { unsettledCount = value; }
+		public void SetLinkState(int value) { linkState = value; }
+		public void SetDrain(bool value) { drain = value; }
+		public void SetCreditThreshold(long value) { creditThreshold = value; }
+		public void SetSendingMessage(DataMessage value) { sendingMessage = value; }
+		public void SetSession(MessageSegment value) { session = value; }
+		public void SetReceiveMode(int value) { receiveMode = value; }
 
 		public bool IsSendingInProgress()
 		{
@@ -196,11 +196,11 @@ namespace Iot.Messaging {
 		/// </summary>
 		public bool UpdateStateFlag(int flag)
 		{
-			// While linkState is 1, the flags are frozen and the method always returns false.
-			if (linkState == 1)
+			// While role is 1 (receiver), the flags are frozen and the method always returns false.
+			if (role == 1)
 				return false;
 
-			bool wasIdle = IsIdle();
+			bool wasIdle = IsReadyToSend();
 			// Flag bits: 1 is out of credit, 2 is session window used up, 4 is set by 2 and
 			// cleared by 3, and 8 is send in progress, set by 4 and cleared by 5. Flags 0 and 1
 			// recompute their bit from the current numbers.
@@ -213,8 +213,8 @@ namespace Iot.Messaging {
 			}
 			else if (flag == 1)
 			{
-				// Needs a session endpoint. The bit is set when the window is 0 or less.
-				if (sessionEndpoint.GetWindow() > 0L)
+				// Needs a session. The bit is set when the window is 0 or less.
+				if (session.GetRemoteIncomingWindow() > 0L)
 					blockedFlags &= ~2;
 				else
 					blockedFlags |= 2;
@@ -237,72 +237,72 @@ namespace Iot.Messaging {
 			}
 			// Returns true only when the link moves from blocked to idle, not when it was already
 			// idle.
-			return IsIdle() && !wasIdle;
+			return IsReadyToSend() && !wasIdle;
 		}
 
 		/// <summary>
-		/// The endpoints, blocked flags and unsettled count are not copied. maxCredit is taken from
+		/// The session, sending message, blocked flags and receive mode are not copied. maxCredit is taken from
 		/// the other link's current credit, not from its maxCredit.
 		/// </summary>
 		public void CopyFrom(LinkState other)
 		{
-			linkHandle = other.linkHandle;
+			available = other.available;
 			linkCredit = other.linkCredit;
 			deliveryCount = other.deliveryCount;
-			remoteCredit = other.remoteCredit;
-			peerDeliveryCount = other.peerDeliveryCount;
-			pendingValue = other.pendingValue;
-			linkState = other.linkState;
-			linkRole = other.linkRole;
-			settleMode = other.settleMode;
+			handle = other.handle;
+			remoteHandle = other.remoteHandle;
+			channel = other.channel;
+			role = other.role;
+			rcvSettleMode = other.rcvSettleMode;
+			sndSettleMode = other.sndSettleMode;
 			linkName = other.linkName;
 			maxMessageSize = other.maxMessageSize;
 			sourceAddress = other.sourceAddress;
 			targetAddress = other.targetAddress;
-			errorCode = other.errorCode;
-			negotiatedSize = other.negotiatedSize;
-			attached = other.attached;
+			linkState = other.linkState;
+			initialDeliveryCount = other.initialDeliveryCount;
+			drain = other.drain;
 			maxCredit = other.linkCredit;
-			outgoingBufferSize = other.outgoingBufferSize;
+			creditThreshold = other.creditThreshold;
 		}
 
 		public void Reset()
 		{
-			linkHandle = -1L;
+			available = -1L;
 			// Starts with 1024 credit, settle mode 2, a 1073741824-byte (1 GiB) message limit and
-			// a 256 outgoing buffer.
+			// a credit threshold of 256.
 			linkCredit = 1024L;
 			deliveryCount = 0L;
-			remoteCredit = -1L;
-			peerDeliveryCount = -1L;
-			pendingValue = -1;
-			linkState = 0;
-			linkRole = 0;
-			settleMode = 2;
+			handle = -1L;
+			remoteHandle = -1L;
+			channel = -1;
+			role = 0;
+			rcvSettleMode = 0;
+			sndSettleMode = 2;
 			linkName = "";
 			maxMessageSize = 1073741824L;
 			sourceAddress = "";
 			targetAddress = "";
-			errorCode = -1;
-			negotiatedSize = 0L;
-			attached = false;
-			sessionEndpoint = null;
-			linkEndpoint = null;
+			linkState = -1;
+			initialDeliveryCount = 0L;
+			drain = false;
+			session = null;
+			sendingMessage = null;
 			blockedFlags = 0;
-			unsettledCount = 0;
+			receiveMode = 0;
 			maxCredit = 1024L;
-			outgoingBufferSize = 256L;
+			creditThreshold = 256L;
 		}
 
 		/// <summary>
 		/// Lists a reason for each blocked bit that is set; bit 4 adds no text. Needs a session
-		/// endpoint when bit 2 is set.
+		/// when bit 2 is set.
 		/// </summary>
 		public String GetBlockedReason()
 		{
 			String reason = "Operation would block.";
 			if ((blockedFlags & 2) == 2)
-				reason = reason + " The outgoing window for session '" + sessionEndpoint.GetLabel() + "' has been consumed.";
+				reason = reason + " The outgoing window for session '" + session.GetName() + "' has been consumed.";
 			if ((blockedFlags & 1) == 1)
 				reason = reason + " All credit for link '" + linkName + "' has been consumed.";
 			if ((blockedFlags & 8) == 8)

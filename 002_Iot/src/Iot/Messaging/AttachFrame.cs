@@ -9,11 +9,11 @@ namespace Iot.Messaging {
 		/// <summary>
 		/// Reads the link name from field 0, or null when it is absent.
 		/// </summary>
-		public String IsMap() {
+		public String GetName() {
 			return StringOr(GetItem(0), null);
 		}
 
-		public long Reset() {
+		public long GetHandle() {
 			return UIntOr(GetItem(1), 0L);
 		}
 
@@ -25,7 +25,7 @@ namespace Iot.Messaging {
 		/// Field 3 holds the sender settle mode; check HasSndSettleMode first to tell an absent
 		/// field from a value.
 		/// </summary>
-		public int GetDescriptor() {
+		public int GetSndSettleMode() {
 			return UByteOr(GetItem(3));
 		}
 
@@ -36,14 +36,14 @@ namespace Iot.Messaging {
 		/// <summary>
 		/// Field 9 holds the initial delivery count; 0 also comes back when the field is absent.
 		/// </summary>
-		public long IsList() {
+		public long GetInitialDeliveryCount() {
 			return UIntOr(GetItem(9), 0L);
 		}
 
 		/// <summary>
 		/// Field 10 is written as a ulong, so it is read back with ULongOr rather than UIntOr.
 		/// </summary>
-		public long GetTypeClass() {
+		public long GetMaxMessageSize() {
 			return ULongOr(GetItem(10), 0L);
 		}
 

@@ -6,7 +6,7 @@ namespace Iot.Messaging {
 	/// SASLMechanisms
 	/// </summary>
 	internal sealed class SaslMechanisms: AmqpData {
-		public String[] GetTypeClass() {
+		public String[] GetSaslServerMechanisms() {
 			return StringArrayOr(GetItem(0));
 		}
 
@@ -30,15 +30,15 @@ namespace Iot.Messaging {
 			SetTypeCode(192);
 		}
 
-		public void SetSymbolValue(String mechanism) {
+		public void SetMechanism(String mechanism) {
 			SetItem(AmqpData.CreateSymbol(mechanism), 0);
 		}
 
-		public void SetBinaryValue(byte[] initialResponse) {
+		public void SetInitialResponse(byte[] initialResponse) {
 			SetItem(AmqpData.CreateBinary(initialResponse), 1);
 		}
 
-		public void SetStringValue(String hostName) {
+		public void SetHostname(String hostName) {
 			SetItem(AmqpData.CreateString(hostName), 2);
 		}
 	}

@@ -13,14 +13,14 @@ namespace Iot.Messaging {
 			SetTypeCode(192);
 		}
 
-		public bool GetEncodedLength() {
+		public bool IsDurable() {
 			return BooleanOr(GetItem(0), false);
 		}
 
 		/// <summary>
 		/// Reads the priority from field 1; when absent it defaults to 4.
 		/// </summary>
-		public int AsBoolean() {
+		public int GetPriority() {
 			return GetItem(1) == null ? 4 : UByteOr(GetItem(1));
 		}
 
@@ -74,9 +74,9 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>
-		/// Despite its name, this writes the delivery count as a uint into field 4.
+		/// Writes the delivery count as a uint into field 4.
 		/// </summary>
-		public void CreateULong(long deliveryCount) {
+		public void SetDeliveryCount(long deliveryCount) {
 			SetItem(AmqpData.CreateUInt(deliveryCount), 4);
 		}
 
@@ -105,38 +105,38 @@ namespace Iot.Messaging {
 			return id.ToJson(pretty);
 		}
 
-		public String GetUserId() {
+		public String GetTo() {
 			return StringOr(GetItem(2), "");
 		}
 
-		public String GetTypeClass() {
+		public String GetSubject() {
 			return StringOr(GetItem(3), "");
 		}
 
-		public String AsBoolean() {
+		public String GetReplyTo() {
 			return StringOr(GetItem(4), "");
 		}
 
-		public String IsNull() {
+		public String GetCorrelationId() {
 			return StringOr(GetItem(5), "");
 		}
 
-		public String GetCorrelationId() {
+		public String GetContentType() {
 			return SymbolOr(GetItem(6), "");
 		}
 
-		public String IsList() {
+		public String GetContentEncoding() {
 			return SymbolOr(GetItem(7), "");
 		}
 
 		/// <summary>
 		/// Fields 8 and 9 are timestamps; -1 means absent.
 		/// </summary>
-		public long AsUByte() {
+		public long GetAbsoluteExpiryTime() {
 			return TimestampOr(GetItem(8), -1L);
 		}
 
-		public long GetTypeCode() {
+		public long GetCreationTime() {
 			return TimestampOr(GetItem(9), -1L);
 		}
 
@@ -148,14 +148,14 @@ namespace Iot.Messaging {
 			return UIntOr(GetItem(11), -1L);
 		}
 
-		public String Reset() {
+		public String GetReplyToGroupId() {
 			return StringOr(GetItem(12), "");
 		}
 
 		/// <summary>
 		/// Field 1 is read as binary and converted to text; the setter writes the UTF-8 bytes.
 		/// </summary>
-		public String GetMessageIdText() {
+		public String GetUserId() {
 			if (GetItem(1) == null)
 				return "";
 			return EncodingHelper.BytesToString(BinaryOr(GetItem(1)));
@@ -168,31 +168,31 @@ namespace Iot.Messaging {
 			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateString(value), 0);
 		}
 
-		public void SetMessageIdText(String value) {
+		public void SetUserId(String value) {
 			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateBinary(EncodingHelper.FX(value)), 1);
 		}
 
-		public void SetUserId(String value) {
+		public void SetTo(String value) {
 			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateString(value), 2);
 		}
 
-		public void SetTo(String value) {
+		public void SetSubject(String value) {
 			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateString(value), 3);
 		}
 
-		public void SetSubject(String value) {
+		public void SetReplyTo(String value) {
 			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateString(value), 4);
 		}
 
-		public void SetReplyTo(String value) {
+		public void SetCorrelationId(String value) {
 			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateString(value), 5);
 		}
 
-		public void SetCorrelationId(String value) {
+		public void SetContentType(String value) {
 			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateSymbol(value), 6);
 		}
 
-		public void SetContentType(String value) {
+		public void SetContentEncoding(String value) {
 			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateSymbol(value), 7);
 		}
 

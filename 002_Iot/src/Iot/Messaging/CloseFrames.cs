@@ -12,7 +12,7 @@ namespace Iot.Messaging {
 		/// <summary>
 		/// Returns null when field 2 (the error) is absent or null.
 		/// </summary>
-		public ErrorCondition GetEncodedLength() {
+		public ErrorCondition GetError() {
 			return ErrorCondition.FromDescribedValue(GetItem(2));
 		}
 
@@ -42,7 +42,7 @@ namespace Iot.Messaging {
 		/// <summary>
 		/// Returns null when the end frame carries no error in field 0.
 		/// </summary>
-		public ErrorCondition AsUByte() {
+		public ErrorCondition GetError() {
 			return ErrorCondition.FromDescribedValue(GetItem(0));
 		}
 
