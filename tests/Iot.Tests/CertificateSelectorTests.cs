@@ -71,11 +71,11 @@ namespace Iot.Tests
 		class Sink : IKeyImportSink
 		{
 			public List<string> Subjects = new List<string>();
-			void IKeyImportSink.l(byte[] encoded, string subject, string issuer, string serial, bool hasPrivateKey) { Subjects.Add(subject); }
+			void IKeyImportSink.OnCertificate(byte[] encoded, string subject, string issuer, string serial, bool hasPrivateKey) { Subjects.Add(subject); }
 			void IKeyImportSink.l(byte[] data, string value, string issuer, string subject, int code, int flags) { }
 			void IKeyImportSink.l(string text, int code, string detail, int status) { }
 			void IKeyImportSink.l(int index, string data) { }
-			void IKeyImportSink.l(string storeName) { }
+			void IKeyImportSink.OnStore(string storeName) { }
 		}
 
 		[Fact]

@@ -70,7 +70,7 @@ namespace Iot.Messaging
 	 */
 	public bool IsConnected()
 	{
-		return state == 9 && Uo();
+		return state == 9 && IsTransportConnected();
 	}
 	
 	/**
@@ -291,7 +291,7 @@ namespace Iot.Messaging
 	/**
 	 * Returns or sets the value of the specified setting.
 	 */
-	protected internal override string ReadProperty(FrameReader setting)
+	protected internal override string HandleConfigSetting(FrameReader setting)
 	{
 		LinkState link;
 		if (setting.B("ProtocolVersion"))
@@ -470,7 +470,7 @@ namespace Iot.Messaging
 		}
 		else
 		{
-			return base.ReadProperty(setting);
+			return base.HandleConfigSetting(setting);
 		}
 		
 		return "";
@@ -498,8 +498,8 @@ namespace Iot.Messaging
 		incomingMessage = null;
 		currentMessage = new DataMessage();	
 		logLevel = 1;
-		idleDeadline = Clock.t();
-		keepAliveDeadline = Clock.t();
+		idleDeadline = Clock.CurrentTimeMillis();
+		keepAliveDeadline = Clock.CurrentTimeMillis();
 		containerId = "";
 		maxFrameSize = 0x7FFFFFFF;
 		negotiatedFrameSize = -1;
@@ -515,7 +515,7 @@ namespace Iot.Messaging
 		expectingHeader = false;
 		fetchTimeout = 60;
 		receiveMode = 0;
-		Y(60);
+		SetLinger(60);
 		outcome.ResetOutcome();
 		simplifiedJson = true;
 		autoMessageId = false;
@@ -529,7 +529,7 @@ namespace Iot.Messaging
 	 */
 	public override void Shutdown()
 	{
-		lock(sa)
+		lock(syncRoot)
 		{
 			try
 			{
@@ -538,7 +538,7 @@ namespace Iot.Messaging
 			catch (AmqpException)
 			{
 			}
-			this.Hl();
+			this.Interrupt();
 		}
 	}
 		
@@ -573,7 +573,7 @@ namespace Iot.Messaging
 		if (this.FindSessionByName(sessionName) != null)
 			throw new AmqpException(202, "A session named '" + sessionName + "' already exists.");
 		
-		if (sessions.Q() > channelMax)
+		if (sessions.GetCount() > channelMax)
 			throw new AmqpException(603, "The maximum number of sessions has been reached.");
 		
 		pendingSession = sessionName;
@@ -753,7 +753,7 @@ namespace Iot.Messaging
 		
 	public void NotifyLinkReadyToSend(string linkName)
 	{
-		if (tk != null && tk != Monitors.d())
+		if (waitingThread != null && waitingThread != Monitors.GetCurrentThread())
 		{
 			callbackCommand.PrepareBind(linkName);
 			WaitForCallbacks();
@@ -793,7 +793,7 @@ namespace Iot.Messaging
 
 	public override void OnError(int code, string description)
 	{
-		if (tk != null && tk != Monitors.d())
+		if (waitingThread != null && waitingThread != Monitors.GetCurrentThread())
 		{
 			callbackCommand.PrepareCancel(code, description);
 			WaitForCallbacks();
@@ -815,9 +815,9 @@ namespace Iot.Messaging
 			return;
 		}
 		
-		for (int i = 0; i < links.Q(); i++)
+		for (int i = 0; i < links.GetCount(); i++)
 		{
-			LinkState link = (LinkState)links.J(i);
+			LinkState link = (LinkState)links.GetItem(i);
 			
 			if (link.UpdateStateFlag(3))
 			 NotifyLinkReadyToSend(link.GetLinkName());
@@ -834,7 +834,7 @@ namespace Iot.Messaging
 	
 	public void OnMessageIn(string sessionName, string linkName, string messageId, int[] result)
 	{
-		if (tk != null && tk != Monitors.d())
+		if (waitingThread != null && waitingThread != Monitors.GetCurrentThread())
 		{
 			callbackCommand.PrepareDeclare(sessionName, linkName, messageId, result);
 			WaitForCallbacks();
@@ -847,7 +847,7 @@ namespace Iot.Messaging
 
 	public void OnMessageOut(string sessionName, string linkName, string messageId)
 	{
-		if (tk != null && tk != Monitors.d())
+		if (waitingThread != null && waitingThread != Monitors.GetCurrentThread())
 		{
 			callbackCommand.PrepareUnbind(sessionName, linkName, messageId);
 			WaitForCallbacks();
@@ -860,7 +860,7 @@ namespace Iot.Messaging
 
 	public void OnMessageOutcome(string sessionName, string linkName, string messageId, int direction, int messageOutcome)
 	{
-		if (tk != null && tk != Monitors.d())
+		if (waitingThread != null && waitingThread != Monitors.GetCurrentThread())
 		 {
 			callbackCommand.PrepareConsume(sessionName, linkName, messageId, direction, messageOutcome);
 			WaitForCallbacks();
@@ -876,9 +876,9 @@ namespace Iot.Messaging
 	 */	
 	internal void WaitForCallbacks()
 	{
-		Monitors.Q(sa);
-		while (ry == null && !callbackCommand.IsIdle())
-		    Monitors.Sleep(sa, 20);
+		Monitors.PulseAll(syncRoot);
+		while (pendingError == null && !callbackCommand.IsIdle())
+		    Monitors.Sleep(syncRoot, 20);
 	}
 
 	/**
@@ -887,7 +887,7 @@ namespace Iot.Messaging
 	internal override void ServiceTick(int timeout)
 	{
 		base.ServiceTick(timeout);
-		if (Monitors.d() == tk)
+		if (Monitors.GetCurrentThread() == waitingThread)
 			callbackCommand.Dispatch();
 	}
 
@@ -896,9 +896,9 @@ namespace Iot.Messaging
 	 */	
 	 public void DoEvents()
 	{
-		base.QQ();
+		base.WaitStep();
 
-		lock(sa)
+		lock(syncRoot)
 		{
 			int i;
 			DataMessage message;
@@ -907,16 +907,16 @@ namespace Iot.Messaging
 
 			if (IsConnected())
 			{
-				for (i = 0; i < links.Q(); i++)
+				for (i = 0; i < links.GetCount(); i++)
 				{
-					message = ((LinkState)links.J(i)).GetSendingMessage();
+					message = ((LinkState)links.GetItem(i)).GetSendingMessage();
 					if (message != null)
 					{
 						SendNonBlocking(message);
 					}
 				}
 
-				if (idleTimeout > 0 && Clock.t() > idleDeadline)
+				if (idleTimeout > 0 && Clock.CurrentTimeMillis() > idleDeadline)
 				{
 					frame = BuildClose();
 					close = (CloseFrame)frame.Performative();
@@ -925,7 +925,7 @@ namespace Iot.Messaging
 					throw new AmqpException(201, "Idle timeout; the AMQP peer has not been heard from in over " + idleTimeout + " seconds.");
 				}
 
-				if (remoteIdleTimeout > 0 && Clock.t() >= keepAliveDeadline)
+				if (remoteIdleTimeout > 0 && Clock.CurrentTimeMillis() >= keepAliveDeadline)
 				{
 					this.SendFrame(BuildEmptyFrame());
 				}
@@ -946,9 +946,9 @@ namespace Iot.Messaging
 		if (action != 0 && !IsConnected())
 			throw new AmqpException(1117, "Action impossible while not connected.");
 		
-		lock(sa)
+		lock(syncRoot)
 		{
-			Us();
+			BeginAction();
 			
 			switch (action)
 			{
@@ -963,14 +963,14 @@ namespace Iot.Messaging
 					incomingMessages.Clear();
 					
 					previousTimeout = GetConnectionTimeout();
-					if (base.L() > 0)
-						this.SetConnectionTimeout(base.L());
+					if (base.GetConnectTimeout() > 0)
+						this.SetConnectionTimeout(base.GetConnectTimeout());
 					else if (GetConnectionTimeout() == 0)
 						this.SetConnectionTimeout(60);
 					
 					try
 					{
-						IH(true);
+						SetTransportConnected(true);
 						
 						state = 0;
 						expectingHeader = true;
@@ -979,22 +979,22 @@ namespace Iot.Messaging
 						{
 							//No SASL authentication
 							LogDebug("Sending AMQP header: ['A', 'M', 'Q', 'P', 0, 1, 0, 0].", "Frame");
-							Id(AmqpHeader);
+							Send(AmqpHeader);
 							LogInfo("AMQP header sent.");
 							state = 2;
 						}
 						else
 						{
 							LogDebug("Sending SASL header: ['A', 'M', 'Q', 'P', 3, 1, 0, 0].", "Frame");
-							Id(SaslHeader);
+							Send(SaslHeader);
 							LogInfo("SASL header sent.");
 							state = 14;
 						}
 						// Block until the AMQP header has been exchanged
 						while (state != 3)
 						{
-							base.QQ();
-							if (!Uo())
+							base.WaitStep();
+							if (!IsTransportConnected())
 								throw new AmqpException(1120, "Connection dropped by remote host.");
 						}
 						
@@ -1003,8 +1003,8 @@ namespace Iot.Messaging
 						
 						while (!IsConnected())
 						{
-							base.QQ();
-							if (!Uo())
+							base.WaitStep();
+							if (!IsTransportConnected())
 								throw new AmqpException(1120, "Connection dropped by remote host.");
 						}
 						
@@ -1037,7 +1037,7 @@ namespace Iot.Messaging
 					
 					// Block our thread until our session is started
 					while (session.GetState() != 3)
-						base.QQ();
+						base.WaitStep();
 					break;
 					
 				case 3: // Attach (Sender)
@@ -1119,7 +1119,7 @@ namespace Iot.Messaging
 
 					// Block our thread until our link is closed
 					while (link.GetLinkState() != 6)
-						base.QQ();
+						base.WaitStep();
 					this.DropLink(link);
 					break;
 				
@@ -1130,7 +1130,7 @@ namespace Iot.Messaging
 					session.SetState(4);
 					
 					while (session.GetState() != 5)
-						base.QQ();
+						base.WaitStep();
 					this.DropSession(session);
 					break;
 
@@ -1139,7 +1139,7 @@ namespace Iot.Messaging
 					state = 11;
 					
 					while (state != 13)
-						base.QQ();
+						base.WaitStep();
 					break;
 					
 				case 8: // FetchMessage
@@ -1150,8 +1150,8 @@ namespace Iot.Messaging
 					
 					this.SendFrame(this.BuildFlow(link.GetSession(), link));
 					
-					deadline = fetchTimeout == 0 ? long.MaxValue : Clock.t() + fetchTimeout * 1000;
-					while (Clock.t() < deadline && link.GetLinkCredit() > 0)
+					deadline = fetchTimeout == 0 ? long.MaxValue : Clock.CurrentTimeMillis() + fetchTimeout * 1000;
+					while (Clock.CurrentTimeMillis() < deadline && link.GetLinkCredit() > 0)
 					 DoEvents();
 					
 					if (link.GetLinkCredit() > 0)
@@ -1175,27 +1175,27 @@ namespace Iot.Messaging
 	{
 		int i;
 		byte[] bytes;
-		lock (sa)
+		lock (syncRoot)
 		{
 			FlushPendingBytes();
 			
 			try
 			{
-				Id(frame.Encode());
+				Send(frame.Encode());
 			}
 			catch (AmqpException ex)
 			{
 				if (ex.GetCode() == 135)
 				{
-					for (i = 0; i < links.Q(); i++)
-						((LinkState)links.J(i)).UpdateStateFlag(2);
+					for (i = 0; i < links.GetCount(); i++)
+						((LinkState)links.GetItem(i)).UpdateStateFlag(2);
 				}
 				
-				if (ex.GetCode() == 135 && CC() > 0) //OperationWouldBlock, sent some bytes
+				if (ex.GetCode() == 135 && GetLastSentCount() > 0) //OperationWouldBlock, sent some bytes
 				{
 					bytes = frame.Encode();
-					pendingBytes.G(bytes, CC(), bytes.Length - CC());
-					LogInfo("TCP would block. " + CC() + " out of " + bytes.Length + " bytes sent successfully.");
+					pendingBytes.G(bytes, GetLastSentCount(), bytes.Length - GetLastSentCount());
+					LogInfo("TCP would block. " + GetLastSentCount() + " out of " + bytes.Length + " bytes sent successfully.");
 				}
 				else
 				{
@@ -1205,7 +1205,7 @@ namespace Iot.Messaging
 			}
 			
 			if (remoteIdleTimeout > 0)
-				keepAliveDeadline = Clock.t() + (remoteIdleTimeout / 2);
+				keepAliveDeadline = Clock.CurrentTimeMillis() + (remoteIdleTimeout / 2);
 			LogFrame(frame, true);
 		}
 	}
@@ -1224,15 +1224,15 @@ namespace Iot.Messaging
 
 		try
 		{
-			Id(bytes);
+			Send(bytes);
 			LogInfo("Successfully sent all " + bytes.Length + " leftover bytes.");
 		}
 		catch (AmqpException ex)
 		{
-			if (ex.GetCode() == 135 && CC() > 0)
+			if (ex.GetCode() == 135 && GetLastSentCount() > 0)
 			{
-				pendingBytes.G(bytes, CC(), bytes.Length - CC());
-				LogInfo("Successfully sent " + CC() + " leftover bytes; " + pendingBytes.T() + " bytes still remain.");
+				pendingBytes.G(bytes, GetLastSentCount(), bytes.Length - GetLastSentCount());
+				LogInfo("Successfully sent " + GetLastSentCount() + " leftover bytes; " + pendingBytes.T() + " bytes still remain.");
 			}
 			throw ex;
 		}
@@ -1250,10 +1250,10 @@ namespace Iot.Messaging
 		ErrorCondition finalError;
 
 		if (idleTimeout > 0)
-			idleDeadline = Clock.t() + ((idleTimeout + 1) * 1000);
+			idleDeadline = Clock.CurrentTimeMillis() + ((idleTimeout + 1) * 1000);
 		LogFrame(frame, false);
 		
-		lock (sa)
+		lock (syncRoot)
 		{
 			try
 			{
@@ -1274,7 +1274,7 @@ namespace Iot.Messaging
 						throw new AmqpException(602, GetSaslErrorText(saslCode));
 
 					expectingHeader = true;
-					Id(AmqpHeader);
+					Send(AmqpHeader);
 					state = 2;
 					break;
 					
@@ -1319,7 +1319,7 @@ namespace Iot.Messaging
 					else if (frame.PerformativeCode() == 24) // Close received from the peer
 					{
 						this.SendFrame(BuildClose());
-						IH(false);
+						SetTransportConnected(false);
 						
 						closeError = ((CloseFrame) frame.Performative()).GetError();
 						if (closeError == null) 
@@ -1340,7 +1340,7 @@ namespace Iot.Messaging
 					if (frame.PerformativeCode() != 24)
 						return;
 					
-					IH(false);
+					SetTransportConnected(false);
 					
 					finalError = ((CloseFrame) frame.Performative()).GetError();
 					if (finalError == null)
@@ -1787,7 +1787,7 @@ namespace Iot.Messaging
 					if (!link.IsSendingInProgress())
 					{
 						while (!link.IsReadyToSend())
-							base.QQ();
+							base.WaitStep();
 					}
 				}
 				
@@ -1810,7 +1810,7 @@ namespace Iot.Messaging
 			else
 			{
 				while (outgoingMessages.IndexOf(message) >= 0)
-					base.QQ();
+					base.WaitStep();
 			}
 			
 			link.SetSendingMessage(null);
@@ -1902,11 +1902,11 @@ namespace Iot.Messaging
 		LogEntry entry = new LogEntry();
 		
 		long code = frame.PerformativeCode();
-		entry.g("[AMQP] %s packet type (%d) %s.\r\n", new object[] { outgoing ? "Outgoing" : "Incoming", (int) code, GetPerformativeName(code) });
+		entry.AppendFormat("[AMQP] %s packet type (%d) %s.\r\n", new object[] { outgoing ? "Outgoing" : "Incoming", (int) code, GetPerformativeName(code) });
 		if (code != 65)
-			entry.Mo(frame.Encode());
+			entry.AppendHexDump(frame.Encode());
 		
-		OnLog(3, entry.e(), "Frame");
+		OnLog(3, entry.GetText(), "Frame");
 	}
 	
 	private void LogInfo(string message)
@@ -1997,7 +1997,7 @@ namespace Iot.Messaging
 	
 	private string GenerateContainerId()
 	{
-		return Clock.t() + "" + GetHashCode();
+		return Clock.CurrentTimeMillis() + "" + GetHashCode();
 	}
 	
 	private string NewMessageId()
@@ -2176,9 +2176,9 @@ namespace Iot.Messaging
 	
 	private MessageSegment FindSessionByName(string name)
 	{
-		for (int i = 0; i < sessions.Q(); i++)
+		for (int i = 0; i < sessions.GetCount(); i++)
 		{
-			MessageSegment session = (MessageSegment)sessions.J(i);
+			MessageSegment session = (MessageSegment)sessions.GetItem(i);
 			if (session.GetName().Equals(name)) return session;
 		}
 		return null;
@@ -2186,9 +2186,9 @@ namespace Iot.Messaging
 	
 	private MessageSegment FindSessionByRemoteChannel(int channel)
 	{
-		for(int i = 0; i < sessions.Q(); i++)
+		for(int i = 0; i < sessions.GetCount(); i++)
 		{
-			MessageSegment session = (MessageSegment)sessions.J(i);
+			MessageSegment session = (MessageSegment)sessions.GetItem(i);
 			if(session.GetRemoteChannel() == channel) return session;
 		}
 		return null;
@@ -2196,9 +2196,9 @@ namespace Iot.Messaging
 	
 	private MessageSegment FindSessionByChannel(int channel)
 	{
-		for(int i = 0; i < sessions.Q(); i++)
+		for(int i = 0; i < sessions.GetCount(); i++)
 		{
-			MessageSegment session = (MessageSegment)sessions.J(i);
+			MessageSegment session = (MessageSegment)sessions.GetItem(i);
 			if(session.GetChannel() == channel) return session;
 		}
 		return null;
@@ -2206,9 +2206,9 @@ namespace Iot.Messaging
 	
 	private LinkState FindLink(string name)
 	{
-		for (int i = 0; i < links.Q(); i++)
+		for (int i = 0; i < links.GetCount(); i++)
 		{
-			LinkState link = (LinkState)links.J(i);
+			LinkState link = (LinkState)links.GetItem(i);
 			if (link.GetLinkName().Equals(name)) return link;
 		}		
 		return null;
@@ -2216,9 +2216,9 @@ namespace Iot.Messaging
 
 	private LinkState FindLinkByHandle(long handle)
 	{
-		for (int i = 0; i < links.Q(); i++)
+		for (int i = 0; i < links.GetCount(); i++)
 		{
-			LinkState link = (LinkState)links.J(i);
+			LinkState link = (LinkState)links.GetItem(i);
 			if (link.GetHandle() == handle) return link;
 		}		
 		return null;
@@ -2226,9 +2226,9 @@ namespace Iot.Messaging
 
 	private DataMessage FindIncomingMessage(long deliveryId)
 	{
-		for (int i = 0; i < incomingMessages.Q(); i++)
+		for (int i = 0; i < incomingMessages.GetCount(); i++)
 		{
-			DataMessage message = (DataMessage)incomingMessages.J(i);
+			DataMessage message = (DataMessage)incomingMessages.GetItem(i);
 			TransferFrame transfer = (TransferFrame)message.GetFrame(0).Performative();
 			if (transfer.GetDeliveryId() == deliveryId)
 				return message;
@@ -2266,9 +2266,9 @@ namespace Iot.Messaging
 		{
 			text += "\r\nInfo:";
 			System.Collections.Hashtable info = error.GetInfo();
-			for (System.Collections.IEnumerator keys = Monitors.f(info); keys.MoveNext(); )
+			for (System.Collections.IEnumerator keys = Monitors.GetKeys(info); keys.MoveNext(); )
 			{
-				text = text + "\r\n\t" + keys.Current + " : " + Monitors.U(info, keys.Current);
+				text = text + "\r\n\t" + keys.Current + " : " + Monitors.GetValue(info, keys.Current);
 			}
 		}
 		return text;
@@ -2347,9 +2347,9 @@ namespace Iot.Messaging
 	
 	private int IndexOfLink(string name)
 	{
-		for(int i = 0; i < links.Q(); i++)
+		for(int i = 0; i < links.GetCount(); i++)
 		{
-			LinkState link = (LinkState)links.J(i);
+			LinkState link = (LinkState)links.GetItem(i);
 			if(link.GetLinkName().Equals(name)) return i;
 		}
 		return -1;
@@ -2357,9 +2357,9 @@ namespace Iot.Messaging
 	
 	private int IndexOfSession(string name)
 	{
-		for(int i = 0; i < sessions.Q(); i++)
+		for(int i = 0; i < sessions.GetCount(); i++)
 		{
-			MessageSegment session = (MessageSegment)sessions.J(i);
+			MessageSegment session = (MessageSegment)sessions.GetItem(i);
 			if(session.GetName().Equals(name)) return i;
 		}
 		return -1;
@@ -2377,7 +2377,7 @@ namespace Iot.Messaging
 			{
 				if (link.GetSession() == null)
 					throw new AmqpException(600, "The AMQP peer ended the session.");
-				base.QQ();
+				base.WaitStep();
 			}
 			
 			return true;

@@ -44,7 +44,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
   public bool IsConnected() {
     // Both the handshake state and the transport must be up.
-    return state == 7 && Uo();
+    return state == 7 && IsTransportConnected();
   }
 
   public void SetConnected(bool connected) {
@@ -199,7 +199,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   }
 
   public void Open() {
-    lock(sa){
+    lock(syncRoot){
         try {
         // Any open connection is closed first; a close error is ignored so the reset still
         // happens.
@@ -210,11 +210,11 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
       }
 
-      this.Hl();
+      this.Interrupt();
     }
   }
 
-  protected internal override String ReadProperty(FrameReader setting) {
+  protected internal override String HandleConfigSetting(FrameReader setting) {
     bool check = !setting.B("QueueName") || !setting.Y();
 
     if (!check) return queueName;
@@ -289,7 +289,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
                   authorizationIdentity = setting.f();
                 }
                 else
-              return base.ReadProperty(setting);
+              return base.HandleConfigSetting(setting);
           }   }  }  }  }  }
     return "";
   }
@@ -309,7 +309,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
     // Channel names are unique; every lookup below is by name.
     if (!check) throw new AmqpException(202, "A channel named \'" + name + "\' already exists.");
-    check = channels.Q() < maxChannelCount;
+    check = channels.GetCount() < maxChannelCount;
 
     if (!check) throw new AmqpException(601, "The maximum number of channels has been reached.");
     channelArg = name;
@@ -524,21 +524,21 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check;
 
     try {
-      QQ();
+      WaitStep();
     } finally {
       // Queued events are replayed only on the thread that owns event dispatch.
-      check = !(Monitors.d() == tk);
+      check = !(Monitors.GetCurrentThread() == waitingThread);
       if (!check){
         dispatcher.Replay();
 }
     }
 
-    lock(sa){
+    lock(syncRoot){
     check = !IsConnected();
     if (!check) {
       // Messages with unsent body chunks are resumed on each check while connected.
-      for (index = 0; index < channels.Q(); index++){
-        message = ((Channel) channels.J(index)).GetReturnListener();
+      for (index = 0; index < channels.GetCount(); index++){
+        message = ((Channel) channels.GetItem(index)).GetReturnListener();
 
         check = message == null;
         if (!check) {
@@ -549,7 +549,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
       check = heartbeat <= 0;
       if (!check) {
-        now = Clock.t();
+        now = Clock.CurrentTimeMillis();
         // The heartbeat is in seconds and the clock in milliseconds. With a heartbeat of 30, a
         // heartbeat frame goes out once 30000 ms have passed since the last send.
         check = now - lastSendTime <= heartbeat * 1000;
@@ -563,7 +563,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
         check = now - lastReceiveTime <= 2 * heartbeat * 1000;
 
         if (!check) {
-          IH(false);
+          SetTransportConnected(false);
             throw new AmqpException(201, "Idle timeout; the AMQP peer has not been heard from in over " + (2 * heartbeat) + " seconds.");
         }
       }
@@ -604,11 +604,11 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
   /* Event dispatching code */
   internal void WaitForDispatch(){
-    Monitors.Q(sa);
+    Monitors.PulseAll(syncRoot);
     // The wait ends when the dispatcher has drained or when the wait flag is set, polling every 20
     // ms.
-    while (ry == null && !dispatcher.IsIdle()){
-      Monitors.Sleep(sa, 20);
+    while (pendingError == null && !dispatcher.IsIdle()){
+      Monitors.Sleep(syncRoot, 20);
     }
   }
 
@@ -616,9 +616,9 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   // reader then finishes the received data (acks, state changes) before the caller goes on.
   internal override void ServiceTick(int timeout) {
     base.ServiceTick(timeout);
-    while (Monitors.d() == tk && !dispatcher.IsIdle()) {
+    while (Monitors.GetCurrentThread() == waitingThread && !dispatcher.IsIdle()) {
       dispatcher.Replay();
-      while (receiving && ry == null && dispatcher.IsIdle()) Monitors.Sleep(sa, 10);
+      while (receiving && pendingError == null && dispatcher.IsIdle()) Monitors.Sleep(syncRoot, 10);
     }
   }
 
@@ -634,7 +634,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     // Events raised from a thread other than the dispatch thread are recorded and replayed on that
     // thread, and the caller waits for them. On the dispatch thread, or before one exists, the
     // listener is called directly.
-    bool check = tk==null || Monitors.d()==tk;
+    bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
       dispatcher.RecordDetach(connectionEvent,code,description);
@@ -649,7 +649,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   }
 
   public override void OnDisconnected(int  code, String description) {
-    bool check = tk==null || Monitors.d()==tk;
+    bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
       dispatcher.RecordDisposition(code,description);
@@ -664,7 +664,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   }
 
   public override void OnError(int  code, String description) {
-    bool check = tk==null || Monitors.d()==tk;
+    bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
       dispatcher.RecordFlow(code,description);
@@ -686,8 +686,8 @@ internal sealed class AmqpConnection2 : ConnectionBase{
       return;
     }
 
-    for (int index = 0; index < channels.Q(); index++) {
-      Channel channel = (Channel) channels.J(index);
+    for (int index = 0; index < channels.GetCount(); index++) {
+      Channel channel = (Channel) channels.GetItem(index);
       // Only channels whose blocked flag is cleared by this update are announced as ready to send.
       bool check = !channel.UpdateStateFlags(2);
 
@@ -696,7 +696,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   }
 
   public void NotifyChannelReadyToSend(String channelName) {
-    bool check = tk==null || Monitors.d()==tk;
+    bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
       dispatcher.RecordClose(channelName);
@@ -710,7 +710,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   }
 
   public void OnLog(int  level, String message, String category) {
-    bool check = tk==null || Monitors.d()==tk;
+    bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
       dispatcher.RecordTransfer(level,message,category);
@@ -725,7 +725,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   }
 
   public void OnMessageIn(String channelName, String tag, long  deliveryTag, bool redelivered, String exchange, String routingKey, int  messageCount, int [] accept) {
-    bool check = tk==null || Monitors.d()==tk;
+    bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
       dispatcher.RecordBegin(channelName,tag,deliveryTag,redelivered,exchange,routingKey,messageCount,accept);
@@ -740,7 +740,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   }
 
   public void OnMessageOut(String channelName, String exchange, String routingKey, String messageId, long  deliveryTag, bool successful) {
-    bool check = tk==null || Monitors.d()==tk;
+    bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
       dispatcher.RecordAttach(channelName,exchange,routingKey,messageId,deliveryTag,successful);
@@ -755,7 +755,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   }
 
   public void OnMessageReturned(String channelName, int  replyCode, String replyText, String exchange, String routingKey) {
-    bool check = tk==null || Monitors.d()==tk;
+    bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
       dispatcher.RecordEnd(channelName,replyCode,replyText,exchange,routingKey);
@@ -774,9 +774,9 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     writer.Ky();
 
     // Every entry is written with name, value and type, so ParseJsonTable can read it back.
-    for (int index = 0; index < values.Q(); index++) {
+    for (int index = 0; index < values.GetCount(); index++) {
       writer.Km();
-      TypedValue field = (TypedValue) values.J(index);
+      TypedValue field = (TypedValue) values.GetItem(index);
       writer.T("name", field.Key(), 2);
       writer.T("value", field.RawValue(), 2);
       writer.T("type", GetTypeName(field.TypeCode()), 2);
@@ -797,7 +797,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     parser.n("/json/");
 
     NativeList elements = parser.L();
-    for (int index = 0; index < elements.Q(); index++) {
+    for (int index = 0; index < elements.GetCount(); index++) {
       // Each element must have a type and a value; a missing one fails the whole parse. A name is
       // optional and defaults to empty.
       bool check = !parser.Uh("/json/[" + (index + 1) + "]/type") || !parser.Uh("/json/[" + (index + 1) + "]/value");
@@ -833,8 +833,8 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = action == 0 || this.IsConnected();
 
     if (!check) throw new AmqpException(1117, "Action impossible while not connected.");
-    lock(sa){
-    Us();
+    lock(syncRoot){
+    BeginAction();
 
       switch (action) {
         case 0:
@@ -847,8 +847,8 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           // base value is set. The saved value is put back in finally.
           savedTimeout = ((TimeoutSettings) this).GetConnectionTimeout();
 
-          if (base.L() > 0) {
-            ((TimeoutSettings) this).SetConnectionTimeout(base.L());
+          if (base.GetConnectTimeout() > 0) {
+            ((TimeoutSettings) this).SetConnectionTimeout(base.GetConnectTimeout());
           }
           else {
             check = !(((TimeoutSettings) this).GetConnectionTimeout() == 0);
@@ -857,14 +857,14 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
           try {
             try {
-              IH(true);
-              Id(protocolHeader);
+              SetTransportConnected(true);
+              Send(protocolHeader);
               state = 1;
               // Incoming frames drive the state machine to 7 through the polling call. If the
               // transport drops, that is reported as 1120 instead of looping forever.
               while (!this.IsConnected()){
-                QQ();
-                check = Uo();
+                WaitStep();
+                check = IsTransportConnected();
 
                 if (!check) throw new AmqpException(1120, "Connection dropped by remote host.");
               }
@@ -892,10 +892,10 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
           // This waits until ProcessFrame sees close-ok and sets the state back to 0.
           while (state != 0) {
-            QQ();
+            WaitStep();
           }
           
-          IH(false);
+          SetTransportConnected(false);
           break;
         case 1:
           channel = new Channel();
@@ -909,7 +909,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
           // This blocks until open-ok moves the channel to state 1 in ProcessChannelFrame.
           while (channel.GetDeliveryTag() != 1){
-            QQ();
+            WaitStep();
 }
 
           break;
@@ -925,7 +925,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           channel.SetDeliveryTag(2);
 
           while (channel.GetDeliveryTag() != 3){
-            QQ();
+            WaitStep();
 }
 
           channels.Remove(channel);
@@ -1099,7 +1099,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
         throw err;
       }
 
-      check = !(CC() == 0);
+      check = !(GetLastSentCount() == 0);
       // When nothing at all was written, the chunk is stored back so the same bytes are retried
       // later.
       if (!check) message.SetReadBuffer(chunk);
@@ -1133,7 +1133,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
       channel.SetReplyText(expectedReply);
 
       while (!EncodingHelper.IsNullOrEmpty(channel.GetReplyText())){
-        QQ();
+        WaitStep();
 }
     }
   }
@@ -1143,7 +1143,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     byte [] data;
     int index;
     
-    lock(sa){
+    lock(syncRoot){
       // Leftover bytes from an earlier partial write must go out before the new frame, or the
       // frames would interleave on the wire.
       bool check = writeBuffer.T() <= 0;
@@ -1153,25 +1153,25 @@ internal sealed class AmqpConnection2 : ConnectionBase{
       data = this.SerializeFrame(frame);
       
       try {
-        Id(data);
+        Send(data);
       } catch (AmqpException err) {
         // Error 135 means the socket would block. Every channel is flagged so that OnReadyToSend
         // can later tell listeners which channels may send again.
         check = !(err.GetCode() == 135);
         if (!check) {
-          for (index = 0; index < channels.Q(); index++){
-            ((Channel) channels.J(index)).UpdateStateFlags(1);
+          for (index = 0; index < channels.GetCount(); index++){
+            ((Channel) channels.GetItem(index)).UpdateStateFlags(1);
 }
         }
 
         // When part of the frame was written, the rest is kept in the write buffer and the call
         // returns normally. The frame then counts as sent, and FlushPending finishes it later.
         // When nothing was written, the error is rethrown.
-        check = err.GetCode() != 135 || !(CC() > 0);
+        check = err.GetCode() != 135 || !(GetLastSentCount() > 0);
 
         if (!check) {
-          writeBuffer.G(data, CC(), data.Length - CC());
-                    LogInfo("TCP would block. "+ CC()+ " out of "+ data.Length+ " bytes sent successfully.");
+          writeBuffer.G(data, GetLastSentCount(), data.Length - GetLastSentCount());
+                    LogInfo("TCP would block. "+ GetLastSentCount()+ " out of "+ data.Length+ " bytes sent successfully.");
         } else {
           LogVerbose("Failed to send frame.", "Frame");
           throw err;
@@ -1181,7 +1181,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
       check = heartbeat <= 0;
       // The send time is tracked only when heartbeats are on, because CheckHeartbeat is its only
       // reader.
-      if (!check) lastSendTime = Clock.t();
+      if (!check) lastSendTime = Clock.CurrentTimeMillis();
 
       this.LogFrame(frame, true);
     }
@@ -1202,15 +1202,15 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     writeBuffer.W();
 
     try {
-      Id(data);
+      Send(data);
 LogInfo("Successfully sent all "+data.Length+" leftover bytes.");
     } catch (AmqpException err) {
-      check = err.GetCode() != 135 || !(CC() > 0);
+      check = err.GetCode() != 135 || !(GetLastSentCount() > 0);
       if (!check) {
         // After a partial flush only the unsent tail is kept. The error is still rethrown, so
         // callers know the buffer is not empty.
-        writeBuffer.G(data, CC(), data.Length - CC());
-LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes still remain.");
+        writeBuffer.G(data, GetLastSentCount(), data.Length - GetLastSentCount());
+LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.T()+" bytes still remain.");
       }
 
       throw err;
@@ -1362,8 +1362,8 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
         entries = ParseJsonTable(value);
         arrayBuffer = new ByteBuffer();
 
-        for (index = 0; index < entries.Q(); index++) {
-          entry = (TypedValue) entries.J(index);
+        for (index = 0; index < entries.GetCount(); index++) {
+          entry = (TypedValue) entries.GetItem(index);
           // Array elements are written without names.
           entry.SetKey("");
           arrayBuffer.K(this.EncodeValue(entry, true));
@@ -1379,8 +1379,8 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
         entries = ParseJsonTable(value);
         tableBuffer = new ByteBuffer();
 
-        for (index = 0; index < entries.Q(); index++) {
-          entry = (TypedValue) entries.J(index);
+        for (index = 0; index < entries.GetCount(); index++) {
+          entry = (TypedValue) entries.GetItem(index);
           tableBuffer.K(this.EncodeValue(entry, true));
         }
 
@@ -1627,11 +1627,11 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
     bool check = heartbeat <= 0;
     // The receive time is stamped for every frame, heartbeats included, and before the state
     // switch. This way any traffic keeps the idle check in CheckHeartbeat from firing.
-    if (!check) lastReceiveTime = Clock.t();
+    if (!check) lastReceiveTime = Clock.CurrentTimeMillis();
 
     this.LogFrame(frame, false);
 
-    lock(sa){
+    lock(syncRoot){
 	    try {
 	      // Connection states used here: 0 closed, 1 waiting for start, 2 and 4 and 5 while a
 	      // reply is being sent, 3 waiting for tune, 6 waiting for open-ok, 7 open, and 8 waiting
@@ -1699,7 +1699,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 	        check = !(frame.GetMethodId() == 0 && frame.HasProperties() && frame.GetProperties().GetClassId() == 10) || !(frame.GetProperties().GetMethodIdValue() == 50);
 	        if (!check) {
 	          SendFrame(this.BuildConnectionCloseOk());
-	          IH(false);
+	          SetTransportConnected(false);
 	          state = 0;
 
 	          closeArgs = frame.GetProperties();
@@ -1949,7 +1949,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
               
                     // A confirm that matches no pending message is reported through OnError rather
                     // than thrown.
-                    check = confirmed.Q() != 0;
+                    check = confirmed.GetCount() != 0;
                     if (!check) {
                       errorText = "Received a " + (methodId == 80 ? "positive" : "negative")
                               + " acknowledgement from the server for delivery tag \'"
@@ -1959,8 +1959,8 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
                       break;
                     }
                     else {
-                      for (index = 0; index < confirmed.Q(); index++) {
-                        confirmedMessage = (MessageProperties) confirmed.J(index);
+                      for (index = 0; index < confirmed.GetCount(); index++) {
+                        confirmedMessage = (MessageProperties) confirmed.GetItem(index);
                         pendingConfirms.Remove(confirmedMessage);
                         // Confirmed messages report the sequence number assigned at publish as
                         // their delivery tag. A method id of 80 means an ack, so the message
@@ -2171,13 +2171,13 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
     if (logLevel<3) return;
 
     LogEntry entry = new LogEntry();
-    entry.g("[AMQP 0.9.1] %s frame type %s.\r\n", new object[] { outgoing ? "Outgoing" : "Incoming", this.DescribeFrame(frame) });
+    entry.AppendFormat("[AMQP 0.9.1] %s frame type %s.\r\n", new object[] { outgoing ? "Outgoing" : "Incoming", this.DescribeFrame(frame) });
     // The start-ok frame carries the SASL response, so it is logged by name only, without its
     // bytes.
     bool hasCredentials = frame.HasProperties() && frame.GetProperties().GetClassId() == 10 && frame.GetProperties().GetMethodIdValue() == 11;
-    if (!hasCredentials) entry.Mo(this.SerializeFrame(frame));
+    if (!hasCredentials) entry.AppendHexDump(this.SerializeFrame(frame));
 
-    OnLog(3, entry.e(), "Frame");
+    OnLog(3, entry.GetText(), "Frame");
   }
 
   private void LogInfo(String message) {
@@ -2838,8 +2838,8 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 
   private Channel FindChannel(String name) {
     int index;
-    for (index = 0; index < channels.Q(); index++) {
-      Channel channel = (Channel) channels.J(index);
+    for (index = 0; index < channels.GetCount(); index++) {
+      Channel channel = (Channel) channels.GetItem(index);
       bool check = !channel.GetChannelName().Equals(name);
 
       if (!check) return channel;
@@ -2850,8 +2850,8 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 
   private Channel FindChannelById(int  channelId) {
     int index;
-    for (index = 0; index < channels.Q(); index++) {
-      Channel channel = (Channel) channels.J(index);
+    for (index = 0; index < channels.GetCount(); index++) {
+      Channel channel = (Channel) channels.GetItem(index);
       bool check = !(channel.GetPrefetchCount() == channelId);
 
       if (!check) return channel;
@@ -2864,8 +2864,8 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
     NativeList result = new NativeList();
     int index;
 
-    for (index = 0; index < messages.Q(); index++) {
-      MessageProperties message = (MessageProperties) messages.J(index);
+    for (index = 0; index < messages.GetCount(); index++) {
+      MessageProperties message = (MessageProperties) messages.GetItem(index);
       // A message is selected only on the matching channel. On that channel it is selected when
       // its stored sequence equals the delivery tag, or, when multiple is set, when its sequence
       // is below the tag. For example, tag 5 with multiple selects 1 to 5, and tag 5 without
@@ -3031,7 +3031,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
 
     while (slash >= 0) {
       check = start >= slash;
-      if (!check) result.c(EncodingHelper.j(text, start, slash));
+      if (!check) result.Append(EncodingHelper.j(text, start, slash));
 
       // The escape character is the one after the backslash. Scanning resumes past it.
       slash++;
@@ -3040,7 +3040,7 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
       check = slash < end;
       // A trailing lone backslash is kept as it is.
       if (!check) {
-        result.c('\\');
+        result.Append('\\');
         break;
       }
 
@@ -3050,22 +3050,22 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
         case '\"':
         case '/':
         case '\\':
-          result.c(escaped);
+          result.Append(escaped);
           break;
         case 'b':
-          result.c('\u0008');
+          result.Append('\u0008');
           break;
         case 'f':
-          result.c('\u000C');
+          result.Append('\u000C');
           break;
         case 'n':
-          result.c('\n');
+          result.Append('\n');
           break;
         case 'r':
-          result.c('\r');
+          result.Append('\r');
           break;
         case 't':
-          result.c('\t');
+          result.Append('\t');
           break;
         case 'u':
           check = slash + 4 >= end;
@@ -3073,19 +3073,19 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
             byte [] hex = new byte [2];
             hex[0] = (byte) (Int32.Parse(EncodingHelper.j(text, slash + 1, slash + 3), System.Globalization.NumberStyles.HexNumber) & 0xFF);
             hex[1] = (byte) (Int32.Parse(EncodingHelper.j(text, slash + 3, slash + 5), System.Globalization.NumberStyles.HexNumber) & 0xFF);
-            result.c((char) ((((hex[0] & 0xFF) << 8) | (hex[1] & 0xFF))));
+            result.Append((char) ((((hex[0] & 0xFF) << 8) | (hex[1] & 0xFF))));
             start += 4;
           }
           else {
-            result.c('\\');
-            result.c(escaped);
+            result.Append('\\');
+            result.Append(escaped);
           }
           break;
 
         // Unknown escapes are kept with their backslash, not dropped.
         default:
-          result.c('\\');
-          result.c(escaped);
+          result.Append('\\');
+          result.Append(escaped);
           break;
       }
 
@@ -3093,9 +3093,9 @@ LogInfo("Successfully sent "+CC()+" leftover bytes; "+writeBuffer.T()+" bytes st
     }
 
     check = start >= end;
-    if (!check) result.c(EncodingHelper.j(text, start, end));
+    if (!check) result.Append(EncodingHelper.j(text, start, end));
 
-    return result.t();
+    return result.GetText();
   }
 
   public PendingContent ReadFrame(ByteStream buffer) {

@@ -18,7 +18,7 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>Wraps inner; an AmqpException keeps its code and description.</summary>
-		public AmqpException(Exception inner) : this(inner, inner is AmqpException ? ((AmqpException)inner).code : -1, O(inner)) {
+		public AmqpException(Exception inner) : this(inner, inner is AmqpException ? ((AmqpException)inner).code : -1, GetMessageText(inner)) {
 		}
 
 		public AmqpException(string description) : this(null, -1, description) {
@@ -33,7 +33,7 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>The message text of any exception ("" for null).</summary>
-		public static string O(Exception ex) {
+		public static string GetMessageText(Exception ex) {
 			if (ex == null) return "";
 			return ex is AmqpException ? ((AmqpException)ex).description : ex.Message;
 		}

@@ -17,7 +17,7 @@ namespace Iot.Messaging
 		/// <summary>
 		/// The length of the file.
 		/// </summary>
-		public int T()
+		public int GetLength()
 		{
 			return (int)file.Length;
 		}
@@ -25,7 +25,7 @@ namespace Iot.Messaging
 		/// <summary>
 		/// Reads count bytes into buffer at offset (fewer only at the end of the file).
 		/// </summary>
-		public void a(byte[] buffer, int offset, int count)
+		public void Read(byte[] buffer, int offset, int count)
 		{
 			int read;
 			while (count > 0 && (read = file.Read(buffer, offset, count)) > 0)
@@ -35,7 +35,7 @@ namespace Iot.Messaging
 			}
 		}
 
-		public void R()
+		public void Close()
 		{
 			file.Close();
 		}

@@ -65,7 +65,7 @@ namespace Iot.Messaging
 		private void ListStores()
 		{
 			foreach (string name in new string[] { "My", "Root", "CA", "AuthRoot", "TrustedPeople", "TrustedPublisher", "Disallowed", "AddressBook" })
-				sink.l(name);
+				sink.OnStore(name);
 		}
 
 		/// <summary>
@@ -82,7 +82,7 @@ namespace Iot.Messaging
 		public void ListCertificates()
 		{
 			foreach (X509Certificate2 certificate in certificates)
-				sink.l(certificate.RawData, certificate.Subject, certificate.Issuer, certificate.SerialNumber, certificate.HasPrivateKey);
+				sink.OnCertificate(certificate.RawData, certificate.Subject, certificate.Issuer, certificate.SerialNumber, certificate.HasPrivateKey);
 		}
 
 		/// <summary>Told of the certificate the user picked; the form keeps the choice itself.</summary>

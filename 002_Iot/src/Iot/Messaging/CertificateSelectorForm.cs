@@ -795,7 +795,7 @@ namespace Iot.Messaging {
     /// private-key mode, certificates without a private key are dropped here, so they never reach
     /// the list.
     /// </summary>
-    void IKeyImportSink.l(byte[] encoded, string subject, string issuer, string serial, bool hasPrivateKey) {
+    void IKeyImportSink.OnCertificate(byte[] encoded, string subject, string issuer, string serial, bool hasPrivateKey) {
       if (!privateKeyMode || hasPrivateKey)
         entries.Add(new CertificateHandle(provider.GetStoreType(), provider.GetStoreName(), provider.GetPassword(), subject));
     }
@@ -807,7 +807,7 @@ namespace Iot.Messaging {
     /// Runs once per store name while LoadStores has the provider enumerate stores. LoadStores
     /// empties storeNames before and after, so only names from the current call appear.
     /// </summary>
-    void IKeyImportSink.l(string storeName) {
+    void IKeyImportSink.OnStore(string storeName) {
       storeNames.Add(storeName);
     }
 

@@ -81,7 +81,7 @@ namespace Iot.Messaging{
 		public bool GetConsumerNoAck(String consumerTag) {
 			int index = FindConsumerIndex(consumerTag);
 			if (index >= 0) {
-				return ((Consumer) consumersTable.J(index)).GetNoAck();
+				return ((Consumer) consumersTable.GetItem(index)).GetNoAck();
 			}
 			throw new AmqpException(202, "No consumer with consumer tag '" + consumerTag + "' exists.");
 		}
@@ -92,7 +92,7 @@ namespace Iot.Messaging{
 		public void RemoveConsumer(String consumerTag) {
 			int index = FindConsumerIndex(consumerTag);
 			if (index >= 0) {
-				consumersTable.p(index);
+				consumersTable.RemoveItem(index);
 			}
 		}
 
@@ -100,8 +100,8 @@ namespace Iot.Messaging{
 		/// Linear scan with ordinal Equals; duplicate tags are allowed and only the first is found.
 		/// </summary>
 		public int FindConsumerIndex(String consumerTag) {
-			for (int i = 0; i < consumersTable.Q(); ++i) {
-				Consumer consumerData = (Consumer) consumersTable.J(i);
+			for (int i = 0; i < consumersTable.GetCount(); ++i) {
+				Consumer consumerData = (Consumer) consumersTable.GetItem(i);
 				if (consumerData.GetTag().Equals(consumerTag)) {
 					return i;
 				}

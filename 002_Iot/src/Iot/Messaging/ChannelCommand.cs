@@ -25,7 +25,7 @@ namespace Iot.Messaging{
 			connection = sf;
 			// Keeps the connection's shared object so commands built from one connection use the
 			// same state.
-			sharedState=sf.sa;
+			sharedState=sf.syncRoot;
 		}
 
 		internal void PrepareDeclare(String channel, String routingKey, String exchange, int[] bindingProperties) {
@@ -98,7 +98,7 @@ namespace Iot.Messaging{
 					return;
 				}
 				state = 0;
-				Monitors.Q(sharedState);
+				Monitors.PulseAll(sharedState);
 			}
 		}
 

@@ -9,7 +9,7 @@ namespace Iot.Messaging {
 		/**
 		 * The constructor.
 		 */
-		public ClientEventForwarder(MqttClient owner) : base(null, owner.sa) {
+		public ClientEventForwarder(MqttClient owner) : base(null, owner.syncRoot) {
 			client = owner;
 			Initialize();
 		}

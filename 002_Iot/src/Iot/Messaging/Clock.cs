@@ -6,12 +6,12 @@ namespace Iot.Messaging {
 		private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 		/// <summary>Current time in milliseconds since 1970-01-01 UTC.</summary>
-		public static long t() {
+		public static long CurrentTimeMillis() {
 			return (DateTime.UtcNow.Ticks - Epoch.Ticks) / TimeSpan.TicksPerMillisecond;
 		}
 
 		/// <summary>Copies length bytes from source at sourceOffset to target at targetOffset.</summary>
-		public static void I(byte[] source, int sourceOffset, byte[] target, int targetOffset, int length) {
+		public static void CopyBytes(byte[] source, int sourceOffset, byte[] target, int targetOffset, int length) {
 			Buffer.BlockCopy(source, sourceOffset, target, targetOffset, length);
 		}
 	}

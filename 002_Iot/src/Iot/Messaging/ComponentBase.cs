@@ -8,7 +8,7 @@ namespace Iot.Messaging
 	/// </summary>
 	internal class ComponentBase : TimeoutSettings
 	{
-		internal static readonly byte[] rs = new byte[0];
+		internal static readonly byte[] EmptyBytes = new byte[0];
 
 		private string charset = "UTF-8";
 		private object syncObject;
@@ -27,7 +27,7 @@ namespace Iot.Messaging
 			return charset;
 		}
 
-		public void v(string value)
+		public void SetCharset(string value)
 		{
 			charset = value;
 		}
@@ -67,14 +67,14 @@ namespace Iot.Messaging
 				configurationString = "";
 			string result = "";
 			foreach (string setting in configurationString.Split(';'))
-				result = ReadProperty(new FrameReader(setting));
+				result = HandleConfigSetting(new FrameReader(setting));
 			return result;
 		}
 
 		/// <summary>
 		/// Handles one setting; overrides answer their own names and hand the rest to the base.
 		/// </summary>
-		protected internal virtual string ReadProperty(FrameReader setting)
+		protected internal virtual string HandleConfigSetting(FrameReader setting)
 		{
 			throw new AmqpException(201, "Unknown configuration setting.");
 		}

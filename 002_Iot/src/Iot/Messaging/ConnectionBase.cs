@@ -11,16 +11,16 @@ namespace Iot.Messaging
 	/// <summary>
 	/// The transport of the connection classes: a TCP connection, optionally through a firewall and
 	/// optionally wrapped in TLS, a reader thread that hands received bytes to ProcessReceivedBytes
-	/// under the sa lock, and QQ(), the wait step that the protocol code calls while it waits.
-	/// While a caller waits in QQ, tk holds that caller's thread and received data is processed
+	/// under the syncRoot lock, and WaitStep(), the wait step that the protocol code calls while it waits.
+	/// While a caller waits in WaitStep, waitingThread holds that caller's thread and received data is processed
 	/// there; events that the reader thread raises meanwhile are queued by the subclasses and
-	/// dispatched by ServiceTick on the tk thread.
+	/// dispatched by ServiceTick on the waiting thread.
 	/// </summary>
 	internal class ConnectionBase : ComponentBase, IDisposable
 	{
-		internal readonly object sa;
-		internal volatile object tk;
-		internal volatile Exception ry;
+		internal readonly object syncRoot;
+		internal volatile object waitingThread;
+		internal volatile Exception pendingError;
 
 		private readonly object owner;
 		private string remoteHost = "";
@@ -44,7 +44,7 @@ namespace Iot.Messaging
 		public ConnectionBase(object owner, object syncObject)
 		{
 			this.owner = owner;
-			sa = syncObject ?? new object();
+			syncRoot = syncObject ?? new object();
 		}
 
 		public string GetRemoteHost() { return remoteHost; }
@@ -77,25 +77,25 @@ namespace Iot.Messaging
 		/// The timeout of the connect phase; when above 0 it replaces the connection timeout there.
 		/// None is configured, so the connection timeout applies.
 		/// </summary>
-		public int L() { return 0; }
+		public int GetConnectTimeout() { return 0; }
 
 		/// <summary>
 		/// How long closing the socket may wait for unsent data, in seconds.
 		/// </summary>
-		public void Y(int seconds) { linger = seconds; }
+		public void SetLinger(int seconds) { linger = seconds; }
 
 		/// <summary>
 		/// True while the transport is connected.
 		/// </summary>
-		public bool Uo()
+		public bool IsTransportConnected()
 		{
 			return stream != null;
 		}
 
 		/// <summary>
-		/// The number of bytes that the last call to Id wrote.
+		/// The number of bytes that the last call to Send wrote.
 		/// </summary>
-		public int CC()
+		public int GetLastSentCount()
 		{
 			return lastSent;
 		}
@@ -104,7 +104,7 @@ namespace Iot.Messaging
 		/// Opens (TCP, firewall, TLS) or closes the transport. Closing raises no event: the caller
 		/// reports the disconnection as its protocol requires.
 		/// </summary>
-		public void IH(bool open)
+		public void SetTransportConnected(bool open)
 		{
 			if (!open)
 			{
@@ -112,7 +112,7 @@ namespace Iot.Messaging
 				return;
 			}
 			CloseTransport();
-			ry = null;
+			pendingError = null;
 			sslServerCert = null;
 			try
 			{
@@ -182,12 +182,12 @@ namespace Iot.Messaging
 			}
 			catch (Exception ex)
 			{
-				if (ry is AmqpException)
-					throw (AmqpException) ry;
-				throw new AmqpException(ex, 270, "TLS handshake failed: " + AmqpException.O(ex));
+				if (pendingError is AmqpException)
+					throw pendingError;
+				throw new AmqpException(ex, 270, "TLS handshake failed: " + AmqpException.GetMessageText(ex));
 			}
 			inner.ReadTimeout = Timeout.Infinite;
-			ry = null;
+			pendingError = null;
 			FireSSLStatus("TLS handshake complete: " + tls.SslProtocol + ", " + tls.CipherAlgorithm + ".");
 			return tls;
 		}
@@ -201,7 +201,7 @@ namespace Iot.Messaging
 				accept[0] = true;
 			FireSSLServerAuthentication(encoded, certificate.Subject, certificate.Issuer, errors == SslPolicyErrors.None ? "OK" : errors.ToString(), accept);
 			if (!accept[0])
-				ry = new AmqpException(271, "The server certificate was rejected: " + errors + ".");
+				pendingError = new AmqpException(271, "The server certificate was rejected: " + errors + ".");
 			return accept[0];
 		}
 
@@ -219,13 +219,13 @@ namespace Iot.Messaging
 			received.Clear();
 			try { if (s != null) s.Close(); } catch (Exception) { }
 			try { if (c != null) c.Close(); } catch (Exception) { }
-			lock (sa)
-				Monitor.PulseAll(sa);
+			lock (syncRoot)
+				Monitor.PulseAll(syncRoot);
 		}
 
 		/// <summary>
-		/// Reads the socket until it closes. Each chunk is queued under the sa lock; a caller
-		/// waiting in QQ processes the queue on its own thread, otherwise this thread does.
+		/// Reads the socket until it closes. Each chunk is queued under the syncRoot lock; a caller
+		/// waiting in WaitStep processes the queue on its own thread, otherwise this thread does.
 		/// </summary>
 		private void ReadLoop(object state)
 		{
@@ -238,22 +238,22 @@ namespace Iot.Messaging
 				try
 				{
 					count = s.Read(buffer, 0, buffer.Length);
-					item = count > 0 ? (object) CopyOf(buffer, count) : null;
+					item = count > 0 ? CopyOf(buffer, count) : null;
 				}
 				catch (Exception ex)
 				{
 					count = 0;
 					item = ex;
 				}
-				lock (sa)
+				lock (syncRoot)
 				{
 					if (stream != s)
 						return;
 					received.Enqueue(item ?? new EndOfStreamException());
-					if (tk == null)
+					if (waitingThread == null)
 						Deliver(false);
 					else
-						Monitor.PulseAll(sa);
+						Monitor.PulseAll(syncRoot);
 				}
 			}
 		}
@@ -273,15 +273,15 @@ namespace Iot.Messaging
 		/// </summary>
 		private void Deliver(bool caller)
 		{
-			while (received.Count > 0 && Uo())
+			while (received.Count > 0 && IsTransportConnected())
 			{
 				object item = received.Dequeue();
 				if (item is Exception)
 				{
 					Exception failure = item is EndOfStreamException ? null : (Exception) item;
 					CloseTransport();
-					ry = new AmqpException(failure, 1120, "Connection dropped by remote host.");
-					OnDisconnected(failure == null ? 0 : 1120, failure == null ? "Connection closed by remote host." : AmqpException.O(failure));
+					pendingError = new AmqpException(failure, 1120, "Connection dropped by remote host.");
+					OnDisconnected(failure == null ? 0 : 1120, failure == null ? "Connection closed by remote host." : AmqpException.GetMessageText(failure));
 					return;
 				}
 				try
@@ -291,7 +291,7 @@ namespace Iot.Messaging
 				catch (Exception ex)
 				{
 					AmqpException error = ToAmqpException(ex);
-					ry = error;
+					pendingError = error;
 					CloseTransport();
 					if (caller)
 						throw error;
@@ -307,16 +307,16 @@ namespace Iot.Messaging
 			if (ex is AmqpException)
 				return (AmqpException) ex;
 			if (ex is SocketException)
-				return new AmqpException(ex, (int) ((SocketException) ex).SocketErrorCode, AmqpException.O(ex));
+				return new AmqpException(ex, (int) ((SocketException) ex).SocketErrorCode, AmqpException.GetMessageText(ex));
 			if (ex.InnerException is SocketException)
 				return ToAmqpException(ex.InnerException);
-			return new AmqpException(ex, 1120, AmqpException.O(ex));
+			return new AmqpException(ex, 1120, AmqpException.GetMessageText(ex));
 		}
 
 		/// <summary>
 		/// Sends all of data, or throws the error that stopped it.
 		/// </summary>
-		public void Id(byte[] data)
+		public void Send(byte[] data)
 		{
 			Stream s = stream;
 			lastSent = 0;
@@ -337,51 +337,51 @@ namespace Iot.Messaging
 		/// <summary>
 		/// Called at the start of every action: clears what the previous one left behind.
 		/// </summary>
-		public void Us()
+		public void BeginAction()
 		{
-			ry = null;
+			pendingError = null;
 			TakeError();
-			waitStart = Clock.t();
+			waitStart = Clock.CurrentTimeMillis();
 			lastWait = waitStart;
 		}
 
 		/// <summary>
 		/// One wait step: lets the reader thread deliver what has arrived, runs ServiceTick on this
-		/// thread and throws a recorded error. Inside an action (the caller holds sa) it also throws
+		/// thread and throws a recorded error. Inside an action (the caller holds syncRoot) it also throws
 		/// once the connection timeout has passed since the wait began.
 		/// </summary>
-		public void QQ()
+		public void WaitStep()
 		{
-			bool inAction = Monitor.IsEntered(sa);
-			lock (sa)
+			bool inAction = Monitor.IsEntered(syncRoot);
+			lock (syncRoot)
 			{
-				long now = Clock.t();
+				long now = Clock.CurrentTimeMillis();
 				if (now - lastWait > 250)
 					waitStart = now;
 				int timeout = GetConnectionTimeout();
-				object previous = tk;
-				tk = Thread.CurrentThread;
+				object previous = waitingThread;
+				waitingThread = Thread.CurrentThread;
 				try
 				{
-					if (ry == null && received.Count == 0)
-						Monitor.Wait(sa, 10);
+					if (pendingError == null && received.Count == 0)
+						Monitor.Wait(syncRoot, 10);
 					Deliver(true);
 					ServiceTick(timeout);
 				}
 				finally
 				{
-					tk = previous;
-					lastWait = Clock.t();
+					waitingThread = previous;
+					lastWait = Clock.CurrentTimeMillis();
 				}
 				Exception handlerError = TakeError();
 				if (handlerError != null)
 					throw ToAmqpException(handlerError);
-				Exception pending = ry;
+				Exception pending = pendingError;
 				if (pending != null)
 				{
 					// Outside an action (DoEvents) a pending error is reported once.
 					if (!inAction)
-						ry = null;
+						pendingError = null;
 					throw ToAmqpException(pending);
 				}
 				if (inAction && timeout > 0 && lastWait - waitStart > timeout * 1000L)
@@ -392,19 +392,19 @@ namespace Iot.Messaging
 		/// <summary>
 		/// DoEvents: processes what has arrived without waiting for anything.
 		/// </summary>
-		public void QC()
+		public void DoEvents()
 		{
-			QQ();
+			WaitStep();
 		}
 
 		/// <summary>
-		/// Ends the transport after an interrupt; a caller waiting in QQ gets the error.
+		/// Ends the transport after an interrupt; a caller waiting in WaitStep gets the error.
 		/// </summary>
-		public void Hl()
+		public void Interrupt()
 		{
-			lock (sa)
+			lock (syncRoot)
 			{
-				ry = new AmqpException(302, "Interrupted.");
+				pendingError = new AmqpException(302, "Interrupted.");
 				CloseTransport();
 			}
 		}
@@ -412,9 +412,9 @@ namespace Iot.Messaging
 		/// <summary>
 		/// Drops the transport at once; notify raises OnDisconnected.
 		/// </summary>
-		public void u(bool notify, bool error)
+		public void DropTransport(bool notify, bool error)
 		{
-			bool wasOpen = Uo();
+			bool wasOpen = IsTransportConnected();
 			CloseTransport();
 			if (notify && wasOpen)
 				OnDisconnected(error ? 1120 : 0, error ? "Connection aborted." : "OK");
@@ -428,7 +428,7 @@ namespace Iot.Messaging
 		public virtual void Reset()
 		{
 			CloseTransport();
-			ry = null;
+			pendingError = null;
 			SetConnectionTimeout(60);
 			remoteHost = "";
 			localHost = "";
@@ -442,7 +442,7 @@ namespace Iot.Messaging
 
 		public virtual void Shutdown()
 		{
-			Hl();
+			Interrupt();
 		}
 
 		public virtual void ToggleTlsPort() { }
@@ -456,7 +456,7 @@ namespace Iot.Messaging
 
 		public virtual bool GetReadyToSend()
 		{
-			return Uo();
+			return IsTransportConnected();
 		}
 
 		public virtual void FireSSLStatus(string message)

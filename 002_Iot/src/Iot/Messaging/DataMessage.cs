@@ -417,7 +417,7 @@ internal sealed class DataMessage : PacketBase {
 	}
 
 	public Frame GetFrame(int index) {
-			return (Frame)frames.J(index);
+			return (Frame)frames.GetItem(index);
 	}
 
 	public void AddFrame(Frame frame) {
@@ -425,7 +425,7 @@ internal sealed class DataMessage : PacketBase {
 	}
 
 	public int GetFrameCount() {
-		return frames.Q();
+		return frames.GetCount();
 	}
 
 	public void SetReceivedSettled(bool value) {
@@ -547,7 +547,7 @@ internal sealed class DataMessage : PacketBase {
 	public int ReadBytes(byte[] buffer, int count) {
 		if (!(GetRemainingBytes() > 0L)) return -1; else {
 			int length = (int)(GetRemainingBytes() > count ? count : GetRemainingBytes());
-			Clock.I(encoded, readOffset, buffer, 0, length);
+			Clock.CopyBytes(encoded, readOffset, buffer, 0, length);
 			readOffset += length;
 			return length;
 		}

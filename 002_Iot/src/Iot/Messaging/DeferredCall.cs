@@ -4,7 +4,7 @@ namespace Iot.Messaging {
 	internal sealed class DeferredCall {
 		internal DeferredCall(AmqpConnection2 sa) {
 			_c = sa;
-			__schemaLock = _c.sa;
+			__schemaLock = _c.syncRoot;
 		}
 
 		public void RecordBegin(string topic, string eventName, long qos, bool retain, string message, string contentType, int headersSize, int[] headers) {
@@ -100,7 +100,7 @@ namespace Iot.Messaging {
 						_c.OnMessageReturned(_topic, _subsQos, _subsEventName, _message, _contentType);
 						break;
 				}
-				Monitors.Q(__schemaLock);
+				Monitors.PulseAll(__schemaLock);
 			}
 		}
 
@@ -460,7 +460,7 @@ namespace Iot.Messaging {
 			if (_body.Length < needed)
 				Array.Resize(ref _body, (int)Math.Min((long)_bodySize, Math.Max((long)needed, (long)_body.Length * 2)));
 			
-			Clock.I(chunk, 0, _body, _bodyCount, chunk.Length);
+			Clock.CopyBytes(chunk, 0, _body, _bodyCount, chunk.Length);
 			_bodyCount += chunk.Length;
 			return _bodyCount == _bodySize;
 		}
@@ -495,7 +495,7 @@ namespace Iot.Messaging {
 
 				int remainder = length > AvailableBytes() ? AvailableBytes() : length;
 				chunk = new byte[remainder];
-				Clock.I(_body, _bodyIndex, chunk, 0, chunk.Length);
+				Clock.CopyBytes(_body, _bodyIndex, chunk, 0, chunk.Length);
 				_bodyIndex += chunk.Length;
 				return chunk;
 			}
@@ -687,8 +687,8 @@ namespace Iot.Messaging {
 
 			NativeList vk = AmqpConnection2.ParseJsonTable(value);
 
-			for (int x = 0; x < vk.Q(); x++) {
-				TypedValue y = (TypedValue)vk.J(x);
+			for (int x = 0; x < vk.GetCount(); x++) {
+				TypedValue y = (TypedValue)vk.GetItem(x);
 				pp.K(_sa.EncodeField(y));
 			}
 		}

@@ -1,6 +1,6 @@
 namespace Iot.Messaging {
   /// <summary>
-  /// Header lookup (always written Iot.Messaging.GC, apart from System.GC).
+  /// Header lookup (written Iot.Messaging.HttpHeaders where it is called).
   /// </summary>
   internal static class HttpHeaders {
     /// <summary>

@@ -9,13 +9,13 @@ namespace Iot.Messaging
 		void l(byte[] data, string value, string issuer, string subject, int code, int flags);
 
 		/// <summary>A certificate found while enumerating a store.</summary>
-		void l(byte[] encoded, string subject, string issuer, string serial, bool hasPrivateKey);
+		void OnCertificate(byte[] encoded, string subject, string issuer, string serial, bool hasPrivateKey);
 
 		void l(string text, int code, string detail, int status);
 
 		void l(int index, string data);
 
 		/// <summary>A store name found while listing stores.</summary>
-		void l(string storeName);
+		void OnStore(string storeName);
 	}
 }

@@ -249,9 +249,9 @@ namespace Iot.Messaging{
 			// ignoreRepeatedHeaders is set. Names are compared case-sensitively.
 			if (!isOutgoing && ignoreRepeatedHeaders)
 			{
-				for (int index = 0; index < this.headers.Q(); index++)
+				for (int index = 0; index < this.headers.GetCount(); index++)
 				{
-					if (((FrameHeader) this.headers.J(index)).IsSameHeader(header)) return;
+					if (((FrameHeader) this.headers.GetItem(index)).IsSameHeader(header)) return;
 				}
 			}
 			this.headers.Add(header);
@@ -262,14 +262,14 @@ namespace Iot.Messaging{
 			StringAccumulator text;
 			
 			text = new StringAccumulator();
-			for (int index = 0; index < headers.Q(); index++)
+			for (int index = 0; index < headers.GetCount(); index++)
 			{
-				FrameHeader header = (FrameHeader) headers.J(index);
+				FrameHeader header = (FrameHeader) headers.GetItem(index);
 				// Headers are joined with a separator between them but none after the last one.
-				if (index > 0) text.c(EmptyArrays.B);
-				text.c(EncodeHeader(header.GetName(), header.GetValue()));
+				if (index > 0) text.Append(EmptyArrays.HeaderSeparator);
+				text.Append(EncodeHeader(header.GetName(), header.GetValue()));
 			}
-			return text.t();
+			return text.GetText();
 		}
 		
 		// builds the raw data of outgoing frames
@@ -291,7 +291,7 @@ namespace Iot.Messaging{
 				byte[] headerBytes;
 				
 				text = new StringAccumulator();
-				text.c(StompConnection.CommandNames[command]).c('\n');
+				text.Append(StompConnection.CommandNames[command]).Append('\n');
 				
 				// headers
 				switch (command)
@@ -313,9 +313,9 @@ namespace Iot.Messaging{
 						if (body != null) WriteHeader(text, "content-length", "" + body.Length); else WriteHeader(text, "content-length", "0");
 						if (contentType.Length > 0) WriteHeader(text, "content-type", contentType);
 						if (transaction.Length > 0) WriteHeader(text, "transaction", transaction);
-						for (index = 0; index < headers.Q(); index++)
+						for (index = 0; index < headers.GetCount(); index++)
 						{
-							WriteCustomHeader(text, (FrameHeader) headers.J(index));
+							WriteCustomHeader(text, (FrameHeader) headers.GetItem(index));
 						}
 						break;
 					
@@ -349,9 +349,9 @@ namespace Iot.Messaging{
 				}
 				// Only commands above 1 can ask for a receipt, so CONNECT never carries one.
 				if (command > 1 && receipt.Length > 0) WriteHeader(text, "receipt", receipt);
-				text.c('\n');
+				text.Append('\n');
 				
-				headerBytes = EncodingHelper.FX(text.t());
+				headerBytes = EncodingHelper.FX(text.GetText());
 				buffer.K(headerBytes);
 				// body
 				if (command == 4 && body != null) buffer.K(body);
@@ -377,14 +377,14 @@ namespace Iot.Messaging{
 			string[] parts;
 			int position;
 			
-			firstLf = buffer.A(EmptyArrays.rh);
+			firstLf = buffer.A(EmptyArrays.LfBytes);
 			if (firstLf < 0) throw new AmqpException(601, "Malformed STOMP frame; no newline characters found.");
-			firstCrLf = buffer.A(EmptyArrays.E);
+			firstCrLf = buffer.A(EmptyArrays.CrLfBytes);
 			// Line endings are picked from the first line only: if the first LF is directly
 			// preceded by CR, the whole frame is read with CRLF line breaks and a CRLF blank line
 			// ends the headers. Otherwise it uses LF alone.
-			lineBreak = (firstCrLf > -1 && firstCrLf == firstLf - 1)?EmptyArrays.rj:EmptyArrays.rh;
-			headerEnd = (firstCrLf > -1 && firstCrLf == firstLf - 1)?EmptyArrays.q:DoubleNewline;
+			lineBreak = (firstCrLf > -1 && firstCrLf == firstLf - 1)?EmptyArrays.CrLfLineBreak:EmptyArrays.LfBytes;
+			headerEnd = (firstCrLf > -1 && firstCrLf == firstLf - 1)?EmptyArrays.CrLfHeaderEnd:DoubleNewline;
 			
 			// check for heart-beat
 			if (buffer.A(lineBreak) == 0)
@@ -563,7 +563,7 @@ namespace Iot.Messaging{
 		
 		private void WriteHeader(StringAccumulator text, string name, string value)
 		{
-			text.c(EncodeHeader(name, value)).c('\n');
+			text.Append(EncodeHeader(name, value)).Append('\n');
 		}
 		
 		private string EncodeHeader(string name, string value)
@@ -575,15 +575,15 @@ namespace Iot.Messaging{
 			
 			// The backslash must be escaped first, otherwise the backslashes added by the later
 			// replacements would be doubled again.
-			name = name.Replace("\\", "\\\\").Replace(EmptyArrays.D, "\\c").Replace(EmptyArrays.F, "\\n");
-			value = value.Replace("\\", "\\\\").Replace(EmptyArrays.D, "\\c").Replace(EmptyArrays.F, "\\n");
+			name = name.Replace("\\", "\\\\").Replace(EmptyArrays.Colon, "\\c").Replace(EmptyArrays.Lf, "\\n");
+			value = value.Replace("\\", "\\\\").Replace(EmptyArrays.Colon, "\\c").Replace(EmptyArrays.Lf, "\\n");
 			
 			// Carriage-return escaping is applied only for protocol version 2, matching
 			// DecodeHeader.
 			if (protocolVersion == 2)
 			{
-				name = name.Replace(EmptyArrays.rg, "\\r");
-				value = value.Replace(EmptyArrays.rg, "\\r");
+				name = name.Replace(EmptyArrays.Cr, "\\r");
+				value = value.Replace(EmptyArrays.Cr, "\\r");
 			}
 			
 			return name + ':' + value;
@@ -613,7 +613,7 @@ namespace Iot.Messaging{
 				char next = index + 1 < text.Length ? text[index + 1] : '\0';
 				if (text[index] == '\\' && (next == '\\' || next == 'c' || next == 'n' || (next == 'r' && protocolVersion == 2)))
 				{
-					result.Append(next == 'c' ? EmptyArrays.D : next == 'n' ? EmptyArrays.F : next == 'r' ? EmptyArrays.rg : "\\");
+					result.Append(next == 'c' ? EmptyArrays.Colon : next == 'n' ? EmptyArrays.Lf : next == 'r' ? EmptyArrays.Cr : "\\");
 					index++;
 				}
 				else result.Append(text[index]);
@@ -868,7 +868,7 @@ namespace Iot.Messaging{
 			// Each label change notifies the listener, if one is set.
 			if (Listener != null)
 			{
-				Listener.Mz(this);
+				Listener.OnLabelChanged(this);
 			}
 		}
 		

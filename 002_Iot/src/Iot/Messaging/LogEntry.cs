@@ -10,7 +10,7 @@ namespace Iot.Messaging {
 		/// <summary>
 		/// Appends format with each %s or %d replaced by the next argument; %% gives a percent sign.
 		/// </summary>
-		public void g(string format, params object[] args) {
+		public void AppendFormat(string format, params object[] args) {
 			int next = 0;
 			for (int i = 0; i < format.Length; i++) {
 				char ch = format[i];
@@ -31,12 +31,12 @@ namespace Iot.Messaging {
 			}
 		}
 
-		public void M(string value) {
+		public void Append(string value) {
 			text.Append(value);
 		}
 
 		/// <summary>Appends a hex dump of data, 16 bytes a line, with offsets and printable characters.</summary>
-		public void Mo(byte[] data) {
+		public void AppendHexDump(byte[] data) {
 			for (int offset = 0; offset < data.Length; offset += 16) {
 				int n = Math.Min(16, data.Length - offset);
 				text.Append(offset.ToString("X4")).Append(": ");
@@ -52,12 +52,12 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>The text built so far.</summary>
-		public string e() {
+		public string GetText() {
 			return text.ToString();
 		}
 
-		/// <summary>The text built so far (same as e).</summary>
-		public string J() {
+		/// <summary>The text built so far (same as GetText).</summary>
+		public string ToText() {
 			return text.ToString();
 		}
 	}

@@ -157,7 +157,7 @@ internal sealed class MessageSegment : PacketBase {
 		nextOutgoingId++;
 		if (remoteIncomingWindow > 0L) return; else {
 			int index = 0;
-			while (index < links.Q()) {
+			while (index < links.GetCount()) {
 				GetLink(index).UpdateStateFlag(1);
 				index++;
 			}
@@ -202,8 +202,8 @@ internal sealed class MessageSegment : PacketBase {
 
 	public DataMessage FindMessage(long deliveryId) {
 		int index = 0;
-		while (index < messages.Q()) {
-			DataMessage message = (DataMessage)messages.J(index);
+		while (index < messages.GetCount()) {
+			DataMessage message = (DataMessage)messages.GetItem(index);
 			if (message.GetDeliveryId() == deliveryId) return message;
 			index++;
 		}
@@ -219,11 +219,11 @@ internal sealed class MessageSegment : PacketBase {
 	}
 
 	public int GetLinkCount() {
-		return links.Q();
+		return links.GetCount();
 	}
 
 	public LinkState GetLink(int index) {
-		return (LinkState)links.J(index);
+		return (LinkState)links.GetItem(index);
 	}
 
 	/// <summary>
@@ -231,8 +231,8 @@ internal sealed class MessageSegment : PacketBase {
 	/// </summary>
 	public LinkState FindLink(long remoteHandle) {
 		int index = 0;
-		while (index < links.Q()) {
-			LinkState link = (LinkState)links.J(index);
+		while (index < links.GetCount()) {
+			LinkState link = (LinkState)links.GetItem(index);
 			if (link.GetRemoteHandle() == remoteHandle) return link;
 			index++;
 		}

@@ -41,11 +41,11 @@ namespace Iot.Messaging {
 		}
 
 		public TypedValue GetEntry(int index) {
-			return (TypedValue) entries.J(index);
+			return (TypedValue) entries.GetItem(index);
 		}
 
 		public int GetEntryCount() {
-			return entries.Q();
+			return entries.GetCount();
 		}
 	}
 }

@@ -13,27 +13,27 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>Wakes every thread waiting on lockObject (Monitor.PulseAll).</summary>
-		public static void Q(object lockObject) {
+		public static void PulseAll(object lockObject) {
 			lock (lockObject) Monitor.PulseAll(lockObject);
 		}
 
-		/// <summary>The current thread, compared with ConnectionBase.tk.</summary>
-		public static object d() {
+		/// <summary>The current thread, compared with ConnectionBase.waitingThread.</summary>
+		public static object GetCurrentThread() {
 			return Thread.CurrentThread;
 		}
 
 		/// <summary>Enumerator over the keys of table.</summary>
-		public static IEnumerator f(Hashtable table) {
+		public static IEnumerator GetKeys(Hashtable table) {
 			return table.Keys.GetEnumerator();
 		}
 
 		/// <summary>Value stored under key.</summary>
-		public static object U(Hashtable table, object key) {
+		public static object GetValue(Hashtable table, object key) {
 			return table[key];
 		}
 
 		/// <summary>Stores value under key.</summary>
-		public static void c(Hashtable table, string key, string value) {
+		public static void SetValue(Hashtable table, string key, string value) {
 			table[key] = value;
 		}
 	}

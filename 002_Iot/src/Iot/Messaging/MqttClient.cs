@@ -55,7 +55,7 @@ namespace Iot.Messaging
 
 			pendingActions = new PendingAction(this);
 			webSocket = new ClientEventForwarder(this);
-			v("UTF-8");
+			SetCharset("UTF-8");
 			SetRemotePort(1883);
 		}
 
@@ -195,7 +195,7 @@ namespace Iot.Messaging
 		{ return (TransportIdle() && pendingBytes.T() == 0); }
 
 
-		protected internal override string ReadProperty(FrameReader option)
+		protected internal override string HandleConfigSetting(FrameReader option)
 		{
 
 			if (option.B("ProtocolVersion"))
@@ -295,7 +295,7 @@ namespace Iot.Messaging
 			{ return "" + outgoingPacketId; }
 			
 			else
-				return useWebSocket ? webSocket.ReadProperty(option) : base.ReadProperty(option);
+				return useWebSocket ? webSocket.HandleConfigSetting(option) : base.HandleConfigSetting(option);
 			
 			return "";
 		}
@@ -348,18 +348,18 @@ namespace Iot.Messaging
 			serverHost = "";
 			serverUri = "";
 
-			v("UTF-8");
+			SetCharset("UTF-8");
 			outgoingPacketId = -1;
 			SetRemotePort(1883);
 		}
 		#region Actions Implementation
 		public override void Shutdown()
 		{
-			lock (sa)
+			lock (syncRoot)
 			{
 				try { SetConnected(false); }
 				catch(AmqpException) { }
-				Hl();
+				Interrupt();
 			}
 		}
 		#endregion
@@ -421,31 +421,31 @@ namespace Iot.Messaging
 
 			LogVerbose("Saving session data...", "Session");
 
-			lock (sa)
+			lock (syncRoot)
 			{
 
-				LogDebug("Outgoing messages count: " + outgoingMessages.Q(), "Session");
+				LogDebug("Outgoing messages count: " + outgoingMessages.GetCount(), "Session");
 
-				for (int i = 0; i < outgoingMessages.Q(); i++)
+				for (int i = 0; i < outgoingMessages.GetCount(); i++)
 				{
-					PublishPacket msg = (PublishPacket)outgoingMessages.J(i);
+					PublishPacket msg = (PublishPacket)outgoingMessages.GetItem(i);
 					// Each line is written as "STATE_NAME|encoded packet bytes". RestoreSession
 					// splits on "|" and looks up the state name by its index.
-					data.M(StateNames[msg.GetAckState()] + "|" + EncodingHelper.FD(msg.ToBytes()) + "\r\n");
+					data.Append(StateNames[msg.GetAckState()] + "|" + EncodingHelper.FD(msg.ToBytes()) + "\r\n");
 				}
 
-				if (incomingMessages.Q() > 0) data.M(" \r\n");
+				if (incomingMessages.GetCount() > 0) data.Append(" \r\n");
 
-				LogDebug("Incoming messages count: " + incomingMessages.Q(), "Session");
+				LogDebug("Incoming messages count: " + incomingMessages.GetCount(), "Session");
 
-				for (int i = 0; i < incomingMessages.Q(); i++)
+				for (int i = 0; i < incomingMessages.GetCount(); i++)
 				{
-					PublishPacket msg = (PublishPacket)incomingMessages.J(i);
+					PublishPacket msg = (PublishPacket)incomingMessages.GetItem(i);
 					// Incoming QoS 1 messages are skipped, since they are acknowledged and removed
 					// as soon as they arrive.
 					if (msg.GetQos() == 1) continue;
 
-					data.M(StateNames[msg.GetAckState()] + "|" + EncodingHelper.FD(msg.ToBytes()) + "\r\n");
+					data.Append(StateNames[msg.GetAckState()] + "|" + EncodingHelper.FD(msg.ToBytes()) + "\r\n");
 				}
 			}
 
@@ -457,18 +457,18 @@ namespace Iot.Messaging
 				try
 				{
 					writer = new TextFileWriter(sessionStateFile);
-					writer.HH(data.J());
-					writer.c();
+					writer.Write(data.ToText());
+					writer.Flush();
 				}
                 catch (System.IO.IOException ioEx)
                 {
-                    throw new AmqpException(305, "Failed to save session data to file '" + sessionStateFile + "': " + AmqpException.O(ioEx));
+                    throw new AmqpException(305, "Failed to save session data to file '" + sessionStateFile + "': " + AmqpException.GetMessageText(ioEx));
                 }
 				finally
 				{
 					if (writer != null)
 					{
-						try { writer.R(); }
+						try { writer.Close(); }
 						catch (Exception) { }
 					}
 				}
@@ -476,7 +476,7 @@ namespace Iot.Messaging
 
 			LogVerbose("Successfully saved session data.", "Session");
 			
-			return data.e();
+			return data.GetText();
 		}
 
 		public void RestoreSession(String sessionData)
@@ -489,19 +489,19 @@ namespace Iot.Messaging
 				try
 				{
 					reader = new BinaryFileReader(sessionStateFile);
-					byte[] buffer = new byte[reader.T()];
-					reader.a(buffer, 0, buffer.Length);
+					byte[] buffer = new byte[reader.GetLength()];
+					reader.Read(buffer, 0, buffer.Length);
 					sessionData = EncodingHelper.BytesToString(buffer);
 				}
                 catch (System.IO.IOException ioEx)
                 {
-                    throw new AmqpException(305, "Failed to restore session data from file '" + sessionStateFile + "': " + AmqpException.O(ioEx));
+                    throw new AmqpException(305, "Failed to restore session data from file '" + sessionStateFile + "': " + AmqpException.GetMessageText(ioEx));
                 }
 				finally
 				{
 					if (reader != null)
 					{
-						try { reader.R(); }
+						try { reader.Close(); }
 						catch (Exception) { }
 					}
 				}
@@ -615,7 +615,7 @@ namespace Iot.Messaging
 		{
 			// Events raised on a thread other than tk are queued and handed to the tk thread. This
 			// thread then waits until they are dispatched, or until ry is set.
-			if (tk != null && Monitors.d() != tk)
+			if (waitingThread != null && Monitors.GetCurrentThread() != waitingThread)
 			{
                 pendingActions.QueueMessageIn(packetId, topic, qos, payload, retained, dup);
                 PumpCallbacks();
@@ -625,7 +625,7 @@ namespace Iot.Messaging
 
 		public void RaiseSubscribed(string topicFilter, int qos, int resultCode)
 		{
-			if (tk != null && Monitors.d() != tk)
+			if (waitingThread != null && Monitors.GetCurrentThread() != waitingThread)
 			{
 			    pendingActions.QueueSubscribed(topicFilter, qos, resultCode);
 			    PumpCallbacks();
@@ -635,7 +635,7 @@ namespace Iot.Messaging
 
 		public void RaiseUnsubscribed(String topicFilter)
 		{
-			if (tk != null && Monitors.d() != tk)
+			if (waitingThread != null && Monitors.GetCurrentThread() != waitingThread)
 			{
 			pendingActions.QueueUnsubscribed(topicFilter);
 			PumpCallbacks();
@@ -645,7 +645,7 @@ namespace Iot.Messaging
 
 		public void RaiseMessageAck(int packetId, int direction, int index)
 		{
-			if (tk != null && Monitors.d() != tk)
+			if (waitingThread != null && Monitors.GetCurrentThread() != waitingThread)
 			{
 			pendingActions.QueueMessageAck(packetId, direction, index);
 			PumpCallbacks();
@@ -655,7 +655,7 @@ namespace Iot.Messaging
 
 		public void RaiseMessageOut(int packetId, string topic, int qos, byte[] payload, bool retained, bool dup)
 		{
-			if (tk != null && Monitors.d() != tk)
+			if (waitingThread != null && Monitors.GetCurrentThread() != waitingThread)
 			{
 			pendingActions.QueueMessageOut(packetId, topic, qos, payload, retained, dup);
 			PumpCallbacks();
@@ -665,12 +665,12 @@ namespace Iot.Messaging
 		
 		internal void PumpCallbacks()
 		{
-			Monitors.Q(sa);
+			Monitors.PulseAll(syncRoot);
 
 			// Polls in 20 ms steps. The loop ends once the queued events have been dispatched by
 			// ServiceTick on the tk thread, or when ry becomes non-null.
-			while (ry == null && !pendingActions.IsIdle())
-				Monitors.Sleep(sa, 20);
+			while (pendingError == null && !pendingActions.IsIdle())
+				Monitors.Sleep(syncRoot, 20);
 		}
 
 		internal override void ServiceTick(int timeout)
@@ -695,11 +695,11 @@ namespace Iot.Messaging
 			finally
 			{
 				// Queued events are dispatched only on the tk thread, even when the tick failed.
-				if (Monitors.d() == tk)
+				if (Monitors.GetCurrentThread() == waitingThread)
 					pendingActions.Dispatch();
 			}
 			
-				lock (sa)
+				lock (syncRoot)
 			{
 				if (IsConnected())
 				{
@@ -716,7 +716,7 @@ namespace Iot.Messaging
 					
 					if (GetKeepAliveSeconds() > 0 && !failed)
 					{
-						long now = Clock.t();
+						long now = Clock.CurrentTimeMillis();
 						// A PINGREQ goes out, while no ping is outstanding, when nothing has been
 						// received or nothing has been sent for a full keep-alive period. With 30
 						// seconds, silence of more than 30000 ms in either direction triggers it.
@@ -741,10 +741,10 @@ namespace Iot.Messaging
 						// Any outgoing message stamped before now minus the interval is resent.
 						// With the default of 60, a message last sent more than 60000 ms ago
 						// qualifies.
-						long threshold = Clock.t() - republishInterval * 1000;
-						for (int i = 0; i < outgoingMessages.Q(); i++)
+						long threshold = Clock.CurrentTimeMillis() - republishInterval * 1000;
+						for (int i = 0; i < outgoingMessages.GetCount(); i++)
 						{
-							PublishPacket message = (PublishPacket)outgoingMessages.J(i);
+							PublishPacket message = (PublishPacket)outgoingMessages.GetItem(i);
 							if (threshold > message.GetTimestamp())
 								Resend(message, "RepublishInterval expired: ");
 						}
@@ -755,7 +755,7 @@ namespace Iot.Messaging
 
 		private void EnqueueAction(int action, MqttPacket packet)
 		{
-			lock (sa)
+			lock (syncRoot)
 			{
 				TransportCheck();
 				
@@ -767,7 +767,7 @@ namespace Iot.Messaging
 						// when both are zero, so the CONNACK wait below cannot hang with no limit.
 						// It is restored in finally.
 						int savedTimeout = GetConnectionTimeout();
-						if (L() > 0) SetConnectionTimeout(L());
+						if (GetConnectTimeout() > 0) SetConnectionTimeout(GetConnectTimeout());
 						else if (GetConnectionTimeout() == 0) SetConnectionTimeout(60);
 		
 						try
@@ -780,7 +780,7 @@ namespace Iot.Messaging
 							// Blocks until HandlePacket sets connectionState to 2 on a successful
 							// CONNACK. A refused CONNACK or a dropped transport ends the wait with
 							// an exception.
-							while (!IsConnected()) { QQ();  if (!TransportConnected()) throw new AmqpException(1120, "Connection dropped by remote host."); }
+							while (!IsConnected()) { WaitStep();  if (!TransportConnected()) throw new AmqpException(1120, "Connection dropped by remote host."); }
 							
 							OnConnectionStatus("Connected to MQTT server.", 0, "OK", "");
 							OnConnected(0, "OK");
@@ -834,7 +834,7 @@ namespace Iot.Messaging
 							// every outgoing message is acknowledged, not just this one.
 							if (GetConnectionTimeout() > 0)
 							{
-								do { QQ(); } while (outgoingMessages.Q() > 0);
+								do { WaitStep(); } while (outgoingMessages.GetCount() > 0);
 							}
 						}
 						else
@@ -854,7 +854,7 @@ namespace Iot.Messaging
 						subUnsubPackets.Add(packet);
 						if (GetConnectionTimeout() > 0)
 						{
-							do { QQ(); } while (subUnsubPackets.Q() > 0);
+							do { WaitStep(); } while (subUnsubPackets.GetCount() > 0);
 						}
 						break;
 
@@ -865,7 +865,7 @@ namespace Iot.Messaging
 						subUnsubPackets.Add(packet);
 						if (GetConnectionTimeout() > 0)
 						{
-							do { QQ(); } while (subUnsubPackets.Q() > 0);
+							do { WaitStep(); } while (subUnsubPackets.GetCount() > 0);
 						}
 						break;
 				}
@@ -874,7 +874,7 @@ namespace Iot.Messaging
 
 		private void SendPacket(MqttPacket packet)
 		{
-			lock (sa)
+			lock (syncRoot)
 			{
 				// Leftover bytes from an earlier partial write must reach the wire before this
 				// packet's bytes.
@@ -902,7 +902,7 @@ namespace Iot.Messaging
 					}
 				}
 
-				if (GetKeepAliveSeconds() > 0) lastSendTime = Clock.t();
+				if (GetKeepAliveSeconds() > 0) lastSendTime = Clock.CurrentTimeMillis();
 
 				LogPacket(packet, true);
 			}
@@ -910,11 +910,11 @@ namespace Iot.Messaging
 
 		private void HandlePacket(MqttPacket packet)
 		{
-			if (GetKeepAliveSeconds() > 0) lastReceiveTime = Clock.t();
+			if (GetKeepAliveSeconds() > 0) lastReceiveTime = Clock.CurrentTimeMillis();
 			
 			LogPacket(packet, false);
 			
-			lock (sa)
+			lock (syncRoot)
 			{
 				try
 				{
@@ -950,13 +950,13 @@ namespace Iot.Messaging
 								OnError(500, "No unacknowledged packet found in OutgoingMessages queue with Id '" + packet.GetPacketId() + "'.");
 								return;
 							}
-							PublishPacket pubAckMessage = (PublishPacket)outgoingMessages.J(pubAckIndex);
+							PublishPacket pubAckMessage = (PublishPacket)outgoingMessages.GetItem(pubAckIndex);
 
 							if (pubAckMessage.GetQos() != 1) throw new AmqpException(500, "Sent a PUBLISH packet with QoS=2, but received a PUBACK packet.");
 
 							RaiseMessageAck(pubAckMessage.GetPacketId(), 0, pubAckIndex);
 
-							outgoingMessages.p(pubAckIndex);
+							outgoingMessages.RemoveItem(pubAckIndex);
 
 							RaiseMessageOut(pubAckMessage.GetPacketId(), pubAckMessage.GetTopic(), pubAckMessage.GetQos(), pubAckMessage.ReadPayload(), pubAckMessage.IsRetained(), pubAckMessage.HasDuplicateFlag());
 
@@ -968,7 +968,7 @@ namespace Iot.Messaging
 								OnError(500, "No unacknowledged packet found in OutgoingMessages queue with Id '" + packet.GetPacketId() + "'.");
 								return;
 							}
-							PublishPacket pubRecMessage = (PublishPacket)outgoingMessages.J(pubRecIndex);
+							PublishPacket pubRecMessage = (PublishPacket)outgoingMessages.GetItem(pubRecIndex);
 							
 							if (pubRecMessage.GetQos() != 2) throw new AmqpException(500, "Sent a PUBLISH packet with QoS=1, but received a PUBREC packet.");
 
@@ -986,13 +986,13 @@ namespace Iot.Messaging
 								OnError(500, "No unacknowledged packet found in OutgoingMessages queue with Id '" + packet.GetPacketId() + "'.");
 								return;
 							}
-							PublishPacket pubCompMessage = (PublishPacket)outgoingMessages.J(pubCompIndex);
+							PublishPacket pubCompMessage = (PublishPacket)outgoingMessages.GetItem(pubCompIndex);
 							
 							if (pubCompMessage.GetQos() != 2) throw new AmqpException(500, "Sent a PUBLISH packet with QoS=1, but received a PUBCOMP packet.");
 
 							RaiseMessageAck(pubCompMessage.GetPacketId(), 0, pubCompIndex);
 
-							outgoingMessages.p(pubCompIndex);
+							outgoingMessages.RemoveItem(pubCompIndex);
 
 							RaiseMessageOut(pubCompMessage.GetPacketId(), pubCompMessage.GetTopic(), pubCompMessage.GetQos(), pubCompMessage.ReadPayload(), pubCompMessage.IsRetained(), pubCompMessage.HasDuplicateFlag());
 
@@ -1001,7 +1001,7 @@ namespace Iot.Messaging
 						case 9: // SUBACK
 							int subAckIndex = FindPacket(subUnsubPackets, packet.GetPacketId());
 							if (subAckIndex < 0) throw new AmqpException(500, "No unacknowledged packet found in SubUnsubPackets queue with Id '" + packet.GetPacketId() + "'.");
-							SubscribePacket subscribe = (SubscribePacket)subUnsubPackets.J(subAckIndex);
+							SubscribePacket subscribe = (SubscribePacket)subUnsubPackets.GetItem(subAckIndex);
 							subscribe.ReadAcknowledgement(packet);
 
 							String[] topics = subscribe.GetTopicFilters();
@@ -1013,15 +1013,15 @@ namespace Iot.Messaging
 								RaiseSubscribed(topics[i], qosLevels[i], results[i]);
 							}
 
-							subUnsubPackets.p(subAckIndex);
+							subUnsubPackets.RemoveItem(subAckIndex);
 							
 							break;
 
 						case 11: // UNSUBACK
 							int unsubAckIndex = FindPacket(subUnsubPackets, packet.GetPacketId());
 							if (unsubAckIndex < 0) throw new AmqpException(500, "No unacknowledged packet found in SubUnsubPackets queue with Id '" + packet.GetPacketId() + "'.");
-							RaiseUnsubscribed(((SubscribePacket)subUnsubPackets.J(unsubAckIndex)).GetTopicsText());
-							subUnsubPackets.p(unsubAckIndex);
+							RaiseUnsubscribed(((SubscribePacket)subUnsubPackets.GetItem(unsubAckIndex)).GetTopicsText());
+							subUnsubPackets.RemoveItem(unsubAckIndex);
 
 							break;
 
@@ -1033,7 +1033,7 @@ namespace Iot.Messaging
 							if (incoming.HasDuplicateFlag())
 							{
 								int existingIndex = FindPacket(incomingMessages, incoming.GetPacketId());
-								if (existingIndex >= 0) incomingMessages.p(existingIndex);
+								if (existingIndex >= 0) incomingMessages.RemoveItem(existingIndex);
 							}
 
 							switch (incoming.GetQos())
@@ -1050,9 +1050,9 @@ namespace Iot.Messaging
 									incomingMessages.Add(incoming);
 									
 									SendPacket(CreateAck(4, incoming.GetPacketId()));
-									RaiseMessageAck(incoming.GetPacketId(), 1, incomingMessages.Q() - 1);
+									RaiseMessageAck(incoming.GetPacketId(), 1, incomingMessages.GetCount() - 1);
 
-									incomingMessages.p(incomingMessages.Q() - 1);
+									incomingMessages.RemoveItem(incomingMessages.GetCount() - 1);
 
 									RaiseMessageIn(incoming.GetPacketId(), incoming.GetTopic(), incoming.GetQos(), incoming.ReadPayload(), incoming.IsRetained(), incoming.HasDuplicateFlag());
 
@@ -1079,7 +1079,7 @@ namespace Iot.Messaging
 								OnError(500, "No unacknowledged packet found in IncomingMessages queue with Id '" + packet.GetPacketId() + "'.");
 								return;
 							}
-							PublishPacket pubRelMessage = (PublishPacket)incomingMessages.J(pubRelIndex);
+							PublishPacket pubRelMessage = (PublishPacket)incomingMessages.GetItem(pubRelIndex);
 
 							if (pubRelMessage.GetQos() != 2) throw new AmqpException(500, "Sent a PUBLISH packet with QoS=1, but received a PUBCOMP packet.");
 
@@ -1087,7 +1087,7 @@ namespace Iot.Messaging
 							SendPacket(CreateAck(7, pubRelMessage.GetPacketId()));
 							RaiseMessageAck(packet.GetPacketId(), 1, pubRelIndex);
 
-							incomingMessages.p(pubRelIndex);
+							incomingMessages.RemoveItem(pubRelIndex);
 
 							RaiseMessageIn(pubRelMessage.GetPacketId(), pubRelMessage.GetTopic(), pubRelMessage.GetQos(), pubRelMessage.ReadPayload(), pubRelMessage.IsRetained(), pubRelMessage.HasDuplicateFlag());
 							
@@ -1100,7 +1100,7 @@ namespace Iot.Messaging
 					// Wakes any thread blocked in PumpCallbacks or waiting on sa, so a caller
 					// waiting for an acknowledgement re-checks its queue after every handled
 					// packet.
-					Monitors.Q(sa);
+					Monitors.PulseAll(syncRoot);
 				}
 				catch (AmqpException ex)
 				{
@@ -1142,10 +1142,10 @@ namespace Iot.Messaging
 		{
 			LogInfo("Connected. Resending outgoing messages...");
 			
-			for (int i = 0; i < outgoingMessages.Q(); i++)
-				Resend((PublishPacket)outgoingMessages.J(i), "");
+			for (int i = 0; i < outgoingMessages.GetCount(); i++)
+				Resend((PublishPacket)outgoingMessages.GetItem(i), "");
 			
-			while (outgoingMessages.Q() > 0) QQ();
+			while (outgoingMessages.GetCount() > 0) WaitStep();
 			
 			LogInfo("Successfully resent outgoing messages.");
 		}
@@ -1209,12 +1209,12 @@ namespace Iot.Messaging
 				}
 				catch (Exception ex)
 				{
-					OnError(0, "Error while reconnecting: " + AmqpException.O(ex));
-					LogVerbose("Failed to reconnect: " + AmqpException.O(ex), "Reconnect");
+					OnError(0, "Error while reconnecting: " + AmqpException.GetMessageText(ex));
+					LogVerbose("Failed to reconnect: " + AmqpException.GetMessageText(ex), "Reconnect");
 
-					long waitUntil = Clock.t() + 5000;
+					long waitUntil = Clock.CurrentTimeMillis() + 5000;
 					
-					while (Clock.t() < waitUntil)
+					while (Clock.CurrentTimeMillis() < waitUntil)
 					{
 						try { TransportServiceTick(50); }
 						catch (Exception) { }
@@ -1299,7 +1299,7 @@ namespace Iot.Messaging
 
 		private String GenerateClientId()
 		{
-			return (Clock.t() + "" + GetHashCode());
+			return (Clock.CurrentTimeMillis() + "" + GetHashCode());
 		}
 
 		private void ValidateTopic(String topic)
@@ -1317,9 +1317,9 @@ namespace Iot.Messaging
 		private int FindPacket(NativeList list, int packetId)
 		{
 			int index = 0;
-			for (index = 0; index < list.Q(); index++)
+			for (index = 0; index < list.GetCount(); index++)
 			{
-				MqttPacket packet = (MqttPacket)list.J(index);
+				MqttPacket packet = (MqttPacket)list.GetItem(index);
 				if (packet.GetPacketId() == packetId) return index;
 			}
 
@@ -1340,11 +1340,11 @@ namespace Iot.Messaging
 		}
 
 		// A transport error recorded by the reader thread is thrown here when AutoReconnect is to handle it; otherwise QQ reports it.
-		private void TransportServiceTick(int timeout) { if (useWebSocket) webSocket.ServiceTick(timeout); else { base.ServiceTick(timeout); Exception pending = ry; if (pending != null && reconnectEnabled && autoReconnect) throw pending; } }
-		private bool TransportConnected() { return useWebSocket ? webSocket.IsOpen() : Uo(); }
+		private void TransportServiceTick(int timeout) { if (useWebSocket) webSocket.ServiceTick(timeout); else { base.ServiceTick(timeout); Exception pending = pendingError; if (pending != null && reconnectEnabled && autoReconnect) throw pending; } }
+		private bool TransportConnected() { return useWebSocket ? webSocket.IsOpen() : IsTransportConnected(); }
 		private bool TransportIdle() { return useWebSocket ? webSocket.GetReadyToSend() : base.GetReadyToSend(); }
-		private void TransportAbort(bool notify, bool error) { if (useWebSocket) webSocket.u(notify, error); else base.u(notify, error); }
-		private int TransportBytesSent() { return useWebSocket ? webSocket.GetBytesSent() : CC(); }
+		private void TransportAbort(bool notify, bool error) { if (useWebSocket) webSocket.DropTransport(notify, error); else base.DropTransport(notify, error); }
+		private int TransportBytesSent() { return useWebSocket ? webSocket.GetBytesSent() : GetLastSentCount(); }
 		public CertificateHandle TransportSSLServerCert() { return useWebSocket ? webSocket.GetSSLServerCert() : GetSSLServerCert(); }
 
 		private void TransportConnect(bool connect)
@@ -1378,14 +1378,14 @@ namespace Iot.Messaging
 				if (connect)
 					SetRemoteHost(GetServerUri());
 					
-				IH(connect);
+				SetTransportConnected(connect);
 			}
 			
 		}
 		
-		private void TransportSend(byte[] data) { if (useWebSocket) webSocket.Id(data); else Id(data); }
+		private void TransportSend(byte[] data) { if (useWebSocket) webSocket.Send(data); else Send(data); }
 		private void TransportFail(Exception ex) { if (useWebSocket) webSocket.SetError(ex); else base.SetError(ex); }
-		private void TransportCheck() { Us(); if (useWebSocket) webSocket.Z(); }
+		private void TransportCheck() { BeginAction(); if (useWebSocket) webSocket.BeginWebSocketAction(); }
 		
 		private static string[] StateNames = new string[]
 		{
@@ -1410,9 +1410,9 @@ namespace Iot.Messaging
 			// The packet type is the high nibble of the first byte. For example, 0x30 gives 3,
 			// which is PUBLISH.
 			int packetType = (data[0] >> 4) & 0x0f;
-			entry.g("[MQTT] %s packet type (%d) %s.\r\n", outgoing ? "Outgoing" : "Incoming", packetType, MqttPacket.GetPacketTypeName(packetType));
-			entry.Mo(data);
-			RaiseLog(3, entry.e(), "Packet");
+			entry.AppendFormat("[MQTT] %s packet type (%d) %s.\r\n", outgoing ? "Outgoing" : "Incoming", packetType, MqttPacket.GetPacketTypeName(packetType));
+			entry.AppendHexDump(data);
+			RaiseLog(3, entry.GetText(), "Packet");
 		}
 
 		private void LogInfo(String message) { Log(1, message, "Info"); }

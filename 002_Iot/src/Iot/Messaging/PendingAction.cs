@@ -19,7 +19,7 @@ namespace Iot.Messaging {
 
 		internal PendingAction(MqttClient owner) {
 			this.client = owner;
-			syncRoot = owner.sa;
+			syncRoot = owner.syncRoot;
 		}
 
 		internal void QueueMessageAck(int id, int direction, int index) {
@@ -82,7 +82,7 @@ namespace Iot.Messaging {
 					this.client.RaiseMessageOut(packetId, topic, qos, payload, retain, duplicate);
 					break;
 				}
-				Monitors.Q(syncRoot);
+				Monitors.PulseAll(syncRoot);
 			}
 		}
 

@@ -80,7 +80,7 @@ namespace Iot.Messaging {
 
 		public void SetAckState(int state) {
 			ackState = state;
-			ackTime = Clock.t();
+			ackTime = Clock.CurrentTimeMillis();
 		}
 	}
 }

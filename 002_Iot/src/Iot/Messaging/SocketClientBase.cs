@@ -5,7 +5,7 @@ using System.IO;
 namespace Iot.Messaging
 {
 	/// <summary>
-	/// The HTTP client layer under WebSocketSession: it takes the URL (Nf), opens the transport,
+	/// The HTTP client layer under WebSocketSession: it takes the URL (SetUrl), opens the transport,
 	/// writes the request (the subclass adds its headers in WriteHandshake), reads the status line
 	/// and the headers, and then hands every further byte on to the subclass's
 	/// ProcessReceivedBytes.
@@ -13,27 +13,27 @@ namespace Iot.Messaging
 	internal class SocketClientBase : ConnectionBase
 	{
 		/// <summary>
-		/// Scheme names, compared without case: atz is the default scheme, CE the plain one and Cy
+		/// Scheme names, compared without case: defaultScheme is the default scheme, plainScheme the plain one and secureScheme
 		/// the one that runs over TLS.
 		/// </summary>
-		internal string atz = "HTTP";
-		internal string CE = "HTTP";
-		internal string Cy = "HTTPS";
+		internal string defaultScheme = "HTTP";
+		internal string plainScheme = "HTTP";
+		internal string secureScheme = "HTTPS";
 
 		/// <summary>
 		/// Response state: 0 no request, 1 reading the status line and headers, 3 headers done.
 		/// </summary>
-		internal int asd = 0;
+		internal int responseState = 0;
 
 		/// <summary>
 		/// The bytes that followed the headers (the start of the body or of the upgraded stream).
 		/// </summary>
-		internal byte[] m = rs;
+		internal byte[] responseBody = EmptyBytes;
 
 		/// <summary>
 		/// The response headers (HttpHeader), looked up through HttpHeaders.Find.
 		/// </summary>
-		internal ArrayList aum = new ArrayList();
+		internal ArrayList responseHeaders = new ArrayList();
 
 		private string url = "";
 		private int httpMinor = 1;
@@ -52,7 +52,7 @@ namespace Iot.Messaging
 		/// <summary>
 		/// Sets the URL of the next request.
 		/// </summary>
-		public void Nf(string value)
+		public void SetUrl(string value)
 		{
 			url = value == null ? "" : value;
 		}
@@ -60,7 +60,7 @@ namespace Iot.Messaging
 		/// <summary>
 		/// The URL of the request.
 		/// </summary>
-		public string yJ()
+		public string GetUrl()
 		{
 			return url;
 		}
@@ -68,7 +68,7 @@ namespace Iot.Messaging
 		/// <summary>
 		/// The minor HTTP version of the request: 1 gives HTTP/1.1.
 		/// </summary>
-		public void Re(int minor)
+		public void SetHttpMinorVersion(int minor)
 		{
 			httpMinor = minor;
 		}
@@ -77,7 +77,7 @@ namespace Iot.Messaging
 		/// Keep-alive: when false the request asks the server to close the connection after the
 		/// response.
 		/// </summary>
-		public void e(bool value)
+		public void SetKeepAlive(bool value)
 		{
 			keepAlive = value;
 		}
@@ -85,42 +85,42 @@ namespace Iot.Messaging
 		/// <summary>
 		/// Writes raw bytes to the transport (no framing).
 		/// </summary>
-		public void e(byte[] data, int flags)
+		public void SendRaw(byte[] data, int flags)
 		{
-			lastWriteTime = Clock.t();
-			base.Id(data);
+			lastWriteTime = Clock.CurrentTimeMillis();
+			base.Send(data);
 		}
 
 		/// <summary>
 		/// One step of a wait for the peer's reply (the close handshake): once the timeout has
 		/// passed since the last write, the transport is dropped, which ends the wait.
 		/// </summary>
-		public void Y()
+		public void CheckReplyTimeout()
 		{
-			if (GetConnectionTimeout() > 0 && Clock.t() - lastWriteTime > GetConnectionTimeout() * 1000L)
-				u(false, false);
+			if (GetConnectionTimeout() > 0 && Clock.CurrentTimeMillis() - lastWriteTime > GetConnectionTimeout() * 1000L)
+				DropTransport(false, false);
 		}
 
 		/// <summary>
 		/// Sends data through the subclass's Send, which frames it.
 		/// </summary>
-		public new void Id(byte[] data)
+		public new void Send(byte[] data)
 		{
 			Send(data, 0, data.Length);
 		}
 
 		/// <summary>
-		/// The start-of-action check (Us) in WebSocket mode.
+		/// The start-of-action check (BeginAction) in WebSocket mode.
 		/// </summary>
-		public void Z()
+		public void BeginWebSocketAction()
 		{
-			Us();
+			BeginAction();
 		}
 
 		/// <summary>
 		/// The status line of the last response.
 		/// </summary>
-		public string MM()
+		public string GetStatusLine()
 		{
 			return statusLine;
 		}
@@ -128,7 +128,7 @@ namespace Iot.Messaging
 		/// <summary>
 		/// The status code text of a status line ("101" in "HTTP/1.1 101 Switching Protocols").
 		/// </summary>
-		public string Ng(string line)
+		public string GetStatusCode(string line)
 		{
 			string[] parts = line.Split(new char[] { ' ' }, 3);
 			return parts.Length > 1 ? parts[1] : "";
@@ -137,7 +137,7 @@ namespace Iot.Messaging
 		/// <summary>
 		/// The reason phrase of a status line.
 		/// </summary>
-		public string NI(string line)
+		public string GetReasonPhrase(string line)
 		{
 			string[] parts = line.Split(new char[] { ' ' }, 3);
 			return parts.Length > 2 ? parts[2] : "";
@@ -152,19 +152,19 @@ namespace Iot.Messaging
 		}
 
 		/// <summary>
-		/// Starts a new body: unless append, the bytes collected in m are dropped; then up to length
-		/// bytes (-1: no limit) that arrive in HTTP mode are collected in m.
+		/// Starts a new body: unless append, the bytes collected in responseBody are dropped; then up to length
+		/// bytes (-1: no limit) that arrive in HTTP mode are collected in responseBody.
 		/// </summary>
-		public void n(bool append, long length)
+		public void StartBody(bool append, long length)
 		{
-			if (!append) m = rs;
+			if (!append) responseBody = EmptyBytes;
 			bodyLimit = length;
 		}
 
 		/// <summary>
 		/// Raw mode: received bytes are no longer read as HTTP; the subclass takes them as they come.
 		/// </summary>
-		public void IB(bool value)
+		public void SetRawMode(bool value)
 		{
 			rawMode = value;
 		}
@@ -172,25 +172,25 @@ namespace Iot.Messaging
 		/// <summary>
 		/// The body bytes collected in HTTP mode.
 		/// </summary>
-		public byte[] Mp()
+		public byte[] GetResponseBody()
 		{
-			return m;
+			return responseBody;
 		}
 
 		/// <summary>
-		/// Sends a GET request (method 1, the only one) to the URL set with Nf and waits until the
+		/// Sends a GET request (method 1, the only one) to the URL set with SetUrl and waits until the
 		/// status line and the headers of the response have arrived.
 		/// </summary>
-		public void Nk(int method)
+		public void SendRequest(int method)
 		{
-			lock (sa)
+			lock (syncRoot)
 			{
 				string rest = url;
 				int schemeEnd = rest.IndexOf("://");
-				string scheme = schemeEnd < 0 ? atz : rest.Substring(0, schemeEnd);
+				string scheme = schemeEnd < 0 ? defaultScheme : rest.Substring(0, schemeEnd);
 				if (schemeEnd >= 0) rest = rest.Substring(schemeEnd + 3);
-				bool secure = scheme.ToUpper() == Cy.ToUpper();
-				if (!secure && scheme.ToUpper() != CE.ToUpper() && scheme.ToUpper() != atz.ToUpper())
+				bool secure = scheme.ToUpper() == secureScheme.ToUpper();
+				if (!secure && scheme.ToUpper() != plainScheme.ToUpper() && scheme.ToUpper() != defaultScheme.ToUpper())
 					throw new AmqpException(4005, "Unsupported URL scheme '" + scheme + "'.");
 
 				int pathStart = rest.IndexOf('/');
@@ -210,48 +210,48 @@ namespace Iot.Messaging
 				SetRemotePort(port);
 				SetSSLEnabled(secure);
 
-				asd = 0;
+				responseState = 0;
 				rawMode = false;
 				statusLine = "";
 				contentLength = -1;
 				bodyLimit = -1;
-				m = rs;
-				aum.Clear();
+				responseBody = EmptyBytes;
+				responseHeaders.Clear();
 				headerBytes.SetLength(0);
 
-				IH(true);
+				SetTransportConnected(true);
 				OnStart();
 
 				StringAccumulator request = new StringAccumulator();
-				request.c("GET ").c(path).c(" HTTP/1." + httpMinor).c("\r\n");
-				request.c("Host: " + host + (port == defaultPort ? "" : ":" + port)).c("\r\n");
-				if (!keepAlive) request.c("Connection: close").c("\r\n");
+				request.Append("GET ").Append(path).Append(" HTTP/1." + httpMinor).Append("\r\n");
+				request.Append("Host: " + host + (port == defaultPort ? "" : ":" + port)).Append("\r\n");
+				if (!keepAlive) request.Append("Connection: close").Append("\r\n");
 				WriteHandshake(request);
-				request.c("\r\n");
+				request.Append("\r\n");
 
-				asd = 1;
-				e(EncodingHelper.Fh(request.t()), 1);
+				responseState = 1;
+				SendRaw(EncodingHelper.Fh(request.GetText()), 1);
 
-				while (asd != 3)
+				while (responseState != 3)
 				{
-					if (!Uo()) throw new AmqpException(1120, "Connection dropped by remote host.");
-					QQ();
+					if (!IsTransportConnected()) throw new AmqpException(1120, "Connection dropped by remote host.");
+					WaitStep();
 				}
 			}
 		}
 
 		/// <summary>
-		/// Reads the status line and the headers. The bytes after them go to m, and the subclass is
+		/// Reads the status line and the headers. The bytes after them go to responseBody, and the subclass is
 		/// then called once with last = true so that it can take them.
 		/// </summary>
 		public override void ProcessReceivedBytes(byte[] data, bool last)
 		{
-			if (rawMode || asd == 0) return;
-			if (asd == 3)
+			if (rawMode || responseState == 0) return;
+			if (responseState == 3)
 			{
-				if (bodyLimit >= 0 && m.Length + data.Length > bodyLimit)
-					data = EncodingHelper.T(data, 0, (int)Math.Max(0, bodyLimit - m.Length));
-				m = Concat(m, data);
+				if (bodyLimit >= 0 && responseBody.Length + data.Length > bodyLimit)
+					data = EncodingHelper.T(data, 0, (int)Math.Max(0, bodyLimit - responseBody.Length));
+				responseBody = Concat(responseBody, data);
 				return;
 			}
 
@@ -271,15 +271,15 @@ namespace Iot.Messaging
 				int colon = lines[i].IndexOf(':');
 				if (colon <= 0) continue;
 				HttpHeader header = new HttpHeader(lines[i].Substring(0, colon).Trim(), lines[i].Substring(colon + 1).Trim());
-				aum.Add(header);
+				responseHeaders.Add(header);
 				if (EncodingHelper.M(header.GetName(), "Content-Length")) contentLength = EncodingHelper.FF(header.GetValue());
-				NotifyInfo(header.GetName(), header.GetValue());
+				NotifyHeader(header.GetName(), header.GetValue());
 			}
 			headerBytes.SetLength(0);
-			m = EncodingHelper.T(received, end + 4, received.Length - end - 4);
-			asd = 3;
-			Monitors.Q(sa);
-			ProcessReceivedBytes(rs, true);
+			responseBody = EncodingHelper.T(received, end + 4, received.Length - end - 4);
+			responseState = 3;
+			Monitors.PulseAll(syncRoot);
+			ProcessReceivedBytes(EmptyBytes, true);
 		}
 
 		/// <summary>
@@ -291,8 +291,8 @@ namespace Iot.Messaging
 			base.ServiceTick(timeout);
 			Exception error = TakeError();
 			if (error != null) throw (error is AmqpException) ? (AmqpException)error : new AmqpException(error);
-			Exception pending = ry;
-			ry = null;
+			Exception pending = pendingError;
+			pendingError = null;
 			if (pending != null) throw pending;
 		}
 
@@ -301,7 +301,7 @@ namespace Iot.Messaging
 		/// </summary>
 		public virtual void Send(byte[] data, int offset, int length)
 		{
-			e(EncodingHelper.T(data, offset, length), 1);
+			SendRaw(EncodingHelper.T(data, offset, length), 1);
 		}
 
 		/// <summary>
@@ -333,21 +333,21 @@ namespace Iot.Messaging
 		/// <summary>
 		/// Called for each response header.
 		/// </summary>
-		public virtual void NotifyInfo(string name, string value)
+		public virtual void NotifyHeader(string name, string value)
 		{
 		}
 
 		/// <summary>
 		/// Called on a redirect (not followed by this client).
 		/// </summary>
-		public virtual void NotifyFlags(string name, bool[] flags)
+		public virtual void NotifyRedirect(string name, bool[] flags)
 		{
 		}
 
 		/// <summary>
 		/// Called for each cookie the response sets (not kept by this client).
 		/// </summary>
-		public virtual void NotifyHttpResponse(string first, string second, string third, string fourth, string fifth, bool flag)
+		public virtual void NotifySetCookie(string first, string second, string third, string fourth, string fifth, bool flag)
 		{
 		}
 

@@ -3,6 +3,6 @@ using System;
 namespace Iot.Messaging {
 	/// <summary>Told when a SubscriptionState's label changes.</summary>
 	internal interface StatusNotifier {
-		void Mz(SubscriptionState state);
+		void OnLabelChanged(SubscriptionState state);
 	}
 }

@@ -24,7 +24,7 @@ internal sealed class StompConnection : ConnectionBase {
       
     deferredEvents = new StompDeferredEvents(this);
     
-    this.v("UTF-8");
+    this.SetCharset("UTF-8");
     // 61613 is the default STOMP port. Reset sets it again so that a reset matches a fresh object.
     this.SetRemotePort(61613);
   } //new
@@ -34,7 +34,7 @@ internal sealed class StompConnection : ConnectionBase {
   {
     // connectionState values: 0 idle, 1 CONNECT sent and awaiting CONNECTED, 2 connected, 3
     // DISCONNECT sent and awaiting its receipt. Only states 2 and 3 count as connected.
-    return (this.Uo() && connectionState >= 2);
+    return (this.IsTransportConnected() && connectionState >= 2);
   } //IsConnected
     
   /// <summary>
@@ -148,7 +148,7 @@ internal sealed class StompConnection : ConnectionBase {
   } //SetUsername
   
   // Get or set configuration settings
-  protected internal override string ReadProperty(FrameReader setting)
+  protected internal override string HandleConfigSetting(FrameReader setting)
   {
     if (setting.B("AckTransactionId")) {
       if(setting.Y()) return this.ackTransactionId;
@@ -231,7 +231,7 @@ internal sealed class StompConnection : ConnectionBase {
       virtualHost = setting.t();
     }
     else
-      return base.ReadProperty(setting);
+      return base.HandleConfigSetting(setting);
       
     return string.Empty;
   } //ReadProperty
@@ -252,7 +252,7 @@ internal sealed class StompConnection : ConnectionBase {
     incomingHeartbeat = 0;
     logLevel = 1;
     transactionId = "";
-    openTransactions.f();
+    openTransactions.Clear();
     outgoingHeartbeat = 0;
     messageHeaders.Clear();
     password = "";
@@ -275,11 +275,11 @@ internal sealed class StompConnection : ConnectionBase {
     // Both deadlines start at the current time. The timer only compares them while connected and a
     // heartbeat is above zero, so these values are not used before HandleFrame or SendFrame set
     // them.
-    incomingDeadline = Clock.t();
-    outgoingDeadline = Clock.t();
+    incomingDeadline = Clock.CurrentTimeMillis();
+    outgoingDeadline = Clock.CurrentTimeMillis();
     nextSubscriptionId = 0L;
     
-    this.v("UTF-8");
+    this.SetCharset("UTF-8");
     this.SetRemotePort(61613);
   } //Reset
   
@@ -356,7 +356,7 @@ internal sealed class StompConnection : ConnectionBase {
   
   public override void Shutdown()
   {object syncObject;
-  Monitor.Enter(syncObject = sa);
+  Monitor.Enter(syncObject = syncRoot);
   try
   {
     try
@@ -367,7 +367,7 @@ internal sealed class StompConnection : ConnectionBase {
     catch (AmqpException)
     {
     }
-    this.Hl();
+    this.Interrupt();
   }
   finally
   {
@@ -440,8 +440,8 @@ internal sealed class StompConnection : ConnectionBase {
     if (sendReceipts) frame.SetReceipt(NextReceiptId(4));
     // Custom headers are appended after the standard ones, for every SEND, until
     // ClearCustomHeaders is called.
-    for (int index = 0; index < customHeaders.Q(); index++)
-      frame.AddHeader((FrameHeader)customHeaders.J(index));
+    for (int index = 0; index < customHeaders.GetCount(); index++)
+      frame.AddHeader((FrameHeader)customHeaders.GetItem(index));
     PerformAction(2, frame);
   } //SendMessage
 
@@ -451,10 +451,10 @@ internal sealed class StompConnection : ConnectionBase {
     base.ServiceTick(timeout);
   }
   finally
-  {if (Monitors.d() == tk) deferredEvents.RunPending();
+  {if (Monitors.GetCurrentThread() == waitingThread) deferredEvents.RunPending();
   }
     object syncObject;
-    Monitor.Enter(syncObject = sa);
+    Monitor.Enter(syncObject = syncRoot);
     try
     {
       // Check and perform heart beating.
@@ -479,17 +479,17 @@ internal sealed class StompConnection : ConnectionBase {
         
         // incomingDeadline is moved by every received frame to twice the heartbeat interval.
         // Missing it sends DISCONNECT without waiting for a receipt, closes, and throws 201.
-        if (incomingHeartbeat > 0 && Clock.t() > incomingDeadline) {
+        if (incomingHeartbeat > 0 && Clock.CurrentTimeMillis() > incomingDeadline) {
           // State 3 lets SendFrame go through while blocking other actions during shutdown.
           connectionState = 3;
           this.SendFrame(this.CreateFrame(2));
-          this.IH(false);
+          this.SetTransportConnected(false);
           
           connectionState = 0;
           throw new AmqpException(201, "Idle timeout; no heartbeat received from STOMP server in over " + incomingHeartbeat + " seconds.");
         }
         
-        if (outgoingHeartbeat > 0 && Clock.t() > outgoingDeadline)
+        if (outgoingHeartbeat > 0 && Clock.CurrentTimeMillis() > outgoingDeadline)
         {
           // Command 1000 is logged as HEARTBEAT. SendFrame moves outgoingDeadline forward, so this
           // fires at most about twice per interval.
@@ -515,27 +515,27 @@ internal sealed class StompConnection : ConnectionBase {
     if (action != 0 && !this.IsConnected()) throw new AmqpException(1117, "Action impossible while not connected.");
     
     object syncObject;
-    Monitor.Enter(syncObject = sa);
+    Monitor.Enter(syncObject = syncRoot);
     try
     {
-      this.Us();
+      this.BeginAction();
     
       switch(action) {
       	case 0:
       	  if (this.IsConnected()) throw new AmqpException(104, "Already connected. To reconnect, close the current connection first.");
       	  // Subscriptions and transactions of an earlier connection are gone with it.
-      	  subscriptions.Clear(); openTransactions.f();
+      	  subscriptions.Clear(); openTransactions.Clear();
       	  
       	  // The current timeout is saved and restored in finally. During the handshake it is
       	  // replaced by L() when positive, or by 60 when it was 0, so the CONNECTED wait can end.
       	  int savedTimeout = this.GetConnectionTimeout();
-      	  if (base.L() > 0)
-	    this.SetConnectionTimeout(base.L());
+      	  if (base.GetConnectTimeout() > 0)
+	    this.SetConnectionTimeout(base.GetConnectTimeout());
       	  else if (this.GetConnectionTimeout() == 0)
       	    this.SetConnectionTimeout(60);
       	  
       	  try {
-	        this.IH(true);
+	        this.SetTransportConnected(true);
 	        // Must be set before sending, because HandleFrame accepts CONNECTED only in state 1
 	        // and sets state 2.
 	        connectionState = 1;
@@ -545,8 +545,8 @@ internal sealed class StompConnection : ConnectionBase {
 	        // Blocks until HandleFrame reports CONNECTED, or until the transport drops and 1120 is
 	        // thrown.
 	        while(!IsConnected()) {
-	          this.QQ();
-	          if (!this.Uo())
+	          this.WaitStep();
+	          if (!this.IsTransportConnected())
 	            throw new AmqpException(1120, "Connection dropped by remote host.");
 	        }
 	        
@@ -574,7 +574,7 @@ internal sealed class StompConnection : ConnectionBase {
 	      // Waits for the DISCONNECT receipt. The timer path also resets state 3 to 0 once the
 	      // transport is gone.
 	      while(connectionState != 0)
-	        this.QQ();
+	        this.WaitStep();
 	      break;
 	    case 2:
 	      this.SendFrame(frame);
@@ -594,19 +594,19 @@ internal sealed class StompConnection : ConnectionBase {
 	      this.SendFrame(frame);
 	      
 	      int index = this.IndexOfSubscription(frame.GetId());
-	      LabeledFlag removed = (LabeledFlag) subscriptions.J(index);
-	      subscriptions.p(index);
+	      LabeledFlag removed = (LabeledFlag) subscriptions.GetItem(index);
+	      subscriptions.RemoveItem(index);
 	      this.RaiseUnsubscribed(removed.GetId(), removed.GetDestination());
 	      break;
 	    case 5:
 	      this.SendFrame(frame);
-	      openTransactions.J(frame.GetTransaction());
+	      openTransactions.Add(frame.GetTransaction());
 	      break;
 	    case 6:
 	    case 7:
 	      this.SendFrame(frame);
 	      // COMMIT and ABORT both close the transaction id locally, whatever the server replies.
-	      openTransactions.R(openTransactions.u(frame.GetTransaction()));
+	      openTransactions.RemoveAt(openTransactions.IndexOf(frame.GetTransaction()));
 	      break;
 	  }
 	  
@@ -623,21 +623,21 @@ internal sealed class StompConnection : ConnectionBase {
 
   private void SendFrame(StompFrame frame)
   {object syncObject;
-  Monitor.Enter(syncObject = sa);
+  Monitor.Enter(syncObject = syncRoot);
   try
   {
     // Leftover bytes must go out before any new frame so that the byte stream stays in order. If
     // they still block, 135 propagates and the new frame is not sent.
     this.FlushPending();
     try {
-      this.Id(frame.ToBytes());
+      this.Send(frame.ToBytes());
     } catch (AmqpException error) {
       // Error 135 means the send would block. When CC() bytes were already written, only the tail
       // is kept and the call returns normally. With 0 bytes written, the error is rethrown.
-      if (error.GetCode() == 135 && CC() > 0) {
-        pendingSendBuffer.G(frame.ToBytes(), CC(), frame.ToBytes().Length - CC());
+      if (error.GetCode() == 135 && GetLastSentCount() > 0) {
+        pendingSendBuffer.G(frame.ToBytes(), GetLastSentCount(), frame.ToBytes().Length - GetLastSentCount());
         
-        this.LogInfo("TCP would block. " + CC() + " out of " + frame.ToBytes().Length + " bytes sent successfully.");
+        this.LogInfo("TCP would block. " + GetLastSentCount() + " out of " + frame.ToBytes().Length + " bytes sent successfully.");
       } else {
         this.LogDebug("Failed to send frame.", "Frame");
         throw error;
@@ -646,7 +646,7 @@ internal sealed class StompConnection : ConnectionBase {
     
     // The next heartbeat is due at half the interval, e.g. 10 s gives 5000 ms. Heartbeats then
     // arrive well within the server's window.
-    if (outgoingHeartbeat > 0) outgoingDeadline = Clock.t() + outgoingHeartbeat * 1000 / 2;
+    if (outgoingHeartbeat > 0) outgoingDeadline = Clock.CurrentTimeMillis() + outgoingHeartbeat * 1000 / 2;
     
     this.LogFrame(frame, true);
   }
@@ -672,13 +672,13 @@ internal sealed class StompConnection : ConnectionBase {
     pendingSendBuffer.W();
     
     try {
-      this.Id(buf);
+      this.Send(buf);
       this.LogInfo("Successfully sent all " + buf.Length + " leftover bytes.");
     } catch (AmqpException error) {
-      if (error.GetCode() == 135 && CC() > 0) {
-        pendingSendBuffer.G(buf, CC(), buf.Length - CC());
+      if (error.GetCode() == 135 && GetLastSentCount() > 0) {
+        pendingSendBuffer.G(buf, GetLastSentCount(), buf.Length - GetLastSentCount());
         
-        this.LogInfo("Successfully sent " + CC() + " leftover bytes; " + pendingSendBuffer.T() + " bytes still remain.");
+        this.LogInfo("Successfully sent " + GetLastSentCount() + " leftover bytes; " + pendingSendBuffer.T() + " bytes still remain.");
         // State 1 asks OnReadyToSend to turn the next ready notification into a retry from the timer. The
         // error is still rethrown to the caller.
         pendingState = 1;
@@ -692,12 +692,12 @@ internal sealed class StompConnection : ConnectionBase {
     // Any frame counts as activity for the idle timeout. For example, 15 s allows 30000 ms until
     // the next frame.
     if (incomingHeartbeat > 0)
-      incomingDeadline = Clock.t() + incomingHeartbeat * 2 * 1000;
+      incomingDeadline = Clock.CurrentTimeMillis() + incomingHeartbeat * 2 * 1000;
     
     this.LogFrame(frame, false);
     
     object syncObject;
-    Monitor.Enter(syncObject = sa);
+    Monitor.Enter(syncObject = syncRoot);
     try
     {
       switch (frame.GetCommandIndex())
@@ -751,7 +751,7 @@ internal sealed class StompConnection : ConnectionBase {
           // The only RECEIPT expected in state 3 is the one for DISCONNECT, which completes the
           // shutdown.
           if (connectionState == 3) {
-            this.IH(false);
+            this.SetTransportConnected(false);
             this.OnConnectionStatus("Disconnected from STOMP server.", 0, "OK", "");
             this.OnDisconnected(0, "OK");
             connectionState = 0;
@@ -759,7 +759,7 @@ internal sealed class StompConnection : ConnectionBase {
           break;
       }
       // Wakes threads waiting on sa, such as DrainDeferredEvents.
-      Monitors.Q(sa);
+      Monitors.PulseAll(syncRoot);
     }
     catch (AmqpException error)
     {
@@ -840,7 +840,7 @@ internal sealed class StompConnection : ConnectionBase {
 
   private void CheckTransaction(string transaction, bool creating)
   {
-    bool found = openTransactions.u(transaction) >= 0;
+    bool found = openTransactions.IndexOf(transaction) >= 0;
     if (creating && found) throw new AmqpException(604, "A transaction with Id '" + transaction + "' is already open.");
     if (!creating && !found)
       throw new AmqpException(604, "No open transaction found for Id '" + transaction + "'.");
@@ -851,7 +851,7 @@ internal sealed class StompConnection : ConnectionBase {
     int index = this.IndexOfSubscription(subscriptionId);
     
     if (index == -1) return null;
-    return (LabeledFlag) subscriptions.J(index);
+    return (LabeledFlag) subscriptions.GetItem(index);
   } //FindSubscription
   
   private static string CommandName(int command)
@@ -864,8 +864,8 @@ internal sealed class StompConnection : ConnectionBase {
   // Look up an entry in the subscription array by its SubscriptionId.
   private int IndexOfSubscription(string subscriptionId)
   {
-    for (int index = 0; index < subscriptions.Q(); index++)
-      if (((LabeledFlag) subscriptions.J(index)).GetId().Equals(subscriptionId))
+    for (int index = 0; index < subscriptions.GetCount(); index++)
+      if (((LabeledFlag) subscriptions.GetItem(index)).GetId().Equals(subscriptionId))
         return index;
     return -1;
   } //IndexOfSubscription
@@ -875,9 +875,9 @@ internal sealed class StompConnection : ConnectionBase {
     if (this.logLevel < 3) return;
     
     LogEntry entry = new LogEntry();
-    entry.g("[STOMP] %s frame type %s.\r\n", outgoing ? "Outgoing" : "Incoming", CommandName(frame.GetCommandIndex()));
-    entry.Mo(frame.ToBytes());
-    this.RaiseLog(3, entry.e(), "Frame");
+    entry.AppendFormat("[STOMP] %s frame type %s.\r\n", outgoing ? "Outgoing" : "Incoming", CommandName(frame.GetCommandIndex()));
+    entry.AppendHexDump(frame.ToBytes());
+    this.RaiseLog(3, entry.GetText(), "Frame");
   } //LogFrame
   
   private void Log(int level, string message, string logType)
@@ -904,14 +904,14 @@ internal sealed class StompConnection : ConnectionBase {
 
   private string Join(TransactionIdList list, string separator)
   {
-    if (list.d() == 0) return "";
+    if (list.GetCount() == 0) return "";
     
     StringAccumulator result = new StringAccumulator();
-    for (int index = 0; index < list.d(); index++) {
-	result.c(list.e(index)).c((index < list.d() - 1) ? separator : "");
+    for (int index = 0; index < list.GetCount(); index++) {
+	result.Append(list.GetItem(index)).Append((index < list.GetCount() - 1) ? separator : "");
     }
 
-    return result.t();
+    return result.GetText();
   } //Join
   
   private string NextReceiptId(int command)
@@ -1001,7 +1001,7 @@ internal sealed class StompConnection : ConnectionBase {
   public void RaiseError(int code, string description, byte[] data) {
     // Called from a thread other than tk, the event is queued and left for the owning thread. Only
     // one event can be queued at a time.
-    if (this.tk != null && Monitors.d() != this.tk) {
+    if (this.waitingThread != null && Monitors.GetCurrentThread() != this.waitingThread) {
       deferredEvents.QueueError(code, description, data);
     } else {
       if (listener != null){
@@ -1019,7 +1019,7 @@ internal sealed class StompConnection : ConnectionBase {
 
 
   public void RaiseMessageIn(string messageId, string subscriptionId, string destination, byte[] body, string messageContentType, bool[] accept) {
-    if (this.tk != null && Monitors.d() != this.tk) {
+    if (this.waitingThread != null && Monitors.GetCurrentThread() != this.waitingThread) {
       deferredEvents.QueueMessageIn(messageId, subscriptionId, destination, body, messageContentType, accept);
       // Blocks the calling thread, re-checking every 20 ms, while the loop condition on ry and the
       // queue holds.
@@ -1032,7 +1032,7 @@ internal sealed class StompConnection : ConnectionBase {
    } //RaiseMessageIn
 
   public void RaiseMessageOut(string destination, byte[] body, string messageContentType) {
-    if (this.tk != null && Monitors.d() != this.tk) {
+    if (this.waitingThread != null && Monitors.GetCurrentThread() != this.waitingThread) {
       deferredEvents.QueueMessageOut(destination, body, messageContentType);
       this.DrainDeferredEvents();
     } else {
@@ -1056,7 +1056,7 @@ internal sealed class StompConnection : ConnectionBase {
 } //OnReadyToSend
 
   public void RaiseReceiptIn(string receiptId) {
-    if (this.tk != null && Monitors.d() != this.tk) {
+    if (this.waitingThread != null && Monitors.GetCurrentThread() != this.waitingThread) {
       deferredEvents.QueueReceiptIn(receiptId);
       this.DrainDeferredEvents();
     } else {
@@ -1067,7 +1067,7 @@ internal sealed class StompConnection : ConnectionBase {
    } //RaiseReceiptIn
 
   public void RaiseReceiptOut(string receiptId) {
-    if (this.tk != null && Monitors.d() != this.tk) {
+    if (this.waitingThread != null && Monitors.GetCurrentThread() != this.waitingThread) {
       deferredEvents.QueueReceiptOut(receiptId);
       this.DrainDeferredEvents();
     } else {
@@ -1078,7 +1078,7 @@ internal sealed class StompConnection : ConnectionBase {
    } //RaiseReceiptOut
 
   public void RaiseSubscribed(string subscriptionId, string destination, bool ack) {
-    if (this.tk != null && Monitors.d() != this.tk) {
+    if (this.waitingThread != null && Monitors.GetCurrentThread() != this.waitingThread) {
       deferredEvents.QueueSubscribed(subscriptionId, destination, ack);
       this.DrainDeferredEvents();
     } else {
@@ -1089,7 +1089,7 @@ internal sealed class StompConnection : ConnectionBase {
    } //RaiseSubscribed
 
   public void RaiseUnsubscribed(string subscriptionId, string destination) {
-    if (this.tk != null && Monitors.d() != this.tk) {
+    if (this.waitingThread != null && Monitors.GetCurrentThread() != this.waitingThread) {
       deferredEvents.QueueUnsubscribed(subscriptionId, destination);
       this.DrainDeferredEvents();
     } else {
@@ -1100,10 +1100,10 @@ internal sealed class StompConnection : ConnectionBase {
    } //RaiseUnsubscribed
 
   internal void DrainDeferredEvents() {
-    Monitors.Q(sa);
+    Monitors.PulseAll(syncRoot);
     
-    while (ry == null && !deferredEvents.IsIdle()) {
-      Monitors.Sleep(sa, 20);
+    while (pendingError == null && !deferredEvents.IsIdle()) {
+      Monitors.Sleep(syncRoot, 20);
     }
   } //DrainDeferredEvents
 
@@ -1151,7 +1151,7 @@ internal sealed class StompConnection : ConnectionBase {
 internal sealed class StompDeferredEvents {
   internal StompDeferredEvents(StompConnection connection) {
     owner = connection;
-    syncRoot = connection.sa;
+    syncRoot = connection.syncRoot;
   }
  
   internal void QueueError(int code, string description, byte[] data) {
@@ -1236,7 +1236,7 @@ internal sealed class StompDeferredEvents {
           break;
       }
       // Wakes threads blocked in DrainDeferredEvents.
-      Monitors.Q(this.syncRoot);
+      Monitors.PulseAll(this.syncRoot);
     } finally {
       Monitor.Exit(lockObject);
     }

@@ -5,18 +5,18 @@ namespace Iot.Messaging {
 	internal class StringAccumulator {
 		private StringBuilder text = new StringBuilder();
 
-		public StringAccumulator c(string value) {
+		public StringAccumulator Append(string value) {
 			text.Append(value);
 			return this;
 		}
 
-		public StringAccumulator c(char value) {
+		public StringAccumulator Append(char value) {
 			text.Append(value);
 			return this;
 		}
 
 		/// <summary>The text built so far.</summary>
-		public string t() {
+		public string GetText() {
 			return text.ToString();
 		}
 	}

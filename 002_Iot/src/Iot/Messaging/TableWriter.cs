@@ -41,13 +41,13 @@ namespace Iot.Messaging {
 			SetSyncObject(syncObject);
 		}
 
-		protected internal override string ReadProperty(FrameReader setting) {
+		protected internal override string HandleConfigSetting(FrameReader setting) {
 			if (setting.B("ShowXTextForComplexElement")) {
 				if (setting.Y()) return showXText ? "true" : "false";
 				showXText = setting.U();
 				return "";
 			}
-			return base.ReadProperty(setting);
+			return base.HandleConfigSetting(setting);
 		}
 
 		#region Writing

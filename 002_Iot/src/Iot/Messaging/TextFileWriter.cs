@@ -15,7 +15,7 @@ namespace Iot.Messaging
 			writer = new StreamWriter(path, false, new UTF8Encoding(false));
 		}
 
-		public void HH(string text)
+		public void Write(string text)
 		{
 			writer.Write(text);
 		}
@@ -23,12 +23,12 @@ namespace Iot.Messaging
 		/// <summary>
 		/// Flushes what was written to the file.
 		/// </summary>
-		public void c()
+		public void Flush()
 		{
 			writer.Flush();
 		}
 
-		public void R()
+		public void Close()
 		{
 			writer.Close();
 		}

@@ -3,32 +3,32 @@ using System.Collections.Generic;
 
 namespace Iot.Messaging {
 	/// <summary>
-	/// The ids of the open transactions: J adds, u finds, R removes at, d counts, e reads, f clears.
+	/// The ids of the open transactions.
 	/// </summary>
 	internal sealed class TransactionIdList {
 		private List<string> items = new List<string>();
 
-		public void J(string id) {
+		public void Add(string id) {
 			items.Add(id);
 		}
 
-		public int u(string id) {
+		public int IndexOf(string id) {
 			return items.IndexOf(id);
 		}
 
-		public void R(int index) {
+		public void RemoveAt(int index) {
 			items.RemoveAt(index);
 		}
 
-		public int d() {
+		public int GetCount() {
 			return items.Count;
 		}
 
-		public string e(int index) {
+		public string GetItem(int index) {
 			return items[index];
 		}
 
-		public void f() {
+		public void Clear() {
 			items.Clear();
 		}
 	}

@@ -5,22 +5,22 @@ namespace Iot.Messaging {
   /// </summary>
   internal interface WebSocketEvents {
     /// <summary>Connected (code 0) or failed.</summary>
-    void x(int code, string description);
+    void FireConnected(int code, string description);
     /// <summary>Connection status.</summary>
-    void f(string connectionEvent, int code, string description);
+    void FireConnectionStatus(string connectionEvent, int code, string description);
     /// <summary>A response header.</summary>
-    void f(string name, string value);
+    void FireHeader(string name, string value);
     /// <summary>A set-cookie of the response.</summary>
-    void f(string first, string second, string third, string fourth, string fifth, bool flag);
+    void FireSetCookie(string first, string second, string third, string fourth, string fifth, bool flag);
     /// <summary>Data of a message (opcode, payload, whether the message is complete).</summary>
-    void V(int opcode, byte[] payload, bool complete);
+    void FireMessage(int opcode, byte[] payload, bool complete);
     /// <summary>Disconnected.</summary>
-    void Q(int code, string description);
+    void FireDisconnected(int code, string description);
     /// <summary>An error.</summary>
-    void O(int code, string description);
+    void FireError(int code, string description);
     /// <summary>Ready to send.</summary>
-    void k();
+    void FireReadyToSend();
     /// <summary>A redirect.</summary>
-    void J(string name, bool[] flags);
+    void FireRedirect(string name, bool[] flags);
   }
 }

@@ -11,12 +11,12 @@ namespace Iot.Messaging {
   internal class WebSocketFrame {
     private int opcode = 0;
     private bool fin = true;
-    private byte[] payload = ComponentBase.rs;
+    private byte[] payload = ComponentBase.EmptyBytes;
     private WebSocketFrame[] parts = new WebSocketFrame[0];
 
     // Parser state: the message so far, the last fragment, and whether a message or a fragment is ready.
-    private byte[] message = ComponentBase.rs;
-    private byte[] fragment = ComponentBase.rs;
+    private byte[] message = ComponentBase.EmptyBytes;
+    private byte[] fragment = ComponentBase.EmptyBytes;
     private bool complete = false;
     private bool fragmentReady = false;
 
@@ -221,8 +221,8 @@ namespace Iot.Messaging {
     /// </summary>
     public void Reset() {
       opcode = 0;
-      message = ComponentBase.rs;
-      fragment = ComponentBase.rs;
+      message = ComponentBase.EmptyBytes;
+      fragment = ComponentBase.EmptyBytes;
       complete = false;
       fragmentReady = false;
     }
@@ -232,8 +232,8 @@ namespace Iot.Messaging {
     /// follows; the opcode is kept.
     /// </summary>
     public void ClearFragment() {
-      message = ComponentBase.rs;
-      fragment = ComponentBase.rs;
+      message = ComponentBase.EmptyBytes;
+      fragment = ComponentBase.EmptyBytes;
       fragmentReady = false;
     }
   }

@@ -30,26 +30,26 @@ namespace Iot.Messaging {
     }
     public bool IsOpen() {
       if (state == 0) {
-        return Uo();
+        return IsTransportConnected();
       } else {
-        return Uo() && state == 1;
+        return IsTransportConnected() && state == 1;
       }
     }
     public void SetConnection(bool connect) {
       int statusCode;
       string statusText;
       if (connect) {
-        if (state == 1 && Uo()) {
+        if (state == 1 && IsTransportConnected()) {
           throw new AmqpException(104, "Already connected. If you want to reconnect, close the current connection first.");
         }
         bytesSent = 0;
         state = 0;
-        this.Re(1);
-        base.e(true);
-        Nk(1);
+        this.SetHttpMinorVersion(1);
+        base.SetKeepAlive(true);
+        SendRequest(1);
         statusCode = 
-HttpStatus.Parse(Ng(MM()));
-        statusText = NI(MM());
+HttpStatus.Parse(GetStatusCode(GetStatusLine()));
+        statusText = GetReasonPhrase(GetStatusLine());
         // Anything other than 101 Switching Protocols means the upgrade was refused, so the
         // session falls back to closed without sending a close frame.
         if (!(statusCode == 101)) {
@@ -67,16 +67,16 @@ HttpStatus.Parse(Ng(MM()));
           this.SendFrame(WebSocketFrame.CreateCloseFrame(13, statusCode, statusText, true));
           state = 2;
         } else {
-          this.n(false, GetContentLength());
+          this.StartBody(false, GetContentLength());
           OnConnectionStatus("Websocket connection complete.", 0, "OK", "");
           this.NotifyConnectResult(0, "OK");
           state = 1;
           // Bytes that arrived with the handshake response were buffered in inputBuffer while
           // handshaking; an empty call now parses them as frames because the state is open.
-          ProcessReceivedBytes(ComponentBase.rs,
+          ProcessReceivedBytes(ComponentBase.EmptyBytes,
 false
 		  );
-          IB(true);
+          SetRawMode(true);
           OnReadyToSend();
         }
         }
@@ -100,10 +100,10 @@ false
           }
           // Keeps pumping input until the peer's close reply moves the state to 3 or the transport
           // drops; the finally forces closed even if this throws.
-          while (Uo() && (state == 2)) {
+          while (IsTransportConnected() && (state == 2)) {
             // A peer that drops the transport instead of replying also ends the close.
-            try { QQ(); } catch (AmqpException) { if (Uo()) throw; ry = null; }
-            Y();
+            try { WaitStep(); } catch (AmqpException) { if (IsTransportConnected()) throw; pendingError = null; }
+            CheckReplyTimeout();
           }
         }
         finally {
@@ -155,22 +155,22 @@ false
       return bytesSent;
     }
     public void ConnectTo(string url) {
-      Nf(url);
+      SetUrl(url);
       SetConnection(true);
     }
     public void Disconnect() {
       SetConnection(false);
     }
-    protected internal override string ReadProperty(FrameReader option) {
+    protected internal override string HandleConfigSetting(FrameReader option) {
       if (option.B("StatusLine")) {
         if (option.Y()) {
-          return MM();
+          return GetStatusLine();
         }
       }
       else {
         if (option.B("TransferredData")) {
           if (option.Y()) {
-            return EncodingHelper.Fk(Mp());
+            return EncodingHelper.Fk(GetResponseBody());
           }
         }
         else {
@@ -204,11 +204,11 @@ false
                 else {
                   if (option.B("URL")) {
                     if (option.Y()) {
-                      return "" + yJ();
+                      return "" + GetUrl();
                     }
                   }
                   else {
-                    return base.ReadProperty(option);
+                    return base.HandleConfigSetting(option);
                   }
                 }
               }
@@ -221,17 +221,17 @@ false
     protected internal override void OnStart() {
     }
     protected internal override void WriteHandshake(StringAccumulator request) {
-      request.c("Upgrade: websocket").c("\r\n");
-      request.c("Connection: Upgrade").c("\r\n");
+      request.Append("Upgrade: websocket").Append("\r\n");
+      request.Append("Connection: Upgrade").Append("\r\n");
       // A fresh 16-byte random key is base64-encoded per handshake and kept, because
       // ValidateHandshake checks the server's accept header against this exact value.
       handshakeKey = EncodingHelper.X(Iot.Messaging.SecureRandom.GetBytes(16));
-      request.c("Sec-WebSocket-Key: " + handshakeKey).c("\r\n");
-      request.c("Sec-WebSocket-Version: " + 13).c("\r\n");
+      request.Append("Sec-WebSocket-Key: " + handshakeKey).Append("\r\n");
+      request.Append("Sec-WebSocket-Version: " + 13).Append("\r\n");
       if (!IsEmpty(subProtocol)) {
-        request.c("Sec-WebSocket-Protocol: " + subProtocol).c("\r\n");
+        request.Append("Sec-WebSocket-Protocol: " + subProtocol).Append("\r\n");
       }
-      request.c("Origin: " + (IsEmpty(origin) ? "null" : origin)).c("\r\n");
+      request.Append("Origin: " + (IsEmpty(origin) ? "null" : origin)).Append("\r\n");
     }
     public override void ProcessReceivedBytes(byte[] data, bool last) {
       int consumed;
@@ -270,7 +270,7 @@ false
                     if (state == 2) {
                       NotifyDisconnected(closeCode, closeReason);
                       state = 3;
-                      u(false, false);
+                      DropTransport(false, false);
                     }
                     else {
                       state = 2;
@@ -298,7 +298,7 @@ false
                       finally {
                         NotifyDisconnected(closeCode, closeReason);
                         state = 3;
-                        u(false, false);
+                        DropTransport(false, false);
                       }
                     }
                     break;
@@ -343,9 +343,9 @@ false
           case 0: {
             // While a handshake is still in progress, data after the response headers is buffered
             // here to be parsed as frames once the session is open.
-            if (asd == 3) {
+            if (responseState == 3) {
               inputBuffer.K(data);
-              if (last) inputBuffer.K(m);
+              if (last) inputBuffer.K(responseBody);
             }
             else {
               base.ProcessReceivedBytes(data, last);
@@ -396,7 +396,7 @@ false
         }
         bytesSent = 0;
         while ((read = stream.a(chunk, 0, chunk.Length)) > 0) {
-          lock (sa) {
+          lock (syncRoot) {
             // Each chunk is held back one iteration so the final frame can be marked FIN once the
             // stream reports end; earlier frames go out with FIN cleared.
             if (pending != null) {
@@ -418,7 +418,7 @@ false
         }
       }
       catch (System.IO.IOException e) {
-        throw new AmqpException(305, "Cannot read from stream: " + AmqpException.O(e));
+        throw new AmqpException(305, "Cannot read from stream: " + AmqpException.GetMessageText(e));
       }
       finally {
         try {
@@ -446,20 +446,20 @@ false
       dataStream = null;
       bufferMessage = false;
       bytesSent = 0;
-      Re(1);
-      base.e(true);
-      atz = CE = "WS";
-      Cy = "WSS";
+      SetHttpMinorVersion(1);
+      base.SetKeepAlive(true);
+      defaultScheme = plainScheme = "WS";
+      secureScheme = "WSS";
     }
     private bool ValidateHandshake() {
-      HttpHeader header = Iot.Messaging.HttpHeaders.Find(aum, "Upgrade");
+      HttpHeader header = Iot.Messaging.HttpHeaders.Find(responseHeaders, "Upgrade");
       string value;
       byte[] expected;
       if (header == null) return false; else {
         value = header.GetValue().ToLower();
         
 	    if (value.IndexOf("websocket") < 0) return false; else {
-          header = Iot.Messaging.HttpHeaders.Find(aum, "Connection");
+          header = Iot.Messaging.HttpHeaders.Find(responseHeaders, "Connection");
           if (header == null) return false; else {
             value = header.GetValue().ToLower();
             if (value.IndexOf("upgrade") < 0) return false; else {
@@ -468,12 +468,12 @@ false
               // token in Connection fails the handshake.
               expected = EncodingHelper.Fh(handshakeKey + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11");
               expected = EncodingHelper.k(7, expected);
-              header = Iot.Messaging.HttpHeaders.Find(aum, "Sec-WebSocket-Accept");
+              header = Iot.Messaging.HttpHeaders.Find(responseHeaders, "Sec-WebSocket-Accept");
               if (header == null) return false; else {
                 value = header.GetValue().ToLower();
               
 				if (value.IndexOf(EncodingHelper.X(expected).ToLower()) < 0) return false; else {
-                  header = Iot.Messaging.HttpHeaders.Find(aum, "Sec-WebSocket-Protocol");
+                  header = Iot.Messaging.HttpHeaders.Find(responseHeaders, "Sec-WebSocket-Protocol");
                   if (header != null) {
                     value = header.GetValue().ToLower();
                     // A server-chosen subprotocol is accepted only if one was requested and the
@@ -498,33 +498,33 @@ false
       // Waits for any other send in progress so frames from different callers are never
       // interleaved on the wire; the check and the set are made under the lock, so only one
       // caller passes.
-      lock (sa) {
+      lock (syncRoot) {
         while (sending) {
-          QQ();
+          WaitStep();
         }
         sending = true;
       }
       try {
-        lock (sa) {
+        lock (syncRoot) {
           try {
-            e(outgoing.Encode(), 1);
+                        SendRaw(outgoing.Encode(), 1);
           }
           catch (System.Exception e) {
-            u(false, false);
+            DropTransport(false, false);
 
-			throw new AmqpException(e, 4001, "Error sending packet: " + AmqpException.O(e));   
+			throw new AmqpException(e, 4001, "Error sending packet: " + AmqpException.GetMessageText(e));   
           }
         }
         // Large payloads are split into extra frame parts when built; each is written after the
         // first, and any write failure closes the transport before rethrowing.
         for (index = 0; index < outgoing.GetPartCount(); index++) {
-          lock (sa) {
+          lock (syncRoot) {
             try {
-              e(outgoing.GetPart(index).Encode(), 1);
+                            SendRaw(outgoing.GetPart(index).Encode(), 1);
             }
             catch (System.Exception e) {
-              u(false, false);
-              throw new AmqpException(e, 4001, "Error sending packet: " + AmqpException.O(e));
+              DropTransport(false, false);
+              throw new AmqpException(e, 4001, "Error sending packet: " + AmqpException.GetMessageText(e));
             }
           }
         }
@@ -536,24 +536,24 @@ false
     }
     public virtual void NotifyConnectResult(int code, string description) {
       if (events != null) {
-        events.x(code, description);
+        events.FireConnected(code, description);
       }
     }
     public
  override void OnConnectionStatus(string message, int code, string description, string extra) {
       if (events != null) {
-        events.f(message, code, description);
+        events.FireConnectionStatus(message, code, description);
       }
     }
     public virtual void NotifyMessage(int opcode, byte[] payload, bool complete) {
       if (events != null) {
-        events.V(opcode, payload, complete);
+        events.FireMessage(opcode, payload, complete);
       }
     }
     public virtual void NotifyDisconnected(int code, string description) {
       OnConnectionStatus("Websocket disconnected.", code, description, "");
       if (events != null) {
-        events.Q(code, description);
+        events.FireDisconnected(code, description);
       }
     }
     public override void OnDisconnected(int code, string description) {
@@ -571,29 +571,29 @@ false
     }
     public override void OnError(int code, string description) {
       if (events != null) {
-        events.O(code, description);
+        events.FireError(code, description);
       }
     }
-    public override void NotifyInfo(string name, string value) {
+    public override void NotifyHeader(string name, string value) {
       if (events != null) {
-        events.f(name, value);
+        events.FireHeader(name, value);
       }
     }
     public override void OnReadyToSend() {
       // Ready is signalled only while open, so callbacks during handshake or close are suppressed.
       if (!(state == 1)) return;
       if (events != null) {
-        events.k();
+        events.FireReadyToSend();
       }
     }
-    public override void NotifyFlags(string name, bool[] flags) {
+    public override void NotifyRedirect(string name, bool[] flags) {
       if (events != null) {
-        events.J(name, flags);
+        events.FireRedirect(name, flags);
       }
     }
-    public override void NotifyHttpResponse(string first, string second, string third, string fourth, string fifth, bool flag) {
+    public override void NotifySetCookie(string first, string second, string third, string fourth, string fifth, bool flag) {
       if (events != null) {
-        events.f(first, second, third, fourth, fifth, flag);
+        events.FireSetCookie(first, second, third, fourth, fifth, flag);
       }
     }
     private static bool IsEmpty(string value) {

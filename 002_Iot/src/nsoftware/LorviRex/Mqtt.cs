@@ -1285,7 +1285,7 @@ private static readonly object licenseManagerLock = new object();
 			rtk_pass = true;
 		}
 		  try {
-			obj.QC();
+			obj.DoEvents();
 		  } catch(Iot.Messaging.AmqpException ex) {
 			  throw new LorviRexMqttException(ex);
 		  }

@@ -1528,7 +1528,7 @@ public class Stomp : System.ComponentModel.Component, Iot.Messaging.IStompCompon
 			rtk_pass = true;
 		}
 		try {
-			obj.QC();
+			obj.DoEvents();
 		}
 		
 		catch (Iot.Messaging.AmqpException e) {
