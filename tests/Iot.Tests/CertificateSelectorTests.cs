@@ -122,7 +122,7 @@ namespace Iot.Tests
 			Certificate chosen = (Certificate)new CertificateUITypeEditor().EditValue(null, host, null);
 
 			Assert.True(errors > 0);
-			Assert.Equal(key, EncodingHelper.Fk(chosen.Unwrap().GetData()));
+			Assert.Equal(key, EncodingHelper.Latin1BytesToString(chosen.Unwrap().GetData()));
 		}
 
 		[Fact]
@@ -138,7 +138,7 @@ namespace Iot.Tests
 				CertificateProvider provider = new CertificateProvider(sink, null);
 				provider.SetStoreType(0);
 				provider.SetPassword("");
-				provider.OpenStore(EncodingHelper.Fh("IotTestsCertform"));
+				provider.OpenStore(EncodingHelper.StringToLatin1Bytes("IotTestsCertform"));
 				provider.ListCertificates();
 				Assert.Equal(new[] { "CN=certform-store" }, sink.Subjects);
 			}

@@ -294,179 +294,179 @@ namespace Iot.Messaging
 	protected internal override string HandleConfigSetting(FrameReader setting)
 	{
 		LinkState link;
-		if (setting.B("ProtocolVersion"))
+		if (setting.IsNamed("ProtocolVersion"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return "1.0";
 			}
 		}
-		else if (setting.B("LogLevel"))
+		else if (setting.IsNamed("LogLevel"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return GetLogLevel() + "";
 			}
 			
-			SetLogLevel(setting.Q());
+			SetLogLevel(setting.GetInt());
 		}
-		else if (setting.B("MaxMessageSize"))
+		else if (setting.IsNamed("MaxMessageSize"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return linkDefaults.GetMaxMessageSize() + "";
 			}
 			
-			linkDefaults.SetMaxMessageSize(setting.R());
+			linkDefaults.SetMaxMessageSize(setting.GetLong());
 		}
-		else if (setting.B("MaxFrameSize"))
+		else if (setting.IsNamed("MaxFrameSize"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return GetMaxFrameSize() + "";
 			}
 			
-			SetMaxFrameSize(setting.R() & 0x7FFFFFFFL);
+			SetMaxFrameSize(setting.GetLong() & 0x7FFFFFFFL);
 		}
-		else if (setting.B("MaxSessionCount"))
+		else if (setting.IsNamed("MaxSessionCount"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return GetMaxSessionCount() + "";
 			}
 
-			SetMaxSessionCount(setting.Q());
+			SetMaxSessionCount(setting.GetInt());
 		}
-		else if (setting.B("MaxLinkCountPerSession"))
+		else if (setting.IsNamed("MaxLinkCountPerSession"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return GetMaxLinkHandles() + "";
 			}
 			
-			SetMaxLinkHandles(setting.R() & 0x7FFFFFFFL);
+			SetMaxLinkHandles(setting.GetLong() & 0x7FFFFFFFL);
 		}
-		else if (setting.B("DefaultSenderSettleMode"))
+		else if (setting.IsNamed("DefaultSenderSettleMode"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return linkDefaults.GetSndSettleMode() + "";
 			}
 			
-			linkDefaults.SetSndSettleMode(setting.Q());
+			linkDefaults.SetSndSettleMode(setting.GetInt());
 		}
-		else if (setting.B("SenderSettleMode") && (setting.Y()))
+		else if (setting.IsNamed("SenderSettleMode") && (setting.IsQuery()))
 		{
-			link = this.FindLink(setting.m());
+			link = this.FindLink(setting.GetParameter());
 			if (link == null)
-				throw new AmqpException(202, "No link named '" + setting.m() + "' exists.");
+				throw new AmqpException(202, "No link named '" + setting.GetParameter() + "' exists.");
 			return link.GetSndSettleMode() + "";
 		}
-		else if (setting.B("DefaultCredit"))
+		else if (setting.IsNamed("DefaultCredit"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return linkDefaults.GetLinkCredit() + "";
 			}
 			
-			linkDefaults.SetLinkCredit(setting.Q());
+			linkDefaults.SetLinkCredit(setting.GetInt());
 		}
-		else if (setting.B("DefaultIncomingWindow"))
+		else if (setting.IsNamed("DefaultIncomingWindow"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return sessionDefaults.GetIncomingWindow() + "";
 			}
 			
-			sessionDefaults.SetIncomingWindow(setting.Q());
+			sessionDefaults.SetIncomingWindow(setting.GetInt());
 		}
-		else if (setting.B("DefaultOutgoingWindow"))
+		else if (setting.IsNamed("DefaultOutgoingWindow"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return sessionDefaults.GetOutgoingWindow() + "";
 			}
 
-			sessionDefaults.SetOutgoingWindow(setting.Q());
+			sessionDefaults.SetOutgoingWindow(setting.GetInt());
 		}
-		else if (setting.B("RejectErrorCondition"))
+		else if (setting.IsNamed("RejectErrorCondition"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return outcome.GetRejectErrorCondition();
 			}
 			
-			outcome.SetRejectErrorCondition(setting.f());
+			outcome.SetRejectErrorCondition(setting.GetString());
 		}
-		else if (setting.B("RejectErrorDescription"))
+		else if (setting.IsNamed("RejectErrorDescription"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return outcome.GetRejectErrorDescription();
 			}
 			
-			outcome.SetRejectErrorDescription(setting.f());
+			outcome.SetRejectErrorDescription(setting.GetString());
 		}
-		else if (setting.B("ModifiedDeliveryFailed"))
+		else if (setting.IsNamed("ModifiedDeliveryFailed"))
  		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return outcome.GetModifiedDeliveryFailed() + "";
 			}
 			
-			outcome.SetModifiedDeliveryFailed(setting.U());
+			outcome.SetModifiedDeliveryFailed(setting.GetBool());
 		}
-		else if (setting.B("ModifiedUndeliverableHere"))
+		else if (setting.IsNamed("ModifiedUndeliverableHere"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return outcome.GetModifiedUndeliverableHere() + "";
 			}
 			
-			outcome.SetModifiedUndeliverableHere(setting.U());
+			outcome.SetModifiedUndeliverableHere(setting.GetBool());
 		}
-		else if (setting.B("ModifiedMessageAnnotations"))
+		else if (setting.IsNamed("ModifiedMessageAnnotations"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return outcome.GetModifiedMessageAnnotations(simplifiedJson);
 			}
 			
-			outcome.SetModifiedMessageAnnotations(setting.f());
+			outcome.SetModifiedMessageAnnotations(setting.GetString());
 		}
-		else if (setting.B("DefaultCreditThreshold"))
+		else if (setting.IsNamed("DefaultCreditThreshold"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return linkDefaults.GetCreditThreshold() + "";
 			}
 			
-			linkDefaults.SetCreditThreshold(setting.Q());
+			linkDefaults.SetCreditThreshold(setting.GetInt());
 		}
-		else if (setting.B("SimplifiedJSONFormat"))
+		else if (setting.IsNamed("SimplifiedJSONFormat"))
 		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return IsSimplifiedJsonFormat() + "";
 			}
-			SetSimplifiedJsonFormat(setting.U());
+			SetSimplifiedJsonFormat(setting.GetBool());
 		}
-		else if (setting.B("GenerateMessageId"))
+		else if (setting.IsNamed("GenerateMessageId"))
 		{
-			if (setting.Y())			
+			if (setting.IsQuery())			
 			{
 				return autoMessageId + "";
 			}
-			autoMessageId = setting.U();
+			autoMessageId = setting.GetBool();
 		}
-		else if (setting.B("AuthorizationIdentity"))
+		else if (setting.IsNamed("AuthorizationIdentity"))
  		{
-			if (setting.Y())
+			if (setting.IsQuery())
 			{
 				return authorizationIdentity;
 			}
 			
-			authorizationIdentity = setting.f();
+			authorizationIdentity = setting.GetString();
 		}
 		else
 		{
@@ -483,8 +483,8 @@ namespace Iot.Messaging
 	{
 		base.Reset();
 		
-		receiveBuffer.W();
-		pendingBytes.W();
+		receiveBuffer.Clear();
+		pendingBytes.Clear();
 		linkDefaults.Reset();
 		sessionDefaults.Reset();
 		links.Clear();
@@ -713,14 +713,14 @@ namespace Iot.Messaging
 	{
 		byte[] header;
 		Frame frame;
-		receiveBuffer.K(data);
+		receiveBuffer.WriteBytes(data);
 		if (expectingHeader)
 		{
-			if (receiveBuffer.T() < 8)
+			if (receiveBuffer.GetLength() < 8)
 				return;
 			
-			header = receiveBuffer.p(0, 8);
-			if (ByteStream.N(header, AmqpHeader))
+			header = receiveBuffer.GetBytes(0, 8);
+			if (ByteStream.BytesEqual(header, AmqpHeader))
 			{
 				if (state != 2)
 					throw new AmqpException(600, "Unexpected AMQP header.");
@@ -728,7 +728,7 @@ namespace Iot.Messaging
 				LogDebug("Receive AMQP Header(['A', 'M', 'Q', 'P', 0, 1, 0, 0])", "Frame");
 				LogInfo("AMQP Header is exchanged.");
 			}
-			else if (ByteStream.N(header, SaslHeader))
+			else if (ByteStream.BytesEqual(header, SaslHeader))
 			{
 				if (state != 14)
 					throw new AmqpException(600, "Unexpected SASL header.");
@@ -742,7 +742,7 @@ namespace Iot.Messaging
 			}
 			
 			expectingHeader = false;
-			receiveBuffer.d(0, 8);
+			receiveBuffer.Remove(0, 8);
 		}
 		
 		while ((frame = Frame.TryParse(receiveBuffer)) != null)
@@ -1194,7 +1194,7 @@ namespace Iot.Messaging
 				if (ex.GetCode() == 135 && GetLastSentCount() > 0) //OperationWouldBlock, sent some bytes
 				{
 					bytes = frame.Encode();
-					pendingBytes.G(bytes, GetLastSentCount(), bytes.Length - GetLastSentCount());
+					pendingBytes.WriteBytes(bytes, GetLastSentCount(), bytes.Length - GetLastSentCount());
 					LogInfo("TCP would block. " + GetLastSentCount() + " out of " + bytes.Length + " bytes sent successfully.");
 				}
 				else
@@ -1213,14 +1213,14 @@ namespace Iot.Messaging
 	private void FlushPendingBytes()
 	{
 		byte[] bytes;
-		if (pendingBytes.T() == 0)
+		if (pendingBytes.GetLength() == 0)
 			return;
 
 		if (GetConnectionTimeout() == 0 && !base.GetReadyToSend())
 			throw new AmqpException(135, "Operation would block.");
 
-		bytes = pendingBytes.C();
-		pendingBytes.W();
+		bytes = pendingBytes.ToBytes();
+		pendingBytes.Clear();
 
 		try
 		{
@@ -1231,8 +1231,8 @@ namespace Iot.Messaging
 		{
 			if (ex.GetCode() == 135 && GetLastSentCount() > 0)
 			{
-				pendingBytes.G(bytes, GetLastSentCount(), bytes.Length - GetLastSentCount());
-				LogInfo("Successfully sent " + GetLastSentCount() + " leftover bytes; " + pendingBytes.T() + " bytes still remain.");
+				pendingBytes.WriteBytes(bytes, GetLastSentCount(), bytes.Length - GetLastSentCount());
+				LogInfo("Successfully sent " + GetLastSentCount() + " leftover bytes; " + pendingBytes.GetLength() + " bytes still remain.");
 			}
 			throw ex;
 		}
@@ -2002,7 +2002,7 @@ namespace Iot.Messaging
 	
 	private string NewMessageId()
 	{
-		return EncodingHelper.M();
+		return EncodingHelper.NewGuid();
 	}
 
 	private Frame BuildSaslInit()
@@ -2013,13 +2013,13 @@ namespace Iot.Messaging
 		
 		if (saslMode == 1)
 		{
-			init.SetInitialResponse(EncodingHelper.FX("ANONYMOUS"));
+			init.SetInitialResponse(EncodingHelper.StringToBytes("ANONYMOUS"));
 		}
 		else
 		{
 			SaslResponder responder = new SaslResponder();
 			string response = responder.GetResponse(username, password, authorizationIdentity);
-			init.SetInitialResponse(EncodingHelper.FX(response));
+			init.SetInitialResponse(EncodingHelper.StringToBytes(response));
 		}
 		
 		Frame frame = new Frame();
@@ -2120,7 +2120,7 @@ namespace Iot.Messaging
 		Frame frame = new Frame();
 		TransferFrame transfer = new TransferFrame();
 		transfer.SetHandle(link.GetHandle());
-		transfer.SetDeliveryTag(EncodingHelper.z(link.GetDeliveryCount(), 4));
+		transfer.SetDeliveryTag(EncodingHelper.LongToBytes(link.GetDeliveryCount(), 4));
 		transfer.SetSettled(link.GetSndSettleMode() == 1);
 		transfer.SetRcvSettleMode(link.GetRcvSettleMode());
 		

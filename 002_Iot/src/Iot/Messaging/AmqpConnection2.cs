@@ -164,8 +164,8 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     base.Reset();
     pendingMessage = new MessageProperties(this);
     receivedMessage = new MessageProperties(this);
-    readBuffer.W();
-    writeBuffer.W();
+    readBuffer.Clear();
+    writeBuffer.Clear();
     messageHeaders.Clear();
     channels.Clear();
     this.clientProperties.Clear();
@@ -215,78 +215,78 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   }
 
   protected internal override String HandleConfigSetting(FrameReader setting) {
-    bool check = !setting.B("QueueName") || !setting.Y();
+    bool check = !setting.IsNamed("QueueName") || !setting.IsQuery();
 
     if (!check) return queueName;
 
-    check = !setting.B("Locale");
+    check = !setting.IsNamed("Locale");
     if (!check) {
-      check = !setting.Y();
+      check = !setting.IsQuery();
       if (!check) return locale;
         RequireDisconnected("Locale");
-      locale = setting.f();
+      locale = setting.GetString();
     }
     else {
-      check = !setting.B("Locales") || !setting.Y();
+      check = !setting.IsNamed("Locales") || !setting.IsQuery();
       if (!check) return locales;
 
-      check = !setting.B("MaxChannelCount");
+      check = !setting.IsNamed("MaxChannelCount");
       if (!check) {
-        check = !setting.Y();
+        check = !setting.IsQuery();
         if (!check) return maxChannelCount+"";
           RequireDisconnected("MaxChannelCount");
-        maxChannelCount = setting.Q();
+        maxChannelCount = setting.GetInt();
       }
       else {
-        check = !setting.B("MaxFrameSize");
+        check = !setting.IsNamed("MaxFrameSize");
         if (!check) {
-          check = !setting.Y();
+          check = !setting.IsQuery();
           if (!check) return maxFrameSize+"";
             RequireDisconnected("MaxFrameSize");
-          maxFrameSize = setting.Q();
+          maxFrameSize = setting.GetInt();
         }
         else {
-          check = !setting.B("Mechanisms") || !setting.Y();
+          check = !setting.IsNamed("Mechanisms") || !setting.IsQuery();
           if (!check) return mechanisms;
 
-          check = !setting.B("ProtocolVersion") || !setting.Y();
+          check = !setting.IsNamed("ProtocolVersion") || !setting.IsQuery();
           if (!check) return ("0.9.1");
 
-          check = !setting.B("QueueConsumerCount") || !setting.Y();
+          check = !setting.IsNamed("QueueConsumerCount") || !setting.IsQuery();
           if (!check) return (queueConsumerCount + "");
 
-          check = !setting.B("ConsumerTag") || !setting.Y();
+          check = !setting.IsNamed("ConsumerTag") || !setting.IsQuery();
           if (!check) return consumerTag;
 
-          check = !setting.B("RabbitMQCompatible");
+          check = !setting.IsNamed("RabbitMQCompatible");
           if (!check) {
-            check = !setting.Y();
+            check = !setting.IsQuery();
             if (!check) return rabbitMqCompatible+"";
-            rabbitMqCompatible = setting.U();
+            rabbitMqCompatible = setting.GetBool();
             // Switching compatibility also switches the field-type code table used for both
             // encoding and decoding.
             typeCodes = rabbitMqCompatible ? rabbitTypeCodes : standardTypeCodes;
           }
           else {
-            check = !setting.B("LogLevel");
+            check = !setting.IsNamed("LogLevel");
             if (!check) {
-              check = !setting.Y();
+              check = !setting.IsQuery();
               if (!check) return logLevel+"";
-              logLevel = setting.Q();
+              logLevel = setting.GetInt();
             }
             else {
-              check = !setting.B("NackMultiple");
+              check = !setting.IsNamed("NackMultiple");
               if (!check) {
-                check = !setting.Y();
+                check = !setting.IsQuery();
                 if (!check) return nackMultiple+"";
-                nackMultiple = setting.U();
+                nackMultiple = setting.GetBool();
               }
               else {
-                check = !setting.B("AuthorizationIdentity");
+                check = !setting.IsNamed("AuthorizationIdentity");
                 if (!check) {
-                  check = !setting.Y();
+                  check = !setting.IsQuery();
                   if (!check) return authorizationIdentity;
-                  authorizationIdentity = setting.f();
+                  authorizationIdentity = setting.GetString();
                 }
                 else
               return base.HandleConfigSetting(setting);
@@ -583,7 +583,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   public override void ProcessReceivedBytes(byte[] data, bool endOfData) {
     receiving = true;
     try {
-      readBuffer.K(data);
+      readBuffer.WriteBytes(data);
       PendingContent frame = null;
 
       while ((frame = this.ReadFrame(readBuffer)) != null) {
@@ -771,46 +771,46 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
   public static String SerializeTable(NativeList values) {
     TableWriter writer = new TableWriter(null, new Object());
-    writer.Ky();
+    writer.WriteStartArray();
 
     // Every entry is written with name, value and type, so ParseJsonTable can read it back.
     for (int index = 0; index < values.GetCount(); index++) {
-      writer.Km();
+      writer.WriteStartObject();
       TypedValue field = (TypedValue) values.GetItem(index);
-      writer.T("name", field.Key(), 2);
-      writer.T("value", field.RawValue(), 2);
-      writer.T("type", GetTypeName(field.TypeCode()), 2);
-      writer.Kv();
+      writer.WriteProperty("name", field.Key(), 2);
+      writer.WriteProperty("value", field.RawValue(), 2);
+      writer.WriteProperty("type", GetTypeName(field.TypeCode()), 2);
+      writer.WriteEndObject();
     }
 
-    writer.KX();
-    return writer.C();
+    writer.WriteEndArray();
+    return writer.GetOutput();
   }
 
   public static NativeList ParseJsonTable(String json) {
     NativeList result = new NativeList();
     TableWriter parser = new TableWriter(null, new Object());
     ((ComponentBase)parser).Config("ShowXTextForComplexElement=true");
-    parser.W(true);
-    parser.C(json);
-    parser.Ka();
-    parser.n("/json/");
+    parser.SetKeepTree(true);
+    parser.SetInput(json);
+    parser.Parse();
+    parser.Select("/json/");
 
-    NativeList elements = parser.L();
+    NativeList elements = parser.GetChildNames();
     for (int index = 0; index < elements.GetCount(); index++) {
       // Each element must have a type and a value; a missing one fails the whole parse. A name is
       // optional and defaults to empty.
-      bool check = !parser.Uh("/json/[" + (index + 1) + "]/type") || !parser.Uh("/json/[" + (index + 1) + "]/value");
+      bool check = !parser.TrySelect("/json/[" + (index + 1) + "]/type") || !parser.TrySelect("/json/[" + (index + 1) + "]/value");
       if (!check) {
-        parser.n("/json/[" + (index + 1) + "]/type");
-        int typeCode = GetTypeCode(UnquoteJson(parser.KT()));
+        parser.Select("/json/[" + (index + 1) + "]/type");
+        int typeCode = GetTypeCode(UnquoteJson(parser.GetText()));
 
-        parser.n("/json/[" + (index + 1) + "]/value");
-        String value = UnquoteJson(parser.KT());
+        parser.Select("/json/[" + (index + 1) + "]/value");
+        String value = UnquoteJson(parser.GetText());
 
         String name = "";
-        check = !parser.Uh("/json/[" + (index + 1) + "]/name");
-        if (!check) name = UnquoteJson(parser.KT());
+        check = !parser.TrySelect("/json/[" + (index + 1) + "]/name");
+        if (!check) name = UnquoteJson(parser.GetText());
 
         result.Add(new TypedValue(name, value, typeCode));
       }
@@ -1146,7 +1146,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     lock(syncRoot){
       // Leftover bytes from an earlier partial write must go out before the new frame, or the
       // frames would interleave on the wire.
-      bool check = writeBuffer.T() <= 0;
+      bool check = writeBuffer.GetLength() <= 0;
 
       if (!check) FlushPending();
 
@@ -1170,7 +1170,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
         check = err.GetCode() != 135 || !(GetLastSentCount() > 0);
 
         if (!check) {
-          writeBuffer.G(data, GetLastSentCount(), data.Length - GetLastSentCount());
+          writeBuffer.WriteBytes(data, GetLastSentCount(), data.Length - GetLastSentCount());
                     LogInfo("TCP would block. "+ GetLastSentCount()+ " out of "+ data.Length+ " bytes sent successfully.");
         } else {
           LogVerbose("Failed to send frame.", "Frame");
@@ -1190,7 +1190,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   private void FlushPending() {
     byte [] data;
 
-    bool check = !(writeBuffer.T() == 0);
+    bool check = !(writeBuffer.GetLength() == 0);
     if (!check) return;
 
     // With a zero timeout and no override, flushing could block the caller, so this reports 135
@@ -1198,8 +1198,8 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     check = ((TimeoutSettings) this).GetConnectionTimeout() != 0 || base.GetReadyToSend();
     if (!check) throw new AmqpException(135, "Operation would block.");
 
-    data = writeBuffer.C();
-    writeBuffer.W();
+    data = writeBuffer.ToBytes();
+    writeBuffer.Clear();
 
     try {
       Send(data);
@@ -1209,8 +1209,8 @@ LogInfo("Successfully sent all "+data.Length+" leftover bytes.");
       if (!check) {
         // After a partial flush only the unsent tail is kept. The error is still rethrown, so
         // callers know the buffer is not empty.
-        writeBuffer.G(data, GetLastSentCount(), data.Length - GetLastSentCount());
-LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.T()+" bytes still remain.");
+        writeBuffer.WriteBytes(data, GetLastSentCount(), data.Length - GetLastSentCount());
+LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.GetLength()+" bytes still remain.");
       }
 
       throw err;
@@ -1221,8 +1221,8 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     ByteBuffer output = new ByteBuffer();
     // Wire layout: frame type byte, channel id, 32-bit payload size, payload, then the end byte
     // 206. A method payload starts with its class id and method id.
-    output.R(frame.GetState());
-    output.g(frame.GetMethodId());
+    output.WriteByte(frame.GetState());
+    output.WriteInt16(frame.GetMethodId());
 
     MethodArguments args;
     ByteBuffer payload;
@@ -1231,38 +1231,38 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     if (!check) {
       args = frame.GetProperties();
       payload = new ByteBuffer();
-      payload.g(args.GetClassId());
-      payload.g(args.GetMethodIdValue());
+      payload.WriteInt16(args.GetClassId());
+      payload.WriteInt16(args.GetMethodIdValue());
 
       for (index = 0; index < args.GetEntryCount(); index++) {
-        payload.K(this.EncodeField(args.GetEntry(index)));
+        payload.WriteBytes(this.EncodeField(args.GetEntry(index)));
       }
 
-      output.Mw(payload.d());
-      output.K(payload.c());
+      output.WriteInt32(payload.GetLength());
+      output.WriteBytes(payload.ToBytes());
     }
     else {
       check = !frame.HasHeaderBytes();
       if (!check) {
-        output.Mw(frame.GetHeaderBytes().Length);
-        output.K(frame.GetHeaderBytes());
+        output.WriteInt32(frame.GetHeaderBytes().Length);
+        output.WriteBytes(frame.GetHeaderBytes());
       }
       else {
         check = !frame.HasBodyBytes();
         if (!check) {
-          output.Mw(frame.GetBodyBytes().Length);
-          output.K(frame.GetBodyBytes());
+          output.WriteInt32(frame.GetBodyBytes().Length);
+          output.WriteBytes(frame.GetBodyBytes());
         }
         else {
           // A frame with no method, header or body goes out with a zero size, which is the shape
           // of a heartbeat frame.
-          output.Mw(0);
+          output.WriteInt32(0);
         }
       }
     }
 
-    output.R(206);
-    return output.c();
+    output.WriteByte(206);
+    return output.ToBytes();
   }
 
   public byte [] EncodeField(TypedValue field) {
@@ -1295,67 +1295,67 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
       check = EncodingHelper.IsNullOrEmpty(name);
       if (!check) {
-        output.R(name.Length);
-        output.K(EncodingHelper.Fh(name));
+        output.WriteByte(name.Length);
+        output.WriteBytes(EncodingHelper.StringToLatin1Bytes(name));
       }
 
       check = typeCode < 0 || typeCode > 17;
 
-      if (!check) output.R(typeCodes[typeCode]);
+      if (!check) output.WriteByte(typeCodes[typeCode]);
     }
 
     switch (typeCode) {
       case 0:
-        output.R(EncodingHelper.M(value, "TRUE") ? 1 : 0);
+        output.WriteByte(EncodingHelper.EqualsIgnoreCase(value, "TRUE") ? 1 : 0);
         break;
       case 1:
-        output.L((byte) EncodingHelper.FF(value));
+        output.WriteOctet((byte) EncodingHelper.ParseLong(value));
         break;
       case 2:
-        output.L((byte) EncodingHelper.FF(value));
+        output.WriteOctet((byte) EncodingHelper.ParseLong(value));
         break;
       case 3:
-        output.f(EncodingHelper.FF(value));
+        output.WriteInt16(EncodingHelper.ParseLong(value));
         break;
       case 4:
-        output.f(EncodingHelper.FF(value));
+        output.WriteInt16(EncodingHelper.ParseLong(value));
         break;
       case 5:
-        output.MM(EncodingHelper.FF(value));
+        output.WriteInt32(EncodingHelper.ParseLong(value));
         break;
       case 6:
-        output.MM(EncodingHelper.FF(value));
+        output.WriteInt32(EncodingHelper.ParseLong(value));
         break;
       case 7:
-        output.MH(EncodingHelper.FF(value));
+        output.WriteInt64(EncodingHelper.ParseLong(value));
         break;
       case 8:
-        output.MH(EncodingHelper.FF(value));
+        output.WriteInt64(EncodingHelper.ParseLong(value));
         break;
       case 9:
         floatValue = Single.Parse(value);
         bytes = BitConverter.GetBytes(floatValue);
-        output.MM(BitConverter.ToInt32(bytes, 0));
+        output.WriteInt32((long)BitConverter.ToInt32(bytes, 0));
         break;
       case 10:
         doubleValue = Double.Parse(value);
         bytes = BitConverter.GetBytes(doubleValue);
-        output.MH(BitConverter.ToInt64(bytes, 0));
+        output.WriteInt64(BitConverter.ToInt64(bytes, 0));
         break;
       case 11:
-        output.K(EncodingHelper.FB(value));
+        output.WriteBytes(EncodingHelper.FromHex(value));
         break;
       case 12:
-        output.R(value.Length);
-        output.K(EncodingHelper.Fh(value));
+        output.WriteByte(value.Length);
+        output.WriteBytes(EncodingHelper.StringToLatin1Bytes(value));
         break;
       case 13:
-        check = !EncodingHelper.FQ(EncodingHelper.Fh(value));
+        check = !EncodingHelper.IsHex(EncodingHelper.StringToLatin1Bytes(value));
 
         if (!check) {
-          output.MV(EncodingHelper.FB(value));
+          output.WriteLongString(EncodingHelper.FromHex(value));
         } else {
-          output.Mo(value);
+          output.WriteLongString(value);
         }
         break;
       case 14:
@@ -1366,14 +1366,14 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
           entry = (TypedValue) entries.GetItem(index);
           // Array elements are written without names.
           entry.SetKey("");
-          arrayBuffer.K(this.EncodeValue(entry, true));
+          arrayBuffer.WriteBytes(this.EncodeValue(entry, true));
         }
 
-        output.Mw(arrayBuffer.d());
-        output.K(arrayBuffer.c());
+        output.WriteInt32(arrayBuffer.GetLength());
+        output.WriteBytes(arrayBuffer.ToBytes());
         break;
       case 15:
-        output.MH(EncodingHelper.FF(value));
+        output.WriteInt64(EncodingHelper.ParseLong(value));
         break;
       case 16:
         entries = ParseJsonTable(value);
@@ -1381,11 +1381,11 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
         for (index = 0; index < entries.GetCount(); index++) {
           entry = (TypedValue) entries.GetItem(index);
-          tableBuffer.K(this.EncodeValue(entry, true));
+          tableBuffer.WriteBytes(this.EncodeValue(entry, true));
         }
 
-        output.Mw(tableBuffer.d());
-        output.K(tableBuffer.c());
+        output.WriteInt32(tableBuffer.GetLength());
+        output.WriteBytes(tableBuffer.ToBytes());
         break;
       case 17:
         break;
@@ -1393,27 +1393,27 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
         throw new AmqpException(202, "Unsupported data type \'" + typeCode + "\'.");
     }
 
-    return output.c();
+    return output.ToBytes();
   }
 
   /* Reads and parses data in AMQP format into a human readable equivalent */
   public String DecodeTable(byte [] data) {
     ByteBuffer reader = new ByteBuffer(data);
     TableWriter writer = new TableWriter(null, new Object());
-    writer.Ky();
+    writer.WriteStartArray();
 
-    while (reader.B() > 0) {
+    while (reader.GetRemaining() > 0) {
       // Name lengths are read as unsigned bytes, 0 to 255.
-      int nameLength = reader.U() & 0xFF;
-      String name = EncodingHelper.Fk(reader.Mq(nameLength));
-      int typeCode = reader.U();
+      int nameLength = reader.ReadByte() & 0xFF;
+      String name = EncodingHelper.Latin1BytesToString(reader.ReadBytes(nameLength));
+      int typeCode = reader.ReadByte();
       String entry = this.DecodeValue(reader, name, typeCode, true);
 
-      writer.UW(entry);
+      writer.WriteRawValue(entry);
     }
 
-    writer.KX();
-    return writer.C();
+    writer.WriteEndArray();
+    return writer.GetOutput();
   }
 
   private String DecodeValue(ByteBuffer reader, String name, int typeCode, bool asJson) {
@@ -1433,37 +1433,37 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     // setting just as encoding does.
     bool check = !(typeCode == typeCodes[0]);
     if (!check) {
-      value = reader.U() == 1 ? "true" : "false";
+      value = reader.ReadByte() == 1 ? "true" : "false";
       typeName = "boolean";
     }
     else {
       check = !(typeCode == typeCodes[1]);
       if (!check) {
-        value = ((sbyte) reader.U())+"";
+        value = ((sbyte) reader.ReadByte())+"";
         typeName = "byte";
       }
       else {
         check = !(typeCode == typeCodes[2]);
         if (!check) {
-          value = (reader.U() & 0xFF) + "";
+          value = (reader.ReadByte() & 0xFF) + "";
           typeName = "ubyte";
         }
         else {
           check = !(typeCode == typeCodes[3]);
           if (!check) {
-            value = reader.N()+"";
+            value = reader.ReadInt16()+"";
             typeName = "short";
           }
           else {
             check = !(typeCode == typeCodes[4]);
             if (!check) {
-              value = (reader.N() & 0xFFFF) + "";
+              value = (reader.ReadInt16() & 0xFFFF) + "";
               typeName = "ushort";
             }
             else {
               check = !(typeCode == typeCodes[5]);
               if (!check) {
-                value = reader.W()+"";
+                value = reader.ReadInt32()+"";
                 typeName = "int";
               }
               else {
@@ -1471,39 +1471,39 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
                 if (!check) {
                   // Masking keeps uint values non-negative. For example, an all-ones word reads as
                   // 4294967295.
-                  value = (reader.W() & 0xFFFFFFFFL) + "";
+                  value = (reader.ReadInt32() & 0xFFFFFFFFL) + "";
                   typeName = "uint";
                 }
                 else {
                   check = !(typeCode == typeCodes[7]);
                   if (!check) {
-                    value = reader.f()+"";
+                    value = reader.ReadInt64()+"";
                     typeName = "long";
                   }
                   else {
                     check = !(typeCode == typeCodes[8]);
                     if (!check) {
-                      value = reader.f()+"";
+                      value = reader.ReadInt64()+"";
                       typeName = "ulong";
                     }
                     else {
                       check = !(typeCode == typeCodes[9]);
                       if (!check) {
-                        floatValue = BitConverter.ToSingle(BitConverter.GetBytes(reader.W()), 0);
+                        floatValue = BitConverter.ToSingle(BitConverter.GetBytes(reader.ReadInt32()), 0);
                         value = floatValue + "";
                         typeName = "float";
                       }
                       else {
                         check = !(typeCode == typeCodes[10]);
                         if (!check) {
-                          doubleValue = BitConverter.Int64BitsToDouble(reader.f());
+                          doubleValue = BitConverter.Int64BitsToDouble(reader.ReadInt64());
                           value = doubleValue + "";
                           typeName = "double";
                         }
                         else {
                           check = !(typeCode == typeCodes[11]);
                           if (!check) {
-                            value = EncodingHelper.FD(reader.Mq(5));
+                            value = EncodingHelper.ToHex(reader.ReadBytes(5));
                             typeName = "decimal";
                           }
                           else {
@@ -1515,51 +1515,51 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
                             else {
                               check = !(typeCode == typeCodes[13]);
                               if (!check) {
-                                value = reader.r();
+                                value = reader.ReadLongString();
                                 typeName = "string";
                               }
                               else {
                                 check = !(typeCode == typeCodes[14]);
                                 if (!check) {
-                                  arrayLength = reader.W();
-                                  arrayReader = new ByteBuffer(reader.Mq(arrayLength));
+                                  arrayLength = reader.ReadInt32();
+                                  arrayReader = new ByteBuffer(reader.ReadBytes(arrayLength));
                                   writer = new TableWriter(null, new Object());
-                                  writer.Ky();
+                                  writer.WriteStartArray();
 
-                                  while (arrayReader.B() > 0) {
-                                    entryType = arrayReader.U();
-                                    writer.UW(this.DecodeValue(arrayReader, "", entryType, true));
+                                  while (arrayReader.GetRemaining() > 0) {
+                                    entryType = arrayReader.ReadByte();
+                                    writer.WriteRawValue(this.DecodeValue(arrayReader, "", entryType, true));
                                   }
 
-                                  writer.KX();
-                                  value = writer.C();
+                                  writer.WriteEndArray();
+                                  value = writer.GetOutput();
                                   typeName = "array";
                                 }
                                 else {
                                   check = !(typeCode == typeCodes[15]);
                                   if (!check) {
-                                    value = reader.f() + "";
+                                    value = reader.ReadInt64() + "";
                                     typeName = "timestamp";
                                   }
                                   else {
                                     check = !(typeCode == typeCodes[16]);
                                     if (!check) {
-                                      tableLength = reader.W();
-                                      tableReader = new ByteBuffer(reader.Mq(tableLength));
+                                      tableLength = reader.ReadInt32();
+                                      tableReader = new ByteBuffer(reader.ReadBytes(tableLength));
                                       writer = new TableWriter(null, new Object());
-                                      writer.Ky();
+                                      writer.WriteStartArray();
 
-                                      while (tableReader.B() > 0) {
-                                        nameLength = tableReader.U() & 0xFF;
-                                        entryName = EncodingHelper.Fk(tableReader.Mq(nameLength));
+                                      while (tableReader.GetRemaining() > 0) {
+                                        nameLength = tableReader.ReadByte() & 0xFF;
+                                        entryName = EncodingHelper.Latin1BytesToString(tableReader.ReadBytes(nameLength));
 
-                                        entryType = tableReader.U();
+                                        entryType = tableReader.ReadByte();
 
-                                        writer.UW(this.DecodeValue(tableReader, entryName, entryType, true));
+                                        writer.WriteRawValue(this.DecodeValue(tableReader, entryName, entryType, true));
                                       }
 
-                                      writer.KX();
-                                      value = writer.C();
+                                      writer.WriteEndArray();
+                                      value = writer.GetOutput();
                                       typeName = "table";
                                     }
                                     else {
@@ -1592,21 +1592,21 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
     if (!check) {
       writer = new TableWriter(null, new Object());
-      writer.Km();
+      writer.WriteStartObject();
 
       check = EncodingHelper.IsNullOrEmpty(name);
-      if (!check) writer.T("name", name, 2);
+      if (!check) writer.WriteProperty("name", name, 2);
 
       check = !typeName.Equals("table") && !typeName.Equals("array");
       // Table and array values are already JSON, so they are written as a raw value rather than as
       // a string.
-      if (!check) writer.T("value", value, 6);
-      else writer.T("value", value, 2);
+      if (!check) writer.WriteProperty("value", value, 6);
+      else writer.WriteProperty("value", value, 2);
 
-      writer.T("type", typeName, 2);
-      writer.Kv();
+      writer.WriteProperty("type", typeName, 2);
+      writer.WriteEndObject();
 
-      value = writer.C();
+      value = writer.GetOutput();
     }
 
     return value;
@@ -2112,7 +2112,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
   bool channelActive = false;
 
   private void CheckMechanism(String supported) {
-    String[] names = EncodingHelper.O(supported, " ");
+    String[] names = EncodingHelper.Split(supported, " ");
     String mechanism = this.GetMechanismName();
     bool found = false;
 
@@ -2130,7 +2130,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
   }
 
   private void CheckLocale(String supported) {
-    String[] names = EncodingHelper.O(supported, " ");
+    String[] names = EncodingHelper.Split(supported, " ");
     bool found = false;
 
     for (int index = 0; index < names.Length; index++) {
@@ -2202,7 +2202,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     // Auth scheme 1 sends the fixed ANONYMOUS response. Any other scheme builds a PLAIN response
     // from the user name, password and authorization identity.
     if (authScheme == 1) {
-      String anonymousResponse = EncodingHelper.FD(EncodingHelper.FX("ANONYMOUS"));
+      String anonymousResponse = EncodingHelper.ToHex(EncodingHelper.StringToBytes("ANONYMOUS"));
       args.AddEntry("response", anonymousResponse, 13);
     }
     else {
@@ -3026,12 +3026,12 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     int slash = text.IndexOf('\\', start);
     check = slash >= 0;
 
-    if (!check) return EncodingHelper.j(text, start, end);
+    if (!check) return EncodingHelper.Slice(text, start, end);
     StringAccumulator result = new StringAccumulator();
 
     while (slash >= 0) {
       check = start >= slash;
-      if (!check) result.Append(EncodingHelper.j(text, start, slash));
+      if (!check) result.Append(EncodingHelper.Slice(text, start, slash));
 
       // The escape character is the one after the backslash. Scanning resumes past it.
       slash++;
@@ -3071,8 +3071,8 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
           check = slash + 4 >= end;
           if (!check) {
             byte [] hex = new byte [2];
-            hex[0] = (byte) (Int32.Parse(EncodingHelper.j(text, slash + 1, slash + 3), System.Globalization.NumberStyles.HexNumber) & 0xFF);
-            hex[1] = (byte) (Int32.Parse(EncodingHelper.j(text, slash + 3, slash + 5), System.Globalization.NumberStyles.HexNumber) & 0xFF);
+            hex[0] = (byte) (Int32.Parse(EncodingHelper.Slice(text, slash + 1, slash + 3), System.Globalization.NumberStyles.HexNumber) & 0xFF);
+            hex[1] = (byte) (Int32.Parse(EncodingHelper.Slice(text, slash + 3, slash + 5), System.Globalization.NumberStyles.HexNumber) & 0xFF);
             result.Append((char) ((((hex[0] & 0xFF) << 8) | (hex[1] & 0xFF))));
             start += 4;
           }
@@ -3093,7 +3093,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     }
 
     check = start >= end;
-    if (!check) result.Append(EncodingHelper.j(text, start, end));
+    if (!check) result.Append(EncodingHelper.Slice(text, start, end));
 
     return result.GetText();
   }
@@ -3106,12 +3106,12 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     // A frame header is 7 bytes: one type byte, a two-byte channel id and a four-byte body size.
     // With fewer bytes buffered there is nothing to parse yet, so the method returns null and
     // waits for more data.
-    bool check = buffer.T() >= 7;
+    bool check = buffer.GetLength() >= 7;
     if (!check) return null;
 
     frame = new PendingContent();
-    reader = new ByteBuffer(buffer.C());
-    frameType = reader.U();
+    reader = new ByteBuffer(buffer.ToBytes());
+    frameType = reader.ReadByte();
 
     // Only frame types 1 to 4 and 8 are accepted. Any other type byte throws, so one bad frame
     // stops the parsing of everything buffered behind it.
@@ -3119,33 +3119,33 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
     if (!check) throw new AmqpException(600, "Unrecognized frame type \'"+frameType+"\'.");
 
-    frame.SetMethodId(reader.N() & 0xFFFF);
-    frame.SetBodySize(reader.W());
+    frame.SetMethodId(reader.ReadInt16() & 0xFFFF);
+    frame.SetBodySize(reader.ReadInt32());
 
     // The buffer must hold the whole body plus one trailing frame-end byte. For example, a body
     // size of 10 needs at least 11 bytes after the header, or the frame is left in the buffer
     // until more data arrives.
-    check = reader.B() > frame.GetBodySize();
+    check = reader.GetRemaining() > frame.GetBodySize();
     if (!check) return null;
 
     // The byte right after the body must be the frame-end marker 206. If it is anything else, the
     // stream is out of step and the connection cannot recover, so this throws.
-    check = reader.d(reader.E + frame.GetBodySize()) == 206;
+    check = reader.GetByte(reader.Position + frame.GetBodySize()) == 206;
     if (!check) throw new AmqpException(600, "Malformed data received.");
 
     check = !(frameType == 1);
     if (!check) {
-      frame.SetProperties(this.ParseMethodArguments(reader.Mq(frame.GetBodySize())));
+      frame.SetProperties(this.ParseMethodArguments(reader.ReadBytes(frame.GetBodySize())));
     }
 
     check = !(frameType == 2);
     if (!check) {
-      frame.SetHeaderBytes(reader.Mq(frame.GetBodySize()));
+      frame.SetHeaderBytes(reader.ReadBytes(frame.GetBodySize()));
     }
 
     check = !(frameType == 3);
     if (!check) {
-      frame.SetBodyBytes(reader.Mq(frame.GetBodySize()));
+      frame.SetBodyBytes(reader.ReadBytes(frame.GetBodySize()));
     }
 
     // Types 4 and 8 carry no method, header or body. The raw type is stored as the frame state so
@@ -3157,20 +3157,20 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
     // This drops the parsed frame, including its end byte, from the front of the stream. Any bytes
     // of the next frame stay buffered for the next loop pass in OnReceive.
-    buffer.d(0, reader.E + 1);
+    buffer.Remove(0, reader.Position + 1);
 
     return frame;
   }
 
   private MethodArguments ParseMethodArguments(byte [] data) {
     ByteBuffer reader = new ByteBuffer(data);
-    int classId = reader.N() & 0xFFFF;
-    int methodId = reader.N() & 0xFFFF;
+    int classId = reader.ReadInt16() & 0xFFFF;
+    int methodId = reader.ReadInt16() & 0xFFFF;
     MethodArguments args = new MethodArguments(classId, methodId);
 
     // A method with no arguments returns after the class id and method id, so the switch below
     // never reads past the end.
-    if (reader.B() == 0) return args;
+    if (reader.GetRemaining() == 0) return args;
 
     int bits;
     int value = args.GetClassId();
@@ -3193,7 +3193,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
             break;
           case 41: 
             // Open-ok carries a single reserved short string, which is read and discarded.
-            reader.U();
+            reader.ReadByte();
             break;
           case 50: 
             this.ReadArgument(args, "reply-code", 4, reader);
@@ -3273,7 +3273,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
             this.ReadArgument(args, "delivery-tag", 7, reader);
             // Nack packs multiple in bit 0 and requeue in bit 1. For example, bits 3 means both
             // are set.
-            bits = reader.U();
+            bits = reader.ReadByte();
             args.AddEntry("multiple", (bits & 1) == 1 ? "true" : "false", 0);
             args.AddEntry("requeue", (bits & 2) == 2 ? "true" : "false", 0);
             break;
@@ -3289,17 +3289,17 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     bool check = !(2 == type);
 
     if (!check) {
-      args.AddEntry(name, (reader.U() & 0xFF)+"", type);
+      args.AddEntry(name, (reader.ReadByte() & 0xFF)+"", type);
     } else {
       check = !(4 == type);
       if (!check) {
-        args.AddEntry(name, (reader.N() & 0xFFFF)+"", type);
+        args.AddEntry(name, (reader.ReadInt16() & 0xFFFF)+"", type);
       } else {
         check = !(6 == type);
         if (!check) {
           // Unsigned 32-bit values are widened to long. For example, bytes all set to 0xFF give
           // 4294967295, not -1.
-          args.AddEntry(name, (reader.W() & 0xFFFFFFFFL)+"", type);
+          args.AddEntry(name, (reader.ReadInt32() & 0xFFFFFFFFL)+"", type);
         } else {
           check = !(12 == type);
           if (!check) {
@@ -3307,28 +3307,28 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
           } else {
             check = !(13 == type);
             if (!check) {
-              args.AddEntry(name, reader.r(), type);
+              args.AddEntry(name, reader.ReadLongString(), type);
             } else {
               check = !(16 == type);
               if (!check) {
-                length = reader.W();
-                args.AddEntry(name, this.DecodeTable(reader.Mq(length)), type);
+                length = reader.ReadInt32();
+                args.AddEntry(name, this.DecodeTable(reader.ReadBytes(length)), type);
               } else {
                 check = !(7 == type);
                 if (!check) {
-                  args.AddEntry(name, reader.f()+"", type);
+                  args.AddEntry(name, reader.ReadInt64()+"", type);
                 } else {
                   check = !(0 == type);
                   if (!check) {
-                    args.AddEntry(name, (byte) (reader.U() & 0x01) == 1 ? "true" : "false", type);
+                    args.AddEntry(name, (byte) (reader.ReadByte() & 0x01) == 1 ? "true" : "false", type);
                   } else {
                     throw new AmqpException("Unsupported argument type.");
 }  }  }  }  }  }  }  }
   }
 
   private String ReadShortString(ByteBuffer reader) {
-    int length = reader.U() & 0xFF;
-    return EncodingHelper.Fk(reader.Mq(length));
+    int length = reader.ReadByte() & 0xFF;
+    return EncodingHelper.Latin1BytesToString(reader.ReadBytes(length));
   }
 
 // AMQP header that signals to the server that we're initiating a connection

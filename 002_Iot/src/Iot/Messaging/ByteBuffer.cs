@@ -4,7 +4,7 @@ using System.Text;
 namespace Iot.Messaging {
 	/// <summary>
 	/// Big-endian reader and writer over a byte array, for encoding and decoding frames. Writes
-	/// append at the end; reads advance a read position (E) from the start.
+	/// append at the end; reads advance a read position (Position) from the start.
 	/// </summary>
 	internal class ByteBuffer {
 		private byte[] data;
@@ -23,90 +23,90 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>Number of bytes held.</summary>
-		internal int rq {
+		internal int Length {
 			get { return count; }
 		}
 
 		/// <summary>Read position.</summary>
-		internal int E {
+		internal int Position {
 			get { return position; }
 		}
 
 		/* ----- Writing ----- */
 
 		/// <summary>Writes the low 8 bits of value.</summary>
-		public void R(int value) {
+		public void WriteByte(int value) {
 			Grow(1);
 			data[count++] = (byte)value;
 		}
 
-		public void R(char value) {
-			R((int)value);
+		public void WriteByte(char value) {
+			WriteByte((int)value);
 		}
 
-		public void L(byte value) {
-			R(value);
+		public void WriteOctet(byte value) {
+			WriteByte(value);
 		}
 
 		/// <summary>Writes a 16-bit value.</summary>
-		public void g(int value) {
+		public void WriteInt16(int value) {
 			Put(value, 2);
 		}
 
 		/// <summary>Writes a 16-bit value (AMQP 0-9-1 short and ushort).</summary>
-		public void f(long value) {
+		public void WriteInt16(long value) {
 			Put(value, 2);
 		}
 
 		/// <summary>Writes a 32-bit value.</summary>
-		public void Mw(int value) {
+		public void WriteInt32(int value) {
 			Put(value, 4);
 		}
 
 		/// <summary>Writes a 32-bit value (AMQP 0-9-1 int and uint).</summary>
-		public void MM(long value) {
+		public void WriteInt32(long value) {
 			Put(value, 4);
 		}
 
 		/// <summary>Writes a 64-bit value.</summary>
-		public void MH(long value) {
+		public void WriteInt64(long value) {
 			Put(value, 8);
 		}
 
-		public void K(byte[] bytes) {
-			x(bytes, 0, bytes.Length);
+		public void WriteBytes(byte[] bytes) {
+			WriteBytes(bytes, 0, bytes.Length);
 		}
 
-		public void x(byte[] bytes, int offset, int length) {
+		public void WriteBytes(byte[] bytes, int offset, int length) {
 			Grow(length);
 			Buffer.BlockCopy(bytes, offset, data, count, length);
 			count += length;
 		}
 
 		/// <summary>Writes a long string: 32-bit length, then the UTF-8 bytes.</summary>
-		public void Mo(string value) {
-			MV(Encoding.UTF8.GetBytes(value));
+		public void WriteLongString(string value) {
+			WriteLongString(Encoding.UTF8.GetBytes(value));
 		}
 
 		/// <summary>Writes 32-bit length, then the bytes.</summary>
-		public void MV(byte[] bytes) {
-			Mw(bytes.Length);
-			K(bytes);
+		public void WriteLongString(byte[] bytes) {
+			WriteInt32(bytes.Length);
+			WriteBytes(bytes);
 		}
 
 		/// <summary>Overwrites the byte at index.</summary>
-		public void d(int index, byte value) {
+		public void SetByte(int index, byte value) {
 			data[index] = value;
 		}
 
 		/// <summary>Overwrites the 32-bit value at index.</summary>
-		public void Q(int index, int value) {
+		public void SetInt32(int index, int value) {
 			for (int i = 3; i >= 0; i--, value >>= 8)
 				data[index + i] = (byte)value;
 		}
 
 		/// <summary>Empties the buffer.</summary>
-		public void K() {
+		public void Clear() {
 			count = 0;
 			position = 0;
 		}
@@ -114,22 +114,22 @@ namespace Iot.Messaging {
 		/* ----- Contents ----- */
 
 		/// <summary>Number of bytes held.</summary>
-		public int d() {
+		public int GetLength() {
 			return count;
 		}
 
 		/// <summary>Byte at index.</summary>
-		public byte d(int index) {
+		public byte GetByte(int index) {
 			return data[index];
 		}
 
 		/// <summary>Copy of all bytes held.</summary>
-		public byte[] c() {
-			return h(0, count);
+		public byte[] ToBytes() {
+			return GetBytes(0, count);
 		}
 
 		/// <summary>Copy of length bytes from offset.</summary>
-		public byte[] h(int offset, int length) {
+		public byte[] GetBytes(int offset, int length) {
 			byte[] result = new byte[length];
 			Buffer.BlockCopy(data, offset, result, 0, length);
 			return result;
@@ -138,55 +138,55 @@ namespace Iot.Messaging {
 		/* ----- Reading ----- */
 
 		/// <summary>Moves the read position back to the start.</summary>
-		public void h() {
+		public void Rewind() {
 			position = 0;
 		}
 
 		/// <summary>Sets the read position.</summary>
-		public void t(int index) {
+		public void SetPosition(int index) {
 			position = index;
 		}
 
 		/// <summary>Read position.</summary>
-		public int Q() {
+		public int GetPosition() {
 			return position;
 		}
 
 		/// <summary>Bytes left to read.</summary>
-		public int B() {
+		public int GetRemaining() {
 			return count - position;
 		}
 
-		public byte U() {
+		public byte ReadByte() {
 			Need(1);
 			return data[position++];
 		}
 
 		/// <summary>Reads a signed 16-bit value.</summary>
-		public int N() {
+		public int ReadInt16() {
 			return (short)Get(2);
 		}
 
 		/// <summary>Reads a signed 32-bit value.</summary>
-		public int W() {
+		public int ReadInt32() {
 			return (int)Get(4);
 		}
 
 		/// <summary>Reads a 64-bit value.</summary>
-		public long f() {
+		public long ReadInt64() {
 			return Get(8);
 		}
 
-		public byte[] Mq(int length) {
+		public byte[] ReadBytes(int length) {
 			Need(length);
-			byte[] result = h(position, length);
+			byte[] result = GetBytes(position, length);
 			position += length;
 			return result;
 		}
 
 		/// <summary>Reads a long string: 32-bit length, then UTF-8 bytes.</summary>
-		public string r() {
-			return Encoding.UTF8.GetString(Mq(W()));
+		public string ReadLongString() {
+			return Encoding.UTF8.GetString(ReadBytes(ReadInt32()));
 		}
 
 		private void Put(long value, int size) {

@@ -2,7 +2,7 @@ using System;
 
 /// <summary>
 /// Growable byte buffer: the receive and send queues of the connections and the data of STOMP
-/// frames. It also serves as a simple in-memory stream (a reads, HH writes, R closes).
+/// frames. It also serves as a simple in-memory stream (Read reads, Write writes, Close closes).
 /// </summary>
 internal class ByteStream {
 	private byte[] data = new byte[0];
@@ -17,48 +17,48 @@ internal class ByteStream {
 
 	/// <summary>A stream holding a copy of length bytes of bytes from offset.</summary>
 	public ByteStream(byte[] bytes, int offset, int length) {
-		G(bytes, offset, length);
+		WriteBytes(bytes, offset, length);
 	}
 
 	/// <summary>Number of bytes held.</summary>
-	public int T() {
+	public int GetLength() {
 		return count;
 	}
 
 	/// <summary>Copy of all bytes held.</summary>
-	public byte[] C() {
-		return p(0, count);
+	public byte[] ToBytes() {
+		return GetBytes(0, count);
 	}
 
-	/// <summary>The backing array; only the first T() bytes are valid.</summary>
-	public byte[] p() {
+	/// <summary>The backing array; only the first GetLength() bytes are valid.</summary>
+	public byte[] GetBuffer() {
 		return data;
 	}
 
 	/// <summary>Copy of length bytes from offset.</summary>
-	public byte[] p(int offset, int length) {
+	public byte[] GetBytes(int offset, int length) {
 		byte[] result = new byte[length];
 		Buffer.BlockCopy(data, offset, result, 0, length);
 		return result;
 	}
 
 	/// <summary>Byte at index.</summary>
-	public int e(int index) {
+	public int GetByte(int index) {
 		return data[index];
 	}
 
 	/// <summary>Appends bytes.</summary>
-	public void K(byte[] bytes) {
-		G(bytes, 0, bytes.Length);
+	public void WriteBytes(byte[] bytes) {
+		WriteBytes(bytes, 0, bytes.Length);
 	}
 
-	/// <summary>Writes bytes (stream use); same as K.</summary>
-	public void HH(byte[] bytes) {
-		K(bytes);
+	/// <summary>Writes bytes (stream use); same as WriteBytes.</summary>
+	public void Write(byte[] bytes) {
+		WriteBytes(bytes);
 	}
 
 	/// <summary>Appends one byte.</summary>
-	public void M(byte value) {
+	public void WriteByte(byte value) {
 		Grow(1);
 		data[count++] = value;
 	}
@@ -67,7 +67,7 @@ internal class ByteStream {
 	/// Appends up to length bytes of bytes from offset; length is clamped to what is left after
 	/// offset.
 	/// </summary>
-	public void G(byte[] bytes, int offset, int length) {
+	public void WriteBytes(byte[] bytes, int offset, int length) {
 		length = Math.Min(length, bytes.Length - offset);
 		if (length <= 0) return;
 		Grow(length);
@@ -76,7 +76,7 @@ internal class ByteStream {
 	}
 
 	/// <summary>Removes length bytes from offset.</summary>
-	public void d(int offset, int length) {
+	public void Remove(int offset, int length) {
 		length = Math.Min(length, count - offset);
 		if (length <= 0) return;
 		Buffer.BlockCopy(data, offset + length, data, offset, count - offset - length);
@@ -85,24 +85,24 @@ internal class ByteStream {
 	}
 
 	/// <summary>Cuts the stream down to its first length bytes.</summary>
-	public void I(int length) {
+	public void Truncate(int length) {
 		if (length < count) count = length;
 		readPosition = Math.Min(readPosition, count);
 	}
 
 	/// <summary>Removes everything.</summary>
-	public void W() {
+	public void Clear() {
 		count = 0;
 		readPosition = 0;
 	}
 
 	/// <summary>Index of the first occurrence of pattern, or -1.</summary>
-	public int A(byte[] pattern) {
-		return E(pattern, 0);
+	public int IndexOf(byte[] pattern) {
+		return IndexOf(pattern, 0);
 	}
 
 	/// <summary>Index of the first occurrence of pattern at or after start, or -1.</summary>
-	public int E(byte[] pattern, int start) {
+	public int IndexOf(byte[] pattern, int start) {
 		for (int i = Math.Max(start, 0); i <= count - pattern.Length; i++) {
 			int j = 0;
 			while (j < pattern.Length && data[i + j] == pattern[j]) j++;
@@ -112,7 +112,7 @@ internal class ByteStream {
 	}
 
 	/// <summary>Reads up to length bytes into buffer at offset; returns the count read, 0 at the end.</summary>
-	public int a(byte[] buffer, int offset, int length) {
+	public int Read(byte[] buffer, int offset, int length) {
 		int n = Math.Min(length, count - readPosition);
 		if (n <= 0) return 0;
 		Buffer.BlockCopy(data, readPosition, buffer, offset, n);
@@ -121,13 +121,13 @@ internal class ByteStream {
 	}
 
 	/// <summary>Closes the stream (stream use): the data is dropped.</summary>
-	public void R() {
+	public void Close() {
 		data = new byte[0];
-		W();
+		Clear();
 	}
 
 	/// <summary>Whether two arrays hold the same bytes.</summary>
-	public static bool N(byte[] a, byte[] b) {
+	public static bool BytesEqual(byte[] a, byte[] b) {
 		if (a == null || b == null) return a == b;
 		if (a.Length != b.Length) return false;
 		for (int i = 0; i < a.Length; i++)

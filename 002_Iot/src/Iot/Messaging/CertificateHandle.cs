@@ -35,7 +35,7 @@ namespace Iot.Messaging
 		}
 
 		public CertificateHandle(int storeType, string store, string password, string subject)
-			: this(storeType, EncodingHelper.Fh(store ?? ""), password, subject)
+			: this(storeType, EncodingHelper.StringToLatin1Bytes(store ?? ""), password, subject)
 		{
 		}
 
@@ -91,7 +91,7 @@ namespace Iot.Messaging
 			if (storeType == 6)
 				return PemBlocks(ReadSource(), false);
 			if (storeType == 14)
-				return ReadPpkPublicKey(EncodingHelper.Fk(ReadSource()));
+				return ReadPpkPublicKey(EncodingHelper.Latin1BytesToString(ReadSource()));
 			return "";
 		}
 
@@ -104,15 +104,15 @@ namespace Iot.Messaging
 			switch (storeType)
 			{
 				case 6:
-					return EncodingHelper.Fh(PemBlocks(ReadSource(), true));
+					return EncodingHelper.StringToLatin1Bytes(PemBlocks(ReadSource(), true));
 				case 8:
 				case 9:
-					return EncodingHelper.Fh("-----BEGIN CERTIFICATE-----\r\n"
+					return EncodingHelper.StringToLatin1Bytes("-----BEGIN CERTIFICATE-----\r\n"
 						+ Convert.ToBase64String(GetCertificate().RawData, Base64FormattingOptions.InsertLineBreaks)
 						+ "\r\n-----END CERTIFICATE-----");
 				case 10:
 				case 13:
-					return EncodingHelper.Fh(ReadSshPublicKey(EncodingHelper.Fk(ReadSource())));
+					return EncodingHelper.StringToLatin1Bytes(ReadSshPublicKey(EncodingHelper.Latin1BytesToString(ReadSource())));
 				default:
 					return new byte[0];
 			}
@@ -147,7 +147,7 @@ namespace Iot.Messaging
 		/// </summary>
 		internal static X509Certificate2Collection ReadStore(int storeType, byte[] store, string password, bool reload)
 		{
-			string key = storeType + "\n" + EncodingHelper.Fk(store) + "\n" + password;
+			string key = storeType + "\n" + EncodingHelper.Latin1BytesToString(store) + "\n" + password;
 			lock (lastStore)
 			{
 				if (!reload && key == (string)lastStore[0])
@@ -160,13 +160,13 @@ namespace Iot.Messaging
 				{
 					case 0:
 					case 1:
-						X509Store x509Store = new X509Store(EncodingHelper.Fk(store), storeType == 0 ? StoreLocation.CurrentUser : StoreLocation.LocalMachine);
+						X509Store x509Store = new X509Store(EncodingHelper.Latin1BytesToString(store), storeType == 0 ? StoreLocation.CurrentUser : StoreLocation.LocalMachine);
 						x509Store.Open(OpenFlags.ReadOnly);
 						found.AddRange(x509Store.Certificates);
 						x509Store.Close();
 						break;
 					case 2:
-						found.Import(EncodingHelper.Fk(store), password, X509KeyStorageFlags.Exportable);
+						found.Import(EncodingHelper.Latin1BytesToString(store), password, X509KeyStorageFlags.Exportable);
 						break;
 					case 3:
 						found.Import(store, password, X509KeyStorageFlags.Exportable);
@@ -203,7 +203,7 @@ namespace Iot.Messaging
 				case 8:
 				case 13:
 				case 14:
-					return File.ReadAllBytes(EncodingHelper.Fk(store));
+					return File.ReadAllBytes(EncodingHelper.Latin1BytesToString(store));
 				default:
 					return store;
 			}
@@ -212,7 +212,7 @@ namespace Iot.Messaging
 		/// <summary>DER from the first PEM certificate block, or the data itself when it has none.</summary>
 		private static byte[] DecodeCertificate(byte[] data)
 		{
-			if (EncodingHelper.Fk(data).IndexOf("-----BEGIN CERTIFICATE-----", StringComparison.Ordinal) < 0)
+			if (EncodingHelper.Latin1BytesToString(data).IndexOf("-----BEGIN CERTIFICATE-----", StringComparison.Ordinal) < 0)
 				return data;
 			string text = PemBlocks(data, true);
 			int start = text.IndexOf('\n') + 1;
@@ -222,7 +222,7 @@ namespace Iot.Messaging
 		/// <summary>The PEM blocks that are (or, with certificates false, are not) certificates.</summary>
 		private static string PemBlocks(byte[] data, bool certificates)
 		{
-			string text = EncodingHelper.Fk(data).Replace("\r\n", "\n");
+			string text = EncodingHelper.Latin1BytesToString(data).Replace("\r\n", "\n");
 			StringBuilder blocks = new StringBuilder();
 			bool any = false;
 			int begin;

@@ -34,7 +34,7 @@ namespace Iot.Messaging
 		/// <summary>The open store: its name or PFX file.</summary>
 		public string GetStoreName()
 		{
-			return EncodingHelper.Fk(store);
+			return EncodingHelper.Latin1BytesToString(store);
 		}
 
 		/// <summary>The store's password.</summary>

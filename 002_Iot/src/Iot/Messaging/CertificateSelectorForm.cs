@@ -859,17 +859,17 @@ namespace Iot.Messaging {
         if (entry != null) {
           switch (entry.GetStoreType()) {
           case 0:
-            UserStoreCombo.SelectedItem = EncodingHelper.Fk(entry.GetStore());
+            UserStoreCombo.SelectedItem = EncodingHelper.Latin1BytesToString(entry.GetStore());
             SelectCertificate(UserCertificatesList, entry);
             break;
           case 1:
-            SystemStoreCombo.SelectedItem = EncodingHelper.Fk(entry.GetStore());
+            SystemStoreCombo.SelectedItem = EncodingHelper.Latin1BytesToString(entry.GetStore());
             SelectCertificate(SystemCertificatesList, entry);
             break;
           case 2:
             // A PFX entry reopens its file with the stored password and refills the list before
             // the matching certificate can be selected.
-            PfxFileTextBox.Text = EncodingHelper.Fk(entry.GetStore());
+            PfxFileTextBox.Text = EncodingHelper.Latin1BytesToString(entry.GetStore());
             PfxPasswordTextBox.Text = entry.GetPassword();
             OpenStore(2, PfxFileTextBox.Text, PfxPasswordTextBox.Text);
             FillCertificates(PfxCertificatesList);
@@ -938,7 +938,7 @@ namespace Iot.Messaging {
     private void OpenStore(int storeType, string store, string password) {
       provider.SetStoreType(storeType);      
       provider.SetPassword(password);
-      provider.OpenStore(EncodingHelper.Fh(store));
+      provider.OpenStore(EncodingHelper.StringToLatin1Bytes(store));
     }
 
     private void OnUserStoreChanged(object sender, EventArgs e) {
@@ -1001,7 +1001,7 @@ namespace Iot.Messaging {
       
       foreach (ListViewItem item in list.Items) {
         CertificateHandle entry = (CertificateHandle) item.Tag;
-        if (EncodingHelper.M(target.GetSubject(), entry.GetSubject())) {
+        if (EncodingHelper.EqualsIgnoreCase(target.GetSubject(), entry.GetSubject())) {
           item.Selected = true;
           item.Focused = true;
 
@@ -1082,12 +1082,12 @@ namespace Iot.Messaging {
       }
     }
     private void ShowPem(CertificateHandle entry) {
-      PemFileTextBox.Text = EncodingHelper.Fk(entry.GetStore());
+      PemFileTextBox.Text = EncodingHelper.Latin1BytesToString(entry.GetStore());
       PemPasswordTextBox.Text = entry.GetPassword();
      
       PemKeyTextBox.Text = entry.GetKeyText();
       // The second part is appended after a CRLF only when it is non-empty.
-      string extra = EncodingHelper.Fk(entry.GetData());
+      string extra = EncodingHelper.Latin1BytesToString(entry.GetData());
       if (extra.Length > 0) {
         PemKeyTextBox.Text += "\r\n" + extra;
       }
@@ -1095,11 +1095,11 @@ namespace Iot.Messaging {
       ClearButton.Enabled = OkButton.Enabled = true;
     }
     private void ShowPpk(CertificateHandle entry) {
-      PpkFileTextBox.Text = EncodingHelper.Fk(entry.GetStore());
+      PpkFileTextBox.Text = EncodingHelper.Latin1BytesToString(entry.GetStore());
       PpkPasswordTextBox.Text = entry.GetPassword();
 
       PpkKeyTextBox.Text = entry.GetKeyText();
-      string extra = EncodingHelper.Fk(entry.GetData());
+      string extra = EncodingHelper.Latin1BytesToString(entry.GetData());
       if (extra.Length > 0) {
         PpkKeyTextBox.Text += "\r\n" + extra;
       }
@@ -1120,7 +1120,7 @@ namespace Iot.Messaging {
           if (text.Length == 0) {
             ShowPublicKey(null);
           } else {
-            ShowPublicKey(new CertificateHandle(EncodingHelper.Fh(text)));
+            ShowPublicKey(new CertificateHandle(EncodingHelper.StringToLatin1Bytes(text)));
           }
         } catch (Exception ex) {
           PublicKeyTextBox.Modified = false;
@@ -1135,11 +1135,11 @@ namespace Iot.Messaging {
     private void ShowPublicKey(CertificateHandle entry) {
       if (entry != null) {
         if (entry.GetStoreType() == 8) {
-          PublicKeyFileTextBox.Text = EncodingHelper.Fk(entry.GetStore());
-          PublicKeyTextBox.Text = EncodingHelper.Fk(entry.GetData());
+          PublicKeyFileTextBox.Text = EncodingHelper.Latin1BytesToString(entry.GetStore());
+          PublicKeyTextBox.Text = EncodingHelper.Latin1BytesToString(entry.GetData());
         } else {
           PublicKeyFileTextBox.Text = "";
-          PublicKeyTextBox.Text = EncodingHelper.Fk(entry.GetStore());
+          PublicKeyTextBox.Text = EncodingHelper.Latin1BytesToString(entry.GetStore());
         }
         
         ClearButton.Enabled = OkButton.Enabled = true;
@@ -1159,7 +1159,7 @@ namespace Iot.Messaging {
           } else {
             // Pasted SSH data is kind 10. A file opened through SshKeyOpenButton is kind 13, and
             // SetSelectedEntry sends both to the SSH tab.
-            ShowSshKey(new CertificateHandle(10, EncodingHelper.Fh(text), "", "*"));
+            ShowSshKey(new CertificateHandle(10, EncodingHelper.StringToLatin1Bytes(text), "", "*"));
           }
         } catch (Exception ex) {
           SshKeyTextBox.Modified = false;
@@ -1169,7 +1169,7 @@ namespace Iot.Messaging {
     }
     private void ShowSshKey(CertificateHandle entry) {
       if (entry != null) {
-        SshKeyTextBox.Text = EncodingHelper.Fk(entry.GetData());
+        SshKeyTextBox.Text = EncodingHelper.Latin1BytesToString(entry.GetData());
 
         ClearButton.Enabled = OkButton.Enabled = true;
       } else {

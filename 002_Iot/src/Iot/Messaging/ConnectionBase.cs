@@ -197,7 +197,7 @@ namespace Iot.Messaging
 			byte[] encoded = certificate.GetRawCertData();
 			sslServerCert = new CertificateHandle(encoded);
 			bool[] accept = new bool[] { errors == SslPolicyErrors.None };
-			if (sslAcceptServerCert != null && ByteStream.N(sslAcceptServerCert.GetCertificate().GetRawCertData(), encoded))
+			if (sslAcceptServerCert != null && ByteStream.BytesEqual(sslAcceptServerCert.GetCertificate().GetRawCertData(), encoded))
 				accept[0] = true;
 			FireSSLServerAuthentication(encoded, certificate.Subject, certificate.Issuer, errors == SslPolicyErrors.None ? "OK" : errors.ToString(), accept);
 			if (!accept[0])

@@ -239,11 +239,11 @@ internal sealed class DataMessage : PacketBase {
 		case 9: text = body.AsLong() + ""; break;
 		case 10: text = body.AsFloat() + ""; break;
 		case 11: text = body.AsDouble() + ""; break;
-		case 12: text = EncodingHelper.FD(body.AsDecimal()); break;
+		case 12: text = EncodingHelper.ToHex(body.AsDecimal()); break;
 		case 13: text = body.AsChar() + ""; break;
 		case 14: text = body.AsTimestamp() + ""; break;
 		case 15: text = body.AsUuid(); break;
-		case 16: text = EncodingHelper.FD(body.AsBinary()); break;
+		case 16: text = EncodingHelper.ToHex(body.AsBinary()); break;
 		case 17: text = body.AsString(); break;
 		case 18: text = body.AsSymbol(); break;
 		case 19: text = GetDescriptorText(); break;
@@ -270,15 +270,15 @@ internal sealed class DataMessage : PacketBase {
 		case 2:
 			// Integer inputs are masked to the target width, so values out of range wrap and do
 			// not throw. For example, "300" as ubyte becomes 300 & 255 = 44.
-			int number = (int)(EncodingHelper.FF(value) & 255);
+			int number = (int)(EncodingHelper.ParseLong(value) & 255);
 			body = WrapAsValue(AmqpData.CreateUByte(number));
 			break;
 		case 3:
-			number = (int)(EncodingHelper.FF(value) & 65535);
+			number = (int)(EncodingHelper.ParseLong(value) & 65535);
 			body = WrapAsValue(AmqpData.CreateUShort(number));
 			break;
 		case 4:
-			long longValue = EncodingHelper.FF(value) & 4294967295L;
+			long longValue = EncodingHelper.ParseLong(value) & 4294967295L;
 			body = WrapAsValue(AmqpData.CreateUInt(longValue));
 			break;
 		case 5:
@@ -286,19 +286,19 @@ internal sealed class DataMessage : PacketBase {
 			body = WrapAsValue(AmqpData.CreateULong(longValue));
 			break;
 		case 6:
-			byte byteValue = (byte)(EncodingHelper.FF(value) & 255);
+			byte byteValue = (byte)(EncodingHelper.ParseLong(value) & 255);
 			body = WrapAsValue(AmqpData.CreateByte(byteValue));
 			break;
 		case 7:
-			short shortValue = (short)(EncodingHelper.FF(value) & 65535);
+			short shortValue = (short)(EncodingHelper.ParseLong(value) & 65535);
 			body = WrapAsValue(AmqpData.CreateShort(shortValue));
 			break;
 		case 8:
-			number = (int)(EncodingHelper.FF(value) & 4294967295L);
+			number = (int)(EncodingHelper.ParseLong(value) & 4294967295L);
 			body = WrapAsValue(AmqpData.CreateInt(number));
 			break;
 		case 9:
-			longValue = EncodingHelper.FF(value);
+			longValue = EncodingHelper.ParseLong(value);
 			body = WrapAsValue(AmqpData.CreateLong(longValue));
 			break;
 		case 10:
@@ -308,7 +308,7 @@ internal sealed class DataMessage : PacketBase {
 			body = WrapAsValue(AmqpData.CreateDouble(ParseDouble(value)));
 			break;
 		case 12:
-			byte[] bytes = EncodingHelper.FB(value);
+			byte[] bytes = EncodingHelper.FromHex(value);
 
 			body = WrapAsValue(AmqpData.CreateDecimal(bytes));
 			break;
@@ -320,14 +320,14 @@ internal sealed class DataMessage : PacketBase {
 			body = WrapAsValue(AmqpData.CreateChar(character));
 			break;
 		case 14:
-			long timestamp = EncodingHelper.FF(value);
+			long timestamp = EncodingHelper.ParseLong(value);
 			body = WrapAsValue(AmqpData.CreateTimestamp(timestamp));
 			break;
 		case 15:
 			body = WrapAsValue(AmqpData.CreateUuid(value));
 			break;
 		case 16:
-			bytes = EncodingHelper.FB(value);
+			bytes = EncodingHelper.FromHex(value);
 			body = WrapAsValue(AmqpData.CreateBinary(bytes));
 			break;
 		case 17:
@@ -503,7 +503,7 @@ internal sealed class DataMessage : PacketBase {
 	/// </summary>
 	private byte[] BuildBytes() {
 		ByteBuffer buffer = new ByteBuffer();
-		if (header != null) buffer.K(header.Encode());
+		if (header != null) buffer.WriteBytes(header.Encode());
 		if (properties != null) {
 			// Unless the value type is 16 (binary), the content type and content encoding are
 			// cleared on the shared properties object before encoding, so this changes the
@@ -512,10 +512,10 @@ internal sealed class DataMessage : PacketBase {
 				properties.SetContentType(null);
 				properties.SetContentEncoding(null);
 			}
-			buffer.K(properties.Encode());
+			buffer.WriteBytes(properties.Encode());
 		}
-		if (body != null) buffer.K(body.Encode());
-		return buffer.c();
+		if (body != null) buffer.WriteBytes(body.Encode());
+		return buffer.ToBytes();
 	}
 
 	public int GetReadOffset() {
@@ -562,11 +562,11 @@ internal sealed class DataMessage : PacketBase {
 		ByteBuffer buffer = new ByteBuffer();
 		int index = 0;
 		while (index < GetFrameCount()) {
-			buffer.K(GetFrame(index).Payload());
+			buffer.WriteBytes(GetFrame(index).Payload());
 			index++;
 		}
-		buffer.h();
-		while ((buffer.B() > 0)) {
+		buffer.Rewind();
+		while ((buffer.GetRemaining() > 0)) {
 			AmqpData section = new AmqpData();
 			section.Decode(buffer);
 			long descriptor = section.GetDescriptor().AsULong();
@@ -601,18 +601,18 @@ internal sealed class DataMessage : PacketBase {
 	/// </summary>
 	private string StripDescriptor(string json) {
 		TableWriter reader = new TableWriter(null, new Object());
-		reader.W(true);
-		reader.C(json);
-		reader.Ka();
-		if (reader.Ug("/json/descriptor")) {
-			if (!reader.Ug("/json/type")) {
-				reader.n("/json/value");
-				return reader.KT();
+		reader.SetKeepTree(true);
+		reader.SetInput(json);
+		reader.Parse();
+		if (reader.HasElement("/json/descriptor")) {
+			if (!reader.HasElement("/json/type")) {
+				reader.Select("/json/value");
+				return reader.GetText();
 			} else {
-				reader.n("/json/descriptor");
-				string descriptor = reader.KC();
+				reader.Select("/json/descriptor");
+				string descriptor = reader.GetMemberText();
 				int position = json.IndexOf(descriptor + ",");
-				return (EncodingHelper.j(json, 0, position) + EncodingHelper.L(json, position + descriptor.Length + 1));
+				return (EncodingHelper.Slice(json, 0, position) + EncodingHelper.Substring(json, position + descriptor.Length + 1));
 			}
 		}
 		return json;
@@ -625,13 +625,13 @@ internal sealed class DataMessage : PacketBase {
 	private string WrapValueJson(string json) {
 		TableWriter reader = new TableWriter(null, new Object());
 		reader.Config("ShowXTextForComplexElement=true");
-		reader.W(true);
-		reader.C(json);
-		reader.Ka();
+		reader.SetKeepTree(true);
+		reader.SetInput(json);
+		reader.Parse();
 		TableWriter writer = new TableWriter(null, new Object());
-		writer.Km();
-		if (reader.Uh("json/type")) {
-			string type = reader.KT();
+		writer.WriteStartObject();
+		if (reader.TrySelect("json/type")) {
+			string type = reader.GetText();
 			if (type.Equals("list")) {
 				WriteDescriptor(writer, SequenceDescriptor);
 			} else if (type.Equals("binary")) {
@@ -639,13 +639,13 @@ internal sealed class DataMessage : PacketBase {
 			} else {
 				WriteDescriptor(writer, ValueDescriptor);
 			}
-			writer.T("type", type, 6);
-			reader.n("/json/value");
-			writer.T("value", reader.KT(), 6);
+			writer.WriteProperty("type", type, 6);
+			reader.Select("/json/value");
+			writer.WriteProperty("value", reader.GetText(), 6);
 		} else {
 			WriteDescriptor(writer, ValueDescriptor);
-			reader.n("/");
-			int kind = reader.J();
+			reader.Select("/");
+			int kind = reader.GetKind();
 			if (kind == 5) {
 				WriteTypedValue(writer, "null", "null", 5);
 			} else if (kind == 4) {
@@ -656,22 +656,22 @@ internal sealed class DataMessage : PacketBase {
 				throw new AmqpException(202, "Invalid JSON.");
 			}
 		}
-		writer.Kv();
-		return writer.C();
+		writer.WriteEndObject();
+		return writer.GetOutput();
 	}
 
 	private void WriteDescriptor(TableWriter writer, long descriptor) {
 		TableWriter inner = new TableWriter(null, new Object());
-		inner.Km();
-		inner.T("type", "ulong", 2);
-		inner.T("value", descriptor + "", 3);
-		inner.Kv();
-		writer.T("descriptor", inner.C(), 6);
+		inner.WriteStartObject();
+		inner.WriteProperty("type", "ulong", 2);
+		inner.WriteProperty("value", descriptor + "", 3);
+		inner.WriteEndObject();
+		writer.WriteProperty("descriptor", inner.GetOutput(), 6);
 	}
 
 	private void WriteTypedValue(TableWriter writer, String type, String value, int kind) {
-		writer.T("type", type, 2);
-		writer.T("value", value, kind);
+		writer.WriteProperty("type", type, 2);
+		writer.WriteProperty("value", value, kind);
 	}
 
 	/// <summary>

@@ -474,7 +474,7 @@ namespace Iot.Messaging {
 		}
 
 		public void SetPayloadRange(byte[] buffer, int offset, int length) {
-			_body = EncodingHelper.T(buffer, offset, length);
+			_body = EncodingHelper.CopyBytes(buffer, offset, length);
 		}
 
 		public int AvailableBytes() {
@@ -556,16 +556,16 @@ namespace Iot.Messaging {
 
 		public void Decode(byte[] data) {
 			ByteBuffer pp = new ByteBuffer(data);
-			pp.N();
-			pp.N();
+			pp.ReadInt16();
+			pp.ReadInt16();
 
-			long bodySize = pp.f();
+			long bodySize = pp.ReadInt64();
 			if (bodySize < 0 || bodySize > int.MaxValue)
 				throw new AmqpException(601, "Malformed frame; invalid body size.");
 
 			SetExpectedLength((int)bodySize);
 
-			SetPropertyFlags(pp.N() & 0xffff);
+			SetPropertyFlags(pp.ReadInt16() & 0xffff);
 
 			if (HasContentType())
 				SetContentType(ReadString(pp));
@@ -574,15 +574,15 @@ namespace Iot.Messaging {
 				SetContentEncoding(ReadString(pp));
 
 			if (HasGroupId()) {
-				int len = pp.W();
-				SetGroupId(_sa.DecodeTable(pp.Mq(len)));
+				int len = pp.ReadInt32();
+				SetGroupId(_sa.DecodeTable(pp.ReadBytes(len)));
 			}
 
 			if (HasDeliveryMode())
-				SetDeliveryMode(pp.U() & 0xff);
+				SetDeliveryMode(pp.ReadByte() & 0xff);
 
 			if (HasPriority())
-				SetPriority(pp.U() & 0xff);
+				SetPriority(pp.ReadByte() & 0xff);
 
 			if (HasCorrelationId())
 				SetCorrelationId(ReadString(pp));
@@ -597,7 +597,7 @@ namespace Iot.Messaging {
 				SetMessageId(ReadString(pp));
 
 			if (HasAbsoluteExpiry())
-				SetAbsoluteExpiry(pp.f());
+				SetAbsoluteExpiry(pp.ReadInt64());
 
 			if (HasType())
 				SetType(ReadString(pp));
@@ -612,11 +612,11 @@ namespace Iot.Messaging {
 		public byte[] Encode() {
 			ByteBuffer pp = new ByteBuffer();
 
-			pp.g(60);
-			pp.g(0);
-			pp.MH(Payload().Length);
+			pp.WriteInt16(60);
+			pp.WriteInt16(0);
+			pp.WriteInt64(Payload().Length);
 
-			pp.g(PropertyFlags());
+			pp.WriteInt16(PropertyFlags());
 
 			if (HasContentType())
 				WriteString(pp, ContentType());
@@ -628,10 +628,10 @@ namespace Iot.Messaging {
 				AppendHeaders(pp, GroupId());
 
 			if (HasDeliveryMode())
-				pp.R(DeliveryMode());
+				pp.WriteByte(DeliveryMode());
 
 			if (HasPriority())
-				pp.R(Priority());
+				pp.WriteByte(Priority());
 
 			if (HasCorrelationId())
 				WriteString(pp, CorrelationId());
@@ -646,7 +646,7 @@ namespace Iot.Messaging {
 				WriteString(pp, MessageId());
 
 			if (HasAbsoluteExpiry())
-				pp.MH(AbsoluteExpiry());
+				pp.WriteInt64(AbsoluteExpiry());
 
 			if (HasType())
 				WriteString(pp, Type());
@@ -657,39 +657,39 @@ namespace Iot.Messaging {
 			if (HasAppId())
 				WriteString(pp, AppId());
 
-			return pp.c();
+			return pp.ToBytes();
 		}
 
 		#region "Extensions"
 
 		public string ReadString(ByteBuffer pp) {
-			int length = pp.U() & 0xff;
-			byte[] data = pp.Mq(length);
-			return EncodingHelper.Fk(data);
+			int length = pp.ReadByte() & 0xff;
+			byte[] data = pp.ReadBytes(length);
+			return EncodingHelper.Latin1BytesToString(data);
 		}
 
 		public void WriteString(ByteBuffer pp, string value) {
-			pp.R(value.Length);
-			pp.K(EncodingHelper.Fh(value));
+			pp.WriteByte(value.Length);
+			pp.WriteBytes(EncodingHelper.StringToLatin1Bytes(value));
 		}
 
 		private void AppendHeaders(ByteBuffer pp, string value) {
 			TableWriter op = new TableWriter(null, new object());
 			
-			op.Ky();
-			op.Km();
-			op.T("type", "table", 2);
-			op.T("value", value, 1);
-			op.Kv();
-			op.KX();
+			op.WriteStartArray();
+			op.WriteStartObject();
+			op.WriteProperty("type", "table", 2);
+			op.WriteProperty("value", value, 1);
+			op.WriteEndObject();
+			op.WriteEndArray();
 			
-			value = op.C();
+			value = op.GetOutput();
 
 			NativeList vk = AmqpConnection2.ParseJsonTable(value);
 
 			for (int x = 0; x < vk.GetCount(); x++) {
 				TypedValue y = (TypedValue)vk.GetItem(x);
-				pp.K(_sa.EncodeField(y));
+				pp.WriteBytes(_sa.EncodeField(y));
 			}
 		}
 
@@ -790,7 +790,7 @@ namespace Iot.Messaging {
 		}
 
 		public long AsInteger() {
-			long val = EncodingHelper.FF(_fieldValue);
+			long val = EncodingHelper.ParseLong(_fieldValue);
 
 			if (1 == _fieldType)
 				return (sbyte)(val & 0xff);
@@ -814,7 +814,7 @@ namespace Iot.Messaging {
 		}
 
 		public bool AsBoolean() {
-			return EncodingHelper.M(_fieldValue, "TRUE");
+			return EncodingHelper.EqualsIgnoreCase(_fieldValue, "TRUE");
 		}
 
 		public string Text() {
@@ -842,16 +842,16 @@ namespace Iot.Messaging {
 
 		public Frame(byte[] data) {
 			ByteBuffer pp = new ByteBuffer(data);
-			_size = pp.W();
-			_extendedHeaderLength = pp.U() & 0xff;
-			_type = pp.U() & 0xff;
-			_channel = pp.N() & 0xffff;
-			_extendedHeader = pp.Mq((_extendedHeaderLength * 4) - 8);
+			_size = pp.ReadInt32();
+			_extendedHeaderLength = pp.ReadByte() & 0xff;
+			_type = pp.ReadByte() & 0xff;
+			_channel = pp.ReadInt16() & 0xffff;
+			_extendedHeader = pp.ReadBytes((_extendedHeaderLength * 4) - 8);
 
-			if(pp.B() > 0)
+			if(pp.GetRemaining() > 0)
 				_properties = ParseProperties(pp);
 
-			_body = pp.Mq(pp.rq - pp.E);
+			_body = pp.ReadBytes(pp.Length - pp.Position);
 		}
 
 		public int Channel() {
@@ -912,43 +912,43 @@ namespace Iot.Messaging {
 
 		public byte[] Encode() {
 			ByteBuffer st = new ByteBuffer();
-			st.Mw(0);
+			st.WriteInt32(0);
 			
 			_extendedHeaderLength = (8 + (_extendedHeader == null ? 0 : _extendedHeader.Length)) / 4;
 
 			if(_extendedHeaderLength > 255)
 				throw new AmqpException(601, "Malformed frame; extended header is to large.");
 
-			st.R(_extendedHeaderLength);
-			st.R(_type);
-			st.g(_channel & 0xffff);
+			st.WriteByte(_extendedHeaderLength);
+			st.WriteByte(_type);
+			st.WriteInt16(_channel & 0xffff);
 
 			if(_extendedHeader != null)
-				st.K(_extendedHeader);
+				st.WriteBytes(_extendedHeader);
 			
 			if(_properties != null)
-				st.K(_properties.Encode());
+				st.WriteBytes(_properties.Encode());
 
 			if(_body != null)
-				st.K(_body);
+				st.WriteBytes(_body);
 
-			st.Q(0, st.rq);
+			st.SetInt32(0, st.Length);
 
-			return st.c();
+			return st.ToBytes();
 		}
 
 		public static Frame TryParse(ByteStream rb) {
-			if(rb.T() < 8)
+			if(rb.GetLength() < 8)
 				return null;
 
-			int size = EncodingHelper.Q(rb.p(0, 4), 0, 4);
+			int size = EncodingHelper.BytesToInt(rb.GetBytes(0, 4), 0, 4);
 
-			if(rb.T() < size)
+			if(rb.GetLength() < size)
 				return null;
 			
-			Frame z = new Frame(rb.p(0, size));
+			Frame z = new Frame(rb.GetBytes(0, size));
 
-			rb.d(0, size);
+			rb.Remove(0, size);
 
 			return z;
 		}

@@ -24,50 +24,50 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>Whether this is the setting named settingName (case-insensitive).</summary>
-		public bool B(string settingName) {
+		public bool IsNamed(string settingName) {
 			return string.Equals(name, settingName, StringComparison.OrdinalIgnoreCase);
 		}
 
 		/// <summary>Whether the setting is read (no value given).</summary>
-		public bool Y() {
+		public bool IsQuery() {
 			return value == null;
 		}
 
 		/// <summary>The value as text.</summary>
-		public string t() {
+		public string GetValue() {
 			return value == null ? "" : value;
 		}
 
-		/// <summary>The value as text (same as t).</summary>
-		public string f() {
-			return t();
+		/// <summary>The value as text (same as GetValue).</summary>
+		public string GetString() {
+			return GetValue();
 		}
 
 		/// <summary>The parameter in brackets after the name, "" if none.</summary>
-		public string m() {
+		public string GetParameter() {
 			return parameter;
 		}
 
 		/// <summary>The value as an int.</summary>
-		public int Q() {
+		public int GetInt() {
 			return (int)Number(int.MinValue, int.MaxValue);
 		}
 
 		/// <summary>The value as a long.</summary>
-		public long R() {
+		public long GetLong() {
 			return Number(long.MinValue, long.MaxValue);
 		}
 
 		/// <summary>The value as a bool: "true" (any case) or "1" is true, anything else false.</summary>
-		public bool U() {
-			string text = t().Trim();
+		public bool GetBool() {
+			string text = GetValue().Trim();
 			return text == "1" || string.Equals(text, "true", StringComparison.OrdinalIgnoreCase);
 		}
 
 		private long Number(long min, long max) {
 			long number;
-			if (!long.TryParse(t().Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out number) || number < min || number > max)
-				throw new AmqpException(202, "Invalid value '" + t() + "' for setting '" + name + "'.");
+			if (!long.TryParse(GetValue().Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out number) || number < min || number > max)
+				throw new AmqpException(202, "Invalid value '" + GetValue() + "' for setting '" + name + "'.");
 			return number;
 		}
 	}

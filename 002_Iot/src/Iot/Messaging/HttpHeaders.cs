@@ -9,7 +9,7 @@ namespace Iot.Messaging {
     /// </summary>
     public static HttpHeader Find(System.Collections.IList headers, string name) {
       foreach (HttpHeader header in headers) {
-        if (EncodingHelper.M(header.GetName(), name)) return header;
+        if (EncodingHelper.EqualsIgnoreCase(header.GetName(), name)) return header;
       }
       return null;
     }

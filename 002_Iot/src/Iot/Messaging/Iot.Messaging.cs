@@ -58,7 +58,7 @@ namespace Iot.Messaging{
 			this.ignoreRepeatedHeaders = ignoreRepeatedHeaders;
 			// Works on its own ByteStream over the input, so trimming it during parsing leaves the
 			// caller's stream's bounds as they were.
-			buffer = new ByteStream(data.p(), 0, data.T());
+			buffer = new ByteStream(data.GetBuffer(), 0, data.GetLength());
 			
 			this.ParseFrame();
 		}
@@ -91,12 +91,12 @@ namespace Iot.Messaging{
 		{
 			// lazy init
 			if (buffer == null) BuildFrame();
-			return buffer.C();
+			return buffer.ToBytes();
 		}
 		
 		public int BufferLength()
 		{
-			return buffer.T();
+			return buffer.GetLength();
 		}
 		
 		public int GetCommandIndex()
@@ -281,7 +281,7 @@ namespace Iot.Messaging{
 			if (command == 1000)
 			{
 				// heart-beat
-				buffer.M((byte)10);
+				buffer.WriteByte((byte)10);
 			}
 			else
 			{
@@ -351,12 +351,12 @@ namespace Iot.Messaging{
 				if (command > 1 && receipt.Length > 0) WriteHeader(text, "receipt", receipt);
 				text.Append('\n');
 				
-				headerBytes = EncodingHelper.FX(text.GetText());
-				buffer.K(headerBytes);
+				headerBytes = EncodingHelper.StringToBytes(text.GetText());
+				buffer.WriteBytes(headerBytes);
 				// body
-				if (command == 4 && body != null) buffer.K(body);
+				if (command == 4 && body != null) buffer.WriteBytes(body);
 				// Every non-heart-beat frame ends with a NUL byte after the optional body.
-				buffer.M((byte)0);
+				buffer.WriteByte((byte)0);
 			}
 		}
 		
@@ -377,9 +377,9 @@ namespace Iot.Messaging{
 			string[] parts;
 			int position;
 			
-			firstLf = buffer.A(EmptyArrays.LfBytes);
+			firstLf = buffer.IndexOf(EmptyArrays.LfBytes);
 			if (firstLf < 0) throw new AmqpException(601, "Malformed STOMP frame; no newline characters found.");
-			firstCrLf = buffer.A(EmptyArrays.CrLfBytes);
+			firstCrLf = buffer.IndexOf(EmptyArrays.CrLfBytes);
 			// Line endings are picked from the first line only: if the first LF is directly
 			// preceded by CR, the whole frame is read with CRLF line breaks and a CRLF blank line
 			// ends the headers. Otherwise it uses LF alone.
@@ -387,27 +387,27 @@ namespace Iot.Messaging{
 			headerEnd = (firstCrLf > -1 && firstCrLf == firstLf - 1)?EmptyArrays.CrLfHeaderEnd:DoubleNewline;
 			
 			// check for heart-beat
-			if (buffer.A(lineBreak) == 0)
+			if (buffer.IndexOf(lineBreak) == 0)
 			{
 				command = 1000;
-				if (buffer.T() > lineBreak.Length) buffer.I(lineBreak.Length);
+				if (buffer.GetLength() > lineBreak.Length) buffer.Truncate(lineBreak.Length);
 			}
 			else
 			{
 				
 				// The first blank line marks the end of the header section. A frame with no blank
 				// line is rejected before any header is read.
-				bodyStart = buffer.A(headerEnd);
+				bodyStart = buffer.IndexOf(headerEnd);
 				if (bodyStart < 0) throw new AmqpException(601, "Malformed STOMP frame; end of headers reached unexpectedly.");
-				headerText = EncodingHelper.O(buffer.p(), 0, bodyStart);
+				headerText = EncodingHelper.BytesToString(buffer.GetBuffer(), 0, bodyStart);
 				bodyStart += headerEnd.Length;
 				// At least one byte must follow the headers, because even an empty body still
 				// needs the terminating NUL.
-				if (bodyStart >= buffer.T()) throw new AmqpException(601, "Malformed STOMP frame; end of frame reached unexpectedly.");
+				if (bodyStart >= buffer.GetLength()) throw new AmqpException(601, "Malformed STOMP frame; end of frame reached unexpectedly.");
 				
-				bodyData = new ByteStream(buffer.p(), bodyStart, buffer.T() - bodyStart);
+				bodyData = new ByteStream(buffer.GetBuffer(), bodyStart, buffer.GetLength() - bodyStart);
 				
-				lines = EncodingHelper.O(headerText, EncodingHelper.BytesToString(lineBreak));
+				lines = EncodingHelper.Split(headerText, EncodingHelper.BytesToString(lineBreak));
 				command = FindCommand(lines[0]);
 				
 				contentLength = - 1;
@@ -436,7 +436,7 @@ namespace Iot.Messaging{
 							}
 							else if (header.IsNamed("heart-beat") && serverHeartBeatSend == - 1 && serverHeartBeatReceive == - 1)
 							{
-								parts = EncodingHelper.O(header.GetValue(), ",");
+								parts = EncodingHelper.Split(header.GetValue(), ",");
 								// Expects exactly "send,receive" as two integers. A missing part
 								// or a non-numeric value throws here, and TryCreate turns that
 								// into null.
@@ -510,34 +510,34 @@ namespace Iot.Messaging{
 				
 				// Without a content-length header, the body runs up to the first NUL byte, so such
 				// a body can never contain a zero byte.
-				if (contentLength < 0) contentLength = bodyData.A(NullTerminator);
+				if (contentLength < 0) contentLength = bodyData.IndexOf(NullTerminator);
 				if (contentLength < 0) throw new AmqpException(601, "Malformed STOMP frame; missing final NULL byte.");
 				// The byte at the content-length offset must exist so it can hold the NUL
 				// terminator. For example, content-length 5 needs at least 6 body bytes.
-				if (contentLength >= bodyData.T()) throw new AmqpException(601, "Malformed STOMP frame; end of body reached unexpectedly.");
+				if (contentLength >= bodyData.GetLength()) throw new AmqpException(601, "Malformed STOMP frame; end of body reached unexpectedly.");
 				
 				// Extra data after the NUL is trimmed off. Then the buffer is cut to the end of
 				// this frame plus any line breaks after it, so BufferLength reports how many input
 				// bytes this frame used.
-				if (bodyData.T() > contentLength + 1)
+				if (bodyData.GetLength() > contentLength + 1)
 				{
-					if (bodyData.e((int) contentLength) != 0) throw new AmqpException(601, "Malformed STOMP frame; missing final NULL byte.");
-					bodyData.I((int) contentLength + 1);
+					if (bodyData.GetByte((int) contentLength) != 0) throw new AmqpException(601, "Malformed STOMP frame; missing final NULL byte.");
+					bodyData.Truncate((int) contentLength + 1);
 					
-					position = bodyStart + bodyData.T();
-					while (buffer.E(lineBreak, position) == position)
+					position = bodyStart + bodyData.GetLength();
+					while (buffer.IndexOf(lineBreak, position) == position)
 					{
 						position += lineBreak.Length;
 					}
-					buffer.I(position);
+					buffer.Truncate(position);
 				}
 				else
 				{
 					// When nothing follows, the data must end exactly at the NUL. For
 					// content-length 5 that means exactly 6 bytes, with byte index 5 equal to
 					// zero.
-					if (bodyData.T() != contentLength + 1) throw new AmqpException(601, "Malformed STOMP frame; end of body reached unexpectedly.");
-					if (bodyData.e((int) contentLength) != 0) throw new AmqpException(601, "Malformed STOMP frame; missing final NULL byte.");
+					if (bodyData.GetLength() != contentLength + 1) throw new AmqpException(601, "Malformed STOMP frame; end of body reached unexpectedly.");
+					if (bodyData.GetByte((int) contentLength) != 0) throw new AmqpException(601, "Malformed STOMP frame; missing final NULL byte.");
 				}
 				
 				// Only MESSAGE and ERROR frames may carry a non-empty body. Any other incoming
@@ -550,7 +550,7 @@ namespace Iot.Messaging{
 				}
 				else
 				{
-					body = bodyData.p(0, (int) contentLength);
+					body = bodyData.GetBytes(0, (int) contentLength);
 				}
 			}
 		}
@@ -595,8 +595,8 @@ namespace Iot.Messaging{
 			int separator = line.IndexOf(':');
 			// Only the first colon splits the name from the value, so the value may itself contain
 			// colons.
-			string name = EncodingHelper.j(line, 0, separator);
-			string value = EncodingHelper.L(line, separator + 1);
+			string name = EncodingHelper.Slice(line, 0, separator);
+			string value = EncodingHelper.Substring(line, separator + 1);
 			
 			if (command <= 1) return new FrameHeader(name, value);
 			

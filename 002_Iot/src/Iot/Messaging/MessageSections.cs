@@ -169,7 +169,7 @@ namespace Iot.Messaging {
 		}
 
 		public void SetUserId(String value) {
-			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateBinary(EncodingHelper.FX(value)), 1);
+			SetItem(EncodingHelper.IsNullOrEmpty(value) ? null : AmqpData.CreateBinary(EncodingHelper.StringToBytes(value)), 1);
 		}
 
 		public void SetTo(String value) {

@@ -192,106 +192,106 @@ namespace Iot.Messaging
 		{ return incomingMessages; }
 
 		public override bool GetReadyToSend()
-		{ return (TransportIdle() && pendingBytes.T() == 0); }
+		{ return (TransportIdle() && pendingBytes.GetLength() == 0); }
 
 
 		protected internal override string HandleConfigSetting(FrameReader option)
 		{
 
-			if (option.B("ProtocolVersion"))
+			if (option.IsNamed("ProtocolVersion"))
 			{
-			    if (option.Y())
+			    if (option.IsQuery())
     			{ return "" + protocolVersion; }
 			}
-			else if (option.B("WillQoS"))
+			else if (option.IsNamed("WillQoS"))
 			{
-                if (option.Y())
+                if (option.IsQuery())
                 { return "" + GetWillQoS(); }
 
-				SetWillQoS(option.Q());
+				SetWillQoS(option.GetInt());
 			}
-			else if (option.B("WillRetain"))
+			else if (option.IsNamed("WillRetain"))
 			{
-                if (option.Y())
+                if (option.IsQuery())
                 { return "" + GetWillRetain(); }
 
-				SetWillRetain(option.U());
+				SetWillRetain(option.GetBool());
 			}
-			else if (option.B("Retain"))
+			else if (option.IsNamed("Retain"))
 			{
-				if (option.Y())
+				if (option.IsQuery())
 				{ return "" + retain; }
 
-				retain = option.U();
+				retain = option.GetBool();
 			}
-			else if (option.B("Duplicate"))
+			else if (option.IsNamed("Duplicate"))
 			{
-                if (option.Y())
+                if (option.IsQuery())
                 { return "" + duplicate; }
 
-				duplicate = option.U();
+				duplicate = option.GetBool();
 			}
-			else if (option.B("SessionPresent"))
+			else if (option.IsNamed("SessionPresent"))
 			{
-				if (option.Y() && IsConnected())
+				if (option.IsQuery() && IsConnected())
 				{ return "" + sessionPresent; }
 			}
-			else if (option.B("TopicDelimiter"))
+			else if (option.IsNamed("TopicDelimiter"))
 			{
-                if (option.Y())
+                if (option.IsQuery())
                 { return "" + topicDelimiter; }
 
-				topicDelimiter = option.f();
+				topicDelimiter = option.GetString();
 			}
-			else if (option.B("TopicQoSArray"))
+			else if (option.IsNamed("TopicQoSArray"))
 			{
-                if (option.Y())
+                if (option.IsQuery())
                 { return "" + topicQosArray; }
 
-				topicQosArray = option.f();
+				topicQosArray = option.GetString();
 			}
-			else if (option.B("LogLevel"))
+			else if (option.IsNamed("LogLevel"))
 			{
-                if (option.Y())
+                if (option.IsQuery())
                 { return "" + GetLogLevel(); }
 
-				SetLogLevel(option.Q());
+				SetLogLevel(option.GetInt());
 			}
-			else if (option.B("AutoReconnect"))
+			else if (option.IsNamed("AutoReconnect"))
 			{
-                if (option.Y())
+                if (option.IsQuery())
                 { return "" + autoReconnect; }
 
-				autoReconnect = option.U();
+				autoReconnect = option.GetBool();
 			}
-			else if (option.B("SessionStateFile"))
+			else if (option.IsNamed("SessionStateFile"))
 			{
-				if (option.Y())
+				if (option.IsQuery())
 				{ return "" + sessionStateFile; }
 
-				sessionStateFile = option.f();
+				sessionStateFile = option.GetString();
 			}
-			else if (option.B("RepublishInterval"))
+			else if (option.IsNamed("RepublishInterval"))
 			{
-                if (option.Y())
+                if (option.IsQuery())
                 { return "" + republishInterval; }
 
-				republishInterval = option.Q();
+				republishInterval = option.GetInt();
 				// Negative values are clamped to 0, which turns periodic republishing off.
 				if (republishInterval < 0) republishInterval = 0;
 			}
-			else if (option.B("SendCustomPacket"))
+			else if (option.IsNamed("SendCustomPacket"))
 			{
-				if (!option.Y())
+				if (!option.IsQuery())
 				{
-					byte[] data = EncodingHelper.FB(option.t());
+					byte[] data = EncodingHelper.FromHex(option.GetValue());
 					MqttPacket packet = new MqttPacket(data);
 					this.SendPacket(packet);
 				}
 				
 			}
 			
-			else if (option.B("OutgoingPacketId") && option.Y())
+			else if (option.IsNamed("OutgoingPacketId") && option.IsQuery())
 			{ return "" + outgoingPacketId; }
 			
 			else
@@ -326,7 +326,7 @@ namespace Iot.Messaging
 			topicDelimiter = ",";
 			topicQosArray = "";
 			logLevel = 1;
-			receiveBuffer.W();
+			receiveBuffer.Clear();
 			outgoingMessages.Clear();
 			incomingMessages.Clear();
 			subUnsubPackets.Clear();
@@ -342,7 +342,7 @@ namespace Iot.Messaging
 			webSocket.Dispose();
 			webSocket = new ClientEventForwarder(this);
 
-			pendingBytes.W();
+			pendingBytes.Clear();
 			sendState = 0;
 			republishInterval = 60;
 			serverHost = "";
@@ -399,7 +399,7 @@ namespace Iot.Messaging
 
 		public void PublishText(String topic, int qos, String message)
 		{
-			Publish(topic, qos, EncodingHelper.FX(message));
+			Publish(topic, qos, EncodingHelper.StringToBytes(message));
 		}
 
 		public void Publish(String topic, int qos, byte[] payload)
@@ -431,7 +431,7 @@ namespace Iot.Messaging
 					PublishPacket msg = (PublishPacket)outgoingMessages.GetItem(i);
 					// Each line is written as "STATE_NAME|encoded packet bytes". RestoreSession
 					// splits on "|" and looks up the state name by its index.
-					data.Append(StateNames[msg.GetAckState()] + "|" + EncodingHelper.FD(msg.ToBytes()) + "\r\n");
+					data.Append(StateNames[msg.GetAckState()] + "|" + EncodingHelper.ToHex(msg.ToBytes()) + "\r\n");
 				}
 
 				if (incomingMessages.GetCount() > 0) data.Append(" \r\n");
@@ -445,7 +445,7 @@ namespace Iot.Messaging
 					// as soon as they arrive.
 					if (msg.GetQos() == 1) continue;
 
-					data.Append(StateNames[msg.GetAckState()] + "|" + EncodingHelper.FD(msg.ToBytes()) + "\r\n");
+					data.Append(StateNames[msg.GetAckState()] + "|" + EncodingHelper.ToHex(msg.ToBytes()) + "\r\n");
 				}
 			}
 
@@ -514,14 +514,14 @@ namespace Iot.Messaging
 			PublishPacket message = null;
 			try
 			{
-				string[] lines = EncodingHelper.O(sessionData, "\r\n");
+				string[] lines = EncodingHelper.Split(sessionData, "\r\n");
 
 				for (int i = 0; i < lines.Length; i++)
 				{
 					if (lines[i].Trim().Length == 0)
 						continue;
                     
-					string[] parts = EncodingHelper.O(lines[i], "|");
+					string[] parts = EncodingHelper.Split(lines[i], "|");
 					if (parts.Length < 2) throw new AmqpException(504, "The state data entry is malformed.");
 
 					string stateName = parts[0].Trim();
@@ -530,7 +530,7 @@ namespace Iot.Messaging
 					int state = GetStateIndex(stateName);
 					if (state == -1) throw new AmqpException(504, "The message state is invalid.");
 
-					message = (PublishPacket)MqttPacket.ParsePacket(new ByteStream(EncodingHelper.FB(encoded)));
+					message = (PublishPacket)MqttPacket.ParsePacket(new ByteStream(EncodingHelper.FromHex(encoded)));
 					if (message == null) throw new AmqpException(504, "The message data is malformed.");
 
 					message.SetAckState(state);
@@ -562,7 +562,7 @@ namespace Iot.Messaging
 		
 		public override void ProcessReceivedBytes(byte[] data, bool last)
 		{
-			receiveBuffer.K(data);
+			receiveBuffer.WriteBytes(data);
 			MqttPacket packet = null;
 			while ((packet = MqttPacket.ParsePacket(receiveBuffer)) != null) HandlePacket(packet);
 		}
@@ -597,7 +597,7 @@ namespace Iot.Messaging
 		{
 			// During a partial write, ready-to-send is recorded for ServiceTick to flush rather
 			// than passed to the application.
-			if (pendingBytes.T() > 0 && sendState == 1)
+			if (pendingBytes.GetLength() > 0 && sendState == 1)
 				sendState = 2;
 
 			else if (eventSink != null)
@@ -878,7 +878,7 @@ namespace Iot.Messaging
 			{
 				// Leftover bytes from an earlier partial write must reach the wire before this
 				// packet's bytes.
-				if (pendingBytes.T() > 0) FlushPending();
+				if (pendingBytes.GetLength() > 0) FlushPending();
 
 				try
 				{
@@ -891,7 +891,7 @@ namespace Iot.Messaging
 					// are never interleaved on the wire.
 					if (ex.GetCode() == 135 && TransportBytesSent() > 0)
 					{
-						pendingBytes.G(packet.ToBytes(), TransportBytesSent(), packet.ToBytes().Length - TransportBytesSent());
+						pendingBytes.WriteBytes(packet.ToBytes(), TransportBytesSent(), packet.ToBytes().Length - TransportBytesSent());
 						LogInfo("TCP would block. " + TransportBytesSent() + " out of " + packet.ToBytes().Length + " bytes sent successfully.");
 						sendState = 1;
 					}
@@ -1111,15 +1111,15 @@ namespace Iot.Messaging
 		
 		private void FlushPending()
 		{
-			if (pendingBytes.T() == 0) return;
+			if (pendingBytes.GetLength() == 0) return;
 			// With a zero timeout the call must not block, so it fails fast unless the transport
 			// is idle.
 			if (GetConnectionTimeout() == 0 && !TransportIdle()) throw new AmqpException(135, "Operation would block.");
 
 			// The buffer is copied and cleared before sending. On a second partial write only the
 			// unsent remainder is stored again, and the exception still propagates.
-			byte[] msg = pendingBytes.C();
-			pendingBytes.W();
+			byte[] msg = pendingBytes.ToBytes();
+			pendingBytes.Clear();
 
 			try
 			{
@@ -1130,8 +1130,8 @@ namespace Iot.Messaging
 			{
 				if (ex.GetCode() == 135 && TransportBytesSent() > 0)
 				{
-					pendingBytes.G(msg, TransportBytesSent(), msg.Length - TransportBytesSent());
-					LogInfo("Successfully sent " + TransportBytesSent() + " leftover bytes; " + pendingBytes.T() + " bytes still remain.");
+					pendingBytes.WriteBytes(msg, TransportBytesSent(), msg.Length - TransportBytesSent());
+					LogInfo("Successfully sent " + TransportBytesSent() + " leftover bytes; " + pendingBytes.GetLength() + " bytes still remain.");
 					sendState = 1;
 				}
 				throw ex;
@@ -1202,7 +1202,7 @@ namespace Iot.Messaging
 					pingSentTime = 0;
 					// Partial bytes from the dead connection must not be prefixed to the new
 					// session's CONNECT.
-					pendingBytes.W();
+					pendingBytes.Clear();
 					LogVerbose("Starting reconnection...", "Reconnect");
 					EnqueueAction(0, BuildConnectPacket());
 					LogVerbose("Successfully reconnected.", "Reconnect");
@@ -1304,7 +1304,7 @@ namespace Iot.Messaging
 
 		private void ValidateTopic(String topic)
 		{
-			int length = EncodingHelper.FX(topic).Length;
+			int length = EncodingHelper.StringToBytes(topic).Length;
 			if (length < 1 || length > 65535) throw new AmqpException(502, "Topic name must be between '1' and '65535' characters long.");
 			if (topic.Contains("#") || topic.Contains("+") || topic.Contains("" + '\0')) throw new AmqpException(502, "Topic name must not contain any wildcard or null characters (#, +, \\0).");
 		}

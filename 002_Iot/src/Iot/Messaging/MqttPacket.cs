@@ -35,7 +35,7 @@ namespace Iot.Messaging {
 			this.remainingLength = -1;
 			this.lengthByteCount = 0;
 			buffer = new ByteBuffer();
-			buffer.R((packetType << 4 | flags) & 255);
+			buffer.WriteByte((packetType << 4 | flags) & 255);
 		}
 
 		/* ----- Messages Common Methods ----- */
@@ -81,18 +81,18 @@ namespace Iot.Messaging {
 
 		public void SetDuplicate(bool duplicate) {
 			if (duplicate) flags |= 8; else flags &= ~8;
-			buffer.d(0, (byte)((this.packetType << 4 | flags) & 255));
+			buffer.SetByte(0, (byte)((this.packetType << 4 | flags) & 255));
 		}
 
 		public void SetRetain(bool retain) {
 			if (retain) flags |= 1; else flags &= ~1;
-			buffer.d(0, (byte)((this.packetType << 4 | flags) & 255));
+			buffer.SetByte(0, (byte)((this.packetType << 4 | flags) & 255));
 		}
 
 		public void SetQos(int qos) {
 			flags &= ~6;
 			if (qos > 0) flags |= (qos << 1);
-			buffer.d(0, (byte)((packetType << 4 | flags) & 255));
+			buffer.SetByte(0, (byte)((packetType << 4 | flags) & 255));
 		}
 
 		public void SetPacketId(int id) {
@@ -100,50 +100,50 @@ namespace Iot.Messaging {
 		}
 
 		public void WriteBytes(byte[] data) {
-			buffer.K(data);
+			buffer.WriteBytes(data);
 		}
 
 		public void WriteString(string text) {
-			byte[] bytes = EncodingHelper.FX(text);
-			buffer.g(bytes.Length);
-			buffer.K(bytes);
+			byte[] bytes = EncodingHelper.StringToBytes(text);
+			buffer.WriteInt16(bytes.Length);
+			buffer.WriteBytes(bytes);
 		}
 
 		public void WriteByte(int value) {
-			buffer.R(value);
+			buffer.WriteByte(value);
 		}
 
 		public void WritePacketId(int id) {
-			buffer.g(id);
+			buffer.WriteInt16(id);
 		}
 
 		public byte[] ToBytes() {
 			if (this.remainingLength < 0) {
 				this.WriteFixedHeader();
 			}
-			return buffer.c();
+			return buffer.ToBytes();
 		}
 
 		public void SkipFixedHeader() {
-			buffer.t(this.lengthByteCount + 1);
+			buffer.SetPosition(this.lengthByteCount + 1);
 		}
 
 		public byte ReadByte() {
-			return buffer.U();
+			return buffer.ReadByte();
 		}
 
 		public string ReadString() {
-			int length = buffer.N();
-			byte[] bytes = buffer.Mq(length);
+			int length = buffer.ReadInt16();
+			byte[] bytes = buffer.ReadBytes(length);
 			return EncodingHelper.BytesToString(bytes);
 		}
 
 		public int ReadUInt16() {
-			return buffer.N() & 0xffff;
+			return buffer.ReadInt16() & 0xffff;
 		}
 
 		public byte[] ReadBytes(int count) {
-			return buffer.Mq(count);
+			return buffer.ReadBytes(count);
 		}
 
 		/* ----- Messages Common Static Methods ----- */
@@ -162,13 +162,13 @@ namespace Iot.Messaging {
 			int type;
 			MqttPacket packet;
 
-			bool ok = stream.T() >= 2;
+			bool ok = stream.GetLength() >= 2;
 			if (!ok)
 				return null;
 
-			header = (stream.T() > 5
-			? stream.p(0, 5)
-			: stream.C());
+			header = (stream.GetLength() > 5
+			? stream.GetBytes(0, 5)
+			: stream.ToBytes());
 
 			lengthBytes = new int[1];
 			length = DecodeRemainingLength(header, lengthBytes);
@@ -177,7 +177,7 @@ namespace Iot.Messaging {
 				return null;
 
 			total = 1 + lengthBytes[0] + length;
-			ok = total <= stream.T();
+			ok = total <= stream.GetLength();
 			if (!ok)
 				return null;
 
@@ -185,13 +185,13 @@ namespace Iot.Messaging {
 			packet = null;
 			ok = !(type == 3);
 			if (!ok) {
-				packet = new PublishPacket(stream.p(0, total));
+				packet = new PublishPacket(stream.GetBytes(0, total));
 			}
 			else {
-				packet = new MqttPacket(stream.p(0, total));
+				packet = new MqttPacket(stream.GetBytes(0, total));
 			}
 
-			stream.d(0, total);
+			stream.Remove(0, total);
 			return packet;
 		}
 
@@ -222,9 +222,9 @@ namespace Iot.Messaging {
 
 		protected internal void WriteFixedHeader() {
 
-			this.remainingLength = buffer.d() - 1;
-			byte firstByte = buffer.d(0);
-			byte[] body = buffer.h(1, this.remainingLength);
+			this.remainingLength = buffer.GetLength() - 1;
+			byte firstByte = buffer.GetByte(0);
+			byte[] body = buffer.GetBytes(1, this.remainingLength);
 
 			this.lengthByteCount = 0;
 			long remaining = this.remainingLength;
@@ -243,10 +243,10 @@ namespace Iot.Messaging {
 				test = remaining > 0 && this.lengthByteCount < 4;
 			} while (test);
 
-			buffer.K();
-			buffer.L(firstByte);
-			buffer.x(encoded, 0, this.lengthByteCount);
-			buffer.K(body);
+			buffer.Clear();
+			buffer.WriteOctet(firstByte);
+			buffer.WriteBytes(encoded, 0, this.lengthByteCount);
+			buffer.WriteBytes(body);
 		}
 
 		private static string[] PacketTypeNames = {

@@ -230,7 +230,7 @@ namespace Iot.Messaging
 				request.Append("\r\n");
 
 				responseState = 1;
-				SendRaw(EncodingHelper.Fh(request.GetText()), 1);
+				SendRaw(EncodingHelper.StringToLatin1Bytes(request.GetText()), 1);
 
 				while (responseState != 3)
 				{
@@ -250,7 +250,7 @@ namespace Iot.Messaging
 			if (responseState == 3)
 			{
 				if (bodyLimit >= 0 && responseBody.Length + data.Length > bodyLimit)
-					data = EncodingHelper.T(data, 0, (int)Math.Max(0, bodyLimit - responseBody.Length));
+					data = EncodingHelper.CopyBytes(data, 0, (int)Math.Max(0, bodyLimit - responseBody.Length));
 				responseBody = Concat(responseBody, data);
 				return;
 			}
@@ -264,7 +264,7 @@ namespace Iot.Messaging
 			}
 			if (end < 0) return;
 
-			string[] lines = EncodingHelper.Fk(EncodingHelper.T(received, 0, end)).Split(new string[] { "\r\n" }, StringSplitOptions.None);
+			string[] lines = EncodingHelper.Latin1BytesToString(EncodingHelper.CopyBytes(received, 0, end)).Split(new string[] { "\r\n" }, StringSplitOptions.None);
 			statusLine = lines[0];
 			for (int i = 1; i < lines.Length; i++)
 			{
@@ -272,11 +272,11 @@ namespace Iot.Messaging
 				if (colon <= 0) continue;
 				HttpHeader header = new HttpHeader(lines[i].Substring(0, colon).Trim(), lines[i].Substring(colon + 1).Trim());
 				responseHeaders.Add(header);
-				if (EncodingHelper.M(header.GetName(), "Content-Length")) contentLength = EncodingHelper.FF(header.GetValue());
+				if (EncodingHelper.EqualsIgnoreCase(header.GetName(), "Content-Length")) contentLength = EncodingHelper.ParseLong(header.GetValue());
 				NotifyHeader(header.GetName(), header.GetValue());
 			}
 			headerBytes.SetLength(0);
-			responseBody = EncodingHelper.T(received, end + 4, received.Length - end - 4);
+			responseBody = EncodingHelper.CopyBytes(received, end + 4, received.Length - end - 4);
 			responseState = 3;
 			Monitors.PulseAll(syncRoot);
 			ProcessReceivedBytes(EmptyBytes, true);
@@ -301,7 +301,7 @@ namespace Iot.Messaging
 		/// </summary>
 		public virtual void Send(byte[] data, int offset, int length)
 		{
-			SendRaw(EncodingHelper.T(data, offset, length), 1);
+			SendRaw(EncodingHelper.CopyBytes(data, offset, length), 1);
 		}
 
 		/// <summary>
@@ -311,9 +311,9 @@ namespace Iot.Messaging
 		{
 			byte[] chunk = new byte[65536];
 			int read;
-			while ((read = stream.a(chunk, 0, chunk.Length)) > 0)
+			while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
 				Send(chunk, 0, read);
-			if (closeStream) stream.R();
+			if (closeStream) stream.Close();
 		}
 
 		/// <summary>

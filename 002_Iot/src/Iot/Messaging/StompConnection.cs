@@ -108,7 +108,7 @@ internal sealed class StompConnection : ConnectionBase {
   {
     // Also reports not ready while bytes from a partially sent frame still wait in
     // pendingSendBuffer.
-    return base.GetReadyToSend() && pendingSendBuffer.T() == 0;
+    return base.GetReadyToSend() && pendingSendBuffer.GetLength() == 0;
   } //GetReadyToSend
 
   public bool SendReceipts()
@@ -150,75 +150,75 @@ internal sealed class StompConnection : ConnectionBase {
   // Get or set configuration settings
   protected internal override string HandleConfigSetting(FrameReader setting)
   {
-    if (setting.B("AckTransactionId")) {
-      if(setting.Y()) return this.ackTransactionId;
+    if (setting.IsNamed("AckTransactionId")) {
+      if(setting.IsQuery()) return this.ackTransactionId;
       
       // The id is only meaningful for the acknowledgement sent right after the MessageIn handler
       // returns. HandleFrame clears it afterwards, so it never carries over to the next message.
       if (inMessageIn == false) throw new AmqpException(211, "AckTransactionId can only be set from within the MessageIn event handler.");
       
       // Writing a value keeps the event target's state in sync with the setting.
-      this.ackTransactionId = setting.t();
+      this.ackTransactionId = setting.GetValue();
     }
-    else if (setting.B("CollapseHeaders")) {
-      if(setting.Y()) return "" + collapseHeaders;
-      collapseHeaders = setting.U();
+    else if (setting.IsNamed("CollapseHeaders")) {
+      if(setting.IsQuery()) return "" + collapseHeaders;
+      collapseHeaders = setting.GetBool();
     }
-    else if (setting.B("ErrorHeaders")) {
-      if(setting.Y()) return errorHeaders;
+    else if (setting.IsNamed("ErrorHeaders")) {
+      if(setting.IsQuery()) return errorHeaders;
     }
-    else if (setting.B("LogLevel")) {
-      if(setting.Y()) return "" + logLevel;
-      logLevel = setting.Q();
+    else if (setting.IsNamed("LogLevel")) {
+      if(setting.IsQuery()) return "" + logLevel;
+      logLevel = setting.GetInt();
     }
-    else if (setting.B("OpenTransactions"))
+    else if (setting.IsNamed("OpenTransactions"))
     {
       // Read-only. Comma-separated ids of transactions begun but not yet committed or aborted.
       // Empty when none are open.
-      if (setting.Y()) return this.Join(openTransactions, ",");
+      if (setting.IsQuery()) return this.Join(openTransactions, ",");
     } 
-    else if (setting.B("ProtocolVersion"))
+    else if (setting.IsNamed("ProtocolVersion"))
     {
-      if (setting.Y())
+      if (setting.IsQuery())
         return protocolVersion == -1 ? "" : ProtocolVersions[protocolVersion];
     }
-    else if (setting.B("RequestAckReceipts")) {
-      if(setting.Y()) return "" + requestAckReceipts;
-      requestAckReceipts = setting.U();
+    else if (setting.IsNamed("RequestAckReceipts")) {
+      if(setting.IsQuery()) return "" + requestAckReceipts;
+      requestAckReceipts = setting.GetBool();
     }
-    else if (setting.B("RequestSubscriptionReceipts")) {
-      if(setting.Y()) return "" + requestSubscriptionReceipts;
-      requestSubscriptionReceipts = setting.U();
+    else if (setting.IsNamed("RequestSubscriptionReceipts")) {
+      if(setting.IsQuery()) return "" + requestSubscriptionReceipts;
+      requestSubscriptionReceipts = setting.GetBool();
     }
-    else if (setting.B("RequestTransactionReceipts")) {
-      if(setting.Y()) return "" + requestTransactionReceipts;
-      requestTransactionReceipts = setting.U();
+    else if (setting.IsNamed("RequestTransactionReceipts")) {
+      if(setting.IsQuery()) return "" + requestTransactionReceipts;
+      requestTransactionReceipts = setting.GetBool();
     }
-    else if (setting.B("ServerInfo"))
+    else if (setting.IsNamed("ServerInfo"))
     {
-      if (setting.Y()) return serverInfo;
+      if (setting.IsQuery()) return serverInfo;
     } 
-    else if (setting.B("SessionId"))
+    else if (setting.IsNamed("SessionId"))
     {
-      if (setting.Y()) return sessionId;
+      if (setting.IsQuery()) return sessionId;
     } 
-    else if (setting.B("SendCustomFrame")) {
-      if(!setting.Y()) {
+    else if (setting.IsNamed("SendCustomFrame")) {
+      if(!setting.IsQuery()) {
       // The given text is converted to bytes and sent as a raw frame. It bypasses the
       // connection-state checks in PerformAction and raises no MessageOut or receipt events.
-      byte[] data = EncodingHelper.FB(setting.t());
+      byte[] data = EncodingHelper.FromHex(setting.GetValue());
       SendFrame(StompFrame.FromBytes(data));
       }
     }
-    else if (setting.B("SupportedVersions")) {
-      if(setting.Y()) return ProtocolVersions[this.versionIndex];
+    else if (setting.IsNamed("SupportedVersions")) {
+      if(setting.IsQuery()) return ProtocolVersions[this.versionIndex];
       
       this.CheckNotConnected("SupportedVersions");
       // Only the exact strings in ProtocolVersions are accepted. Anything else, including
       // "1.2,1.1", throws 602.
       for (int index = 0; index < ProtocolVersions.Length; index++)
       {
-        if (ProtocolVersions[index].Equals(setting.t()))
+        if (ProtocolVersions[index].Equals(setting.GetValue()))
         {
           this.versionIndex = index;
           return "";
@@ -226,9 +226,9 @@ internal sealed class StompConnection : ConnectionBase {
       }
       throw new AmqpException(602, "SupportedVersions must be \"1.1,1.2\", \"1.1\", or \"1.2\".");
     }
-    else if (setting.B("VirtualHost")) {
-      if(setting.Y()) return virtualHost;
-      virtualHost = setting.t();
+    else if (setting.IsNamed("VirtualHost")) {
+      if(setting.IsQuery()) return virtualHost;
+      virtualHost = setting.GetValue();
     }
     else
       return base.HandleConfigSetting(setting);
@@ -269,8 +269,8 @@ internal sealed class StompConnection : ConnectionBase {
     pendingState = 0;
     connectionState = 0;
     inMessageIn = false;
-    receiveBuffer.W();
-    pendingSendBuffer.W();
+    receiveBuffer.Clear();
+    pendingSendBuffer.Clear();
     receiptCounter = 0L;
     // Both deadlines start at the current time. The timer only compares them while connected and a
     // heartbeat is above zero, so these values are not used before HandleFrame or SendFrame set
@@ -389,7 +389,7 @@ internal sealed class StompConnection : ConnectionBase {
 
   public void SendText(string destination, string text)
   {
-    this.SendMessage(destination, EncodingHelper.FX(text), true);
+    this.SendMessage(destination, EncodingHelper.StringToBytes(text), true);
   } //SendText
   
   /// <summary>Subscribes to a destination and returns the new SubscriptionId.</summary>
@@ -635,7 +635,7 @@ internal sealed class StompConnection : ConnectionBase {
       // Error 135 means the send would block. When CC() bytes were already written, only the tail
       // is kept and the call returns normally. With 0 bytes written, the error is rethrown.
       if (error.GetCode() == 135 && GetLastSentCount() > 0) {
-        pendingSendBuffer.G(frame.ToBytes(), GetLastSentCount(), frame.ToBytes().Length - GetLastSentCount());
+        pendingSendBuffer.WriteBytes(frame.ToBytes(), GetLastSentCount(), frame.ToBytes().Length - GetLastSentCount());
         
         this.LogInfo("TCP would block. " + GetLastSentCount() + " out of " + frame.ToBytes().Length + " bytes sent successfully.");
       } else {
@@ -659,26 +659,26 @@ internal sealed class StompConnection : ConnectionBase {
   private void FlushPending()
   {
     // Empty buffer: nothing to do, and no blocking check.
-    if (pendingSendBuffer.T() == 0) return;
+    if (pendingSendBuffer.GetLength() == 0) return;
     
     // A zero timeout means non-blocking, so it fails with 135 rather than write into a socket that
     // is not ready.
     if (this.GetConnectionTimeout() == 0 && !base.GetReadyToSend())
       throw new AmqpException(135, "Operation would block.");
       
-    byte[] buf = pendingSendBuffer.C();
+    byte[] buf = pendingSendBuffer.ToBytes();
     // The buffer is emptied before writing. On a partial write it is refilled with only the unsent
     // tail, e.g. 100 bytes with 40 sent leaves 60.
-    pendingSendBuffer.W();
+    pendingSendBuffer.Clear();
     
     try {
       this.Send(buf);
       this.LogInfo("Successfully sent all " + buf.Length + " leftover bytes.");
     } catch (AmqpException error) {
       if (error.GetCode() == 135 && GetLastSentCount() > 0) {
-        pendingSendBuffer.G(buf, GetLastSentCount(), buf.Length - GetLastSentCount());
+        pendingSendBuffer.WriteBytes(buf, GetLastSentCount(), buf.Length - GetLastSentCount());
         
-        this.LogInfo("Successfully sent " + GetLastSentCount() + " leftover bytes; " + pendingSendBuffer.T() + " bytes still remain.");
+        this.LogInfo("Successfully sent " + GetLastSentCount() + " leftover bytes; " + pendingSendBuffer.GetLength() + " bytes still remain.");
         // State 1 asks OnReadyToSend to turn the next ready notification into a retry from the timer. The
         // error is still rethrown to the caller.
         pendingState = 1;
@@ -946,7 +946,7 @@ internal sealed class StompConnection : ConnectionBase {
 
   public override void ProcessReceivedBytes(byte[] data, bool last)
   {
-    receiveBuffer.K(data);
+    receiveBuffer.WriteBytes(data);
     StompFrame frame = null;
     // Parses as many whole frames as the buffer holds and removes each one before handling it. A
     // partial frame stays buffered for the next call.
@@ -954,7 +954,7 @@ internal sealed class StompConnection : ConnectionBase {
     {
       if (frame.BufferLength() > 0)
       {
-        receiveBuffer.d(0, frame.BufferLength());
+        receiveBuffer.Remove(0, frame.BufferLength());
         this.HandleFrame(frame);
       }
       else
@@ -1043,7 +1043,7 @@ internal sealed class StompConnection : ConnectionBase {
    } //RaiseMessageOut
 
   public override void OnReadyToSend() {
-    if (pendingSendBuffer.T() > 0) {
+    if (pendingSendBuffer.GetLength() > 0) {
       // While leftover bytes remain, the ready event is withheld. A partial flush (state 1) is
       // marked for retry by the timer.
       if (pendingState == 1)

@@ -88,11 +88,11 @@ namespace Iot.Messaging {
 		}
 
 		private int[] ParseQosValues(string text) {
-			string[] parts = EncodingHelper.O(text, ",");
+			string[] parts = EncodingHelper.Split(text, ",");
 			int[] levels = new int[parts.Length];
 			int index;
 			for (index = 0; index < parts.Length; ++index) {
-				levels[index] = EncodingHelper.O(parts[index]);
+				levels[index] = EncodingHelper.ParseInt(parts[index]);
 				bool ok = !(levels[index] > 2 || levels[index] < 0);
 				if (!ok) {
 					throw new AmqpException(505, "Invalid QoS '" + levels[index] + "' in '" + text + "'; must be 0, 1, or 2.");
@@ -107,10 +107,10 @@ namespace Iot.Messaging {
 			int index;
 			while ((index = text.IndexOf(delimiter)) >= 0) {
 				if (index > 0) {
-					parts.Add(EncodingHelper.j(text, 0, index));
-					text = EncodingHelper.L(text, index);
+					parts.Add(EncodingHelper.Slice(text, 0, index));
+					text = EncodingHelper.Substring(text, index);
 				}
-				text = EncodingHelper.L(text, delimiter.Length);
+				text = EncodingHelper.Substring(text, delimiter.Length);
 			}
 
 			if (text.Length > 0)
@@ -120,7 +120,7 @@ namespace Iot.Messaging {
 		}
 
 		private void ValidateTopicFilter(string filter) {
-			int byteLength = EncodingHelper.FX(filter).Length;
+			int byteLength = EncodingHelper.StringToBytes(filter).Length;
 			bool ok = !(byteLength < 1 || byteLength > 0xffff);
 			if (!ok) {
 				throw new AmqpException(503, "Topic filter must be between '1' and '65535' characters long.");

@@ -6,17 +6,17 @@ using System.Text;
 namespace Iot.Messaging {
 	/// <summary>
 	/// Writes and reads the JSON text in which AMQP values and tables are shown.
-	/// Writing: Km/Kv open and close an object, Ky/KX an array, Z names the next member, g adds a
-	/// value, T a named value, UW a value that is already JSON; C() gives the text.
-	/// Reading: W(true) keeps the parsed tree, C(json) sets the text, Ka parses it. Paths such as
+	/// Writing: WriteStartObject/WriteEndObject open and close an object, WriteStartArray/WriteEndArray an array, WritePropertyName names the next member, WriteValue adds a
+	/// value, WriteProperty a named value, WriteRawValue a value that is already JSON; GetOutput() gives the text.
+	/// Reading: SetKeepTree(true) keeps the parsed tree, SetInput(json) sets the text, Parse parses it. Paths such as
 	/// "/json/value" or "/json/[2]/type" (the top value is named "json", "[n]" is the n-th child,
 	/// counted from 1; a path without a leading "/" starts at the selected element) are tested
-	/// with Ug, selected with n or Uh (Uh returns false instead of failing). Of the selected
-	/// element KT gives the JSON text (strings keep their quotes; objects and arrays give "" unless
-	/// ShowXTextForComplexElement is set), KC its source text with the member name ("name":value),
-	/// J its kind, L the names of its children (array elements are named "[n]").
-	/// Kinds (J, and the kind argument of g and T): 0 object, 1 array, 2 string, 3 number,
-	/// 4 boolean, 5 null; g and T quote the value for kind 2, write "null" for kind 5 and write it
+	/// with HasElement, selected with Select or TrySelect (TrySelect returns false instead of failing). Of the selected
+	/// element GetText gives the JSON text (strings keep their quotes; objects and arrays give "" unless
+	/// ShowXTextForComplexElement is set), GetMemberText its source text with the member name ("name":value),
+	/// GetKind its kind, GetChildNames the names of its children (array elements are named "[n]").
+	/// Kinds (GetKind, and the kind argument of WriteValue and WriteProperty): 0 object, 1 array, 2 string, 3 number,
+	/// 4 boolean, 5 null; WriteValue and WriteProperty quote the value for kind 2, write "null" for kind 5 and write it
 	/// as given for the others (6 = any JSON text).
 	/// </summary>
 	internal class TableWriter : ComponentBase {
@@ -42,9 +42,9 @@ namespace Iot.Messaging {
 		}
 
 		protected internal override string HandleConfigSetting(FrameReader setting) {
-			if (setting.B("ShowXTextForComplexElement")) {
-				if (setting.Y()) return showXText ? "true" : "false";
-				showXText = setting.U();
+			if (setting.IsNamed("ShowXTextForComplexElement")) {
+				if (setting.IsQuery()) return showXText ? "true" : "false";
+				showXText = setting.GetBool();
 				return "";
 			}
 			return base.HandleConfigSetting(setting);
@@ -52,52 +52,52 @@ namespace Iot.Messaging {
 
 		#region Writing
 
-		public void Km() {
+		public void WriteStartObject() {
 			BeginValue();
 			output.Append('{');
 			containers.Add(true);
 		}
 
-		public void Kv() {
+		public void WriteEndObject() {
 			containers.RemoveAt(containers.Count - 1);
 			output.Append('}');
 		}
 
-		public void Ky() {
+		public void WriteStartArray() {
 			BeginValue();
 			output.Append('[');
 			containers.Add(true);
 		}
 
-		public void KX() {
+		public void WriteEndArray() {
 			containers.RemoveAt(containers.Count - 1);
 			output.Append(']');
 		}
 
-		public void Z(string name) {
+		public void WritePropertyName(string name) {
 			BeginValue();
 			Quote(name);
 			output.Append(':');
 			afterName = true;
 		}
 
-		public void g(string value, int kind) {
+		public void WriteValue(string value, int kind) {
 			BeginValue();
 			if (value == null || kind == 5) output.Append("null");
 			else if (kind == 2) Quote(value);
 			else output.Append(value);
 		}
 
-		public void T(string name, string value, int kind) {
-			Z(name);
-			g(value, kind);
+		public void WriteProperty(string name, string value, int kind) {
+			WritePropertyName(name);
+			WriteValue(value, kind);
 		}
 
-		public void UW(string json) {
-			g(json, 6);
+		public void WriteRawValue(string json) {
+			WriteValue(json, 6);
 		}
 
-		public string C() {
+		public string GetOutput() {
 			return output.ToString();
 		}
 
@@ -136,15 +136,15 @@ namespace Iot.Messaging {
 
 		#region Reading
 
-		public void W(bool value) {
+		public void SetKeepTree(bool value) {
 			keepTree = value;
 		}
 
-		public void C(string json) {
+		public void SetInput(string json) {
 			input = json;
 		}
 
-		public void Ka() {
+		public void Parse() {
 			pos = 0;
 			Node root = ParseValue("json");
 			SkipSpace();
@@ -157,39 +157,39 @@ namespace Iot.Messaging {
 			current = document;
 		}
 
-		public bool Ug(string path) {
+		public bool HasElement(string path) {
 			return Find(path) != null;
 		}
 
-		public bool Uh(string path) {
+		public bool TrySelect(string path) {
 			Node node = Find(path);
 			if (node == null) return false;
 			current = node;
 			return true;
 		}
 
-		public void n(string path) {
+		public void Select(string path) {
 			Node node = Find(path);
 			if (node == null) throw new AmqpException(202, "JSON element not found: " + path);
 			current = node;
 		}
 
-		public string KT() {
+		public string GetText() {
 			Node node = Selected();
 			if (node.Kind <= 1 && !showXText) return "";
 			return input.Substring(node.Start, node.End - node.Start);
 		}
 
-		public string KC() {
+		public string GetMemberText() {
 			Node node = Selected();
 			return input.Substring(node.NameStart, node.End - node.NameStart);
 		}
 
-		public int J() {
+		public int GetKind() {
 			return Selected().Kind;
 		}
 
-		public NativeList L() {
+		public NativeList GetChildNames() {
 			NativeList names = new NativeList();
 			foreach (Node child in Selected().Children) names.Add(child.Name);
 			return names;

@@ -31,7 +31,7 @@ namespace Iot.Messaging {
     public WebSocketFrame(int version, int opcode, bool fin, byte[] data, int offset, int length, int maxFrameSize) {
       this.opcode = opcode;
       int first = (maxFrameSize > 0 && length > maxFrameSize) ? maxFrameSize : length;
-      payload = EncodingHelper.T(data, offset, first);
+      payload = EncodingHelper.CopyBytes(data, offset, first);
       int count = (maxFrameSize > 0 && length > first) ? (length - first + maxFrameSize - 1) / maxFrameSize : 0;
       parts = new WebSocketFrame[count];
       for (int i = 0; i < count; i++) {
@@ -45,7 +45,7 @@ namespace Iot.Messaging {
     /// A close frame with a two-byte status code and a UTF-8 reason.
     /// </summary>
     public static WebSocketFrame CreateCloseFrame(int version, int code, string reason, bool fin) {
-      byte[] text = EncodingHelper.FX(reason == null ? "" : reason);
+      byte[] text = EncodingHelper.StringToBytes(reason == null ? "" : reason);
       byte[] data = new byte[2 + text.Length];
       data[0] = (byte)(code >> 8);
       data[1] = (byte)code;
@@ -158,7 +158,7 @@ namespace Iot.Messaging {
       if (masked) header += 4;
       if (available < header + length) return 0;
 
-      byte[] body = EncodingHelper.T(data, offset + header, (int)length);
+      byte[] body = EncodingHelper.CopyBytes(data, offset + header, (int)length);
       if (masked) {
         for (int i = 0; i < body.Length; i++) body[i] = (byte)(body[i] ^ data[maskStart + i % 4]);
       }

@@ -162,48 +162,48 @@ false
       SetConnection(false);
     }
     protected internal override string HandleConfigSetting(FrameReader option) {
-      if (option.B("StatusLine")) {
-        if (option.Y()) {
+      if (option.IsNamed("StatusLine")) {
+        if (option.IsQuery()) {
           return GetStatusLine();
         }
       }
       else {
-        if (option.B("TransferredData")) {
-          if (option.Y()) {
-            return EncodingHelper.Fk(GetResponseBody());
+        if (option.IsNamed("TransferredData")) {
+          if (option.IsQuery()) {
+            return EncodingHelper.Latin1BytesToString(GetResponseBody());
           }
         }
         else {
-          if (option.B("MaxFrameSize")) {
-            if (option.Y()) {
+          if (option.IsNamed("MaxFrameSize")) {
+            if (option.IsQuery()) {
               return "" + maxFrameSize;
             }
-            maxFrameSize = option.Q();
+            maxFrameSize = option.GetInt();
           }
           else {
-            if (option.B("DisconnectStatusCode")) {
-              if (option.Y()) {
+            if (option.IsNamed("DisconnectStatusCode")) {
+              if (option.IsQuery()) {
                 return "" + disconnectCode;
               }
-              disconnectCode = option.Q();
+              disconnectCode = option.GetInt();
             }
             else {
-              if (option.B("DisconnectStatusDescription")) {
-                if (option.Y()) {
+              if (option.IsNamed("DisconnectStatusDescription")) {
+                if (option.IsQuery()) {
                   return disconnectDescription;
                 }
-                disconnectDescription = option.t();
+                disconnectDescription = option.GetValue();
               }
               else {
-                if (option.B("BufferMessage")) {
-                  if (option.Y()) {
+                if (option.IsNamed("BufferMessage")) {
+                  if (option.IsQuery()) {
                     return "" + bufferMessage;
                   }
-                  bufferMessage = option.U();
+                  bufferMessage = option.GetBool();
                 }
                 else {
-                  if (option.B("URL")) {
-                    if (option.Y()) {
+                  if (option.IsNamed("URL")) {
+                    if (option.IsQuery()) {
                       return "" + GetUrl();
                     }
                   }
@@ -225,7 +225,7 @@ false
       request.Append("Connection: Upgrade").Append("\r\n");
       // A fresh 16-byte random key is base64-encoded per handshake and kept, because
       // ValidateHandshake checks the server's accept header against this exact value.
-      handshakeKey = EncodingHelper.X(Iot.Messaging.SecureRandom.GetBytes(16));
+      handshakeKey = EncodingHelper.Base64Encode(Iot.Messaging.SecureRandom.GetBytes(16));
       request.Append("Sec-WebSocket-Key: " + handshakeKey).Append("\r\n");
       request.Append("Sec-WebSocket-Version: " + 13).Append("\r\n");
       if (!IsEmpty(subProtocol)) {
@@ -242,14 +242,14 @@ false
         switch (state) {
           case 1:
           case 2: {
-            inputBuffer.K(data);
+            inputBuffer.WriteBytes(data);
             consumed = 0;
             // One chunk can hold several frames or part of one; the loop stops when the parser
             // consumes nothing or reports neither a complete nor a partial frame, leaving the rest
             // buffered.
             do {
-              consumed = frame.Parse(inputBuffer.C(), 0);
-              inputBuffer.d(0, consumed);
+              consumed = frame.Parse(inputBuffer.ToBytes(), 0);
+              inputBuffer.Remove(0, consumed);
               if (!frame.IsComplete() && !frame.IsFragmentReady()) {
                 break;
               }
@@ -281,7 +281,7 @@ false
                         // A close payload starts with a two-byte status code followed by a UTF-8
                         // reason; an empty payload keeps 1000.
                         closeCode = (int)WebSocketFrame.ReadBigEndian(closeData, 0, 2);
-                        closeReason = EncodingHelper.O(closeData, 2, closeData.Length - 2);
+                        closeReason = EncodingHelper.BytesToString(closeData, 2, closeData.Length - 2);
                         if (IsEmpty(closeReason)) {
                           closeReason = WebSocketFrame.GetCloseStatusText(closeCode);
                         }
@@ -316,7 +316,7 @@ false
                     if (frame.GetOpcode() != 10) {
                       try {
                         if (dataStream != null) {
-                          dataStream.HH(payload);
+                          dataStream.Write(payload);
                         }
                       }
                       catch (System.Exception e) {
@@ -337,15 +337,15 @@ false
                 }
               }
             }
-            while ((consumed > 0) && (inputBuffer.T() > 0));
+            while ((consumed > 0) && (inputBuffer.GetLength() > 0));
             break;
           }
           case 0: {
             // While a handshake is still in progress, data after the response headers is buffered
             // here to be parsed as frames once the session is open.
             if (responseState == 3) {
-              inputBuffer.K(data);
-              if (last) inputBuffer.K(responseBody);
+              inputBuffer.WriteBytes(data);
+              if (last) inputBuffer.WriteBytes(responseBody);
             }
             else {
               base.ProcessReceivedBytes(data, last);
@@ -395,7 +395,7 @@ false
           }
         }
         bytesSent = 0;
-        while ((read = stream.a(chunk, 0, chunk.Length)) > 0) {
+        while ((read = stream.Read(chunk, 0, chunk.Length)) > 0) {
           lock (syncRoot) {
             // Each chunk is held back one iteration so the final frame can be marked FIN once the
             // stream reports end; earlier frames go out with FIN cleared.
@@ -423,7 +423,7 @@ false
       finally {
         try {
           if (closeStream) if (stream
- != null) stream.R();
+ != null) stream.Close();
         }
         catch (System.IO.IOException) {
         }
@@ -436,7 +436,7 @@ false
       subProtocol = "";
       maxFrameSize = 131072;
       frame.Reset();
-      inputBuffer.W();
+      inputBuffer.Clear();
       sending = false;
       closeCode = 1000;
       closeReason = WebSocketFrame.GetCloseStatusText(1000);
@@ -466,13 +466,13 @@ false
               // The accept value is base64 of a hash of the sent key joined with this fixed GUID
               // string; a reply missing that value, the websocket Upgrade header or the Upgrade
               // token in Connection fails the handshake.
-              expected = EncodingHelper.Fh(handshakeKey + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11");
-              expected = EncodingHelper.k(7, expected);
+              expected = EncodingHelper.StringToLatin1Bytes(handshakeKey + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11");
+              expected = EncodingHelper.ComputeHash(7, expected);
               header = Iot.Messaging.HttpHeaders.Find(responseHeaders, "Sec-WebSocket-Accept");
               if (header == null) return false; else {
                 value = header.GetValue().ToLower();
               
-				if (value.IndexOf(EncodingHelper.X(expected).ToLower()) < 0) return false; else {
+				if (value.IndexOf(EncodingHelper.Base64Encode(expected).ToLower()) < 0) return false; else {
                   header = Iot.Messaging.HttpHeaders.Find(responseHeaders, "Sec-WebSocket-Protocol");
                   if (header != null) {
                     value = header.GetValue().ToLower();
