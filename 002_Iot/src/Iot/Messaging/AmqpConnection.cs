@@ -755,7 +755,7 @@ namespace Iot.Messaging
 	{
 		if (waitingThread != null && waitingThread != Monitors.GetCurrentThread())
 		{
-			callbackCommand.PrepareBind(linkName);
+			callbackCommand.QueueLinkReadyToSend(linkName);
 			WaitForCallbacks();
 		}
 		else if (listener != null)
@@ -795,7 +795,7 @@ namespace Iot.Messaging
 	{
 		if (waitingThread != null && waitingThread != Monitors.GetCurrentThread())
 		{
-			callbackCommand.PrepareCancel(code, description);
+			callbackCommand.QueueError(code, description);
 			WaitForCallbacks();
 		}
 		else if (listener != null)
@@ -836,7 +836,7 @@ namespace Iot.Messaging
 	{
 		if (waitingThread != null && waitingThread != Monitors.GetCurrentThread())
 		{
-			callbackCommand.PrepareDeclare(sessionName, linkName, messageId, result);
+			callbackCommand.QueueMessageIn(sessionName, linkName, messageId, result);
 			WaitForCallbacks();
 		}
 		else if (listener != null)
@@ -849,7 +849,7 @@ namespace Iot.Messaging
 	{
 		if (waitingThread != null && waitingThread != Monitors.GetCurrentThread())
 		{
-			callbackCommand.PrepareUnbind(sessionName, linkName, messageId);
+			callbackCommand.QueueMessageOut(sessionName, linkName, messageId);
 			WaitForCallbacks();
 		}
 		else if (listener != null)
@@ -862,7 +862,7 @@ namespace Iot.Messaging
 	{
 		if (waitingThread != null && waitingThread != Monitors.GetCurrentThread())
 		 {
-			callbackCommand.PrepareConsume(sessionName, linkName, messageId, direction, messageOutcome);
+			callbackCommand.QueueMessageOutcome(sessionName, linkName, messageId, direction, messageOutcome);
 			WaitForCallbacks();
 		}
 		else if (listener != null)
@@ -1721,7 +1721,7 @@ namespace Iot.Messaging
 		while (i >= 0)
 		{
 			frame = message.GetFrame(i);
-			if (frame.Ticket() == 0)
+			if (frame.SentState() == 0)
 				return frame;
 			i--;
 		}
@@ -1758,10 +1758,10 @@ namespace Iot.Messaging
 		transfer.SetMore(message.GetRemainingBytes() > 0);
 
 		message.AddFrame(frame);
-		frame.SetFrameSink(message);
-		frame.SetFrameBody(link);
+		frame.SetMessage(message);
+		frame.SetLink(link);
 
-		frame.SetFrameInfo(session);
+		frame.SetSession(session);
 		return frame;
 	}
 	
@@ -1792,7 +1792,7 @@ namespace Iot.Messaging
 				}
 				
 				this.SendFrame(frame);
-				frame.SetTicket(1);
+				frame.SetSentState(1);
 				if (!((TransferFrame) frame.Performative()).HasMore())
 					link.ConsumeCredit();
 				session.AdvanceWindow();
@@ -1842,7 +1842,7 @@ namespace Iot.Messaging
 		try
 		{
 			this.SendFrame(frame);
-			frame.SetTicket(1);
+			frame.SetSentState(1);
 		}
 		catch (AmqpException ex)
 		{

@@ -198,7 +198,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     SetRemotePort(5672);
   }
 
-  public void Open() {
+  public void Interrupt() {
     lock(syncRoot){
         try {
         // Any open connection is closed first; a close error is ignored so the reset still
@@ -210,7 +210,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
       }
 
-      this.Interrupt();
+      base.Interrupt();
     }
   }
 
@@ -513,11 +513,11 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     this.PerformAction(21);
   }
 
-  public void SendPending() {
+  public void ResetMessage() {
     pendingMessage.Reset();
   }
 
-  public void CheckHeartbeat() {
+  public void DoEvents() {
     int index;
     MessageProperties message;
     long now;
@@ -538,7 +538,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     if (!check) {
       // Messages with unsent body chunks are resumed on each check while connected.
       for (index = 0; index < channels.GetCount(); index++){
-        message = ((Channel) channels.GetItem(index)).GetReturnListener();
+        message = ((Channel) channels.GetItem(index)).GetOutgoingMessage();
 
         check = message == null;
         if (!check) {
@@ -591,7 +591,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
       }
     }
     catch (Exception err) {
-      ((ComponentBase)this).SetError(err);
+      this.SetError(err);
     }
     receiving = false;
   }
@@ -637,7 +637,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordDetach(connectionEvent,code,description);
+      dispatcher.RecordConnectionStatus(connectionEvent,code,description);
       WaitForDispatch();
     }
     else {
@@ -652,7 +652,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordDisposition(code,description);
+      dispatcher.RecordDisconnected(code,description);
       WaitForDispatch();
     }
     else {
@@ -667,7 +667,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordFlow(code,description);
+      dispatcher.RecordError(code,description);
       WaitForDispatch();
     }
     else {
@@ -699,7 +699,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordClose(channelName);
+      dispatcher.RecordChannelReadyToSend(channelName);
       WaitForDispatch();
     } else {
       check = listener == null;
@@ -713,7 +713,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordTransfer(level,message,category);
+      dispatcher.RecordLog(level,message,category);
       WaitForDispatch();
     }
     else {
@@ -728,7 +728,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordBegin(channelName,tag,deliveryTag,redelivered,exchange,routingKey,messageCount,accept);
+      dispatcher.RecordMessageIn(channelName,tag,deliveryTag,redelivered,exchange,routingKey,messageCount,accept);
       WaitForDispatch();
     }
     else {
@@ -743,7 +743,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordAttach(channelName,exchange,routingKey,messageId,deliveryTag,successful);
+      dispatcher.RecordMessageOut(channelName,exchange,routingKey,messageId,deliveryTag,successful);
       WaitForDispatch();
     }
     else {
@@ -758,7 +758,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordEnd(channelName,replyCode,replyText,exchange,routingKey);
+      dispatcher.RecordMessageReturned(channelName,replyCode,replyText,exchange,routingKey);
       WaitForDispatch();
     }
     else {
@@ -777,8 +777,8 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     for (int index = 0; index < values.GetCount(); index++) {
       writer.WriteStartObject();
       TypedValue field = (TypedValue) values.GetItem(index);
-      writer.WriteProperty("name", field.Key(), 2);
-      writer.WriteProperty("value", field.RawValue(), 2);
+      writer.WriteProperty("name", field.Name(), 2);
+      writer.WriteProperty("value", field.Value(), 2);
       writer.WriteProperty("type", GetTypeName(field.TypeCode()), 2);
       writer.WriteEndObject();
     }
@@ -790,7 +790,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
   public static NativeList ParseJsonTable(String json) {
     NativeList result = new NativeList();
     TableWriter parser = new TableWriter(null, new Object());
-    ((ComponentBase)parser).Config("ShowXTextForComplexElement=true");
+    parser.Config("ShowXTextForComplexElement=true");
     parser.SetKeepTree(true);
     parser.SetInput(json);
     parser.Parse();
@@ -845,14 +845,14 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
           // A zero timeout would let the handshake loop spin with no limit, so 60 is used unless a
           // base value is set. The saved value is put back in finally.
-          savedTimeout = ((TimeoutSettings) this).GetConnectionTimeout();
+          savedTimeout = this.GetConnectionTimeout();
 
           if (base.GetConnectTimeout() > 0) {
-            ((TimeoutSettings) this).SetConnectionTimeout(base.GetConnectTimeout());
+            this.SetConnectionTimeout(base.GetConnectTimeout());
           }
           else {
-            check = !(((TimeoutSettings) this).GetConnectionTimeout() == 0);
-            if (!check) ((TimeoutSettings) this).SetConnectionTimeout(60);
+            check = !(this.GetConnectionTimeout() == 0);
+            if (!check) this.SetConnectionTimeout(60);
           }
 
           try {
@@ -872,7 +872,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
               OnConnectionStatus("Connected to AMQP server.", 0, "OK", "");
               this.OnConnected(0, "OK");
 
-  ((TimeoutSettings) this).SetConnectionTimeout(savedTimeout);
+  this.SetConnectionTimeout(savedTimeout);
             }
             catch (AmqpException err) {
               // A failed connect resets the state to 0 so that settings can be changed and Connect
@@ -883,7 +883,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
               throw err;
             }
           } finally {
-            ((TimeoutSettings) this).SetConnectionTimeout(savedTimeout);
+            this.SetConnectionTimeout(savedTimeout);
           }
           break;
         case 3:
@@ -900,31 +900,30 @@ internal sealed class AmqpConnection2 : ConnectionBase{
         case 1:
           channel = new Channel();
           channel.SetChannelName(channelArg);
-          // The prefetch-count field of a channel holds its channel id; every builder below gets
-          // it from here.
-          channel.SetPrefetchCount(this.NextChannelId());
-          channel.SetDeliveryTag(0);
-          SendFrame(this.BuildChannelOpen(channel.GetPrefetchCount()));
+          // Every builder below gets the channel id from the channel.
+          channel.SetChannelId(this.NextChannelId());
+          channel.SetOpenState(0);
+          SendFrame(this.BuildChannelOpen(channel.GetChannelId()));
           channels.Add(channel);
 
           // This blocks until open-ok moves the channel to state 1 in ProcessChannelFrame.
-          while (channel.GetDeliveryTag() != 1){
+          while (channel.GetOpenState() != 1){
             WaitStep();
 }
 
           break;
         case 20:
           channel = this.FindChannel(channelArg);
-          frame = BuildChannelFlow(channel.GetPrefetchCount(), channelActive);
+          frame = BuildChannelFlow(channel.GetChannelId(), channelActive);
           // Flow is always awaited; it has no noWait flag.
           this.SendAndWait(channel, frame, false, "" + 20 + 21);
           break;
         case 2:
           channel = this.FindChannel(channelArg);
-          SendFrame(this.BuildChannelClose(channel.GetPrefetchCount(), 200, "", 0, 0));
-          channel.SetDeliveryTag(2);
+          SendFrame(this.BuildChannelClose(channel.GetChannelId(), 200, "", 0, 0));
+          channel.SetOpenState(2);
 
-          while (channel.GetDeliveryTag() != 3){
+          while (channel.GetOpenState() != 3){
             WaitStep();
 }
 
@@ -932,57 +931,57 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           break;
         case 4:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildExchangeDeclare(channel.GetPrefetchCount(), exchangeArg, exchangeTypeArg, passive, durable, autoDelete, noWait);
+          frame = this.BuildExchangeDeclare(channel.GetChannelId(), exchangeArg, exchangeTypeArg, passive, durable, autoDelete, noWait);
           this.SendAndWait(channel, frame, noWait, "" + 40 + 11);
           break;
         case 5:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildExchangeDelete(channel.GetPrefetchCount(), exchangeArg, ifUnused, noWait);
+          frame = this.BuildExchangeDelete(channel.GetChannelId(), exchangeArg, ifUnused, noWait);
           this.SendAndWait(channel, frame, noWait, "" + 40 + 21);
           break;
         case 6:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildQueueDeclare(channel.GetPrefetchCount(), queueArg, passive, durable, exclusive, autoDelete, noWait);
+          frame = this.BuildQueueDeclare(channel.GetChannelId(), queueArg, passive, durable, exclusive, autoDelete, noWait);
           this.SendAndWait(channel, frame, noWait, "" + 50 + 11);
           break;
         case 7:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildQueueBind(channel.GetPrefetchCount(), queueArg, exchangeArg, routingKeyArg, noWait);
+          frame = this.BuildQueueBind(channel.GetChannelId(), queueArg, exchangeArg, routingKeyArg, noWait);
           this.SendAndWait(channel, frame, noWait, "" + 50 + 21);
           break;
         case 8:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildQueueUnbind(channel.GetPrefetchCount(), queueArg, exchangeArg, routingKeyArg);
+          frame = this.BuildQueueUnbind(channel.GetChannelId(), queueArg, exchangeArg, routingKeyArg);
           this.SendAndWait(channel, frame, false, "" + 50 + 51);
           break;
         case 9:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildQueuePurge(channel.GetPrefetchCount(), queueArg, noWait);
+          frame = this.BuildQueuePurge(channel.GetChannelId(), queueArg, noWait);
           this.SendAndWait(channel, frame, noWait, "" + 50 + 31);
           break;
         case 10:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildQueueDelete(channel.GetPrefetchCount(), queueArg, ifUnused, ifEmpty, noWait);
+          frame = this.BuildQueueDelete(channel.GetChannelId(), queueArg, ifUnused, ifEmpty, noWait);
           this.SendAndWait(channel, frame, noWait, "" + 50 + 41);
           break;
         case 11:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildTxSelect(channel.GetPrefetchCount());
+          frame = this.BuildTxSelect(channel.GetChannelId());
           this.SendAndWait(channel, frame, false, "" + 90 + 11);
           break;
         case 12:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildTxCommit(channel.GetPrefetchCount());
+          frame = this.BuildTxCommit(channel.GetChannelId());
           this.SendAndWait(channel, frame, false, "" + 90 + 21);
           break;
         case 13:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildTxRollback(channel.GetPrefetchCount());
+          frame = this.BuildTxRollback(channel.GetChannelId());
           this.SendAndWait(channel, frame, false, "" + 90 + 31);
           break;
         case 14:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildBasicQos(channel.GetPrefetchCount(), prefetchSize, prefetchCount, global);
+          frame = this.BuildBasicQos(channel.GetChannelId(), prefetchSize, prefetchCount, global);
           this.SendAndWait(channel, frame, false, "" + 60 + 11);
           break;
         case 15:
@@ -992,7 +991,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           // A caller-chosen tag is registered before sending, so deliveries that arrive before
           // consume-ok find their consumer.
           if (!check) channel.AddConsumer(consumerTagArg, noAck);
-          frame = this.BuildBasicConsume(channel.GetPrefetchCount(), queueArg, consumerTagArg, this.noLocal, noAck, exclusive, noWait);
+          frame = this.BuildBasicConsume(channel.GetChannelId(), queueArg, consumerTagArg, this.noLocal, noAck, exclusive, noWait);
           this.SendAndWait(channel, frame, noWait, "" + 60 + 21);
           break;
         case 16:
@@ -1000,15 +999,15 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           // The consumer is removed locally before the cancel is sent, so it is gone even when
           // noWait skips the reply.
           channel.RemoveConsumer(consumerTagArg);
-          frame = this.BuildBasicCancel(channel.GetPrefetchCount(), consumerTagArg, noWait);
+          frame = this.BuildBasicCancel(channel.GetChannelId(), consumerTagArg, noWait);
           this.SendAndWait(channel, frame, noWait, "" + 60 + 31);
           break;
         case 17:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildBasicPublish(channel.GetPrefetchCount(), exchangeArg, routingKeyArg, mandatory, immediate);
+          frame = this.BuildBasicPublish(channel.GetChannelId(), exchangeArg, routingKeyArg, mandatory, immediate);
           SendFrame(frame);
 
-          contentFrame = this.BuildContentHeader(channel.GetPrefetchCount(), pendingMessage);
+          contentFrame = this.BuildContentHeader(channel.GetChannelId(), pendingMessage);
           SendFrame(contentFrame);
 
           // An empty payload sends only the method and header frames. Outside confirm mode it is
@@ -1019,38 +1018,38 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
           message = new MessageProperties(this);
           message.CopyFrom(pendingMessage);
-          message.SetAddress(channel.GetChannelName());
-          // The sequence field holds the channel id, which FindConfirmedMessages uses to keep
-          // confirms on the right channel.
-          message.SetSequence(channel.GetPrefetchCount());
-          message.SetTargetName(exchangeArg);
-          message.SetLinkName(routingKeyArg);
+          message.SetChannelName(channel.GetChannelName());
+          // The message keeps its channel id, which FindConfirmedMessages uses to keep confirms
+          // on the right channel.
+          message.SetChannelId(channel.GetChannelId());
+          message.SetExchange(exchangeArg);
+          message.SetRoutingKey(routingKeyArg);
           message.SetDirection(1);
 
           check = !(channel.GetChannelMode() == 2);
-          // In confirm mode the per-channel publish sequence is stored in the timestamp field.
+          // In confirm mode the per-channel publish sequence is stored as the delivery tag.
           // FindConfirmedMessages matches the server's delivery tag against it.
-          if (!check) message.SetTimestamp(channel.NextSequenceNumber());
+          if (!check) message.SetDeliveryTag(channel.NextSequenceNumber());
 
           pendingConfirms.Add(message);
           if (hasBody) SendMessage(message);
           break;
         case 18:
           channel = this.FindChannel(channelArg);
-          channel.SetConfirmMode(noAck);
-          frame = this.BuildBasicGet(channel.GetPrefetchCount(), queueArg, noAck);
+          channel.SetGetNoAck(noAck);
+          frame = this.BuildBasicGet(channel.GetChannelId(), queueArg, noAck);
           // No reply key is stored for a get, because get-ok and get-empty are handled as content,
           // not as awaited replies.
           this.SendAndWait(channel, frame, true, "");
           break;
         case 19:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildBasicRecover(channel.GetPrefetchCount(), requeue);
+          frame = this.BuildBasicRecover(channel.GetChannelId(), requeue);
           this.SendAndWait(channel, frame, false, "" + 60 +  111);
           break;
         case 21:
           channel = this.FindChannel(channelArg);
-          frame = this.BuildConfirmSelect(channel.GetPrefetchCount(), noWait);
+          frame = this.BuildConfirmSelect(channel.GetChannelId(), noWait);
           this.SendAndWait(channel, frame, noWait, "" + 85 + 11);
 
           check = !noWait;
@@ -1067,17 +1066,17 @@ internal sealed class AmqpConnection2 : ConnectionBase{
    * allowing a message to be sent.
   */
   public void SendMessage(MessageProperties message) {
-    Channel channel = this.FindChannel(message.Address());
-    // The message is stored on its channel so that CheckHeartbeat can resume it if this chunk
+    Channel channel = this.FindChannel(message.ChannelName());
+    // The message is stored on its channel so that DoEvents can resume it if this chunk
     // cannot be completed now.
-    channel.SetReturnListener(message);
+    channel.SetOutgoingMessage(message);
     channel.UpdateStateFlags(3);
     // The body chunk is capped so that the frame, with its 7-byte header and end byte, fits the
-    // negotiated frame size. A larger payload is sent over several calls, driven by CheckHeartbeat
-    // through the return listener.
+    // negotiated frame size. A larger payload is sent over several calls, driven by DoEvents
+    // through the channel's outgoing message.
     byte[] chunk = message.ReadChunk(maxFrameSize - 8);
     PendingContent frame = new PendingContent();
-    frame.SetMethodId(channel.GetPrefetchCount());
+    frame.SetChannelId(channel.GetChannelId());
     frame.SetBodyBytes(chunk);
 
     bool check;
@@ -1094,7 +1093,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
         }
 
         pendingConfirms.Remove(message);
-        channel.SetReturnListener(null);
+        channel.SetOutgoingMessage(null);
 
         throw err;
       }
@@ -1102,12 +1101,12 @@ internal sealed class AmqpConnection2 : ConnectionBase{
       check = !(GetLastSentCount() == 0);
       // When nothing at all was written, the chunk is stored back so the same bytes are retried
       // later.
-      if (!check) message.SetReadBuffer(chunk);
+      if (!check) message.SetUnsentChunk(chunk);
     }
 
     check = message.AvailableBytes() > 0;
     if (!check) {
-      channel.SetReturnListener(null);
+      channel.SetOutgoingMessage(null);
       check = !channel.UpdateStateFlags(4);
       if (!check) this.NotifyChannelReadyToSend(channel.GetChannelName());
 
@@ -1116,7 +1115,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
       check = channel.GetChannelMode() == 2;
       if (!check) {
         pendingConfirms.Remove(message);
-        OnMessageOut(message.Address(), message.TargetName(), message.LinkName(), message.MessageId(), -1L, true);
+        OnMessageOut(message.ChannelName(), message.Exchange(), message.RoutingKey(), message.MessageId(), -1L, true);
       }
     }
   }
@@ -1130,9 +1129,9 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
     bool check = noWaitFlag;
     if (!check) {
-      channel.SetReplyText(expectedReply);
+      channel.SetExpectedReply(expectedReply);
 
-      while (!EncodingHelper.IsNullOrEmpty(channel.GetReplyText())){
+      while (!EncodingHelper.IsNullOrEmpty(channel.GetExpectedReply())){
         WaitStep();
 }
     }
@@ -1173,13 +1172,13 @@ internal sealed class AmqpConnection2 : ConnectionBase{
           writeBuffer.WriteBytes(data, GetLastSentCount(), data.Length - GetLastSentCount());
                     LogInfo("TCP would block. "+ GetLastSentCount()+ " out of "+ data.Length+ " bytes sent successfully.");
         } else {
-          LogVerbose("Failed to send frame.", "Frame");
+          LogDebug("Failed to send frame.", "Frame");
           throw err;
         }
       }
 
       check = heartbeat <= 0;
-      // The send time is tracked only when heartbeats are on, because CheckHeartbeat is its only
+      // The send time is tracked only when heartbeats are on, because DoEvents is its only
       // reader.
       if (!check) lastSendTime = Clock.CurrentTimeMillis();
 
@@ -1195,7 +1194,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
 
     // With a zero timeout and no override, flushing could block the caller, so this reports 135
     // instead.
-    check = ((TimeoutSettings) this).GetConnectionTimeout() != 0 || base.GetReadyToSend();
+    check = this.GetConnectionTimeout() != 0 || base.GetReadyToSend();
     if (!check) throw new AmqpException(135, "Operation would block.");
 
     data = writeBuffer.ToBytes();
@@ -1221,18 +1220,18 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     ByteBuffer output = new ByteBuffer();
     // Wire layout: frame type byte, channel id, 32-bit payload size, payload, then the end byte
     // 206. A method payload starts with its class id and method id.
-    output.WriteByte(frame.GetState());
-    output.WriteInt16(frame.GetMethodId());
+    output.WriteByte(frame.GetFrameType());
+    output.WriteInt16(frame.GetChannelId());
 
     MethodArguments args;
     ByteBuffer payload;
     int index;
-    bool check = !frame.HasProperties();
+    bool check = !frame.IsMethodFrame();
     if (!check) {
-      args = frame.GetProperties();
+      args = frame.GetMethod();
       payload = new ByteBuffer();
       payload.WriteInt16(args.GetClassId());
-      payload.WriteInt16(args.GetMethodIdValue());
+      payload.WriteInt16(args.GetMethodId());
 
       for (index = 0; index < args.GetEntryCount(); index++) {
         payload.WriteBytes(this.EncodeField(args.GetEntry(index)));
@@ -1242,13 +1241,13 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
       output.WriteBytes(payload.ToBytes());
     }
     else {
-      check = !frame.HasHeaderBytes();
+      check = !frame.IsHeaderFrame();
       if (!check) {
         output.WriteInt32(frame.GetHeaderBytes().Length);
         output.WriteBytes(frame.GetHeaderBytes());
       }
       else {
-        check = !frame.HasBodyBytes();
+        check = !frame.IsBodyFrame();
         if (!check) {
           output.WriteInt32(frame.GetBodyBytes().Length);
           output.WriteBytes(frame.GetBodyBytes());
@@ -1274,7 +1273,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
     int typeCode = field.TypeCode();
 
-    String value = field.RawValue();
+    String value = field.Value();
 
     String name;
     float floatValue;
@@ -1291,7 +1290,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     // throws.
     bool check = !inTable;
     if (!check) {
-      name = field.Key();
+      name = field.Name();
 
       check = EncodingHelper.IsNullOrEmpty(name);
       if (!check) {
@@ -1365,7 +1364,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
         for (index = 0; index < entries.GetCount(); index++) {
           entry = (TypedValue) entries.GetItem(index);
           // Array elements are written without names.
-          entry.SetKey("");
+          entry.SetName("");
           arrayBuffer.WriteBytes(this.EncodeValue(entry, true));
         }
 
@@ -1626,7 +1625,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
     bool check = heartbeat <= 0;
     // The receive time is stamped for every frame, heartbeats included, and before the state
-    // switch. This way any traffic keeps the idle check in CheckHeartbeat from firing.
+    // switch. This way any traffic keeps the idle check in DoEvents from firing.
     if (!check) lastReceiveTime = Clock.CurrentTimeMillis();
 
     this.LogFrame(frame, false);
@@ -1641,7 +1640,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 	        break;
 	      case 1:
 	        this.ExpectMethod(frame, 10, 10);
-	        startArgs = frame.GetProperties();
+	        startArgs = frame.GetMethod();
 	        // Only protocol version 0-9 is accepted. The major and minor entries come from the
 	        // start arguments parsed in ParseMethodArguments.
 	        check = (startArgs.GetEntry(0).AsInteger() == 0L) && (startArgs.GetEntry(1).AsInteger() == 9L);
@@ -1661,7 +1660,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 	      case 3:
 	        this.ExpectMethod(frame, 10, 30);
 
-	        tuneArgs = frame.GetProperties();
+	        tuneArgs = frame.GetMethod();
 	        channelMax = (int) tuneArgs.GetEntry(0).AsInteger();
 	        // Each tuned limit takes the smaller of the server's value and the client's value. For
 	        // example, a server frame-max of 131072 against the Int32.MaxValue default gives
@@ -1688,7 +1687,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 	        state = 7;
 	        break;
 	      case 7:
-	        check = !(frame.IsEmptyContent());
+	        check = !(frame.IsHeartbeat());
 	        // Heartbeat frames need no reply. Once the receive time has been stamped above, they
 	        // are simply dropped.
 	        if (!check) return;
@@ -1696,13 +1695,13 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 	        // This is a connection close sent by the server. The client replies close-ok, drops
 	        // the transport, resets the state to 0 and raises OnDisconnected before throwing, so
 	        // the failure leaves no half-open connection behind.
-	        check = !(frame.GetMethodId() == 0 && frame.HasProperties() && frame.GetProperties().GetClassId() == 10) || !(frame.GetProperties().GetMethodIdValue() == 50);
+	        check = !(frame.GetChannelId() == 0 && frame.IsMethodFrame() && frame.GetMethod().GetClassId() == 10) || !(frame.GetMethod().GetMethodId() == 50);
 	        if (!check) {
 	          SendFrame(this.BuildConnectionCloseOk());
 	          SetTransportConnected(false);
 	          state = 0;
 
-	          closeArgs = frame.GetProperties();
+	          closeArgs = frame.GetMethod();
 	          methodName = this.GetMethodName((int) closeArgs.GetEntry(2).AsInteger(), (int) closeArgs.GetEntry(3).AsInteger());
 	          closeText = methodName + " : " + closeArgs.GetEntry(1).Text();
 	          OnDisconnected((int) closeArgs.GetEntry(0).AsInteger(), closeText);
@@ -1711,10 +1710,10 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
 	        // A frame for an unknown channel id is reported through OnError rather than thrown, so
 	        // the connection stays up.
-	        channel = FindChannelById(frame.GetMethodId());
+	        channel = FindChannelById(frame.GetChannelId());
 	        check = (channel == null);
 	        if (check) {
-                this.OnError(600, "Received a frame with channel Id \'" + frame.GetMethodId()+ "\', but there is no such channel.");
+                this.OnError(600, "Received a frame with channel Id \'" + frame.GetChannelId()+ "\', but there is no such channel.");
 	          return;
 	        }
 
@@ -1722,10 +1721,10 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
 	        break;
 	      case 8:
-	        check = (frame.HasProperties());
+	        check = (frame.IsMethodFrame());
 	        if (check) {
-	          closeOkArgs = frame.GetProperties();
-	          check = closeOkArgs.GetClassId() != 10 || !(closeOkArgs.GetMethodIdValue() == 51);
+	          closeOkArgs = frame.GetMethod();
+	          check = closeOkArgs.GetClassId() != 10 || !(closeOkArgs.GetMethodId() == 51);
 	          if (!check) {
 	            state = 0;
               OnConnectionStatus("Disconnected from AMQP server.", 0, "OK", "");
@@ -1736,7 +1735,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 	      }
 	    }
 	    catch (Exception err) {
-	      ((ComponentBase)this).SetError(err);
+	      this.SetError(err);
 	    }
     }
   }
@@ -1762,41 +1761,40 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     MessageProperties content;
     bool complete;
     int[] accept;
-    int[] acceptInit;
 
-   // The channel's delivery-tag field holds its open state here: 0 opening, 1 open, 2 closing, 3
+   // The channel's open state: 0 opening, 1 open, 2 closing, 3
    // closed. The wait loops in PerformAction cases 1 and 2 poll this value.
-   int channelState = channel.GetDeliveryTag();
+   int channelState = channel.GetOpenState();
    bool check;
     switch (channelState) {
     case 0:
       this.ExpectMethod(frame, 20, 11);
-      channel.SetDeliveryTag(1);
+      channel.SetOpenState(1);
       break;
     case 2:
-      check = !frame.HasProperties();
+      check = !frame.IsMethodFrame();
       if (!check) {
-        args = frame.GetProperties();
-        check = args.GetClassId() != 20 || !(args.GetMethodIdValue() == 41);
+        args = frame.GetMethod();
+        check = args.GetClassId() != 20 || !(args.GetMethodId() == 41);
         if (!check) {
-          channel.SetDeliveryTag(3);
+          channel.SetOpenState(3);
         }
       }
       break;
     case 1:
-      check = !frame.HasProperties();
+      check = !frame.IsMethodFrame();
       if (!check) {
-        args = frame.GetProperties();
+        args = frame.GetMethod();
         classId = args.GetClassId();
-        methodId = args.GetMethodIdValue();
+        methodId = args.GetMethodId();
         methodKey = "" + classId + "" + methodId;
         // A reply counts as awaited only when its class id and method id, joined as text, equal
         // the key SendAndWait stored. For example, class 50 with method 11 gives "5011". Clearing
         // the key is what ends the wait loop in SendAndWait.
-        check = !methodKey.Equals(channel.GetReplyText());
+        check = !methodKey.Equals(channel.GetExpectedReply());
 
         if (!check) {
-          channel.SetReplyText("");
+          channel.SetExpectedReply("");
 
           check = classId != 50 || !(methodId == 11);
           if (!check) {
@@ -1845,7 +1843,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
                         active = args.GetEntry(0).AsBoolean();
                         // Flow-ok is sent before the local flags change, so the server always gets
                         // its reply even if the notification below throws.
-                        SendFrame(BuildChannelFlowOk(channel.GetPrefetchCount(), active));
+                        SendFrame(BuildChannelFlowOk(channel.GetChannelId(), active));
 
                         check = !active;
                         if (!check) {
@@ -1875,41 +1873,41 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
             // queued.
             if (!check) throw new AmqpException(603, "Received a message from the server on a channel that is not currently accepting messages.");
 
-            check = channel.GetCloseListener() == null;
+            check = channel.GetIncomingMessage() == null;
             // Only one incoming message can be assembled per channel. A new deliver, get-ok or
             // return before the previous body is complete throws.
             if (!check) throw new AmqpException(600, "A new message unexpectedly arrived on channel \'" + channel.GetChannelName()+ "\' before the previous one was fully received.");
 
             message = new MessageProperties(this);
-            message.SetChannelName(args.GetEntry(0).Text());
-            message.SetTimestamp(args.GetEntry(1).AsInteger());
+            message.SetConsumerTag(args.GetEntry(0).Text());
+            message.SetDeliveryTag(args.GetEntry(1).AsInteger());
             message.SetRedelivered(args.GetEntry(2).AsBoolean());
-            message.SetTargetName(args.GetEntry(3).Text());
-            message.SetLinkName(args.GetEntry(4).Text());
-            message.SetSequence(frame.GetMethodId());
+            message.SetExchange(args.GetEntry(3).Text());
+            message.SetRoutingKey(args.GetEntry(4).Text());
+            message.SetChannelId(frame.GetChannelId());
 
-            channel.SetCloseListener(message);
-            // Pending-acks value 0 means the channel now expects a content header for this
+            channel.SetIncomingMessage(message);
+            // Content state 0 means the channel now expects a content header for this
             // message.
-            channel.SetPendingAcks(0);
+            channel.SetContentState(0);
             incomingMessages.Add(message);
           }
           else {
             check = !(methodId == 71);
             if (!check) {
-              check = channel.GetCloseListener() == null;
+              check = channel.GetIncomingMessage() == null;
               if (!check) throw new AmqpException(600, "A new message unexpectedly arrived on channel \'" + channel.GetChannelName()+ "\' before the previous one was fully received.");
 
               message = new MessageProperties(this);
-              message.SetTimestamp(args.GetEntry(0).AsInteger());
+              message.SetDeliveryTag(args.GetEntry(0).AsInteger());
               message.SetRedelivered(args.GetEntry(1).AsBoolean());
-              message.SetTargetName(args.GetEntry(2).Text());
-              message.SetLinkName(args.GetEntry(3).Text());
-              message.SetTtl((int) args.GetEntry(4).AsInteger());
-              message.SetSequence(frame.GetMethodId());
+              message.SetExchange(args.GetEntry(2).Text());
+              message.SetRoutingKey(args.GetEntry(3).Text());
+              message.SetMessageCount((int) args.GetEntry(4).AsInteger());
+              message.SetChannelId(frame.GetChannelId());
 
-              channel.SetCloseListener(message);
-              channel.SetPendingAcks(0);
+              channel.SetIncomingMessage(message);
+              channel.SetContentState(0);
               incomingMessages.Add(message);
             }
             else {
@@ -1917,27 +1915,26 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
               if (!check) {
                 // Get-empty still raises OnMessageIn, with empty fields and a message count of 0,
                 // so a caller that is waiting on a get always gets an event.
-                channel.SetConfirmMode(false);
+                channel.SetGetNoAck(false);
                 receivedMessage.Reset();
 
-                acceptInit = new int[1];
-                accept = acceptInit;
+                accept = new int[1];
                 this.OnMessageIn(channel.GetChannelName(), "", 0, false, "", "", 0, accept);
               }
               else {
                 check = !(methodId == 50);
                 if (!check) {
-                  check = channel.GetCloseListener() == null;
+                  check = channel.GetIncomingMessage() == null;
                   if (!check) throw new AmqpException(600, "A new message unexpectedly arrived on channel \'" + channel.GetChannelName()+ "\' before the previous one was fully received.");
 
                   message = new MessageProperties(this);
-                  message.SetAttempts((int) args.GetEntry(0).AsInteger());
-                  message.SetSourceName(args.GetEntry(1).Text());
-                  message.SetTargetName(args.GetEntry(2).Text());
-                  message.SetLinkName(args.GetEntry(3).Text());
+                  message.SetReplyCode((int) args.GetEntry(0).AsInteger());
+                  message.SetReplyText(args.GetEntry(1).Text());
+                  message.SetExchange(args.GetEntry(2).Text());
+                  message.SetRoutingKey(args.GetEntry(3).Text());
 
-                  channel.SetCloseListener(message);
-                  channel.SetPendingAcks(0);
+                  channel.SetIncomingMessage(message);
+                  channel.SetContentState(0);
                   incomingMessages.Add(message);
                 }
                 else {
@@ -1945,7 +1942,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
                   if (!check) {
                     deliveryTag = args.GetEntry(0).AsInteger();
                     multiple = args.GetEntry(1).AsBoolean();
-                    confirmed = FindConfirmedMessages(pendingConfirms, channel.GetPrefetchCount(), deliveryTag, multiple);
+                    confirmed = FindConfirmedMessages(pendingConfirms, channel.GetChannelId(), deliveryTag, multiple);
               
                     // A confirm that matches no pending message is reported through OnError rather
                     // than thrown.
@@ -1965,7 +1962,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
                         // Confirmed messages report the sequence number assigned at publish as
                         // their delivery tag. A method id of 80 means an ack, so the message
                         // counts as sent; a nack counts as failed.
-                        OnMessageOut(channel.GetChannelName(), confirmedMessage.TargetName(), confirmedMessage.LinkName(), confirmedMessage.MessageId(), confirmedMessage.Timestamp(), methodId == 80);
+                        OnMessageOut(channel.GetChannelName(), confirmedMessage.Exchange(), confirmedMessage.RoutingKey(), confirmedMessage.MessageId(), confirmedMessage.DeliveryTag(), methodId == 80);
                       } }   }   }   }   }   }
           break;
         }
@@ -1975,11 +1972,11 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
         // afterwards.
         check = !(classId == 20 && methodId == 40);
         if (!check) {
-          SendFrame(BuildChannelCloseOk(channel.GetPrefetchCount()));
-          channel.SetDeliveryTag(3);
+          SendFrame(BuildChannelCloseOk(channel.GetChannelId()));
+          channel.SetOpenState(3);
           channels.Remove(channel);
 
-          closeArgs = frame.GetProperties();
+          closeArgs = frame.GetMethod();
           methodName = this.GetMethodName((int) closeArgs.GetEntry(2).AsInteger(), (int) closeArgs.GetEntry(3).AsInteger());
           closeText = methodName + " : " + closeArgs.GetEntry(1).Text();
 
@@ -1987,55 +1984,54 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
         }
       }
       else {
-        check = !frame.HasHeaderBytes() && !frame.HasBodyBytes();
+        check = !frame.IsHeaderFrame() && !frame.IsBodyFrame();
         if (!check) {
-          content = channel.GetCloseListener();
+          content = channel.GetIncomingMessage();
 
-          check = !frame.HasHeaderBytes();
+          check = !frame.IsHeaderFrame();
           if (!check) {
-            check = channel.GetPendingAcks() == 0;
+            check = channel.GetContentState() == 0;
             if (!check) throw new AmqpException(600, "Received an unexpected content header frame.");
             content.Decode(frame.GetHeaderBytes());
             // Content assembly goes 0, waiting for the header, then 1, waiting for the body, then
             // 2, complete. A header that declares a zero length jumps straight to 2, because no
             // body frame will follow.
-            channel.SetPendingAcks(content.ExpectedLength() == 0 ? 2 : 1);
+            channel.SetContentState(content.BodySize() == 0 ? 2 : 1);
           }
           else {
-            check = channel.GetPendingAcks() == 1;
+            check = channel.GetContentState() == 1;
             if (!check) throw new AmqpException(600, "Received an unexpected content body frame.");
             complete = content.AppendPayload(frame.GetBodyBytes());
             check = !complete;
-            if (!check) channel.SetPendingAcks(2);
+            if (!check) channel.SetContentState(2);
           }
 
-          check = content == null || !(channel.GetPendingAcks() == 2);
+          check = content == null || !(channel.GetContentState() == 2);
 
           if (!check) {
             receivedMessage = content;
 
             incomingMessages.Remove(content);
-            channel.SetCloseListener(null);
+            channel.SetIncomingMessage(null);
 
             // A message counts as returned when it has a nonzero reply code and nonempty reply
             // text. Those fields are set only by the return frame, method 50. A returned message
             // raises OnMessageReturned and is never acknowledged.
-            check = content.Attempts() == 0 || !(content.SourceName().Length > 0);
+            check = content.ReplyCode() == 0 || !(content.ReplyText().Length > 0);
 
             if (!check) {
-              OnMessageReturned(channel.GetChannelName(), content.Attempts(), content.SourceName(), content.TargetName(), content.LinkName());
+              OnMessageReturned(channel.GetChannelName(), content.ReplyCode(), content.ReplyText(), content.Exchange(), content.RoutingKey());
               break;
             }
 
-            acceptInit = new int[1];
-            accept = acceptInit;
-            this.OnMessageIn(channel.GetChannelName(), receivedMessage.ChannelName(), receivedMessage.Timestamp(), receivedMessage.IsRedelivered(), receivedMessage.TargetName(), receivedMessage.LinkName(), receivedMessage.Ttl(), accept);
+            accept = new int[1];
+            this.OnMessageIn(channel.GetChannelName(), receivedMessage.ConsumerTag(), receivedMessage.DeliveryTag(), receivedMessage.IsRedelivered(), receivedMessage.Exchange(), receivedMessage.RoutingKey(), receivedMessage.MessageCount(), accept);
 
-            tag = receivedMessage.ChannelName();
+            tag = receivedMessage.ConsumerTag();
             // No ack is sent when the message came from a get issued with noAck, or from a
-            // consumer registered with noAck. An empty tag marks a get; confirm mode holds the
-            // get's noAck flag.
-            check = (!EncodingHelper.IsNullOrEmpty(tag) || channel.IsConfirmMode()) && (!(!EncodingHelper.IsNullOrEmpty(tag) && channel.FindConsumerIndex(tag) >= 0) || channel.GetConsumerNoAck(receivedMessage.ChannelName()));
+            // consumer registered with noAck. An empty tag marks a get; the channel's get-no-ack
+            // flag holds the get's noAck flag.
+            check = (!EncodingHelper.IsNullOrEmpty(tag) || channel.IsGetNoAck()) && (!(!EncodingHelper.IsNullOrEmpty(tag) && channel.FindConsumerIndex(tag) >= 0) || channel.GetConsumerNoAck(receivedMessage.ConsumerTag()));
             if (!check) {
               // Accept values from the listener: 0 acks this message, 1 sends nothing, 2 acks with
               // multiple, 3 rejects without requeue and 4 rejects with requeue. Values outside 0
@@ -2048,29 +2044,29 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
               switch (accept[0]) {
               case 0:
-                SendFrame(BuildBasicAck(channel.GetPrefetchCount(), receivedMessage.Timestamp(), false));
+                SendFrame(BuildBasicAck(channel.GetChannelId(), receivedMessage.DeliveryTag(), false));
                 break;
 
               case 1:
                 break;
 
               case 2:
-                SendFrame(this.BuildBasicAck(channel.GetPrefetchCount(), receivedMessage.Timestamp(), true));
+                SendFrame(this.BuildBasicAck(channel.GetChannelId(), receivedMessage.DeliveryTag(), true));
                 break;
 
               case 3:
                 check = !rabbitMqCompatible;
                 // Nack is sent only in RabbitMQ-compatible mode; otherwise basic reject is used.
                 // Plain reject cannot carry the multiple flag.
-                if (!check) SendFrame(BuildBasicNack(channel.GetPrefetchCount(), receivedMessage.Timestamp(), nackMultiple, false));
-                else SendFrame(BuildBasicReject(channel.GetPrefetchCount(), receivedMessage.Timestamp(), false));
+                if (!check) SendFrame(BuildBasicNack(channel.GetChannelId(), receivedMessage.DeliveryTag(), nackMultiple, false));
+                else SendFrame(BuildBasicReject(channel.GetChannelId(), receivedMessage.DeliveryTag(), false));
                 break;
 
               case 4:
                 check = !rabbitMqCompatible;
 
-                if (!check) SendFrame(this.BuildBasicNack(channel.GetPrefetchCount(), receivedMessage.Timestamp(), nackMultiple, true));
-                else SendFrame(this.BuildBasicReject(channel.GetPrefetchCount(), receivedMessage.Timestamp(), true));
+                if (!check) SendFrame(this.BuildBasicNack(channel.GetChannelId(), receivedMessage.DeliveryTag(), nackMultiple, true));
+                else SendFrame(this.BuildBasicReject(channel.GetChannelId(), receivedMessage.DeliveryTag(), true));
                 break;
 
               default:
@@ -2078,10 +2074,10 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
               }
             }
 
-            // After a get completes, the channel's confirm-mode flag that was borrowed for that
-            // get's noAck is cleared.
-            check = !EncodingHelper.IsNullOrEmpty(receivedMessage.ChannelName());
-            if (!check) channel.SetConfirmMode(false);
+            // After a get completes, the channel's get-no-ack flag that was set for that
+            // get is cleared.
+            check = !EncodingHelper.IsNullOrEmpty(receivedMessage.ConsumerTag());
+            if (!check) channel.SetGetNoAck(false);
             break;
           }
           // A header or body frame that does not complete the message is stored; nothing to report.
@@ -2125,8 +2121,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
       }
     }
 
-    bool isSupported = found;
-    if (!isSupported) throw new AmqpException(600, "The AMQP server doesn\'t support the \'" + mechanism + "\' SASL mechanism. Only {" + supported + "} are supported.");
+    if (!found) throw new AmqpException(600, "The AMQP server doesn\'t support the \'" + mechanism + "\' SASL mechanism. Only {" + supported + "} are supported.");
   }
 
   private void CheckLocale(String supported) {
@@ -2141,16 +2136,15 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
       }
     }
 
-    bool isSupported = found;
-    if (!isSupported) throw new AmqpException(600, "The AMQP server doesn\'t support the \'" + locale + "\' locale. Only {" + supported + "} are supported.");
+    if (!found) throw new AmqpException(600, "The AMQP server doesn\'t support the \'" + locale + "\' locale. Only {" + supported + "} are supported.");
   }
 
   private void ExpectMethod(PendingContent frame, int classId, int methodId) {
     MethodArguments args;
-    bool check = !frame.HasProperties();
+    bool check = !frame.IsMethodFrame();
     if (!check) {
-      args = frame.GetProperties();
-      check = !(args != null && args.GetClassId() == classId) || !(args.GetMethodIdValue() == methodId);
+      args = frame.GetMethod();
+      check = !(args != null && args.GetClassId() == classId) || !(args.GetMethodId() == methodId);
 
       if (!check) return;
     }
@@ -2174,7 +2168,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     entry.AppendFormat("[AMQP 0.9.1] %s frame type %s.\r\n", new object[] { outgoing ? "Outgoing" : "Incoming", this.DescribeFrame(frame) });
     // The start-ok frame carries the SASL response, so it is logged by name only, without its
     // bytes.
-    bool hasCredentials = frame.HasProperties() && frame.GetProperties().GetClassId() == 10 && frame.GetProperties().GetMethodIdValue() == 11;
+    bool hasCredentials = frame.IsMethodFrame() && frame.GetMethod().GetClassId() == 10 && frame.GetMethod().GetMethodId() == 11;
     if (!hasCredentials) entry.AppendHexDump(this.SerializeFrame(frame));
 
     OnLog(3, entry.GetText(), "Frame");
@@ -2184,7 +2178,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     Log(1, message, "Info");
   }
 
-  private void LogVerbose(String message, String category) {
+  private void LogDebug(String message, String category) {
     Log(3, message, category);
   }
 
@@ -2232,7 +2226,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     MethodArguments args = new MethodArguments(10, 40);
     args.AddEntry("virtual-host", virtualHost, 12);
 
-    args.AddDefaultEntry(2);
+    args.AddReservedEntry(2);
 
     return new PendingContent(0, args);
   }
@@ -2253,7 +2247,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
   PendingContent BuildChannelOpen(int channelId) {
     MethodArguments args = new MethodArguments(20, 10);
-    args.AddDefaultEntry(1);
+    args.AddReservedEntry(1);
 
     return new PendingContent(channelId, args);
   }
@@ -2304,7 +2298,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     if (!check) flags += 16;
 
     MethodArguments args = new MethodArguments(40, 10);
-    args.AddDefaultEntry(2);
+    args.AddReservedEntry(2);
     args.AddEntry("", exchange, 12);
     args.AddEntry("", type, 12);
     args.AddEntry("", flags+"", 1);
@@ -2325,7 +2319,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     if (!check) flags += 2;
 
     MethodArguments args = new MethodArguments(40, 20);
-    args.AddDefaultEntry(2);
+    args.AddReservedEntry(2);
     args.AddEntry("", exchange, 12);
     args.AddEntry("", flags + "", 1);
 
@@ -2351,7 +2345,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     if (!check) flags += 16;
 
     MethodArguments args = new MethodArguments(50, 10);
-    args.AddDefaultEntry(2);
+    args.AddReservedEntry(2);
     args.AddEntry("", queue, 12);
     args.AddEntry("", flags+"", 1);
     args.AddEntry("", SerializeTable(messageHeaders), 16);
@@ -2361,7 +2355,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
   PendingContent BuildQueueBind(int channelId, String queue, String exchange, String routingKey, bool noWaitFlag) {
     MethodArguments args = new MethodArguments(50, 20);
-    args.AddDefaultEntry(2);
+    args.AddReservedEntry(2);
     args.AddEntry("", queue, 12);
     args.AddEntry("", exchange, 12);
     args.AddEntry("", routingKey, 12);
@@ -2373,7 +2367,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
   PendingContent BuildQueueUnbind(int channelId, String queue, String exchange, String routingKey) {
     MethodArguments args = new MethodArguments(50, 50);
-    args.AddDefaultEntry(2);
+    args.AddReservedEntry(2);
     args.AddEntry("", queue, 12);
     args.AddEntry("", exchange, 12);
     args.AddEntry("", routingKey, 12);
@@ -2384,7 +2378,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
   PendingContent BuildQueuePurge(int channelId, String queue, bool noWaitFlag) {
     MethodArguments args = new MethodArguments(50, 30);
-    args.AddDefaultEntry(2);
+    args.AddReservedEntry(2);
     args.AddEntry("", queue, 12);
     args.AddEntry("", noWaitFlag ? "1" : "0", 1);
 
@@ -2404,7 +2398,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     if (!check) flags += 4;
 
     MethodArguments args = new MethodArguments(50, 40);
-    args.AddDefaultEntry(2);
+    args.AddReservedEntry(2);
     args.AddEntry("", queue, 12);
     args.AddEntry("", flags+"", 1);
 
@@ -2448,7 +2442,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     if (!check) flags += 8;
 
     MethodArguments args = new MethodArguments(60, 20);
-    args.AddDefaultEntry(2);
+    args.AddReservedEntry(2);
     args.AddEntry("", queue, 12);
     args.AddEntry("", tag, 12);
     args.AddEntry("", flags+"", 2);
@@ -2475,7 +2469,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     if (!check) flags += 2;
 
     MethodArguments args = new MethodArguments(60, 40);
-    args.AddDefaultEntry(2);
+    args.AddReservedEntry(2);
     args.AddEntry("", exchange, 12);
     args.AddEntry("", routingKey, 12);
     args.AddEntry("", flags + "", 2);
@@ -2485,7 +2479,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
   PendingContent BuildContentHeader(int channelId, MessageProperties message) {
     PendingContent frame = new PendingContent();
-    frame.SetMethodId(channelId);
+    frame.SetChannelId(channelId);
     frame.SetHeaderBytes(message.Encode());
 
     return frame;
@@ -2509,7 +2503,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
   PendingContent BuildBasicGet(int channelId, String queue, bool noAckFlag) {
     MethodArguments args = new MethodArguments(60, 70);
-    args.AddDefaultEntry(2);
+    args.AddReservedEntry(2);
     args.AddEntry("", queue, 12);
     args.AddEntry("", noAckFlag ? "1" : "0", 1);
 
@@ -2529,10 +2523,10 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
   PendingContent GetHeartbeatFrame() {
     if (heartbeatFrame == null) {
       heartbeatFrame = new PendingContent();
-      heartbeatFrame.SetMethodId(0);
+      heartbeatFrame.SetChannelId(0);
       // The heartbeat frame is built once and reused. The compatibility flag in force at the first
       // call stays fixed on it.
-      heartbeatFrame.SetEmptyContent(rabbitMqCompatible);
+      heartbeatFrame.SetHeartbeat(rabbitMqCompatible);
     }
 
     return heartbeatFrame;
@@ -2659,14 +2653,14 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
   private String DescribeFrame(PendingContent frame) {
     MethodArguments args;
 
-    bool check = !frame.HasProperties();
+    bool check = !frame.IsMethodFrame();
     if (!check) {
-      args = frame.GetProperties();
+      args = frame.GetMethod();
       int value = args.GetClassId();
 
       switch (value) {
           case 10: 
-            value = args.GetMethodIdValue();
+            value = args.GetMethodId();
             switch (value) {
               case 10: 
                 return "CONNECTION.START";
@@ -2691,7 +2685,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
             }
             break;
         case 20: 
-            value = args.GetMethodIdValue();
+            value = args.GetMethodId();
             switch (value) {
               case 10: 
                 return "CHANNEL.OPEN";
@@ -2708,7 +2702,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
             }
             break;
           case 50: 
-            value = args.GetMethodIdValue();
+            value = args.GetMethodId();
             switch (value) {
               case 10: 
                 return "QUEUE.DECLARE";
@@ -2733,7 +2727,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
             }
             break;
           case 40: 
-            value = args.GetMethodIdValue();
+            value = args.GetMethodId();
             switch (value) {
               case 10: 
                 return "EXCHANGE.DECLARE";
@@ -2746,7 +2740,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
             }
             break;
 		case 90:
-            value = args.GetMethodIdValue();
+            value = args.GetMethodId();
             switch (value) {
             case 10:
                 return "TX.SELECT";
@@ -2763,7 +2757,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
             }
             break;
           case 60: 
-            value = args.GetMethodIdValue();
+            value = args.GetMethodId();
             switch (value) {
               case 10:
                 return "BASIC.QOS";
@@ -2803,7 +2797,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
             break;
           case 85: 
             {
-              value = args.GetMethodIdValue();
+              value = args.GetMethodId();
               switch (value) 
               {
                 case 10:
@@ -2817,17 +2811,17 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     }
 
     else {
-      check = !frame.HasBodyBytes();
+      check = !frame.IsBodyFrame();
       if (!check) {
         return "CONTENT BODY";
       }
 
-      check = !frame.HasHeaderBytes();
+      check = !frame.IsHeaderFrame();
       if (!check) {
         return "CONTENT HEADER";
       }
 
-      check = !frame.IsEmptyContent();
+      check = !frame.IsHeartbeat();
       if (!check) {
         return "HEARTBEAT";
       }
@@ -2852,7 +2846,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
     int index;
     for (index = 0; index < channels.GetCount(); index++) {
       Channel channel = (Channel) channels.GetItem(index);
-      bool check = !(channel.GetPrefetchCount() == channelId);
+      bool check = !(channel.GetChannelId() == channelId);
 
       if (!check) return channel;
     }
@@ -2870,7 +2864,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
       // its stored sequence equals the delivery tag, or, when multiple is set, when its sequence
       // is below the tag. For example, tag 5 with multiple selects 1 to 5, and tag 5 without
       // multiple selects only 5.
-      bool check = message.Sequence() != channelId || message.Timestamp() != deliveryTag && (!multipleFlag || !(message.Timestamp() < deliveryTag));
+      bool check = message.ChannelId() != channelId || message.DeliveryTag() != deliveryTag && (!multipleFlag || !(message.DeliveryTag() < deliveryTag));
       if (!check) result.Add(message);
     }
 
@@ -3119,40 +3113,40 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
     if (!check) throw new AmqpException(600, "Unrecognized frame type \'"+frameType+"\'.");
 
-    frame.SetMethodId(reader.ReadInt16() & 0xFFFF);
-    frame.SetBodySize(reader.ReadInt32());
+    frame.SetChannelId(reader.ReadInt16() & 0xFFFF);
+    frame.SetPayloadSize(reader.ReadInt32());
 
     // The buffer must hold the whole body plus one trailing frame-end byte. For example, a body
     // size of 10 needs at least 11 bytes after the header, or the frame is left in the buffer
     // until more data arrives.
-    check = reader.GetRemaining() > frame.GetBodySize();
+    check = reader.GetRemaining() > frame.GetPayloadSize();
     if (!check) return null;
 
     // The byte right after the body must be the frame-end marker 206. If it is anything else, the
     // stream is out of step and the connection cannot recover, so this throws.
-    check = reader.GetByte(reader.Position + frame.GetBodySize()) == 206;
+    check = reader.GetByte(reader.Position + frame.GetPayloadSize()) == 206;
     if (!check) throw new AmqpException(600, "Malformed data received.");
 
     check = !(frameType == 1);
     if (!check) {
-      frame.SetProperties(this.ParseMethodArguments(reader.ReadBytes(frame.GetBodySize())));
+      frame.SetMethod(this.ParseMethodArguments(reader.ReadBytes(frame.GetPayloadSize())));
     }
 
     check = !(frameType == 2);
     if (!check) {
-      frame.SetHeaderBytes(reader.ReadBytes(frame.GetBodySize()));
+      frame.SetHeaderBytes(reader.ReadBytes(frame.GetPayloadSize()));
     }
 
     check = !(frameType == 3);
     if (!check) {
-      frame.SetBodyBytes(reader.ReadBytes(frame.GetBodySize()));
+      frame.SetBodyBytes(reader.ReadBytes(frame.GetPayloadSize()));
     }
 
-    // Types 4 and 8 carry no method, header or body. The raw type is stored as the frame state so
-    // that the frame can be recognised as empty content later.
+    // Types 4 and 8 carry no method, header or body. The raw type is stored as the frame type so
+    // that the frame can be recognised as a heartbeat later.
     check = frameType != 8 && !(frameType == 4);
     if (!check) {
-      frame.SetState(frameType);
+      frame.SetFrameType(frameType);
     }
 
     // This drops the parsed frame, including its end byte, from the front of the stream. Any bytes
@@ -3177,7 +3171,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
 
     switch (value) {
       case 10: 
-        value = args.GetMethodIdValue();
+        value = args.GetMethodId();
         switch (value) {
           case 10: 
             this.ReadArgument(args, "version-major", 2, reader);
@@ -3204,7 +3198,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
         }
         break;
       case 20: 
-        value = args.GetMethodIdValue();
+        value = args.GetMethodId();
         switch (value) {
           case 40: 
             this.ReadArgument(args, "reply-code", 4, reader);
@@ -3221,7 +3215,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
         }
         break;
       case 50: 
-        value = args.GetMethodIdValue();
+        value = args.GetMethodId();
         switch (value) {
           case 11: 
             this.ReadArgument(args, "queue-name", 12, reader);
@@ -3237,7 +3231,7 @@ LogInfo("Successfully sent "+GetLastSentCount()+" leftover bytes; "+writeBuffer.
         }
         break;
       case 60: 
-        value = args.GetMethodIdValue();
+        value = args.GetMethodId();
         switch (value) {
           case 21: 
             this.ReadArgument(args, "consumer-tag", 12, reader);

@@ -2,22 +2,22 @@ using System;
 
 namespace Iot.Messaging{
 	/// <summary>
-	/// Per-channel state: flow flag, mode, consumers, publish sequence numbers, listeners and the
-	/// blocking flags that decide whether sending may proceed.
+	/// Per-channel state: flow flag, mode, consumers, publish sequence numbers, the messages being
+	/// sent and received, and the blocking flags that decide whether sending may proceed.
 	/// </summary>
 	internal sealed class Channel : PacketBase {
 		
 		bool flowActive=true;
 		private int channelMode = 0;
 		private String channelName="";
-		private int prefetchCount = 0;
-		private int deliveryTag=-1;
-		private String replyText = "";
+		private int channelId = 0;
+		private int openState=-1;
+		private String expectedReply = "";
 		private NativeList consumersTable = new NativeList();
 		private long nextSequence = 1;
-		private MessageProperties returnListener = null;
-		private MessageProperties closeListener = null;
-		private int pendingAcks=0;
+		private MessageProperties outgoingMessage = null;
+		private MessageProperties incomingMessage = null;
+		private int contentState=0;
 		
 		
 		int stateFlags=0;
@@ -32,16 +32,16 @@ namespace Iot.Messaging{
 		public int GetChannelMode(){
 			return channelMode;
 		}
-		public int GetPrefetchCount(){
-			return prefetchCount;
+		public int GetChannelId(){
+			return channelId;
 		}
 		
-		public int GetDeliveryTag(){
-			return deliveryTag;
+		public int GetOpenState(){
+			return openState;
 		}
 		
-		public String GetReplyText(){
-			return this.replyText;
+		public String GetExpectedReply(){
+			return this.expectedReply;
 		}
 
 		public void SetFlowActive(bool flowActive){
@@ -50,16 +50,16 @@ namespace Iot.Messaging{
 		public void SetChannelName(String value){
 			channelName=value;
 		}
-		public void SetPrefetchCount(int value){
-			prefetchCount = value;
+		public void SetChannelId(int value){
+			channelId = value;
 		}
 		
-		public void SetDeliveryTag(int tag){
-			deliveryTag=tag;
+		public void SetOpenState(int state){
+			openState=state;
 		}
 
-		public void SetReplyText(String value){
-			this.replyText = value;
+		public void SetExpectedReply(String value){
+			this.expectedReply = value;
 		}
 
 		/// <summary>
@@ -159,37 +159,37 @@ namespace Iot.Messaging{
 			return message;
 		}
 
-		public MessageProperties GetReturnListener() {
-			return returnListener;
+		public MessageProperties GetOutgoingMessage() {
+			return outgoingMessage;
 		}
 
-		public void SetReturnListener(MessageProperties listener) {
-			returnListener = listener;
+		public void SetOutgoingMessage(MessageProperties message) {
+			outgoingMessage = message;
 		}
 
-		public MessageProperties GetCloseListener() {
-			return closeListener;
+		public MessageProperties GetIncomingMessage() {
+			return incomingMessage;
 		}
 
-		public void SetCloseListener(MessageProperties listener) {
-			closeListener = listener;
+		public void SetIncomingMessage(MessageProperties message) {
+			incomingMessage = message;
 		}
 
-		public int GetPendingAcks() {
-			return pendingAcks;
+		public int GetContentState() {
+			return contentState;
 		}
 
-		public void SetPendingAcks(int count) {
-			pendingAcks = count;
+		public void SetContentState(int state) {
+			contentState = state;
 		}
 		
-		public bool IsConfirmMode(){
-			return this.confirmMode;
+		public bool IsGetNoAck(){
+			return this.getNoAck;
 		}
 
-		public void SetConfirmMode(bool b){
-			this.confirmMode=b;
+		public void SetGetNoAck(bool noAck){
+			this.getNoAck=noAck;
 		}
-		private bool confirmMode=false;
+		private bool getNoAck=false;
 	} //class
 } // namespace

@@ -2,103 +2,102 @@ using System;
 
 namespace Iot.Messaging{
 	/// <summary>
-	/// Holds one pending channel command; state is 0 when idle and 1 to 5 after declare, consume,
-	/// cancel, bind or unbind, until Dispatch fires it.
+	/// Holds one pending connection event; state is 0 when idle and 1 to 5 after message-in,
+	/// message-outcome, error, link-ready-to-send or message-out is queued, until Dispatch fires it.
 	/// </summary>
 	internal sealed class ChannelCommand {
 		private AmqpConnection connection;
 
-		private object sharedState;
+		private object connectionLock;
 		private int state;
 
-		private String channel;
-		private String routingKey;
-		private String exchange;
-		private int[] bindingProperties;
-		private int messageType;
+		private String sessionName;
+		private String linkName;
+		private String messageId;
+		private int[] result;
+		private int direction;
 
-		private int addresseesMode;
-		private int channelMode;
-		private String cancelChannel;
+		private int messageOutcome;
+		private int errorCode;
+		private String errorDescription;
 
-		internal ChannelCommand(AmqpConnection sf) {
-			connection = sf;
+		internal ChannelCommand(AmqpConnection owner) {
+			connection = owner;
 			// Keeps the connection's shared object so commands built from one connection use the
 			// same state.
-			sharedState=sf.syncRoot;
+			connectionLock=owner.syncRoot;
 		}
 
-		internal void PrepareDeclare(String channel, String routingKey, String exchange, int[] bindingProperties) {
+		internal void QueueMessageIn(String sessionName, String linkName, String messageId, int[] result) {
 			state=1;
-			this.channel = channel;
-			this.routingKey = routingKey;
-			this.exchange = exchange;
-			this.bindingProperties = bindingProperties;
+			this.sessionName = sessionName;
+			this.linkName = linkName;
+			this.messageId = messageId;
+			this.result = result;
 		}
 
-		internal void PrepareConsume(String channel, String routingKey, String exchange, int messageType, int addresseesMode) {
+		internal void QueueMessageOutcome(String sessionName, String linkName, String messageId, int direction, int messageOutcome) {
 			state=2;
-			this.channel = channel;
-			this.routingKey = routingKey;
-			this.exchange = exchange;
-			this.messageType = messageType;
-			this.addresseesMode = addresseesMode;
+			this.sessionName = sessionName;
+			this.linkName = linkName;
+			this.messageId = messageId;
+			this.direction = direction;
+			this.messageOutcome = messageOutcome;
 		}
 
 		/// <summary>
-		/// Cancel uses its own cancelChannel field, so channel from an earlier declare or consume
-		/// is not overwritten.
+		/// Error uses its own errorDescription field, so sessionName from an earlier message-in or
+		/// message-outcome is not overwritten.
 		/// </summary>
-		internal void PrepareCancel(int channelMode, String channel) {
+		internal void QueueError(int code, String description) {
 			state=3;
-			this.channelMode = channelMode;
-			cancelChannel = channel;
+			this.errorCode = code;
+			errorDescription = description;
 		}
 
 		/// <summary>
-		/// Bind stores its argument in routingKey and leaves channel, exchange and the other fields
-		/// as a previous Prepare call left them.
+		/// Link-ready-to-send stores its argument in linkName and leaves sessionName, messageId and
+		/// the other fields as a previous Queue call left them.
 		/// </summary>
-		internal void PrepareBind(String channel) {
+		internal void QueueLinkReadyToSend(String name) {
 			state=4;
-			routingKey = channel;
+			linkName = name;
 		}
 
-		internal void PrepareUnbind(String channel, String routingKey, String exchange) {
+		internal void QueueMessageOut(String sessionName, String linkName, String messageId) {
 			state=5;
-			this.channel = channel;
-			this.routingKey = routingKey;
-			this.exchange = exchange;
+			this.sessionName = sessionName;
+			this.linkName = linkName;
+			this.messageId = messageId;
 		}
 
 		/// <summary>
-		/// Fires the stored event through the connection on the calling (owner) thread: declare is
-		/// MessageIn, consume MessageOutcome, cancel Error, bind LinkReadyToSend and unbind
-		/// MessageOut. Then returns to idle and wakes the thread that stored it.
+		/// Fires the stored event through the connection on the calling (owner) thread: MessageIn,
+		/// MessageOutcome, Error, LinkReadyToSend or MessageOut. Then returns to idle and wakes the thread that stored it.
 		/// </summary>
 		internal void Dispatch() {
-			lock (sharedState) {
+			lock (connectionLock) {
 				switch (state) {
 				case 1:
-					connection.OnMessageIn(channel, routingKey, exchange, bindingProperties);
+					connection.OnMessageIn(sessionName, linkName, messageId, result);
 					break;
 				case 2:
-					connection.OnMessageOutcome(channel, routingKey, exchange, messageType, addresseesMode);
+					connection.OnMessageOutcome(sessionName, linkName, messageId, direction, messageOutcome);
 					break;
 				case 3:
-					connection.OnError(channelMode, cancelChannel);
+					connection.OnError(errorCode, errorDescription);
 					break;
 				case 4:
-					connection.NotifyLinkReadyToSend(routingKey);
+					connection.NotifyLinkReadyToSend(linkName);
 					break;
 				case 5:
-					connection.OnMessageOut(channel, routingKey, exchange);
+					connection.OnMessageOut(sessionName, linkName, messageId);
 					break;
 				default:
 					return;
 				}
 				state = 0;
-				Monitors.PulseAll(sharedState);
+				Monitors.PulseAll(connectionLock);
 			}
 		}
 

@@ -2,140 +2,140 @@ using System;
 
 namespace Iot.Messaging {
 	internal sealed class DeferredCall {
-		internal DeferredCall(AmqpConnection2 sa) {
-			_c = sa;
-			__schemaLock = _c.syncRoot;
+		internal DeferredCall(AmqpConnection2 connection) {
+			_connection = connection;
+			_connectionLock = _connection.syncRoot;
 		}
 
-		public void RecordBegin(string topic, string eventName, long qos, bool retain, string message, string contentType, int headersSize, int[] headers) {
-			__method = 1;
-			_topic = topic;
-			_eventName = eventName;
-			_qos = qos;
-			_retain = retain;
-			_message = message;
-			_contentType = contentType;
-			_headersSize = headersSize;
-			_headers = headers;
+		public void RecordMessageIn(string channelName, string consumerTag, long deliveryTag, bool redelivered, string exchange, string routingKey, int messageCount, int[] accept) {
+			_pendingCall = 1;
+			_channelName = channelName;
+			_consumerTag = consumerTag;
+			_deliveryTag = deliveryTag;
+			_redelivered = redelivered;
+			_exchange = exchange;
+			_routingKey = routingKey;
+			_messageCount = messageCount;
+			_accept = accept;
 		}
 
-		public void RecordFlow(int subsSize, string topic) {
-			__method = 2;
-			_subsSubsSize = subsSize;
-			_subsTopic = topic;
+		public void RecordError(int code, string description) {
+			_pendingCall = 2;
+			_errorCode = code;
+			_description = description;
 		}
 
-		public void RecordTransfer(int index, string name, string val) {
-			__method = 3;
-			_customHeadersIndex = index;
-			_customHeadersName = name;
-			_customHeadersVal = val;
+		public void RecordLog(int level, string message, string category) {
+			_pendingCall = 3;
+			_logLevel = level;
+			_logMessage = message;
+			_logCategory = category;
 		}
 
-		public void RecordAttach(string topic, string message, string contentType, string appID, long qos, bool retain) {
-			__method = 4;
-			_topic = topic;
-			_message = message;
-			_contentType = contentType;
-			_appID = appID;
-			_qos = qos;
-			_retainOut = retain;
+		public void RecordMessageOut(string channelName, string exchange, string routingKey, string messageId, long deliveryTag, bool successful) {
+			_pendingCall = 4;
+			_channelName = channelName;
+			_exchange = exchange;
+			_routingKey = routingKey;
+			_messageId = messageId;
+			_deliveryTag = deliveryTag;
+			_successful = successful;
 		}
 
-		public void RecordDisposition(int size, string topic) {
-			__method = 5;
-			_pIIoTSubsSubsSize = size;
-			_subsTopic = topic;
+		public void RecordDisconnected(int code, string description) {
+			_pendingCall = 5;
+			_statusCode = code;
+			_description = description;
 		}
 
-		public void RecordDetach(string headername, int size, string headervalue) {
-			__method = 6;
-			_headerName = headername;
-			_pIIoTSubsSubsSize = size;
-			_subsTopic = headervalue;
+		public void RecordConnectionStatus(string connectionEvent, int code, string description) {
+			_pendingCall = 6;
+			_connectionEvent = connectionEvent;
+			_statusCode = code;
+			_description = description;
 		}
 
-		public void RecordClose(string topic) {
-			__method = 7;
-			_topic = topic;
+		public void RecordChannelReadyToSend(string channelName) {
+			_pendingCall = 7;
+			_channelName = channelName;
 		}
 
-		public void RecordEnd(string topic, int qos, string eventName, string message, string contentType) {
-			__method = 8;
-			_topic = topic;
-			_subsQos = qos;
-			_subsEventName = eventName;
-			_message = message;
-			_contentType = contentType;
+		public void RecordMessageReturned(string channelName, int replyCode, string replyText, string exchange, string routingKey) {
+			_pendingCall = 8;
+			_channelName = channelName;
+			_replyCode = replyCode;
+			_replyText = replyText;
+			_exchange = exchange;
+			_routingKey = routingKey;
 		}
 
 		internal void Replay() {
-			int __m;
-			lock (__schemaLock) {
-				__m = __method;
-				__method = 0;
-				switch (__m) {
+			int call;
+			lock (_connectionLock) {
+				call = _pendingCall;
+				_pendingCall = 0;
+				switch (call) {
 					case 1:
-						_c.OnMessageIn(_topic, _eventName, _qos, _retain, _message, _contentType, _headersSize, _headers);
+						_connection.OnMessageIn(_channelName, _consumerTag, _deliveryTag, _redelivered, _exchange, _routingKey, _messageCount, _accept);
 						break;
 					case 2:
-						_c.OnError(_subsSubsSize, _subsTopic);
+						_connection.OnError(_errorCode, _description);
 						break;
 					case 3:
-						_c.OnLog(_customHeadersIndex, _customHeadersName, _customHeadersVal);
+						_connection.OnLog(_logLevel, _logMessage, _logCategory);
 						break;
 					case 4:
-						_c.OnMessageOut(_topic, _message, _contentType, _appID, _qos, _retainOut);
+						_connection.OnMessageOut(_channelName, _exchange, _routingKey, _messageId, _deliveryTag, _successful);
 						break;
 					case 5:
-						_c.OnDisconnected(_pIIoTSubsSubsSize, _subsTopic);
+						_connection.OnDisconnected(_statusCode, _description);
 						break;
 					case 6:
-						_c.OnConnectionStatus(_headerName, _pIIoTSubsSubsSize, _subsTopic, "");
+						_connection.OnConnectionStatus(_connectionEvent, _statusCode, _description, "");
 						break;
 					case 7:
-						_c.NotifyChannelReadyToSend(_topic);
+						_connection.NotifyChannelReadyToSend(_channelName);
 						break;
 					case 8:
-						_c.OnMessageReturned(_topic, _subsQos, _subsEventName, _message, _contentType);
+						_connection.OnMessageReturned(_channelName, _replyCode, _replyText, _exchange, _routingKey);
 						break;
 				}
-				Monitors.PulseAll(__schemaLock);
+				Monitors.PulseAll(_connectionLock);
 			}
 		}
 
 		internal bool IsIdle() {
-			return (__method == 0);
+			return (_pendingCall == 0);
 		}
 
-		private AmqpConnection2 _c;
-		private object __schemaLock;
-		private int __method = 0;
-		private string _topic = "";
-		private string _eventName = "";
-		private long _qos = -1;
-		private bool _retain = false;
-		private string _message = "";
-		private string _contentType = "";
-		private int _headersSize = 0;
-		private int[] _headers = new int[0];
-		private string _appID = "";
-		private int _subsQos = 0;
-		private string _subsEventName = "";
-		private bool _retainOut = false;
-		private int _subsSubsSize = 0;
-		private int _pIIoTSubsSubsSize = 0;
-		private string _subsTopic = "";
-		private string _headerName = "";
-		private int _customHeadersIndex = 0;
-		private string _customHeadersName = "";
-		private string _customHeadersVal = "";
+		private AmqpConnection2 _connection;
+		private object _connectionLock;
+		private int _pendingCall = 0;
+		private string _channelName = "";
+		private string _consumerTag = "";
+		private long _deliveryTag = -1;
+		private bool _redelivered = false;
+		private string _exchange = "";
+		private string _routingKey = "";
+		private int _messageCount = 0;
+		private int[] _accept = new int[0];
+		private string _messageId = "";
+		private int _replyCode = 0;
+		private string _replyText = "";
+		private bool _successful = false;
+		private int _errorCode = 0;
+		private int _statusCode = 0;
+		private string _description = "";
+		private string _connectionEvent = "";
+		private int _logLevel = 0;
+		private string _logMessage = "";
+		private string _logCategory = "";
 	}
 
 	internal sealed class MessageProperties : PacketBase {
 		#region "Public"
-		public string Address() {
-			return _address;
+		public string ChannelName() {
+			return _channelName;
 		}
 
 		public string ContentType() {
@@ -146,8 +146,8 @@ namespace Iot.Messaging {
 			return _contentEncoding;
 		}
 
-		public string GroupId() {
-			return _groupId;
+		public string Headers() {
+			return _headers;
 		}
 
 		public string CorrelationId() {
@@ -178,8 +178,8 @@ namespace Iot.Messaging {
 			return _appId;
 		}
 
-		public long AbsoluteExpiry() {
-			return _absoluteExpiry;
+		public long Timestamp() {
+			return _timestamp;
 		}
 
 		public int DeliveryMode() {
@@ -196,8 +196,8 @@ namespace Iot.Messaging {
 
 		#region "Set Propierties"
 
-		public void SetAddress(string value) {
-			_address = value;
+		public void SetChannelName(string value) {
+			_channelName = value;
 		}
 
 		public void SetContentType(string value) {
@@ -216,10 +216,10 @@ namespace Iot.Messaging {
 			_contentEncoding = value;
 		}
 
-		public void SetGroupId(string value) {
+		public void SetHeaders(string value) {
 			Validate();
 			_presentFields = EncodingHelper.IsNullOrEmpty(value) ? (_presentFields & ~8192) : (_presentFields | 8192);
-			_groupId = value;
+			_headers = value;
 		}
 
 		public void SetCorrelationId(string value) {
@@ -278,10 +278,10 @@ namespace Iot.Messaging {
 			_appId = value;
 		}
 
-		public void SetAbsoluteExpiry(long value) {
+		public void SetTimestamp(long value) {
 			Validate();
 			_presentFields = value <= 0 ? (_presentFields & ~64) : (_presentFields | 64);
-			_absoluteExpiry = value;
+			_timestamp = value;
 		}
 
 		public void SetDeliveryMode(int value) {
@@ -318,7 +318,7 @@ namespace Iot.Messaging {
 			return (_presentFields & 16384) > 0;		
 		}
 
-		public bool HasGroupId() {
+		public bool HasHeaders() {
 			return (_presentFields & 8192) > 0;		
 		}
 
@@ -346,7 +346,7 @@ namespace Iot.Messaging {
 			return (_presentFields & 128) > 0;		
 		}
 
-		public bool HasAbsoluteExpiry() {
+		public bool HasTimestamp() {
 			return (_presentFields & 64) > 0;		
 		}
 
@@ -366,84 +366,84 @@ namespace Iot.Messaging {
 
 		#region "Rest Public Members"
 
-		public int Sequence() {
-			return _sequence;
+		public int ChannelId() {
+			return _channelId;
 		}
 
-		public int ExpectedLength() {
+		public int BodySize() {
 			return _bodySize;
 		}
 
-		public int Ttl() {
-			return _ttl;
+		public int MessageCount() {
+			return _messageCount;
 		}
 
-		public int Attempts() {
-			return _attempts;
+		public int ReplyCode() {
+			return _replyCode;
 		}
 
-		public long Timestamp() {
-			return _timestamp;
+		public long DeliveryTag() {
+			return _deliveryTag;
 		}
 
 		public bool IsRedelivered() {
 			return _redelivered;
 		}
 
-		public string ChannelName() {
-			return _channelName;
+		public string ConsumerTag() {
+			return _consumerTag;
 		}
 
-		public string LinkName() {
-			return _linkName;
+		public string RoutingKey() {
+			return _routingKey;
 		}
 
-		public string TargetName() {
-			return _targetName;
+		public string Exchange() {
+			return _exchange;
 		}
 
-		public string SourceName() {
-			return _sourceName;
+		public string ReplyText() {
+			return _replyText;
 		}
 
-		public void SetSequence(int value) {
-			_sequence = value;
+		public void SetChannelId(int value) {
+			_channelId = value;
 		}
 
-		public void SetExpectedLength(int value) {
+		public void SetBodySize(int value) {
 			_bodySize = value;
 		}
 
-		public void SetTtl(int value) {
-			_ttl = value;
+		public void SetMessageCount(int value) {
+			_messageCount = value;
 		}
 
-		public void SetAttempts(int value) {
-			_attempts = value;
+		public void SetReplyCode(int value) {
+			_replyCode = value;
 		}
 
-		public void SetTimestamp(long value) {
-			_timestamp = value;
+		public void SetDeliveryTag(long value) {
+			_deliveryTag = value;
 		}
 
 		public void SetRedelivered(bool value) {
 			_redelivered = value;
 		}
 
-		public void SetChannelName(string value) {
-			_channelName = value;
+		public void SetConsumerTag(string value) {
+			_consumerTag = value;
 		}
 
-		public void SetLinkName(string value) {
-			_linkName = value;
+		public void SetRoutingKey(string value) {
+			_routingKey = value;
 		}
 
-		public void SetTargetName(string value) {
-			_targetName = value;
+		public void SetExchange(string value) {
+			_exchange = value;
 		}
 
-		public void SetSourceName(string value) {
-			_sourceName = value;
+		public void SetReplyText(string value) {
+			_replyText = value;
 		}
 
 		#endregion
@@ -484,9 +484,9 @@ namespace Iot.Messaging {
 		public byte[] ReadChunk(int length) {
 			byte[] chunk;
 
-			if (_buffer.Length > 0) {
-				chunk = _buffer;
-				_buffer = new byte[0];
+			if (_unsentChunk.Length > 0) {
+				chunk = _unsentChunk;
+				_unsentChunk = new byte[0];
 				return chunk;
 			}
 			else {
@@ -501,15 +501,15 @@ namespace Iot.Messaging {
 			}
 		}
 
-		public void SetReadBuffer(byte[] value) {
-			_buffer = value;
+		public void SetUnsentChunk(byte[] value) {
+			_unsentChunk = value;
 		}
 
 		public void CopyFrom(MessageProperties value) {
-			_address = value._address;
+			_channelName = value._channelName;
 			_contentType = value._contentType;
 			_contentEncoding = value._contentEncoding;
-			_groupId = value._groupId;
+			_headers = value._headers;
 			_correlationId = value._correlationId;
 			_replyTo = value._replyTo;
 			_expiration = value._expiration;
@@ -517,7 +517,7 @@ namespace Iot.Messaging {
 			_type = value._type;
 			_userId = value._userId;
 			_appId = value._appId;
-			_absoluteExpiry = value._absoluteExpiry;
+			_timestamp = value._timestamp;
 			_deliveryMode = value._deliveryMode;
 			_priority = value._priority;
 			_presentFields = value._presentFields;
@@ -525,10 +525,10 @@ namespace Iot.Messaging {
 		}
 
 		public void Reset() {
-			_address = "";
+			_channelName = "";
 			_contentType = "";
 			_contentEncoding = "";
-			_groupId = "";
+			_headers = "";
 			_correlationId = "";
 			_replyTo = "";
 			_expiration = "";
@@ -536,160 +536,160 @@ namespace Iot.Messaging {
 			_type = "";
 			_userId = "";
 			_appId = "";
-			_absoluteExpiry = -1;
+			_timestamp = -1;
 			_deliveryMode = -1;
 			_priority = -1;
 			_body = new byte[0];
 			_direction = 0;
 			_presentFields = 0;
 			_bodyIndex = 0;
-			_sequence = 0;
+			_channelId = 0;
 			_bodySize = 0;
-			_timestamp = 0;
-			_channelName = "";
-			_targetName = "";
-			_linkName = "";
+			_deliveryTag = 0;
+			_consumerTag = "";
+			_exchange = "";
+			_routingKey = "";
 			_redelivered = false;
-			_ttl = -1;
+			_messageCount = -1;
 			_bodyCount = 0;
 		}
 
 		public void Decode(byte[] data) {
-			ByteBuffer pp = new ByteBuffer(data);
-			pp.ReadInt16();
-			pp.ReadInt16();
+			ByteBuffer input = new ByteBuffer(data);
+			input.ReadInt16();
+			input.ReadInt16();
 
-			long bodySize = pp.ReadInt64();
+			long bodySize = input.ReadInt64();
 			if (bodySize < 0 || bodySize > int.MaxValue)
 				throw new AmqpException(601, "Malformed frame; invalid body size.");
 
-			SetExpectedLength((int)bodySize);
+			SetBodySize((int)bodySize);
 
-			SetPropertyFlags(pp.ReadInt16() & 0xffff);
+			SetPropertyFlags(input.ReadInt16() & 0xffff);
 
 			if (HasContentType())
-				SetContentType(ReadString(pp));
+				SetContentType(ReadString(input));
 
 			if (HasContentEncoding())
-				SetContentEncoding(ReadString(pp));
+				SetContentEncoding(ReadString(input));
 
-			if (HasGroupId()) {
-				int len = pp.ReadInt32();
-				SetGroupId(_sa.DecodeTable(pp.ReadBytes(len)));
+			if (HasHeaders()) {
+				int len = input.ReadInt32();
+				SetHeaders(_connection.DecodeTable(input.ReadBytes(len)));
 			}
 
 			if (HasDeliveryMode())
-				SetDeliveryMode(pp.ReadByte() & 0xff);
+				SetDeliveryMode(input.ReadByte() & 0xff);
 
 			if (HasPriority())
-				SetPriority(pp.ReadByte() & 0xff);
+				SetPriority(input.ReadByte() & 0xff);
 
 			if (HasCorrelationId())
-				SetCorrelationId(ReadString(pp));
+				SetCorrelationId(ReadString(input));
 
 			if (HasReplyTo())
-				SetReplyTo(ReadString(pp));
+				SetReplyTo(ReadString(input));
 
 			if (HasExpiration())
-				SetExpiration(ReadString(pp));
+				SetExpiration(ReadString(input));
 
 			if (HasMessageId())
-				SetMessageId(ReadString(pp));
+				SetMessageId(ReadString(input));
 
-			if (HasAbsoluteExpiry())
-				SetAbsoluteExpiry(pp.ReadInt64());
+			if (HasTimestamp())
+				SetTimestamp(input.ReadInt64());
 
 			if (HasType())
-				SetType(ReadString(pp));
+				SetType(ReadString(input));
 
 			if (HasUserId())
-				SetUserId(ReadString(pp));
+				SetUserId(ReadString(input));
 
 			if (HasAppId())
-				SetAppId(ReadString(pp));
+				SetAppId(ReadString(input));
 		}
 
 		public byte[] Encode() {
-			ByteBuffer pp = new ByteBuffer();
+			ByteBuffer output = new ByteBuffer();
 
-			pp.WriteInt16(60);
-			pp.WriteInt16(0);
-			pp.WriteInt64(Payload().Length);
+			output.WriteInt16(60);
+			output.WriteInt16(0);
+			output.WriteInt64(Payload().Length);
 
-			pp.WriteInt16(PropertyFlags());
+			output.WriteInt16(PropertyFlags());
 
 			if (HasContentType())
-				WriteString(pp, ContentType());
+				WriteString(output, ContentType());
 			
 			if (HasContentEncoding())
-				WriteString(pp, ContentEncoding());
+				WriteString(output, ContentEncoding());
 
-			if (HasGroupId())
-				AppendHeaders(pp, GroupId());
+			if (HasHeaders())
+				AppendHeaders(output, Headers());
 
 			if (HasDeliveryMode())
-				pp.WriteByte(DeliveryMode());
+				output.WriteByte(DeliveryMode());
 
 			if (HasPriority())
-				pp.WriteByte(Priority());
+				output.WriteByte(Priority());
 
 			if (HasCorrelationId())
-				WriteString(pp, CorrelationId());
+				WriteString(output, CorrelationId());
 
 			if (HasReplyTo())
-				WriteString(pp, ReplyTo());
+				WriteString(output, ReplyTo());
 
 			if (HasExpiration())
-				WriteString(pp, Expiration());
+				WriteString(output, Expiration());
 
 			if (HasMessageId())
-				WriteString(pp, MessageId());
+				WriteString(output, MessageId());
 
-			if (HasAbsoluteExpiry())
-				pp.WriteInt64(AbsoluteExpiry());
+			if (HasTimestamp())
+				output.WriteInt64(Timestamp());
 
 			if (HasType())
-				WriteString(pp, Type());
+				WriteString(output, Type());
 
 			if (HasUserId())
-				WriteString(pp, UserId());
+				WriteString(output, UserId());
 
 			if (HasAppId())
-				WriteString(pp, AppId());
+				WriteString(output, AppId());
 
-			return pp.ToBytes();
+			return output.ToBytes();
 		}
 
 		#region "Extensions"
 
-		public string ReadString(ByteBuffer pp) {
-			int length = pp.ReadByte() & 0xff;
-			byte[] data = pp.ReadBytes(length);
+		public string ReadString(ByteBuffer input) {
+			int length = input.ReadByte() & 0xff;
+			byte[] data = input.ReadBytes(length);
 			return EncodingHelper.Latin1BytesToString(data);
 		}
 
-		public void WriteString(ByteBuffer pp, string value) {
-			pp.WriteByte(value.Length);
-			pp.WriteBytes(EncodingHelper.StringToLatin1Bytes(value));
+		public void WriteString(ByteBuffer output, string value) {
+			output.WriteByte(value.Length);
+			output.WriteBytes(EncodingHelper.StringToLatin1Bytes(value));
 		}
 
-		private void AppendHeaders(ByteBuffer pp, string value) {
-			TableWriter op = new TableWriter(null, new object());
+		private void AppendHeaders(ByteBuffer output, string value) {
+			TableWriter writer = new TableWriter(null, new object());
 			
-			op.WriteStartArray();
-			op.WriteStartObject();
-			op.WriteProperty("type", "table", 2);
-			op.WriteProperty("value", value, 1);
-			op.WriteEndObject();
-			op.WriteEndArray();
+			writer.WriteStartArray();
+			writer.WriteStartObject();
+			writer.WriteProperty("type", "table", 2);
+			writer.WriteProperty("value", value, 1);
+			writer.WriteEndObject();
+			writer.WriteEndArray();
 			
-			value = op.GetOutput();
+			value = writer.GetOutput();
 
-			NativeList vk = AmqpConnection2.ParseJsonTable(value);
+			NativeList fields = AmqpConnection2.ParseJsonTable(value);
 
-			for (int x = 0; x < vk.GetCount(); x++) {
-				TypedValue y = (TypedValue)vk.GetItem(x);
-				pp.WriteBytes(_sa.EncodeField(y));
+			for (int index = 0; index < fields.GetCount(); index++) {
+				TypedValue field = (TypedValue)fields.GetItem(index);
+				output.WriteBytes(_connection.EncodeField(field));
 			}
 		}
 
@@ -710,10 +710,10 @@ namespace Iot.Messaging {
 
 		#region "Fields"
 
-		private string _address = "";
+		private string _channelName = "";
 		private string _contentType = "";
 		private string _contentEncoding = "";
-		private string _groupId = "";
+		private string _headers = "";
 		private string _correlationId = "";
 		private string _replyTo = "";
 		private string _expiration = "";
@@ -721,32 +721,32 @@ namespace Iot.Messaging {
 		private string _type = "";
 		private string _userId = "";
 		private string _appId = "";
-		private long _absoluteExpiry = -1;
+		private long _timestamp = -1;
 		private int _deliveryMode = -1;
 		private int _priority = -1;
 		private byte[] _body = new byte[0];
 		private int _direction = 0;
 		private int _presentFields = 0;
 		private int _bodyIndex = 0;
-		private int _sequence = 0;
+		private int _channelId = 0;
 		private int _bodySize = 0;
-		private long _timestamp = -1;
-		private string _channelName = "";
-		private string _targetName = "";
-		private string _linkName = "";
+		private long _deliveryTag = -1;
+		private string _consumerTag = "";
+		private string _exchange = "";
+		private string _routingKey = "";
 		private bool _redelivered = false;
-		private int _ttl = -1;
+		private int _messageCount = -1;
 		private int _bodyCount = 0;
-		private int _attempts = 0;
-		private string _sourceName = "";
-		private AmqpConnection2 _sa = null;
-		private byte[] _buffer = new byte[0];
+		private int _replyCode = 0;
+		private string _replyText = "";
+		private AmqpConnection2 _connection = null;
+		private byte[] _unsentChunk = new byte[0];
 		#endregion
 
 		public MessageProperties(){ }
 
-		public MessageProperties(AmqpConnection2 sa) {
-			_sa = sa;
+		public MessageProperties(AmqpConnection2 connection) {
+			_connection = connection;
 		}
 	}
 
@@ -765,11 +765,11 @@ namespace Iot.Messaging {
 
 		#region "Public"
 
-		public string Key() {
+		public string Name() {
 			return _fieldName;
 		}
 
-		public string RawValue() {
+		public string Value() {
 			return _fieldValue;
 		}
 
@@ -777,11 +777,11 @@ namespace Iot.Messaging {
 			return _fieldType;
 		}
 
-		public void SetKey(string value) {
+		public void SetName(string value) {
 			_fieldName = value;
 		}
 
-		public void SetRawValue(string value) {
+		public void SetValue(string value) {
 			_fieldValue = value;
 		}
 
@@ -830,28 +830,28 @@ namespace Iot.Messaging {
 		private int _extendedHeaderLength;
 		private int _channel;
 		private byte[] _extendedHeader;
-		private AmqpData _properties;
-		private byte[] _body;
-		private LinkState _subscribe;
-		private MessageSegment _publish;
-		private DataMessage _ack;
-		private int _type = 0;
-		private int _ticket = 0;
+		private AmqpData _performative;
+		private byte[] _payload;
+		private LinkState _link;
+		private MessageSegment _session;
+		private DataMessage _message;
+		private int _frameType = 0;
+		private int _sentState = 0;
 
 		public Frame() { }
 
 		public Frame(byte[] data) {
-			ByteBuffer pp = new ByteBuffer(data);
-			_size = pp.ReadInt32();
-			_extendedHeaderLength = pp.ReadByte() & 0xff;
-			_type = pp.ReadByte() & 0xff;
-			_channel = pp.ReadInt16() & 0xffff;
-			_extendedHeader = pp.ReadBytes((_extendedHeaderLength * 4) - 8);
+			ByteBuffer input = new ByteBuffer(data);
+			_size = input.ReadInt32();
+			_extendedHeaderLength = input.ReadByte() & 0xff;
+			_frameType = input.ReadByte() & 0xff;
+			_channel = input.ReadInt16() & 0xffff;
+			_extendedHeader = input.ReadBytes((_extendedHeaderLength * 4) - 8);
 
-			if(pp.GetRemaining() > 0)
-				_properties = ParseProperties(pp);
+			if(input.GetRemaining() > 0)
+				_performative = ParsePerformative(input);
 
-			_body = pp.ReadBytes(pp.Length - pp.Position);
+			_payload = input.ReadBytes(input.Length - input.Position);
 		}
 
 		public int Channel() {
@@ -859,27 +859,27 @@ namespace Iot.Messaging {
 		}
 
 		public byte[] Payload() {
-			return _body;
+			return _payload;
 		}
 
 		public AmqpData Performative() {
-			return _properties;
+			return _performative;
 		}
 
 		public long PerformativeCode() {
-			if(_properties == null)
+			if(_performative == null)
 				return 0;
 
-			return _properties.GetDescriptorULong();
+			return _performative.GetDescriptorULong();
 		}
 
 		//  ---------------- Set/Gets
 		public void SetFrameType(int value) {
-			_type = value;
+			_frameType = value;
 		}
 
 		public void SetPerformative(AmqpData value) {
-			_properties = value;
+			_performative = value;
 		}
 
 		public void SetChannel(int value) {
@@ -887,120 +887,120 @@ namespace Iot.Messaging {
 		}
 
 		public void SetPayload(byte[] value) {
-			_body = value;
+			_payload = value;
 		}
 
-		public void SetFrameInfo(MessageSegment value) {
-			_publish = value;
+		public void SetSession(MessageSegment value) {
+			_session = value;
 		}
 
-		public void SetFrameBody(LinkState value) {
-			_subscribe = value;
+		public void SetLink(LinkState value) {
+			_link = value;
 		}
 
-		public void SetFrameSink(DataMessage value) {
-			_ack = value;
+		public void SetMessage(DataMessage value) {
+			_message = value;
 		}
 
-		public int Ticket() {
-			return _ticket;
+		public int SentState() {
+			return _sentState;
 		}
 
-		public void SetTicket(int value) {
-			_ticket = value;
+		public void SetSentState(int value) {
+			_sentState = value;
 		}
 
 		public byte[] Encode() {
-			ByteBuffer st = new ByteBuffer();
-			st.WriteInt32(0);
+			ByteBuffer output = new ByteBuffer();
+			output.WriteInt32(0);
 			
 			_extendedHeaderLength = (8 + (_extendedHeader == null ? 0 : _extendedHeader.Length)) / 4;
 
 			if(_extendedHeaderLength > 255)
 				throw new AmqpException(601, "Malformed frame; extended header is to large.");
 
-			st.WriteByte(_extendedHeaderLength);
-			st.WriteByte(_type);
-			st.WriteInt16(_channel & 0xffff);
+			output.WriteByte(_extendedHeaderLength);
+			output.WriteByte(_frameType);
+			output.WriteInt16(_channel & 0xffff);
 
 			if(_extendedHeader != null)
-				st.WriteBytes(_extendedHeader);
+				output.WriteBytes(_extendedHeader);
 			
-			if(_properties != null)
-				st.WriteBytes(_properties.Encode());
+			if(_performative != null)
+				output.WriteBytes(_performative.Encode());
 
-			if(_body != null)
-				st.WriteBytes(_body);
+			if(_payload != null)
+				output.WriteBytes(_payload);
 
-			st.SetInt32(0, st.Length);
+			output.SetInt32(0, output.Length);
 
-			return st.ToBytes();
+			return output.ToBytes();
 		}
 
-		public static Frame TryParse(ByteStream rb) {
-			if(rb.GetLength() < 8)
+		public static Frame TryParse(ByteStream buffer) {
+			if(buffer.GetLength() < 8)
 				return null;
 
-			int size = EncodingHelper.BytesToInt(rb.GetBytes(0, 4), 0, 4);
+			int size = EncodingHelper.BytesToInt(buffer.GetBytes(0, 4), 0, 4);
 
-			if(rb.GetLength() < size)
+			if(buffer.GetLength() < size)
 				return null;
 			
-			Frame z = new Frame(rb.GetBytes(0, size));
+			Frame frame = new Frame(buffer.GetBytes(0, size));
 
-			rb.Remove(0, size);
+			buffer.Remove(0, size);
 
-			return z;
+			return frame;
 		}
 
 		#region Property Utils
-		private AmqpData ParseProperties(ByteBuffer bb) {
-			AmqpData ap = new AmqpData();
-			ap.Decode(bb);
+		private AmqpData ParsePerformative(ByteBuffer input) {
+			AmqpData decoded = new AmqpData();
+			decoded.Decode(input);
 			
-			AmqpData bu;
-			long f = ap.GetDescriptor().AsULong();
+			AmqpData typed;
+			long descriptor = decoded.GetDescriptor().AsULong();
 
-			if(f == 16L) {
-				bu = new OpenFrame();
+			if(descriptor == 16L) {
+				typed = new OpenFrame();
 			}
-			else if(f == 17L) {
-				bu = new BeginFrame();
+			else if(descriptor == 17L) {
+				typed = new BeginFrame();
 			}
-			else if(f == 18L) {
-				bu = new AttachFrame();
+			else if(descriptor == 18L) {
+				typed = new AttachFrame();
 			}
-			else if(f == 19L) {
-				bu = new FlowFrame();
+			else if(descriptor == 19L) {
+				typed = new FlowFrame();
 			}
-			else if(f == 20L) {
-				bu = new TransferFrame();
+			else if(descriptor == 20L) {
+				typed = new TransferFrame();
 			}
-			else if(f == 21L) {
-				bu = new DispositionFrame();
+			else if(descriptor == 21L) {
+				typed = new DispositionFrame();
 			}
-			else if(f == 22L) {
-				bu = new DetachFrame();
+			else if(descriptor == 22L) {
+				typed = new DetachFrame();
 			}
-			else if(f == 23L) {
-				bu = new EndFrame();
+			else if(descriptor == 23L) {
+				typed = new EndFrame();
 			}
-			else if(f == 24L) {
-				bu = new CloseFrame();
+			else if(descriptor == 24L) {
+				typed = new CloseFrame();
 			}
-			else if(f == 64L) {
-				bu = new SaslMechanisms();
+			else if(descriptor == 64L) {
+				typed = new SaslMechanisms();
 			}
-			else if(f == 65L) {
-				bu = new SaslInit();
-			} else if(f == 68L) {
-				bu = new SaslOutcome();
+			else if(descriptor == 65L) {
+				typed = new SaslInit();
+			} else if(descriptor == 68L) {
+				typed = new SaslOutcome();
 			} else {
-				return ap;
+				return decoded;
 			}
 
-			bu.CopyFrom(ap);
-			return bu;
+			typed.CopyFrom(decoded);
+			return typed;
 		}
 		#endregion
 	}

@@ -19,7 +19,7 @@ namespace Iot.Messaging {
 			return classId;
 		}
 
-		public int GetMethodIdValue() {
+		public int GetMethodId() {
 			return methodId;
 		}
 
@@ -28,10 +28,10 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>
-		/// Option 1 adds an unnamed entry of value 1, option 2 one of value 3; any other option
-		/// adds nothing.
+		/// Adds a reserved zero argument: option 1 an unnamed entry of type 1 (octet), option 2 one
+		/// of type 3 (short); any other option adds nothing.
 		/// </summary>
-		public void AddDefaultEntry(int option) {
+		public void AddReservedEntry(int option) {
 			if (option == 1) {
 				entries.Add(new TypedValue("", "0", 1));
 			}

@@ -1,88 +1,88 @@
 namespace Iot.Messaging {
 	/// <summary>
-	/// Outgoing content in stages: state 1 properties, 2 header bytes, 3 body bytes, 4 or 8 empty
-	/// content, 0 when made with no arguments.
+	/// One AMQP 0-9-1 frame by its frame type: 1 method, 2 content header bytes, 3 content body
+	/// bytes, 4 or 8 heartbeat, 0 when made with no arguments.
 	/// </summary>
 	internal sealed class PendingContent : PacketBase {
-		int state=0;
-		int methodId = 0;
-		int bodySize = 0;
-		MethodArguments properties = null;
+		int frameType=0;
+		int channelId = 0;
+		int payloadSize = 0;
+		MethodArguments method = null;
 		byte[] headerBytes =null;
 		byte[] bodyBytes = null;
 
 		public PendingContent() {}
 
-		public PendingContent(int methodId, MethodArguments properties) {
-			this.methodId = methodId;
-			state=1;
-			this.properties = properties;
+		public PendingContent(int channelId, MethodArguments method) {
+			this.channelId = channelId;
+			frameType=1;
+			this.method = method;
 		}
 
-		public bool HasProperties() {
-			return state == 1;
+		public bool IsMethodFrame() {
+			return frameType == 1;
 		}
 
-		public bool HasHeaderBytes() {
-			return state == 2;
+		public bool IsHeaderFrame() {
+			return frameType == 2;
 		}
 
-		public bool HasBodyBytes() {
-			return state == 3;
+		public bool IsBodyFrame() {
+			return frameType == 3;
 		}
-		public bool IsEmptyContent() {
-			return state == 4 || state == 8;
+		public bool IsHeartbeat() {
+			return frameType == 4 || frameType == 8;
 		}
-		public int GetMethodId() {
-			return methodId;
-		}
-
-		public void SetMethodId(int id) {
-			methodId = id;
+		public int GetChannelId() {
+			return channelId;
 		}
 
-		public int GetState() {
-			return state;
+		public void SetChannelId(int id) {
+			channelId = id;
+		}
+
+		public int GetFrameType() {
+			return frameType;
 		}
 
 		/// <summary>
-		/// Writes the state directly, so the Has checks follow any value set here, including ones
+		/// Writes the frame type directly, so the Is checks follow any value set here, including ones
 		/// outside 0 to 8.
 		/// </summary>
-		public void SetState(int value) {
-			state = value;
+		public void SetFrameType(int value) {
+			frameType = value;
 		}
 
-		public int GetBodySize() {
-		return bodySize;
+		public int GetPayloadSize() {
+		return payloadSize;
 	}
 
-		public void SetBodySize(int size) {
-			bodySize = size;
+		public void SetPayloadSize(int size) {
+			payloadSize = size;
 		}
 
-		public void SetProperties(MethodArguments properties) {
-			state = 1;
-			this.properties = properties;
+		public void SetMethod(MethodArguments method) {
+			frameType = 1;
+			this.method = method;
 		}
 
-		public MethodArguments GetProperties() {
-			return properties;
+		public MethodArguments GetMethod() {
+			return method;
 		}
 
 		/// <summary>
-		/// true selects 8 and false 4; IsEmptyContent treats both as empty.
+		/// true selects 8 and false 4; IsHeartbeat treats both as heartbeats.
 		/// </summary>
-		public void SetEmptyContent(bool minMax) {
-			state = minMax ? 8 : 4;
+		public void SetHeartbeat(bool rabbitMqCompatible) {
+			frameType = rabbitMqCompatible ? 8 : 4;
 		}
 
 		/// <summary>
-		/// Setting bytes only moves the state; the properties or header stored earlier stay in
+		/// Setting bytes only moves the frame type; the method or header stored earlier stay in
 		/// their fields.
 		/// </summary>
 		public void SetHeaderBytes(byte[] data) {
-			state = 2;
+			frameType = 2;
 			headerBytes = data;
 		}
 
@@ -91,7 +91,7 @@ namespace Iot.Messaging {
 		}
 
 		public void SetBodyBytes(byte[] data) {
-			state = 3;
+			frameType = 3;
 			bodyBytes = data;
 		}
 

@@ -69,8 +69,8 @@ namespace nsoftware.LorviRex {
 
 		/// <summary>The application headers, as a JSON array of {"name", "value", "type"} objects.</summary>
 		public string Headers {
-			get { return obj.GroupId(); }
-			set { try { obj.SetGroupId(value); } catch (AmqpException e) { throw new LorviRexException(e); } }
+			get { return obj.Headers(); }
+			set { try { obj.SetHeaders(value); } catch (AmqpException e) { throw new LorviRexException(e); } }
 		}
 
 		/// <summary>The message id.</summary>
@@ -93,8 +93,8 @@ namespace nsoftware.LorviRex {
 
 		/// <summary>The timestamp (seconds since 1970); 0 or less leaves it out.</summary>
 		public long Timestamp {
-			get { return obj.AbsoluteExpiry(); }
-			set { try { obj.SetAbsoluteExpiry(value); } catch (AmqpException e) { throw new LorviRexException(e); } }
+			get { return obj.Timestamp(); }
+			set { try { obj.SetTimestamp(value); } catch (AmqpException e) { throw new LorviRexException(e); } }
 		}
 
 		/// <summary>The message type.</summary>

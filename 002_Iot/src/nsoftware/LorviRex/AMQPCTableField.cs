@@ -31,14 +31,14 @@ namespace nsoftware.LorviRex {
 
 		/// <summary>The field name.</summary>
 		public string Name {
-			get { return obj.Key(); }
-			set { obj.SetKey(value); }
+			get { return obj.Name(); }
+			set { obj.SetName(value); }
 		}
 
 		/// <summary>The field value, as text.</summary>
 		public string Value {
-			get { return obj.RawValue(); }
-			set { obj.SetRawValue(value); }
+			get { return obj.Value(); }
+			set { obj.SetValue(value); }
 		}
 
 		/// <summary>The type of the value (see the class remarks).</summary>

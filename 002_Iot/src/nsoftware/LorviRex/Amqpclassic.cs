@@ -1563,7 +1563,7 @@ namespace nsoftware.LorviRex {
 				rtk_pass = true;
 			}
 			try {
-				obj.CheckHeartbeat();
+				obj.DoEvents();
 			}
 			catch (AmqpException ex) {
 				throw new LorviRexAmqpclassicException(ex);
@@ -1645,7 +1645,7 @@ namespace nsoftware.LorviRex {
 				rtk_pass = true;
 			}
 			try {
-				obj.Open();
+				obj.Interrupt();
 			}
 			catch (AmqpException ex) {
 				throw new LorviRexAmqpclassicException(ex);
@@ -1741,7 +1741,7 @@ namespace nsoftware.LorviRex {
 				rtk_pass = true;
 			}
 			try {
-				obj.SendPending();
+				obj.ResetMessage();
 			}
 			catch (AmqpException ex) {
 				throw new LorviRexAmqpclassicException(ex);
