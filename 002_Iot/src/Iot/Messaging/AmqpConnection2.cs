@@ -612,7 +612,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     }
   }
 
-  // Events queued while a caller waits in QQ are dispatched here, on that caller's thread; the
+  // Events queued while a caller waits in WaitStep are dispatched here, on that caller's thread; the
   // reader then finishes the received data (acks, state changes) before the caller goes on.
   internal override void ServiceTick(int timeout) {
     base.ServiceTick(timeout);

@@ -992,7 +992,7 @@ namespace Iot.Messaging {
       }
     }
     /// <summary>
-    /// Matches on GetSubject() through EncodingHelper.M. Every matching item is selected, and selected ends
+    /// Matches on GetSubject() through EncodingHelper.EqualsIgnoreCase. Every matching item is selected, and selected ends
     /// up as the last match. With no match, selected and the button states stay as they were.
     /// </summary>
     private void SelectCertificate(ListView list, CertificateHandle target) {

@@ -613,8 +613,8 @@ namespace Iot.Messaging
 
 		public void RaiseMessageIn(int packetId, string topic, int qos, byte[] payload, bool retained, bool dup)
 		{
-			// Events raised on a thread other than tk are queued and handed to the tk thread. This
-			// thread then waits until they are dispatched, or until ry is set.
+			// Events raised on a thread other than waitingThread are queued and handed to the waitingThread thread. This
+			// thread then waits until they are dispatched, or until pendingError is set.
 			if (waitingThread != null && Monitors.GetCurrentThread() != waitingThread)
 			{
                 pendingActions.QueueMessageIn(packetId, topic, qos, payload, retained, dup);
@@ -668,7 +668,7 @@ namespace Iot.Messaging
 			Monitors.PulseAll(syncRoot);
 
 			// Polls in 20 ms steps. The loop ends once the queued events have been dispatched by
-			// ServiceTick on the tk thread, or when ry becomes non-null.
+			// ServiceTick on the waitingThread thread, or when pendingError becomes non-null.
 			while (pendingError == null && !pendingActions.IsIdle())
 				Monitors.Sleep(syncRoot, 20);
 		}
@@ -694,7 +694,7 @@ namespace Iot.Messaging
 			}
 			finally
 			{
-				// Queued events are dispatched only on the tk thread, even when the tick failed.
+				// Queued events are dispatched only on the waitingThread thread, even when the tick failed.
 				if (Monitors.GetCurrentThread() == waitingThread)
 					pendingActions.Dispatch();
 			}
@@ -763,7 +763,7 @@ namespace Iot.Messaging
 				{
 					case 0:
 						if (connectionState == 2) throw new AmqpException(104, "Already connected. To reconnect, close the current connection first.");
-						// The current timeout is saved and replaced by the value from L(), or 60
+						// The current timeout is saved and replaced by the value from GetConnectTimeout(), or 60
 						// when both are zero, so the CONNACK wait below cannot hang with no limit.
 						// It is restored in finally.
 						int savedTimeout = GetConnectionTimeout();
@@ -1097,7 +1097,7 @@ namespace Iot.Messaging
 							pingSentTime = 0;
 							break;
 					}
-					// Wakes any thread blocked in PumpCallbacks or waiting on sa, so a caller
+					// Wakes any thread blocked in PumpCallbacks or waiting on syncRoot, so a caller
 					// waiting for an acknowledgement re-checks its queue after every handled
 					// packet.
 					Monitors.PulseAll(syncRoot);
@@ -1339,7 +1339,7 @@ namespace Iot.Messaging
 			return "Unknown connection return code";
 		}
 
-		// A transport error recorded by the reader thread is thrown here when AutoReconnect is to handle it; otherwise QQ reports it.
+		// A transport error recorded by the reader thread is thrown here when AutoReconnect is to handle it; otherwise WaitStep reports it.
 		private void TransportServiceTick(int timeout) { if (useWebSocket) webSocket.ServiceTick(timeout); else { base.ServiceTick(timeout); Exception pending = pendingError; if (pending != null && reconnectEnabled && autoReconnect) throw pending; } }
 		private bool TransportConnected() { return useWebSocket ? webSocket.IsOpen() : IsTransportConnected(); }
 		private bool TransportIdle() { return useWebSocket ? webSocket.GetReadyToSend() : base.GetReadyToSend(); }

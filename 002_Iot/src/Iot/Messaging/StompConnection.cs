@@ -47,7 +47,7 @@ internal sealed class StompConnection : ConnectionBase {
       this.Connect(this.GetRemoteHost(), this.GetRemotePort());
     else
       this.SendDisconnectFrame();
-  } //Disconnect
+  } //SetConnected
 
   public string ContentType()
   {
@@ -234,7 +234,7 @@ internal sealed class StompConnection : ConnectionBase {
       return base.HandleConfigSetting(setting);
       
     return string.Empty;
-  } //ReadProperty
+  } //HandleConfigSetting
 
   /// <summary>
   /// Resets every setting and session field to its declared initial value, then restores UTF-8 and
@@ -415,7 +415,7 @@ internal sealed class StompConnection : ConnectionBase {
   public void Unsubscribe(string subscriptionId)
   {
     // Checked before sending so that PerformAction case 4 always finds an index. A missing id
-    // would otherwise reach subscriptions.J(-1).
+    // would otherwise reach subscriptions.GetItem(-1).
     this.CheckSubscriptionExists(subscriptionId);
     StompFrame frame = CreateFrame(6);
     frame.SetId(subscriptionId);
@@ -527,7 +527,7 @@ internal sealed class StompConnection : ConnectionBase {
       	  subscriptions.Clear(); openTransactions.Clear();
       	  
       	  // The current timeout is saved and restored in finally. During the handshake it is
-      	  // replaced by L() when positive, or by 60 when it was 0, so the CONNECTED wait can end.
+      	  // replaced by GetConnectTimeout() when positive, or by 60 when it was 0, so the CONNECTED wait can end.
       	  int savedTimeout = this.GetConnectionTimeout();
       	  if (base.GetConnectTimeout() > 0)
 	    this.SetConnectionTimeout(base.GetConnectTimeout());
@@ -632,7 +632,7 @@ internal sealed class StompConnection : ConnectionBase {
     try {
       this.Send(frame.ToBytes());
     } catch (AmqpException error) {
-      // Error 135 means the send would block. When CC() bytes were already written, only the tail
+      // Error 135 means the send would block. When GetLastSentCount() bytes were already written, only the tail
       // is kept and the call returns normally. With 0 bytes written, the error is rethrown.
       if (error.GetCode() == 135 && GetLastSentCount() > 0) {
         pendingSendBuffer.WriteBytes(frame.ToBytes(), GetLastSentCount(), frame.ToBytes().Length - GetLastSentCount());
@@ -758,7 +758,7 @@ internal sealed class StompConnection : ConnectionBase {
           }
           break;
       }
-      // Wakes threads waiting on sa, such as DrainDeferredEvents.
+      // Wakes threads waiting on syncRoot, such as DrainDeferredEvents.
       Monitors.PulseAll(syncRoot);
     }
     catch (AmqpException error)
@@ -999,7 +999,7 @@ internal sealed class StompConnection : ConnectionBase {
 } //OnDisconnected
 
   public void RaiseError(int code, string description, byte[] data) {
-    // Called from a thread other than tk, the event is queued and left for the owning thread. Only
+    // Called from a thread other than waitingThread, the event is queued and left for the owning thread. Only
     // one event can be queued at a time.
     if (this.waitingThread != null && Monitors.GetCurrentThread() != this.waitingThread) {
       deferredEvents.QueueError(code, description, data);
@@ -1021,7 +1021,7 @@ internal sealed class StompConnection : ConnectionBase {
   public void RaiseMessageIn(string messageId, string subscriptionId, string destination, byte[] body, string messageContentType, bool[] accept) {
     if (this.waitingThread != null && Monitors.GetCurrentThread() != this.waitingThread) {
       deferredEvents.QueueMessageIn(messageId, subscriptionId, destination, body, messageContentType, accept);
-      // Blocks the calling thread, re-checking every 20 ms, while the loop condition on ry and the
+      // Blocks the calling thread, re-checking every 20 ms, while the loop condition on pendingError and the
       // queue holds.
       this.DrainDeferredEvents();
     } else {

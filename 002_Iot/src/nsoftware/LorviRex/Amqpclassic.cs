@@ -1554,7 +1554,7 @@ namespace nsoftware.LorviRex {
 		}
 	
 		/// <summary>
-		/// Forwards to CheckHeartbeat on the connection. It is subject to the same license
+		/// Forwards to DoEvents on the connection. It is subject to the same license
 		/// validation and exception translation as the other methods.
 		/// </summary>
 		public void DoEvents() {
@@ -1636,7 +1636,7 @@ namespace nsoftware.LorviRex {
 		}
 	
 		/// <summary>
-		/// Forwards to Open on the connection, with the same license validation and exception
+		/// Forwards to Interrupt on the connection, with the same license validation and exception
 		/// translation as the other methods.
 		/// </summary>
 		public void Interrupt() {
@@ -1732,7 +1732,7 @@ namespace nsoftware.LorviRex {
 		}
 	
 		/// <summary>
-		/// Forwards to SendPending on the connection, with the same license validation and
+		/// Forwards to ResetMessage on the connection, with the same license validation and
 		/// exception translation.
 		/// </summary>
 		public void ResetMessage() {
