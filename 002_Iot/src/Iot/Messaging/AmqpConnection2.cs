@@ -637,7 +637,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordConnectionStatus(connectionEvent,code,description);
+      dispatcher.QueueConnectionStatus(connectionEvent,code,description);
       WaitForDispatch();
     }
     else {
@@ -652,7 +652,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordDisconnected(code,description);
+      dispatcher.QueueDisconnected(code,description);
       WaitForDispatch();
     }
     else {
@@ -667,7 +667,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordError(code,description);
+      dispatcher.QueueError(code,description);
       WaitForDispatch();
     }
     else {
@@ -699,7 +699,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordChannelReadyToSend(channelName);
+      dispatcher.QueueChannelReadyToSend(channelName);
       WaitForDispatch();
     } else {
       check = listener == null;
@@ -713,7 +713,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordLog(level,message,category);
+      dispatcher.QueueLog(level,message,category);
       WaitForDispatch();
     }
     else {
@@ -728,7 +728,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordMessageIn(channelName,tag,deliveryTag,redelivered,exchange,routingKey,messageCount,accept);
+      dispatcher.QueueMessageIn(channelName,tag,deliveryTag,redelivered,exchange,routingKey,messageCount,accept);
       WaitForDispatch();
     }
     else {
@@ -743,7 +743,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordMessageOut(channelName,exchange,routingKey,messageId,deliveryTag,successful);
+      dispatcher.QueueMessageOut(channelName,exchange,routingKey,messageId,deliveryTag,successful);
       WaitForDispatch();
     }
     else {
@@ -758,7 +758,7 @@ internal sealed class AmqpConnection2 : ConnectionBase{
     bool check = waitingThread==null || Monitors.GetCurrentThread()==waitingThread;
 
     if (!check) {
-      dispatcher.RecordMessageReturned(channelName,replyCode,replyText,exchange,routingKey);
+      dispatcher.QueueMessageReturned(channelName,replyCode,replyText,exchange,routingKey);
       WaitForDispatch();
     }
     else {

@@ -346,8 +346,8 @@ namespace Iot.Messaging
 		}
 
 		/// <summary>
-		/// One wait step: lets the reader thread deliver what has arrived, runs ServiceTick on this
-		/// thread and throws a recorded error. Inside an action (the caller holds syncRoot) it also throws
+		/// One wait step: waits up to 10 ms when nothing is queued, processes on this thread what the
+		/// reader thread queued, runs ServiceTick and throws a recorded error. Inside an action (the caller holds syncRoot) it also throws
 		/// once the connection timeout has passed since the wait began.
 		/// </summary>
 		public void WaitStep()
@@ -390,7 +390,7 @@ namespace Iot.Messaging
 		}
 
 		/// <summary>
-		/// DoEvents: processes what has arrived without waiting for anything.
+		/// DoEvents: one wait step outside an action: processes what has arrived, waiting at most 10 ms.
 		/// </summary>
 		public void DoEvents()
 		{

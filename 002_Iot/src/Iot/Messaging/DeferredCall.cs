@@ -7,7 +7,7 @@ namespace Iot.Messaging {
 			_connectionLock = _connection.syncRoot;
 		}
 
-		public void RecordMessageIn(string channelName, string consumerTag, long deliveryTag, bool redelivered, string exchange, string routingKey, int messageCount, int[] accept) {
+		public void QueueMessageIn(string channelName, string consumerTag, long deliveryTag, bool redelivered, string exchange, string routingKey, int messageCount, int[] accept) {
 			_pendingCall = 1;
 			_channelName = channelName;
 			_consumerTag = consumerTag;
@@ -19,20 +19,20 @@ namespace Iot.Messaging {
 			_accept = accept;
 		}
 
-		public void RecordError(int code, string description) {
+		public void QueueError(int code, string description) {
 			_pendingCall = 2;
 			_errorCode = code;
 			_description = description;
 		}
 
-		public void RecordLog(int level, string message, string category) {
+		public void QueueLog(int level, string message, string category) {
 			_pendingCall = 3;
 			_logLevel = level;
 			_logMessage = message;
 			_logCategory = category;
 		}
 
-		public void RecordMessageOut(string channelName, string exchange, string routingKey, string messageId, long deliveryTag, bool successful) {
+		public void QueueMessageOut(string channelName, string exchange, string routingKey, string messageId, long deliveryTag, bool successful) {
 			_pendingCall = 4;
 			_channelName = channelName;
 			_exchange = exchange;
@@ -42,25 +42,25 @@ namespace Iot.Messaging {
 			_successful = successful;
 		}
 
-		public void RecordDisconnected(int code, string description) {
+		public void QueueDisconnected(int code, string description) {
 			_pendingCall = 5;
 			_statusCode = code;
 			_description = description;
 		}
 
-		public void RecordConnectionStatus(string connectionEvent, int code, string description) {
+		public void QueueConnectionStatus(string connectionEvent, int code, string description) {
 			_pendingCall = 6;
 			_connectionEvent = connectionEvent;
 			_statusCode = code;
 			_description = description;
 		}
 
-		public void RecordChannelReadyToSend(string channelName) {
+		public void QueueChannelReadyToSend(string channelName) {
 			_pendingCall = 7;
 			_channelName = channelName;
 		}
 
-		public void RecordMessageReturned(string channelName, int replyCode, string replyText, string exchange, string routingKey) {
+		public void QueueMessageReturned(string channelName, int replyCode, string replyText, string exchange, string routingKey) {
 			_pendingCall = 8;
 			_channelName = channelName;
 			_replyCode = replyCode;

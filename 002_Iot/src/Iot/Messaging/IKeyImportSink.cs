@@ -1,8 +1,8 @@
 namespace Iot.Messaging
 {
 	/// <summary>
-	/// Receives what a CertificateProvider finds: store names and certificates. The other overloads
-	/// are the ones CertificateSelectorForm implements; the provider does not call them.
+	/// Receives what a CertificateProvider finds: store names and certificates. The three l overloads
+	/// are never called; CertificateSelectorForm implements them empty.
 	/// </summary>
 	internal interface IKeyImportSink
 	{

@@ -23,8 +23,8 @@ namespace Iot.Messaging {
 			return methodId;
 		}
 
-		public void AddEntry(String name, String type, int value) {
-			entries.Add(new TypedValue(name, type, value));
+		public void AddEntry(String name, String value, int typeCode) {
+			entries.Add(new TypedValue(name, value, typeCode));
 		}
 
 		/// <summary>
