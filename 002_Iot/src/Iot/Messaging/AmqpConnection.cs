@@ -1420,7 +1420,7 @@ namespace Iot.Messaging
 					if (performative == 22)
 					{
 						handle = ((DetachFrame) frame.Performative()).GetHandle();
-						link = session.FindLink(handle);
+						link = session.FindLinkByRemoteHandle(handle);
 						if (link == null)
 						{
 							this.OnError(600, "No link with handle '" + handle + "' exists.");
@@ -1454,7 +1454,7 @@ namespace Iot.Messaging
 					
 					if (flow.HasItem(4))
 					{
-						link = session.FindLink(flow.GetHandle());
+						link = session.FindLinkByRemoteHandle(flow.GetHandle());
 						HandleLinkFrame(session, link, frame);
 					}
 				}
@@ -1470,7 +1470,7 @@ namespace Iot.Messaging
 				}
 				else if (performative == 20) // Transfer
 				{
-					link = session.FindLink(((TransferFrame) frame.Performative()).GetHandle());
+					link = session.FindLinkByRemoteHandle(((TransferFrame) frame.Performative()).GetHandle());
 					HandleLinkFrame(session, link, frame);
 				}
 				else if (performative == 23)	// End

@@ -192,7 +192,7 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>
-		/// Updates the blocking flags and returns true if the link just became idle.
+		/// Updates the blocking flags and returns true if the link just became ready to send.
 		/// </summary>
 		public bool UpdateStateFlag(int flag)
 		{
@@ -200,7 +200,7 @@ namespace Iot.Messaging {
 			if (role == 1)
 				return false;
 
-			bool wasIdle = IsReadyToSend();
+			bool wasReady = IsReadyToSend();
 			// Flag bits: 1 is out of credit, 2 is session window used up, 4 is set by 2 and
 			// cleared by 3, and 8 is send in progress, set by 4 and cleared by 5. Flags 0 and 1
 			// recompute their bit from the current numbers.
@@ -235,9 +235,9 @@ namespace Iot.Messaging {
 			{
 				blockedFlags &= ~8;
 			}
-			// Returns true only when the link moves from blocked to idle, not when it was already
-			// idle.
-			return IsReadyToSend() && !wasIdle;
+			// Returns true only when the link moves from blocked to ready to send, not when it was
+			// already ready.
+			return IsReadyToSend() && !wasReady;
 		}
 
 		/// <summary>

@@ -9,8 +9,8 @@ namespace Iot.Messaging {
 /// </summary>
 internal sealed class DataMessage : PacketBase {
 	/// <summary>
-	/// Each payload getter returns a neutral value (0 or empty text) when no properties section
-	/// exists, so reading never creates one.
+	/// Each property and header getter returns a neutral value (0 or empty text) when its section
+	/// is missing, so reading never creates one.
 	/// </summary>
 	public long GetAbsoluteExpiryTime() {
 		return properties == null ? 0L : properties.GetAbsoluteExpiryTime();

@@ -77,7 +77,7 @@ namespace Iot.Messaging {
 
 		/// <summary>
 		/// Clears all request state and the handler flag. It also calls
-		/// Reset, whose effect is not shown here.
+		/// AmqpData.Reset, which clears the descriptor, type code and items.
 		/// </summary>
 		public void ResetOutcome()
 		{

@@ -61,7 +61,7 @@ namespace Iot.Messaging {
 		}
 
 		/// <summary>
-		/// These report whether field 5 (delivery count) and field 7 (available) are present.
+		/// These report whether fields 5 (delivery count), 6 (link credit) and 7 (available) are present.
 		/// </summary>
 		public bool HasDeliveryCount() {
 			return HasItem(5);

@@ -229,7 +229,7 @@ internal sealed class MessageSegment : PacketBase {
 	/// <summary>
 	/// Returns the first link whose remote handle equals the value, or null if none matches.
 	/// </summary>
-	public LinkState FindLink(long remoteHandle) {
+	public LinkState FindLinkByRemoteHandle(long remoteHandle) {
 		int index = 0;
 		while (index < links.GetCount()) {
 			LinkState link = (LinkState)links.GetItem(index);
